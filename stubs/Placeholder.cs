@@ -1,0 +1,2 @@
+// The game's stand-in (see README): the core is being written.
+namespace Vintagestory.API.Common { }
