@@ -1,0 +1,41 @@
+// The start: does the game's part. Loads the mod folders given on the command line (default: the build's
+// out/mods/*), starts the server and one client with one player, then reads typed lines from standard input.
+using Vintagestory.API.Client;
+using Vintagestory.Common;
+
+var folders = args.Length > 0 ? args : StandInGame.DefaultModFolders();
+using var game = StandInGame.Start(folders, Console.WriteLine);
+
+// Host verbs: what the game itself would do. Each maps the words after the verb to the stand-in.
+var verbs = new Dictionary<string, (string help, Action<string[]> run)>();
+foreach (var (name, verb) in new Dictionary<string, (string help, Action<string[]> run)>
+{
+    ["tick"] = ("tick MS: advance the clock, running tick listeners and callbacks", a => game.Tick(int.Parse(a[0]))),
+    ["join"] = ("join NAME: another player joins with a client", a => game.JoinPlayer(a[0])),
+    ["as"] = ("as NAME LINE: type a /command or .command as that player", a => Typed(string.Join(' ', a[1..]), game.Clients.First(c => c.Player.PlayerName == a[0]))),
+    ["key"] = ("key KEY [ctrl] [alt] [shift]: press a key (GlKeys name, e.g. V or F8)", a =>
+        Console.WriteLine(game.Client.PressKey(Enum.Parse<GlKeys>(a[0], true), a.Contains("ctrl"), a.Contains("alt"), a.Contains("shift")) ? "(handled)" : "(no hotkey)")),
+}) verbs[name] = verb;
+
+Console.WriteLine("Ready. Type /command, .command, help, or quit.");
+string line;
+while ((line = Console.ReadLine()) != null)
+{
+    line = line.Trim();
+    if (line.Length == 0) continue;
+    if (line is "quit" or "exit") break;
+    if (line == "help") { foreach (var (_, v) in verbs) Console.WriteLine("  " + v.help); continue; }
+    try { Typed(line, game.Client); } catch (Exception e) { Console.WriteLine("Error: " + e.Message); }
+}
+
+void Typed(string text, Vintagestory.Client.NoObf.ClientMain client)
+{
+    if (text.StartsWith('/')) game.ServerCommand(text, client);
+    else if (text.StartsWith('.')) game.ClientCommand(text, client);
+    else
+    {
+        var words = text.Split(' ', StringSplitOptions.RemoveEmptyEntries);
+        if (verbs.TryGetValue(words[0], out var verb)) verb.run(words[1..]);
+        else Console.WriteLine($"Unknown verb '{words[0]}'. Type help.");
+    }
+}

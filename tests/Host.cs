@@ -1,0 +1,14 @@
+// Test helpers: start the stand-in game with the built mod folders, as the start does.
+using Vintagestory.Common;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+public static class Host
+{
+    /// <summary>The built mod folders, all or those named (by folder name, e.g. "Vanity").</summary>
+    public static string[] Mods(params string[] names)
+        => StandInGame.DefaultModFolders().Where(d => names.Length == 0 || names.Contains(Path.GetFileName(d))).ToArray();
+
+    public static StandInGame Start(params string[] modNames) => StandInGame.Start(Mods(modNames));
+}
