@@ -26,7 +26,7 @@ using Vintagestory.GameContent;
 using Watersheds.WorldGen;
 using Watersheds.GUI;
 using Watersheds.WorldGen.Terrain;
-using Watersheds.WorldGen.Mapping;
+using static Watersheds.WorldGen.Mapping;
 using Watersheds.WorldGen.GenMapsReplacement;
 using Watersheds.WorldGen.StreamSystems.StreamMapping;
 using Watersheds.WorldGen.Storage;

@@ -72,7 +72,7 @@ public class BlockWellPulley : Block
     {
         // The bucket operation starts only when a pulley exists and reports that it can operate;
         // otherwise the result is false.
-        return pulley != null && pulley.CanOperateBucket && pulley.HandleBucketOperation(start: true);
+        return pulley != null && pulley.CanOperateBucket && pulley.HandleBucketOperation(isStarting: true);
     }
 
     private static bool IsHoldingRope(IPlayer byPlayer)

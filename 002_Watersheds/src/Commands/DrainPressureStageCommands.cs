@@ -364,7 +364,7 @@ namespace Watersheds.Commands
             // comparing with != true also covers a null DrainPressureData.
             if (chunk is null || chunk.DrainPressureData?.ClosestDrainChunk.HasValue != true) return;
 
-            DrainPressureStages.ClosestDrainChunk closestDrain = chunk.DrainPressureData.ClosestDrainChunk.Value;
+            WorldGen.WatershedGenerationPipeline.DrainPressureStages.ClosestDrainChunk closestDrain = chunk.DrainPressureData.ClosestDrainChunk.Value;
             report.AppendLine(
                 $"  Closest known drain chunk: X:{closestDrain.Coordinate.X}, Z:{closestDrain.Coordinate.Z} " +
                 $"({closestDrain.DistanceAway} chunks away; searched up to {chunk.DrainPressureData.ChunkDistanceSearchedForNearbyDrain} chunks).");

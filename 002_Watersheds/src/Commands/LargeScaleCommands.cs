@@ -17,8 +17,7 @@ using Watersheds.DebugMaps;
 using Watersheds.WorldGen;
 using Watersheds.WorldGen.Coordinates;
 using Watersheds.WorldGen.WatershedChunks;
-using Watersheds.WorldGen.WatershedFlowComputations;
-using static Watersheds.WorldGen.WatershedGenerationPipeline;
+using Watersheds.WorldGen.WatershedGenerationPipeline;
 
 namespace Watersheds.Commands;
 

@@ -19,7 +19,6 @@ using Watersheds.Config;
 using Watersheds.DebugMaps;
 using Watersheds.WorldGen;
 using Watersheds.WorldGen.Coordinates;
-using Watersheds.WorldGen.Noise;
 using Watersheds.WorldGen.Storage;
 using Watersheds.WorldGen.StreamSystems;
 using Watersheds.WorldGen.WatershedChunks;

@@ -24,8 +24,6 @@ using Watersheds.WorldGen.WatershedGenerationPipeline.SlopeSampleStages;
 using Watersheds.WorldGen.WatershedGenerationPipeline.SlopeSampleStages.Large;
 using Watersheds.WorldGen.WatershedGenerationPipeline.SlopeSampleStages.Massive;
 using Watersheds.WorldGen.WatershedGenerationPipeline.SlopeSampleStages.Small;
-using Watersheds.WorldGen.WatershedGenerationPipeline.StreamPathStages.Small;
-using Watersheds.WorldGen.WatershedGenerationPipeline.StreamPathStages.Small.Tree;
 
 namespace Watersheds.Commands;
 
@@ -308,8 +306,8 @@ public class SlopeSampleStageCommands
         {
             // Subtracting the chunk's first block gives the offset inside the chunk. With a chunk
             // size of 32, chunk X 3 starts at block 96, so a sample at X 100 reports relX 4.
-            int relX = item.Key.X - (centerChunkCoord.X * WatershedsConfigAccess.SMALL_CHUNK_SIZE);
-            int relZ = item.Key.Z - (centerChunkCoord.Z * WatershedsConfigAccess.SMALL_CHUNK_SIZE);
+            int relX = item.Key.X - (centerChunkCoord.X * SmallChunkMapCoordinate.CHUNK_SIZE);
+            int relZ = item.Key.Z - (centerChunkCoord.Z * SmallChunkMapCoordinate.CHUNK_SIZE);
 
             // Each entry is appended directly after the previous one, with no separator.
             result += $"relX:{relX} relZ:{relZ}";
@@ -403,7 +401,7 @@ public class SlopeSampleStageCommands
         SmallChunkMapCoordinate chunkCoord = startX.WorldToMapChunkCoordinate(startZ);
         // The block's offset inside its small chunk, used both to sample the column noise and to
         // index the landform map. For example, X 100 with a chunk size of 32 gives 4.
-        MapCoordinate chunkBlockCoordinate = new(startX % WatershedsConfigAccess.SMALL_CHUNK_SIZE, startZ % WatershedsConfigAccess.SMALL_CHUNK_SIZE);
+        MapCoordinate chunkBlockCoordinate = new(startX % SmallChunkMapCoordinate.CHUNK_SIZE, startZ % SmallChunkMapCoordinate.CHUNK_SIZE);
 
         WatershedsGenTerra watershedsGenTerra = watershedsMod.watershedsGenTerra;
         // The generation state again comes from the static mod instance. It serves both the chunk
@@ -415,7 +413,7 @@ public class SlopeSampleStageCommands
         // The small chunk counts as stream-influenced only when the lookup succeeds and the chunk
         // holds a non-null stream influence value. On any other search result the flag stays
         // false, and resultChunk is still handed to the influence calculation below.
-        if (watershedGeneration.TryFindChunkWithCoordinates(chunkCoord, out Watersheds.WorldGen.WatershedChunks.SmallWatershedChunk? resultChunk) is Watersheds.WorldGen.WatershedChunks.ChunkSearchResult.Success)
+        if (watershedGeneration.TryFindChunkWithCoordinates(chunkCoord, out Watersheds.WorldGen.WatershedChunks.SmallWatershedChunk? resultChunk) is Watersheds.WorldGen.WatershedChunks.TryFindChunkResult.Found)
         {
             if (resultChunk?.StreamsInfluencingThisChunk.Value is not null)
             {
@@ -457,7 +455,7 @@ public class SlopeSampleStageCommands
             watershedsGenTerra.RegionMapSize,
             watershedsGenTerra.landforms,
             watershedsGenTerra.NumberOfOctaves,
-            WatershedsConfigAccess.SMALL_CHUNK_SIZE,
+            SmallChunkMapCoordinate.CHUNK_SIZE,
             includeClimateMap: true);
 
         //IRONIC: Generate terrain noise data for this column

@@ -15,7 +15,6 @@ using System.Drawing.Imaging;
 using System.Linq;
 using System.Text;
 using Vintagestory.API.Common;
-using Vintagestory.API.Common.CommandAbbr;
 using Vintagestory.API.Server;
 using Watersheds.Config;
 using Watersheds.WorldGen;

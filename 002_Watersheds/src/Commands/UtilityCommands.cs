@@ -72,7 +72,7 @@ namespace Watersheds.Commands
             var mapCoordinate = Mapping.WorldToMapChunkCoordinate(playerX, playerZ);
 
             TryFindChunkResult result = nf.watershedGeneration.TryFindChunkWithCoordinates(mapCoordinate, out SmallWatershedChunk chunk);
-            if (result != TryFindChunkResult.Success)
+            if (result != TryFindChunkResult.Found)
             {
                 return TextCommandResult.Error($"No small chunk found at X:{mapCoordinate.X}, Z:{mapCoordinate.Z}", "");
             }
@@ -422,7 +422,7 @@ namespace Watersheds.Commands
             // interpolation down instead of failing the command.
             TryFindChunkResult result = nf.watershedGeneration.TryFindChunkWithCoordinates(coord, out SmallWatershedChunk chunk);
             
-            if (result != TryFindChunkResult.Success || chunk == null)
+            if (result != TryFindChunkResult.Found || chunk == null)
             {
                 return 0;
             }

@@ -11,7 +11,6 @@
 using System;
 
 using Vintagestory.API.Common;
-using Watersheds.Config.ModConfigSections;
 using Watersheds.WorldGen;
 using Watersheds.WorldGen.Terrain;
 using Watersheds.WorldGen.WatershedGenerationPipeline.WorkQueue;

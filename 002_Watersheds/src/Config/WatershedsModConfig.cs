@@ -10,15 +10,6 @@
 using System;
 using System.Linq;
 using Vintagestory.API.Common;
-using Watersheds.Config.ConfigModels.Compatibility;
-using Watersheds.Config.ConfigModels.EdgeEffects;
-using Watersheds.Config.ConfigModels.FlowSimulation;
-using Watersheds.Config.ConfigModels.Level;
-using Watersheds.Config.ConfigModels.Shape;
-using Watersheds.Config.ConfigModels.StreamDecoration;
-using Watersheds.Config.ConfigModels.StreamEffects;
-using Watersheds.Config.ConfigModels.TerrainAnalysis;
-using Watersheds.Config.ConfigModels.TerrainFeatures;
 
 namespace Watersheds.Config
 {

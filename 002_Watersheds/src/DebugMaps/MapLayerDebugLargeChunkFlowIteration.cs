@@ -100,10 +100,9 @@ namespace Watersheds.DebugMaps
                     // itself is still drawn.
                     if (chunkCoord.X < 0 || chunkCoord.Z < 0 || chunkCoord.X > chunkBorderX || chunkCoord.Z > chunkBorderZ)
                     { continue; } //if chunks out of scope, skip
-                    // Only the two found results are drawn; any other lookup result leaves the
-                    // cell empty.
+                    // Only a found result is drawn; any other lookup result leaves the cell empty.
                     var result = watershedGeneration.TryFindLargeChunkWithCoordinates(chunkCoord, out var chunkBase);
-                    if (result == TryFindChunkResult.FOUND_INSIDE_SELECTION || result == TryFindChunkResult.FOUND_IN_EXTERNAL_STORAGE)
+                    if (result == TryFindChunkResult.Found)
                     {
                         switch (chunkBase.Type)
                         {

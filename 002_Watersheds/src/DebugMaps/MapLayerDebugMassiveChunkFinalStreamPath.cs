@@ -14,7 +14,6 @@ using Vintagestory.ServerMods;
 using Watersheds.Config;
 using Watersheds.WorldGen;
 using Watersheds.WorldGen.Coordinates;
-using Watersheds.WorldGen.MapRaster;
 using Watersheds.WorldGen.WatershedChunks;
 
 namespace Watersheds.DebugMaps;

@@ -15,7 +15,6 @@ using Vintagestory.ServerMods;
 using Watersheds.Config;
 using Watersheds.WorldGen;
 using Watersheds.WorldGen.Coordinates;
-using Watersheds.WorldGen.MapRaster;
 using Watersheds.WorldGen.Storage;
 using Watersheds.WorldGen.WatershedChunks;
 

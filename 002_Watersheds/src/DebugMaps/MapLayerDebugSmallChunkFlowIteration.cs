@@ -89,13 +89,12 @@ public class MapLayerDebugSmallChunkFlowIteration : MapLayerBase
                     continue;// skip out of world bounds
                 }
 
-                // Only FoundReady and FoundMissingNeighbors are drawn; any other result skips the
-                // cell. After these two results chunk is used without a null check.
+                // Only Found is drawn; any other result skips the cell. After it chunk is used
+                // without a null check.
                 TryFindChunkResult findChunkResult = watershedGeneration.TryFindChunkWithCoordinates(smallChunkSampleCoord, out WorldGen.WatershedChunks.SmallWatershedChunk? chunk);
 
                 if (!(
-                    findChunkResult == TryFindChunkResult.FoundMissingNeighbors ||
-                    findChunkResult == TryFindChunkResult.FoundReady))
+                    findChunkResult == TryFindChunkResult.Found))
                 {
                     continue;
                 }

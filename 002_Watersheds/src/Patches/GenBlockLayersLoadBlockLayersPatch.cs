@@ -15,7 +15,6 @@ using Vintagestory.API.MathTools;
 using Vintagestory.API.Server;
 using Vintagestory.ServerMods;
 using Watersheds.Config;
-using Watersheds.WorldGen.Generators;
 
 namespace Watersheds.Patches;
 

@@ -19,7 +19,7 @@ using Vintagestory.ServerMods;
 using Vintagestory.ServerMods.NoObf;
 using Watersheds.Config;
 using Watersheds.WorldGen.Coordinates;
-using Watersheds.WorldGen.Mapping;
+using static Watersheds.WorldGen.Mapping;
 using Watersheds.WorldGen.StreamSystems.StreamMapping;
 
 namespace Watersheds.Patches; 

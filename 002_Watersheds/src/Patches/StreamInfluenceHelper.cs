@@ -9,7 +9,6 @@
  */
 using System;
 using Watersheds.WorldGen.StreamSystems.StreamMapping;
-using Watersheds.Util;
 using System.Collections.Generic;
 using Watersheds.WorldGen.Storage;
 using Watersheds.WorldGen.WatershedChunks;
@@ -47,7 +46,7 @@ internal struct StrongestStreamInfluence
     /// carry across all the lists.
     /// </summary>
     public void ConsiderStreamMaps<TCoordinate>(IReadOnlyList<StreamMap<TCoordinate>> streamMaps,
-        WorldMapCoordinate worldCoordinate) where TCoordinate : IChunkCoordinate
+        in WorldMapCoordinate worldCoordinate) where TCoordinate : IChunkCoordinate
     {
         for (var i = 0; i < streamMaps.Count; i++)
         {
@@ -57,7 +56,7 @@ internal struct StrongestStreamInfluence
 
             // Samples without a stream layer can raise the bank alpha but never supply the bed
             // alpha.
-            if (sample.streamLayer == StreamLayer.None) continue;
+            if (sample.streamLayer == StreamLayerType.unaffected) continue;
 
             // Takes the first layered sample, then any sample with a strictly larger displacement.
             // With displacements 2 then 3, the second wins. With 3 then 3, the first is kept.

@@ -18,7 +18,6 @@ using Vintagestory.ServerMods;
 using Vintagestory.ServerMods.NoObf;
 using Vintagestory.Server;
 using Watersheds.Config;
-using Watersheds.Util;
 using Watersheds.WorldGen;
 using Watersheds.WorldGen.Coordinates;
 using static Watersheds.WorldGen.Mapping;

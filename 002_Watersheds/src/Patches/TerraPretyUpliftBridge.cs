@@ -9,7 +9,7 @@ using Vintagestory.API.Datastructures;
 using Vintagestory.API.MathTools;
 using Vintagestory.ServerMods;
 using Watersheds.WorldGen.Coordinates;
-using Watersheds.WorldGen.Mapping;
+using static Watersheds.WorldGen.Mapping;
 
 namespace Watersheds.Patches;
 

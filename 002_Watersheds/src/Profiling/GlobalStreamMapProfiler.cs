@@ -25,7 +25,7 @@ namespace Watersheds.Profiling
     public static class GlobalStreamMapProfiler
     {
         private const int PhaseCount = 2; // 0 = pre-generated (FinalPreparationStage), 1 = on-demand (cache miss)
-        private const int ScaleBucketCount = ChunkScaling.ScaleCount * PhaseCount; // 3 scales x 2 phases = 6
+        private const int ScaleBucketCount = ChunkScaleExtensions.Count * PhaseCount; // 3 scales x 2 phases = 6
 
         /// <summary>
         /// Time is kept as long ticks, not milliseconds, so Interlocked.Add can add to each slot.
@@ -245,7 +245,7 @@ namespace Watersheds.Profiling
         private static void AppendPhaseTable(StringBuilder sb, string header, bool onDemand)
         {
             long phaseCount = 0;
-            for (int s = 0; s < ChunkScaling.ScaleCount; s++)
+            for (int s = 0; s < ChunkScaleExtensions.Count; s++)
             {
                 // Uses the same slot formula as ScaleBucket to add up the map counts for one phase
                 // across every scale.

@@ -133,7 +133,7 @@ public static class Mapping
     /// <summary>
     /// Converts world x, z coordinates to MapChunk coordinates
     /// </summary>
-    public static SmallChunkMapCoordinate WorldToMapChunkCoordinate(int worldX, int worldZ) => new(worldX / CHUNK_SIZE, worldZ / CHUNK_SIZE);
+    public static SmallChunkMapCoordinate WorldToMapChunkCoordinate(this int worldX, int worldZ) => new(worldX / CHUNK_SIZE, worldZ / CHUNK_SIZE);
 
     /// <summary>
     /// Samples the ocean depth map at the given world position.
@@ -208,7 +208,7 @@ public static class Mapping
     /// value on a shared boundary such as 112.5 takes the earlier sector, N. A NaN input fails
     /// every comparison and returns null.
     /// </summary>
-    public static string DegreeAngleToOrdinalDirection(double degreeAngle)
+    public static string DegreeAngleToOrdinalDirection(this double degreeAngle)
     {
         degreeAngle = Math.Abs(degreeAngle);
         degreeAngle %= 360;

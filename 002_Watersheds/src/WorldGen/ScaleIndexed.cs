@@ -21,9 +21,9 @@ public sealed class ScaleIndexed<T>
     public ScaleIndexed(Func<ChunkScale, T> factory)
     {
         ArgumentNullException.ThrowIfNull(factory);
-        // The indexer casts the scale to int, so this order is right only while Derivative,
-        // Current and Product convert to 0, 1 and 2.
-        values = [factory(ChunkScale.Derivative), factory(ChunkScale.Current), factory(ChunkScale.Product)];
+        // The indexer casts the scale to int, so this order is right only while Massive, Large
+        // and Small convert to 0, 1 and 2.
+        values = [factory(ChunkScale.Massive), factory(ChunkScale.Large), factory(ChunkScale.Small)];
     }
 
     public T this[ChunkScale scale] => values[(int)scale];

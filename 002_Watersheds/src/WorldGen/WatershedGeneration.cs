@@ -12,7 +12,6 @@ using System.Diagnostics;
 using Vintagestory.API.Common;
 using Vintagestory.API.Server;
 using Vintagestory.GameContent;
-using Watersheds.WorldGen.Chunks;
 using Watersheds.WorldGen.Coordinates;
 using Watersheds.WorldGen.Storage;
 using Watersheds.WorldGen.Terrain;

@@ -12,7 +12,7 @@
 using System;
 using System.Collections.Generic;
 using Watersheds.Config;
-using Watersheds.Mapping;
+using static Watersheds.WorldGen.Mapping;
 using Watersheds.Patches;
 using Watersheds.WorldGen.Coordinates;
 using Watersheds.WorldGen.StreamSystems.StreamMapping;

@@ -20,7 +20,7 @@ using Vintagestory.API.Server;
 using Vintagestory.Server;
 using Vintagestory.ServerMods;
 using Watersheds.WorldGen.Coordinates;
-using Watersheds.WorldGen.Mapping;
+using static Watersheds.WorldGen.Mapping;
 using Watersheds.WorldGen.Storage;
 using Watersheds.WorldGen.StreamSystems.StreamMapping;
 using Watersheds.WorldGen.WatershedChunks;

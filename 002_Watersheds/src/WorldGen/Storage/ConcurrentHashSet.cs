@@ -62,7 +62,7 @@ namespace Watersheds.WorldGen.Storage
             return _dictionary.TryAdd(item, 0);
         }
 
-        public ICollection<T> ToList()
+        public List<T> ToList()
         {
             // Keys is read once, so the list is sized from the same collection it is filled from.
             // SetCount gives the list its full length up front, which lets the span be written by

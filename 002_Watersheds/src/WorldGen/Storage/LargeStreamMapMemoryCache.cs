@@ -30,7 +30,7 @@ namespace Watersheds.WorldGen.Storage
 
         protected override ChunkScale Scale => ChunkScale.Large;
 
-        protected override LargeStreamMap LoadFromDisk((int x, int z) chunkCoordinate)
+        protected override LargeStreamMap LoadFromDisk((int X, int Z) chunkCoordinate)
         {
             StreamMapDatabase sdb = chunksWeCanReadFrom.StreamMapDatabase;
             // Without a database there is no stored copy, so the result is null, the same as a map
@@ -49,14 +49,14 @@ namespace Watersheds.WorldGen.Storage
                 // read failure into an exception. The caller still gets null.
                 try
                 {
-                    WatershedsMod.Instance?.api?.Logger?.Warning("[Watersheds] Failed to get the large stream map at ({0}, {1}) from the stream map db. Regenerating it instead. {2}", chunkCoordinate.x, chunkCoordinate.z, ex.Message);
+                    WatershedsMod.Instance?.api?.Logger?.Warning("[Watersheds] Failed to get the large stream map at ({0}, {1}) from the stream map db. Regenerating it instead. {2}", chunkCoordinate.X, chunkCoordinate.Z, ex.Message);
                 }
                 catch { }
                 return null;
             }
         }
 
-        protected override LargeStreamMap BuildFreshStreamMap((int x, int z) chunkCoordinate)
+        protected override LargeStreamMap BuildFreshStreamMap((int X, int Z) chunkCoordinate)
         {
             LargeWatershedChunk watershedChunk = chunksWeCanReadFrom.GetLarge(chunkCoordinate);
             if (watershedChunk == null) return null;
@@ -101,7 +101,7 @@ namespace Watersheds.WorldGen.Storage
                 // that would drop the freshly built map.
                 try
                 {
-                    WatershedsMod.Instance?.api?.Logger?.Warning("[Watersheds] Failed to write the large stream map at ({0}, {1}) to the stream map db. It'l be regenerated instead of read from the DB if its needed when not in memory.{2}", chunkCoordinate.x, chunkCoordinate.z, ex.Message);
+                    WatershedsMod.Instance?.api?.Logger?.Warning("[Watersheds] Failed to write the large stream map at ({0}, {1}) to the stream map db. It'l be regenerated instead of read from the DB if its needed when not in memory.{2}", chunkCoordinate.X, chunkCoordinate.Z, ex.Message);
                 }
                 catch { }
             }

@@ -29,7 +29,7 @@ namespace Watersheds.WorldGen.Storage
 
         protected override ChunkScale Scale => ChunkScale.Massive;
 
-        protected override MassiveStreamMap LoadFromDisk((int x, int z) chunkCoordinate)
+        protected override MassiveStreamMap LoadFromDisk((int X, int Z) chunkCoordinate)
         {
             StreamMapDatabase sdb = chunksWeCanReadFrom.StreamMapDatabase;
             // With no database available, a load returns null, just as for a map that was never
@@ -48,14 +48,14 @@ namespace Watersheds.WorldGen.Storage
                 // null.
                 try
                 {
-                    WatershedsMod.Instance?.api?.Logger?.Warning("[Watersheds] Failed to get the massive stream map at ({0}, {1}) from the stream map db. Regenerating it instead. {2}", chunkCoordinate.x, chunkCoordinate.z, ex.Message);
+                    WatershedsMod.Instance?.api?.Logger?.Warning("[Watersheds] Failed to get the massive stream map at ({0}, {1}) from the stream map db. Regenerating it instead. {2}", chunkCoordinate.X, chunkCoordinate.Z, ex.Message);
                 }
                 catch { }
                 return null;
             }
         }
 
-        protected override MassiveStreamMap BuildFreshStreamMap((int x, int z) chunkCoordinate)
+        protected override MassiveStreamMap BuildFreshStreamMap((int X, int Z) chunkCoordinate)
         {
             MassiveWatershedChunk watershedChunk = chunksWeCanReadFrom.GetMassive(chunkCoordinate);
             if (watershedChunk == null) return null;
@@ -100,7 +100,7 @@ namespace Watersheds.WorldGen.Storage
                 // just built.
                 try
                 {
-                    WatershedsMod.Instance?.api?.Logger?.Warning("[Watersheds] Failed to write the massive stream map at ({0}, {1}) to the stream map db. It'l be regenerated instead of read from the DB if its needed when not in memory. {2}", chunkCoordinate.x, chunkCoordinate.z, ex.Message);
+                    WatershedsMod.Instance?.api?.Logger?.Warning("[Watersheds] Failed to write the massive stream map at ({0}, {1}) to the stream map db. It'l be regenerated instead of read from the DB if its needed when not in memory. {2}", chunkCoordinate.X, chunkCoordinate.Z, ex.Message);
                 }
                 catch { }
             }

@@ -116,13 +116,13 @@ namespace Watersheds.WorldGen.Storage
             // Stays null, so no profiling object is handed to MainStreamMap for these builds.
             StreamProfilingData profilingData = null;
             // The main stream's chunk coordinates are handed over as a concurrent hash set built
-            // with ToConcurrentHashSet, and no image is recorded.
+            // with ToConcurrentHashSet, and meandering runs inline.
             var streamMap = new MainStreamMap<SmallChunkMapCoordinate>(
                             stream.DrainCoordinate,
                             stream.MainStreamChunkCoordinatesContainer.ToConcurrentHashSet(),
                             profilingData,
                             perPixel,
-                            recordImage: false);
+                            deferMeandering: false);
 
             var smap = new SmallStreamMap(stream.DrainCoordinate, streamMap, stream.MainStreamChunkCoordinatesContainer?.Count);
             // The database write runs before this method returns, so on the small scale every

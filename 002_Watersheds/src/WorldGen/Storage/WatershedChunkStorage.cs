@@ -233,7 +233,7 @@ namespace Watersheds.WorldGen.Storage
                 (coordinate, data) => chunkDatabase.StoreChunkData(coordinate, data),
                 chunk => chunk.SetWatershedChunkStorage(this),
                 coordinate => smallStreamInfluenceLocks.TryRemove(coordinate, out _),
-                initialInflationRatio: chunkDatabase.RetrieveAverageChunkSizeBytes(ChunkScale.Small));
+                seedSerializedBytes: chunkDatabase.RetrieveAverageChunkSizeBytes(ChunkScale.Small));
 
             // Same wiring as the small tier, using the large-scale database methods and the large
             // influence locks.
@@ -245,7 +245,7 @@ namespace Watersheds.WorldGen.Storage
                 (coordinate, data) => chunkDatabase.StoreLargeChunkData(coordinate, data),
                 chunk => chunk.SetWatershedChunkStorage(this),
                 coordinate => largeStreamInfluenceLocks.TryRemove(coordinate, out _),
-                initialInflationRatio: chunkDatabase.RetrieveAverageChunkSizeBytes(ChunkScale.Large));
+                seedSerializedBytes: chunkDatabase.RetrieveAverageChunkSizeBytes(ChunkScale.Large));
 
             // Same wiring again for the massive scale, with the massive database methods and the
             // massive influence locks.
@@ -257,7 +257,7 @@ namespace Watersheds.WorldGen.Storage
                 (coordinate, data) => chunkDatabase.StoreMassiveChunkData(coordinate, data),
                 chunk => chunk.SetWatershedChunkStorage(this),
                 coordinate => massiveStreamInfluenceLocks.TryRemove(coordinate, out _),
-                initialInflationRatio: chunkDatabase.RetrieveAverageChunkSizeBytes(ChunkScale.Massive));
+                seedSerializedBytes: chunkDatabase.RetrieveAverageChunkSizeBytes(ChunkScale.Massive));
 
             // The factory ignores its scale argument, so every scale gets a cache with the same
             // entry limit.
@@ -301,9 +301,9 @@ namespace Watersheds.WorldGen.Storage
 
             // Each stream map cache gets this storage instance and prices each map at
             // budget.EstimatedStreamMapBytes.
-            streamMapCache = new StreamMapMemoryCache(smallStreamMapOptions, this, estimatedStreamMapBytesOverride: budget.EstimatedStreamMapBytes, streamMapFloorPerScaleOverride: streamMapFloor);
-            largeStreamMapCache = new LargeStreamMapMemoryCache(largeStreamMapOptions, this, estimatedStreamMapBytesOverride: budget.EstimatedStreamMapBytes, streamMapFloorPerScaleOverride: streamMapFloor);
-            massiveStreamMapCache = new MassiveStreamMapMemoryCache(massiveStreamMapOptions, this, estimatedStreamMapBytesOverride: budget.EstimatedStreamMapBytes, streamMapFloorPerScaleOverride: streamMapFloor);
+            streamMapCache = new StreamMapMemoryCache(smallStreamMapOptions, this, perMapBytes: budget.EstimatedStreamMapBytes, floorEntries: streamMapFloor);
+            largeStreamMapCache = new LargeStreamMapMemoryCache(largeStreamMapOptions, this, perMapBytes: budget.EstimatedStreamMapBytes, floorEntries: streamMapFloor);
+            massiveStreamMapCache = new MassiveStreamMapMemoryCache(massiveStreamMapOptions, this, perMapBytes: budget.EstimatedStreamMapBytes, floorEntries: streamMapFloor);
 
             // All seven budgeted caches are registered here, before the pressure monitor below can
             // walk the governor.

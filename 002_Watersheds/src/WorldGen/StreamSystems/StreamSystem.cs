@@ -140,7 +140,7 @@ public class StreamSystem<TCoordinate> : LockAble<StreamSystem<TCoordinate>> whe
     /// history unchanged; use AddReceivedTruncation to record an event.
     /// </summary>
     public List<TruncationEvent<TCoordinate>> TruncationsReceivedHistory =>
-        WithLock(_truncationsReceivedHistoryLock, () => new(_truncationsReceivedHistory));
+        WithLock(_truncationsReceivedHistoryLock, () => new List<TruncationEvent<TCoordinate>>(_truncationsReceivedHistory));
 
     public void AddReceivedTruncation(TruncationEvent<TCoordinate> truncation) =>
         WithLock(_truncationsReceivedHistoryLock, () => _truncationsReceivedHistory.Add(truncation));
@@ -155,7 +155,7 @@ public class StreamSystem<TCoordinate> : LockAble<StreamSystem<TCoordinate>> whe
     /// read at slightly different moments.
     /// </summary>
     public List<TruncationEvent<TCoordinate>> TruncationsCausedHistory =>
-        WithLock(_truncationsCausedHistoryLock, () => new(_truncationsCausedHistory));
+        WithLock(_truncationsCausedHistoryLock, () => new List<TruncationEvent<TCoordinate>>(_truncationsCausedHistory));
 
     public void AddCausedTruncation(TruncationEvent<TCoordinate> truncation) =>
         WithLock(_truncationsCausedHistoryLock, () => _truncationsCausedHistory.Add(truncation));

@@ -115,8 +115,8 @@ namespace Watersheds.WorldGen.Terrain
             for (int i = 0; i < coordinatesToSample.Length; i++)
             {
                 sampleWorldCoords[i] = new WorldMapCoordinate(
-                    currentChunkCoordinate.X * WorldGenConstants.SMALL_CHUNK_SIZE + coordinatesToSample[i].limitedX,
-                    currentChunkCoordinate.Z * WorldGenConstants.SMALL_CHUNK_SIZE + coordinatesToSample[i].limitedZ
+                    currentChunkCoordinate.X * SmallChunkMapCoordinate.CHUNK_SIZE + coordinatesToSample[i].limitedX,
+                    currentChunkCoordinate.Z * SmallChunkMapCoordinate.CHUNK_SIZE + coordinatesToSample[i].limitedZ
                 );
             }
 
@@ -319,8 +319,8 @@ namespace Watersheds.WorldGen.Terrain
             TerrainGenerationLib.TerrainGenerationContext context)
         {
             // Block offset of the column within its owning small chunk.
-            int localX = worldX - chunkCoordinate.X * WorldGenConstants.SMALL_CHUNK_SIZE;
-            int localZ = worldZ - chunkCoordinate.Z * WorldGenConstants.SMALL_CHUNK_SIZE;
+            int localX = worldX - chunkCoordinate.X * SmallChunkMapCoordinate.CHUNK_SIZE;
+            int localZ = worldZ - chunkCoordinate.Z * SmallChunkMapCoordinate.CHUNK_SIZE;
             // Scales the local offset by pixel size and block delta and adds the chunk's start in
             // the region map. This gives a fractional position in LandLerpMap, which is then read
             // without extra noise work.
@@ -519,7 +519,7 @@ namespace Watersheds.WorldGen.Terrain
                 genTerra.RegionMapSize,
                 genTerra.landforms,
                 genTerra.NumberOfOctaves,
-                WorldGenConstants.SMALL_CHUNK_SIZE,
+                SmallChunkMapCoordinate.CHUNK_SIZE,
                 includeClimate: includeClimate
             );
         }
@@ -556,9 +556,9 @@ namespace Watersheds.WorldGen.Terrain
             // containing (worldX, worldZ). Every caller here ensures this by deriving the chunk
             // from the same position.
             int limitedX = worldX
-                - chunkCoordinate.X * WorldGenConstants.SMALL_CHUNK_SIZE;
+                - chunkCoordinate.X * SmallChunkMapCoordinate.CHUNK_SIZE;
             int limitedZ = worldZ
-                - chunkCoordinate.Z * WorldGenConstants.SMALL_CHUNK_SIZE;
+                - chunkCoordinate.Z * SmallChunkMapCoordinate.CHUNK_SIZE;
 
             MapCoordinate localMapCoordinate = new(limitedX, limitedZ);
             WorldMapCoordinate worldMapCoordinate = new(worldX, worldZ);
@@ -584,7 +584,7 @@ namespace Watersheds.WorldGen.Terrain
             // structures. It is then turned into a slope distortion and faded where landforms are
             // blacklisted.
             float coastalOpacity = TerrainGenerationLib.GetCoastalOpacity(
-                context.CoastalMapCorners, localMapCoordinate, WorldGenConstants.SMALL_CHUNK_SIZE);
+                context.CoastalMapCorners, localMapCoordinate, SmallChunkMapCoordinate.CHUNK_SIZE);
             coastalOpacity = StoryStructureCoastalOverride.GetOverriddenCoastalOpacity(
                 worldMapCoordinate.X, worldMapCoordinate.Z, coastalOpacity);
             float coastal = TerrainGenerationLib.CalcCoastalErosionSlopeDistortion(coastalOpacity);
@@ -623,7 +623,7 @@ namespace Watersheds.WorldGen.Terrain
             // builds its context with climate.
             return TerrainGenerationLib.ApplySeaLevelRiseAdjustmentWithClimate(
                 localMapCoordinate, context,
-                WorldGenConstants.SMALL_CHUNK_SIZE, terrainHeight,
+                SmallChunkMapCoordinate.CHUNK_SIZE, terrainHeight,
                 worldMapCoordinate, genTerra.Distort2dx, genTerra.Distort2dz,
                 seaLevel, 0f);
         }

@@ -54,8 +54,8 @@ namespace Watersheds.WorldGen.Terrain
             // Select additional spread-out samples from all large chunk samples
             // This picks from pixels across all 4 large chunks
             List<SamplePosition> additionalSamples = DualScaleSampleCoordinator.SelectSpreadOutSamples(
-                allPixelsInArea: allSamples,
-                sampleCount: WatershedsConfigAccess.TERRAIN_SAMPLES_PER_CHUNK,
+                all: allSamples,
+                count: WatershedsConfigAccess.TERRAIN_SAMPLES_PER_CHUNK,
                 seed: seed);
 
             // The per-quadrant lists and the extra subset are stored as given and exposed only

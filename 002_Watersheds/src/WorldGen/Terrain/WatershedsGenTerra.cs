@@ -2523,7 +2523,7 @@ public class WatershedsGenTerra : ModStdWorldGen
         if (watershedGeneration.TryFindChunkWithCoordinates(
                     chunkCoordinate, 
                     out var watershedChunk
-                ) == TryFindChunkResult.Success
+                ) == TryFindChunkResult.Found
                 && watershedChunk.StreamsInfluencingThisChunk.Value != null)
         {
             isChunkInfluencedByAStream = true;
@@ -2533,7 +2533,7 @@ public class WatershedsGenTerra : ModStdWorldGen
         if (watershedGeneration.TryFindLargeChunkWithCoordinates(
                     largeChunkCoordinate, 
                     out var largeWatershedChunk
-                ) == TryFindChunkResult.Success)
+                ) == TryFindChunkResult.Found)
         {
             if (largeWatershedChunk?.LargeStreamsInfluencingThisChunk.Value != null)
             {
@@ -2548,7 +2548,7 @@ public class WatershedsGenTerra : ModStdWorldGen
             if (watershedGeneration.TryFindMassiveChunkWithCoordinates(
                         massiveChunkCoordinate,
                         out massiveWatershedChunk
-                    ) == TryFindChunkResult.Success)
+                    ) == TryFindChunkResult.Found)
             {
                 if (massiveWatershedChunk?.MassiveStreamsInfluencingThisChunk.Value != null)
                 {
@@ -2846,7 +2846,7 @@ public class WatershedsGenTerra : ModStdWorldGen
     {
         var chunkCoordinate = new SmallChunkMapCoordinate(chunkX, chunkZ);
         var result = WatershedGeneration.TryFindChunkWithCoordinates(chunkCoordinate, out var neighborChunk);
-        if (result != TryFindChunkResult.Success)
+        if (result != TryFindChunkResult.Found)
         {
             return 0;
         }

@@ -11,7 +11,6 @@ using System;
 using System.Linq;
 using Vintagestory.API.MathTools;
 using Vintagestory.API.Server;
-using Watersheds.WorldGen.Models;
 using Watersheds.WorldGen.Coordinates;
 using Watersheds.WorldGen.Storage;
 using Watersheds.WorldGen.WatershedGenerationPipeline;
@@ -62,7 +61,7 @@ public class LargeWatershedChunk : WatershedChunk
     [ProtoMember(26)]
     public WatershedGenerationPipeline.InheritableSampleData? InheritableSampleData { get; set; }
 
-    public override (int X, int Z) GetCoordinate() => (Coordinate.X, Coordinate.Z);
+    public override (int x, int y) GetCoordinate() => (Coordinate.X, Coordinate.Z);
     public override int GetChunkSize() => 64;
     public override ChunkScale GetScale() => ChunkScale.Large;
     public override ChunkType GetChunkType() => Type;

@@ -29,7 +29,7 @@ public static class SetOnceWithLockHelper
 {
     private static readonly ConditionalWeakTable<object, object> _locks = [];
 
-    public static void SetOnce<T>(object instance, ref T field, T value) where T : class
+    public static void SetOnce<T>(this object instance, ref T field, T value) where T : class
     {
         var lockObj = _locks.GetOrCreateValue(instance);
         lock (lockObj)

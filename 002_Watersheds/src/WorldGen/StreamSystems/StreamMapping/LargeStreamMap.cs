@@ -9,14 +9,8 @@ using System;
 using System.Collections.Concurrent;
 using System.Linq;
 using Newtonsoft.Json;
-using Watersheds.Util.ExtensionMethods;
-using Watersheds.Util.Util;
 using Watersheds.WorldGen.Coordinates;
-using Watersheds.WorldGen.StreamSystems.StreamElements;
 using Watersheds.WorldGen.StreamSystems.StreamMapping;
-using static Watersheds.WorldGen.StreamSystems.StreamSystemCoordinates;
-using Watersheds.Data;
-using Watersheds.Data.SerializedObjects;
 using Watersheds.Config;
 
 namespace Watersheds.WorldGen.StreamSystems.StreamMapping;
@@ -44,11 +38,11 @@ public class LargeStreamMap : StreamMap<LargeChunkMapCoordinate>
         {
             int mainStreamRasterResolution = 1; // block columns per pixel for this map type
             mainStreamMap = new MainStreamMap<LargeChunkMapCoordinate>(
-                drainCoordinate: stream.DrainCoordinate,
-                mainStreamChunkCoordinates: stream.MainStreamChunkCoordinatesContainer.ToConcurrentHashSet(),
+                mainStreamDrainChunkCoordinate: stream.DrainCoordinate,
+                streamChunkCoordinates: stream.MainStreamChunkCoordinatesContainer.ToConcurrentHashSet(),
                 profilingData: null,
-                rasterResolutionBlocksPerPixel: mainStreamRasterResolution,
-                braided: braided);
+                blockColumnsPerPixel: mainStreamRasterResolution,
+                deferMeandering: braided);
         }
 
         // The chunk count comes from the same container as the coordinates. A null container

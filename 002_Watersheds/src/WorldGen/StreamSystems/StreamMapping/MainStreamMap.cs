@@ -313,7 +313,7 @@ namespace Watersheds.WorldGen.StreamSystems.StreamMapping
                 return null;
             }
 
-            return new WorldMapCoordinate(centerline.Value.x, centerline.Value.z);
+            return new WorldMapCoordinate(centerline.Value.worldX, centerline.Value.worldZ);
         }
 
         /// <summary>

@@ -10,14 +10,8 @@ using System;
 using System.Collections.Concurrent;
 using System.Linq;
 using Newtonsoft.Json;
-using Watersheds.Util.ExtensionMethods;
-using Watersheds.Util.Util;
 using Watersheds.WorldGen.Coordinates;
-using Watersheds.WorldGen.StreamSystems.StreamElements;
 using Watersheds.WorldGen.StreamSystems.StreamMapping;
-using static Watersheds.WorldGen.StreamSystems.StreamSystemCoordinates;
-using Watersheds.Data;
-using Watersheds.Data.SerializedObjects;
 using Watersheds.Config;
 
 namespace Watersheds.WorldGen.StreamSystems.StreamMapping;
@@ -46,11 +40,11 @@ public class MassiveStreamMap : StreamMap<MassiveChunkMapCoordinate>
             // setting affects only maps built afterwards.
             int mainStreamRasterResolution = WatershedsConfigAccess.STREAM_MAP_BLOCK_COLUMNS_PER_PIXEL; // block columns per pixel for this map type
             mainStreamMap = new MainStreamMap<MassiveChunkMapCoordinate>(
-                drainCoordinate: stream.DrainCoordinate,
-                mainStreamChunkCoordinates: stream.MainStreamChunkCoordinatesContainer.ToConcurrentHashSet(),
+                mainStreamDrainChunkCoordinate: stream.DrainCoordinate,
+                streamChunkCoordinates: stream.MainStreamChunkCoordinatesContainer.ToConcurrentHashSet(),
                 profilingData: null,
-                rasterResolutionBlocksPerPixel: mainStreamRasterResolution,
-                braided: braided);
+                blockColumnsPerPixel: mainStreamRasterResolution,
+                deferMeandering: braided);
         }
 
         // If the chunk container is null, the count is passed as null rather than zero.

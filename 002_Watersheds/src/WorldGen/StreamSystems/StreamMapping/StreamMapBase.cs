@@ -802,26 +802,26 @@ namespace Watersheds.WorldGen.StreamSystems.StreamMapping
             // point count fixed at initialisation. The drain coastline is built on the first call
             // and reused afterwards.
             CurvePoints = MeanderingAlgorithm.ApplyMeandering(
-                path: CurvePoints,
-                iterations: 1,
-                effectiveChunkPointCount: meanderingChunkPointCount,
+                streamPathPoints: CurvePoints,
+                numIterations: 1,
+                chunkPointCount: meanderingChunkPointCount,
                 streambedWidthAtAnchor: StreambedWidthAtAnchor,
                 pixelScaleFactor: pixelScaleFactor,
-                transitionZoneMouthFadeDistanceInPixels: meanderingMouthFadeDistance,
-                transitionZoneSourceFadeDistanceInPixels: meanderingSourceFadeDistance,
-                getTerrainHeightAtPoint: HeightDifferenceCallback,
+                mouthFadeDistance: meanderingMouthFadeDistance,
+                sourceFadeDistance: meanderingSourceFadeDistance,
+                heightDifferenceCallback: HeightDifferenceCallback,
                 originalBezierPoints: originalBezierPoints,
                 isBraided: braidedStreamEnabled,
-                methodTiming: methodTiming,
-                flipMeanderDirection: meanderDirectionFlipped,
-                allowMouthDrainMigration: AllowMouthDrainMigration,
-                getTerrainHeightAtPixel: DrainTerrainHeightCallback,
+                profile: methodTiming,
+                directionFlipped: meanderDirectionFlipped,
+                allowDrainMigration: AllowMouthDrainMigration,
+                drainTerrainHeightCallback: DrainTerrainHeightCallback,
                 seaLevel: WatershedsMod.SeaLevel,
-                shoreTangentAtMouthPixel: ShoreTangentCallback,
-                continueIntoOcean: StreamDrainsIntoOcean,
+                shoreTangentCallback: ShoreTangentCallback,
+                drainsIntoOcean: StreamDrainsIntoOcean,
                 drainCoastline: EnsureDrainCoastline(meanderingMouthFadeDistance),
-                firstIterationCurvePoints: firstIterationCurvePoints,
-                pointSpacingMultiplier: MeanderResamplePointSpacingMultiplier);
+                steepBlendReferencePoints: firstIterationCurvePoints,
+                resamplePointSpacingMultiplier: MeanderResamplePointSpacingMultiplier);
 
             currentMeanderIteration++;
 
@@ -951,26 +951,26 @@ namespace Watersheds.WorldGen.StreamSystems.StreamMapping
                 // Same arguments as the deferred path, except that the fade distances and point
                 // count are computed locally for this run.
                 currentPoints = MeanderingAlgorithm.ApplyMeandering(
-                    path: currentPoints,
-                    iterations: 1,
-                    effectiveChunkPointCount: effectiveChunkPointCount,
+                    streamPathPoints: currentPoints,
+                    numIterations: 1,
+                    chunkPointCount: effectiveChunkPointCount,
                     streambedWidthAtAnchor: StreambedWidthAtAnchor,
                     pixelScaleFactor: pixelScaleFactor,
-                    transitionZoneMouthFadeDistanceInPixels: mouthFadeDistance,
-                    transitionZoneSourceFadeDistanceInPixels: sourceFadeDistance,
-                    getTerrainHeightAtPoint: HeightDifferenceCallback,
+                    mouthFadeDistance: mouthFadeDistance,
+                    sourceFadeDistance: sourceFadeDistance,
+                    heightDifferenceCallback: HeightDifferenceCallback,
                     originalBezierPoints: originalBezierPoints,
                     isBraided: eachPassApplied,
-                    methodTiming: smoothingTiming,
-                    flipMeanderDirection: meanderDirectionFlipped,
-                    allowMouthDrainMigration: AllowMouthDrainMigration,
-                    getTerrainHeightAtPixel: DrainTerrainHeightCallback,
+                    profile: smoothingTiming,
+                    directionFlipped: meanderDirectionFlipped,
+                    allowDrainMigration: AllowMouthDrainMigration,
+                    drainTerrainHeightCallback: DrainTerrainHeightCallback,
                     seaLevel: WatershedsMod.SeaLevel,
-                    shoreTangentAtMouthPixel: ShoreTangentCallback,
-                    continueIntoOcean: StreamDrainsIntoOcean,
+                    shoreTangentCallback: ShoreTangentCallback,
+                    drainsIntoOcean: StreamDrainsIntoOcean,
                     drainCoastline: EnsureDrainCoastline(mouthFadeDistance),
-                    firstIterationCurvePoints: firstIterationCurvePoints,
-                    pointSpacingMultiplier: MeanderResamplePointSpacingMultiplier);
+                    steepBlendReferencePoints: firstIterationCurvePoints,
+                    resamplePointSpacingMultiplier: MeanderResamplePointSpacingMultiplier);
 
                 // The first result is kept as the reference for later passes, just as
                 // ApplySingleMeanderIteration does after its first call.

@@ -9,8 +9,6 @@ using Vintagestory.API.MathTools;
 using Vintagestory.API.Server;
 using Watersheds.Config;
 using Watersheds.WorldGen.Coordinates;
-using Watersheds.WorldGen.Models;
-using Watersheds.WorldGen.Noise;
 using Watersheds.WorldGen.WatershedChunks;
 using Watersheds.WorldGen.WatershedGenerationPipeline;
 using Watersheds.WorldGen.WatershedGenerationPipeline.WaterFlowStages;

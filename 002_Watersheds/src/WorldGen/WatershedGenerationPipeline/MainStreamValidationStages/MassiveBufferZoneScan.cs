@@ -53,8 +53,8 @@ public static class MassiveBufferZoneScan
             }
             else
             {
-                checkX = parentMassive.X + WorkQueue.InfluenceGeometry.DiamondOffsets[offsetIdx].dx;
-                checkZ = parentMassive.Z + WorkQueue.InfluenceGeometry.DiamondOffsets[offsetIdx].dz;
+                checkX = parentMassive.X + WorkQueue.InfluenceGeometry.DiamondOffsets[offsetIdx].X;
+                checkZ = parentMassive.Z + WorkQueue.InfluenceGeometry.DiamondOffsets[offsetIdx].Z;
             }
 
             // Missing massives and massives without cached path data are skipped rather than

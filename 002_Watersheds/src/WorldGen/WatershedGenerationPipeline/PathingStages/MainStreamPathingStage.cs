@@ -21,7 +21,6 @@ using Watersheds.WorldGen.Storage;
 using Watersheds.WorldGen.StreamSystems;
 using Watersheds.WorldGen.WatershedGenerationPipeline.DrainPressureStages;
 using Watersheds.WorldGen.WatershedGenerationPipeline.WaterFlowStages.WaterFlowCommon;
-using Watersheds.WorldGen.WatershedGenerationPipeline.WatershedSlopeStages;
 using Watersheds.WorldGen.WatershedChunks;
 
 namespace Watersheds.WorldGen.WatershedGenerationPipeline.PathingStages;

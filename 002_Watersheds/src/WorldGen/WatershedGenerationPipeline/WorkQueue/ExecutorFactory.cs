@@ -50,7 +50,7 @@ public class ExecutorFactory
         executors[(int)WorkUnitStageType.SmallDrainPressure] = new SmallDrainPressureExecutor();
         executors[(int)WorkUnitStageType.SmallWaterFlow] = new SmallWaterFlowExecutor();
 
-        executors[(int)WorkUnitStageType.SmallPathing] = new SmallMainStreamPathingExecutor();
+        executors[(int)WorkUnitStageType.SmallMainStreamPathing] = new SmallMainStreamPathingExecutor();
 
         executors[(int)WorkUnitStageType.SmallMainStreamValidation] =
             new SmallMainStreamValidationExecutor();
@@ -65,7 +65,7 @@ public class ExecutorFactory
         executors[(int)WorkUnitStageType.LargeDrainPressure] = new LargeDrainPressureExecutor();
         executors[(int)WorkUnitStageType.LargeWaterFlow] = new LargeWaterFlowExecutor();
 
-        executors[(int)WorkUnitStageType.LargePathing] = new LargeMainStreamPathingExecutor();
+        executors[(int)WorkUnitStageType.LargeMainStreamPathing] = new LargeMainStreamPathingExecutor();
 
         executors[(int)WorkUnitStageType.LargeMainStreamValidation] =
             new LargeMainStreamValidationExecutor();
@@ -78,7 +78,7 @@ public class ExecutorFactory
             seed
         );
 
-        executors[(int)WorkUnitStageType.MassivePathing] = new MassiveMainStreamPathingExecutor();
+        executors[(int)WorkUnitStageType.MassiveMainStreamPathing] = new MassiveMainStreamPathingExecutor();
 
         executors[(int)WorkUnitStageType.MassiveMainStreamValidation] =
             new MassiveMainStreamValidationExecutor();

@@ -10,7 +10,6 @@
 using System;
 
 using Watersheds.Config;
-using Watersheds.WorldGen.WatershedsMapGenConfigs;
 
 // Work-unit layout per chunk scale. Defines the canonical work unit numbering that all systems depend on.
 namespace Watersheds.WorldGen.WatershedGenerationPipeline.WorkQueue;

@@ -5,7 +5,6 @@
 using System;
 using Vintagestory.API.Server;
 using Watersheds.WorldGen.Coordinates;
-using Watersheds.WorldGen.Models;
 using Watersheds.WorldGen.WatershedChunks;
 using Watersheds.WorldGen.WatershedGenerationPipeline;
 

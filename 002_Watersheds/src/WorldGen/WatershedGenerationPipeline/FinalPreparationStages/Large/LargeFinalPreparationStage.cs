@@ -12,8 +12,6 @@ using Vintagestory.API.MathTools;
 using Vintagestory.API.Server;
 using Watersheds.Config;
 using Watersheds.WorldGen.Coordinates;
-using Watersheds.WorldGen.Models;
-using Watersheds.WorldGen.Noise;
 using Watersheds.WorldGen.StreamSystems.StreamMapping;
 using Watersheds.WorldGen.WatershedChunks;
 using Watersheds.WorldGen.WatershedGenerationPipeline;
@@ -102,7 +100,7 @@ public class LargeFinalPreparationStage : WatershedGenStage<LargeChunkMapCoordin
             streamSystem.MainStreamChunkCoordinatesContainer.ToConcurrentHashSet(),
             profilingData,
             columnsPerPixel,
-            skipStresSamples: false);
+            deferMeandering: false);
 
         // Generate stream map for only this specific drain node
         LargeStreamMap streamMap = new(

@@ -38,7 +38,7 @@ public class LargeMainStreamValidationExecutor : ScaleStageExecutorBase
         bool isBase = workUnit == WorkUnitDefinitions.LARGE_MAIN_STREAM_VALIDATION_BASE;
         // Relies on StageGroup ordering, so any later completed group also counts as having passed
         // large validation.
-        bool stageAlreadyCompleted = largeChunk.LastCompletedStageGroup >= StageGroup.LargeMainStreamValidation;
+        bool stageAlreadyCompleted = largeChunk.LastCompletedStageGroup >= GenerationStage.LargeMainStreamValidation;
         if (!isBase && stageAlreadyCompleted)
         {
             SkipRemainingValidationUnits(chunk, workUnit, watershedGeneration);

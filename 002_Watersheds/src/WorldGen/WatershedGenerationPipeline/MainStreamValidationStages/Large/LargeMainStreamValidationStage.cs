@@ -35,8 +35,8 @@ namespace Watersheds.WorldGen.WatershedGenerationPipeline.MainStreamValidationSt
             this.watershedGeneration = watershedGeneration;
             // A new analyzer and resolver are built on each call around the generation passed in,
             // so neither keeps a generation from an earlier call.
-            conflictAnalyzer = new LargeMainStreamConflictAnalyzer(watershedGeneration);
-            conflictHandler = new LargeMainStreamConflictResolver(watershedGeneration);
+            conflictAnalyzer = new LargeMainStreamConflictAnalyzer(watershedGeneration, null);
+            conflictHandler = new LargeMainStreamConflictResolver(watershedGeneration, null);
 
             var result = LoadChunk(chunkCoordinate,
                                    watershedGeneration, out WatershedChunk chunk);
@@ -223,7 +223,7 @@ namespace Watersheds.WorldGen.WatershedGenerationPipeline.MainStreamValidationSt
                 }
 
                 // Check if stream was truncated to death
-                if (streamSystem.Validation.Status is StreamSystem<LargeChunkMapCoordinate>.ValidToGenerate.OverrideType.OverriddenBy)
+                if (streamSystem.Validation.Status is StreamSystem<LargeChunkMapCoordinate>.ValidToGenerate.OverrideType.ByLargerStream)
                 {
                     return ValidationResult.Completed;
                 }

@@ -14,7 +14,6 @@ using Watersheds.WorldGen.Storage;
 using Watersheds.WorldGen.Storage.ProtoBufContainers;
 using Watersheds.WorldGen.StreamSystems;
 using Watersheds.WorldGen.WatershedChunks;
-using static Watersheds.WorldGen.Storage.ChunkStorage;
 
 namespace Watersheds.WorldGen.WatershedGenerationPipeline.MainStreamValidationStages.Massive;
 

@@ -55,10 +55,10 @@ public class MassiveMainStreamConflictResolver(WatershedGeneration watershedGene
     /// Influence is recorded per chunk and keyed by the stream's drain coordinate, so adding and
     /// removing use the same key; the bool comes straight from the storage call.
     /// </summary>
-    protected override bool AddStreamInfluence((int X, int Z) chunkCoordinate, MassiveChunkMapCoordinate streamDrainCoordinate)
+    protected override bool AddStreamInfluence((int x, int z) chunkCoordinate, MassiveChunkMapCoordinate streamDrainCoordinate)
         => watershedGeneration.chunkStorage.AddMassiveStreamInfluence(chunkCoordinate, streamDrainCoordinate);
 
-    protected override bool RemoveStreamInfluence((int X, int Z) chunkCoordinate, MassiveChunkMapCoordinate streamDrainCoordinate)
+    protected override bool RemoveStreamInfluence((int x, int z) chunkCoordinate, MassiveChunkMapCoordinate streamDrainCoordinate)
         => watershedGeneration.chunkStorage.RemoveMassiveStreamInfluence(chunkCoordinate, streamDrainCoordinate);
 
     /// <summary>

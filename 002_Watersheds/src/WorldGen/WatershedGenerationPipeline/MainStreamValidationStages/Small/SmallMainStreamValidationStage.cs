@@ -292,7 +292,7 @@ public class SmallMainStreamValidationStage : WatershedGenStage<SmallChunkMapCoo
 
             // Checked after every stronger stream, including irrelevant ones, so processing stops
             // as soon as this stream has lost.
-            if (streamSystem.Validation.Status == Overriden)
+            if (streamSystem.Validation.Status == ByLargerStream)
             {
                 return ValidationResult.Completed;
             }

@@ -9,7 +9,6 @@
  */
 using System;
 using System.Diagnostics;
-using Vintagestory.Essentials;
 using Watersheds.Config;
 using Watersheds.Patches;
 using Watersheds.WorldGen.Coordinates;
@@ -151,7 +150,7 @@ public class LargeMainStreamPathingGeneration : MainStreamPathingStage<LargeChun
     /// <summary>
     /// Only looks the chunk up in storage. A missing chunk is reported as Failure, never generated.
     /// </summary>
-    protected override (FindOrGenerateChunkResult Result, LargeWatershedChunk Chunk) FindOrGenerateChunk(
+    protected override (FindOrGenerateChunkResult, LargeWatershedChunk) FindOrGenerateChunk(
         WatershedGeneration gen, GenerationStage stage, LargeChunkMapCoordinate coordinate, Stopwatch sw)
     {
         var chunk = gen.chunkStorage.GetLarge((coordinate.X, coordinate.Z));

@@ -167,7 +167,7 @@ public class MassiveMainStreamPathingGeneration : MainStreamPathingStage<Massive
     /// Only looks the chunk up in storage and never generates it. A chunk not in storage is
     /// reported as Failure.
     /// </summary>
-    protected override (FindOrGenerateChunkResult Result, MassiveWatershedChunk Chunk) FindOrGenerateChunk(WatershedGeneration gen, GenerationStage stage, MassiveChunkMapCoordinate coordinate, Stopwatch sw)
+    protected override (FindOrGenerateChunkResult, MassiveWatershedChunk) FindOrGenerateChunk(WatershedGeneration gen, GenerationStage stage, MassiveChunkMapCoordinate coordinate, Stopwatch sw)
     {
         var chunk = gen.chunkStorage.GetMassive((coordinate.X, coordinate.Z));
         return (chunk == null ? FindOrGenerateChunkResult.Failure : FindOrGenerateChunkResult.Found, chunk);

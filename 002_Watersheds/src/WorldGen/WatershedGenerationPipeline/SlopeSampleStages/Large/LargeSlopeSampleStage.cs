@@ -79,7 +79,7 @@ namespace Watersheds.WorldGen.WatershedGenerationPipeline.SlopeSampleStages.Larg
         /// <returns>True if an existing chunk has been found, false otherwise.</returns>
         private bool HasChunkAlreadyCompleted()
         {
-            if (watershedGeneration.TryFindLargeChunkWithCoordinates(chunkCoordinate, out var existingChunk) != TryFindResult.Found)
+            if (watershedGeneration.TryFindLargeChunkWithCoordinates(chunkCoordinate, out var existingChunk) != TryFindChunkResult.Found)
             {
                 return false;
             }
@@ -129,8 +129,10 @@ namespace Watersheds.WorldGen.WatershedGenerationPipeline.SlopeSampleStages.Larg
             SlopeSampleData sample = ImmutableUnitCreator.CreateSlopeSampleData(
                 terrainSummary.LowestPoint,
                 new FlowStage(fittedSlope, 0, slopeMagnitude),
-                tooRough: isTooRough,
-                heightRange: terrainSummary.HeightRange);
+                isTerrainTooRough: isTooRough,
+                heightRange: terrainSummary.HeightRange,
+                sampleHeights: terrainSummary.SampleHeights,
+                sampleWorldCoordinates: terrainSummary.SampleWorldCoordinates);
 
             // The quadrant dictionary is copied, but its position lists are shared with the plan;
             // SampledHeights is the same dictionary instance the summary was measured from.
@@ -279,8 +281,10 @@ namespace Watersheds.WorldGen.WatershedGenerationPipeline.SlopeSampleStages.Larg
             SlopeSampleData sample = ImmutableUnitCreator.CreateSlopeSampleData(
                 coordinate,
                 new FlowStage(zeroSlope, 0, 0),
-                tooRough: false,
-                heightRange: 0);
+                isTerrainTooRough: false,
+                heightRange: 0,
+                sampleHeights: null,
+                sampleWorldCoordinates: null);
 
             Dictionary<SamplePosition, int> sampledHeights = new Dictionary<SamplePosition, int>();
             // Unlike the land path, every position in every quadrant of the plan gets a height,

@@ -10,12 +10,10 @@ using System.Collections.Generic;
 using System.Linq;
 using Vintagestory.API.Datastructures;
 using Vintagestory.API.Server;
-using Watersheds.WorldGen.Biome;
 using Watersheds.WorldGen.Coordinates;
 using Watersheds.WorldGen.Terrain;
 using Watersheds.WorldGen.WatershedGenerationPipeline.WorkQueue;
 using Watersheds.WorldGen.WatershedChunks;
-using Watersheds.WorldGen.Caching;
 using Vintagestory.GameContent;
 
 namespace Watersheds.WorldGen.WatershedGenerationPipeline.SlopeSampleStages.Small;
