@@ -129,5 +129,12 @@ namespace Watersheds.Config
 
         [JsonPropertyName("DrainFade_Description")]
         public string DrainFadeDescription { get; } = "Configuration for fading out the stream as it approaches a drain.";
+
+        /// <summary>Whether a world generates massive streams; stored per save, where 0 means not recorded.</summary>
+        public enum StreamBehaviorState
+        {
+            Regular = 1,
+            Massive = 2,
+        }
     }
 }

@@ -14,29 +14,29 @@ namespace Watersheds.WorldGen
     {
         /// <summary>True for the Large-scale refinement stages.</summary>
         public static bool IsLargeScaleStage(this GenerationStage stage)
-            => (int)stage >= (int)GenerationStage.CullingAndBankOffsets &&
-               (int)stage <= (int)GenerationStage.OceanWarp;
+            => (int)stage >= (int)GenerationStage.LargeSlopeSample &&
+               (int)stage <= (int)GenerationStage.LargeFinalPreparation;
 
         /// <summary>True for the Small-scale refinement stages.</summary>
         public static bool IsSmallScaleStage(this GenerationStage stage)
-            => (int)stage >= (int)GenerationStage.PerpendicularSmoothingRiverToSourceStream &&
-               (int)stage <= (int)GenerationStage.WatershedBlurring;
+            => (int)stage >= (int)GenerationStage.SmallSlopeSample &&
+               (int)stage <= (int)GenerationStage.SmallFinalPreparation;
 
         /// <summary>True for the Massive-scale refinement stages.</summary>
         public static bool IsMassiveScaleStage(this GenerationStage stage)
-            => (int)stage >= (int)GenerationStage.MassiveRockDeposition &&
-               (int)stage <= (int)GenerationStage.MassiveTerrainBedInterpolation;
+            => (int)stage >= (int)GenerationStage.MassiveSlopeSample &&
+               (int)stage <= (int)GenerationStage.MassiveFinalPreparation;
 
         /// <summary>
         /// Gets which <see cref="ChunkScale"/> value runs this stage.
-        /// Returns <see cref="ChunkScale.Small"/> for Stage0 and Stage1.
+        /// Returns <see cref="ChunkScale.Small"/> for the small slope-sample and drain-pressure stages (flow stages 0 and 1).
         /// </summary>
         /// <exception cref="ArgumentException">if the stage does not match an enum value.</exception>
         public static ChunkScale GetScale(this GenerationStage stage)
         {
-            // Stage0 and Stage1 are handled before the ranges, so they map to Small wherever they
+            // Flow stages 0 and 1 are handled before the ranges, so they map to Small wherever they
             // sit in the enum.
-            if (stage is GenerationStage.Stage0 or GenerationStage.Stage1)
+            if (stage is GenerationStage.SmallSlopeSample or GenerationStage.SmallDrainPressure)
             {
                 return ChunkScale.Small;
             }

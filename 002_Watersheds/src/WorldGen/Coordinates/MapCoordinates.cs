@@ -11,6 +11,7 @@
 using System;
 using System.Collections.Generic;
 using ProtoBuf;
+using static Watersheds.WorldGen.Mapping;
 
 namespace Watersheds.WorldGen.Coordinates;
 
@@ -18,7 +19,7 @@ namespace Watersheds.WorldGen.Coordinates;
 /// Immutable pixel-space coordinate (blockColumnsPerPixel × blockColumnsPerPixel tile).
 /// </summary>
 [ProtoContract]
-public readonly struct PixelMapCoordinate : IMapCoordinate
+public readonly struct PixelMapCoordinate : IMapCoordinate, IEquatable<PixelMapCoordinate>
 {
     /// <summary>
     /// Pixel components are floats so a position can fall between whole pixels. protobuf-net
@@ -104,7 +105,7 @@ public readonly struct PixelMapCoordinate : IMapCoordinate
 /// Immutable base map coordinate.
 /// </summary>
 [ProtoContract]
-public readonly struct MapCoordinate : IMapCoordinate
+public readonly struct MapCoordinate : IMapCoordinate, IEquatable<MapCoordinate>
 {
     /// <summary>
     /// An integer pair with no scale of its own. Unlike the other structs it has no conversions or
@@ -150,7 +151,7 @@ public readonly struct MapCoordinate : IMapCoordinate
 /// </summary>
 
 [ProtoContract]
-public readonly struct WorldMapCoordinate : IMapCoordinate
+public readonly struct WorldMapCoordinate : IMapCoordinate, IEquatable<WorldMapCoordinate>
 {
     /// <summary>
     /// One unit is one block column. Pixel and chunk coordinates all convert through this type.
@@ -244,7 +245,7 @@ public readonly struct WorldMapCoordinate : IMapCoordinate
 /// Immutable SmallChunk coordinate (32×32 world blocks)
 /// </summary>
 [ProtoContract]
-public readonly struct SmallChunkMapCoordinate : IMapCoordinate, IChunkCoordinate
+public readonly struct SmallChunkMapCoordinate : IMapCoordinate, IChunkCoordinate, IEquatable<SmallChunkMapCoordinate>
 {
     /// <summary>
     /// This is the side length in blocks. ToWorldCoordinate and GetCenterWorldCoordinate multiply
@@ -381,7 +382,7 @@ public readonly struct SmallChunkMapCoordinate : IMapCoordinate, IChunkCoordinat
 /// Immutable LargeChunk coordinate (contains 2x2 SmallChunks)
 /// </summary>
 [ProtoContract]
-public readonly struct LargeChunkMapCoordinate : IMapCoordinate, IChunkCoordinate
+public readonly struct LargeChunkMapCoordinate : IMapCoordinate, IChunkCoordinate, IEquatable<LargeChunkMapCoordinate>
 {
     /// <summary>
     /// Sixty-four blocks is twice the small chunk size. The child methods below hard-code the 2 × 2
@@ -587,7 +588,7 @@ public readonly struct LargeChunkMapCoordinate : IMapCoordinate, IChunkCoordinat
 /// Immutable MassiveChunk coordinate (contains 2x2 LargeChunks = 128x128 world blocks)
 /// </summary>
 [ProtoContract]
-public readonly struct MassiveChunkMapCoordinate : IMapCoordinate, IChunkCoordinate
+public readonly struct MassiveChunkMapCoordinate : IMapCoordinate, IChunkCoordinate, IEquatable<MassiveChunkMapCoordinate>
 {
     /// <summary>
     /// This is the divisor WorldMapCoordinate.ToMassiveChunkCoordinate uses, twice the large chunk

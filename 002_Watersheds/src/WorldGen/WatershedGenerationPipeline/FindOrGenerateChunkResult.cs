@@ -1,0 +1,16 @@
+/*
+ * How a stage obtained the chunk it works on: already at hand, generated now, from the memory
+ * cache or from the database, or not at all (outside the world, or a failure).
+ */
+namespace Watersheds.WorldGen.WatershedGenerationPipeline
+{
+    public enum FindOrGenerateChunkResult
+    {
+        Found,
+        Generated,
+        FromCache,
+        FromFileStorage,
+        OutOfBounds,
+        Failure,
+    }
+}
