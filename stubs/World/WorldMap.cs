@@ -1,0 +1,338 @@
+// The game's stand-in (not the game): the server's world map (chunks, map chunks, map regions) and world generation
+// run on request: a new region runs the map-region generators, a new map chunk the map-chunk generators, then the
+// chunk-column passes run in the game's order (Terrain, TerrainFeatures, Vegetation) and the column is loaded.
+using Vintagestory.API.Common;
+using Vintagestory.API.Common.Entities;
+using Vintagestory.API.Datastructures;
+using Vintagestory.API.MathTools;
+using Vintagestory.API.Server;
+using Vintagestory.Common;
+using Vintagestory.ServerMods;
+
+namespace Vintagestory.Server
+{
+    public partial class ChunkDataStandIn : IChunkBlocks
+    {
+        public const int Size = 32;
+        readonly int[] solid = new int[Size * Size * Size];
+        readonly int[] fluid = new int[Size * Size * Size];
+        public int this[int index3d] { get => solid[index3d]; set => solid[index3d] = value; }
+        public int Length => solid.Length;
+        public void SetFluid(int index3d, int value) => fluid[index3d] = value;
+        public int GetFluid(int index3d) => fluid[index3d];
+        /// <summary>Fills lenX by lenZ columns of one layer starting at index3d.</summary>
+        public void SetBlockBulk(int index3d, int lenX, int lenZ, int value)
+        {
+            for (int z = 0; z < lenZ; z++)
+                for (int x = 0; x < lenX; x++) solid[index3d + z * Size + x] = value;
+        }
+        public void SetBlockUnsafe(int index3d, int value) => solid[index3d] = value;
+        public int GetBlockIdUnsafe(int index3d) => solid[index3d];
+    }
+
+    public abstract partial class ModdataHolder
+    {
+        readonly Dictionary<string, byte[]> moddata = new();
+        public byte[] GetModdata(string key) { lock (moddata) return moddata.TryGetValue(key, out var d) ? d : null; }
+        public void SetModdata(string key, byte[] data) { lock (moddata) moddata[key] = data; }
+        public void RemoveModdata(string key) { lock (moddata) moddata.Remove(key); }
+        public T GetModdata<T>(string key, T defaultValue = default)
+        {
+            var data = GetModdata(key);
+            return data == null ? defaultValue : API.Util.SerializerUtil.Deserialize<T>(data);
+        }
+        public void SetModdata<T>(string key, T data) => SetModdata(key, API.Util.SerializerUtil.Serialize(data));
+    }
+
+    public partial class ServerChunkStandIn : ModdataHolder, IServerChunk
+    {
+        public ServerChunkStandIn(IMapChunk mapChunk) { MapChunk = mapChunk; }
+        public IMapChunk MapChunk { get; }
+        public IChunkBlocks Data { get; } = new ChunkDataStandIn();
+        public int ModifiedCount { get; private set; }
+        public void MarkModified() => ModifiedCount++;
+    }
+
+    public partial class MapChunkStandIn : ModdataHolder, IServerMapChunk
+    {
+        public MapChunkStandIn(IMapRegion region) { MapRegion = region; }
+        public IMapRegion MapRegion { get; }
+        public ushort[] RainHeightMap { get; } = new ushort[32 * 32];
+        public ushort[] WorldGenTerrainHeightMap { get; } = new ushort[32 * 32];
+        public int[] TopRockIdMap { get; } = new int[32 * 32];
+        public ushort YMax { get; set; }
+        public bool Dirty { get; private set; }
+        public void MarkDirty() => Dirty = true;
+    }
+
+    public partial class MapRegionStandIn : ModdataHolder, IMapRegion
+    {
+        public IntDataMap2D ClimateMap { get; set; } = new();
+        public IntDataMap2D ForestMap { get; set; } = new();
+        public IntDataMap2D ShrubMap { get; set; } = new();
+        public IntDataMap2D FlowerMap { get; set; } = new();
+        public IntDataMap2D OceanMap { get; set; } = new();
+        public IntDataMap2D UpheavelMap { get; set; } = new();
+        public IntDataMap2D BeachMap { get; set; } = new();
+        public IntDataMap2D LandformMap { get; set; } = new();
+        public IntDataMap2D GeologicProvinceMap { get; set; } = new();
+        public Dictionary<string, IntDataMap2D> ModMaps { get; } = new();
+        public bool DirtyForSaving { get; set; }
+    }
+
+    public partial class SaveGameStandIn : ISaveGame
+    {
+        public string WorldType { get; set; } = "standard";
+        public int Seed { get; set; }
+    }
+
+    /// <summary>The server's world map; generates what is asked for on first request.</summary>
+    public partial class WorldMapStandIn : IWorldManagerAPI, IChunkProvider
+    {
+        public const int ChunkSizeConst = 32;
+        readonly ServerMain server;
+        readonly Dictionary<(int, int, int), ServerChunkStandIn> chunks = new();
+        readonly Dictionary<(int, int), MapChunkStandIn> mapChunks = new();
+        readonly Dictionary<long, IMapRegion> regions = new();
+        readonly object sync = new();
+
+        public WorldMapStandIn(ServerMain server) { this.server = server; }
+
+        public int MapSizeX { get; set; } = 1024000;
+        public int MapSizeY { get; set; } = 256;
+        public int MapSizeZ { get; set; } = 1024000;
+        public int RegionSize => 512;
+        public int ChunkSize => ChunkSizeConst;
+        public int Seed => server.Seed;
+        public int SeaLevel { get; private set; } = 110;
+        public ISaveGame SaveGame => saveGame;
+        readonly SaveGameStandIn saveGame = new();
+        public Dictionary<long, IMapRegion> AllLoadedMapRegions => regions;
+        public int ChunkColumnHeight => MapSizeY / ChunkSizeConst;
+
+        public long MapRegionIndex2D(int regionX, int regionZ) => (long)regionZ * (MapSizeX / RegionSize) + regionX;
+        public Vec3i MapRegionPosFromIndex2D(long index)
+        {
+            long perRow = MapSizeX / RegionSize;
+            return new Vec3i((int)(index % perRow), 0, (int)(index / perRow));
+        }
+        public void SetSeaLevel(int sealevel) => SeaLevel = sealevel;
+
+        public IServerChunk GetChunk(int chunkX, int chunkY, int chunkZ)
+        {
+            lock (sync) return chunks.TryGetValue((chunkX, chunkY, chunkZ), out var c) ? c : null;
+        }
+        IWorldChunk IChunkProvider.GetChunk(int chunkX, int chunkY, int chunkZ) => GetChunk(chunkX, chunkY, chunkZ);
+        public IServerMapChunk GetMapChunk(int chunkX, int chunkZ)
+        {
+            lock (sync) return mapChunks.TryGetValue((chunkX, chunkZ), out var c) ? c : null;
+        }
+        public IMapRegion GetMapRegion(int regionX, int regionZ)
+        {
+            lock (sync) return regions.TryGetValue(MapRegionIndex2D(regionX, regionZ), out var r) ? r : null;
+        }
+
+        /// <summary>Generates the chunk column (and its region and map chunk when new) and loads it; returns its chunks.</summary>
+        public IServerChunk[] GenerateChunkColumn(int chunkX, int chunkZ)
+        {
+            saveGame.Seed = server.Seed;
+            var events = server.eventManager;
+            events.EnsureWorldGenInitialized(saveGame.WorldType);
+            int regionChunks = RegionSize / ChunkSizeConst;
+            int regionX = chunkX / regionChunks, regionZ = chunkZ / regionChunks;
+            long regionIndex = MapRegionIndex2D(regionX, regionZ);
+            IMapRegion region;
+            bool newRegion;
+            lock (sync)
+            {
+                newRegion = !regions.TryGetValue(regionIndex, out region);
+                if (newRegion) regions[regionIndex] = region = new MapRegionStandIn();
+            }
+            if (newRegion) events.RunMapRegionGenerators(saveGame.WorldType, region, regionX, regionZ);
+
+            MapChunkStandIn mapChunk;
+            bool newMapChunk;
+            lock (sync)
+            {
+                newMapChunk = !mapChunks.TryGetValue((chunkX, chunkZ), out mapChunk);
+                if (newMapChunk) mapChunks[(chunkX, chunkZ)] = mapChunk = new MapChunkStandIn(region);
+            }
+            if (newMapChunk) events.RunMapChunkGenerators(saveGame.WorldType, mapChunk, chunkX, chunkZ);
+
+            var column = new ServerChunkStandIn[ChunkColumnHeight];
+            lock (sync)
+            {
+                for (int y = 0; y < column.Length; y++)
+                {
+                    if (!chunks.TryGetValue((chunkX, y, chunkZ), out column[y])) chunks[(chunkX, y, chunkZ)] = column[y] = new ServerChunkStandIn(mapChunk);
+                }
+            }
+            var request = new ChunkColumnGenerateRequestStandIn(column, chunkX, chunkZ);
+            events.RunChunkColumnPasses(saveGame.WorldType, request);
+            events.TriggerChunkColumnLoaded(new Vec2i(chunkX, chunkZ), column);
+            return column;
+        }
+
+        /// <summary>Unloads a chunk column: raises the unload event and forgets its chunks.</summary>
+        public void UnloadChunkColumn(int chunkX, int chunkZ)
+        {
+            lock (sync) for (int y = 0; y < ChunkColumnHeight; y++) chunks.Remove((chunkX, y, chunkZ));
+            server.eventManager.TriggerChunkColumnUnloaded(new Vec3i(chunkX, 0, chunkZ));
+        }
+
+        /// <summary>The block id at a world position on the given layer (0 where nothing is generated).</summary>
+        public int GetBlockId(int x, int y, int z, int layer)
+        {
+            if (y < 0 || y >= MapSizeY) return 0;
+            var chunk = GetChunk(x >> 5, y >> 5, z >> 5);
+            if (chunk == null) return 0;
+            int index = ((y & 31) * 32 + (z & 31)) * 32 + (x & 31);
+            return layer == BlockLayersAccess.Fluid ? chunk.Data.GetFluid(index) : chunk.Data[index];
+        }
+
+        public bool SetBlockId(int x, int y, int z, int blockId, int layer)
+        {
+            if (y < 0 || y >= MapSizeY) return false;
+            var chunk = GetChunk(x >> 5, y >> 5, z >> 5);
+            if (chunk == null) return false;
+            int index = ((y & 31) * 32 + (z & 31)) * 32 + (x & 31);
+            if (layer == BlockLayersAccess.Fluid) chunk.Data.SetFluid(index, blockId); else chunk.Data[index] = blockId;
+            chunk.MarkModified();
+            return true;
+        }
+    }
+
+    public partial class ChunkColumnGenerateRequestStandIn : IChunkColumnGenerateRequest
+    {
+        public ChunkColumnGenerateRequestStandIn(IServerChunk[] chunks, int chunkX, int chunkZ) { Chunks = chunks; ChunkX = chunkX; ChunkZ = chunkZ; }
+        public IServerChunk[] Chunks { get; }
+        public int ChunkX { get; }
+        public int ChunkZ { get; }
+        public ITreeAttribute ChunkGenParams { get; } = new TreeAttribute();
+        public bool RequiresChunkBorderSmoothing => false;
+    }
+
+    public partial class ChunkProviderThreadStandIn : IChunkProviderThread
+    {
+        readonly ServerMain server;
+        public ChunkProviderThreadStandIn(ServerMain server) { this.server = server; }
+        public IWorldGenBlockAccessor GetBlockAccessor(bool updateHeightmap) => new WorldGenBlockAccessorStandIn(server);
+    }
+
+    public partial class ServerConfigStandIn : IServerConfig
+    {
+        public bool HostedMode { get; set; }
+    }
+
+    /// <summary>The server program's own controls: config, run phase, shutdown, pausing named threads.</summary>
+    public partial class ServerAPI : IServerAPI
+    {
+        readonly ServerMain server;
+        readonly HashSet<string> pausedThreads = new();
+        public ServerAPI(ServerMain server) { this.server = server; }
+        public IServerConfig Config { get; } = new ServerConfigStandIn();
+        public bool ReducedServerThreads { get; set; }
+        public EnumServerRunPhase CurrentRunPhase { get; set; } = EnumServerRunPhase.RunGame;
+        public bool IsShuttingDown { get; private set; }
+        public void ShutDown()
+        {
+            IsShuttingDown = true;
+            CurrentRunPhase = EnumServerRunPhase.Shutdown;
+            server.Logger.Notification("Server shutting down");
+        }
+        public bool PauseThread(string threadname, int waitTimeoutMs = 5000) { lock (pausedThreads) return pausedThreads.Add(threadname) || true; }
+        public void ResumeThread(string threadname) { lock (pausedThreads) pausedThreads.Remove(threadname); }
+        public bool IsThreadPaused(string threadname) { lock (pausedThreads) return pausedThreads.Contains(threadname); }
+    }
+
+    public partial class ServerCoreAPI
+    {
+        WorldMapStandIn worldMap;
+        ServerAPI serverApi;
+        public WorldMapStandIn WorldMap => worldMap ??= new WorldMapStandIn(server);
+        public IWorldManagerAPI WorldManager => WorldMap;
+        public ServerAPI ServerControls => serverApi ??= new ServerAPI(server);
+        public IServerAPI Server => ServerControls;
+    }
+
+    public partial class ServerMain
+    {
+        public int SeaLevel => ServerApi.WorldMap.SeaLevel;
+        public string SavegameIdentifier { get; set; } = "standin-save";
+        public IChunkProvider ChunkProvider => ServerApi.WorldMap;
+        public IList<Item> Items => Game.Items;
+        public Item GetItem(AssetLocation itemCode) => Game.Items.FirstOrDefault(i => i.Code == itemCode);
+        public List<string> PlayedSounds { get; } = new();
+        public void PlaySoundAt(AssetLocation location, BlockPos pos, double yOffset, IPlayer dualCallByPlayer = null, bool randomizePitch = true, float range = 32, float volume = 1)
+            => PlayedSounds.Add($"{location} at {pos}");
+        public Entity SpawnItemEntity(ItemStack itemstack, Vec3d position, Vec3d velocity = null)
+        {
+            var entity = new EntityItem { Itemstack = itemstack, Code = new AssetLocation("game:item") };
+            entity.Pos.SetPos(position.X, position.Y, position.Z);
+            entity.ServerPos.SetPos(position.X, position.Y, position.Z);
+            entity.Initialize(ServerApi);
+            Game.SpawnedEntities.Add(entity);
+            return entity;
+        }
+        public void SpawnParticles(IParticlePropertiesProvider particlePropertiesProvider, IPlayer dualCallByPlayer = null) { }
+    }
+}
+
+namespace Vintagestory.API.Common
+{
+    /// <summary>An item lying in the world.</summary>
+    public partial class EntityItem : Entities.Entity
+    {
+        public ItemStack Itemstack;
+    }
+}
+
+namespace Vintagestory.Client.NoObf
+{
+    public partial class ClientMain
+    {
+        public int SeaLevel => Game.Server.SeaLevel;
+        public string SavegameIdentifier => Game.Server.SavegameIdentifier;
+        public IChunkProvider ChunkProvider => Game.Server.ServerApi.WorldMap;
+        public IList<Item> Items => Game.Items;
+        public Item GetItem(AssetLocation itemCode) => Game.Items.FirstOrDefault(i => i.Code == itemCode);
+        public List<string> PlayedSounds { get; } = new();
+        public void PlaySoundAt(AssetLocation location, BlockPos pos, double yOffset, IPlayer dualCallByPlayer = null, bool randomizePitch = true, float range = 32, float volume = 1)
+            => PlayedSounds.Add($"{location} at {pos}");
+        public API.Common.Entities.Entity SpawnItemEntity(ItemStack itemstack, Vec3d position, Vec3d velocity = null) => null;
+        public int ParticlesSpawned { get; private set; }
+        public void SpawnParticles(IParticlePropertiesProvider particlePropertiesProvider, IPlayer dualCallByPlayer = null) => ParticlesSpawned++;
+    }
+}
+
+namespace Vintagestory.Common
+{
+    public partial class StandInGame
+    {
+        public List<Item> Items { get; } = new();
+        public List<API.Common.Entities.Entity> SpawnedEntities { get; } = new();
+
+        /// <summary>Registers a block under its code (the next free id) and returns it.</summary>
+        public Block RegisterBlock(Block block)
+        {
+            block.BlockId = Blocks.Count;
+            Blocks.Add(block);
+            return block;
+        }
+
+        public Item RegisterItem(Item item)
+        {
+            item.Id = Items.Count + 1;
+            Items.Add(item);
+            return item;
+        }
+
+        /// <summary>Generates a chunk column through the registered world generators and returns it.</summary>
+        public IServerChunk[] GenerateChunkColumn(int chunkX, int chunkZ)
+        {
+            var column = Server.ServerApi.WorldMap.GenerateChunkColumn(chunkX, chunkZ);
+            Pump();
+            return column;
+        }
+    }
+}
