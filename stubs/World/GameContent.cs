@@ -134,7 +134,7 @@ namespace Vintagestory.GameContent
     public partial interface ITemperatureSensitive
     {
         bool IsHot { get; }
-        void CoolNow(float amountRel);
+        void CoolNow(float amountRel, OnStackToCool onStackToCoolCallback);
     }
 
     public partial interface IContainedMeshSource

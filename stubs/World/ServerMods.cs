@@ -468,6 +468,7 @@ namespace Vintagestory.ServerMods.NoObf
         public double[] TerrainOctaves = Array.Empty<double>();
         public double[] TerrainOctaveThresholds = Array.Empty<double>();
         public float Weight = 1;
+        public float MinTemp = -255, MaxTemp = 255, MinRain = 0, MaxRain = 255;
         public float[] TerrainYThresholds;
         public LandformVariant[] Mutations = Array.Empty<LandformVariant>();
         public float Chance;
