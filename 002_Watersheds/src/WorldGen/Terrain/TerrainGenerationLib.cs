@@ -579,10 +579,12 @@ public static class TerrainGenerationLib
     /// <summary>
     /// Wet climates let the sea creep over the lowest land: a column within a few blocks above sea
     /// level is pulled down toward sea level - 1, the more the wetter and the closer it sits to the
-    /// water. Stream beds (bedAlpha) keep their carved height.
+    /// water. Stream beds (bedAlpha) keep their carved height. Off while the sea level rise effect
+    /// is disabled.
     /// </summary>
     public static int ApplySeaLevelRiseAdjustment(int height, float rainfall, int seaLevel, float bedAlpha)
     {
+        if (WatershedsMod.IsSeaLevelRiseEffectDisabled) return height;
         int above = height - seaLevel;
         if (above < 0 || above >= SeaLevelRiseBand) return height;
         float wetness = Math.Clamp((rainfall - 0.5f) * 2f, 0f, 1f) * (1f - Math.Clamp(bedAlpha, 0f, 1f));
