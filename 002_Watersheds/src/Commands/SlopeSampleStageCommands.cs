@@ -456,7 +456,7 @@ public class SlopeSampleStageCommands
             watershedsGenTerra.landforms,
             watershedsGenTerra.NumberOfOctaves,
             SmallChunkMapCoordinate.CHUNK_SIZE,
-            includeClimateMap: true);
+            includeClimate: true);
 
         //IRONIC: Generate terrain noise data for this column
         (TerrainGenerationLib.TerrainOctavesSample terrainSample,
