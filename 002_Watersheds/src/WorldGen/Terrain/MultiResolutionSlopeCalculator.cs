@@ -1,88 +1,131 @@
 /*
- * Terrain slope at a chosen resolution. The world is cut into square cells of the given size; a
- * cell's slope is fitted from its corner, edge-middle and centre heights (nine samples), the same
- * way a chunk's slope is fitted from its samples. The interpolated slope blends the four cells
- * around a position (a tent filter over cell centres, or over cell corners when not anchored at
- * centres), so slope changes smoothly from cell to cell. Cells can be cached between calls.
+ * Terrain slope at a chosen resolution for the erosion filter. The world is cut into square cells
+ * of the chosen size; a cell's slope is the best-fit plane through a 3 x 3 grid of terrain heights
+ * sampled across it (heading downhill, magnitude in blocks of drop per block), with the median
+ * sample as its height. CalculateInterpolatedSlope blends the four cells around a point with a
+ * tent (bilinear) filter, so slope and height vary smoothly between cell centres.
  */
-using System;
 using System.Collections.Concurrent;
-using System.Collections.Generic;
-using System.Linq;
 using Vintagestory.API.MathTools;
 using Watersheds.WorldGen.Coordinates;
 using Watersheds.WorldGen.WatershedGenerationPipeline.SlopeSampleStages;
-using Watersheds.WorldGen.WatershedGenerationPipeline.SlopeSampleStages.Small;
 
 namespace Watersheds.WorldGen.Terrain;
 
-public sealed record MultiResolutionSlopeResult(Slope Slope, int HeightRange, int SampleCount);
+public sealed class MultiResolutionSlopeResult
+{
+    public Slope Slope { get; init; }
+    public int HeightRange { get; init; }
+    public int SampleCount { get; init; }
+}
 
 public static class MultiResolutionSlopeCalculator
 {
-    /// <summary>The slope of the cell of the given size that holds (x, z).</summary>
-    public static MultiResolutionSlopeResult CalculateSlope(int x, int z, TerrainChunkSize size, GenTerraSampler sampler, int worldSeed)
+    private const int GridPerAxis = 3;
+
+    /// <summary>The slope of the cell of the given size that holds (worldX, worldZ).</summary>
+    public static MultiResolutionSlopeResult CalculateSlope(int worldX, int worldZ, TerrainChunkSize size, GenTerraSampler sampler, int seed)
     {
-        int cellSize = (int)size;
-        return CalculateCellSlope(FloorDiv(x, cellSize), FloorDiv(z, cellSize), cellSize, sampler);
+        int side = (int)size;
+        return CellSlope(FloorDiv(worldX, side), FloorDiv(worldZ, side), size, sampler, seed, null);
     }
 
     /// <summary>
-    /// The slope at (x, z) blended from the four nearest cells, weighted by closeness to each
-    /// cell's centre (anchorAtCenter) or corner.
+    /// The slope at a point, blended from the four nearest cells. With anchorAtCenter the cell
+    /// centres sit on multiples of the cell size, otherwise half a cell further on.
     /// </summary>
-    public static MultiResolutionSlopeResult CalculateInterpolatedSlope(int x, int z, TerrainChunkSize size, GenTerraSampler sampler, int worldSeed,
-        ConcurrentDictionary<(int, int, TerrainChunkSize), MultiResolutionSlopeResult>? cache = null, bool anchorAtCenter = false)
+    public static MultiResolutionSlopeResult CalculateInterpolatedSlope(
+        int worldX, int worldZ, TerrainChunkSize size, GenTerraSampler sampler, int seed,
+        ConcurrentDictionary<(int, int, TerrainChunkSize), MultiResolutionSlopeResult>? cache,
+        bool anchorAtCenter = false)
     {
-        int cellSize = (int)size;
-        double offset = anchorAtCenter ? cellSize / 2.0 : 0.0;
-        double fx = (x - offset) / cellSize, fz = (z - offset) / cellSize;
-        int cellX = (int)Math.Floor(fx), cellZ = (int)Math.Floor(fz);
-        double tx = fx - cellX, tz = fz - cellZ;
-
-        MultiResolutionSlopeResult Cell(int cx, int cz) => cache == null
-            ? CalculateCellSlope(cx, cz, cellSize, sampler)
-            : cache.GetOrAdd((cx, cz, size), key => CalculateCellSlope(key.Item1, key.Item2, cellSize, sampler));
-
-        var corners = new[] { Cell(cellX, cellZ), Cell(cellX + 1, cellZ), Cell(cellX, cellZ + 1), Cell(cellX + 1, cellZ + 1) };
-        double[] weights = { (1 - tx) * (1 - tz), tx * (1 - tz), (1 - tx) * tz, tx * tz };
+        int side = (int)size;
+        double offset = anchorAtCenter ? 0 : side / 2.0;
+        double gx = (worldX - offset) / side, gz = (worldZ - offset) / side;
+        int cellX = (int)Math.Floor(gx), cellZ = (int)Math.Floor(gz);
+        double fx = gx - cellX, fz = gz - cellZ;
 
         double vx = 0, vz = 0, height = 0;
-        for (int i = 0; i < 4; i++)
+        int range = 0, samples = 0;
+        for (int dz = 0; dz <= 1; dz++)
         {
-            // SlopeToCardinalVector gives back the cardinal vector the cell's slope was made from.
-            Vec2d v = Mapping.SlopeToCardinalVector(corners[i].Slope);
-            vx += v.X * weights[i];
-            vz += v.Y * weights[i];
-            height += corners[i].Slope.Height * weights[i];
+            for (int dx = 0; dx <= 1; dx++)
+            {
+                double weight = (dx == 0 ? 1 - fx : fx) * (dz == 0 ? 1 - fz : fz);
+                MultiResolutionSlopeResult cell = CellSlope(cellX + dx, cellZ + dz, size, sampler, seed, cache);
+                Vec2d downhill = Mapping.SlopeToCardinalVector(cell.Slope);
+                vx += downhill.X * weight;
+                vz += downhill.Y * weight;
+                height += cell.Slope.Height * weight;
+                range = Math.Max(range, cell.HeightRange);
+                samples += cell.SampleCount;
+            }
         }
 
-        PolarVector polar = Mapping.CardinalVectorToDegreesPolarVector(new Vec2d(vx, vz));
-        return new MultiResolutionSlopeResult(
-            new Slope(polar.Length, polar.Angle, (int)Math.Round(height)),
-            corners.Max(c => c.HeightRange),
-            corners.Sum(c => c.SampleCount));
+        return new MultiResolutionSlopeResult
+        {
+            Slope = ToSlope(vx, vz, (int)Math.Round(height)),
+            HeightRange = range,
+            SampleCount = samples,
+        };
     }
 
-    private static MultiResolutionSlopeResult CalculateCellSlope(int cellX, int cellZ, int cellSize, GenTerraSampler sampler)
+    private static MultiResolutionSlopeResult CellSlope(int cellX, int cellZ, TerrainChunkSize size, GenTerraSampler sampler, int seed,
+        ConcurrentDictionary<(int, int, TerrainChunkSize), MultiResolutionSlopeResult>? cache)
     {
-        int startX = cellX * cellSize, startZ = cellZ * cellSize;
-        int half = cellSize / 2;
-        var positions = new List<(int worldX, int worldZ)>(9);
-        for (int dz = 0; dz <= cellSize; dz += Math.Max(1, half))
-            for (int dx = 0; dx <= cellSize; dx += Math.Max(1, half))
-                positions.Add((startX + dx, startZ + dz));
+        if (cache != null && cache.TryGetValue((cellX, cellZ, size), out MultiResolutionSlopeResult cached)) return cached;
+        int side = (int)size;
+        var sharedKey = (cellX * side, cellZ * side, size, false);
+        if (sampler.SlopeCellCache.TryGetValue(sharedKey, out MultiResolutionSlopeResult shared))
+        {
+            cache?.TryAdd((cellX, cellZ, size), shared);
+            return shared;
+        }
 
-        Dictionary<(int worldX, int worldZ), int> sampled = sampler.SampleTerrainHeightsBatch(positions);
-        var heights = sampled.ToDictionary(entry => new MapCoordinate(entry.Key.worldX, entry.Key.worldZ), entry => entry.Value);
+        // A 3 x 3 grid across the cell; the seed shifts the grid by up to a quarter step so
+        // neighbouring worlds do not sample the same columns.
+        int step = Math.Max(1, side / GridPerAxis);
+        int jitter = (int)((uint)HashCode.Combine(seed, cellX, cellZ) % (uint)Math.Max(1, step / 4 + 1));
+        var coordinates = new List<(int, int)>(GridPerAxis * GridPerAxis);
+        for (int iz = 0; iz < GridPerAxis; iz++)
+        {
+            for (int ix = 0; ix < GridPerAxis; ix++)
+            {
+                coordinates.Add(((cellX * side) + Math.Min(side - 1, (ix * step) + jitter), (cellZ * side) + Math.Min(side - 1, (iz * step) + jitter)));
+            }
+        }
+        Dictionary<(int worldX, int worldZ), int> heights = sampler.SampleTerrainHeightsBatch(coordinates);
 
-        int median = SmallSlopeSampleStage.MedianHeight(heights.Values);
-        var centre = new Vec3i(startX + half, median, startZ + half);
-        Vec2d cardinal = SmallSlopeSampleStage.HeightSamplesToCardinalSlopeVector(heights, centre);
-        PolarVector polar = Mapping.CardinalVectorToDegreesPolarVector(cardinal);
-        int range = SmallSlopeSampleStage.SeaFloorClampedHeightRange(heights.Values.Min(), heights.Values.Max());
-        return new MultiResolutionSlopeResult(new Slope(polar.Length, polar.Angle, median), range, heights.Count);
+        var mapCoordinates = new MapCoordinate[heights.Count];
+        var values = new int[heights.Count];
+        int i = 0;
+        foreach (var ((x, z), h) in heights)
+        {
+            mapCoordinates[i] = new MapCoordinate(x, z);
+            values[i++] = h;
+        }
+
+        var (_, b, c) = TerrainRoughnessCalculator.FitPlane(mapCoordinates, values, values.Length);
+        int[] sorted = (int[])values.Clone();
+        Array.Sort(sorted);
+        var result = new MultiResolutionSlopeResult
+        {
+            // Downhill is against the gradient.
+            Slope = ToSlope(-b, -c, sorted.Length == 0 ? 0 : sorted[sorted.Length / 2]),
+            HeightRange = sorted.Length == 0 ? 0 : sorted[^1] - sorted[0],
+            SampleCount = sorted.Length,
+        };
+
+        sampler.SlopeCellCache.Set(sharedKey, result);
+        cache?.TryAdd((cellX, cellZ, size), result);
+        return result;
     }
 
-    private static int FloorDiv(int value, int divisor) => (int)Math.Floor((double)value / divisor);
+    private static Slope ToSlope(double downhillX, double downhillZ, int height)
+    {
+        PolarVector polar = Mapping.CardinalVectorToDegreesPolarVector(new Vec2d(downhillX, downhillZ));
+        return new Slope(polar.Length, polar.Angle, height);
+    }
+
+    private static int FloorDiv(int a, int b) => (int)Math.Floor(a / (double)b);
 }

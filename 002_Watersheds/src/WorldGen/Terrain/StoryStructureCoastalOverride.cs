@@ -1,13 +1,12 @@
 /*
- * Keeps the coast away from story structures: within a structure's pad (the larger of its
- * generation and landform radius) the coastal opacity is held at zero, and over one more pad width
- * beyond it the original opacity fades back in. Structure positions come from the game's story
- * structure system once per world; Reset forgets them.
+ * Keeps the coastal erosion slope off story structures: on a structure's pad the coastal opacity
+ * is replaced by the neutral opacity (the inland lift percentile, where the slope neither lifts
+ * nor lowers), fading back to the map's opacity over a fixed radius beyond the pad. The pads come
+ * from the game's story-structure system once per world, as for the stream exclusion.
  */
-using System;
-using System.Collections.Generic;
 using Vintagestory.API.Server;
 using Vintagestory.GameContent;
+using Watersheds.Config;
 
 namespace Watersheds.WorldGen.Terrain;
 
@@ -15,51 +14,53 @@ public static class StoryStructureCoastalOverride
 {
     private readonly record struct Pad(int CenterX, int CenterZ, int Radius);
 
-    private static Pad[] _pads = [];
-    private static volatile bool _initialized;
-    private static readonly object _initLock = new();
+    private static Pad[] pads = [];
+    private static volatile bool initialized;
+    private static readonly Lock initLock = new();
 
     public static void EnsureInitialized(ICoreServerAPI api)
     {
-        if (_initialized) return;
-        lock (_initLock)
+        if (initialized) return;
+        lock (initLock)
         {
-            if (_initialized) return;
-            var pads = new List<Pad>();
-            GenStoryStructures? structures = api.ModLoader.GetModSystem<GenStoryStructures>();
-            if (structures?.Structures != null)
+            if (initialized) return;
+            var found = new List<Pad>();
+            GenStoryStructures storyStructures = api.ModLoader.GetModSystem<GenStoryStructures>();
+            if (storyStructures?.Structures != null)
             {
-                foreach (var entry in structures.Structures)
+                foreach (var entry in storyStructures.Structures)
                 {
-                    StoryStructureLocation location = entry.Value;
+                    var location = entry.Value;
                     if (location?.CenterPos == null) continue;
                     int radius = Math.Max(location.GenerationRadius, location.LandformRadius);
-                    if (radius > 0) pads.Add(new Pad(location.CenterPos.X, location.CenterPos.Z, radius));
+                    if (radius > 0) found.Add(new Pad(location.CenterPos.X, location.CenterPos.Z, radius));
                 }
             }
-            _pads = pads.ToArray();
-            _initialized = true;
+            pads = found.ToArray();
+            initialized = true;
         }
+    }
+
+    public static float GetOverriddenCoastalOpacity(int worldX, int worldZ, float opacity)
+    {
+        Pad[] current = pads;
+        if (current.Length == 0) return opacity;
+
+        float neutral = WatershedsConfigAccess.COASTAL_EROSION_SLOPE_INLAND_LIFT_PERCENTILE;
+        int fadeRadius = WatershedsConfigAccess.STORY_STRUCTURE_COASTAL_FADE_RADIUS;
+        float keep = 1f;
+        foreach (Pad pad in current)
+        {
+            double distance = Math.Sqrt(Math.Pow(worldX - pad.CenterX, 2) + Math.Pow(worldZ - pad.CenterZ, 2)) - pad.Radius;
+            if (distance >= fadeRadius) continue;
+            keep = Math.Min(keep, distance <= 0 ? 0f : (float)(distance / fadeRadius));
+        }
+        return neutral + ((opacity - neutral) * keep);
     }
 
     public static void Reset()
     {
-        _pads = [];
-        _initialized = false;
-    }
-
-    /// <summary>The coastal opacity at the column after the structure pads are taken into account.</summary>
-    public static float GetOverriddenCoastalOpacity(int worldX, int worldZ, float opacity)
-    {
-        float factor = 1f;
-        foreach (Pad pad in _pads)
-        {
-            double dx = worldX - pad.CenterX, dz = worldZ - pad.CenterZ;
-            double distance = Math.Sqrt(dx * dx + dz * dz);
-            if (distance >= 2.0 * pad.Radius) continue;
-            float fade = distance <= pad.Radius ? 0f : (float)((distance - pad.Radius) / pad.Radius);
-            factor = Math.Min(factor, fade);
-        }
-        return opacity * factor;
+        pads = [];
+        initialized = false;
     }
 }

@@ -1,15 +1,15 @@
 /*
- * The cell size, in blocks, at which terrain slope is sampled; the configured integer is cast
- * straight to this type, so the values are the sizes themselves.
+ * The side, in blocks, of the square cells the multi-resolution slope is sampled over. The values
+ * are the sizes themselves, so a configured integer casts straight to a member.
  */
 namespace Watersheds.WorldGen.Terrain;
 
 public enum TerrainChunkSize
 {
-    Size2 = 2,
-    Size4 = 4,
-    Size8 = 8,
-    Size16 = 16,
-    Size32 = 32,
-    Size64 = 64,
+    Blocks2 = 2,
+    Blocks4 = 4,
+    Blocks8 = 8,
+    Blocks16 = 16,
+    Blocks32 = 32,
+    Blocks64 = 64,
 }

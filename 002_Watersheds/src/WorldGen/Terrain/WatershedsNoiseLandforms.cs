@@ -1,10 +1,8 @@
 /*
- * Loads the world's landforms (worldgen/landforms.json) for Watersheds' own terrain generator, in
- * place of the game's loader: each variant and each of its mutations gets its index in one
- * by-index table and its per-height thresholds for the current world height. Safe to call again
- * (on /wgen regen): the new set replaces the old one whole.
+ * Loads the world's landforms (worldgen/landforms.json, with the mutations of each variant listed
+ * after the variants) and initialises every variant for this world's height, once per call and
+ * under a lock, so concurrent world-gen threads never see a half-built table.
  */
-using System.Collections.Generic;
 using Vintagestory.API.Common;
 using Vintagestory.API.Server;
 using Vintagestory.ServerMods.NoObf;
@@ -13,39 +11,32 @@ namespace Watersheds.WorldGen.Terrain;
 
 public static class WatershedsNoiseLandforms
 {
-    private static readonly object _loadLock = new();
+    private static readonly Lock loadLock = new();
 
-    public static LandformsWorldProperty? Landforms { get; private set; }
+    public static LandformsWorldProperty Landforms { get; private set; }
 
     public static void LoadLandforms(ICoreServerAPI api)
     {
-        lock (_loadLock)
+        lock (loadLock)
         {
-            IAsset? asset = api.Assets.TryGet(new AssetLocation("game", "worldgen/landforms.json"));
-            LandformsWorldProperty? landforms = asset?.ToObject<LandformsWorldProperty>();
-            if (landforms == null)
+            LandformsWorldProperty property = api.Assets.Get(new AssetLocation("worldgen/landforms.json")).ToObject<LandformsWorldProperty>();
+
+            var all = new List<LandformVariant>();
+            foreach (LandformVariant variant in property.Variants ?? [])
             {
-                api.Logger.Error("[Watersheds] worldgen/landforms.json not found; no landforms loaded.");
-                Landforms = new LandformsWorldProperty();
-                return;
+                all.Add(variant);
+            }
+            foreach (LandformVariant variant in property.Variants ?? [])
+            {
+                foreach (LandformVariant mutation in variant.Mutations ?? []) all.Add(mutation);
             }
 
-            var byIndex = new List<LandformVariant>();
-            foreach (LandformVariant variant in landforms.Variants)
+            property.LandFormsByIndex = all.ToArray();
+            for (int i = 0; i < property.LandFormsByIndex.Length; i++)
             {
-                variant.Init(api.WorldManager, byIndex.Count);
-                byIndex.Add(variant);
+                property.LandFormsByIndex[i].Init(api.WorldManager, i);
             }
-            foreach (LandformVariant variant in landforms.Variants)
-            {
-                foreach (LandformVariant mutation in variant.Mutations ?? [])
-                {
-                    mutation.Init(api.WorldManager, byIndex.Count);
-                    byIndex.Add(mutation);
-                }
-            }
-            landforms.LandFormsByIndex = byIndex.ToArray();
-            Landforms = landforms;
+            Landforms = property;
         }
     }
 }

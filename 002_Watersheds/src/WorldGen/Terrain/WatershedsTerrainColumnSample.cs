@@ -1,10 +1,10 @@
 /*
- * One block column as the terrain generator would make it before streams are applied: its height
- * and the climate values there.
+ * A column as the terrain would be without the watershed overlay: its height and climate, for
+ * comparison with the generated column.
  */
 namespace Watersheds.WorldGen.Terrain;
 
-public readonly struct WatershedsTerrainColumnSample
+public sealed class WatershedsTerrainColumnSample
 {
     public int Height { get; init; }
     public int ClimateColor { get; init; }
