@@ -24,6 +24,8 @@ namespace Vintagestory.ServerMods
     {
         protected MapLayerBase(long seed) : base(seed) { }
         public abstract int[] GenLayer(int xCoord, int zCoord, int sizeX, int sizeZ);
+        /// <summary>Gives a layer that derives its values from another map that map (and the map it will fill).</summary>
+        public virtual void SetInputMap(IntDataMap2D inputMap, IntDataMap2D outputMap) { }
 
         /// <summary>Generates a size by size map at the position and writes it as name.png in the working folder.</summary>
         public void DebugDrawBitmap(DebugDrawMode mode, int startX, int startZ, int size, string name)
@@ -227,13 +229,13 @@ namespace Vintagestory.ServerMods
         public override void StartServerSide(ICoreServerAPI api)
         {
             sapi = api;
-            api.Event.InitWorldGenerator(initWorldGen, "standard");
+            api.Event.InitWorldGenerator(InitWorldGen, "standard");
             api.Event.MapRegionGeneration(OnMapRegionGen, "standard");
         }
 
         public override void StartClientSide(API.Client.ICoreClientAPI api) { }
 
-        public void initWorldGen()
+        public virtual void InitWorldGen()
         {
             long seed = sapi.WorldManager.Seed;
             int region = sapi.WorldManager.RegionSize;
@@ -255,7 +257,7 @@ namespace Vintagestory.ServerMods
         public static MapLayerBase GetOceanMapGen(long seed, float landcover, int oceanMapScale, float oceanScaleMul, List<XZ> requireLandAt, bool requiresSpawnOffset)
             => new MapLayerOceanStandIn(seed, landcover, oceanMapScale * oceanScaleMul);
 
-        void OnMapRegionGen(IMapRegion mapRegion, int regionX, int regionZ, ITreeAttribute chunkGenParams = null)
+        public virtual void OnMapRegionGen(IMapRegion mapRegion, int regionX, int regionZ, ITreeAttribute chunkGenParams = null)
         {
             mapRegion.ClimateMap = Generate(climateGen, regionX, regionZ, noiseSizeClimate, 1);
             mapRegion.ForestMap = Generate(forestGen, regionX, regionZ, noiseSizeForest, 1);

@@ -148,7 +148,7 @@ public class WaterflowStageCommands
         // configured final index.
         for (int i = 0; i < chunk.WaterFlowData.FlowStageCount; i++)
         {
-            chunk.WaterFlowData.TryGetFlowStage(i, out WaterFlowCommon.FlowStage? flowStage);
+            chunk.WaterFlowData.TryGetFlowStage(i, out WorldGen.WatershedGenerationPipeline.WaterFlowStages.WaterFlowCommon.FlowStage? flowStage);
             // Each stage adds a new line, so two stages give the header followed by an "Iteration
             // 0" line and an "Iteration 1" line.
             iterationDetail += $"{Environment.NewLine}Iteration {i}: {flowStage!.Magnitude}";

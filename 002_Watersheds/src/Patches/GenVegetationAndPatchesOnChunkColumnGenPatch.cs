@@ -7,6 +7,7 @@
  */
 using HarmonyLib;
 using System;
+using Vintagestory.API.Common;
 using Vintagestory.API.Datastructures;
 using Vintagestory.API.Server;
 using Vintagestory.ServerMods;

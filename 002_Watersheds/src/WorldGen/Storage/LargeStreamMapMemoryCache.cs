@@ -101,7 +101,7 @@ namespace Watersheds.WorldGen.Storage
                 // that would drop the freshly built map.
                 try
                 {
-                    WatershedsMod.Instance?.api?.Logger?.Warning("[Watersheds] Failed to write the large stream map at ({0}, {1}) to the stream map db. It'l be regenerated instead of read from the DB if its needed when not in memory.{2}", chunkCoordinate.X, chunkCoordinate.Z, ex.Message);
+                    WatershedsMod.Instance?.api?.Logger?.Warning("[Watersheds] Failed to write the large stream map at ({0}, {1}) to the stream map db. It'l be regenerated instead of read from the DB if its needed when not in memory.{2}", chunkCoordinate.x, chunkCoordinate.z, ex.Message);
                 }
                 catch { }
             }

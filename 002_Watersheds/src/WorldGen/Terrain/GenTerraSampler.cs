@@ -574,11 +574,11 @@ namespace Watersheds.WorldGen.Terrain
                         worldMapCoordinate, localMapCoordinate,
                         context.UpheavalMapCorners,
                         context.OceanMapCorners,
-                        heightOffset: 0f)
+                        streamInfluence: 0f)
                     : genTerra.CreateDistortionEffectsForColumn(
                         worldMapCoordinate, localMapCoordinate,
                         context.UpheavalMapCorners, context.OceanMapCorners,
-                        heightOffset: 0f);
+                        streamInfluence: 0f);
 
             // Coastal opacity from the chunk's coastal corners can be replaced near story
             // structures. It is then turned into a slope distortion and faded where landforms are

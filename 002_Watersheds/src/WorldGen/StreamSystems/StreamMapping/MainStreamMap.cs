@@ -1139,6 +1139,25 @@ namespace Watersheds.WorldGen.StreamSystems.StreamMapping
             return carved;
         }
 
+        /// <summary>
+        /// The pixel frame of a stream map around its drain: the map spans the maximum stream
+        /// length times the size multiplier in chunks on every side of the drain chunk, at the
+        /// given block columns per pixel.
+        /// </summary>
+        private static StreamCoordinateTransformerBase<TCoordinate> CreateCoordinateTransformer(TCoordinate drainChunkCoordinate, int blockColumnsPerPixel)
+        {
+            int maxStreamSizeInChunks = Math.Max(1, WatershedsConfigAccess.MAX_STREAM_LENGTH * WatershedsConfigAccess.STREAM_MAP_SIZE_MULTIPLIER);
+            int sidePixels = (maxStreamSizeInChunks * 2 + 1) * drainChunkCoordinate.Scale.BlockSize() / blockColumnsPerPixel;
+            object transformer = drainChunkCoordinate switch
+            {
+                SmallChunkMapCoordinate small => new SmallStreamCoordinateTransformer(small, sidePixels, sidePixels, maxStreamSizeInChunks, blockColumnsPerPixel),
+                LargeChunkMapCoordinate large => new LargeStreamCoordinateTransformer(large, sidePixels, sidePixels, maxStreamSizeInChunks, blockColumnsPerPixel),
+                MassiveChunkMapCoordinate massive => new MassiveStreamCoordinateTransformer(massive, sidePixels, sidePixels, maxStreamSizeInChunks, blockColumnsPerPixel),
+                _ => throw new ArgumentException($"No stream map transformer for {typeof(TCoordinate).Name}"),
+            };
+            return (StreamCoordinateTransformerBase<TCoordinate>)transformer;
+        }
+
         private static (int X, int Z) ResolveTypeSourceDrain(TCoordinate drainChunkCoordinate)
         {
             // Without chunk storage, the stream uses its own drain coordinates as the type source

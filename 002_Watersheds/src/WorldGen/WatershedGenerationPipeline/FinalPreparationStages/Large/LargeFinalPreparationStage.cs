@@ -10,6 +10,8 @@
 using System;
 using Vintagestory.API.MathTools;
 using Vintagestory.API.Server;
+using Watersheds.WorldGen.Storage;
+using Watersheds.WorldGen.StreamSystems;
 using Watersheds.Config;
 using Watersheds.WorldGen.Coordinates;
 using Watersheds.WorldGen.StreamSystems.StreamMapping;
