@@ -18,7 +18,7 @@ internal class Launcher {
     /// Must stay uppercase with no separators, because the computed hash is formatted that way and
     /// compared case-sensitively.
     /// </summary>
-    const string ExpectedSha256 = "F4531DE28AB0F7B92580576B69602969CC3B1DB2F06AF8C7597E659476F042C9";
+    const string ExpectedSha256 = "320C91052BEE264C837F83D50E604317B2ADF1FC44707D551FE8881AD7E0AC42";
 
     static int Main(string[] args) {
         // Only one exact argument turns on verify mode; any other arguments lead to a full
