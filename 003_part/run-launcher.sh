@@ -7,8 +7,8 @@
 set -e
 export POWERSHELL_TELEMETRY_OPTOUT=1 POWERSHELL_UPDATECHECK=Off
 part=$(cd "$(dirname "$0")" && pwd)
-mkdir -p "$part/../out/tools/host"
-tools=$(cd "$part/../out/tools" && pwd)
+mkdir -p "$part/../.tools/host"
+tools=$(cd "$part/../.tools" && pwd)
 [ -x "$tools/pwsh" ] || dotnet tool install --tool-path "$tools" PowerShell --version 7.6.10 >&2
 ln -sfn "$tools/pwsh" "$tools/host/WindowsPowerShell\\v1.0\\powershell.exe"
 launcher="${LAUNCHER:-$part/bin/Debug/net10.0/Launcher}"

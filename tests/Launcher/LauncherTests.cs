@@ -63,7 +63,7 @@ public class LauncherTests {
         }
 
         var payload = output.Split('\n').Select(l => l.Trim()).Single(l => l.StartsWith("Комплект распакован: "))["Комплект распакован: ".Length..];
-        Assert.Equal(0, Run(home, Built, Path.Combine(Root, "out", "tools", "pwsh"), "-NoProfile", "-File", Path.Combine(payload, "Install.ps1"), "-Restore").Code);
+        Assert.Equal(0, Run(home, Built, Path.Combine(Root, ".tools", "pwsh"), "-NoProfile", "-File", Path.Combine(payload, "Install.ps1"), "-Restore").Code);
         foreach (var mod in packMods) Assert.Equal("before", File.ReadAllText(Path.Combine(mods, mod.Name)));
     }
 
