@@ -42,7 +42,7 @@ namespace Vintagestory.Server
 {
     public partial class MapRegionStandIn
     {
-        public IntDataMap2D BiomeMap { get; set; } = new();
+        public IntDataMap2D BiomeMap { get; set; }
     }
 }
 

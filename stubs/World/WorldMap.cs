@@ -336,3 +336,42 @@ namespace Vintagestory.Common
         }
     }
 }
+
+namespace Vintagestory.Common
+{
+    public partial class StandInGame
+    {
+        /// <summary>
+        /// A 32 x 32 top view of a generated chunk column (north up): per column its surface, '~' for
+        /// water on top, else a letter for the top block's material, followed by the height range.
+        /// </summary>
+        public string ChunkColumnTopView(int chunkX, int chunkZ)
+        {
+            var map = Server.ServerApi.WorldMap;
+            var sb = new System.Text.StringBuilder();
+            int min = int.MaxValue, max = int.MinValue, water = 0;
+            for (int z = 0; z < 32; z++)
+            {
+                for (int x = 0; x < 32; x++)
+                {
+                    int wx = chunkX * 32 + x, wz = chunkZ * 32 + z;
+                    char c = ' ';
+                    for (int y = map.MapSizeY - 1; y >= 0; y--)
+                    {
+                        int fluid = map.GetBlockId(wx, y, wz, BlockLayersAccess.Fluid);
+                        int solid = map.GetBlockId(wx, y, wz, BlockLayersAccess.Solid);
+                        if (fluid == 0 && solid == 0) continue;
+                        if (fluid != 0) { c = '~'; water++; }
+                        else c = char.ToLowerInvariant(BlockById(solid).BlockMaterial.ToString()[0]);
+                        min = Math.Min(min, y); max = Math.Max(max, y);
+                        break;
+                    }
+                    sb.Append(c);
+                }
+                sb.AppendLine();
+            }
+            sb.Append($"surface y {min}..{max}, {water} water columns");
+            return sb.ToString();
+        }
+    }
+}
