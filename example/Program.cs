@@ -15,6 +15,7 @@ foreach (var (name, verb) in new Dictionary<string, (string help, Action<string[
     ["as"] = ("as NAME LINE: type a /command or .command as that player", a => Typed(string.Join(' ', a[1..]), game.Clients.First(c => c.Player.PlayerName == a[0]))),
     ["key"] = ("key KEY [ctrl] [alt] [shift]: press a key (GlKeys name, e.g. V or F8)", a =>
         Console.WriteLine(game.Client.PressKey(Enum.Parse<GlKeys>(a[0], true), a.Contains("ctrl"), a.Contains("alt"), a.Contains("shift")) ? "(handled)" : "(no hotkey)")),
+    ["gen"] = ("gen CHUNKX CHUNKZ: generate a chunk column through the world generators and print its top view", a => { game.GenerateChunkColumn(int.Parse(a[0]), int.Parse(a[1])); Console.WriteLine(game.ChunkColumnTopView(int.Parse(a[0]), int.Parse(a[1]))); }),
 }) verbs[name] = verb;
 
 Console.WriteLine("Ready. Type /command, .command, help, or quit.");
