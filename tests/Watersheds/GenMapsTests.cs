@@ -1,0 +1,43 @@
+// The map generator replacement: a region's maps, generated the way the game asks for them.
+using Vintagestory.API.Common;
+using Vintagestory.API.Server;
+using Vintagestory.Common;
+using Vintagestory.Server;
+using Watersheds.WorldGen.GenMapsReplacement;
+using Xunit;
+
+public class GenMapsTests
+{
+    private static (int[] Landform, int[] Ocean, int[] Climate, int[] Forest) RegionMaps(int seed)
+    {
+        using var game = Host.Start("Watersheds");
+        game.Server.Seed = seed;
+        var events = game.Server.eventManager;
+        events.EnsureWorldGenInitialized("standard");
+        var region = new MapRegionStandIn();
+        events.RunMapRegionGenerators("standard", region, 3, 4);
+
+        Assert.NotNull(game.Server.ModLoader.GetModSystem<WatershedsGenMaps>(true)?.coastalGen);
+        return (region.LandformMap.Data, region.OceanMap.Data, region.ClimateMap.Data, region.ForestMap.Data);
+    }
+
+    [Fact]
+    public void ARegionsMapsComeFromTheSeedAndTheSameSeedGivesTheSameMaps()
+    {
+        var first = RegionMaps(4242);
+        var again = RegionMaps(4242);
+        var other = RegionMaps(777);
+
+        foreach (int[] map in new[] { first.Landform, first.Ocean, first.Climate, first.Forest })
+        {
+            Assert.NotEmpty(map);
+            Assert.True(map.Distinct().Count() > 1, "a region map varies across the region");
+        }
+        Assert.Equal(first.Landform, again.Landform);
+        Assert.Equal(first.Ocean, again.Ocean);
+        Assert.Equal(first.Climate, again.Climate);
+        Assert.Equal(first.Forest, again.Forest);
+        Assert.NotEqual(first.Climate, other.Climate);
+        Assert.NotEqual(first.Landform, other.Landform);
+    }
+}
