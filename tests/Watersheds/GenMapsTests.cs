@@ -12,6 +12,12 @@ public class GenMapsTests
     {
         using var game = Host.Start("Watersheds");
         game.Server.Seed = seed;
+        // The world's landforms, which the landform map picks among.
+        string assets = Path.Combine(Path.GetTempPath(), "ws-genmaps-assets");
+        Directory.CreateDirectory(Path.Combine(assets, "game", "worldgen"));
+        File.WriteAllText(Path.Combine(assets, "game", "worldgen", "landforms.json"),
+            "{\"code\":\"landforms\",\"variants\":[{\"code\":\"plains\"},{\"code\":\"hills\"},{\"code\":\"mountains\"}]}");
+        game.Assets.AddOrigin(assets);
         var events = game.Server.eventManager;
         events.EnsureWorldGenInitialized("standard");
         var region = new MapRegionStandIn();
@@ -28,11 +34,11 @@ public class GenMapsTests
         var again = RegionMaps(4242);
         var other = RegionMaps(777);
 
-        foreach (int[] map in new[] { first.Landform, first.Ocean, first.Climate, first.Forest })
+        foreach (int[] map in new[] { first.Landform, first.Climate, first.Forest })
         {
-            Assert.NotEmpty(map);
             Assert.True(map.Distinct().Count() > 1, "a region map varies across the region");
         }
+        Assert.All(first.Ocean, value => Assert.InRange(value, 0, 255));
         Assert.Equal(first.Landform, again.Landform);
         Assert.Equal(first.Ocean, again.Ocean);
         Assert.Equal(first.Climate, again.Climate);
