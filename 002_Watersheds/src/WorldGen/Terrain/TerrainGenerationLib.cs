@@ -33,6 +33,10 @@ public static class TerrainGenerationLib
     /// <summary>Height band above sea level that wet climates pull down into shallows.</summary>
     private const int SeaLevelRiseBand = 3;
     private const int MaxContextCacheEntries = 4096;
+    /// <summary>World blocks per unit of distortion-noise input.</summary>
+    private const double DistortionSampleScale = 400.0;
+    /// <summary>Share of the base distortion (blocks) by which climate is read off-centre.</summary>
+    private const float ClimateDistortionShare = 0.1f;
 
     private static readonly ConcurrentDictionary<(int X, int Z, int ChunkSize, bool Climate, int Octaves), TerrainGenerationContext> contextCache = new();
 
@@ -303,8 +307,14 @@ public static class TerrainGenerationLib
 
     #region Distortion
 
+    /// <summary>
+    /// The base distortion of a column: the two distortion noises (amplitudes in blocks) read at
+    /// the column's position shrunk by DistortionSampleScale, so their octaves (frequencies of
+    /// roughly 0.2 to 1.5) bend the terrain over hundreds of blocks rather than from block to block.
+    /// </summary>
     public static VectorXZ NewDistortionNoise(WorldMapCoordinate coordinate, SimplexNoise distort2dx, SimplexNoise distort2dz)
-        => new(distort2dx.Noise(coordinate.X, coordinate.Z), distort2dz.Noise(coordinate.X, coordinate.Z));
+        => new(distort2dx.Noise(coordinate.X / DistortionSampleScale, coordinate.Z / DistortionSampleScale),
+            distort2dz.Noise(coordinate.X / DistortionSampleScale, coordinate.Z / DistortionSampleScale));
 
     /// <summary>
     /// The base distortion of many columns at once: through the batched warp sampler when it can
@@ -324,8 +334,8 @@ public static class TerrainGenerationLib
         double[] outX = new double[coordinates.Length], outZ = new double[coordinates.Length];
         for (int i = 0; i < coordinates.Length; i++)
         {
-            xs[i] = coordinates[i].X;
-            zs[i] = coordinates[i].Z;
+            xs[i] = coordinates[i].X / DistortionSampleScale;
+            zs[i] = coordinates[i].Z / DistortionSampleScale;
         }
         sampler.WarpVectorBatch(xs, zs, outX, outZ);
         for (int i = 0; i < coordinates.Length; i++) distortions[i] = new VectorXZ(outX[i], outZ[i]);
@@ -345,13 +355,13 @@ public static class TerrainGenerationLib
 
     /// <summary>
     /// Upheaval lift (negative: raises) where the upheaval map is strong, shaped by the upheaval
-    /// noise sampled at the distorted column.
+    /// noise sampled at the distorted column (on the same shrunk scale as the distortion).
     /// </summary>
     public static float CalcUpheavalDistortion(Mapping.RegionMapCorners upheavalMapCorners, MapCoordinate blockColumnInChunkCoordinate, WorldMapCoordinate worldCoordinate, VectorXZ geoDistortion, NormalizedSimplexNoise geoUpheavalNoise, int chunkSize)
     {
         float strength = BiLerpCorners(upheavalMapCorners, blockColumnInChunkCoordinate, chunkSize) / 255f;
         if (strength <= 0) return 0f;
-        double noise = Math.Clamp(geoUpheavalNoise.Noise(worldCoordinate.X + geoDistortion.X, worldCoordinate.Z + geoDistortion.Z), 0, 1);
+        double noise = Math.Clamp(geoUpheavalNoise.Noise((worldCoordinate.X + geoDistortion.X) / DistortionSampleScale, (worldCoordinate.Z + geoDistortion.Z) / DistortionSampleScale), 0, 1);
         return -(float)(strength * noise * MaxUpheavalLiftBlocks);
     }
 
@@ -627,10 +637,9 @@ public static class TerrainGenerationLib
     private static int SampleClimate(Mapping.RegionMapCorners corners, MapCoordinate local, int chunkSize, WorldMapCoordinate world, SimplexNoise distort2dx, SimplexNoise distort2dz)
     {
         if (corners.UpLeft == 0 && corners.UpRight == 0 && corners.BotLeft == 0 && corners.BotRight == 0) return -1;
-        double dx = distort2dx?.Noise(world.X, world.Z) ?? 0;
-        double dz = distort2dz?.Noise(world.X, world.Z) ?? 0;
-        float fx = Math.Clamp((local.X + (float)dx) / chunkSize, 0f, 1f);
-        float fz = Math.Clamp((local.Z + (float)dz) / chunkSize, 0f, 1f);
+        VectorXZ distortion = distort2dx == null || distort2dz == null ? default : NewDistortionNoise(world, distort2dx, distort2dz);
+        float fx = Math.Clamp((local.X + ((float)distortion.X * ClimateDistortionShare)) / chunkSize, 0f, 1f);
+        float fz = Math.Clamp((local.Z + ((float)distortion.Z * ClimateDistortionShare)) / chunkSize, 0f, 1f);
         return GameMath.BiLerpRgbColor(fx, fz, corners.UpLeft, corners.UpRight, corners.BotLeft, corners.BotRight);
     }
 
