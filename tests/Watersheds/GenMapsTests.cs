@@ -23,7 +23,12 @@ public class GenMapsTests
         var region = new MapRegionStandIn();
         events.RunMapRegionGenerators("standard", region, 3, 4);
 
-        Assert.NotNull(game.Server.ModLoader.GetModSystem<WatershedsGenMaps>(true)?.coastalGen);
+        // The region's climate map is the replacement's own climate layer over the padded region.
+        var genMaps = game.Server.ModLoader.GetModSystem<WatershedsGenMaps>(true);
+        int side = game.Server.ServerApi.WorldManager.RegionSize / Vintagestory.ServerMods.TerraGenConfig.climateMapScale;
+        int pad = region.ClimateMap.TopLeftPadding;
+        Assert.Equal(genMaps.climateGen.GenLayer(3 * side - pad, 4 * side - pad, side + 2 * pad, side + 2 * pad), region.ClimateMap.Data);
+        Assert.NotNull(genMaps.coastalGen);
         return (region.LandformMap.Data, region.OceanMap.Data, region.ClimateMap.Data, region.ForestMap.Data);
     }
 
