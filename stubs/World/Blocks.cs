@@ -13,8 +13,10 @@ namespace Vintagestory.API.Common
 
     public partial class CollectibleObject
     {
-        public AssetLocation Code;
-        public int Id;
+        AssetLocation code;
+        /// <summary>Read through the most derived type, so a block's own code field is the one seen here too.</summary>
+        public AssetLocation Code { get => CollectibleCode; set => CollectibleCode = value; }
+        protected virtual AssetLocation CollectibleCode { get => code; set => code = value; }
         public Dictionary<string, string> Variant = new();
         public JsonObject Attributes;
         public virtual EnumItemClass ItemClass => EnumItemClass.Item;
@@ -30,11 +32,13 @@ namespace Vintagestory.API.Common
 
     public partial class Item : CollectibleObject
     {
+        public int Id;
         public int ItemId { get => Id; set => Id = value; }
     }
 
     public partial class Block : CollectibleObject
     {
+        protected override AssetLocation CollectibleCode { get => Code; set => Code = value; }
         public override EnumItemClass ItemClass => EnumItemClass.Block;
         public EnumBlockMaterial BlockMaterial;
         public Cuboidf[] CollisionBoxes = new[] { new Cuboidf(0, 0, 0, 1, 1, 1) };
@@ -45,6 +49,7 @@ namespace Vintagestory.API.Common
         public int LiquidLevel;
         public string EntityClass;
         public BlockBehavior[] BlockBehaviors = Array.Empty<BlockBehavior>();
+        public BlockEntityBehaviorType[] BlockEntityBehaviors = Array.Empty<BlockEntityBehaviorType>();
         public bool IsLiquid() => LiquidCode != null;
 
         public virtual bool OnBlockInteractStart(IWorldAccessor world, IPlayer byPlayer, BlockSelection blockSel) => false;
@@ -208,7 +213,24 @@ namespace Vintagestory.API.Common
             foreach (var behavior in Behaviors) behavior.Initialize(api, null);
         }
 
-        public virtual void CreateBehaviors(Block block, IWorldAccessor worldForResolve) { Block = block; }
+        /// <summary>Creates the behaviours the block lists, by their registered class names.</summary>
+        public virtual void CreateBehaviors(Block block, IWorldAccessor worldForResolve)
+        {
+            Block = block;
+            var registry = worldForResolve switch
+            {
+                Vintagestory.Server.ServerMain server => server.Game.ClassRegistry,
+                Vintagestory.Client.NoObf.ClientMain client => client.Game.ClassRegistry,
+                _ => null,
+            };
+            foreach (var behaviorType in block?.BlockEntityBehaviors ?? Array.Empty<BlockEntityBehaviorType>())
+            {
+                if (registry != null && registry.BlockEntityBehaviorClasses.TryGetValue(behaviorType.Name, out var type))
+                {
+                    Behaviors.Add((BlockEntityBehavior)Activator.CreateInstance(type, this));
+                }
+            }
+        }
         public T GetBehavior<T>() where T : class => Behaviors.OfType<T>().FirstOrDefault();
 
         public virtual long RegisterGameTickListener(Action<float> onGameTick, int millisecondInterval, int initialDelayOffsetMs = 0)
@@ -249,6 +271,12 @@ namespace Vintagestory.API.Common
             foreach (var id in tickListeners.ToArray()) Api?.Event.UnregisterGameTickListener(id);
             tickListeners.Clear();
         }
+    }
+
+    public partial class BlockEntityBehaviorType
+    {
+        public string Name;
+        public JsonObject properties;
     }
 
     public abstract partial class BlockEntityBehavior

@@ -6,6 +6,7 @@ using Vintagestory.API.Common;
 using Vintagestory.Common;
 using Vintagestory.Server;
 using Vintagestory.Client.NoObf;
+using Vintagestory.API.MathTools;
 
 namespace Vintagestory.API.Common
 {
@@ -21,6 +22,41 @@ namespace Vintagestory.API.Common
 
 namespace Vintagestory.GameContent
 {
+    /// <summary>
+    /// Reads a block type: code, class, entityClass, entityBehaviors (names), blockmaterial and
+    /// variantgroups, one block per combination of variant states (code-state1-state2...).
+    /// </summary>
+    public static partial class BlockTypeLoader
+    {
+        public static List<Block> Load(IAsset asset, ClassRegistry registry)
+        {
+            var json = Newtonsoft.Json.Linq.JObject.Parse(asset.ToText());
+            string code = (string)json["code"];
+            var codes = new List<(string code, Dictionary<string, string> variant)> { (code, new Dictionary<string, string>()) };
+            foreach (var group in json["variantgroups"] ?? new Newtonsoft.Json.Linq.JArray())
+            {
+                string groupCode = (string)group["code"];
+                codes = codes.SelectMany(c => group["states"].Select(state => (c.code + "-" + (string)state, new Dictionary<string, string>(c.variant) { [groupCode] = (string)state }))).ToList();
+            }
+
+            Type type = json["class"] != null && registry.BlockClasses.TryGetValue((string)json["class"], out var registered) ? registered : typeof(Block);
+            var material = Enum.TryParse<EnumBlockMaterial>((string)json["blockmaterial"] ?? "Stone", true, out var m) ? m : EnumBlockMaterial.Stone;
+            var behaviors = (json["entityBehaviors"] ?? new Newtonsoft.Json.Linq.JArray())
+                .Select(b => new BlockEntityBehaviorType { Name = (string)b["name"], properties = new API.Datastructures.JsonObject(b["properties"]) }).ToArray();
+
+            return codes.Select(c =>
+            {
+                var block = (Block)Activator.CreateInstance(type);
+                block.Code = new AssetLocation(asset.Location.Domain, c.code);
+                block.Variant = c.variant;
+                block.EntityClass = (string)json["entityClass"];
+                block.BlockEntityBehaviors = behaviors;
+                block.BlockMaterial = material;
+                return block;
+            }).ToList();
+        }
+    }
+
     /// <summary>Registers the built-in blocks and world-generation assets before any mod starts.</summary>
     public partial class BuiltInContentStandIn : ModSystem
     {
@@ -56,6 +92,26 @@ namespace Vintagestory.GameContent
             }
 
             game.Assets.AddAsset(new AssetLocation("game", "worldgen/landforms.json"), Encoding.UTF8.GetBytes(LandformsJson));
+
+            game.RegisterBlock(new BlockLiquidContainerBase { Code = new AssetLocation("game", "woodbucket"), BlockMaterial = EnumBlockMaterial.Wood, CapacityLitres = 10 });
+            foreach (string code in new[] { "waterportion", "saltwaterportion", "rope" }) game.RegisterItem(new Item { Code = new AssetLocation("game", code) });
+            game.RegisterBlock(new Block { Code = new AssetLocation("game", "supportrope-one-new"), BlockMaterial = EnumBlockMaterial.Cloth });
+            loadedBlockTypes = false;
+            this.game = game;
+        }
+
+        StandInGame game;
+        bool loadedBlockTypes;
+
+        /// <summary>Once the mods have registered their block classes: every mod's blocktypes/*.json become blocks.</summary>
+        public override void AssetsLoaded(ICoreAPI api)
+        {
+            if (game == null || loadedBlockTypes || api.Side != EnumAppSide.Server) return;
+            loadedBlockTypes = true;
+            foreach (IAsset asset in game.Assets.GetMany("blocktypes/"))
+            {
+                foreach (Block block in BlockTypeLoader.Load(asset, game.ClassRegistry)) game.RegisterBlock(block);
+            }
         }
 
         /// <summary>Two landforms: lowland plains and rolling hills (key positions and thresholds per relative height).</summary>

@@ -375,3 +375,44 @@ namespace Vintagestory.Common
         }
     }
 }
+
+namespace Vintagestory.Common
+{
+    public partial class StandInGame
+    {
+        /// <summary>Places the block with the code at the position, with its block entity when it has one.</summary>
+        public Block PlaceBlock(string code, BlockPos pos)
+        {
+            Block block = Blocks.FirstOrDefault(b => b.Code == new AssetLocation(code)) ?? throw new ArgumentException("No block " + code);
+            BlockAccessor.SetBlock(block.BlockId, pos);
+            if (block.EntityClass != null) BlockAccessor.SpawnBlockEntity(block.EntityClass, pos);
+            Pump();
+            return block;
+        }
+
+        /// <summary>The player's hand: the stack in the active hotbar slot on the server (null empties it).</summary>
+        public void SetHeld(string playerName, ItemStack stack)
+        {
+            var player = Server.players.First(p => p.PlayerName == playerName);
+            player.InventoryManager.ActiveHotbarSlot.Itemstack = stack;
+        }
+
+        /// <summary>The player uses (right-clicks) the block at the position on the server, holding ctrl or not.</summary>
+        public bool UseBlock(string playerName, BlockPos pos, bool ctrl = false)
+        {
+            var player = Server.players.First(p => p.PlayerName == playerName);
+            player.Entity.Controls.CtrlKey = ctrl;
+            var selection = new BlockSelection { Position = pos.Copy(), Face = BlockFacing.UP };
+            bool handled = BlockAccessor.GetBlock(pos).OnBlockInteractStart(Server, player, selection);
+            Pump();
+            return handled;
+        }
+
+        public ItemStack StackOf(string code, int size = 1)
+        {
+            var location = new AssetLocation(code);
+            CollectibleObject collectible = (CollectibleObject)Blocks.FirstOrDefault(b => b.Code == location) ?? Items.FirstOrDefault(i => i.Code == location);
+            return collectible == null ? null : new ItemStack { Collectible = collectible, StackSize = size };
+        }
+    }
+}

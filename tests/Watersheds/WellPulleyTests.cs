@@ -1,0 +1,41 @@
+// The well pulley: hang a bucket, lower it into the well water, raise it full and take it back.
+using Vintagestory.API.MathTools;
+using Vintagestory.GameContent;
+using Watersheds.BlockEntities;
+using Xunit;
+
+public class WellPulleyTests
+{
+    [Fact]
+    public void ABucketHungOnAPulleyWithARopeComesBackUpFullOfWellWater()
+    {
+        using var game = Host.Start("Watersheds");
+        var pulleyPos = new BlockPos(100, 110, 100);
+        game.BlockAccessor.SetBlock(game.StackOf("game:water-still-7").Block.BlockId, pulleyPos.DownCopy(5));
+        game.BlockAccessor.SetBlock(game.StackOf("game:rock-granite").Block.BlockId, pulleyPos.DownCopy(6));
+        game.PlaceBlock("watersheds:wellpulley-north", pulleyPos);
+        game.Server.ModLoader.GetModSystem<ClothManager>().AttachedBlocks.Add(pulleyPos.Copy());
+        var pulley = (BlockEntityWellPulley)game.BlockAccessor.GetBlockEntity(pulleyPos);
+
+        game.SetHeld("Player1", game.StackOf("game:woodbucket"));
+        Assert.True(game.UseBlock("Player1", pulleyPos));
+        Assert.False(pulley.BucketSlot.Empty);
+        Assert.True(game.Server.OnlinePlayers.First().InventoryManager.ActiveHotbarSlot.Empty);
+
+        Assert.True(game.UseBlock("Player1", pulleyPos, ctrl: true));
+        Assert.Equal(WellPulleyAnimState.Lowering, pulley.AnimationState);
+        for (int i = 0; i < 200 && pulley.AnimationState == WellPulleyAnimState.Lowering; i++) game.Tick(50);
+        Assert.Equal(WellPulleyAnimState.InWater, pulley.AnimationState);
+        var bucket = (BlockLiquidContainerBase)pulley.BucketSlot.Itemstack.Block;
+        Assert.Equal("waterportion", bucket.GetContent(pulley.BucketSlot.Itemstack)?.Collectible.Code.Path);
+
+        // Holding use with ctrl: the interaction is repeated while the bucket comes up.
+        for (int i = 0; i < 400 && pulley.AnimationState != WellPulleyAnimState.Idle; i++) { game.UseBlock("Player1", pulleyPos, ctrl: true); game.Tick(50); }
+        Assert.Equal(WellPulleyAnimState.Idle, pulley.AnimationState);
+
+        game.UseBlock("Player1", pulleyPos);
+        var held = game.Server.OnlinePlayers.First().InventoryManager.ActiveHotbarSlot.Itemstack;
+        Assert.Equal("woodbucket", held?.Collectible.Code.Path);
+        Assert.True(pulley.BucketSlot.Empty);
+    }
+}
