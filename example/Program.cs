@@ -15,6 +15,9 @@ foreach (var (name, verb) in new Dictionary<string, (string help, Action<string[
     ["as"] = ("as NAME LINE: type a /command or .command as that player", a => Typed(string.Join(' ', a[1..]), game.Clients.First(c => c.Player.PlayerName == a[0]))),
     ["key"] = ("key KEY [ctrl] [alt] [shift]: press a key (GlKeys name, e.g. V or F8)", a =>
         Console.WriteLine(game.Client.PressKey(Enum.Parse<GlKeys>(a[0], true), a.Contains("ctrl"), a.Contains("alt"), a.Contains("shift")) ? "(handled)" : "(no hotkey)")),
+    ["place"] = ("place CODE X Y Z: place a block (with its block entity)", a => game.PlaceBlock(a[0], new Vintagestory.API.MathTools.BlockPos(int.Parse(a[1]), int.Parse(a[2]), int.Parse(a[3])))),
+    ["hold"] = ("hold CODE|nothing: put a stack of the block or item in the first player's hand", a => game.SetHeld(game.Client.Player.PlayerName, a[0] == "nothing" ? null : game.StackOf(a[0]))),
+    ["use"] = ("use X Y Z [ctrl]: the first player uses the block there", a => Console.WriteLine(game.UseBlock(game.Client.Player.PlayerName, new Vintagestory.API.MathTools.BlockPos(int.Parse(a[0]), int.Parse(a[1]), int.Parse(a[2])), a.Contains("ctrl")) ? "(handled)" : "(not handled)")),
     ["gen"] = ("gen CHUNKX CHUNKZ: generate a chunk column through the world generators and print its top view", a => { game.GenerateChunkColumn(int.Parse(a[0]), int.Parse(a[1])); Console.WriteLine(game.ChunkColumnTopView(int.Parse(a[0]), int.Parse(a[1]))); }),
 }) verbs[name] = verb;
 
