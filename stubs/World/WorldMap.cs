@@ -416,3 +416,22 @@ namespace Vintagestory.Common
         }
     }
 }
+
+namespace Vintagestory.Common
+{
+    public partial class StandInGame
+    {
+        /// <summary>The player breaks the block at the position: its behaviours hear of it, then it becomes air.</summary>
+        public void BreakBlock(string playerName, BlockPos pos)
+        {
+            var player = Server.players.First(p => p.PlayerName == playerName);
+            Block block = BlockAccessor.GetBlock(pos);
+            var handling = EnumHandling.PassThrough;
+#pragma warning disable CS0618
+            foreach (var behavior in block.BlockBehaviors) behavior.OnBlockBroken(Server, pos, player, ref handling);
+#pragma warning restore CS0618
+            if (handling != EnumHandling.PreventDefault) BlockAccessor.SetBlock(0, pos);
+            Pump();
+        }
+    }
+}
