@@ -96,6 +96,16 @@ namespace Vintagestory.GameContent
             game.RegisterBlock(new BlockLiquidContainerBase { Code = new AssetLocation("game", "woodbucket"), BlockMaterial = EnumBlockMaterial.Wood, CapacityLitres = 10 });
             foreach (string code in new[] { "waterportion", "saltwaterportion", "rope" }) game.RegisterItem(new Item { Code = new AssetLocation("game", code) });
             game.RegisterBlock(new Block { Code = new AssetLocation("game", "supportrope-one-new"), BlockMaterial = EnumBlockMaterial.Cloth });
+            game.ClassRegistry.BlockEntityClasses["Generic"] = typeof(BlockEntityGeneric);
+            game.ClassRegistry.BlockEntityBehaviorClasses["MPWaterWheel"] = typeof(Mechanics.BEBehaviorMPWaterWheel);
+            foreach (var facing in BlockFacing.HORIZONTALS)
+            {
+                game.RegisterBlock(new Block
+                {
+                    Code = new AssetLocation("game", "waterwheel-" + facing.Code), BlockMaterial = EnumBlockMaterial.Wood, EntityClass = "Generic",
+                    BlockEntityBehaviors = new[] { new BlockEntityBehaviorType { Name = "MPWaterWheel" } },
+                });
+            }
             loadedBlockTypes = false;
             this.game = game;
         }

@@ -254,6 +254,12 @@ namespace Vintagestory.GameContent
     }
 }
 
+namespace Vintagestory.GameContent
+{
+    /// <summary>A block entity that is only a carrier for its behaviours.</summary>
+    public partial class BlockEntityGeneric : BlockEntity { }
+}
+
 namespace Vintagestory.GameContent.Mechanics
 {
     public partial class MechPowerPath
@@ -281,6 +287,13 @@ namespace Vintagestory.GameContent.Mechanics
         public float FlowRate => flowRate;
 
         public BEBehaviorMPWaterWheel(BlockEntity blockentity) : base(blockentity) { }
+
+        /// <summary>The facing comes from the block's last code part; on the server the water is checked every second.</summary>
+        public override void Initialize(ICoreAPI api, JsonObject properties)
+        {
+            facing = BlockFacing.FromCode(Blockentity.Block?.LastCodePart()) ?? BlockFacing.NORTH;
+            if (api.Side == EnumAppSide.Server) Blockentity.RegisterGameTickListener(_ => CheckWater(), 1000);
+        }
 
         public void SetPropagationDirection(MechPowerPath path) => PropagationDirection = path;
 
