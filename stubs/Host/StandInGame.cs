@@ -57,6 +57,7 @@ public partial class StandInGame : IDisposable
     public void LoadMods(IEnumerable<string> modFolders)
     {
         Sources.Add(ModSource.BuiltIn());
+        Assets.AddOrigin(Path.Combine(Path.GetDirectoryName(typeof(StandInGame).Assembly.Location), "assets"));
         foreach (var folder in modFolders)
         {
             var src = ModSource.FromFolder(folder);
