@@ -31,15 +31,18 @@ def zip_folder(folder):
 
 
 def mods_in_build():
-    """The mod projects of the numbered folders whose output exists; stand-in mods under stubs/ stay out."""
-    for project in sorted(ROOT.glob("[0-9][0-9][0-9]_*/*.csproj")):
+    """The mod projects of the numbered folders in the solution; stand-in mods under stubs/ stay out."""
+    solution = (ROOT / "WorldOfMe.slnx").read_text(encoding="utf-8")
+    for path in re.findall(r'<Project Path="([0-9]{3}_[^"/]+/[^"]+\.csproj)"', solution):
+        project = ROOT / path
         text = project.read_text(encoding="utf-8")
         if "<IsMod>true</IsMod>" not in text:
             continue
         name = re.search(r"<AssemblyName>(.+?)</AssemblyName>", text)
         folder = ROOT / "out" / "mods" / (name.group(1) if name else project.stem)
-        if (folder / "modinfo.json").is_file():
-            yield folder
+        if not (folder / "modinfo.json").is_file():
+            raise SystemExit(f"{folder} is not built: run dotnet build WorldOfMe.slnx first")
+        yield folder
 
 
 def main():

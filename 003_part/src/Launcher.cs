@@ -18,7 +18,7 @@ internal class Launcher {
     /// Must stay uppercase with no separators, because the computed hash is formatted that way and
     /// compared case-sensitively.
     /// </summary>
-    const string ExpectedSha256 = "320C91052BEE264C837F83D50E604317B2ADF1FC44707D551FE8881AD7E0AC42";
+    const string ExpectedSha256 = "643B859FF1FBDB3E4C7BF784FAC1CB53B3FD6EDC037871D3C7F309E1023E1A2F";
 
     static int Main(string[] args) {
         // Only one exact argument turns on verify mode; any other arguments lead to a full

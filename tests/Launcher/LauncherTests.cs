@@ -1,5 +1,6 @@
 // Runs the built launcher through its start, 003_part/run-launcher.sh, where the PowerShell dotnet tool stands in
-// for Windows PowerShell. Each run gets its own HOME, so the game's data folder is <HOME>/.config/VintagestoryData.
+// for Windows PowerShell. Each test gets its own HOME, so the game's data folder is <HOME>/.config/VintagestoryData,
+// and the launcher extracts into that HOME too (TMPDIR), so deleting it leaves nothing behind.
 using System.Diagnostics;
 using System.IO.Compression;
 using Xunit;
@@ -19,7 +20,7 @@ public class LauncherTests {
     static (int Code, string Output) Run(string home, string launcher, string program, params string[] args) {
         var start = new ProcessStartInfo(program) { RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true };
         foreach (var arg in args) start.ArgumentList.Add(arg);
-        start.Environment["HOME"] = home;
+        start.Environment["HOME"] = start.Environment["TMPDIR"] = home;
         start.Environment.Remove("XDG_CONFIG_HOME");
         start.Environment["LAUNCHER"] = launcher;
         using var process = Process.Start(start);
@@ -40,15 +41,18 @@ public class LauncherTests {
 
     [Fact]
     public void VerifyPasses() {
-        var (code, output) = Launch(NewHome(), Built, "--verify");
+        var home = NewHome();
+        var (code, output) = Launch(home, Built, "--verify");
         Assert.Equal(0, code);
         Assert.Contains("PASS:", output);
+        Directory.Delete(home, true);
     }
 
     [Fact]
     public void InstallCopiesModsAndRestorePutsBackReplacedFiles() {
         using var pack = ZipFile.OpenRead(Path.Combine(Root, "003_part", "Pack.zip"));
         var packMods = pack.Entries.Where(e => e.FullName.StartsWith("World-of-me-1.22.7/Mods/") && e.Name != "").ToList();
+        Assert.NotEmpty(packMods);
         var home = NewHome();
         var mods = Directory.CreateDirectory(ModsOf(home)).FullName;
         foreach (var mod in packMods) File.WriteAllText(Path.Combine(mods, mod.Name), "before");
@@ -65,11 +69,13 @@ public class LauncherTests {
         var payload = output.Split('\n').Select(l => l.Trim()).Single(l => l.StartsWith("Комплект распакован: "))["Комплект распакован: ".Length..];
         Assert.Equal(0, Run(home, Built, Path.Combine(Root, ".tools", "pwsh"), "-NoProfile", "-File", Path.Combine(payload, "Install.ps1"), "-Restore").Code);
         foreach (var mod in packMods) Assert.Equal("before", File.ReadAllText(Path.Combine(mods, mod.Name)));
+        Directory.Delete(home, true);
     }
 
     [Fact]
     public void AlteredPackIsRefused() {
-        var copy = Directory.CreateTempSubdirectory("launcher-altered-").FullName;
+        var home = NewHome();
+        var copy = Directory.CreateDirectory(Path.Combine(home, "altered")).FullName;
         foreach (var file in Directory.GetFiles(AppContext.BaseDirectory, "Launcher*")) File.Copy(file, Path.Combine(copy, Path.GetFileName(file)));
         var dll = File.ReadAllBytes(Path.Combine(copy, "Launcher.dll"));
         var packBytes = File.ReadAllBytes(Path.Combine(Root, "003_part", "Pack.zip"));
@@ -78,10 +84,10 @@ public class LauncherTests {
         dll[at + packBytes.Length / 2] ^= 1;
         File.WriteAllBytes(Path.Combine(copy, "Launcher.dll"), dll);
 
-        var home = NewHome();
         var (code, output) = Launch(home, Path.Combine(copy, "Launcher"));
         Assert.Equal(1, code);
         Assert.Contains("Embedded pack verification failed.", output);
         Assert.False(Directory.Exists(ModsOf(home)));
+        Directory.Delete(home, true);
     }
 }
