@@ -1,24 +1,12 @@
 // The game's stand-in (not the game): the few built-in blocks and the world-generation asset the world generators
 // need (rock, mantle, water in its flow directions and levels, salt water, ice, soils; a small landform set), in
-// their plainest form. The game's real content is far larger; only what the mods name or look up is here.
-using System.Text;
+// their plainest form (the landforms are stubs/assets/game/worldgen/landforms.json). The game's real content is far
+// larger; only what the mods name or look up is here.
 using Vintagestory.API.Common;
 using Vintagestory.Common;
 using Vintagestory.Server;
 using Vintagestory.Client.NoObf;
 using Vintagestory.API.MathTools;
-
-namespace Vintagestory.API.Common
-{
-    public partial class AssetManager
-    {
-        /// <summary>Adds an asset held in memory (the built-in game content has no folder).</summary>
-        public void AddAsset(AssetLocation location, byte[] data)
-        {
-            assets[location] = new Asset(location, null, "game") { Data = data };
-        }
-    }
-}
 
 namespace Vintagestory.GameContent
 {
@@ -57,7 +45,7 @@ namespace Vintagestory.GameContent
         }
     }
 
-    /// <summary>Registers the built-in blocks and world-generation assets before any mod starts.</summary>
+    /// <summary>Registers the built-in blocks and items before any mod starts, and loads the mods' block types.</summary>
     public partial class BuiltInContentStandIn : ModSystem
     {
         public override double ExecuteOrder() => -1;
@@ -91,7 +79,6 @@ namespace Vintagestory.GameContent
                 }
             }
 
-            game.Assets.AddAsset(new AssetLocation("game", "worldgen/landforms.json"), Encoding.UTF8.GetBytes(LandformsJson));
 
             game.RegisterBlock(new BlockLiquidContainerBase { Code = new AssetLocation("game", "woodbucket"), BlockMaterial = EnumBlockMaterial.Wood, CapacityLitres = 10 });
             foreach (string code in new[] { "waterportion", "saltwaterportion", "rope" }) game.RegisterItem(new Item { Code = new AssetLocation("game", code) });
@@ -124,19 +111,5 @@ namespace Vintagestory.GameContent
             }
         }
 
-        /// <summary>Two landforms: lowland plains and rolling hills (key positions and thresholds per relative height).</summary>
-        const string LandformsJson = """
-        {
-          "code": "landforms",
-          "variants": [
-            { "code": "game:landforms/plains", "weight": 2,
-              "terrainYKeyPositions": [0.0, 0.40, 0.45, 0.50, 1.0], "terrainYKeyThresholds": [1.0, 1.0, 0.6, 0.0, 0.0],
-              "terrainOctaves": [0, 0, 0, 0.3, 0.2, 0.1, 0.05, 0.02, 0.01], "terrainOctaveThresholds": [0, 0, 0, 0, 0, 0, 0, 0, 0] },
-            { "code": "game:landforms/hills", "weight": 1,
-              "terrainYKeyPositions": [0.0, 0.40, 0.50, 0.62, 1.0], "terrainYKeyThresholds": [1.0, 1.0, 0.5, 0.0, 0.0],
-              "terrainOctaves": [0, 0, 0.5, 0.4, 0.3, 0.2, 0.1, 0.05, 0.02], "terrainOctaveThresholds": [0, 0, 0, 0, 0, 0, 0, 0, 0] }
-          ]
-        }
-        """;
     }
 }
