@@ -743,8 +743,8 @@ public abstract class MainStreamPathingStage<TCoordinate, TChunk, TPathingData, 
         didAllMatch &= HandleCacheCreationForCardinal(chunkNeighbours.South, out var southChunk, ref isOutOfBounds);
         didAllMatch &= HandleCacheCreationForCardinal(chunkNeighbours.West, out var westChunk, ref isOutOfBounds);
 
-        // Any load result other than cached, from file or out of bounds aborts the build rather
-        // than caching a partial neighbour list.
+        // Any load result other than found (in memory or on file) or out of bounds aborts the build
+        // rather than caching a partial neighbour list.
         if (!didAllMatch) throw new Exception($"Neighbour cache failed to create at X:{chunkCoordinate.X},Z:{chunkCoordinate.Z}");
 
         if (isOutOfBounds) return chunkNeighbours;
@@ -777,8 +777,7 @@ public abstract class MainStreamPathingStage<TCoordinate, TChunk, TPathingData, 
 
             return response.Item1 switch
             {
-                FindOrGenerateChunkResult.FromCache => true,
-                FindOrGenerateChunkResult.FromFileStorage => true,
+                FindOrGenerateChunkResult.Found => true,
                 FindOrGenerateChunkResult.OutOfBounds => true,
                 _ => false,
             };
@@ -1009,7 +1008,7 @@ public abstract class MainStreamPathingStage<TCoordinate, TChunk, TPathingData, 
 
         // Only chunks already held in cache or file storage are usable; any other result,
         // including out of bounds, fails even when a chunk object came back.
-        return findOrGenerateChunkResult is FindOrGenerateChunkResult.FromCache or FindOrGenerateChunkResult.FromFileStorage;
+        return findOrGenerateChunkResult is FindOrGenerateChunkResult.Found;
     }
 
     /// <summary>
