@@ -14,7 +14,12 @@ foreach (var (name, verb) in new Dictionary<string, (string help, Action<string[
     ["join"] = ("join NAME: another player joins with a client", a => game.JoinPlayer(a[0])),
     ["as"] = ("as NAME LINE: type a /command or .command as that player", a => Typed(string.Join(' ', a[1..]), game.Clients.First(c => c.Player.PlayerName == a[0]))),
     ["key"] = ("key KEY [ctrl] [alt] [shift]: press a key (GlKeys name, e.g. V or F8)", a =>
-        Console.WriteLine(game.Client.PressKey(Enum.Parse<GlKeys>(a[0], true), a.Contains("ctrl"), a.Contains("alt"), a.Contains("shift")) ? "(handled)" : "(no hotkey)")),
+        Console.WriteLine(game.Client.KeyDown(Enum.Parse<GlKeys>(a[0], true), a.Contains("ctrl"), a.Contains("alt"), a.Contains("shift")) ? "(handled)" : "(no hotkey)")),
+    ["dialogs"] = ("dialogs [NAME]: list the open dialogs' elements, numbered", a => Print(ClientOf(a).ListDialogs())),
+    ["click"] = ("click N [NAME] | click X Y [NAME]: left-click element N of the list, or a screen point", a =>
+        Console.WriteLine((a.Length > 1 && int.TryParse(a[1], out var y) ? ClientOf(a[2..]).ClickAt(int.Parse(a[0]), y) : ClientOf(a[1..]).ClickElement(int.Parse(a[0]))) ? "(handled)" : "(nothing there)")),
+    ["shape"] = ("shape PLAYER [NAME]: how that player's client NAME builds PLAYER's shape and skin", a => Print(ClientOf(a[1..]).DescribePlayer(a[0]))),
+    ["charsel"] = ("charsel [NAME]: open the character dialog", a => ClientOf(a).OpenCharacterDialog()),
 }) verbs[name] = verb;
 
 Console.WriteLine("Ready. Type /command, .command, help, or quit.");
@@ -27,6 +32,9 @@ while ((line = Console.ReadLine()) != null)
     if (line == "help") { foreach (var (_, v) in verbs) Console.WriteLine("  " + v.help); continue; }
     try { Typed(line, game.Client); } catch (Exception e) { Console.WriteLine("Error: " + e.Message); }
 }
+
+Vintagestory.Client.NoObf.ClientMain ClientOf(string[] name) => name.Length == 0 ? game.Client : game.Clients.First(c => c.Player.PlayerName == name[0]);
+void Print(IEnumerable<string> lines) { foreach (var l in lines) Console.WriteLine(l); }
 
 void Typed(string text, Vintagestory.Client.NoObf.ClientMain client)
 {
