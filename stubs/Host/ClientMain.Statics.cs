@@ -35,8 +35,15 @@ namespace Vintagestory.Client.NoObf
                 .SelectMany(assembly => assembly.GetTypes())
                 .Where(type => !type.ContainsGenericParameters)
                 .SelectMany(type => type.GetFields(BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
-                .Where(field => !field.IsInitOnly && !field.IsLiteral)
+                .Where(field => !field.IsInitOnly && !field.IsLiteral && Loads(field))
                 .ToDictionary(field => field, field => field.GetValue(null));
+        }
+
+        /// <summary>A field of a type from a mod that is not loaded (an optional dependency) is left alone.</summary>
+        static bool Loads(FieldInfo field)
+        {
+            try { return field.FieldType != null; }
+            catch (FileNotFoundException) { return false; }
         }
 
         /// <summary>The patches in place when a client's mods start: its mods patch the game afresh,
