@@ -20,6 +20,7 @@ foreach (var (name, verb) in new Dictionary<string, (string help, Action<string[
         Console.WriteLine((a.Length > 1 && int.TryParse(a[1], out var y) ? ClientOf(a[2..]).ClickAt(int.Parse(a[0]), y) : ClientOf(a[1..]).ClickElement(int.Parse(a[0]))) ? "(handled)" : "(nothing there)")),
     ["shape"] = ("shape PLAYER [NAME]: how that player's client NAME builds PLAYER's shape and skin", a => Print(ClientOf(a[1..]).DescribePlayer(a[0]))),
     ["charsel"] = ("charsel [NAME]: open the character dialog", a => ClientOf(a).OpenCharacterDialog()),
+    ["gen"] = ("gen CHUNKX CHUNKZ: generate a chunk column through the world generators and print its top view", a => { game.GenerateChunkColumn(int.Parse(a[0]), int.Parse(a[1])); Console.WriteLine(game.ChunkColumnTopView(int.Parse(a[0]), int.Parse(a[1]))); }),
 }) verbs[name] = verb;
 
 Console.WriteLine("Ready. Type /command, .command, help, or quit.");

@@ -4,8 +4,6 @@ namespace Vintagestory.API.Common
 {
     public partial class Shape
     {
-        public ShapeElement[] Elements = [];
-
         public Shape Clone() => new() { Elements = Elements.Select(element => element.Clone()).ToArray() };
 
         /// <summary>Searches the whole tree, depth first.</summary>
@@ -55,13 +53,14 @@ namespace Vintagestory.API.Common
 
     public partial class ShapeElement
     {
-        public string Name;
         public string StepParentName;
         public ShapeElement[] Children = [];
 
         public ShapeElement Clone() => new()
         {
             Name = Name,
+            From = From,
+            To = To,
             StepParentName = StepParentName,
             Children = Children.Select(child => child.Clone()).ToArray()
         };

@@ -21,8 +21,9 @@ namespace Vintagestory.GameContent
 
         public EntityBehaviorPlayerInventory(Entity entity) : base(entity)
         {
-            GearInventory = new InventoryGeneric("character", CharacterSlots.Length);
-            BackpackInventory = new InventoryGeneric("backpack", 4, inventory => new ItemSlotBackpack(inventory));
+            GearInventory = new InventoryGeneric(CharacterSlots.Length, "character", entity.Api);
+            BackpackInventory = new InventoryGeneric(4, "backpack", entity.Api);
+            for (int i = 0; i < BackpackInventory.Count; i++) BackpackInventory[i] = new ItemSlotBackpack(BackpackInventory);
         }
 
         public override IInventory Inventory => GearInventory;

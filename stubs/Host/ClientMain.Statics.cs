@@ -32,11 +32,17 @@ namespace Vintagestory.Client.NoObf
         {
             statics = ModLoader.Mods.Where(mod => mod.Info.ModID != "game")
                 .SelectMany(mod => mod.assemblies).Distinct()
-                .SelectMany(assembly => assembly.GetTypes())
-                .Where(type => !type.ContainsGenericParameters)
+                .SelectMany(TypesOf)
+                .Where(type => type != null && !type.ContainsGenericParameters)
                 .SelectMany(type => type.GetFields(BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
                 .Where(field => !field.IsInitOnly && !field.IsLiteral && Loads(field))
                 .ToDictionary(field => field, field => field.GetValue(null));
+        }
+
+        static Type[] TypesOf(Assembly assembly)
+        {
+            try { return assembly.GetTypes(); }
+            catch (ReflectionTypeLoadException e) { return e.Types; }
         }
 
         /// <summary>A field of a type from a mod that is not loaded (an optional dependency) is left alone.</summary>
