@@ -3,8 +3,11 @@
 using Vintagestory.API.Client;
 using Vintagestory.Common;
 
-var folders = args.Length > 0 ? args : StandInGame.DefaultModFolders();
-using var game = StandInGame.Start(folders, Console.WriteLine);
+// Options: --data=DIR keeps the game's data (ModConfig/...) in DIR; --server-without=MODID leaves that mod off the server.
+string Option(string name) => args.FirstOrDefault(a => a.StartsWith($"--{name}="))?[(name.Length + 3)..];
+var serverWithout = Option("server-without");
+var folders = args.Where(a => !a.StartsWith("--")).ToArray() is { Length: > 0 } named ? named : StandInGame.DefaultModFolders();
+using var game = StandInGame.Start(folders, Console.WriteLine, Option("data"), serverWithout == null ? null : id => id != serverWithout);
 
 // Host verbs: what the game itself would do. Each maps the words after the verb to the stand-in.
 var verbs = new Dictionary<string, (string help, Action<string[]> run)>();

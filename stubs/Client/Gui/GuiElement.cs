@@ -127,14 +127,10 @@ namespace Vintagestory.API.Client
     {
         readonly Action<bool> handler;
         public bool On;
-        internal double size;
-        internal double padding;
 
         public GuiElementSwitch(ICoreClientAPI capi, Action<bool> OnToggled, ElementBounds bounds, double size = 30, double padding = 4) : base(capi, bounds)
         {
             handler = OnToggled;
-            this.size = size;
-            this.padding = padding;
             bounds.fixedWidth = size;
             bounds.fixedHeight = size;
         }
