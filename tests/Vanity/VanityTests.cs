@@ -114,6 +114,7 @@ public class VanityTests
 
         Assert.DoesNotContain("BodyArmor", ShapeOf(bob, "Player1"));
         Assert.Contains("Backpack", ShapeOf(bob, "Player1"));
+        Assert.Contains("BodyArmor", ShapeOf(bob, "Bob"));   // Bob's own choices are his
 
         // A later switch reaches Bob as an entry, and Bob's own switches stay his.
         ClickSwitch(game.Client, "Backpack");

@@ -60,12 +60,6 @@ namespace Vintagestory.API.Client
             return this;
         }
 
-        public ElementBounds WithParent(ElementBounds parent)
-        {
-            ParentBounds = parent;
-            return this;
-        }
-
         public ElementBounds WithChild(ElementBounds child)
         {
             if (!ChildBounds.Contains(child)) ChildBounds.Add(child);

@@ -18,7 +18,6 @@ namespace Vintagestory.API.Client
         readonly Stack<ElementBounds> parentBounds = new();
 
         public GuiElement FocusedElement { get; private set; }
-        public bool Composed { get; private set; }
 
         public GuiComposer(ICoreClientAPI api, ElementBounds bounds, string dialogName)
         {
@@ -63,7 +62,6 @@ namespace Vintagestory.API.Client
             using ImageSurface surface = new(Format.Argb32, Math.Max(1, (int)Bounds.OuterWidth), Math.Max(1, (int)Bounds.OuterHeight));
             using Context ctx = new(surface);
             foreach (GuiElement element in Elements) element.ComposeElements(ctx, surface);
-            Composed = true;
             if (focusFirstElement && FocusedElement == null) Focus(interactiveElements.FirstOrDefault(element => element.Focusable));
             return this;
         }

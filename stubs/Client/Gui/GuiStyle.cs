@@ -63,20 +63,16 @@ namespace Vintagestory.API.Client
         }
     }
 
-    public enum EnumMouseButton { Left, Middle, Right }
-
     public partial class MouseEvent
     {
-        public MouseEvent(int x, int y, EnumMouseButton button = EnumMouseButton.Left)
+        public MouseEvent(int x, int y)
         {
             X = x;
             Y = y;
-            Button = button;
         }
 
         public int X { get; }
         public int Y { get; }
-        public EnumMouseButton Button { get; }
         public bool Handled { get; set; }
     }
 
