@@ -3,7 +3,9 @@
 using HarmonyLib;
 using Newtonsoft.Json;
 using Vanity;
+using System.Reflection;
 using Vanity.Gui;
+using Vanity.System;
 using Vanity.Util;
 using Vintagestory.API.Client;
 using Vintagestory.API.Common;
@@ -136,12 +138,16 @@ public class VanityTests
         ClickSwitch(game.Client, "Body armor");
         Assert.All(switches, s => Assert.True(s.On));
 
-        // Sent past the disabled switch: the server drops the entry and the client still draws it.
+        // Sent past the disabled switch: the client still draws it, and the server drops the entry,
+        // so Bob's copy of Player1's config keeps it visible.
         game.Client.ClientApi.Activate();
         VanitySystem.Client.SetGearVisible(EnumGearType.ArmorBody, false);
         game.Pump();
         Assert.Contains("BodyArmor", ShapeOf(game.Client, "Player1"));
-        Assert.Contains("BodyArmor", ShapeOf(bob, "Player1"));
+        bob.ClientApi.Activate();
+        var bobsConfigs = (Dictionary<string, VanityConfig>)typeof(VanitySystemClient)
+            .GetField("playerConfigs", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(VanitySystem.Client);
+        Assert.True(bobsConfigs["uid-Player1"].IsGearVisible(EnumGearType.ArmorBody));
     }
 
     [Fact]
@@ -153,5 +159,17 @@ public class VanityTests
         Assert.All(OpenOptions(game.Client), s => Assert.True(s.Enabled));
         ClickSwitch(game.Client, "Body armor");
         Assert.DoesNotContain("BodyArmor", ShapeOf(game.Client, "Player1"));
+    }
+
+    [Fact]
+    public void UnreadableConfigIsReplacedWithDefaults()
+    {
+        string dataPath = Path.Combine(Path.GetTempPath(), "vanity-test-" + Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(Path.Combine(dataPath, "ModConfig"));
+        File.WriteAllText(Path.Combine(dataPath, "ModConfig", "Vanity.json"), "{ \"Head\": ");
+        using var game = StandInGame.Start(Host.Mods("Vanity"), dataPath: dataPath);
+        Assert.Contains(game.Lines, l => l.Contains("Failed to load config 'Vanity.json'"));
+        var config = JsonConvert.DeserializeObject<Dictionary<EnumGearType, bool>>(File.ReadAllText(Path.Combine(dataPath, "ModConfig", "Vanity.json")));
+        Assert.Equal(16, config.Count(pair => pair.Value));
     }
 }
