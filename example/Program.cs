@@ -16,8 +16,8 @@ foreach (var (name, verb) in new Dictionary<string, (string help, Action<string[
     ["tick"] = ("tick MS: advance the clock, running tick listeners and callbacks", a => game.Tick(int.Parse(a[0]))),
     ["join"] = ("join NAME: another player joins with a client", a => game.JoinPlayer(a[0])),
     ["as"] = ("as NAME LINE: type a /command or .command as that player", a => Typed(string.Join(' ', a[1..]), game.Clients.First(c => c.Player.PlayerName == a[0]))),
-    ["key"] = ("key KEY [ctrl] [alt] [shift]: press a key (GlKeys name, e.g. V or F8)", a =>
-        Console.WriteLine(game.Client.KeyDown(Enum.Parse<GlKeys>(a[0], true), a.Contains("ctrl"), a.Contains("alt"), a.Contains("shift")) ? "(handled)" : "(no hotkey)")),
+    ["key"] = ("key KEY [ctrl] [alt] [shift] [NAME]: press a key (GlKeys name, e.g. V or F8) on that player's client", a =>
+        Console.WriteLine(ClientOf(a[1..].Where(w => w is not ("ctrl" or "alt" or "shift")).ToArray()).KeyDown(Enum.Parse<GlKeys>(a[0], true), a.Contains("ctrl"), a.Contains("alt"), a.Contains("shift")) ? "(handled)" : "(no hotkey)")),
     ["dialogs"] = ("dialogs [NAME]: list the open dialogs' elements, numbered", a => Print(ClientOf(a).ListDialogs())),
     ["click"] = ("click N [NAME] | click X Y [NAME]: left-click element N of the list, or a screen point", a =>
         Console.WriteLine((a.Length > 1 && int.TryParse(a[1], out var y) ? ClientOf(a[2..]).ClickAt(int.Parse(a[0]), y) : ClientOf(a[1..]).ClickElement(int.Parse(a[0]))) ? "(handled)" : "(nothing there)")),
