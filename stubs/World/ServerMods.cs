@@ -334,6 +334,7 @@ namespace Vintagestory.ServerMods
     public partial class BlockLayerConfig
     {
         public float blockLayerTransitionSize;
+        public LakeBedLayerProperties LakeBedLayer = new();
     }
 
     /// <summary>The built-in surface layering pass (soil over rock). Watersheds replaces OnChunkColumnGeneration.</summary>
@@ -362,6 +363,9 @@ namespace Vintagestory.ServerMods
             mapheight = api.WorldManager.MapSizeY;
             rnd = new LCGRandom(api.WorldManager.Seed);
             blockLayerConfig = new BlockLayerConfig { blockLayerTransitionSize = 4 };
+            var lakeBed = new LakeBedBlockCodeByMin { BlockCode = new AssetLocation("game:gravel") };
+            lakeBed.ResolveBlockIds(api.World);
+            blockLayerConfig.LakeBedLayer.BlockCodeByMin = new[] { lakeBed };
             distort2dx = new SimplexNoise(new[] { 14.0, 9, 6, 3 }, new[] { 1 / 100.0, 1 / 50.0, 1 / 25.0, 1 / 12.5 }, api.WorldManager.Seed + 20980);
             distort2dz = new SimplexNoise(new[] { 14.0, 9, 6, 3 }, new[] { 1 / 100.0, 1 / 50.0, 1 / 25.0, 1 / 12.5 }, api.WorldManager.Seed + 20981);
         }
@@ -372,15 +376,44 @@ namespace Vintagestory.ServerMods
 
         private void LoadBlockLayers(double posRand, int rainRel, int temperature, int unscaledTemp, int posY, ref bool isOcean) { }
 
-        /// <summary>Places the surface layers of one column; returns the top y it reached.</summary>
+        /// <summary>
+        /// Places the surface layers of one column, the plainest form: from pos.Y down to the first solid block, then
+        /// the top of the rock becomes lakebed (gravel) under water, sand where the column counts as ocean, else soil,
+        /// one to three blocks deep by rain. Returns the y of the top solid block.
+        /// </summary>
         private int PutLayers(double posRand, int lx, int lz, int posyoffs, BlockPos pos, IServerChunk[] chunks, float rainRel, float temp, int unscaledTemp, ushort[] heightMap, int biome)
         {
             bool isOcean = false;
             LoadBlockLayers(posRand, (int)(rainRel * 255), (int)temp, unscaledTemp, pos.Y, ref isOcean);
-            return pos.Y;
+            int y = Math.Min(pos.Y, chunks.Length * 32 - 1);
+            bool underWater = false;
+            for (; y > 0 && chunks[y / 32].Data[ChunkIndex3d(lx, y % 32, lz)] == 0; y--) underWater |= chunks[y / 32].Data.GetFluid(ChunkIndex3d(lx, y % 32, lz)) != 0;
+            int rockId = chunks[y / 32].Data[ChunkIndex3d(lx, y % 32, lz)];
+            if (api.World.Blocks[rockId].BlockMaterial != EnumBlockMaterial.Stone) return y;
+
+            int seaLevel = api.World.SeaLevel;
+            int layerId = underWater
+                ? blockLayerConfig.LakeBedLayer.GetSuitable(temp, rainRel, (float)(y - seaLevel) / Math.Max(1, mapheight - seaLevel), rnd, rockId)
+                : api.World.GetBlock(new AssetLocation(isOcean ? "game:sand-" + api.World.Blocks[rockId].LastCodePart() : "game:soil-medium-normal"))?.BlockId ?? 0;
+            if (layerId == 0) return y;
+            int depth = underWater ? 1 : 1 + (int)(rainRel * 2.99f);
+            for (int i = 0; i < depth && y - i > 0; i++)
+            {
+                var data = chunks[(y - i) / 32].Data;
+                int index = ChunkIndex3d(lx, (y - i) % 32, lz);
+                if (api.World.Blocks[data[index]].BlockMaterial == EnumBlockMaterial.Stone) data[index] = layerId;
+            }
+            return y;
         }
 
-        private void GenBeach(int x, int posY, int z, IServerChunk[] chunks, float rainRel, float temp, float beachRel, int topRockId) { }
+        /// <summary>Where the beach map is strong, the top block at sea level becomes sand of the rock.</summary>
+        private void GenBeach(int x, int posY, int z, IServerChunk[] chunks, float rainRel, float temp, float beachRel, int topRockId)
+        {
+            var data = chunks[posY / 32].Data;
+            int index = ChunkIndex3d(x, posY % 32, z);
+            var sand = api.World.GetBlock(new AssetLocation("game:sand-" + api.World.Blocks[topRockId].LastCodePart()));
+            if (beachRel > 0.5f && sand != null && data[index] != 0) data[index] = sand.BlockId;
+        }
 
         public void PlaceTallGrass(int x, int posY, int z, IServerChunk[] chunks, float rainRel, float tempRel, float temp, float forestRel, int biome) { }
     }
@@ -429,6 +462,15 @@ namespace Vintagestory.ServerMods
         public bool Suitable(float temp, float rainRel, float yRel, float rnd)
             => temp >= MinTemp && rainRel >= MinRain && rainRel <= MaxRain && yRel >= MinY && yRel <= MaxY;
         public int GetBlockForMotherRock(int rockBlockid) => blockIdByMotherRock.TryGetValue(rockBlockid, out var id) ? id : 0;
+        /// <summary>Maps each rock-NAME block to the block CODE-NAME (e.g. gravel-granite) where that exists.</summary>
+        public void ResolveBlockIds(IWorldAccessor world)
+        {
+            foreach (var rock in world.Blocks.Where(b => b.Code?.Path.StartsWith("rock-") == true))
+            {
+                var block = world.GetBlock(new AssetLocation(BlockCode.Domain, BlockCode.Path + "-" + rock.LastCodePart()));
+                if (block != null) blockIdByMotherRock[rock.BlockId] = block.BlockId;
+            }
+        }
     }
 
     public partial class LakeBedLayerProperties

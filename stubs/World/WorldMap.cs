@@ -342,14 +342,15 @@ namespace Vintagestory.Common
     public partial class StandInGame
     {
         /// <summary>
-        /// A 32 x 32 top view of a generated chunk column (north up): per column its surface, '~' for
-        /// water on top, else a letter for the top block's material, followed by the height range.
+        /// A 32 x 32 top view of a generated chunk column (north up): per column its surface, '~' for water on top,
+        /// else the top block's material (# stone, : soil, . sand, , gravel, " plant, ? other), followed by the
+        /// height range of the surface and of the water on top.
         /// </summary>
         public string ChunkColumnTopView(int chunkX, int chunkZ)
         {
             var map = Server.ServerApi.WorldMap;
             var sb = new System.Text.StringBuilder();
-            int min = int.MaxValue, max = int.MinValue, water = 0;
+            int min = int.MaxValue, max = int.MinValue, water = 0, waterMin = int.MaxValue, waterMax = int.MinValue;
             for (int z = 0; z < 32; z++)
             {
                 for (int x = 0; x < 32; x++)
@@ -361,8 +362,12 @@ namespace Vintagestory.Common
                         int fluid = map.GetBlockId(wx, y, wz, BlockLayersAccess.Fluid);
                         int solid = map.GetBlockId(wx, y, wz, BlockLayersAccess.Solid);
                         if (fluid == 0 && solid == 0) continue;
-                        if (fluid != 0) { c = '~'; water++; }
-                        else c = char.ToLowerInvariant(BlockById(solid).BlockMaterial.ToString()[0]);
+                        if (fluid != 0) { c = '~'; water++; waterMin = Math.Min(waterMin, y); waterMax = Math.Max(waterMax, y); }
+                        else c = BlockById(solid).BlockMaterial switch
+                        {
+                            EnumBlockMaterial.Stone => '#', EnumBlockMaterial.Soil => ':', EnumBlockMaterial.Sand => '.',
+                            EnumBlockMaterial.Gravel => ',', EnumBlockMaterial.Plant => '"', _ => '?',
+                        };
                         min = Math.Min(min, y); max = Math.Max(max, y);
                         break;
                     }
@@ -370,7 +375,7 @@ namespace Vintagestory.Common
                 }
                 sb.AppendLine();
             }
-            sb.Append($"surface y {min}..{max}, {water} water columns");
+            sb.Append($"surface y {min}..{max}, {water} water columns" + (water > 0 ? $" (water y {waterMin}..{waterMax})" : ""));
             return sb.ToString();
         }
     }
