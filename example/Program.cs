@@ -27,6 +27,7 @@ foreach (var (name, verb) in new Dictionary<string, (string help, Action<string[
     ["hold"] = ("hold CODE|nothing: put a stack of the block or item in the first player's hand", a => game.SetHeld(game.Client.Player.PlayerName, a[0] == "nothing" ? null : game.StackOf(a[0]))),
     ["use"] = ("use X Y Z [ctrl]: the first player uses the block there", a => Console.WriteLine(game.UseBlock(game.Client.Player.PlayerName, new Vintagestory.API.MathTools.BlockPos(int.Parse(a[0]), int.Parse(a[1]), int.Parse(a[2])), a.Contains("ctrl")) ? "(handled)" : "(not handled)")),
     ["break"] = ("break X Y Z: the first player breaks the block there", a => game.BreakBlock(game.Client.Player.PlayerName, new Vintagestory.API.MathTools.BlockPos(int.Parse(a[0]), int.Parse(a[1]), int.Parse(a[2])))),
+    ["suspend"] = ("suspend on [MS] | suspend off: suspend the server (waiting at most MS for its handlers) or resume it", a => Console.WriteLine(game.Server.Suspend(a[0] == "on", a.Length > 1 ? int.Parse(a[1]) : 60000) ? "(done)" : "(a handler kept waiting; resumed)")),
     ["gen"] = ("gen CHUNKX CHUNKZ: generate a chunk column through the world generators and print its top view", a => { game.GenerateChunkColumn(int.Parse(a[0]), int.Parse(a[1])); Console.WriteLine(game.ChunkColumnTopView(int.Parse(a[0]), int.Parse(a[1]))); }),
 }) verbs[name] = verb;
 

@@ -168,7 +168,7 @@ namespace Vintagestory.Server
                 }
             }
             var request = new ChunkColumnGenerateRequestStandIn(column, chunkX, chunkZ);
-            events.RunChunkColumnPasses(saveGame.WorldType, request);
+            server.SupplyChunks.runGenerators(request, saveGame.WorldType);
             events.TriggerChunkColumnLoaded(new Vec2i(chunkX, chunkZ), column);
             return column;
         }
