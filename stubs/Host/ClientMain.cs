@@ -98,7 +98,8 @@ namespace Vintagestory.Client.NoObf
         public IPlayer[] AllOnlinePlayers => players.ToArray();
         public IPlayer[] AllPlayers => players.ToArray();
         public IPlayer PlayerByUid(string playerUid) => players.FirstOrDefault(p => p.PlayerUID == playerUid);
-        public IBlockAccessor BlockAccessor => Game.BlockAccessor;
+        public IBlockAccessor BlockAccessor => blockAccessorView ??= (IBlockAccessor)ClientBlockAccessorView.For(this, Game.BlockAccessor);
+        IBlockAccessor blockAccessorView;
         public IList<Block> Blocks => Game.Blocks;
         public Block GetBlock(int blockId) => Game.BlockById(blockId);
         public Block GetBlock(AssetLocation blockCode) => Game.Blocks.FirstOrDefault(b => b.Code == blockCode);

@@ -155,15 +155,23 @@ namespace Vintagestory.Common
             blockEntities[be.Pos] = be;
             be.Initialize(api);
             be.OnBlockPlaced(byItemStack);
+            foreach (var client in game.Clients) _ = client.BlockAccessor;
+            foreach (var view in ClientViews) view.Spawn(be, classname);
         }
 
         public void RemoveBlockEntity(BlockPos position)
         {
             if (blockEntities.Remove(position, out var be)) be.OnBlockRemoved();
+            foreach (var view in ClientViews) view.Remove(position);
         }
 
         public void MarkBlockDirty(BlockPos pos, IPlayer skipPlayer = null) => DirtyBlocks.Add(pos.Copy());
-        public void MarkBlockEntityDirty(BlockPos pos) => DirtyBlocks.Add(pos.Copy());
+        /// <summary>The server's block entity changed: its clients' copies are refreshed from it.</summary>
+        public void MarkBlockEntityDirty(BlockPos pos)
+        {
+            DirtyBlocks.Add(pos.Copy());
+            if (GetBlockEntity(pos) is { } be) foreach (var view in ClientViews) view.Refresh(be);
+        }
         public void TriggerNeighbourBlockUpdate(BlockPos pos) => DirtyBlocks.Add(pos.Copy());
         public ClimateCondition GetClimateAt(BlockPos pos, EnumGetClimateMode mode = EnumGetClimateMode.NowValues, double totalDays = 0)
             => ClimateStandIn.At(game.Server.ServerApi.WorldMap, pos);

@@ -402,15 +402,38 @@ namespace Vintagestory.Common
             player.InventoryManager.ActiveHotbarSlot.Itemstack = stack;
         }
 
-        /// <summary>The player uses (right-clicks) the block at the position on the server, holding ctrl or not.</summary>
-        public bool UseBlock(string playerName, BlockPos pos, bool ctrl = false)
+        /// <summary>
+        /// The player uses (right-clicks) the block at the position, holding ctrl or not, as the game runs an
+        /// interaction: it starts on the player's client and on the server; while the button is held (holdMs of game
+        /// time) both sides step it every 50 ms until one side ends it; on release both sides stop it. The client's
+        /// hand is not mirrored here, so the server's start decides whether the block took the interaction.
+        /// </summary>
+        public bool UseBlock(string playerName, BlockPos pos, bool ctrl = false, int holdMs = 0)
         {
             var player = Server.players.First(p => p.PlayerName == playerName);
+            var client = Clients.FirstOrDefault(c => c.Player.PlayerName == playerName);
             player.Entity.Controls.CtrlKey = ctrl;
+            if (client != null) client.Player.Entity.Controls.CtrlKey = ctrl;
             var selection = new BlockSelection { Position = pos.Copy(), Face = BlockFacing.UP };
-            bool handled = BlockAccessor.GetBlock(pos).OnBlockInteractStart(Server, player, selection);
+            Block block = BlockAccessor.GetBlock(pos);
+            if (client != null) block.OnBlockInteractStart(client, client.Player, selection);
+            bool handled = block.OnBlockInteractStart(Server, player, selection);
             Pump();
-            return handled;
+            if (!handled) return false;
+
+            float secondsUsed = 0;
+            for (int held = 0; held < holdMs; held += 50)
+            {
+                secondsUsed += 0.05f;
+                bool clientGoesOn = client == null || block.OnBlockInteractStep(secondsUsed, client, client.Player, selection);
+                bool serverGoesOn = block.OnBlockInteractStep(secondsUsed, Server, player, selection);
+                Tick(50);
+                if (!clientGoesOn || !serverGoesOn) break;
+            }
+            if (client != null) block.OnBlockInteractStop(secondsUsed, client, client.Player, selection);
+            block.OnBlockInteractStop(secondsUsed, Server, player, selection);
+            Pump();
+            return true;
         }
 
         public ItemStack StackOf(string code, int size = 1)

@@ -29,9 +29,15 @@ public class WellPulleyTests
         var bucket = (BlockLiquidContainerBase)pulley.BucketSlot.Itemstack.Block;
         Assert.Equal("waterportion", bucket.GetContent(pulley.BucketSlot.Itemstack)?.Collectible.Code.Path);
 
-        // Holding use with ctrl: the interaction is repeated while the bucket comes up.
-        for (int i = 0; i < 400 && pulley.AnimationState != WellPulleyAnimState.Idle; i++) { game.UseBlock("Player1", pulleyPos, ctrl: true); game.Tick(50); }
+        // Holding use with ctrl raises the bucket, releasing pauses it; the animation packets reach the client's copy.
+        var clientPulley = (BlockEntityWellPulley)game.Client.BlockAccessor.GetBlockEntity(pulleyPos);
+        Assert.True(game.UseBlock("Player1", pulleyPos, ctrl: true, holdMs: 500));
+        Assert.Equal(WellPulleyAnimState.Paused, pulley.AnimationState);
+        Assert.Equal(WellPulleyAnimState.Paused, clientPulley.AnimationState);
+        Assert.True(game.UseBlock("Player1", pulleyPos, ctrl: true, holdMs: 20000));
         Assert.Equal(WellPulleyAnimState.Idle, pulley.AnimationState);
+        Assert.Equal(WellPulleyAnimState.Idle, clientPulley.AnimationState);
+        Assert.Contains(game.Server.PlayedSounds, s => s.Contains("polea"));
 
         game.UseBlock("Player1", pulleyPos);
         var held = game.Server.OnlinePlayers.First().InventoryManager.ActiveHotbarSlot.Itemstack;

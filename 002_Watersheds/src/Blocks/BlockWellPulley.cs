@@ -2,7 +2,7 @@
  * Well pulley block that splits player interactions between bucket operations and the game's
  * normal rope handling. Holding Ctrl turns a press into a bucket operation on the
  * BlockEntityWellPulley at that position, and the step and stop handlers continue or end it on the
- * client. Without Ctrl, bucket attachment is tried first and the base block handles the rest.
+ * server, which owns the bucket's state. Without Ctrl, bucket attachment is tried first and the base block handles the rest.
  * Afterwards the visuals are refreshed, or a delayed check waits for a rope to attach.
  */
 using Vintagestory.API.Common;
@@ -106,9 +106,9 @@ public class BlockWellPulley : Block
     {
         if (byPlayer.Entity.Controls.CtrlKey && world.BlockAccessor.GetBlockEntity(blockSel.Position) is BlockEntityWellPulley pulley)
         {
-            // The bucket only moves on the client, but both sides return true so the interaction
-            // keeps stepping.
-            if (world.Side == EnumAppSide.Client)
+            // The server moves the bucket, but both sides return true so the interaction keeps
+            // stepping.
+            if (world.Side == EnumAppSide.Server)
             {
                 pulley.ContinueBucketOperation();
             }
@@ -125,7 +125,7 @@ public class BlockWellPulley : Block
 
     public override void OnBlockInteractStop(float secondsUsed, IWorldAccessor world, IPlayer byPlayer, BlockSelection blockSel)
     {
-        if(world.Side == EnumAppSide.Client && world.BlockAccessor.GetBlockEntity(blockSel.Position) is BlockEntityWellPulley pulley)
+        if(world.Side == EnumAppSide.Server && world.BlockAccessor.GetBlockEntity(blockSel.Position) is BlockEntityWellPulley pulley)
         {
             if (byPlayer.Entity.Controls.CtrlKey)
             {
