@@ -15,6 +15,10 @@ foreach (var (name, verb) in new Dictionary<string, (string help, Action<string[
     ["as"] = ("as NAME LINE: type a /command or .command as that player", a => Typed(string.Join(' ', a[1..]), game.Clients.First(c => c.Player.PlayerName == a[0]))),
     ["key"] = ("key KEY [ctrl] [alt] [shift]: press a key (GlKeys name, e.g. V or F8)", a =>
         Console.WriteLine(game.Client.PressKey(Enum.Parse<GlKeys>(a[0], true), a.Contains("ctrl"), a.Contains("alt"), a.Contains("shift")) ? "(handled)" : "(no hotkey)")),
+    ["frames"] = ("frames N: render N frames; prints what the last one ran", a => game.RenderFrames(int.Parse(a[0])).ForEach(Console.WriteLine)),
+    ["light"] = ("light LEVEL DX DY DZ: a block giving off that light (0 removes it) at that offset from the player", a => game.PlaceLight(int.Parse(a[0]), int.Parse(a[1]), int.Parse(a[2]), int.Parse(a[3]))),
+    ["room"] = ("room R: wall the player into a closed, dark room of inner radius R", a => game.EncloseInRoom(int.Parse(a[0]))),
+    ["reloadshaders"] = ("reloadshaders: the game reloads its shaders and the mods theirs", a => Console.WriteLine(game.Client.ReloadShaders() ? "(reloaded)" : "(failed)")),
 }) verbs[name] = verb;
 
 Console.WriteLine("Ready. Type /command, .command, help, or quit.");

@@ -21,7 +21,6 @@ namespace Vintagestory.API.Client
         void OnRenderFrame(float deltaTime, EnumRenderStage stage);
     }
 
-    public delegate bool ActionBoolReturn();
 
     public enum EnumShaderType { FragmentShader, VertexShader }
     public enum EnumBlendMode { Standard, Glow }

@@ -1,0 +1,302 @@
+/*
+ * Stand-in for the game client's render API and its frame (not the game): it draws nothing. The
+ * render API hands out GL ids for meshes, textures and framebuffers and keeps the GL state its calls
+ * set. A frame runs the stages in order; in each, the game's own passes are bound, given their
+ * texture and stopped (so patches on ShaderProgramBase run), then the renderers registered for that
+ * stage run in ascending RenderOrder.
+ */
+using OpenTK.Graphics.OpenGL;
+using Vintagestory.API.Client;
+using Vintagestory.API.Common;
+using Vintagestory.Client.NoObf;
+
+namespace Vintagestory.API.Client
+{
+    public partial interface IRenderAPI
+    {
+        int FrameWidth { get; }
+        int FrameHeight { get; }
+        /// <summary>The game's framebuffers: 0 the primary scene (scene, glow; depth), 1 the transparent pass (accumulation, reveal).</summary>
+        List<FrameBufferRef> FrameBuffers { get; }
+        FrameBufferRef CurrentFrameBuffer { get; set; }
+        IShaderProgram CurrentActiveShader { get; }
+        /// <summary>The camera's view rotation, column-major, with the camera at the origin.</summary>
+        float[] CameraMatrixOriginf { get; }
+        MeshRef UploadMesh(MeshData data);
+        void DeleteMesh(MeshRef meshRef);
+        void RenderMesh(MeshRef meshRef);
+        void GenTexture(RawTexture data);
+        void GLDeleteTexture(int textureId);
+        FrameBufferRef CreateFrameBuffer(FramebufferAttrs fbAttrs);
+        void DestroyFrameBuffer(FrameBufferRef frameBuffer);
+        void ClearFrameBuffer(FrameBufferRef framebuffer, float[] clearColor, bool clearDepthBuffer = true, bool clearColorBuffers = true);
+        void GLEnableDepthTest();
+        void GLDisableDepthTest();
+        void GlToggleBlend(bool blend, EnumBlendMode blendMode = EnumBlendMode.Standard);
+        void GlViewport(int x, int y, int width, int height);
+    }
+
+    public partial interface IClientEventAPI
+    {
+        void RegisterRenderer(IRenderer renderer, EnumRenderStage renderStage, string profilingName = null);
+        void UnregisterRenderer(IRenderer renderer, EnumRenderStage renderStage);
+    }
+
+    public partial interface ICoreClientAPI
+    {
+        IRenderAPI Render { get; }
+        IShaderAPI Shader { get; }
+    }
+}
+
+namespace Vintagestory.Common
+{
+    public partial class ClientEventManager
+    {
+        /// <summary>The renderers of each stage with their profiling names, in registration order.</summary>
+        public Dictionary<EnumRenderStage, List<(IRenderer Renderer, string Name)>> Renderers { get; } = new();
+
+        public void RegisterRenderer(IRenderer renderer, EnumRenderStage renderStage, string profilingName = null)
+        {
+            if (!Renderers.TryGetValue(renderStage, out var list)) Renderers[renderStage] = list = new();
+            list.Add((renderer, profilingName ?? renderer.GetType().Name));
+        }
+
+        public void UnregisterRenderer(IRenderer renderer, EnumRenderStage renderStage)
+        {
+            if (Renderers.TryGetValue(renderStage, out var list)) list.RemoveAll(r => r.Renderer == renderer);
+        }
+    }
+
+    public partial class StandInGame
+    {
+        /// <summary>Renders frames on every client; returns the first client's report of what ran.</summary>
+        public List<string> RenderFrames(int frames, float deltaTime = 1 / 60f)
+        {
+            List<string> report = null;
+            foreach (var client in Clients) report ??= client.RenderFrames(frames, deltaTime);
+            Pump();
+            return report ?? new List<string>();
+        }
+    }
+}
+
+namespace Vintagestory.Client.NoObf
+{
+    public partial class ClientCoreAPI
+    {
+        public IRenderAPI Render => client.RenderApi;
+        public IShaderAPI Shader => client.ShaderApi;
+    }
+
+    public partial class ClientMain
+    {
+        ClientRenderAPI renderApi;
+        ClientShaderAPI shaderApi;
+        bool shadersLoaded;
+        public ClientRenderAPI RenderApi => renderApi ??= new ClientRenderAPI(this);
+        public ClientShaderAPI ShaderApi => shaderApi ??= new ClientShaderAPI(this);
+        public long FramesRendered { get; private set; }
+
+        /// <summary>
+        /// The game's passes drawn in each stage, before that stage's renderers. Which framebuffer
+        /// texture a pass reads: the glow texture for findbright and the scene for final; the others
+        /// read one shared stand-in texture (the block atlas).
+        /// </summary>
+        static readonly Dictionary<EnumRenderStage, string[]> GamePassesByStage = new()
+        {
+            [EnumRenderStage.Opaque] = new[] { "chunkopaque", "chunktopsoil", "entityanimated", "standard", "instanced", "particlescube" },
+            [EnumRenderStage.OIT] = new[] { "chunktransparent", "chunkliquid", "particlesquad" },
+            [EnumRenderStage.AfterPostProcessing] = new[] { "findbright" },
+            [EnumRenderStage.Ortho] = new[] { "particlesquad2d" },
+            [EnumRenderStage.AfterFinalComposition] = new[] { "final" },
+        };
+
+        /// <summary>Loads the game's shader programs once, before the first frame (the mods have started by then).</summary>
+        public void EnsureShadersLoaded()
+        {
+            if (shadersLoaded) return;
+            shadersLoaded = true;
+            ShaderRegistry.Load(Game.Assets, Logger);
+        }
+
+        /// <summary>Renders frames; returns one line per stage that ran something in the last frame.</summary>
+        public List<string> RenderFrames(int frames, float deltaTime = 1 / 60f)
+        {
+            EnsureShadersLoaded();
+            var report = new List<string>();
+            for (int i = 0; i < frames; i++)
+            {
+                report.Clear();
+                RenderApi.CurrentFrameBuffer = RenderApi.FrameBuffers[0];
+                foreach (EnumRenderStage stage in Enum.GetValues<EnumRenderStage>())
+                {
+                    var ran = new List<string>();
+                    foreach (string pass in GamePassesByStage.GetValueOrDefault(stage, Array.Empty<string>()))
+                    {
+                        ShaderProgram program = ShaderRegistry.GetProgramByName(pass);
+                        if (program == null || program.Disposed) continue;
+                        var (_, sampler) = ShaderRegistry.GamePasses.First(p => p.Pass == pass);
+                        program.Use();
+                        program.BindTexture2D(sampler, TextureOfPass(pass), 0);
+                        program.Stop();
+                        ran.Add(pass);
+                    }
+                    var renderers = eventManager.Renderers.GetValueOrDefault(stage);
+                    if (renderers != null)
+                    {
+                        foreach (var (renderer, name) in renderers.OrderBy(r => r.Renderer.RenderOrder).ToList())
+                        {
+                            try { renderer.OnRenderFrame(deltaTime, stage); }
+                            catch (Exception e) { Logger.Error("Renderer {0} threw in {1}: {2}", name, stage, e); }
+                            ran.Add($"{name} ({renderer.RenderOrder})");
+                        }
+                    }
+                    if (ran.Count > 0) report.Add($"{stage}: {string.Join(", ", ran)}");
+                }
+                FramesRendered++;
+            }
+            return report;
+        }
+
+        int TextureOfPass(string pass) => pass switch
+        {
+            "findbright" => RenderApi.FrameBuffers[0].ColorTextureIds[1],
+            "final" => RenderApi.FrameBuffers[0].ColorTextureIds[0],
+            _ => RenderApi.AtlasTextureId
+        };
+
+        /// <summary>Reloads the game's shaders from their sources, then every mod's ReloadShader handler.</summary>
+        public bool ReloadShaders()
+        {
+            EnsureShadersLoaded();
+            bool ok = ShaderRegistry.ReloadShaders();
+            return eventManager.TriggerReloadShader() && ok;
+        }
+    }
+
+    public partial class ClientShaderAPI : IShaderAPI
+    {
+        readonly ClientMain client;
+        public ClientShaderAPI(ClientMain client) { this.client = client; }
+        public IShaderProgram NewShaderProgram() => new ShaderProgram();
+        public IShader NewShader(EnumShaderType shaderType) => new Shader(shaderType);
+        public int RegisterMemoryShaderProgram(string name, IShaderProgram program) => ShaderRegistry.RegisterShaderProgram(name, (ShaderProgram)program);
+        public IShaderProgram GetProgramByName(string name) => ShaderRegistry.GetProgramByName(name);
+        public bool ReloadShaders() => client.ReloadShaders();
+    }
+
+    public partial class ClientRenderAPI : IRenderAPI
+    {
+        readonly ClientMain client;
+        FrameBufferRef current;
+        public int FrameWidth { get; set; } = 1280;
+        public int FrameHeight { get; set; } = 720;
+        public List<FrameBufferRef> FrameBuffers { get; } = new();
+        public int AtlasTextureId { get; }
+        /// <summary>Meshes drawn since the start, as nothing shows them.</summary>
+        public long MeshesRendered { get; private set; }
+
+        public ClientRenderAPI(ClientMain client)
+        {
+            this.client = client;
+            FrameBuffers.Add(MakeGameFrameBuffer("primary", 2, true));
+            FrameBuffers.Add(MakeGameFrameBuffer("transparent", 2, true));
+            AtlasTextureId = GL.GenTexture();
+            GL.Viewport(0, 0, FrameWidth, FrameHeight);
+        }
+
+        FrameBufferRef MakeGameFrameBuffer(string name, int colorTextures, bool depth) => new FrameBufferRef
+        {
+            Name = name,
+            FboId = GL.GenFramebuffer(),
+            Width = FrameWidth,
+            Height = FrameHeight,
+            ColorTextureIds = Enumerable.Range(0, colorTextures).Select(_ => GL.GenTexture()).ToArray(),
+            DepthTextureId = depth ? GL.GenTexture() : 0
+        };
+
+        public FrameBufferRef CurrentFrameBuffer
+        {
+            get => current;
+            set { current = value; GL.BindFramebuffer(FramebufferTarget.Framebuffer, value?.FboId ?? 0); }
+        }
+
+        public IShaderProgram CurrentActiveShader => ShaderProgramBase.CurrentShaderProgram as IShaderProgram;
+
+        /// <summary>Built from the local player's yaw and pitch (radians): yaw 0 looks along +X, pitch up is positive.</summary>
+        public float[] CameraMatrixOriginf
+        {
+            get
+            {
+                var pos = client.EntityPlayer?.Pos;
+                double yaw = pos?.Yaw ?? 0, pitch = pos?.Pitch ?? 0;
+                double fx = Math.Cos(pitch) * Math.Cos(yaw), fy = Math.Sin(pitch), fz = Math.Cos(pitch) * Math.Sin(yaw);
+                // right = forward x worldUp, up = right x forward; the third row holds -forward.
+                double rx = -fz, rz = fx, rl = Math.Sqrt(rx * rx + rz * rz);
+                rx /= rl; rz /= rl;
+                double ux = -rz * fy, uy = rz * fx - rx * fz, uz = rx * fy;
+                return new float[]
+                {
+                    (float)rx, (float)ux, (float)-fx, 0,
+                    0, (float)uy, (float)-fy, 0,
+                    (float)rz, (float)uz, (float)-fz, 0,
+                    0, 0, 0, 1
+                };
+            }
+        }
+
+        public MeshRef UploadMesh(MeshData data) => new MeshRef { VerticesCount = data.VerticesCount, IndicesCount = data.IndicesCount };
+        public void DeleteMesh(MeshRef meshRef) => meshRef.Disposed = true;
+        public void RenderMesh(MeshRef meshRef)
+        {
+            if (meshRef != null && !meshRef.Disposed) MeshesRendered++;
+        }
+
+        public void GenTexture(RawTexture data) => data.TextureId = GL.GenTexture();
+        public void GLDeleteTexture(int textureId) => GL.DeleteTexture(textureId);
+
+        public FrameBufferRef CreateFrameBuffer(FramebufferAttrs fbAttrs)
+        {
+            var fb = new FrameBufferRef { Name = fbAttrs.Name, FboId = GL.GenFramebuffer(), Width = fbAttrs.Width, Height = fbAttrs.Height };
+            var colors = new List<int>();
+            foreach (var attachment in fbAttrs.Attachments ?? Array.Empty<FramebufferAttrsAttachment>())
+            {
+                if (attachment.Texture.TextureId == 0) GenTexture(attachment.Texture);
+                if (attachment.AttachmentType == EnumFramebufferAttachment.DepthAttachment) fb.DepthTextureId = attachment.Texture.TextureId;
+                else colors.Add(attachment.Texture.TextureId);
+            }
+            fb.ColorTextureIds = colors.ToArray();
+            return fb;
+        }
+
+        public void DestroyFrameBuffer(FrameBufferRef frameBuffer)
+        {
+            if (current == frameBuffer) CurrentFrameBuffer = FrameBuffers[0];
+            GL.DeleteFramebuffer(frameBuffer.FboId);
+        }
+
+        public void ClearFrameBuffer(FrameBufferRef framebuffer, float[] clearColor, bool clearDepthBuffer = true, bool clearColorBuffers = true)
+        {
+            int previous = current?.FboId ?? 0;
+            GL.BindFramebuffer(FramebufferTarget.Framebuffer, framebuffer.FboId);
+            GL.ClearColor(clearColor[0], clearColor[1], clearColor[2], clearColor[3]);
+            GL.Clear((clearColorBuffers ? ClearBufferMask.ColorBufferBit : 0) | (clearDepthBuffer ? ClearBufferMask.DepthBufferBit : 0));
+            GL.BindFramebuffer(FramebufferTarget.Framebuffer, previous);
+        }
+
+        public void GLEnableDepthTest() => GL.Enable(EnableCap.DepthTest);
+        public void GLDisableDepthTest() => GL.Disable(EnableCap.DepthTest);
+
+        /// <summary>Glow adds the source onto what is there; standard blends by the source's alpha.</summary>
+        public void GlToggleBlend(bool blend, EnumBlendMode blendMode = EnumBlendMode.Standard)
+        {
+            if (!blend) { GL.Disable(EnableCap.Blend); return; }
+            GL.Enable(EnableCap.Blend);
+            if (blendMode == EnumBlendMode.Glow) GL.BlendFunc(BlendingFactor.SrcAlpha, BlendingFactor.One);
+            else GL.BlendFunc(BlendingFactor.SrcAlpha, BlendingFactor.OneMinusSrcAlpha);
+        }
+
+        public void GlViewport(int x, int y, int width, int height) => GL.Viewport(x, y, width, height);
+    }
+}

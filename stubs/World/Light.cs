@@ -1,0 +1,150 @@
+/*
+ * Stand-in for the game's light levels on the block accessor (not the game): block light spreads
+ * from every block whose light value is above zero, losing one level per block and the light
+ * absorption of each block it enters; sun light is full in a column with no light-absorbing block
+ * above, and none below one. The light map is rebuilt when the placed blocks change.
+ */
+using Vintagestory.API.MathTools;
+
+namespace Vintagestory.API.Common
+{
+    public enum EnumLightLevelType { OnlyBlockLight, OnlySunLight, MaxLight, TimeOfDaySunLight, MaxTimeOfDayLight }
+
+    public enum EnumBlockMaterial { Air, Soil, Gravel, Sand, Wood, Leaves, Stone, Ore, Liquid, Snow, Ice, Metal, Mantle, Plant, Glass, Ceramic, Cloth, Lava, Brick, Fire, Meta, Other }
+
+    public partial class Block
+    {
+        EnumBlockMaterial? material;
+        /// <summary>Unless set, air for block id 0 and stone for every other block.</summary>
+        public EnumBlockMaterial BlockMaterial { get => material ?? (BlockId == 0 ? EnumBlockMaterial.Air : EnumBlockMaterial.Stone); set => material = value; }
+    }
+
+    public partial interface IBlockAccessor
+    {
+        int GetLightLevel(BlockPos pos, EnumLightLevelType type);
+    }
+}
+
+namespace Vintagestory.Common
+{
+    using Vintagestory.API.Common;
+
+    public partial class StandInGame
+    {
+        /// <summary>Sun light of an open column; 24 is the game's full sun.</summary>
+        public int SunLightLevel { get; set; } = 24;
+        /// <summary>Share of the sun the time of day lets through (1 at noon, 0 at night).</summary>
+        public float DayLight { get; set; } = 1f;
+    }
+
+    public partial class BlockAccessorStandIn
+    {
+        readonly Dictionary<BlockPos, int> blockLight = new();
+        readonly Dictionary<(int, int), int> sunBlockedBelow = new();
+        int lightBuiltForCount = -1;
+        long lightBuiltAt = -1;
+        int lightBuiltForBlocks = -1;
+
+        public int GetLightLevel(BlockPos pos, EnumLightLevelType type)
+        {
+            EnsureLight();
+            int block = blockLight.GetValueOrDefault(pos);
+            int sun = sunBlockedBelow.TryGetValue((pos.X, pos.Z), out int topY) && pos.Y <= topY ? 0 : game.SunLightLevel;
+            int daySun = (int)(sun * game.DayLight);
+            return type switch
+            {
+                EnumLightLevelType.OnlyBlockLight => block,
+                EnumLightLevelType.OnlySunLight => sun,
+                EnumLightLevelType.TimeOfDaySunLight => daySun,
+                EnumLightLevelType.MaxTimeOfDayLight => Math.Max(block, daySun),
+                _ => Math.Max(block, sun)
+            };
+        }
+
+        /// <summary>Rebuilt when the number of placed blocks, the block types or the clock changed since the last build.</summary>
+        void EnsureLight()
+        {
+            if (lightBuiltForCount == ids.Count && lightBuiltAt == game.ElapsedMilliseconds && lightBuiltForBlocks == game.Blocks.Count) return;
+            lightBuiltForCount = ids.Count;
+            lightBuiltAt = game.ElapsedMilliseconds;
+            lightBuiltForBlocks = game.Blocks.Count;
+
+            blockLight.Clear();
+            sunBlockedBelow.Clear();
+            var queue = new Queue<(BlockPos pos, int level)>();
+            foreach (var (pos, id) in ids)
+            {
+                Block block = game.BlockById(id);
+                if (block.LightAbsorption > 0)
+                {
+                    var column = (pos.X, pos.Z);
+                    sunBlockedBelow[column] = Math.Max(sunBlockedBelow.GetValueOrDefault(column, int.MinValue), pos.Y);
+                }
+                int level = block.LightHsv?.Length >= 3 ? block.LightHsv[2] : 0;
+                if (level > blockLight.GetValueOrDefault(pos)) { blockLight[pos] = level; queue.Enqueue((pos, level)); }
+            }
+
+            // Breadth-first spread: a neighbour gets level - 1 - its absorption when that is brighter than what it has.
+            var offsets = new[] { (1, 0, 0), (-1, 0, 0), (0, 1, 0), (0, -1, 0), (0, 0, 1), (0, 0, -1) };
+            while (queue.Count > 0)
+            {
+                var (pos, level) = queue.Dequeue();
+                if (blockLight.GetValueOrDefault(pos) > level) continue;
+                foreach (var (dx, dy, dz) in offsets)
+                {
+                    var next = new BlockPos(pos.X + dx, pos.Y + dy, pos.Z + dz, pos.dimension);
+                    int nextLevel = level - 1 - game.BlockById(GetBlockId(next)).LightAbsorption;
+                    if (nextLevel <= 0 || nextLevel <= blockLight.GetValueOrDefault(next)) continue;
+                    blockLight[next] = nextLevel;
+                    queue.Enqueue((next, nextLevel));
+                }
+            }
+        }
+    }
+}
+
+namespace Vintagestory.Common
+{
+    using Vintagestory.API.Common;
+    using Vintagestory.API.MathTools;
+
+    public partial class StandInGame
+    {
+        /// <summary>Places a block giving off the light level (0 removes it) at the offset from the first client's player; returns where.</summary>
+        public BlockPos PlaceLight(int level, int dx, int dy, int dz)
+        {
+            var pos = Client.EntityPlayer.Pos.AsBlockPos.Add(dx, dy, dz);
+            int id = 0;
+            if (level > 0)
+            {
+                var code = new AssetLocation("game", "standin-light-" + level);
+                var block = Blocks.FirstOrDefault(b => b.Code == code);
+                if (block == null)
+                {
+                    block = new Block { BlockId = Blocks.Count, Code = code, LightHsv = new byte[] { 0, 0, (byte)level } };
+                    Blocks.Add(block);
+                }
+                id = block.BlockId;
+            }
+            BlockAccessor.SetBlock(id, pos);
+            WriteLine($"[Host] Light {level} at {pos}: block light at the player {BlockAccessor.GetLightLevel(Client.EntityPlayer.Pos.AsBlockPos, EnumLightLevelType.OnlyBlockLight)}");
+            return pos;
+        }
+
+        /// <summary>Walls the first client's player into a closed room of stand-in rock (it takes all light) with the given inner radius.</summary>
+        public void EncloseInRoom(int radius)
+        {
+            var code = new AssetLocation("game", "standin-rock");
+            var rock = Blocks.FirstOrDefault(b => b.Code == code);
+            if (rock == null) Blocks.Add(rock = new Block { BlockId = Blocks.Count, Code = code, LightAbsorption = 99 });
+            var center = Client.EntityPlayer.Pos.AsBlockPos;
+            int r = radius + 1;
+            for (int dx = -r; dx <= r; dx++)
+                for (int dy = -r; dy <= r + 1; dy++)
+                    for (int dz = -r; dz <= r; dz++)
+                        if (Math.Abs(dx) == r || dy == -r || dy == r + 1 || Math.Abs(dz) == r)
+                            BlockAccessor.SetBlock(rock.BlockId, center.AddCopy(dx, dy, dz));
+            WriteLine($"[Host] Walled in at {center}: sun light {BlockAccessor.GetLightLevel(center, EnumLightLevelType.OnlySunLight)}, block light {BlockAccessor.GetLightLevel(center, EnumLightLevelType.OnlyBlockLight)}");
+        }
+    }
+}
