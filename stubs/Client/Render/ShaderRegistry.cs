@@ -29,14 +29,11 @@ namespace Vintagestory.Client.NoObf
         private static IAssetManager assets;
         private static ILogger logger;
 
-        /// <summary>Registers and loads the game's passes; run once by the client at its start.</summary>
+        /// <summary>Registers and loads the game's passes, each in the slot of its name; run by the client before its first frame.</summary>
         public static void Load(IAssetManager assetManager, ILogger log)
         {
             assets = assetManager;
             logger = log;
-            Array.Clear(shaderNames);
-            Array.Clear(shaderPrograms);
-            nextPassId = 0;
             foreach (var (pass, _) in GamePasses)
             {
                 var program = new ShaderProgram { PassName = pass, AssetDomain = "game" };
