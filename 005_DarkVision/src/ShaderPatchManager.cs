@@ -45,7 +45,7 @@ namespace DarkVision
                     patched++;
                 }
             }
-            capi.Logger.Notification($"[DarkVision] Shader patch applied to {patched} game shader program(s)");
+            if (patched > 0) capi.Logger.Notification($"[DarkVision] Shader patch applied to {patched} game shader program(s)");
         }
 
         /// <summary>

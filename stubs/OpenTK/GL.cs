@@ -1,39 +1,34 @@
 /*
  * Stand-in for the OpenGL binding the game ships (OpenTK.Graphics.OpenGL): no GPU and nothing drawn.
  * Object ids are handed out in order, and the state the calls set (bound framebuffer and program,
- * enabled capabilities, blend factors, viewport, clear colour, live objects) is kept so it can be
- * read back. Enum members carry OpenGL's real numeric values.
+ * enabled capabilities, blend factors, viewport, clears, live objects) is kept so it can be read
+ * back. Enum members carry OpenGL's real numeric values.
  */
 namespace OpenTK.Graphics.OpenGL
 {
     public enum EnableCap { DepthTest = 2929, Blend = 3042 }
     public enum FramebufferTarget { ReadFramebuffer = 36008, DrawFramebuffer = 36009, Framebuffer = 36160 }
     public enum BlendingFactor { Zero = 0, One = 1, SrcColor = 768, OneMinusSrcColor = 769, SrcAlpha = 770, OneMinusSrcAlpha = 771, DstAlpha = 772, DstColor = 774 }
-    public enum GetPName { Viewport = 2978, FramebufferBinding = 36006, CurrentProgram = 35725 }
     [System.Flags]
     public enum ClearBufferMask { DepthBufferBit = 256, StencilBufferBit = 1024, ColorBufferBit = 16384 }
-    public enum ShaderType { FragmentShader = 35632, VertexShader = 35633 }
 
     public static partial class GL
     {
         private static readonly object Sync = new();
         private static int nextId = 1;
-        private static readonly HashSet<int> textures = new(), framebuffers = new(), programs = new(), shaders = new();
+        private static readonly HashSet<int> textures = new(), framebuffers = new(), programs = new();
         private static readonly HashSet<EnableCap> enabled = new();
         private static readonly int[] viewport = new int[4];
         private static int boundFramebuffer, currentProgram;
 
         public static BlendingFactor BlendSrc { get; private set; } = BlendingFactor.One;
         public static BlendingFactor BlendDst { get; private set; } = BlendingFactor.Zero;
-        public static float[] ClearColorValue { get; } = new float[4];
-        /// <summary>Clears done per framebuffer id, since nothing is drawn to show them.</summary>
         public static Dictionary<int, int> ClearCount { get; } = new();
 
         private static int NewId(HashSet<int> set) { lock (Sync) { int id = nextId++; set.Add(id); return id; } }
 
         public static int GenTexture() => NewId(textures);
         public static void DeleteTexture(int texture) { lock (Sync) textures.Remove(texture); }
-        public static bool IsTexture(int texture) { lock (Sync) return textures.Contains(texture); }
 
         public static int GenFramebuffer() => NewId(framebuffers);
         public static void DeleteFramebuffer(int framebuffer)
@@ -44,11 +39,8 @@ namespace OpenTK.Graphics.OpenGL
                 if (boundFramebuffer == framebuffer) boundFramebuffer = 0;
             }
         }
-        public static bool IsFramebuffer(int framebuffer) { lock (Sync) return framebuffers.Contains(framebuffer); }
         public static void BindFramebuffer(FramebufferTarget target, int framebuffer) => boundFramebuffer = framebuffer;
 
-        public static int CreateShader(ShaderType type) => NewId(shaders);
-        public static void DeleteShader(int shader) { lock (Sync) shaders.Remove(shader); }
         public static int CreateProgram() => NewId(programs);
         public static void DeleteProgram(int program)
         {
@@ -58,7 +50,6 @@ namespace OpenTK.Graphics.OpenGL
                 if (currentProgram == program) currentProgram = 0;
             }
         }
-        public static bool IsProgram(int program) { lock (Sync) return programs.Contains(program); }
         public static void UseProgram(int program) => currentProgram = program;
 
         public static void Enable(EnableCap cap) { lock (Sync) enabled.Add(cap); }
@@ -71,24 +62,17 @@ namespace OpenTK.Graphics.OpenGL
             viewport[0] = x; viewport[1] = y; viewport[2] = width; viewport[3] = height;
         }
 
-        public static void ClearColor(float red, float green, float blue, float alpha)
-        {
-            ClearColorValue[0] = red; ClearColorValue[1] = green; ClearColorValue[2] = blue; ClearColorValue[3] = alpha;
-        }
+        public static void ClearColor(float red, float green, float blue, float alpha) { }
 
+        /// <summary>Counts the clears of each framebuffer id, since nothing is drawn to show them.</summary>
         public static void Clear(ClearBufferMask mask)
         {
             lock (Sync) ClearCount[boundFramebuffer] = ClearCount.GetValueOrDefault(boundFramebuffer) + 1;
         }
 
-        public static void GetInteger(GetPName pname, int[] data)
-        {
-            switch (pname)
-            {
-                case GetPName.Viewport: viewport.CopyTo(data, 0); break;
-                case GetPName.FramebufferBinding: data[0] = boundFramebuffer; break;
-                case GetPName.CurrentProgram: data[0] = currentProgram; break;
-            }
-        }
+        public static int BoundFramebuffer => boundFramebuffer;
+        public static int CurrentProgram => currentProgram;
+        public static int[] CurrentViewport => (int[])viewport.Clone();
+        public static int LiveTextures { get { lock (Sync) return textures.Count; } }
     }
 }

@@ -10,15 +10,6 @@ namespace Vintagestory.API.Common
 {
     public enum EnumLightLevelType { OnlyBlockLight, OnlySunLight, MaxLight, TimeOfDaySunLight, MaxTimeOfDayLight }
 
-    public enum EnumBlockMaterial { Air, Soil, Gravel, Sand, Wood, Leaves, Stone, Ore, Liquid, Snow, Ice, Metal, Mantle, Plant, Glass, Ceramic, Cloth, Lava, Brick, Fire, Meta, Other }
-
-    public partial class Block
-    {
-        EnumBlockMaterial? material;
-        /// <summary>Unless set, air for block id 0 and stone for every other block.</summary>
-        public EnumBlockMaterial BlockMaterial { get => material ?? (BlockId == 0 ? EnumBlockMaterial.Air : EnumBlockMaterial.Stone); set => material = value; }
-    }
-
     public partial interface IBlockAccessor
     {
         int GetLightLevel(BlockPos pos, EnumLightLevelType type);

@@ -1,6 +1,6 @@
 /*
- * Stand-in parts of the game's worlds and math (not the game): particles counted per world, the
- * players' inventories, colour packing and the vector operations the mods call.
+ * Stand-in parts of the game's worlds and math (not the game): particles counted per world,
+ * colour packing and the vector operations the mods call.
  */
 using Vintagestory.API.Common;
 
@@ -13,11 +13,6 @@ namespace Vintagestory.Client.NoObf
         public void SpawnParticles(SimpleParticleProperties particleProperties, IPlayer dualCallByPlayer = null)
             => ParticlesSpawned += Math.Max(1, (long)particleProperties.MinQuantity);
     }
-
-    public partial class ClientPlayer
-    {
-        public IPlayerInventoryManager InventoryManager { get; } = new PlayerInventoryManager();
-    }
 }
 
 namespace Vintagestory.Server
@@ -27,11 +22,6 @@ namespace Vintagestory.Server
         public long ParticlesSpawned { get; private set; }
         public void SpawnParticles(SimpleParticleProperties particleProperties, IPlayer dualCallByPlayer = null)
             => ParticlesSpawned += Math.Max(1, (long)particleProperties.MinQuantity);
-    }
-
-    public partial class ServerPlayer
-    {
-        public IPlayerInventoryManager InventoryManager { get; } = new PlayerInventoryManager();
     }
 }
 

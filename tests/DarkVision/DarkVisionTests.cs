@@ -223,7 +223,9 @@ public class DarkVisionTests
         game.RenderFrames(1);
         Assert.True(chunks.UniformValues.ContainsKey("minUnlitBright"));
 
+        int textures = GL.LiveTextures;
         game.Dispose();
+        Assert.Equal(textures - 5, GL.LiveTextures);
         Assert.Empty(client.eventManager.Renderers[EnumRenderStage.AfterBlit]);
         Assert.Null(Harmony.GetPatchInfo(AccessTools.Method(typeof(ShaderProgramBase), "Use"))?.Postfixes.FirstOrDefault(p => p.owner == "com.darkvision.mod"));
     }
