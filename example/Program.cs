@@ -18,6 +18,8 @@ foreach (var (name, verb) in new Dictionary<string, (string help, Action<string[
     ["frames"] = ("frames N: render N frames; prints what the last one ran", a => game.RenderFrames(int.Parse(a[0])).ForEach(Console.WriteLine)),
     ["light"] = ("light LEVEL DX DY DZ: a block giving off that light (0 removes it) at that offset from the player", a => game.PlaceLight(int.Parse(a[0]), int.Parse(a[1]), int.Parse(a[2]), int.Parse(a[3]))),
     ["room"] = ("room R: wall the player into a closed, dark room of inner radius R", a => game.EncloseInRoom(int.Parse(a[0]))),
+    ["look"] = ("look YAW PITCH: the player looks that way (degrees; yaw 0 is +X, 90 is +Z)", a => { var pos = game.Client.EntityPlayer.Pos; pos.Yaw = float.Parse(a[0]) * MathF.PI / 180; pos.Pitch = float.Parse(a[1]) * MathF.PI / 180; }),
+    ["stat"] = ("stat CATEGORY VALUE: the game sets a stat value on the player (e.g. stat dv-maxBrightness 0.5)", a => game.Client.EntityPlayer.Stats.Set(a[0], "host", float.Parse(a[1], System.Globalization.CultureInfo.InvariantCulture))),
     ["reloadshaders"] = ("reloadshaders: the game reloads its shaders and the mods theirs", a => Console.WriteLine(game.Client.ReloadShaders() ? "(reloaded)" : "(failed)")),
 }) verbs[name] = verb;
 

@@ -103,6 +103,19 @@ public class DarkVisionTests
     }
 
     [Fact]
+    public void PlayerStatsOverrideTheSettingsTheyStandFor()
+    {
+        using var game = Start();
+        game.Client.EntityPlayer.Stats.Set("dv-maxBrightness", "trait", 0.5f);
+        game.Tick(200);
+        string dump = Dump(game);
+        Assert.Contains("Stats: True", dump);
+        Assert.Contains("= 0.5 ", DumpLine(dump, "max-brightness"));
+        Assert.Contains("[STATS ]", DumpLine(dump, "max-brightness"));
+        Assert.Contains("[SERVER]", DumpLine(dump, "adaptation-time"));
+    }
+
+    [Fact]
     public void ClientCommandsToggleTheDebugViews()
     {
         using var game = Start();
