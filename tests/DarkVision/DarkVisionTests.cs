@@ -87,6 +87,11 @@ public class DarkVisionTests
         Assert.Contains("[SERVER]", DumpLine(dump, "adaptation-time"));
         Assert.Contains("[CLIENT]", DumpLine(dump, "exposure-lag"));
 
+        // A client setting reaches the client through its own poll of the file, enforcement or not.
+        EditConfig("exposure-lag: 3");
+        game.Tick(3000);
+        Assert.Contains("= 3 ", DumpLine(Dump(game), "exposure-lag"));
+
         EditConfig("enforce-server-config: false", "adaptation-time: 45");
         game.Tick(3000);
         dump = Dump(game);
