@@ -28,6 +28,12 @@ namespace Vintagestory.Common
         public float DayLight { get; set; } = 1f;
     }
 
+    /// <summary>World generation reads the light of the running world.</summary>
+    public partial class WorldGenBlockAccessorStandIn
+    {
+        public int GetLightLevel(BlockPos pos, EnumLightLevelType type) => server.Game.BlockAccessor.GetLightLevel(pos, type);
+    }
+
     public partial class BlockAccessorStandIn
     {
         readonly Dictionary<BlockPos, int> blockLight = new();
@@ -112,7 +118,7 @@ namespace Vintagestory.Common
                 var block = Blocks.FirstOrDefault(b => b.Code == code);
                 if (block == null)
                 {
-                    block = new Block { BlockId = Blocks.Count, Code = code, LightHsv = new byte[] { 0, 0, (byte)level } };
+                    block = new Block { BlockId = Blocks.Count, Code = code, BlockMaterial = EnumBlockMaterial.Stone, LightHsv = new byte[] { 0, 0, (byte)level } };
                     Blocks.Add(block);
                 }
                 id = block.BlockId;
@@ -127,7 +133,7 @@ namespace Vintagestory.Common
         {
             var code = new AssetLocation("game", "standin-rock");
             var rock = Blocks.FirstOrDefault(b => b.Code == code);
-            if (rock == null) Blocks.Add(rock = new Block { BlockId = Blocks.Count, Code = code, LightAbsorption = 99 });
+            if (rock == null) Blocks.Add(rock = new Block { BlockId = Blocks.Count, Code = code, BlockMaterial = EnumBlockMaterial.Stone, LightAbsorption = 99 });
             var center = Client.EntityPlayer.Pos.AsBlockPos;
             int r = radius + 1;
             for (int dx = -r; dx <= r; dx++)
