@@ -106,6 +106,7 @@ namespace Vintagestory.Client.NoObf
         /// <summary>Presses a key: every hotkey mapped to it runs its handler until one handles it.</summary>
         public bool PressKey(GlKeys key, bool ctrl = false, bool alt = false, bool shift = false)
         {
+            Activate();
             foreach (var hk in Input.HotKeys.Values.ToList())
             {
                 var m = hk.CurrentMapping;

@@ -112,6 +112,7 @@ public partial class ClientNetworkAPI : IClientNetworkAPI
     public IClientNetworkChannel GetChannel(string channelName) => channels.GetValueOrDefault(channelName);
     internal void Receive(string channel, Type type, byte[] data)
     {
+        client.Activate();
         if (channels.TryGetValue(channel, out var c)) c.Receive(type, data);
     }
 }

@@ -110,9 +110,10 @@ public partial class StandInGame : IDisposable
         Server.eventManager.TriggerPlayerJoin(splayer);
         Server.eventManager.TriggerPlayerNowPlaying(splayer);
         Pump();
+        client.Activate();
         client.eventManager.TriggerBlockTexturesLoaded();
         client.eventManager.TriggerLevelFinalize();
-        foreach (var c in Clients) c.eventManager.TriggerPlayerJoin(c.players.First(p => p.PlayerUID == uid));
+        foreach (var c in Clients) { c.Activate(); c.eventManager.TriggerPlayerJoin(c.players.First(p => p.PlayerUID == uid)); }
         Pump();
         WriteLine($"[Host] {name} joined");
         return client;
@@ -144,7 +145,8 @@ public partial class StandInGame : IDisposable
             long due = managers.Min(m => m.NextDue);
             if (due > target) break;
             ElapsedMilliseconds = Math.Max(ElapsedMilliseconds, due);
-            foreach (var m in managers) m.RunDue(ElapsedMilliseconds);
+            Server.eventManager.RunDue(ElapsedMilliseconds);
+            foreach (var c in Clients) { c.Activate(); c.eventManager.RunDue(ElapsedMilliseconds); }
             Pump();
         }
         ElapsedMilliseconds = target;
@@ -166,6 +168,7 @@ public partial class StandInGame : IDisposable
     public string ClientCommand(string line, ClientMain client = null)
     {
         client ??= Client;
+        client.Activate();
         var result = Run(client.ChatCommandApi, line.TrimStart('.'), client.player);
         if (!string.IsNullOrEmpty(result)) client.ShowChat(result);
         Pump();
@@ -185,7 +188,7 @@ public partial class StandInGame : IDisposable
 
     public void Dispose()
     {
-        foreach (var c in Clients) { c.eventManager.TriggerLeaveWorld(); c.ModLoader?.DisposeAll(); }
+        foreach (var c in Clients) { c.Activate(); c.eventManager.TriggerLeaveWorld(); c.ModLoader?.DisposeAll(); }
         Server?.ModLoader?.DisposeAll();
     }
 
