@@ -3,8 +3,11 @@
 using Vintagestory.API.Client;
 using Vintagestory.Common;
 
-var folders = args.Length > 0 ? args : StandInGame.DefaultModFolders();
-using var game = StandInGame.Start(folders, Console.WriteLine);
+// Options: --data=DIR keeps the game's data (ModConfig/...) in DIR; --server-without=MODID leaves that mod off the server.
+string Option(string name) => args.FirstOrDefault(a => a.StartsWith($"--{name}="))?[(name.Length + 3)..];
+var serverWithout = Option("server-without");
+var folders = args.Where(a => !a.StartsWith("--")).ToArray() is { Length: > 0 } named ? named : StandInGame.DefaultModFolders();
+using var game = StandInGame.Start(folders, Console.WriteLine, Option("data"), serverWithout == null ? null : id => id != serverWithout);
 
 // Host verbs: what the game itself would do. Each maps the words after the verb to the stand-in.
 var verbs = new Dictionary<string, (string help, Action<string[]> run)>();
@@ -13,8 +16,17 @@ foreach (var (name, verb) in new Dictionary<string, (string help, Action<string[
     ["tick"] = ("tick MS: advance the clock, running tick listeners and callbacks", a => game.Tick(int.Parse(a[0]))),
     ["join"] = ("join NAME: another player joins with a client", a => game.JoinPlayer(a[0])),
     ["as"] = ("as NAME LINE: type a /command or .command as that player", a => Typed(string.Join(' ', a[1..]), game.Clients.First(c => c.Player.PlayerName == a[0]))),
-    ["key"] = ("key KEY [ctrl] [alt] [shift]: press a key (GlKeys name, e.g. V or F8)", a =>
-        Console.WriteLine(game.Client.PressKey(Enum.Parse<GlKeys>(a[0], true), a.Contains("ctrl"), a.Contains("alt"), a.Contains("shift")) ? "(handled)" : "(no hotkey)")),
+    ["key"] = ("key KEY [ctrl] [alt] [shift] [NAME]: press a key (GlKeys name, e.g. V or F8) on that player's client", a =>
+        Console.WriteLine(ClientOf(a[1..].Where(w => w is not ("ctrl" or "alt" or "shift")).ToArray()).KeyDown(Enum.Parse<GlKeys>(a[0], true), a.Contains("ctrl"), a.Contains("alt"), a.Contains("shift")) ? "(handled)" : "(no hotkey)")),
+    ["dialogs"] = ("dialogs [NAME]: list the open dialogs' elements, numbered", a => Print(ClientOf(a).ListDialogs())),
+    ["click"] = ("click N [NAME] | click X Y [NAME]: left-click element N of the list, or a screen point", a =>
+        Console.WriteLine((a.Length > 1 && int.TryParse(a[1], out var y) ? ClientOf(a[2..]).ClickAt(int.Parse(a[0]), y) : ClientOf(a[1..]).ClickElement(int.Parse(a[0]))) ? "(handled)" : "(nothing there)")),
+    ["shape"] = ("shape PLAYER [NAME]: how that player's client NAME builds PLAYER's shape and skin", a => Print(ClientOf(a[1..]).DescribePlayer(a[0]))),
+    ["charsel"] = ("charsel [NAME]: open the character dialog", a => ClientOf(a).OpenCharacterDialog()),
+    ["place"] = ("place CODE X Y Z: place a block (with its block entity)", a => game.PlaceBlock(a[0], new Vintagestory.API.MathTools.BlockPos(int.Parse(a[1]), int.Parse(a[2]), int.Parse(a[3])))),
+    ["hold"] = ("hold CODE|nothing: put a stack of the block or item in the first player's hand", a => game.SetHeld(game.Client.Player.PlayerName, a[0] == "nothing" ? null : game.StackOf(a[0]))),
+    ["use"] = ("use X Y Z [ctrl]: the first player uses the block there", a => Console.WriteLine(game.UseBlock(game.Client.Player.PlayerName, new Vintagestory.API.MathTools.BlockPos(int.Parse(a[0]), int.Parse(a[1]), int.Parse(a[2])), a.Contains("ctrl")) ? "(handled)" : "(not handled)")),
+    ["break"] = ("break X Y Z: the first player breaks the block there", a => game.BreakBlock(game.Client.Player.PlayerName, new Vintagestory.API.MathTools.BlockPos(int.Parse(a[0]), int.Parse(a[1]), int.Parse(a[2])))),
     ["gen"] = ("gen CHUNKX CHUNKZ: generate a chunk column through the world generators and print its top view", a => { game.GenerateChunkColumn(int.Parse(a[0]), int.Parse(a[1])); Console.WriteLine(game.ChunkColumnTopView(int.Parse(a[0]), int.Parse(a[1]))); }),
     ["frames"] = ("frames N: render N frames; prints what the last one ran", a => game.RenderFrames(int.Parse(a[0])).ForEach(Console.WriteLine)),
     ["light"] = ("light LEVEL DX DY DZ: a block giving off that light (0 removes it) at that offset from the player", a => game.PlaceLight(int.Parse(a[0]), int.Parse(a[1]), int.Parse(a[2]), int.Parse(a[3]))),
@@ -34,6 +46,9 @@ while ((line = Console.ReadLine()) != null)
     if (line == "help") { foreach (var (_, v) in verbs) Console.WriteLine("  " + v.help); continue; }
     try { Typed(line, game.Client); } catch (Exception e) { Console.WriteLine("Error: " + e.Message); }
 }
+
+Vintagestory.Client.NoObf.ClientMain ClientOf(string[] name) => name.Length == 0 ? game.Client : game.Clients.First(c => c.Player.PlayerName == name[0]);
+void Print(IEnumerable<string> lines) { foreach (var l in lines) Console.WriteLine(l); }
 
 void Typed(string text, Vintagestory.Client.NoObf.ClientMain client)
 {

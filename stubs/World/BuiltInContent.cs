@@ -1,27 +1,51 @@
 // The game's stand-in (not the game): the few built-in blocks and the world-generation asset the world generators
 // need (rock, mantle, water in its flow directions and levels, salt water, ice, soils; a small landform set), in
-// their plainest form. The game's real content is far larger; only what the mods name or look up is here.
-using System.Text;
+// their plainest form (the landforms are stubs/assets/game/worldgen/landforms.json). The game's real content is far
+// larger; only what the mods name or look up is here.
 using Vintagestory.API.Common;
 using Vintagestory.Common;
 using Vintagestory.Server;
 using Vintagestory.Client.NoObf;
-
-namespace Vintagestory.API.Common
-{
-    public partial class AssetManager
-    {
-        /// <summary>Adds an asset held in memory (the built-in game content has no folder).</summary>
-        public void AddAsset(AssetLocation location, byte[] data)
-        {
-            assets[location] = new Asset(location, null, "game") { Data = data };
-        }
-    }
-}
+using Vintagestory.API.MathTools;
 
 namespace Vintagestory.GameContent
 {
-    /// <summary>Registers the built-in blocks and world-generation assets before any mod starts.</summary>
+    /// <summary>
+    /// Reads a block type: code, class, entityClass, entityBehaviors (names), blockmaterial and
+    /// variantgroups, one block per combination of variant states (code-state1-state2...).
+    /// </summary>
+    public static partial class BlockTypeLoader
+    {
+        public static List<Block> Load(IAsset asset, ClassRegistry registry)
+        {
+            var json = Newtonsoft.Json.Linq.JObject.Parse(asset.ToText());
+            string code = (string)json["code"];
+            var codes = new List<(string code, Dictionary<string, string> variant)> { (code, new Dictionary<string, string>()) };
+            foreach (var group in json["variantgroups"] ?? new Newtonsoft.Json.Linq.JArray())
+            {
+                string groupCode = (string)group["code"];
+                codes = codes.SelectMany(c => group["states"].Select(state => (c.code + "-" + (string)state, new Dictionary<string, string>(c.variant) { [groupCode] = (string)state }))).ToList();
+            }
+
+            Type type = json["class"] != null && registry.BlockClasses.TryGetValue((string)json["class"], out var registered) ? registered : typeof(Block);
+            var material = Enum.TryParse<EnumBlockMaterial>((string)json["blockmaterial"] ?? "Stone", true, out var m) ? m : EnumBlockMaterial.Stone;
+            var behaviors = (json["entityBehaviors"] ?? new Newtonsoft.Json.Linq.JArray())
+                .Select(b => new BlockEntityBehaviorType { Name = (string)b["name"], properties = new API.Datastructures.JsonObject(b["properties"]) }).ToArray();
+
+            return codes.Select(c =>
+            {
+                var block = (Block)Activator.CreateInstance(type);
+                block.Code = new AssetLocation(asset.Location.Domain, c.code);
+                block.Variant = c.variant;
+                block.EntityClass = (string)json["entityClass"];
+                block.BlockEntityBehaviors = behaviors;
+                block.BlockMaterial = material;
+                return block;
+            }).ToList();
+        }
+    }
+
+    /// <summary>Registers the built-in blocks and items before any mod starts, and loads the mods' block types.</summary>
     public partial class BuiltInContentStandIn : ModSystem
     {
         public override double ExecuteOrder() => -1;
@@ -55,22 +79,37 @@ namespace Vintagestory.GameContent
                 }
             }
 
-            game.Assets.AddAsset(new AssetLocation("game", "worldgen/landforms.json"), Encoding.UTF8.GetBytes(LandformsJson));
+
+            game.RegisterBlock(new BlockLiquidContainerBase { Code = new AssetLocation("game", "woodbucket"), BlockMaterial = EnumBlockMaterial.Wood, CapacityLitres = 10 });
+            foreach (string code in new[] { "waterportion", "saltwaterportion", "rope" }) game.RegisterItem(new Item { Code = new AssetLocation("game", code) });
+            game.RegisterBlock(new Block { Code = new AssetLocation("game", "supportrope-one-new"), BlockMaterial = EnumBlockMaterial.Cloth });
+            game.ClassRegistry.BlockEntityClasses["Generic"] = typeof(BlockEntityGeneric);
+            game.ClassRegistry.BlockEntityBehaviorClasses["MPWaterWheel"] = typeof(Mechanics.BEBehaviorMPWaterWheel);
+            foreach (var facing in BlockFacing.HORIZONTALS)
+            {
+                game.RegisterBlock(new Block
+                {
+                    Code = new AssetLocation("game", "waterwheel-" + facing.Code), BlockMaterial = EnumBlockMaterial.Wood, EntityClass = "Generic",
+                    BlockEntityBehaviors = new[] { new BlockEntityBehaviorType { Name = "MPWaterWheel" } },
+                });
+            }
+            loadedBlockTypes = false;
+            this.game = game;
         }
 
-        /// <summary>Two landforms: lowland plains and rolling hills (key positions and thresholds per relative height).</summary>
-        const string LandformsJson = """
+        StandInGame game;
+        bool loadedBlockTypes;
+
+        /// <summary>Once the mods have registered their block classes: every mod's blocktypes/*.json become blocks.</summary>
+        public override void AssetsLoaded(ICoreAPI api)
         {
-          "code": "landforms",
-          "variants": [
-            { "code": "game:landforms/plains", "weight": 2,
-              "terrainYKeyPositions": [0.0, 0.40, 0.45, 0.50, 1.0], "terrainYKeyThresholds": [1.0, 1.0, 0.6, 0.0, 0.0],
-              "terrainOctaves": [0, 0, 0, 0.3, 0.2, 0.1, 0.05, 0.02, 0.01], "terrainOctaveThresholds": [0, 0, 0, 0, 0, 0, 0, 0, 0] },
-            { "code": "game:landforms/hills", "weight": 1,
-              "terrainYKeyPositions": [0.0, 0.40, 0.50, 0.62, 1.0], "terrainYKeyThresholds": [1.0, 1.0, 0.5, 0.0, 0.0],
-              "terrainOctaves": [0, 0, 0.5, 0.4, 0.3, 0.2, 0.1, 0.05, 0.02], "terrainOctaveThresholds": [0, 0, 0, 0, 0, 0, 0, 0, 0] }
-          ]
+            if (game == null || loadedBlockTypes || api.Side != EnumAppSide.Server) return;
+            loadedBlockTypes = true;
+            foreach (IAsset asset in game.Assets.GetMany("blocktypes/"))
+            {
+                foreach (Block block in BlockTypeLoader.Load(asset, game.ClassRegistry)) game.RegisterBlock(block);
+            }
         }
-        """;
+
     }
 }
