@@ -6,13 +6,6 @@ using Vintagestory.API.Datastructures;
 
 namespace Vintagestory.API.Common
 {
-    public partial interface IInventory
-    {
-        ItemSlot this[int slotId] { get; set; }
-    }
-
-    public abstract partial class InventoryBase : IInventory { }
-
     public partial interface IPlayerInventoryManager
     {
         IInventory GetOwnInventory(string className);

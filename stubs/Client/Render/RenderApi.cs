@@ -34,6 +34,7 @@ namespace Vintagestory.API.Client
         void GLDisableDepthTest();
         void GlToggleBlend(bool blend, EnumBlendMode blendMode = EnumBlendMode.Standard);
         void GlViewport(int x, int y, int width, int height);
+        void Render2DLoadedTexture(LoadedTexture textTexture, float posX, float posY, float z = 50);
     }
 
     public partial interface IClientEventAPI
@@ -123,6 +124,7 @@ namespace Vintagestory.Client.NoObf
         /// <summary>Renders frames; returns one line per stage that ran something in the last frame.</summary>
         public List<string> RenderFrames(int frames, float deltaTime = 1 / 60f)
         {
+            Activate();
             EnsureShadersLoaded();
             var report = new List<string>();
             for (int i = 0; i < frames; i++)
@@ -169,6 +171,7 @@ namespace Vintagestory.Client.NoObf
         /// <summary>Reloads the game's shaders from their sources, then every mod's ReloadShader handler.</summary>
         public bool ReloadShaders()
         {
+            Activate();
             EnsureShadersLoaded();
             bool ok = ShaderRegistry.ReloadShaders();
             return eventManager.TriggerReloadShader() && ok;
@@ -298,5 +301,6 @@ namespace Vintagestory.Client.NoObf
         }
 
         public void GlViewport(int x, int y, int width, int height) => GL.Viewport(x, y, width, height);
+        public void Render2DLoadedTexture(LoadedTexture textTexture, float posX, float posY, float z = 50) { }
     }
 }
