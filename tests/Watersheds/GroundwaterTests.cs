@@ -1,4 +1,4 @@
-// Groundwater: breaking a porous block inside a column's wet band lets water seep in, once.
+// Groundwater: breaking a porous block inside a column's wet band lets water seep in from the walls, once; the seep ends.
 using Vintagestory.API.Common;
 using Vintagestory.API.MathTools;
 using Vintagestory.API.Util;
@@ -13,7 +13,7 @@ public class GroundwaterTests
         // Groundwater is off unless the config turns it on.
         string dataPath = Path.Combine(Path.GetTempPath(), "standin-" + Guid.NewGuid().ToString("N"));
         Directory.CreateDirectory(Path.Combine(dataPath, "ModConfig", "Watersheds"));
-        File.WriteAllText(Path.Combine(dataPath, "ModConfig", "Watersheds", "ExtraFeaturesConfig.json"), "{ \"Groundwater\": { \"Enabled\": true } }");
+        File.WriteAllText(Path.Combine(dataPath, "ModConfig", "Watersheds", "ExtraFeaturesConfig.json"), "{ \"Groundwater\": { \"Enabled\": true, \"DripTimeSeconds\": 0.2, \"SeepIntervalSeconds\": 0.05 } }");
         using var game = Vintagestory.Common.StandInGame.Start(Host.Mods("Watersheds"), dataPath: dataPath);
         var column = game.GenerateChunkColumn(500, 500);
         // The wet band the terrain pass records: surface 120, groundwater 8 deep, so y 113..118.
@@ -24,10 +24,16 @@ public class GroundwaterTests
 
         int soil = game.StackOf("game:soil-medium-normal").Block.BlockId;
         var pos = new BlockPos(500 * 32 + 10, 116, 500 * 32 + 10);
-        foreach (var p in new[] { pos, pos.NorthCopy(), pos.EastCopy(), pos.SouthCopy(), pos.WestCopy() }) game.BlockAccessor.SetBlock(soil, p);
+        for (int dx = -6; dx <= 6; dx++) for (int dz = -6; dz <= 6; dz++) game.BlockAccessor.SetBlock(soil, pos.AddCopy(dx, 0, dz));
 
         game.BreakBlock("Player1", pos);
         Assert.StartsWith("water-still-2", game.BlockAccessor.GetBlock(pos, BlockLayersAccess.Fluid).Code.Path);
+        var walls = new[] { pos.NorthCopy(), pos.EastCopy(), pos.SouthCopy(), pos.WestCopy() };
+        Assert.Contains(walls, w => game.BlockAccessor.GetBlockEntity(w) is BlockEntityGroundwater);
+        Thread.Sleep(250);
+        game.Tick(100);
+        Assert.Equal("water-still-7", game.BlockAccessor.GetBlock(pos, BlockLayersAccess.Fluid).Code.Path);
+        Assert.DoesNotContain(walls, w => game.BlockAccessor.GetBlockEntity(w) is BlockEntityGroundwater);
 
         game.BlockAccessor.SetBlock(0, pos, BlockLayersAccess.Fluid);
         game.BlockAccessor.SetBlock(soil, pos);

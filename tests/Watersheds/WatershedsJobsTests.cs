@@ -43,3 +43,26 @@ public class WatershedsJobsTests
         Assert.Contains("cleared", game.ServerCommand("/watersheds clearstreammaps"));
     }
 }
+
+public class WatershedsStartTests
+{
+    [Fact]
+    public void TheStartWritesConfigAndDatabasesAndAReopenedSaveKeepsItsLockedValues()
+    {
+        string dataPath = Path.Combine(Path.GetTempPath(), "standin-" + Guid.NewGuid().ToString("N"));
+        using (Vintagestory.Common.StandInGame.Start(Host.Mods("Watersheds"), dataPath: dataPath)) { }
+        string flowConfig = Path.Combine(dataPath, "ModConfig", "Watersheds", "FlowSimulationConfig.json");
+        Assert.True(File.Exists(Path.Combine(dataPath, "ModConfig", "Watersheds", "Meandering", "StreamWaterConfig.json")));
+        Assert.True(File.Exists(Path.Combine(dataPath, "ModData", "standin-save", "Watersheds", "WatershedsDatabase.sqlite")));
+
+        var json = Newtonsoft.Json.Linq.JObject.Parse(File.ReadAllText(flowConfig));
+        int locked = (int)json["FlowStageIterationsPerChunk"];
+        json["FlowStageIterationsPerChunk"] = locked + 2;
+        File.WriteAllText(flowConfig, json.ToString());
+
+        var log = new List<string>();
+        using var game = Vintagestory.Common.StandInGame.Start(Host.Mods("Watersheds"), log.Add, dataPath);
+        Assert.Contains(log, line => line.Contains("different from what this save started with"));
+        Assert.Equal(locked, Watersheds.WorldGen.WatershedGenerationPipeline.WorkQueue.WorkUnitDefinitions.FlowIterations);
+    }
+}
