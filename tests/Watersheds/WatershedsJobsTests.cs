@@ -32,9 +32,13 @@ public class WatershedsJobsTests
     public void ConfigChangeCommandSetsAValueForTheSessionAndRefusesTheLockedOnes()
     {
         using var game = Host.Start("Watersheds");
+        Assert.Contains("FlowSimulation", game.ServerCommand("/watersheds testconfigchange"));
+        Assert.Contains("PeakAnglePressureTowardsDrain (double)", game.ServerCommand("/watersheds testconfigchange flowsimulation"));
+        Assert.Contains("Cannot parse 'abc'", game.ServerCommand("/watersheds testconfigchange FlowSimulation PeakAnglePressureTowardsDrain abc"));
         string reply = game.ServerCommand("/watersheds testconfigchange FlowSimulation PeakAnglePressureTowardsDrain 12.5");
         Assert.Contains("set to 12.5", reply);
         Assert.Equal(12.5, WatershedsConfigAccess.Instance.FlowSimulation.PeakAnglePressureTowardsDrain);
+        Assert.Contains("currently 12.5", game.ServerCommand("/watersheds testconfigchange FlowSimulation PeakAnglePressureTowardsDrain"));
 
         int before = WatershedsConfigAccess.Instance.FlowSimulation.FlowStageIterationsPerChunk;
         Assert.Contains("can't be changed", game.ServerCommand("/watersheds testconfigchange FlowSimulation FlowStageIterationsPerChunk " + (before + 1)));
