@@ -344,13 +344,13 @@ namespace Vintagestory.Common
         /// <summary>
         /// A 32 x 32 top view of a generated chunk column (north up): per column its surface, '~' for water on top,
         /// else the top block's material (# stone, : soil, . sand, , gravel, " plant, ? other), followed by the
-        /// height range of the surface and of the water on top.
+        /// height range of the surface and of the water on top, and how many water columns lie over gravel or sand.
         /// </summary>
         public string ChunkColumnTopView(int chunkX, int chunkZ)
         {
             var map = Server.ServerApi.WorldMap;
             var sb = new System.Text.StringBuilder();
-            int min = int.MaxValue, max = int.MinValue, water = 0, waterMin = int.MaxValue, waterMax = int.MinValue;
+            int min = int.MaxValue, max = int.MinValue, water = 0, waterMin = int.MaxValue, waterMax = int.MinValue, looseBed = 0;
             for (int z = 0; z < 32; z++)
             {
                 for (int x = 0; x < 32; x++)
@@ -362,7 +362,13 @@ namespace Vintagestory.Common
                         int fluid = map.GetBlockId(wx, y, wz, BlockLayersAccess.Fluid);
                         int solid = map.GetBlockId(wx, y, wz, BlockLayersAccess.Solid);
                         if (fluid == 0 && solid == 0) continue;
-                        if (fluid != 0) { c = '~'; water++; waterMin = Math.Min(waterMin, y); waterMax = Math.Max(waterMax, y); }
+                        if (fluid != 0)
+                        {
+                            c = '~'; water++; waterMin = Math.Min(waterMin, y); waterMax = Math.Max(waterMax, y);
+                            int bedY = y;
+                            while (bedY > 0 && map.GetBlockId(wx, bedY, wz, BlockLayersAccess.Solid) == 0) bedY--;
+                            if (BlockById(map.GetBlockId(wx, bedY, wz, BlockLayersAccess.Solid)).BlockMaterial is EnumBlockMaterial.Gravel or EnumBlockMaterial.Sand) looseBed++;
+                        }
                         else c = BlockById(solid).BlockMaterial switch
                         {
                             EnumBlockMaterial.Stone => '#', EnumBlockMaterial.Soil => ':', EnumBlockMaterial.Sand => '.',
@@ -375,7 +381,7 @@ namespace Vintagestory.Common
                 }
                 sb.AppendLine();
             }
-            sb.Append($"surface y {min}..{max}, {water} water columns" + (water > 0 ? $" (water y {waterMin}..{waterMax})" : ""));
+            sb.Append($"surface y {min}..{max}, {water} water columns" + (water > 0 ? $" (water y {waterMin}..{waterMax}, {looseBed} over a gravel or sand bed)" : ""));
             return sb.ToString();
         }
     }
