@@ -397,7 +397,7 @@ namespace IxviBex
             _chunkRelight = null;
             // Static schedule and gate state are cleared so nothing carries over into the next
             // session.
-            Bake.SunSchedule.Reset();
+            Features.BlockLight.Bake.SunSchedule.Reset();
             BlockLightGates.Clear();
             ConflictReport.End();
             _blockLightRuntime?.Dispose();

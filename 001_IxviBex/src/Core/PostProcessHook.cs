@@ -48,7 +48,7 @@ public sealed class PostProcessHook
             List<Entry> steps = step.Slot == PostSlot.Postprocessing ? _postprocessing : _finalComposition;
             string slot = step.Slot == PostSlot.Postprocessing ? "pp" : "final";
             string key = id + "/" + slot;
-            _profiler.DefineSlot(key, id, slot, leaf: true);
+            _profiler.DefineSlot(key, id, slot, gpuTracked: true);
             steps.Add(new Entry(step, key));
             steps.Sort((a, b) => a.Step.Order.CompareTo(b.Step.Order));
         }

@@ -317,7 +317,7 @@ public sealed class DynamicShadowRenderer : IModFeature, IDisposable, IRenderPas
         var playerPos = game.EntityPlayer.Pos;
 
         // Before the collection below: the collector reads this same volume.
-        _unshadowed.Update(game, playerPos.X, playerPos.Y, playerPos.Z, camPos, placedOff: !cfg.PlacedLightShadows, logger: _capi.Logger);
+        _unshadowed.Update(game, playerPos.X, playerPos.Y, playerPos.Z, camPos, allPlacedUnshadowed: !cfg.PlacedLightShadows, logger: _capi.Logger);
 
         // Fills _lights from index 0 and returns how many it wrote; the sideways hand offset is
         // held to 0..0.2, the same as MaxHandSideOffset.

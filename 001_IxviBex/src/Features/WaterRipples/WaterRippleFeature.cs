@@ -354,9 +354,9 @@ namespace IxviBex.Features.WaterRipples
         {
             WaterRippleConfig cfg = _getConfig().WaterRipples;
             // The surface buffer is filled in every mode except Ssr, and the SSR buffer in every
-            // mode except SurfaceOnly. With Enabled off, neither is filled.
+            // mode except Surface. With Enabled off, neither is filled.
             _surfaceOn = cfg.Enabled && cfg.Mode != RippleMode.Ssr;
-            _ssrOn = cfg.Enabled && cfg.Mode != RippleMode.SurfaceOnly;
+            _ssrOn = cfg.Enabled && cfg.Mode != RippleMode.Surface;
 
             _rpTime += deltaTime;
             _scanAccum += deltaTime;

@@ -53,7 +53,7 @@ internal sealed class StatusPage
         // before the conflict and warning cards.
         if (conflicts.Count == 0 && warnings.Count == 0)
         {
-            GuiElementOpenCard open = page.OpenCard(y, CardStyle.Section);
+            double open = page.OpenCard(y, CardStyle.Section);
             y = page.Title(open, "All good");
             y = page.Text(y, "IxviBex found no conflicts.", GuiTheme.Body);
             y = CopyButton(page, y, refresh);
@@ -66,7 +66,7 @@ internal sealed class StatusPage
             // Wording follows the count: 1 gives "1 conflict found" and 3 gives "3 conflicts
             // found".
             string noun = conflicts.Count == 1 ? "conflict" : "conflicts";
-            GuiElementOpenCard open = page.OpenCard(y, CardStyle.Section);
+            double open = page.OpenCard(y, CardStyle.Section);
             y = page.Title(open, conflicts.Count == 1 ? "1 conflict found" : $"{conflicts.Count} conflicts found");
             y = page.Text(y,
                 $"Please post the following {noun} on the IxviBex mod page " +
@@ -78,7 +78,7 @@ internal sealed class StatusPage
         if (warnings.Count > 0)
         {
             string warningNoun = warnings.Count == 1 ? "this warning" : "these warnings";
-            GuiElementOpenCard open = page.OpenCard(y, CardStyle.Section);
+            double open = page.OpenCard(y, CardStyle.Section);
             y = page.Title(open, warnings.Count == 1 ? "1 warning" : $"{warnings.Count} warnings");
 
             string warningText = "IxviBex keeps working despite " + warningNoun + ". If you notice visual problems, please post the log file on the IxviBex mod page.";

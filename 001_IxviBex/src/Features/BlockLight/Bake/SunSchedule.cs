@@ -293,7 +293,7 @@ internal static class SunSchedule
         }
     }
 
-    internal static void CompleteBake(in SunBakeJob job, bool applied)
+    internal static void CompleteBake(in SunBakeJob job, bool published)
     {
         long index = ColumnKey(job.ChunkX, job.ChunkZ);
         lock (QueueLock)
@@ -301,7 +301,7 @@ internal static class SunSchedule
             // Pending is always cleared so the column can be queued again; a failed or
             // stale-generation result leaves no mark, so the next scan requeues it.
             PendingColumns.Remove(index);
-            if (applied && state?.Generation == job.Generation)
+            if (published && state?.Generation == job.Generation)
             {
                 AppliedGenerations[index] = job.Generation;
                 InvalidatedAt.Remove(index);

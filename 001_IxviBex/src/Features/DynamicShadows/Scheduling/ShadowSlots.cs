@@ -7,6 +7,7 @@
  * bracket a redraw, and MarkGeometryChanged flags finished cubes near a world change.
  */
 using IxviBex.Features.DynamicShadows.Casting;
+using static IxviBex.Features.DynamicShadows.Casting.CubeTextures;
 using Vintagestory.API.Common;
 using Vintagestory.API.MathTools;
 
@@ -108,7 +109,7 @@ internal struct Slot
     /// FacesDone only ever jumps to the full face count in EndDraw and drops back to 0 in BeginDraw
     /// or when a slot is taken over, so a cube is either whole or not ready.
     /// </summary>
-    internal readonly bool Ready => FacesDone >= CubeGeometry.FaceCount;
+    internal readonly bool Ready => FacesDone >= CubeGeometry.Count;
 
     /// <summary>
     /// Squared distance from the stored origin to the light's current position. Callers compare it
@@ -137,6 +138,16 @@ internal struct Slot
 internal sealed class ShadowSlots
 {
     internal const int UnconfirmedRedrawFrames = 12;
+
+    /// <summary>
+    /// Redraws owed by a geometry change: one once its new geometry is confirmed in the pools
+    /// (Cleared), or UnconfirmedRedrawFrames when it is marked before the geometry lands (Draw).
+    /// </summary>
+    internal static class SlotPlan
+    {
+        internal const int Cleared = 1;
+        internal const int Draw = UnconfirmedRedrawFrames;
+    }
 
     /// <summary>
     /// Squared distance within which a stored cube counts as drawn for the same light.
@@ -1127,7 +1138,7 @@ internal sealed class ShadowSlots
     {
         // The cube becomes whole at once, and its age restarts at 0, which sends it to the back of
         // the stale order.
-        _slots[s].FacesDone = CubeGeometry.FaceCount;
+        _slots[s].FacesDone = CubeGeometry.Count;
         _slots[s].Age = 0;
         _slots[s].Foliage = foliage;
     }

@@ -6,6 +6,7 @@
  * that tier next.
  */
 using IxviBex.Features.DynamicShadows.Casting;
+using static IxviBex.Features.DynamicShadows.Casting.CubeTextures;
 
 namespace IxviBex.Features.DynamicShadows.Scheduling;
 
