@@ -207,7 +207,7 @@ public partial class Asset : IAsset
 
 public partial interface IAssetManager
 {
-    List<string> Origins { get; }
+    List<IAssetOrigin> Origins { get; }
     IAsset Get(AssetLocation location);
     T Get<T>(AssetLocation location);
     IAsset TryGet(AssetLocation location, bool loadAsset = true);
@@ -223,12 +223,12 @@ public partial interface IAssetManager
 public partial class AssetManager : IAssetManager
 {
     readonly Dictionary<AssetLocation, Asset> assets = new();
-    public List<string> Origins { get; } = new();
+    public List<IAssetOrigin> Origins { get; } = new();
 
     public void AddOrigin(string assetsFolder)
     {
         if (!Directory.Exists(assetsFolder)) return;
-        Origins.Add(assetsFolder);
+        Origins.Add(new Vintagestory.Common.FolderOrigin(assetsFolder));
         foreach (var domainDir in Directory.GetDirectories(assetsFolder))
         {
             string domain = System.IO.Path.GetFileName(domainDir).ToLowerInvariant();

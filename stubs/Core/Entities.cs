@@ -34,7 +34,7 @@ namespace Vintagestory.API.Common.Entities
 
 namespace Vintagestory.API.Common
 {
-    public partial class EntityPlayer : Entities.Entity
+    public partial class EntityPlayer : EntityAgent
     {
         public string PlayerUID;
         public IPlayer Player => World?.PlayerByUid(PlayerUID);

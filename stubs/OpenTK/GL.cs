@@ -6,10 +6,8 @@
  */
 namespace OpenTK.Graphics.OpenGL
 {
-    public enum EnableCap { DepthTest = 2929, Blend = 3042 }
+    // EnableCap, BlendingFactor and GetPName: see GLEnums.IxviBex.cs (one list of each).
     public enum FramebufferTarget { ReadFramebuffer = 36008, DrawFramebuffer = 36009, Framebuffer = 36160 }
-    public enum BlendingFactor { Zero = 0, One = 1, SrcColor = 768, OneMinusSrcColor = 769, SrcAlpha = 770, OneMinusSrcAlpha = 771, DstAlpha = 772, DstColor = 774 }
-    public enum GetPName { Viewport = 2978, FramebufferBinding = 36006, CurrentProgram = 35725 }
     [System.Flags]
     public enum ClearBufferMask { DepthBufferBit = 256, StencilBufferBit = 1024, ColorBufferBit = 16384 }
     public enum ShaderType { FragmentShader = 35632, VertexShader = 35633 }

@@ -1,0 +1,588 @@
+/*
+ * The game's stand-in (not the game): the client internals the render add-on (IxviBex) reaches by
+ * casts, reflection and Harmony — the world map and its chunks, the platform's post-processing
+ * and final composition, the chunk renderer's mesh pools, the tesselator and its per-block light,
+ * the relight system and the sun illuminator. Method names and parameter names are the ones the
+ * add-on's patches bind to. Nothing is drawn: the frame calls these methods so the patches run.
+ */
+using System.Collections.Concurrent;
+using System.Runtime.CompilerServices;
+using OpenTK.Graphics.OpenGL;
+using Vintagestory.API.Client;
+using Vintagestory.API.Common;
+using Vintagestory.API.Common.Entities;
+using Vintagestory.API.MathTools;
+using Vintagestory.API.Server;
+using Vintagestory.Common;
+
+namespace Vintagestory.Common
+{
+    /// <summary>One mod's (or the game's) asset folder as an origin: assets/&lt;domain&gt;/&lt;category&gt;/...</summary>
+    public partial class FolderOrigin : IAssetOrigin
+    {
+        public string OriginPath { get; }
+        public FolderOrigin(string assetsFolder) { OriginPath = assetsFolder; }
+
+        public IAsset TryLoadAsset(AssetLocation location)
+        {
+            string file = Path.Combine(OriginPath, location.Domain, location.Path);
+            return File.Exists(file) ? new Asset(File.ReadAllBytes(file), location, this) { FilePath = file } : null;
+        }
+
+        public List<IAsset> GetAssets(AssetCategory category, bool shouldLoad = true)
+        {
+            var list = new List<IAsset>();
+            if (!Directory.Exists(OriginPath)) return list;
+            foreach (var domainDir in Directory.GetDirectories(OriginPath))
+            {
+                string dir = Path.Combine(domainDir, category.Code);
+                if (!Directory.Exists(dir)) continue;
+                string domain = Path.GetFileName(domainDir);
+                foreach (var file in Directory.GetFiles(dir, "*", SearchOption.AllDirectories).OrderBy(f => f, StringComparer.Ordinal))
+                {
+                    var loc = new AssetLocation(domain, Path.GetRelativePath(domainDir, file).Replace('\\', '/'));
+                    list.Add(new Asset(shouldLoad ? File.ReadAllBytes(file) : null, loc, this) { FilePath = file });
+                }
+            }
+            return list;
+        }
+    }
+
+    /// <summary>The game's own asset folder (the stand-in ships none of the game's assets).</summary>
+    public partial class GameOrigin : FolderOrigin
+    {
+        public GameOrigin(string assetsFolder) : base(assetsFolder) { }
+    }
+
+    /// <summary>An asset read from an origin.</summary>
+    public partial class Asset : IAsset
+    {
+        public AssetLocation Location { get; }
+        public string Name => Path.GetFileName(Location.Path);
+        public byte[] Data { get; set; }
+        public IAssetOrigin AssetOrigin { get; }
+        public string Origin => AssetOrigin?.OriginPath;
+        public string FilePath { get; set; }
+        public Asset(byte[] data, AssetLocation location, IAssetOrigin origin) { Data = data; Location = location; AssetOrigin = origin; }
+        public string ToText()
+        {
+            Data ??= FilePath != null && File.Exists(FilePath) ? File.ReadAllBytes(FilePath) : AssetOrigin?.TryLoadAsset(Location)?.Data;
+            return Data == null ? null : System.Text.Encoding.UTF8.GetString(Data).TrimStart('\uFEFF');
+        }
+        public T ToObject<T>(Newtonsoft.Json.JsonSerializerSettings settings = null) => Newtonsoft.Json.JsonConvert.DeserializeObject<T>(ToText(), settings);
+    }
+
+    public partial class ModLoader
+    {
+        OrderedDictionary<string, IAssetOrigin> Archives(bool themes)
+        {
+            var result = new OrderedDictionary<string, IAssetOrigin>();
+            if (themes) return result;
+            foreach (var mod in mods.Where(m => m.SourcePath != null))
+            {
+                string assets = Path.Combine(mod.SourcePath, "assets");
+                var origin = api.Assets.Origins.FirstOrDefault(o => Path.GetFullPath(o.OriginPath) == Path.GetFullPath(assets));
+                if (origin != null) result[mod.FileName] = origin;
+            }
+            return result;
+        }
+        /// <summary>Each mod's asset origin by its file (folder) name.</summary>
+        public OrderedDictionary<string, IAssetOrigin> GetContentArchives() => Archives(false);
+        public OrderedDictionary<string, IAssetOrigin> GetThemeArchives() => Archives(true);
+    }
+
+    public abstract partial class GameMain
+    {
+        public IList<Block> Blocks => BlockList();
+        protected abstract IList<Block> BlockList();
+    }
+
+    public partial class ChunkDataLayer
+    {
+        public int[] palette = { 0 };
+        public int paletteCount = 1;
+        readonly int[] ids = new int[32 * 32 * 32];
+        public int GetUnsafe_PaletteCheck(int index3d) => ids[index3d];
+        public void Set(int index3d, int value) => ids[index3d] = value;
+    }
+
+    /// <summary>A chunk's blocks (one layer, plus fluids) and its light.</summary>
+    public partial class ChunkData : IChunkBlocks, IChunkLight
+    {
+        public ChunkDataLayer blocksLayer = new();
+        readonly int[] fluids = new int[32 * 32 * 32];
+        readonly int[] sunlight = new int[32 * 32 * 32];
+        readonly int[] blocklight = new int[32 * 32 * 32];
+        public int this[int index3d] { get => blocksLayer.GetUnsafe_PaletteCheck(index3d); set => blocksLayer.Set(index3d, value); }
+        public int Length => 32 * 32 * 32;
+        public int GetBlockId(int index3d, int layer) => layer == 2 ? fluids[index3d] : this[index3d];
+        public int GetBlockIdUnsafe(int index3d) => this[index3d];
+        public int GetFluid(int index3d) => fluids[index3d];
+        public void SetFluid(int index3d, int value) => fluids[index3d] = value;
+        public int GetSunlight(int index3d) => sunlight[index3d];
+        public int GetBlocklight(int index3d) => blocklight[index3d];
+        public void SetSunlight(int index3d, int value) => sunlight[index3d] = value;
+    }
+
+    public partial class WorldChunk : IWorldChunk
+    {
+        public ChunkData Data = new();
+        IChunkBlocks IWorldChunk.Data => Data;
+        public IChunkBlocks Blocks => Data;
+        public IChunkLight Lighting => Data;
+        public bool Empty { get; set; }
+        public bool Disposed { get; set; }
+        public HashSet<int> LightPositions { get; set; } = new();
+        public void Unpack_ReadOnly() { }
+        public bool Unpack() => true;
+        public void MarkModified() { }
+        public int GetLightAbsorptionAt(int index3d, BlockPos blockPos, IList<Block> blockTypes)
+        {
+            int id = Data[index3d];
+            return id >= 0 && id < blockTypes.Count && blockTypes[id] != null ? blockTypes[id].LightAbsorption : 0;
+        }
+    }
+
+    public partial class MapChunk : IMapChunk
+    {
+        public ushort[] RainHeightMap { get; } = new ushort[32 * 32];
+        public ushort[] WorldGenTerrainHeightMap { get; } = new ushort[32 * 32];
+    }
+
+    /// <summary>The world's chunks by 3D chunk index; sizes in blocks.</summary>
+    public abstract partial class WorldMap
+    {
+        public int MapSizeX { get; set; } = 32 * 1024;
+        public int MapSizeY { get; set; } = 256;
+        public int MapSizeZ { get; set; } = 32 * 1024;
+        public int ChunkMapSizeX => MapSizeX / 32;
+        public int ChunkMapSizeY => MapSizeY / 32;
+        public int ChunkMapSizeZ => MapSizeZ / 32;
+        public int index3dMulX => 32;
+        public int index3dMulZ => 32 * 32;
+        public readonly ConcurrentDictionary<long, WorldChunk> chunks = new();
+        public readonly ConcurrentDictionary<long, MapChunk> mapchunks = new();
+
+        public long ChunkIndex3D(int chunkX, int chunkY, int chunkZ) => ((long)chunkY * ChunkMapSizeZ + chunkZ) * ChunkMapSizeX + chunkX;
+        public bool IsValidChunkPos(int chunkX, int chunkY, int chunkZ) => chunkX >= 0 && chunkY >= 0 && chunkZ >= 0 && chunkX < ChunkMapSizeX && chunkY < ChunkMapSizeY && chunkZ < ChunkMapSizeZ;
+        public virtual WorldChunk GetChunk(int chunkX, int chunkY, int chunkZ) => chunks.GetValueOrDefault(ChunkIndex3D(chunkX, chunkY, chunkZ));
+        public WorldChunk GetChunk(long index3d) => chunks.GetValueOrDefault(index3d);
+        public IMapChunk GetMapChunk(int chunkX, int chunkZ) => mapchunks.GetValueOrDefault(MapUtil.Index2dL(chunkX, chunkZ, ChunkMapSizeX));
+
+        /// <summary>Block light and sun light at a position as 0..1 values (rgb block, a sun).</summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public virtual Vec4f GetLightRGBSVec4f(int posX, int posY, int posZ)
+        {
+            var chunk = GetChunk(posX / 32, posY / 32, posZ / 32);
+            if (chunk == null) return new Vec4f(0, 0, 0, 1);
+            int index = ((posY % 32) * 32 + posZ % 32) * 32 + posX % 32;
+            float sun = chunk.Data.GetSunlight(index) / 24f, block = chunk.Data.GetBlocklight(index) / 24f;
+            return new Vec4f(block, block, block, sun);
+        }
+    }
+
+    /// <summary>Recomputes sun light when a block's absorption changes.</summary>
+    public partial class ChunkIlluminator
+    {
+        IChunkProvider chunkProvider;
+        public ChunkIlluminator(IChunkProvider chunkProvider) { this.chunkProvider = chunkProvider; }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void UpdateSunLight(int posX, int posY, int posZ, int oldAbsorb, int newAbsorb)
+        {
+            var chunk = chunkProvider.GetUnpackedChunkFast(posX / 32, posY / 32, posZ / 32) as WorldChunk;
+            if (chunk == null) return;
+            int index = ((posY % 32) * 32 + posZ % 32) * 32 + posX % 32;
+            chunk.Data.SetSunlight(index, Math.Max(0, chunk.Data.GetSunlight(index) - newAbsorb + oldAbsorb));
+        }
+    }
+}
+
+namespace Vintagestory.Client.NoObf
+{
+    public partial class ClientChunk : WorldChunk
+    {
+        public bool LoadedFromServer = true;
+        public new bool Unpack() => true;
+    }
+
+    public partial class Packet_ServerChunk
+    {
+        public int X, Y, Z;
+    }
+
+    /// <summary>The client's world map: light tables, chunk lookup, dirty marks and the chunk overload from the server.</summary>
+    public partial class ClientWorldMap : WorldMap, IChunkProvider
+    {
+        readonly ClientMain game;
+        public float[] BlockLightLevels = Enumerable.Range(0, 33).Select(i => Math.Min(1f, i / 24f)).ToArray();
+        public float[] SunLightLevels = Enumerable.Range(0, 33).Select(i => Math.Min(1f, i / 24f)).ToArray();
+        public byte[] hueLevels = Enumerable.Range(0, 256).Select(i => (byte)i).ToArray();
+        public byte[] satLevels = Enumerable.Range(0, 256).Select(i => (byte)i).ToArray();
+        public int SunBrightness = 24;
+        public object LightingTasksLock = new();
+        public Queue<UpdateLightingTask> LightingTasks = new();
+        public List<long> DirtyChunks { get; } = new();
+
+        public ClientWorldMap(ClientMain game) { this.game = game; }
+
+        public IBlockAccessor RelaxedBlockAccess => game.BlockAccessor;
+        public new ClientChunk GetChunk(int chunkX, int chunkY, int chunkZ) => base.GetChunk(chunkX, chunkY, chunkZ) as ClientChunk;
+        public IWorldChunk GetUnpackedChunkFast(int chunkX, int chunkY, int chunkZ, bool notRecentlyAccessed = false) => GetChunk(chunkX, chunkY, chunkZ);
+
+        public void SetChunkDirty(long index3d, bool priority = false, bool relight = false, bool edgeOnly = false)
+        {
+            lock (DirtyChunks) DirtyChunks.Add(index3d);
+        }
+
+        /// <summary>A chunk arrives from the server: it replaces the one held, and the client marks it dirty.</summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void OverloadChunkMT(Packet_ServerChunk p, ClientChunk newchunk)
+        {
+            long index = ChunkIndex3D(p.X, p.Y, p.Z);
+            chunks[index] = newchunk;
+            SetChunkDirty(index);
+        }
+    }
+
+    public partial class UpdateLightingTask { public BlockPos pos; public int oldBlockId, newBlockId; }
+
+    public partial class ClientPlayerProperties
+    {
+        public float EyesInWaterDepth;
+        public int sunSlight = 24;
+    }
+
+    public abstract partial class ClientSystem
+    {
+        protected ClientMain game;
+        protected ClientSystem(ClientMain game) { this.game = game; }
+        public abstract string Name { get; }
+    }
+
+    /// <summary>Applies queued lighting tasks on its own tick (spelled as the game spells it).</summary>
+    public partial class ClientSystemRelight : ClientSystem
+    {
+        public ClientSystemRelight(ClientMain game) : base(game) { }
+        public override string Name => "relight";
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void OnSeperateThreadGameTick(float dt)
+        {
+            var map = game.WorldMap;
+            lock (map.LightingTasksLock)
+            {
+                while (map.LightingTasks.Count > 0)
+                {
+                    var task = map.LightingTasks.Dequeue();
+                    map.SetChunkDirty(map.ChunkIndex3D(task.pos.X / 32, task.pos.Y / 32, task.pos.Z / 32));
+                }
+            }
+        }
+    }
+
+    /// <summary>The platform's frame end: post-processing (SSAO, bloom, god rays) and the final composition.</summary>
+    public partial class ClientPlatformAbstract
+    {
+        public List<FrameBufferRef> FrameBuffers = new();
+        public virtual void GlToggleBlend(bool on, EnumBlendMode blendMode = EnumBlendMode.Standard) { if (on) GL.Enable(EnableCap.Blend); else GL.Disable(EnableCap.Blend); }
+    }
+
+    public partial class ClientPlatformWindows : ClientPlatformAbstract
+    {
+        bool RenderSSAO = true, RenderBloom = true, RenderGodRays = true;
+        MeshRef screenQuad = new();
+        public int PostprocessingRuns, FinalCompositionRuns, SSAORuns, BloomRuns, GodRayRuns, FullscreenDraws;
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void RenderPostprocessingEffects(float[] projectMatrix)
+        {
+            PostprocessingRuns++;
+            if (RenderSSAO) SSAORuns++;
+            if (RenderBloom) BloomRuns++;
+            if (RenderGodRays) GodRayRuns++;
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void RenderFinalComposition() => FinalCompositionRuns++;
+
+        public void RenderFullscreenTriangle(MeshRef quad = null) => FullscreenDraws++;
+
+        public FrameBufferRef LoadFrameBuffer(FramebufferAttrs attrs)
+        {
+            var fb = new FrameBufferRef { Name = attrs.Name, FboId = GL.GenFramebuffer(), Width = attrs.Width, Height = attrs.Height };
+            fb.ColorTextureIds = (attrs.Attachments ?? Array.Empty<FramebufferAttrsAttachment>()).Where(a => a.AttachmentType != EnumFramebufferAttachment.DepthAttachment).Select(_ => GL.GenTexture()).ToArray();
+            return fb;
+        }
+        public void DisposeFrameBuffer(FrameBufferRef fb, bool disposeTextures = true)
+        {
+            GL.DeleteFramebuffer(fb.FboId);
+            if (disposeTextures) foreach (int t in fb.ColorTextureIds) GL.DeleteTexture(t);
+        }
+    }
+
+    public static partial class ClientSettings
+    {
+        public static bool AllowSSBOs = true, Bloom = true, FXAA = true, Occlusionculling = true, WavingFoliage = true, LiquidFoamAndShinyEffect = true;
+        public static float BrightnessLevel = 1, ExtraContrastLevel = 0, GammaLevel = 2.2f, Minbrightness = 0, LodBias = 0.5f, LodBiasFar = 0.5f, SSAA = 1;
+        public static int CloudRenderMode = 0, FieldOfView = 70, GodRayQuality = 1, MaxDynamicLights = 10, MaxFPS = 60, ScreenWidth = 1280, ScreenHeight = 720, ShadowMapQuality = 1, SSAOQuality = 1, ViewDistance = 256, VsyncMode = 1;
+    }
+
+    public partial class RenderHandler
+    {
+        public IRenderer Renderer;
+        public string ProfilingName;
+    }
+
+
+    /// <summary>A mesh pool: models added to it get a location of index ranges.</summary>
+    public partial class ModelDataPoolLocation
+    {
+        public int IndicesStart, IndicesEnd, VerticesStart, VerticesEnd, PoolId;
+        public bool[] CullVisible = { true, true };
+        public Sphere FrustumCullSphere = new();
+        public bool Hide;
+        public int LodLevel;
+        public int VisibleBufIndex;
+        public int TransitionCounter;
+    }
+
+    public partial class MeshDataPool
+    {
+        List<ModelDataPoolLocation> poolLocations = new();
+        MeshRef modelRef = new();
+        Vec3i poolOrigin = new();
+        int dimensionId;
+        public int indicesPosition, verticesPosition;
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public ModelDataPoolLocation TryAdd(IShaderProgram program, MeshData modeldata, Vec3i modelOrigin, int dimension, Sphere frustumCullSphere)
+        {
+            var loc = new ModelDataPoolLocation { IndicesStart = indicesPosition, IndicesEnd = indicesPosition + (modeldata?.IndicesCount ?? 0), FrustumCullSphere = frustumCullSphere ?? new Sphere() };
+            indicesPosition = loc.IndicesEnd;
+            poolLocations.Add(loc);
+            return loc;
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void RemoveLocation(ModelDataPoolLocation location) => poolLocations.Remove(location);
+    }
+
+    public partial class MeshDataPoolManager
+    {
+        List<MeshDataPool> pools = new();
+        public MeshDataPoolManager() { }
+        public void Render(Vec3d playerpos, string originUniformName, EnumFrustumCullMode frustumCullMode = EnumFrustumCullMode.CullNormal) { }
+        public ModelDataPoolLocation AddModel(MeshData modeldata, Vec3i modelOrigin, int dimension, Sphere frustumCullSphere)
+        {
+            if (pools.Count == 0) pools.Add(new MeshDataPool());
+            return pools[0].TryAdd(null, modeldata, modelOrigin, dimension, frustumCullSphere);
+        }
+    }
+
+    public enum EnumFrustumCullMode { NoCull, CullNormal, CullInstant, CullInstantShadowPassNear, CullInstantShadowPassFar }
+
+    public partial class ChunkRenderer
+    {
+        public MeshDataPoolManager[][] poolsByRenderPass;
+        public int[] textureIds = Array.Empty<int>();
+        public ChunkRenderer()
+        {
+            int passes = Enum.GetValues<EnumChunkRenderPass>().Length;
+            poolsByRenderPass = Enumerable.Range(0, passes).Select(_ => new[] { new MeshDataPoolManager() }).ToArray();
+        }
+    }
+
+    public partial interface IMeshPoolSupplier
+    {
+        MeshData GetMeshPoolForPass(int textureid, EnumChunkRenderPass forRenderPass, int lodLevel);
+    }
+
+    public partial interface IJsonTesselatorHooks { }
+
+    /// <summary>The tesselator's per-block state while a chunk is meshed.</summary>
+    public partial class TCTCache
+    {
+        public Block block;
+        public int tct;
+        public int extIndex3d;
+        public float finalX, finalY, finalZ;
+        public bool aoAndSmoothShadows = true;
+        public int[] CurrentLightRGBByCorner = new int[4];
+        public ChunkTesselator tess;
+
+        public TCTCache(ChunkTesselator tess) { this.tess = tess; }
+
+        /// <summary>The light a block face receives: the neighbour cell's packed rgb-sun value.</summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public long CalcBlockFaceLight(int tileSide, int extNeibIndex3d)
+        {
+            int[] rgbs = tess.LightExt;
+            return extNeibIndex3d >= 0 && extNeibIndex3d < rgbs.Length ? (uint)rgbs[extNeibIndex3d] : 0;
+        }
+    }
+
+    public static partial class CrossTesselator
+    {
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public static void DrawCross(TCTCache vars, float vOffset) { }
+    }
+
+    public static partial class JsonTesselator
+    {
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public static void AddJsonModelDataToMesh(MeshData sourceMesh, int lodlevel, TCTCache vars, IMeshPoolSupplier poolSupplier, float[] matrix, IJsonTesselatorHooks hooks, int drawFaceFlags) { }
+    }
+
+    /// <summary>Meshes one chunk: reads the chunk and its one-block border into the extended arrays, then each block.</summary>
+    public partial class ChunkTesselator : IMeshPoolSupplier
+    {
+        readonly ClientMain game;
+        int[] currentChunkRgbsExt = new int[34 * 34 * 34];
+        Block[] currentChunkBlocksExt = new Block[34 * 34 * 34];
+        public int[] LightExt => currentChunkRgbsExt;
+        public int ChunksTesselated;
+
+        public ChunkTesselator(ClientMain game) { this.game = game; }
+
+        public MeshData GetMeshPoolForPass(int textureid, EnumChunkRenderPass forRenderPass, int lodLevel) => new MeshData(4, 6, false, true, true, true);
+        public MeshData GetPoolForPass(EnumChunkRenderPass pass, int atlasNumber) => new MeshData(4, 6, false, true, true, true);
+
+        /// <summary>Fills the extended arrays of a chunk; false when the chunk is missing.</summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public bool BeginProcessChunk(int chunkX, int chunkY, int chunkZ, bool skipChunkCenter)
+        {
+            var chunk = game.WorldMap.GetChunk(chunkX, chunkY, chunkZ);
+            if (chunk == null) return false;
+            for (int y = 0; y < 32; y++)
+                for (int z = 0; z < 32; z++)
+                    for (int x = 0; x < 32; x++)
+                    {
+                        int index = (y * 32 + z) * 32 + x;
+                        int ext = ((y + 1) * 34 + z + 1) * 34 + x + 1;
+                        currentChunkBlocksExt[ext] = game.Blocks[Math.Clamp(chunk.Data[index], 0, game.Blocks.Count - 1)];
+                        currentChunkRgbsExt[ext] = chunk.Data.GetSunlight(index) << 24 | chunk.Data.GetBlocklight(index);
+                    }
+            return true;
+        }
+
+        /// <summary>Meshes a chunk: the extended arrays, then one face-light lookup per block face.</summary>
+        public int TesselateChunk(int chunkX, int chunkY, int chunkZ)
+        {
+            if (!BeginProcessChunk(chunkX, chunkY, chunkZ, false)) return 0;
+            var vars = new TCTCache(this);
+            int faces = 0;
+            for (int ext = 34 * 34 + 34 + 1; ext < currentChunkBlocksExt.Length - 34 * 34 - 34 - 1; ext++)
+            {
+                var block = currentChunkBlocksExt[ext];
+                if (block == null || block.BlockId == 0) continue;
+                vars.block = block;
+                vars.extIndex3d = ext;
+                for (int side = 0; side < 6; side++)
+                {
+                    var n = BlockFacing.ALLNORMALI[side];
+                    vars.CalcBlockFaceLight(side, ext + (n.Y * 34 + n.Z) * 34 + n.X);
+                    faces++;
+                }
+            }
+            ChunksTesselated++;
+            return faces;
+        }
+    }
+
+    public partial class ShaderProgramChunktransparent : ShaderProgram { }
+
+    public static partial class ShaderPrograms
+    {
+        public static ShaderProgram Chunkopaque => ShaderRegistry.GetProgramByName("chunkopaque");
+        public static ShaderProgram Entityanimated => ShaderRegistry.GetProgramByName("entityanimated");
+    }
+
+    public partial class UBORef : IDisposable
+    {
+        public int Handle;
+        public int Size;
+        public bool Disposed;
+        public virtual void Update(object data, int offset, int size) { }
+        public virtual void Update<T>(T data) where T : struct { }
+        public virtual void Update<T>(T data, int offset, int size) where T : struct { }
+        public virtual void Bind() { }
+        public virtual void Unbind() { }
+        public virtual void Dispose() => Disposed = true;
+    }
+
+    /// <summary>The client world: the stand-in's world map, platform, renderers and camera matrices.</summary>
+    public partial class ClientMain : GameMain
+    {
+        ClientWorldMap worldMap;
+        public ClientWorldMap WorldMap => worldMap ??= new ClientWorldMap(this);
+        public ClientPlatformWindows Platform = new();
+        ChunkRenderer chunkRenderer = new();
+        Dictionary<long, EntityRenderer> EntityRenderers = new();
+        public FrustumCulling frustumCuller = new();
+        public ClientPlayerProperties playerProperties = new();
+        public double[] CurrentModelViewMatrixd = Mat4d.Create();
+        public double[] PerspectiveProjectionMat = Mat4d.Perspective(new double[16], 70 * GameMath.DEG2RAD, 16 / 9.0, 0.1, 3000);
+        public double[] PerspectiveViewMat = Mat4d.Create();
+        readonly Stack<double[]> modelViewStack = new();
+        public TextureAtlasManager BlockAtlasManager { get; } = new();
+        public TextureAtlasManager ItemAtlasManager { get; } = new();
+        public TextureAtlasManager EntityAtlasManager { get; } = new();
+        public AmbientManager AmbientManager { get; } = new();
+        public ClientSettingsStore Settings { get; } = new();
+        GameCalendarStandIn calendar;
+        public IClientGameCalendar Calendar => calendar ??= new GameCalendarStandIn(this);
+        IGameCalendar IWorldAccessor.Calendar => Calendar;
+        public Dictionary<long, Entity> LoadedEntities { get; } = new();
+        ChunkTesselator tesselator;
+        public ChunkTesselator TerrainChunkTesselator => tesselator ??= new ChunkTesselator(this);
+        public ChunkIlluminator Illuminator => illuminator ??= new ChunkIlluminator(WorldMap);
+        ChunkIlluminator illuminator;
+        ClientSystemRelight relight;
+        public ClientSystemRelight RelightSystem => relight ??= new ClientSystemRelight(this);
+
+        protected override IList<Block> BlockList() => Game.Blocks;
+        public IBlockAccessor GetLockFreeBlockAccessor() => BlockAccessor;
+        public void GlMatrixModeModelView() { }
+        public void GlPushMatrix() => modelViewStack.Push((double[])CurrentModelViewMatrixd.Clone());
+        public void GlPopMatrix() { if (modelViewStack.Count > 0) CurrentModelViewMatrixd = modelViewStack.Pop(); }
+        public void GlLoadMatrix(double[] matrix) => Array.Copy(matrix, CurrentModelViewMatrixd, 16);
+        public Entity GetNearestEntity(Vec3d position, float horRange, float vertRange, ActionConsumable<Entity> matches = null)
+            => LoadedEntities.Values.Where(e => Math.Abs(e.Pos.X - position.X) <= horRange && Math.Abs(e.Pos.Z - position.Z) <= horRange && Math.Abs(e.Pos.Y - position.Y) <= vertRange && (matches == null || matches(e)))
+                .OrderBy(e => (e.Pos.X - position.X) * (e.Pos.X - position.X) + (e.Pos.Z - position.Z) * (e.Pos.Z - position.Z)).FirstOrDefault();
+
+        /// <summary>Runs one render stage's registered renderers, as the frame does.</summary>
+        public void TriggerRenderStage(EnumRenderStage stage, float dt)
+        {
+            foreach (var (renderer, _) in (eventManager.Renderers.GetValueOrDefault(stage) ?? new()).OrderBy(r => r.Renderer.RenderOrder).ToList()) renderer.OnRenderFrame(dt, stage);
+        }
+    }
+}
+
+namespace Vintagestory.API.Client
+{
+    public abstract partial class EntityRenderer : IDisposable
+    {
+        public Entity entity;
+        public ICoreClientAPI capi;
+        protected EntityRenderer(Entity entity, ICoreClientAPI api) { this.entity = entity; capi = api; }
+        public virtual void BeforeRender(float dt) { }
+        public virtual void DoRender3DOpaque(float dt, bool isShadowPass) { }
+        public virtual void Dispose() { }
+    }
+}
+
+namespace Vintagestory.Common
+{
+    using Vintagestory.API.Client;
+    using Vintagestory.Client.NoObf;
+
+    public partial class ClientEventManager
+    {
+        public event Action<long> OnChunkLoaded;
+        /// <summary>The registered renderers of each stage as RenderHandlers, in stage order.</summary>
+        public List<RenderHandler>[] renderersByStage
+            => Enum.GetValues<EnumRenderStage>().Select(s => Renderers.GetValueOrDefault(s)?.Select(r => new RenderHandler { Renderer = r.Renderer, ProfilingName = r.Name }).ToList() ?? new List<RenderHandler>()).ToArray();
+        public void TriggerChunkLoaded(long index) => OnChunkLoaded?.Invoke(index);
+    }
+}

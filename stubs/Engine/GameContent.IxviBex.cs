@@ -1,0 +1,173 @@
+/*
+ * The game's stand-in (not the game): the game-content classes the render add-on (IxviBex) reads
+ * or patches — doors and trapdoors, entity and item renderers, the weather's cloud renderer,
+ * first-person hands, temporal storms and mechanical power renderers — as plain state. Patched
+ * methods keep the names and parameter names the add-on's patches bind to.
+ */
+using System.Runtime.CompilerServices;
+using Vintagestory.API.Client;
+using Vintagestory.API.Common;
+using Vintagestory.API.Common.Entities;
+using Vintagestory.API.Datastructures;
+using Vintagestory.API.MathTools;
+
+namespace Vintagestory.GameContent
+{
+    public partial class BlockBehaviorDoor : BlockBehavior
+    {
+        public bool airtight = true;
+        public BlockBehaviorDoor(Block block) : base(block) { }
+        /// <summary>Calls back for each cell a door of this block covers at a position (one cell in the stand-in).</summary>
+        public void IterateOverEach(BlockPos pos, float rotateYRad, bool invertHandle, ActionConsumable<BlockPos> onBlock) => onBlock(pos.Copy());
+    }
+
+    public partial class BlockBehaviorTrapDoor : BlockBehavior
+    {
+        public BlockBehaviorTrapDoor(Block block) : base(block) { }
+    }
+
+    public partial class BlockMultiblock : Block
+    {
+        public Vec3i OffsetInv = new();
+    }
+
+    public partial class BlockMicroBlock : Block { }
+
+    public partial class BEBehaviorDoor : BlockEntityBehavior
+    {
+        public bool Opened;
+        public BEBehaviorDoor LeftDoor, RightDoor;
+        public bool InvertHandles;
+        public float RotateYRad;
+        public BlockBehaviorDoor doorBh;
+        public BEBehaviorDoor(BlockEntity blockentity) : base(blockentity) { }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void ToggleDoorState(IPlayer byPlayer, bool opened) => Opened = opened;
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void FromTreeAttributes(TreeAttribute tree, IWorldAccessor worldAccessForResolve) { }
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void OnBlockPlaced(ItemStack byItemStack = null) { }
+    }
+
+    public partial class BEBehaviorTrapDoor : BlockEntityBehavior
+    {
+        public bool Opened;
+        public float RotRad;
+        public BEBehaviorTrapDoor(BlockEntity blockentity) : base(blockentity) { }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void ToggleDoorState(IPlayer byPlayer, bool opened) => Opened = opened;
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void FromTreeAttributes(TreeAttribute tree, IWorldAccessor worldAccessForResolve) { }
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void OnBlockPlaced(ItemStack byItemStack = null) { }
+    }
+
+    public partial class EntityShapeRenderer : EntityRenderer
+    {
+        public float[] ModelMat = Mat4f.Create();
+        Vec4f lightrgbs = new(1, 1, 1, 1);
+        bool isSpectator;
+        public EntityShapeRenderer(Entity entity, ICoreClientAPI api) : base(entity, api) { }
+
+        public virtual void loadModelMatrix(Entity entity, float dt, bool isShadowPass) { }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public override void BeforeRender(float dt) { lightrgbs = capi.World.BlockAccessor.GetLightRGBs(entity.Pos.AsBlockPos); }
+
+        public virtual void DoRender3DOpaqueBatched(float dt, bool isShadowPass) { }
+        public virtual void DoRenderHeldItem(float dt, bool isShadowPass) { }
+        void RenderHeldItem(float dt, bool isShadowPass, bool right) { }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        protected void RenderItem(float dt, bool isShadowPass, ItemStack stack, AttachmentPointAndPose apap, ItemRenderInfo renderInfo) { }
+    }
+
+    public partial class EntityPlayerShapeRenderer : EntityShapeRenderer
+    {
+        public Vec3d OriginPos = new();
+        public EntityPlayerShapeRenderer(Entity entity, ICoreClientAPI api) : base(entity, api) { }
+        public void loadModelMatrixForPlayer(Entity entity, bool isSelf, float dt, bool isShadowPass) { }
+    }
+
+    public partial class EntityItemRenderer : EntityRenderer
+    {
+        public float[] ModelMat = Mat4f.Create();
+        Vec3d lerpedPos = new();
+        float xangle, yangle, zangle;
+        public EntityItemRenderer(Entity entity, ICoreClientAPI api) : base(entity, api) { }
+        void LoadModelMatrix(ItemRenderInfo renderInfo, bool isShadowPass, float dt) { }
+    }
+
+    public partial class CloudTile
+    {
+        public short SelfThickness, CloudOpaqueness;
+    }
+
+    public partial class CloudTilesState
+    {
+        public Vec3i CenterTilePos = new();
+    }
+
+    public partial class CloudRenderer
+    {
+        public int CloudTileSize = 50, CloudTileLength = 20;
+        public double windOffsetX, windOffsetZ;
+        CloudTile[] Tiles = Enumerable.Range(0, 400).Select(_ => new CloudTile()).ToArray();
+        CloudTilesState committedState = new();
+    }
+
+    public partial class WeatherSystemBase : ModSystem
+    {
+        public float CloudLevelRel = 0.95f;
+    }
+
+    public partial class WeatherSystemClient : WeatherSystemBase
+    {
+        public CloudRenderer cloudRenderer;
+        public override bool ShouldLoad(EnumAppSide forSide) => forSide == EnumAppSide.Client;
+        public override void StartClientSide(ICoreClientAPI api) => cloudRenderer = new CloudRenderer();
+    }
+
+    public partial class ModSystemFpHands : ModSystem
+    {
+        public IShaderProgram fpModeHandShader, fpModeItemShader;
+        public override bool ShouldLoad(EnumAppSide forSide) => forSide == EnumAppSide.Client;
+    }
+
+    public partial class SystemTemporalStability : ModSystem
+    {
+        public float StormStrength;
+    }
+
+    public partial class EntityBehaviorPassivePhysicsMultiBox : EntityBehavior
+    {
+        Cuboidf[] OrigCollisionBoxes = Array.Empty<Cuboidf>();
+        public EntityBehaviorPassivePhysicsMultiBox(Entity entity) : base(entity) { }
+    }
+}
+
+namespace Vintagestory.GameContent.Mechanics
+{
+    public partial class MechBlockRenderer
+    {
+        public int Frames;
+        public virtual void OnRenderFrame(float deltaTime, IShaderProgram prog) => Frames++;
+    }
+
+    public partial class MechNetworkRenderer : IRenderer
+    {
+        List<MechBlockRenderer> MechBlockRenderer = new();
+        public double RenderOrder => 0.5;
+        public int RenderRange => 24;
+        public void OnRenderFrame(float deltaTime, EnumRenderStage stage) { foreach (var r in MechBlockRenderer) r.OnRenderFrame(deltaTime, null); }
+        public void Dispose() { }
+    }
+
+    public partial class MechanicalPowerMod : ModSystem
+    {
+        public MechNetworkRenderer Renderer;
+        public override void StartClientSide(ICoreClientAPI api) => Renderer = new MechNetworkRenderer();
+    }
+}
