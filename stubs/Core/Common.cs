@@ -273,7 +273,6 @@ public partial class AssetManager : IAssetManager
 }
 
 public delegate bool ActionConsumable();
-public delegate bool ActionConsumable<T>(T t1);
 public delegate bool ActionBoolReturn();
 public delegate void EventBusListenerDelegate(string eventName, ref EnumHandling handling, Datastructures.IAttribute data);
 public enum EnumHandling { PassThrough, Handled, PreventDefault, PreventSubsequent }

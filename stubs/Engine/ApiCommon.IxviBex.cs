@@ -7,6 +7,7 @@ using Vintagestory.API.Client;
 using Vintagestory.Client.NoObf;
 using Vintagestory.API.Common.Entities;
 using Vintagestory.API.Datastructures;
+using Vintagestory.API.Util;
 using Vintagestory.API.MathTools;
 
 namespace Vintagestory.API.Config
@@ -101,6 +102,7 @@ namespace Vintagestory.API.MathTools
     public partial class BlockPos
     {
         public BlockPos SetAndCorrectDimension(int x, int y, int z) { X = x; Y = y % 32768; Z = z; dimension = y / 32768; return this; }
+        public BlockPos AddCopy(Vec3i v) => AddCopy(v.X, v.Y, v.Z);
         public BlockPos Set(double x, double y, double z) { X = (int)x; Y = (int)y; Z = (int)z; return this; }
     }
 
@@ -172,10 +174,10 @@ namespace Vintagestory.API.MathTools
 
     public static partial class CubeFaceVertices
     {
-        public static Vec3f[][] blockFaceVerticesCentered = new Vec3f[6][];
+        public static Vec3iAndFacingFlags[][] blockFaceVerticesCentered = new Vec3iAndFacingFlags[6][];
         static CubeFaceVertices()
         {
-            for (int i = 0; i < 6; i++) blockFaceVerticesCentered[i] = new Vec3f[4] { new(), new(), new(), new() };
+            for (int i = 0; i < 6; i++) blockFaceVerticesCentered[i] = new Vec3iAndFacingFlags[] { new(), new(), new(), new() };
         }
     }
 
@@ -183,9 +185,9 @@ namespace Vintagestory.API.MathTools
     public partial class FrustumCulling
     {
         readonly double[][] planes = { new double[4], new double[4], new double[4], new double[4], new double[4], new double[4] };
-        public double lod0BiasSq, lod2BiasSq;
-        public int shadowRangeX, shadowRangeZ;
-        public void CalcFrustumEquations(Vec3d playerPos, double[] projectionMatrix, double[] modelViewMatrix)
+        public float lod0BiasSq = 0.25f, lod2BiasSq = 4;
+        public double shadowRangeX, shadowRangeZ;
+        public void CalcFrustumEquations(BlockPos playerPos, double[] projectionMatrix, double[] modelViewMatrix)
         {
             double[] m = Mat4d.Mul(new double[16], projectionMatrix, modelViewMatrix);
             for (int i = 0; i < 6; i++)
@@ -211,7 +213,7 @@ namespace Vintagestory.API.Common
 {
     public enum EnumItemClass { Block, Item }
     public enum EnumGetClimateMode { WorldGenValues, NowValues, ForSuppliedDate_TemperatureOnly, ForSuppliedDateValues }
-    public enum BlockLayersAccess { Default, Solid, Fluid, SolidBlocks, MostSolid }
+    public static class BlockLayersAccess { public const int Default = 0, Solid = 1, Fluid = 2, SolidBlocks = 3, MostSolid = 4; }
     public enum EnumChunkDirtyReason { NewlyCreated, NewlyLoaded, MarkedDirty, BlockChanged }
     public enum EnumCameraMode { FirstPerson, Overhead, ThirdPerson, Other }
     public enum EnumItemRenderTarget { HandTp, HandTpOff, Gui, Ground, HandFp }
@@ -222,7 +224,7 @@ namespace Vintagestory.API.Common
         public Cuboidf[] SelectionBoxes;
         public bool DoNotRenderAtLod2;
         public EnumChunkRenderPass RenderPass;
-        public int SideAo;
+        public bool[] SideAo = new bool[6];
         public bool[] SideOpaque = new bool[6];
         public string LiquidCode;
         public int LiquidLevel;
@@ -351,7 +353,7 @@ namespace Vintagestory.API.Common
     {
         IGameCalendar Calendar => null;
         int SeaLevel => 110;
-        List<long> LoadedMapChunkIndices => new();
+        long[] LoadedMapChunkIndices => Array.Empty<long>();
     }
 
     public partial class CollectibleObject
@@ -385,9 +387,8 @@ namespace Vintagestory.API.Common
 
     public partial class ModelTransform
     {
-        public Vec3f Origin = new(0.5f, 0.5f, 0.5f), Rotation = new(), Translation = new();
-        public float ScaleXYZ { get; set; } = 1;
-        public void EnsureDefaultValues() { Origin ??= new(0.5f, 0.5f, 0.5f); Rotation ??= new(); Translation ??= new(); }
+        public FastVec3f Origin = new(0.5f, 0.5f, 0.5f), Rotation, Translation, ScaleXYZ = new(1, 1, 1);
+        public ModelTransform EnsureDefaultValues() => this;
     }
 
     public partial class AnimationManagerStandIn : IAnimationManager
@@ -403,7 +404,7 @@ namespace Vintagestory.API.Common
     public partial interface IAssetOrigin
     {
         string OriginPath { get; }
-        IAsset TryLoadAsset(AssetLocation location);
+        bool TryLoadAsset(IAsset asset);
         List<IAsset> GetAssets(AssetCategory category, bool shouldLoad = true);
     }
 
@@ -471,14 +472,6 @@ namespace Vintagestory.API.Common
 
 namespace Vintagestory.API.Datastructures
 {
-    public partial class RelaxedReadOnlyDictionary<TKey, TValue>
-    {
-        readonly IDictionary<TKey, TValue> inner;
-        public RelaxedReadOnlyDictionary(IDictionary<TKey, TValue> inner) { this.inner = inner; }
-        public TValue this[TKey key] => key != null && inner.TryGetValue(key, out var v) ? v : default;
-        public bool ContainsKey(TKey key) => inner.ContainsKey(key);
-        public int Count => inner.Count;
-    }
 
     public partial class IntDataMap2D
     {
@@ -496,5 +489,17 @@ namespace Vintagestory.API.Server
     {
         long ChunkIndex3D(int chunkX, int chunkY, int chunkZ);
         IWorldChunk GetUnpackedChunkFast(int chunkX, int chunkY, int chunkZ, bool notRecentlyAccessed = false);
+    }
+}
+
+namespace Vintagestory.API.Util
+{
+    public partial class RelaxedReadOnlyDictionary<TKey, TValue>
+    {
+        readonly IDictionary<TKey, TValue> inner;
+        public RelaxedReadOnlyDictionary(IDictionary<TKey, TValue> inner) { this.inner = inner; }
+        public TValue this[TKey key] => key != null && inner.TryGetValue(key, out var v) ? v : default;
+        public bool ContainsKey(TKey key) => inner.ContainsKey(key);
+        public int Count => inner.Count;
     }
 }

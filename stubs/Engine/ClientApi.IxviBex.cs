@@ -26,13 +26,14 @@ namespace Vintagestory.API.Client
 
     public partial class DefaultShaderUniforms
     {
-        public float DropShadowIntensity, Dusk = 0, FogSphereQuantity, ShadowRangeFar = 64, ShadowRangeNear = 16, SunSpecularIntensity = 1;
+        public int FogSphereQuantity;
+        public float DropShadowIntensity, Dusk = 0, ShadowRangeFar = 64, ShadowRangeNear = 16, SunSpecularIntensity = 1;
         public float[] FogSpheres = new float[8 * 8];
         public Vec3f SunPosition3D = new(0, 1, 0);
         public Vec3f SunPositionScreen = new();
         public Vec3f PlayerViewVector = new(0, 0, -1);
         public float[] ToShadowMapSpaceMatrixFar = Mat4f.Create(), ToShadowMapSpaceMatrixNear = Mat4f.Create();
-        public Vec3f[] PointLights3 = new Vec3f[100], PointLightColors3 = new Vec3f[100];
+        public float[] PointLights3 = new float[3 * 100], PointLightColors3 = new float[3 * 100];
         public int PointLightsCount;
         public Vec3f PlayerPos = new(), PlayerPosForFoam = new();
         public Vec3d playerReferencePos = new();
@@ -55,7 +56,8 @@ namespace Vintagestory.API.Client
 
     public partial class TextureAtlasPosition
     {
-        public int atlasNumber, atlasTextureId;
+        public byte atlasNumber;
+        public int atlasTextureId;
         public float x1, y1, x2, y2;
     }
 
@@ -84,6 +86,8 @@ namespace Vintagestory.API.Client
         float BlendedFlatFogDensity { get; }
         float BlendedCloudDensity { get; }
         float BlendedFogMin { get; }
+        Vec4f BlendedFogColor { get; }
+        Vec3f BlendedAmbientColor { get; }
     }
 
     public partial interface IClientGameCalendar : IGameCalendar
@@ -112,6 +116,11 @@ namespace Vintagestory.API.Client
         void Uniform(string uniformName, Vec4f value);
         void UniformMatrix(string uniformName, float[] matrix);
         void Uniforms4(string uniformName, int count, float[] values);
+        void Uniform(string uniformName, float x, float y);
+        void Uniform(string uniformName, float x, float y, float z);
+        void Uniform(string uniformName, float x, float y, float z, float w);
+        void Uniform(string uniformName, int count, float[] values);
+        void BindTexture2D(string samplerName, int textureId);
     }
 
     public partial interface IShaderAPI
@@ -127,7 +136,7 @@ namespace Vintagestory.API.Client
         float[] CurrentShadowProjectionMatrix { get; }
         double[] CameraMatrixOrigin { get; }
         double[] PerspectiveProjectionMat { get; }
-        Vec4f AmbientColor { get; }
+        Vec3f AmbientColor { get; }
         Vec4f FogColor { get; }
         FrustumCulling DefaultFrustumCuller { get; }
         MatrixStack MvMatrix { get; }
@@ -161,6 +170,7 @@ namespace Vintagestory.API.Client
 
     public partial interface IClientWorldAccessor
     {
+        new IClientGameCalendar Calendar { get; }
         Dictionary<long, Entity> LoadedEntities { get; }
     }
 
@@ -192,6 +202,16 @@ namespace Vintagestory.Client.NoObf
         public void Uniform(string uniformName, Vec4f value) => Set(uniformName, value);
         public void UniformMatrix(string uniformName, float[] matrix) => Set(uniformName, matrix);
         public void Uniforms4(string uniformName, int count, float[] values) => Set(uniformName, values);
+        public void Uniform(string uniformName, float x, float y) => Set(uniformName, new Vec2f(x, y));
+        public void Uniform(string uniformName, float x, float y, float z) => Set(uniformName, new Vec3f(x, y, z));
+        public void Uniform(string uniformName, float x, float y, float z, float w) => Set(uniformName, new Vec4f(x, y, z, w));
+        public void Uniform(string uniformName, int count, float[] values) => Set(uniformName, values);
+        /// <summary>Binds to the sampler's own unit: its place among the samplers bound so far.</summary>
+        public void BindTexture2D(string samplerName, int textureId)
+        {
+            if (!textureLocations.TryGetValue(samplerName, out int unit)) textureLocations[samplerName] = unit = textureLocations.Count;
+            BindTexture2D(samplerName, textureId, unit);
+        }
         public void BindTextureCube(string samplerName, int textureId, int textureNumber)
         {
             if (HasUniform(samplerName)) BoundTextures[samplerName] = textureId;
@@ -216,7 +236,7 @@ namespace Vintagestory.Client.NoObf
         public float[] CurrentShadowProjectionMatrix { get; set; } = Mat4f.Create();
         public double[] CameraMatrixOrigin => Array.ConvertAll(CameraMatrixOriginf, v => (double)v);
         public double[] PerspectiveProjectionMat => Mat4d.Perspective(new double[16], 70 * GameMath.DEG2RAD, FrameWidth / (double)FrameHeight, 0.1, 3000);
-        public Vec4f AmbientColor { get; } = new(1, 1, 1, 1);
+        public Vec3f AmbientColor { get; } = new(1, 1, 1);
         public Vec4f FogColor { get; } = new(0.7f, 0.8f, 0.9f, 1);
         public FrustumCulling DefaultFrustumCuller { get; } = new();
         public MatrixStack MvMatrix { get; } = new();
@@ -266,6 +286,8 @@ namespace Vintagestory.Client.NoObf
         public float BlendedFlatFogDensity { get; set; }
         public float BlendedCloudDensity { get; set; } = 0.3f;
         public float BlendedFogMin { get; set; }
+        public Vec4f BlendedFogColor { get; set; } = new(0.7f, 0.8f, 0.9f, 1);
+        public Vec3f BlendedAmbientColor { get; set; } = new(1, 1, 1);
     }
 
     /// <summary>The client's calendar from the host clock: a day of 24 hours lasting 48 real minutes; the sun turns once a day.</summary>
@@ -316,7 +338,7 @@ namespace Vintagestory.Client.NoObf
     }
 }
 
-namespace Vintagestory.Common
+namespace Vintagestory.Client.NoObf
 {
     using Vintagestory.API.Client;
 
@@ -326,5 +348,19 @@ namespace Vintagestory.Common
         public event BlockChangedDelegate BlockChanged;
         public void TriggerChunkDirty(Vec3i coord, IWorldChunk chunk, EnumChunkDirtyReason reason) => ChunkDirty?.Invoke(coord, chunk, reason);
         public void TriggerBlockChanged(BlockPos pos, Block oldBlock) => BlockChanged?.Invoke(pos, oldBlock);
+    }
+}
+
+namespace Vintagestory.API.Client
+{
+    public partial class MeshData
+    {
+        public float[] Uv = Array.Empty<float>();
+        public byte[] Rgba = Array.Empty<byte>();
+    }
+
+    public partial class FrameBufferRef
+    {
+        public bool Disposed;
     }
 }

@@ -23,10 +23,13 @@ namespace Vintagestory.Common
         public string OriginPath { get; }
         public FolderOrigin(string assetsFolder) { OriginPath = assetsFolder; }
 
-        public IAsset TryLoadAsset(AssetLocation location)
+        /// <summary>Reads the asset's file from this origin into its data; false when this origin has no such file.</summary>
+        public bool TryLoadAsset(IAsset asset)
         {
-            string file = Path.Combine(OriginPath, location.Domain, location.Path);
-            return File.Exists(file) ? new Asset(File.ReadAllBytes(file), location, this) { FilePath = file } : null;
+            string file = Path.Combine(OriginPath, asset.Location.Domain, asset.Location.Path);
+            if (!File.Exists(file)) return false;
+            asset.Data = File.ReadAllBytes(file);
+            return true;
         }
 
         public List<IAsset> GetAssets(AssetCategory category, bool shouldLoad = true)
@@ -66,7 +69,7 @@ namespace Vintagestory.Common
         public Asset(byte[] data, AssetLocation location, IAssetOrigin origin) { Data = data; Location = location; AssetOrigin = origin; }
         public string ToText()
         {
-            Data ??= FilePath != null && File.Exists(FilePath) ? File.ReadAllBytes(FilePath) : AssetOrigin?.TryLoadAsset(Location)?.Data;
+            if (Data == null && AssetOrigin != null) AssetOrigin.TryLoadAsset(this);
             return Data == null ? null : System.Text.Encoding.UTF8.GetString(Data).TrimStart('\uFEFF');
         }
         public T ToObject<T>(Newtonsoft.Json.JsonSerializerSettings settings = null) => Newtonsoft.Json.JsonConvert.DeserializeObject<T>(ToText(), settings);
@@ -230,7 +233,7 @@ namespace Vintagestory.Client.NoObf
         public new ClientChunk GetChunk(int chunkX, int chunkY, int chunkZ) => base.GetChunk(chunkX, chunkY, chunkZ) as ClientChunk;
         public IWorldChunk GetUnpackedChunkFast(int chunkX, int chunkY, int chunkZ, bool notRecentlyAccessed = false) => GetChunk(chunkX, chunkY, chunkZ);
 
-        public void SetChunkDirty(long index3d, bool priority = false, bool relight = false, bool edgeOnly = false)
+        public void SetChunkDirty(long index3d, bool priority = false, bool relight = false, bool edgeOnly = false, bool withHeightmap = false, bool sync = false, bool delayed = false)
         {
             lock (DirtyChunks) DirtyChunks.Add(index3d);
         }
@@ -308,6 +311,17 @@ namespace Vintagestory.Client.NoObf
 
         public void RenderFullscreenTriangle(MeshRef quad = null) => FullscreenDraws++;
 
+        /// <summary>(Re)binds one of the game's frame buffers as the target.</summary>
+        public void LoadFrameBuffer(EnumFrameBuffer which)
+        {
+            int index = (int)which;
+            GL.BindFramebuffer(FramebufferTarget.Framebuffer, index < FrameBuffers.Count ? FrameBuffers[index]?.FboId ?? 0 : 0);
+        }
+        public void GlDisableCullFace() => GL.Disable(EnableCap.CullFace);
+        public void GlEnableCullFace() => GL.Enable(EnableCap.CullFace);
+        public void GlEnableDepthTest() => GL.Enable(EnableCap.DepthTest);
+        public void GlDisableDepthTest() => GL.Disable(EnableCap.DepthTest);
+        public void GlDepthMask(bool flag) => GL.DepthMask(flag);
         public FrameBufferRef LoadFrameBuffer(FramebufferAttrs attrs)
         {
             var fb = new FrameBufferRef { Name = attrs.Name, FboId = GL.GenFramebuffer(), Width = attrs.Width, Height = attrs.Height };
@@ -335,52 +349,9 @@ namespace Vintagestory.Client.NoObf
     }
 
 
-    /// <summary>A mesh pool: models added to it get a location of index ranges.</summary>
-    public partial class ModelDataPoolLocation
-    {
-        public int IndicesStart, IndicesEnd, VerticesStart, VerticesEnd, PoolId;
-        public bool[] CullVisible = { true, true };
-        public Sphere FrustumCullSphere = new();
-        public bool Hide;
-        public int LodLevel;
-        public int VisibleBufIndex;
-        public int TransitionCounter;
-    }
 
-    public partial class MeshDataPool
-    {
-        List<ModelDataPoolLocation> poolLocations = new();
-        MeshRef modelRef = new();
-        Vec3i poolOrigin = new();
-        int dimensionId;
-        public int indicesPosition, verticesPosition;
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
-        public ModelDataPoolLocation TryAdd(IShaderProgram program, MeshData modeldata, Vec3i modelOrigin, int dimension, Sphere frustumCullSphere)
-        {
-            var loc = new ModelDataPoolLocation { IndicesStart = indicesPosition, IndicesEnd = indicesPosition + (modeldata?.IndicesCount ?? 0), FrustumCullSphere = frustumCullSphere ?? new Sphere() };
-            indicesPosition = loc.IndicesEnd;
-            poolLocations.Add(loc);
-            return loc;
-        }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
-        public void RemoveLocation(ModelDataPoolLocation location) => poolLocations.Remove(location);
-    }
-
-    public partial class MeshDataPoolManager
-    {
-        List<MeshDataPool> pools = new();
-        public MeshDataPoolManager() { }
-        public void Render(Vec3d playerpos, string originUniformName, EnumFrustumCullMode frustumCullMode = EnumFrustumCullMode.CullNormal) { }
-        public ModelDataPoolLocation AddModel(MeshData modeldata, Vec3i modelOrigin, int dimension, Sphere frustumCullSphere)
-        {
-            if (pools.Count == 0) pools.Add(new MeshDataPool());
-            return pools[0].TryAdd(null, modeldata, modelOrigin, dimension, frustumCullSphere);
-        }
-    }
-
-    public enum EnumFrustumCullMode { NoCull, CullNormal, CullInstant, CullInstantShadowPassNear, CullInstantShadowPassFar }
 
     public partial class ChunkRenderer
     {
@@ -404,20 +375,19 @@ namespace Vintagestory.Client.NoObf
     public partial class TCTCache
     {
         public Block block;
-        public int tct;
         public int extIndex3d;
         public float finalX, finalY, finalZ;
         public bool aoAndSmoothShadows = true;
         public int[] CurrentLightRGBByCorner = new int[4];
-        public ChunkTesselator tess;
+        public ChunkTesselator tct;
 
-        public TCTCache(ChunkTesselator tess) { this.tess = tess; }
+        public TCTCache(ChunkTesselator tess) { tct = tess; }
 
         /// <summary>The light a block face receives: the neighbour cell's packed rgb-sun value.</summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
         public long CalcBlockFaceLight(int tileSide, int extNeibIndex3d)
         {
-            int[] rgbs = tess.LightExt;
+            int[] rgbs = tct.LightExt;
             return extNeibIndex3d >= 0 && extNeibIndex3d < rgbs.Length ? (uint)rgbs[extNeibIndex3d] : 0;
         }
     }
@@ -446,7 +416,7 @@ namespace Vintagestory.Client.NoObf
         public ChunkTesselator(ClientMain game) { this.game = game; }
 
         public MeshData GetMeshPoolForPass(int textureid, EnumChunkRenderPass forRenderPass, int lodLevel) => new MeshData(4, 6, false, true, true, true);
-        public MeshData GetPoolForPass(EnumChunkRenderPass pass, int atlasNumber) => new MeshData(4, 6, false, true, true, true);
+        public MeshData[] GetPoolForPass(EnumChunkRenderPass pass, int lodLevel) => new[] { new MeshData(4, 6, false, true, true, true) };
 
         /// <summary>Fills the extended arrays of a chunk; false when the chunk is missing.</summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
@@ -498,18 +468,6 @@ namespace Vintagestory.Client.NoObf
         public static ShaderProgram Entityanimated => ShaderRegistry.GetProgramByName("entityanimated");
     }
 
-    public partial class UBORef : IDisposable
-    {
-        public int Handle;
-        public int Size;
-        public bool Disposed;
-        public virtual void Update(object data, int offset, int size) { }
-        public virtual void Update<T>(T data) where T : struct { }
-        public virtual void Update<T>(T data, int offset, int size) where T : struct { }
-        public virtual void Bind() { }
-        public virtual void Unbind() { }
-        public virtual void Dispose() => Disposed = true;
-    }
 
     /// <summary>The client world: the stand-in's world map, platform, renderers and camera matrices.</summary>
     public partial class ClientMain : GameMain
@@ -561,6 +519,69 @@ namespace Vintagestory.Client.NoObf
 
 namespace Vintagestory.API.Client
 {
+    using Vintagestory.Client.NoObf;
+
+    /// <summary>A mesh pool: models added to it get a location of index ranges.</summary>
+    public partial class ModelDataPoolLocation
+    {
+        public int IndicesStart, IndicesEnd, VerticesStart, VerticesEnd, PoolId;
+        public bool[] CullVisible = { true, true };
+        public Sphere FrustumCullSphere = new();
+        public bool Hide;
+        public int LodLevel;
+        public static int VisibleBufIndex;
+        public int TransitionCounter;
+    }
+
+    public partial class MeshDataPool
+    {
+        List<ModelDataPoolLocation> poolLocations = new();
+        MeshRef modelRef = new();
+        Vec3i poolOrigin = new();
+        int dimensionId;
+        public int indicesPosition, verticesPosition;
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public ModelDataPoolLocation TryAdd(IShaderProgram program, MeshData modeldata, Vec3i modelOrigin, int dimension, Sphere frustumCullSphere)
+        {
+            var loc = new ModelDataPoolLocation { IndicesStart = indicesPosition, IndicesEnd = indicesPosition + (modeldata?.IndicesCount ?? 0), FrustumCullSphere = frustumCullSphere ?? new Sphere() };
+            indicesPosition = loc.IndicesEnd;
+            poolLocations.Add(loc);
+            return loc;
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void RemoveLocation(ModelDataPoolLocation location) => poolLocations.Remove(location);
+    }
+
+    public partial class MeshDataPoolManager
+    {
+        List<MeshDataPool> pools = new();
+        public MeshDataPoolManager() { }
+        public MeshDataPoolManager(MeshDataPool masterPool, FrustumCulling frustumCuller, ICoreClientAPI capi) { }
+        public void Render(Vec3d playerpos, string originUniformName, EnumFrustumCullMode frustumCullMode = EnumFrustumCullMode.CullNormal) { }
+        public ModelDataPoolLocation AddModel(MeshData modeldata, Vec3i modelOrigin, int dimension, Sphere frustumCullSphere)
+        {
+            if (pools.Count == 0) pools.Add(new MeshDataPool());
+            return pools[0].TryAdd(null, modeldata, modelOrigin, dimension, frustumCullSphere);
+        }
+    }
+
+    public enum EnumFrustumCullMode { NoCull, CullNormal, CullInstant, CullInstantShadowPassNear, CullInstantShadowPassFar }
+
+    public partial class UBORef : IDisposable
+    {
+        public int Handle;
+        public int Size;
+        public bool Disposed;
+        public virtual void Update(object data, int offset, int size) { }
+        public virtual void Update<T>(T data) where T : struct { }
+        public virtual void Update<T>(T data, int offset, int size) where T : struct { }
+        public virtual void Bind() { }
+        public virtual void Unbind() { }
+        public virtual void Dispose() => Disposed = true;
+    }
+
     public abstract partial class EntityRenderer : IDisposable
     {
         public Entity entity;
@@ -572,17 +593,17 @@ namespace Vintagestory.API.Client
     }
 }
 
-namespace Vintagestory.Common
+namespace Vintagestory.Client.NoObf
 {
     using Vintagestory.API.Client;
     using Vintagestory.Client.NoObf;
 
     public partial class ClientEventManager
     {
-        public event Action<long> OnChunkLoaded;
+        public event Action<Vec3i> OnChunkLoaded;
         /// <summary>The registered renderers of each stage as RenderHandlers, in stage order.</summary>
         public List<RenderHandler>[] renderersByStage
             => Enum.GetValues<EnumRenderStage>().Select(s => Renderers.GetValueOrDefault(s)?.Select(r => new RenderHandler { Renderer = r.Renderer, ProfilingName = r.Name }).ToList() ?? new List<RenderHandler>()).ToArray();
-        public void TriggerChunkLoaded(long index) => OnChunkLoaded?.Invoke(index);
+        public void TriggerChunkLoaded(Vec3i chunkCoord) => OnChunkLoaded?.Invoke(chunkCoord);
     }
 }

@@ -23,6 +23,7 @@ namespace Vintagestory.GameContent
 
     public partial class BlockBehaviorTrapDoor : BlockBehavior
     {
+        public bool airtight = true;
         public BlockBehaviorTrapDoor(Block block) : base(block) { }
     }
 
@@ -77,7 +78,7 @@ namespace Vintagestory.GameContent
         public override void BeforeRender(float dt) { lightrgbs = capi.World.BlockAccessor.GetLightRGBs(entity.Pos.AsBlockPos); }
 
         public virtual void DoRender3DOpaqueBatched(float dt, bool isShadowPass) { }
-        public virtual void DoRenderHeldItem(float dt, bool isShadowPass) { }
+        public bool DoRenderHeldItem = true;
         void RenderHeldItem(float dt, bool isShadowPass, bool right) { }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
@@ -141,11 +142,6 @@ namespace Vintagestory.GameContent
         public float StormStrength;
     }
 
-    public partial class EntityBehaviorPassivePhysicsMultiBox : EntityBehavior
-    {
-        Cuboidf[] OrigCollisionBoxes = Array.Empty<Cuboidf>();
-        public EntityBehaviorPassivePhysicsMultiBox(Entity entity) : base(entity) { }
-    }
 }
 
 namespace Vintagestory.GameContent.Mechanics
@@ -169,5 +165,14 @@ namespace Vintagestory.GameContent.Mechanics
     {
         public MechNetworkRenderer Renderer;
         public override void StartClientSide(ICoreClientAPI api) => Renderer = new MechNetworkRenderer();
+    }
+}
+
+namespace Vintagestory.API.Common
+{
+    public partial class EntityBehaviorPassivePhysicsMultiBox : EntityBehavior
+    {
+        Cuboidf[] OrigCollisionBoxes = Array.Empty<Cuboidf>();
+        public EntityBehaviorPassivePhysicsMultiBox(Entity entity) : base(entity) { }
     }
 }

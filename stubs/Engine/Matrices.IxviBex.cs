@@ -34,6 +34,8 @@ namespace Vintagestory.API.MathTools
             Array.Copy(r, o, 4);
             return o;
         }
+        public static void MulWithVec4(double[] m, double[] v, Vec4d o) { var r = MulWithVec4(m, v); o.Set(r[0], r[1], r[2], r[3]); }
+        public static double[] Translate(double[] o, double[] a, double[] v) => Translate(o, a, v[0], v[1], v[2]);
         public static Vec4d MulWithVec4(double[] m, Vec4d v) { var r = MulWithVec4(m, new[] { v.X, v.Y, v.Z, v.W }); return new Vec4d(r[0], r[1], r[2], r[3]); }
 
         public static double[] Translate(double[] o, double[] a, double x, double y, double z)
@@ -125,6 +127,7 @@ namespace Vintagestory.API.MathTools
             for (int i = 0; i < 4; i++) o[i] = (float)r[i];
             return o;
         }
+        public static void MulWithVec4(float[] m, Vec4f v, Vec4f o) { var r = MulWithVec4(m, new[] { v.X, v.Y, v.Z, v.W }); o.Set(r[0], r[1], r[2], r[3]); }
         public static float[] Translate(float[] o, float[] a, float x, float y, float z) => Put(o, Mat4d.Translate(new double[16], D(a), x, y, z));
         public static float[] Scale(float[] o, float[] a, float[] v) => Put(o, Mat4d.Scale(new double[16], D(a), D(v)));
     }

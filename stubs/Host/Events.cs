@@ -85,27 +85,3 @@ public partial class ServerEventManager : EventManager, IServerEventAPI
     public void TriggerSaveGameLoaded() => SaveGameLoaded?.Invoke();
     public void TriggerGameWorldSave() => GameWorldSave?.Invoke();
 }
-
-public partial class ClientEventManager : EventManager, IClientEventAPI
-{
-    public ClientEventManager(StandInGame game) : base(game) { }
-    public event PlayerEventDelegate PlayerJoin;
-    public event PlayerEventDelegate PlayerLeave;
-    public event Action LevelFinalize;
-    public event Action LeaveWorld;
-    public event Action BlockTexturesLoaded;
-    public event ActionBoolReturn ReloadShader;
-
-    public void TriggerPlayerJoin(IClientPlayer p) => PlayerJoin?.Invoke(p);
-    public void TriggerPlayerLeave(IClientPlayer p) => PlayerLeave?.Invoke(p);
-    public void TriggerLevelFinalize() => LevelFinalize?.Invoke();
-    public void TriggerLeaveWorld() => LeaveWorld?.Invoke();
-    public void TriggerBlockTexturesLoaded() => BlockTexturesLoaded?.Invoke();
-    /// <summary>Calls every ReloadShader handler; true when all succeeded.</summary>
-    public bool TriggerReloadShader()
-    {
-        bool ok = true;
-        if (ReloadShader != null) foreach (ActionBoolReturn h in ReloadShader.GetInvocationList()) ok &= h();
-        return ok;
-    }
-}

@@ -30,6 +30,8 @@ namespace OpenTK.Graphics.OpenGL
         public static void BufferData<T>(BufferTarget target, int size, T[] data, BufferUsageHint usage) where T : struct { }
         public static void BufferSubData<T>(BufferTarget target, IntPtr offset, int size, T[] data) where T : struct { }
         public static void BufferSubData<T>(BufferTarget target, int offset, int size, T[] data) where T : struct { }
+        public static void BufferSubData(BufferTarget target, int offset, int size, IntPtr data) { }
+        public static void BufferSubData(BufferTarget target, IntPtr offset, int size, IntPtr data) { }
         public static void TexBuffer(TextureBufferTarget target, SizedInternalFormat internalformat, int buffer) { }
 
         public static int GenQuery() => NewId(queries);
@@ -80,6 +82,7 @@ namespace OpenTK.Graphics.OpenGL
         public static void DrawBuffer(DrawBufferMode mode) => DrawBufferList = mode == DrawBufferMode.None ? new[] { DrawBuffersEnum.None } : new[] { (DrawBuffersEnum)(int)mode };
         public static void DrawBuffers(int n, DrawBuffersEnum[] bufs) => DrawBufferList = bufs.Take(n).ToArray();
         public static void ReadBuffer(ReadBufferMode mode) { }
+        public static void ClearBuffer(ClearBuffer buffer, int drawbuffer, ref float value) => ClearBuffer(buffer, drawbuffer, new[] { value });
         public static void ClearBuffer(ClearBuffer buffer, int drawbuffer, float[] value) { lock (Sync) ClearCount[boundFramebuffer] = ClearCount.GetValueOrDefault(boundFramebuffer) + 1; }
 
         public static void BlendFunc(BlendingFactorSrc sfactor, BlendingFactorDest dfactor) => BlendFunc((BlendingFactor)(int)sfactor, (BlendingFactor)(int)dfactor);

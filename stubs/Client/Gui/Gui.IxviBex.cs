@@ -15,6 +15,7 @@ namespace Vintagestory.API.Client
     public enum EnumTextOrientation { Left, Right, Center, Justify }
     public enum EnumButtonStyle { None, MainMenu, Normal, Small }
     public delegate void SelectionChangedDelegate(string code, bool selected);
+    public delegate bool ActionConsumable<T>(T t1);
 
     public partial class MouseEvent
     {

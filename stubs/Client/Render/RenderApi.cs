@@ -51,6 +51,21 @@ namespace Vintagestory.API.Client
 
 namespace Vintagestory.Common
 {
+    public partial class StandInGame
+    {
+        /// <summary>Renders frames on every client; returns the first client's report of what ran.</summary>
+        public List<string> RenderFrames(int frames, float deltaTime = 1 / 60f)
+        {
+            List<string> report = null;
+            foreach (var client in Clients) report ??= client.RenderFrames(frames, deltaTime);
+            Pump();
+            return report ?? new List<string>();
+        }
+    }
+}
+
+namespace Vintagestory.Client.NoObf
+{
     public partial class ClientEventManager
     {
         /// <summary>The renderers of each stage with their profiling names, in registration order.</summary>
@@ -68,21 +83,6 @@ namespace Vintagestory.Common
         }
     }
 
-    public partial class StandInGame
-    {
-        /// <summary>Renders frames on every client; returns the first client's report of what ran.</summary>
-        public List<string> RenderFrames(int frames, float deltaTime = 1 / 60f)
-        {
-            List<string> report = null;
-            foreach (var client in Clients) report ??= client.RenderFrames(frames, deltaTime);
-            Pump();
-            return report ?? new List<string>();
-        }
-    }
-}
-
-namespace Vintagestory.Client.NoObf
-{
     public partial class ClientCoreAPI
     {
         public IRenderAPI Render => client.RenderApi;

@@ -179,7 +179,7 @@ public sealed class SunShadowRenderer : IModFeature, IDisposable, IRenderPass {
 		// restored. At quality 2 and above the near target must exist; with detail shadows off it
 		// is kept at IdleNearSize instead of full size.
 		if (quality < 2) {
-			if (!_nearActive || !_nearTarget.Ensure(list, _nearSize, d16, _capi.Logger, restoreOnFail: true)) {
+			if (!_nearActive || !_nearTarget.Ensure(list, _nearSize, d16, _capi.Logger, takeEmpty: true)) {
 				_nearActive = false;
 				_nearTarget.Restore(list);
 			}
