@@ -19,6 +19,7 @@ foreach (var (name, verb) in new Dictionary<string, (string help, Action<string[
     ["light"] = ("light LEVEL DX DY DZ: a block giving off that light (0 removes it) at that offset from the player", a => game.PlaceLight(int.Parse(a[0]), int.Parse(a[1]), int.Parse(a[2]), int.Parse(a[3]))),
     ["room"] = ("room R: wall the player into a closed, dark room of inner radius R", a => game.EncloseInRoom(int.Parse(a[0]))),
     ["reloadshaders"] = ("reloadshaders: the game reloads its shaders and the mods theirs", a => Console.WriteLine(game.Client.ReloadShaders() ? "(reloaded)" : "(failed)")),
+    ["gen"] = ("gen CHUNKX CHUNKZ: generate a chunk column through the world generators and print its top view", a => { game.GenerateChunkColumn(int.Parse(a[0]), int.Parse(a[1])); Console.WriteLine(game.ChunkColumnTopView(int.Parse(a[0]), int.Parse(a[1]))); }),
 }) verbs[name] = verb;
 
 Console.WriteLine("Ready. Type /command, .command, help, or quit.");
