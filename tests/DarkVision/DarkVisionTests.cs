@@ -87,6 +87,11 @@ public class DarkVisionTests
         Assert.Contains("[SERVER]", DumpLine(dump, "adaptation-time"));
         Assert.Contains("[CLIENT]", DumpLine(dump, "exposure-lag"));
 
+        // A client setting reaches the client through its own poll of the file, enforcement or not.
+        EditConfig("exposure-lag: 3");
+        game.Tick(3000);
+        Assert.Contains("= 3 ", DumpLine(Dump(game), "exposure-lag"));
+
         EditConfig("enforce-server-config: false", "adaptation-time: 45");
         game.Tick(3000);
         dump = Dump(game);
@@ -100,6 +105,19 @@ public class DarkVisionTests
         dump = Dump(game);
         Assert.Contains("= 120 ", DumpLine(dump, "adaptation-time"));
         Assert.Contains("Server enforcement: False", dump);
+    }
+
+    [Fact]
+    public void PlayerStatsOverrideTheSettingsTheyStandFor()
+    {
+        using var game = Start();
+        game.Client.EntityPlayer.Stats.Set("dv-maxBrightness", "trait", 0.5f);
+        game.Tick(200);
+        string dump = Dump(game);
+        Assert.Contains("Stats: True", dump);
+        Assert.Contains("= 0.5 ", DumpLine(dump, "max-brightness"));
+        Assert.Contains("[STATS ]", DumpLine(dump, "max-brightness"));
+        Assert.Contains("[SERVER]", DumpLine(dump, "adaptation-time"));
     }
 
     [Fact]
@@ -223,7 +241,9 @@ public class DarkVisionTests
         game.RenderFrames(1);
         Assert.True(chunks.UniformValues.ContainsKey("minUnlitBright"));
 
+        int textures = GL.LiveTextures;
         game.Dispose();
+        Assert.Equal(textures - 5, GL.LiveTextures);
         Assert.Empty(client.eventManager.Renderers[EnumRenderStage.AfterBlit]);
         Assert.Null(Harmony.GetPatchInfo(AccessTools.Method(typeof(ShaderProgramBase), "Use"))?.Postfixes.FirstOrDefault(p => p.owner == "com.darkvision.mod"));
     }
