@@ -22,7 +22,6 @@ namespace Vintagestory.API.Config
 
     public static partial class GlobalConstants
     {
-        public const int ChunkSize = 32;
         public const int ChunkSizeBits = 5;
         public const int ChunkSizeMask = 31;
         public const int MaxAnimatedElements = 230;
@@ -93,11 +92,6 @@ namespace Vintagestory.API.MathTools
         public Vec4d Set(double x, double y, double z, double w) { X = x; Y = y; Z = z; W = w; return this; }
     }
 
-    public struct FastVec3f
-    {
-        public float X, Y, Z;
-        public FastVec3f(float x, float y, float z) { X = x; Y = y; Z = z; }
-    }
 
     public partial class BlockPos
     {
@@ -211,28 +205,20 @@ namespace Vintagestory.API.MathTools
 
 namespace Vintagestory.API.Common
 {
-    public enum EnumItemClass { Block, Item }
-    public enum EnumGetClimateMode { WorldGenValues, NowValues, ForSuppliedDate_TemperatureOnly, ForSuppliedDateValues }
-    public static class BlockLayersAccess { public const int Default = 0, Solid = 1, Fluid = 2, SolidBlocks = 3, MostSolid = 4; }
     public enum EnumChunkDirtyReason { NewlyCreated, NewlyLoaded, MarkedDirty, BlockChanged }
     public enum EnumCameraMode { FirstPerson, Overhead, ThirdPerson, Other }
     public enum EnumItemRenderTarget { HandTp, HandTpOff, Gui, Ground, HandFp }
 
     public partial class Block
     {
-        public Cuboidf[] CollisionBoxes;
         public Cuboidf[] SelectionBoxes;
         public bool DoNotRenderAtLod2;
         public EnumChunkRenderPass RenderPass;
         public bool[] SideAo = new bool[6];
         public bool[] SideOpaque = new bool[6];
-        public string LiquidCode;
-        public int LiquidLevel;
         public bool AllSidesOpaque { get => SideOpaque.All(s => s); set { for (int i = 0; i < 6; i++) SideOpaque[i] = value; } }
         public RelaxedReadOnlyDictionary<string, string> Variant = new(new Dictionary<string, string>());
-        public List<BlockBehavior> BlockBehaviors = new();
 
-        public virtual bool IsLiquid() => LiquidCode != null;
         public virtual Cuboidf[] GetCollisionBoxes(IBlockAccessor blockAccessor, BlockPos pos) => CollisionBoxes;
         public virtual Cuboidf[] GetSelectionBoxes(IBlockAccessor blockAccessor, BlockPos pos) => SelectionBoxes;
         public T GetBehavior<T>() where T : BlockBehavior => BlockBehaviors.OfType<T>().FirstOrDefault();
@@ -242,39 +228,17 @@ namespace Vintagestory.API.Common
         public virtual void OnBlockRemoved(IWorldAccessor world, BlockPos pos) { }
     }
 
-    public abstract partial class BlockBehavior
-    {
-        public Block block;
-        protected BlockBehavior(Block block) { this.block = block; }
-    }
 
     public abstract partial class BlockEntityBehavior
     {
-        public BlockEntity Blockentity;
-        public ICoreAPI Api;
-        public BlockPos Pos => Blockentity?.Pos;
         public Block Block => Blockentity?.Block;
-        protected BlockEntityBehavior(BlockEntity blockentity) { Blockentity = blockentity; }
     }
 
-    public partial class BlockEntity
-    {
-        public ICoreAPI Api;
-        public BlockPos Pos;
-        public Block Block;
-        public List<BlockEntityBehavior> Behaviors = new();
-        public T GetBehavior<T>() where T : class => Behaviors.OfType<T>().FirstOrDefault();
-    }
 
     /// <summary>Defaults for an accessor without chunks: no block entities, maps or climate; light from the light levels.</summary>
     public partial interface IBlockAccessor
     {
         int RegionSize => 512;
-        int MapSizeX => 1024000;
-        int MapSizeY => 256;
-        int MapSizeZ => 1024000;
-        BlockEntity GetBlockEntity(BlockPos position) => null;
-        Block GetBlock(BlockPos pos, int layer) => GetBlock(pos);
         int GetLightRGBsAsInt(int posX, int posY, int posZ)
         {
             var pos = new BlockPos(posX, posY, posZ);
@@ -286,19 +250,11 @@ namespace Vintagestory.API.Common
             float block = GetLightLevel(pos, EnumLightLevelType.OnlyBlockLight) / 31f, sun = GetLightLevel(pos, EnumLightLevelType.OnlySunLight) / 31f;
             return new Vec4f(block, block, block, sun);
         }
-        IMapChunk GetMapChunk(int chunkX, int chunkZ) => null;
-        IMapRegion GetMapRegion(int regionX, int regionZ) => null;
-        IWorldChunk GetChunk(int chunkX, int chunkY, int chunkZ) => null;
-        ClimateCondition GetClimateAt(BlockPos pos, EnumGetClimateMode mode = EnumGetClimateMode.NowValues, double totalDays = 0) => new ClimateCondition { Temperature = 15, Rainfall = 0.5f };
     }
 
     public partial interface IChunkBlocks
     {
-        int this[int index3d] { get; set; }
-        int Length { get; }
-        int GetBlockId(int index3d, int layer);
-        int GetBlockIdUnsafe(int index3d);
-        int GetFluid(int index3d);
+        int GetBlockId(int index3d, int layer) => layer == BlockLayersAccess.Fluid ? GetFluid(index3d) : this[index3d];
     }
 
     public partial interface IChunkLight
@@ -307,35 +263,28 @@ namespace Vintagestory.API.Common
         int GetBlocklight(int index3d);
     }
 
+    /// <summary>Defaults for a chunk kept as plain blocks: never empty or disposed, no light data of its own.</summary>
     public partial interface IWorldChunk
     {
-        IChunkBlocks Data { get; }
-        IChunkBlocks Blocks { get; }
-        IChunkLight Lighting { get; }
-        bool Empty { get; }
-        bool Disposed { get; }
-        HashSet<int> LightPositions { get; set; }
-        void Unpack_ReadOnly();
-        bool Unpack();
-        int GetLightAbsorptionAt(int index3d, BlockPos blockPos, IList<Block> blockTypes);
-        void MarkModified();
+        IChunkBlocks Blocks => Data;
+        IChunkLight Lighting => null;
+        bool Empty => false;
+        bool Disposed => false;
+        HashSet<int> LightPositions { get => null; set { } }
+        void Unpack_ReadOnly() { }
+        bool Unpack() => true;
+        int GetLightAbsorptionAt(int index3d, BlockPos blockPos, IList<Block> blockTypes)
+        {
+            int id = Data[index3d];
+            return id >= 0 && id < blockTypes.Count && blockTypes[id] != null ? blockTypes[id].LightAbsorption : 0;
+        }
     }
 
-    public partial interface IMapChunk
-    {
-        ushort[] RainHeightMap { get; }
-        ushort[] WorldGenTerrainHeightMap { get; }
-    }
 
-    public partial interface IMapRegion
-    {
-        IntDataMap2D ClimateMap { get; }
-        IntDataMap2D ForestMap { get; }
-    }
 
     public partial class ClimateCondition
     {
-        public float Temperature, Rainfall, WorldgenRainfall, ForestDensity, ShrubDensity, RainCloudOverlay;
+        public float RainCloudOverlay;
     }
 
     public partial interface IGameCalendar
@@ -352,26 +301,11 @@ namespace Vintagestory.API.Common
     public partial interface IWorldAccessor
     {
         IGameCalendar Calendar => null;
-        int SeaLevel => 110;
         long[] LoadedMapChunkIndices => Array.Empty<long>();
     }
 
-    public partial class CollectibleObject
-    {
-        public int Id;
-        public EnumItemClass ItemClass;
-    }
 
-    public partial class ItemStack
-    {
-        public EnumItemClass Class => Collectible?.ItemClass ?? EnumItemClass.Item;
-        public int Id => Collectible?.Id ?? 0;
-    }
 
-    public partial class ItemSlot
-    {
-        public virtual bool Empty => Itemstack == null;
-    }
 
     public partial class AttachmentPoint
     {
@@ -454,8 +388,8 @@ namespace Vintagestory.API.Common
     {
         public float BodyYaw;
         public Entity MountedOn;
-        public virtual ItemSlot LeftHandItemSlot { get; set; }
-        public virtual ItemSlot RightHandItemSlot { get; set; }
+        public virtual ItemSlot LeftHandItemSlot { get; set; } = new ItemSlot();
+        public virtual ItemSlot RightHandItemSlot { get; set; } = new ItemSlot();
     }
 
     public partial class EntityPlayer
@@ -473,12 +407,6 @@ namespace Vintagestory.API.Common
 namespace Vintagestory.API.Datastructures
 {
 
-    public partial class IntDataMap2D
-    {
-        public int[] Data = Array.Empty<int>();
-        public int Size, TopLeftPadding, BottomRightPadding;
-        public int InnerSize => Size - TopLeftPadding - BottomRightPadding;
-    }
 }
 
 namespace Vintagestory.API.Server
@@ -487,8 +415,8 @@ namespace Vintagestory.API.Server
 
     public partial interface IChunkProvider
     {
-        long ChunkIndex3D(int chunkX, int chunkY, int chunkZ);
-        IWorldChunk GetUnpackedChunkFast(int chunkX, int chunkY, int chunkZ, bool notRecentlyAccessed = false);
+        long ChunkIndex3D(int chunkX, int chunkY, int chunkZ) => throw new NotSupportedException();
+        IWorldChunk GetUnpackedChunkFast(int chunkX, int chunkY, int chunkZ, bool notRecentlyAccessed = false) => GetChunk(chunkX, chunkY, chunkZ);
     }
 }
 
@@ -501,5 +429,13 @@ namespace Vintagestory.API.Util
         public TValue this[TKey key] => key != null && inner.TryGetValue(key, out var v) ? v : default;
         public bool ContainsKey(TKey key) => inner.ContainsKey(key);
         public int Count => inner.Count;
+    }
+}
+
+namespace Vintagestory.API.Common
+{
+    public partial class ItemStack
+    {
+        public int Id => Collectible?.Id ?? 0;
     }
 }

@@ -57,11 +57,8 @@ namespace Vintagestory.API.Client
     public partial class TextureAtlasPosition
     {
         public byte atlasNumber;
-        public int atlasTextureId;
-        public float x1, y1, x2, y2;
     }
 
-    public partial class Size2i { public int Width, Height; public Size2i(int w, int h) { Width = w; Height = h; } }
 
     public partial interface ITextureAtlasAPI
     {
@@ -177,7 +174,6 @@ namespace Vintagestory.API.Client
     public partial interface ICoreClientAPI
     {
         IAmbientManager Ambient { get; }
-        ITextureAtlasAPI BlockTextureAtlas { get; }
         ITextureAtlasAPI ItemTextureAtlas { get; }
         ITextureAtlasAPI EntityTextureAtlas { get; }
         ISettings Settings { get; }
@@ -266,6 +262,16 @@ namespace Vintagestory.Client.NoObf
         public void GlEnableCullFace() => GL.Enable(EnableCap.CullFace);
     }
 
+    public partial class TextureAtlasStandIn
+    {
+        public TextureAtlasPosition[] Positions { get; set; } = Array.Empty<TextureAtlasPosition>();
+        public List<LoadedTexture> AtlasTextures { get; } = new();
+        public Size2i Size => AtlasSize;
+        public float SubPixelPaddingX => 0;
+        public float SubPixelPaddingY => 0;
+        public TextureAtlasPosition this[AssetLocation textureLocation] => null;
+    }
+
     public partial class SettingsValue<T> : ISettingsValue<T>
     {
         readonly Dictionary<string, T> values = new();
@@ -322,6 +328,8 @@ namespace Vintagestory.Client.NoObf
         public float SubPixelPaddingX => 0;
         public float SubPixelPaddingY => 0;
         public int Count => Positions.Length;
+        public Size2i AtlasSize => Size;
+        public TextureAtlasPosition this[string textureCode] => null;
         readonly Dictionary<AssetLocation, TextureAtlasPosition> byLocation = new();
         public TextureAtlasPosition this[AssetLocation textureLocation] => byLocation.GetValueOrDefault(textureLocation);
     }
@@ -330,7 +338,6 @@ namespace Vintagestory.Client.NoObf
     public partial class ClientCoreAPI
     {
         public IAmbientManager Ambient => client.AmbientManager;
-        public ITextureAtlasAPI BlockTextureAtlas => client.BlockAtlasManager;
         public ITextureAtlasAPI ItemTextureAtlas => client.ItemAtlasManager;
         public ITextureAtlasAPI EntityTextureAtlas => client.EntityAtlasManager;
         public ISettings Settings => client.Settings;

@@ -122,13 +122,20 @@ namespace Vintagestory.Common
         public int GetBlockIdUnsafe(int index3d) => this[index3d];
         public int GetFluid(int index3d) => fluids[index3d];
         public void SetFluid(int index3d, int value) => fluids[index3d] = value;
+        public void SetBlockUnsafe(int index3d, int value) => this[index3d] = value;
+        public void SetBlockBulk(int index3d, int lenX, int lenZ, int value)
+        {
+            for (int z = 0; z < lenZ; z++)
+                for (int x = 0; x < lenX; x++) this[index3d + z * 32 + x] = value;
+        }
         public int GetSunlight(int index3d) => sunlight[index3d];
         public int GetBlocklight(int index3d) => blocklight[index3d];
         public void SetSunlight(int index3d, int value) => sunlight[index3d] = value;
     }
 
-    public partial class WorldChunk : IWorldChunk
+    public partial class WorldChunk : Vintagestory.Server.ModdataHolder, IWorldChunk
     {
+        public IMapChunk MapChunk { get; set; }
         public ChunkData Data = new();
         IChunkBlocks IWorldChunk.Data => Data;
         public IChunkBlocks Blocks => Data;
@@ -146,8 +153,12 @@ namespace Vintagestory.Common
         }
     }
 
-    public partial class MapChunk : IMapChunk
+    public partial class MapChunk : Vintagestory.Server.ModdataHolder, IMapChunk
     {
+        public IMapRegion MapRegion { get; set; }
+        public int[] TopRockIdMap { get; } = new int[32 * 32];
+        public ushort YMax { get; set; }
+        public void MarkDirty() { }
         public ushort[] RainHeightMap { get; } = new ushort[32 * 32];
         public ushort[] WorldGenTerrainHeightMap { get; } = new ushort[32 * 32];
     }
@@ -232,6 +243,7 @@ namespace Vintagestory.Client.NoObf
         public IBlockAccessor RelaxedBlockAccess => game.BlockAccessor;
         public new ClientChunk GetChunk(int chunkX, int chunkY, int chunkZ) => base.GetChunk(chunkX, chunkY, chunkZ) as ClientChunk;
         public IWorldChunk GetUnpackedChunkFast(int chunkX, int chunkY, int chunkZ, bool notRecentlyAccessed = false) => GetChunk(chunkX, chunkY, chunkZ);
+        IWorldChunk IChunkProvider.GetChunk(int chunkX, int chunkY, int chunkZ) => GetChunk(chunkX, chunkY, chunkZ);
 
         public void SetChunkDirty(long index3d, bool priority = false, bool relight = false, bool edgeOnly = false, bool withHeightmap = false, bool sync = false, bool delayed = false)
         {
@@ -605,5 +617,30 @@ namespace Vintagestory.Client.NoObf
         public List<RenderHandler>[] renderersByStage
             => Enum.GetValues<EnumRenderStage>().Select(s => Renderers.GetValueOrDefault(s)?.Select(r => new RenderHandler { Renderer = r.Renderer, ProfilingName = r.Name }).ToList() ?? new List<RenderHandler>()).ToArray();
         public void TriggerChunkLoaded(Vec3i chunkCoord) => OnChunkLoaded?.Invoke(chunkCoord);
+    }
+}
+
+namespace Vintagestory.Common
+{
+    public partial class WorldGenBlockAccessorStandIn
+    {
+        /// <summary>World generation reads light as the game's block accessor has it.</summary>
+        public int GetLightLevel(BlockPos pos, EnumLightLevelType type) => server.Game.BlockAccessor.GetLightLevel(pos, type);
+    }
+}
+
+namespace Vintagestory.Client.NoObf
+{
+    /// <summary>
+    /// The region map as the render add-on reads it (by this name through its own imports): a view on the
+    /// world's region map sharing its data; any region map converts to it.
+    /// </summary>
+    public partial class IntDataMap2D
+    {
+        public int[] Data = Array.Empty<int>();
+        public int Size, TopLeftPadding, BottomRightPadding;
+        public int InnerSize => Size - TopLeftPadding - BottomRightPadding;
+        public static implicit operator IntDataMap2D(Vintagestory.ServerMods.IntDataMap2D map)
+            => map == null ? null : new IntDataMap2D { Data = map.Data, Size = map.Size, TopLeftPadding = map.TopLeftPadding, BottomRightPadding = map.BottomRightPadding };
     }
 }

@@ -19,6 +19,7 @@ namespace OpenTK.Graphics.OpenGL
         private static int cullFaceMode = (int)TriangleFace.Back;
         private static bool depthMask = true;
         public static int[] ScissorBox { get; } = new int[4];
+        public static float[] ClearColorValue { get; } = new float[4];
         public static DrawBuffersEnum[] DrawBufferList { get; private set; } = { DrawBuffersEnum.ColorAttachment0 };
 
         public static int GenBuffer() => NewId(buffers);
@@ -99,16 +100,21 @@ namespace OpenTK.Graphics.OpenGL
 
         public static int GetInteger(GetPName pname)
         {
-            var data = new int[4];
-            GetInteger(pname, out data[0]);
-            return data[0];
+            GetInteger(pname, out int value);
+            return value;
+        }
+        public static void GetInteger(GetPName pname, int[] data)
+        {
+            if (pname == GetPName.Viewport) CurrentViewport.CopyTo(data, 0);
+            else GetInteger(pname, out data[0]);
         }
         public static void GetInteger(GetPName pname, out int value)
         {
-            var data = new int[4];
             switch (pname)
             {
-                case GetPName.Viewport: case GetPName.FramebufferBinding: case GetPName.CurrentProgram: GetInteger(pname, data); value = data[0]; return;
+                case GetPName.Viewport: value = CurrentViewport[0]; return;
+                case GetPName.FramebufferBinding: value = BoundFramebuffer; return;
+                case GetPName.CurrentProgram: value = CurrentProgram; return;
                 case GetPName.ActiveTexture: value = activeTexture; return;
                 case GetPName.BlendSrcRgb: case GetPName.BlendSrc: value = blendSrcRgb; return;
                 case GetPName.BlendDstRgb: case GetPName.BlendDst: value = blendDstRgb; return;

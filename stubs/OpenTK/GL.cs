@@ -61,7 +61,7 @@ namespace OpenTK.Graphics.OpenGL
             viewport[0] = x; viewport[1] = y; viewport[2] = width; viewport[3] = height;
         }
 
-        public static void ClearColor(float red, float green, float blue, float alpha) { }
+        public static void ClearColor(float red, float green, float blue, float alpha) { ClearColorValue[0] = red; ClearColorValue[1] = green; ClearColorValue[2] = blue; ClearColorValue[3] = alpha; }
 
         /// <summary>Counts the clears of each framebuffer id, since nothing is drawn to show them.</summary>
         public static void Clear(ClearBufferMask mask)

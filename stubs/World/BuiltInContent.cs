@@ -3,6 +3,7 @@
 // their plainest form. The game's real content is far larger; only what the mods name or look up is here.
 using System.Text;
 using Vintagestory.API.Common;
+using Vintagestory.API.MathTools;
 using Vintagestory.Common;
 using Vintagestory.Server;
 using Vintagestory.Client.NoObf;

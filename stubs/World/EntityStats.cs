@@ -39,7 +39,6 @@ namespace Vintagestory.API.Common
         }
     }
 
-    public enum EnumParticleModel { Quad, Cube }
 
     public partial class SimpleParticleProperties
     {

@@ -1,6 +1,6 @@
 /*
- * Stand-in parts of the game's inventories (not the game) that DarkVision reads: the items in the
- * player's hands and worn gear, and the entity's watched attributes.
+ * Stand-in parts of the game's inventories (not the game) that DarkVision reads: the player's
+ * inventories by class name (the worn gear), and the entity's watched attributes.
  */
 using Vintagestory.API.Datastructures;
 
@@ -8,14 +8,7 @@ namespace Vintagestory.API.Common
 {
     public partial class ItemStack
     {
-        public CollectibleObject Collectible;
-        public int StackSize = 1;
         public ItemStack(CollectibleObject collectible, int stackSize = 1) { Collectible = collectible; StackSize = stackSize; }
-    }
-
-    public partial class ItemSlot
-    {
-        public ItemStack Itemstack;
     }
 
     public partial interface IInventory
@@ -23,12 +16,11 @@ namespace Vintagestory.API.Common
         ItemSlot this[int slotId] { get; set; }
     }
 
-    /// <summary>A fixed number of slots.</summary>
-    public partial class InventoryGeneric : IInventory
+    public abstract partial class InventoryBase : IInventory { }
+
+    public partial class InventoryGeneric
     {
-        readonly ItemSlot[] slots;
-        public InventoryGeneric(int quantitySlots) { slots = Enumerable.Range(0, quantitySlots).Select(_ => new ItemSlot()).ToArray(); }
-        public ItemSlot this[int slotId] { get => slotId >= 0 && slotId < slots.Length ? slots[slotId] : null; set => slots[slotId] = value; }
+        public InventoryGeneric(int quantitySlots) : this(quantitySlots, null, null) { }
     }
 
     public partial interface IPlayerInventoryManager
@@ -37,41 +29,10 @@ namespace Vintagestory.API.Common
     }
 
     /// <summary>The player's inventories by class name; "character" holds the worn gear (slot 12 the face).</summary>
-    public partial class PlayerInventoryManager : IPlayerInventoryManager
+    public partial class PlayerInventoryManagerStandIn
     {
         public Dictionary<string, IInventory> Inventories { get; } = new() { ["character"] = new InventoryGeneric(15) };
         public IInventory GetOwnInventory(string className) => Inventories.GetValueOrDefault(className);
-    }
-
-    public partial interface IPlayer
-    {
-        IPlayerInventoryManager InventoryManager { get; }
-    }
-
-    public partial class EntityPlayer
-    {
-        public ItemSlot RightHandItemSlot { get; set; } = new ItemSlot();
-        public ItemSlot LeftHandItemSlot { get; set; } = new ItemSlot();
-    }
-}
-
-namespace Vintagestory.Client.NoObf
-{
-    using Vintagestory.API.Common;
-
-    public partial class ClientPlayer
-    {
-        public IPlayerInventoryManager InventoryManager { get; } = new PlayerInventoryManager();
-    }
-}
-
-namespace Vintagestory.Server
-{
-    using Vintagestory.API.Common;
-
-    public partial class ServerPlayer
-    {
-        public IPlayerInventoryManager InventoryManager { get; } = new PlayerInventoryManager();
     }
 }
 
@@ -85,12 +46,5 @@ namespace Vintagestory.API.Common.Entities
 
 namespace Vintagestory.API.Datastructures
 {
-    public partial class TreeAttribute
-    {
-        protected readonly Dictionary<string, object> values = new();
-        public string GetString(string key, string defaultValue = null) => values.TryGetValue(key, out var v) && v is string s ? s : defaultValue;
-        public void SetString(string key, string value) => values[key] = value;
-    }
-
     public partial class SyncedTreeAttribute : TreeAttribute { }
 }

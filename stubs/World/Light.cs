@@ -112,7 +112,7 @@ namespace Vintagestory.Common
                 var block = Blocks.FirstOrDefault(b => b.Code == code);
                 if (block == null)
                 {
-                    block = new Block { BlockId = Blocks.Count, Code = code, LightHsv = new byte[] { 0, 0, (byte)level } };
+                    block = new Block { BlockId = Blocks.Count, Code = code, LightHsv = new byte[] { 0, 0, (byte)level }, BlockMaterial = EnumBlockMaterial.Stone };
                     Blocks.Add(block);
                 }
                 id = block.BlockId;
@@ -127,7 +127,7 @@ namespace Vintagestory.Common
         {
             var code = new AssetLocation("game", "standin-rock");
             var rock = Blocks.FirstOrDefault(b => b.Code == code);
-            if (rock == null) Blocks.Add(rock = new Block { BlockId = Blocks.Count, Code = code, LightAbsorption = 99 });
+            if (rock == null) Blocks.Add(rock = new Block { BlockId = Blocks.Count, Code = code, LightAbsorption = 99, BlockMaterial = EnumBlockMaterial.Stone });
             var center = Client.EntityPlayer.Pos.AsBlockPos;
             int r = radius + 1;
             for (int dx = -r; dx <= r; dx++)

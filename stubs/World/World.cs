@@ -100,10 +100,6 @@ namespace Vintagestory.API.Common
         void ScheduleBlockUpdate(BlockPos pos);
     }
 
-    public partial interface IChunkProvider
-    {
-        IWorldChunk GetChunk(int chunkX, int chunkY, int chunkZ);
-    }
 
     public partial interface IWorldAccessor
     {
@@ -240,5 +236,13 @@ namespace Vintagestory.API.Server
     {
         IWorldManagerAPI WorldManager { get; }
         IServerAPI Server { get; }
+    }
+}
+
+namespace Vintagestory.API.Server
+{
+    public partial interface IChunkProvider
+    {
+        IWorldChunk GetChunk(int chunkX, int chunkY, int chunkZ);
     }
 }

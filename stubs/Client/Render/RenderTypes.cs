@@ -32,9 +32,7 @@ namespace Vintagestory.API.Client
 
     public partial class MeshData
     {
-        public float[] xyz;
         public int[] Indices;
-        public int VerticesCount;
         public int IndicesCount;
 
         public MeshData(int capacityVertices, int capacityIndices, bool withNormals, bool withUv, bool withRgba, bool withFlags)
