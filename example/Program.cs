@@ -21,6 +21,8 @@ foreach (var (name, verb) in new Dictionary<string, (string help, Action<string[
     ["look"] = ("look YAW PITCH: the player looks that way (degrees; yaw 0 is +X, 90 is +Z)", a => { var pos = game.Client.EntityPlayer.Pos; pos.Yaw = float.Parse(a[0]) * MathF.PI / 180; pos.Pitch = float.Parse(a[1]) * MathF.PI / 180; }),
     ["stat"] = ("stat CATEGORY VALUE: the game sets a stat value on the player (e.g. stat dv-maxBrightness 0.5)", a => game.Client.EntityPlayer.Stats.Set(a[0], "host", float.Parse(a[1], System.Globalization.CultureInfo.InvariantCulture))),
     ["reloadshaders"] = ("reloadshaders: the game reloads its shaders and the mods theirs", a => Console.WriteLine(game.Client.ReloadShaders() ? "(reloaded)" : "(failed)")),
+    ["gui"] = ("gui: list the elements of the open dialogs, numbered", a => game.Client.ListDialogElements().ForEach(Console.WriteLine)),
+    ["click"] = ("click N [TAB]: click the numbered element of the open dialogs (a tab strip: its tab TAB)", a => game.Client.ClickElement(int.Parse(a[0]), a.Length > 1 ? int.Parse(a[1]) : -1)),
     ["gen"] = ("gen CHUNKX CHUNKZ: generate a chunk column through the world generators and print its top view", a => { game.GenerateChunkColumn(int.Parse(a[0]), int.Parse(a[1])); Console.WriteLine(game.ChunkColumnTopView(int.Parse(a[0]), int.Parse(a[1]))); }),
 }) verbs[name] = verb;
 
