@@ -216,11 +216,16 @@ namespace Vintagestory.Client.NoObf
 
     public partial class ClientShaderAPI
     {
+        /// <summary>Registers a program whose sources are the asset files shaders/&lt;name&gt;.vsh and .fsh of its domain, and reads them.</summary>
         public int RegisterFileShaderProgram(string name, IShaderProgram program)
         {
             var prog = (ShaderProgram)program;
             prog.AssetDomain ??= "game";
-            return ShaderRegistry.RegisterShaderProgram(name, prog);
+            client.EnsureShadersLoaded();
+            int passId = ShaderRegistry.RegisterShaderProgram(name, prog);
+            ShaderRegistry.LoadShader(prog, EnumShaderType.VertexShader);
+            ShaderRegistry.LoadShader(prog, EnumShaderType.FragmentShader);
+            return passId;
         }
     }
 

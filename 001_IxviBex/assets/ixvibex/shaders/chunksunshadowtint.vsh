@@ -1,0 +1,48 @@
+#version 330 core
+// Placeholder for the IxviBex "chunksunshadowtint" program: it declares the inputs the mod sets and draws nothing of the effect.
+layout(location = 0) in vec3 vertexPositionIn;
+layout(location = 1) in vec2 uvIn;
+out vec2 uv;
+uniform mat4 mvpMatrix;
+uniform float ss_beyondFrom;
+uniform float ss_biasFar;
+uniform float ss_biasNear;
+uniform vec4 ss_fragToMap;
+uniform float ss_frontPush;
+uniform vec2 ss_glassDepth;
+uniform float ss_glassRectCount;
+uniform vec4 ss_glassRects[16];
+uniform sampler2D ss_hf;
+uniform float ss_hfCam;
+uniform float ss_hfMaxH;
+uniform float ss_hfReach;
+uniform float ss_hfSize;
+uniform sampler2D ss_levelDepth;
+uniform float ss_lightDir;
+uniform float ss_pcfSpread;
+uniform float ss_planeFar;
+uniform float ss_planeNear;
+uniform float ss_radiusFar;
+uniform float ss_rangeNear;
+uniform float ss_texelFar;
+uniform float ss_texelNear;
+uniform float ss_tintDebug;
+uniform float ss_tintMargin;
+uniform float ss_tintOn;
+uniform vec3 ss_tintSaturation;
+uniform vec3 ss_tintStrength;
+uniform sampler2D ss_tintTex;
+uniform mat4 ss_toShadowFar;
+uniform mat4 ss_toShadowNear;
+uniform float subpixelPaddingX;
+uniform float subpixelPaddingY;
+uniform sampler2D tex2d;
+uniform float vf_GlassBox;
+uniform float vf_GlassDepth;
+uniform float vf_GlassRegion;
+uniform float vf_GlassRoom;
+uniform vec3 vf_GlassSat;
+uniform float vf_GlassStandard;
+uniform sampler2D vf_GlassTex;
+uniform float vf_GlassTop;
+void main() { uv = uvIn; gl_Position = vec4(vertexPositionIn, 1.0); }

@@ -1,0 +1,5 @@
+#version 330 core
+// Placeholder for the IxviBex "ssrtaa" program: it declares the inputs the mod sets and draws nothing of the effect.
+in vec2 uv;
+out vec4 outColor;
+void main() { outColor = vec4(0.0); }
