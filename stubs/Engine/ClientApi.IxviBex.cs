@@ -17,7 +17,7 @@ namespace Vintagestory.API.Client
         Final, Clouds, Liquid, Transparent, SimpleRaymarching, SunlightSetup
     }
 
-    public enum EnumFrameBuffer { Primary, Transparent, ShadowmapFar, ShadowmapNear, Glow, GodRays, SSAO, Luma }
+    public enum EnumFrameBuffer { Primary = 0, Transparent = 1, GodRays = 7, ShadowmapFar = 11, ShadowmapNear = 12, SSAO = 13, SSAOBlurVertical = 14, SSAOBlurHorizontal = 15 }
 
     public enum EnumChunkRenderPass { Opaque, OpaqueNoCull, BlendNoCull, Transparent, Liquid, TopSoil, Meta }
 

@@ -644,3 +644,27 @@ namespace Vintagestory.Client.NoObf
             => map == null ? null : new IntDataMap2D { Data = map.Data, Size = map.Size, TopLeftPadding = map.TopLeftPadding, BottomRightPadding = map.BottomRightPadding };
     }
 }
+
+namespace Vintagestory.Client.NoObf
+{
+    public partial class ClientMain
+    {
+        /// <summary>
+        /// The platform's part of a frame: the post-processing effects (SSAO, bloom, god rays) run before the
+        /// AfterPostProcessing stage, and the final composition before AfterBlit.
+        /// </summary>
+        partial void BeforeStage(EnumRenderStage stage, List<string> ran)
+        {
+            if (stage == EnumRenderStage.AfterPostProcessing)
+            {
+                Platform.RenderPostprocessingEffects(RenderApi.CurrentProjectionMatrix);
+            }
+            else if (stage == EnumRenderStage.AfterBlit)
+            {
+                Platform.RenderFinalComposition();
+            }
+        }
+
+        partial void BeforeStage(EnumRenderStage stage, List<string> ran);
+    }
+}

@@ -132,6 +132,7 @@ namespace Vintagestory.Client.NoObf
                 foreach (EnumRenderStage stage in Enum.GetValues<EnumRenderStage>())
                 {
                     var ran = new List<string>();
+                    BeforeStage(stage, ran);
                     foreach (string pass in GamePassesByStage.GetValueOrDefault(stage, Array.Empty<string>()))
                     {
                         ShaderProgram program = ShaderRegistry.GetProgramByName(pass);
@@ -200,8 +201,23 @@ namespace Vintagestory.Client.NoObf
         public ClientRenderAPI(ClientMain client)
         {
             this.client = client;
-            FrameBuffers.Add(MakeGameFrameBuffer("primary", 2, true));
+            // The game's frame buffers at their EnumFrameBuffer index: primary (colour, glow, normal, position),
+            // transparent, god rays at 7, the shadow maps at 11 and 12, SSAO and its two blur targets at 13 to 15.
+            FrameBuffers.Add(MakeGameFrameBuffer("primary", 4, true));
             FrameBuffers.Add(MakeGameFrameBuffer("transparent", 2, true));
+            for (int i = 2; i < 16; i++)
+            {
+                FrameBuffers.Add(i switch
+                {
+                    7 => MakeGameFrameBuffer("godrays", 1, false),
+                    11 => MakeGameFrameBuffer("shadowmapfar", 0, true),
+                    12 => MakeGameFrameBuffer("shadowmapnear", 0, true),
+                    13 => MakeGameFrameBuffer("ssao", 1, false),
+                    14 => MakeGameFrameBuffer("ssaoblurv", 1, false),
+                    15 => MakeGameFrameBuffer("ssaoblurh", 1, false),
+                    _ => MakeGameFrameBuffer("buffer" + i, 1, false),
+                });
+            }
             AtlasTextureId = GL.GenTexture();
             GL.Viewport(0, 0, FrameWidth, FrameHeight);
         }

@@ -1,0 +1,76 @@
+// IxviBex joined to the renderer: the features run in the frame, the post-process hook, the Harmony patches,
+// the block-light family's unpatch and repatch, and the shader defines the patches inject.
+using HarmonyLib;
+using Newtonsoft.Json.Linq;
+using Vintagestory.API.Client;
+using Vintagestory.API.Common;
+using Vintagestory.Client.NoObf;
+using Xunit;
+
+public class IxviBexRenderTests
+{
+    static Vintagestory.Common.StandInGame Start() => Vintagestory.Common.StandInGame.Start(Host.Mods("IxviBex"),
+        dataPath: Path.Combine(Path.GetTempPath(), "ixr-" + Guid.NewGuid().ToString("N")));
+
+    static bool PatchedByIxviBex(Type type, string method)
+        => Harmony.GetPatchInfo(AccessTools.Method(type, method))?.Owners.Contains("ixvibex") == true;
+
+    [Fact]
+    public void FeaturesRunInTheFrameAndThePostProcessHookReplacesEngineSsao()
+    {
+        using var game = Start();
+        var report = game.RenderFrames(3);
+        Assert.StartsWith("Before: EvvirixFeatureHost (0), EvvirixFeatureHost.AfterCamera (0.005), Evvirix.sunshadows.Before", report[0]);
+        foreach (var runner in new[] { "Evvirix.deferred.Opaque", "Evvirix.cloudshadows.OIT", "Evvirix.waterssr.AfterOIT", "Evvirix.mechshadows.ShadowFar", "Evvirix.dynamicshadows.Opaque" })
+            Assert.Contains(report, line => line.Contains(runner));
+
+        // GTAO's post-processing step draws its own AO and turns the engine's SSAO off for the frame.
+        var platform = game.Client.Platform;
+        Assert.Equal(3, platform.PostprocessingRuns);
+        Assert.Equal(0, platform.SSAORuns);
+        Assert.Equal(3, platform.FinalCompositionRuns);
+    }
+
+    [Fact]
+    public void EveryPatchClassIsApplied()
+    {
+        using var game = Start();
+        Assert.True(PatchedByIxviBex(typeof(ClientPlatformWindows), "RenderPostprocessingEffects"));
+        Assert.True(PatchedByIxviBex(typeof(ShaderRegistry), "LoadShader"));
+        Assert.True(PatchedByIxviBex(typeof(MeshDataPool), "TryAdd"));
+        Assert.True(PatchedByIxviBex(typeof(Vintagestory.GameContent.EntityShapeRenderer), "RenderItem"));
+        Assert.Equal(23, Harmony.GetAllPatchedMethods().Count(m => Harmony.GetPatchInfo(m).Owners.Contains("ixvibex")));
+        Assert.DoesNotContain(game.Lines, l => l.Contains("[IxviBex]") && l.Contains("unavailable"));
+    }
+
+    [Fact]
+    public void BlockLightSwitchUnpatchesAndRepatchesItsFamily()
+    {
+        using var game = Start();
+        Assert.True(PatchedByIxviBex(typeof(TCTCache), "CalcBlockFaceLight"));
+        game.Client.PressKey(GlKeys.F8);
+        var all = game.Client.OpenDialogElements();
+        int strip = all.FindIndex(e => e.Element is GuiElementVerticalTabs);
+        game.Client.ClickElement(strip, Array.FindIndex(((GuiElementVerticalTabs)all[strip].Element).tabs, t => t.Name == "BlockLight"));
+        int Switch() => game.Client.OpenDialogElements().FindIndex(e => e.Element is GuiElementSwitch);
+
+        game.Client.ClickElement(Switch());
+        Assert.False(PatchedByIxviBex(typeof(TCTCache), "CalcBlockFaceLight"));
+        Assert.False(PatchedByIxviBex(typeof(Vintagestory.Common.WorldMap), "GetLightRGBSVec4f"));
+        Assert.True(PatchedByIxviBex(typeof(ShaderRegistry), "LoadShader"));
+
+        game.Client.ClickElement(Switch());
+        Assert.True(PatchedByIxviBex(typeof(TCTCache), "CalcBlockFaceLight"));
+        Assert.True(PatchedByIxviBex(typeof(Vintagestory.Common.WorldMap), "GetLightRGBSVec4f"));
+    }
+
+    [Fact]
+    public void DeferredDefineIsInjectedIntoTheTerrainShaders()
+    {
+        using var game = Start();
+        game.RenderFrames(1);
+        Assert.Contains("#define EVVIRIX_DEFERRED 1", ShaderRegistry.GetProgramByName("chunkopaque").FragmentShader.PrefixCode);
+        Assert.Contains("#define EVVIRIX_DEFERRED 1", ShaderRegistry.GetProgramByName("entityanimated").VertexShader.PrefixCode);
+        Assert.DoesNotContain("EVVIRIX_DEFERRED", ShaderRegistry.GetProgramByName("chunkliquid").FragmentShader.PrefixCode ?? "");
+    }
+}
