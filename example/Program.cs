@@ -23,6 +23,7 @@ foreach (var (name, verb) in new Dictionary<string, (string help, Action<string[
     ["reloadshaders"] = ("reloadshaders: the game reloads its shaders and the mods theirs", a => Console.WriteLine(game.Client.ReloadShaders() ? "(reloaded)" : "(failed)")),
     ["gui"] = ("gui: list the elements of the open dialogs, numbered", a => game.Client.ListDialogElements().ForEach(Console.WriteLine)),
     ["click"] = ("click N [TAB]: click the numbered element of the open dialogs (a tab strip: its tab TAB)", a => game.Client.ClickElement(int.Parse(a[0]), a.Length > 1 ? int.Parse(a[1]) : -1)),
+    ["chunk"] = ("chunk CHUNKX CHUNKZ: the server sends that chunk column to the client (flat rock, a roof over one corner)", a => game.Client.LoadChunkColumn(int.Parse(a[0]), int.Parse(a[1]))),
     ["gen"] = ("gen CHUNKX CHUNKZ: generate a chunk column through the world generators and print its top view", a => { game.GenerateChunkColumn(int.Parse(a[0]), int.Parse(a[1])); Console.WriteLine(game.ChunkColumnTopView(int.Parse(a[0]), int.Parse(a[1]))); }),
 }) verbs[name] = verb;
 

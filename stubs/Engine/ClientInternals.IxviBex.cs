@@ -172,8 +172,8 @@ namespace Vintagestory.Common
         public int ChunkMapSizeX => MapSizeX / 32;
         public int ChunkMapSizeY => MapSizeY / 32;
         public int ChunkMapSizeZ => MapSizeZ / 32;
-        public int index3dMulX => 32;
-        public int index3dMulZ => 32 * 32;
+        public int index3dMulX => ChunkMapSizeX;
+        public int index3dMulZ => ChunkMapSizeZ;
         public readonly ConcurrentDictionary<long, WorldChunk> chunks = new();
         public readonly ConcurrentDictionary<long, MapChunk> mapchunks = new();
 
@@ -240,7 +240,7 @@ namespace Vintagestory.Client.NoObf
 
         public ClientWorldMap(ClientMain game) { this.game = game; }
 
-        public IBlockAccessor RelaxedBlockAccess => game.BlockAccessor;
+        public IBlockAccessor RelaxedBlockAccess => game.ChunkBlockAccessor;
         public new ClientChunk GetChunk(int chunkX, int chunkY, int chunkZ) => base.GetChunk(chunkX, chunkY, chunkZ) as ClientChunk;
         public IWorldChunk GetUnpackedChunkFast(int chunkX, int chunkY, int chunkZ, bool notRecentlyAccessed = false) => GetChunk(chunkX, chunkY, chunkZ);
         IWorldChunk IChunkProvider.GetChunk(int chunkX, int chunkY, int chunkZ) => GetChunk(chunkX, chunkY, chunkZ);
@@ -512,7 +512,7 @@ namespace Vintagestory.Client.NoObf
         public ClientSystemRelight RelightSystem => relight ??= new ClientSystemRelight(this);
 
         protected override IList<Block> BlockList() => Game.Blocks;
-        public IBlockAccessor GetLockFreeBlockAccessor() => BlockAccessor;
+        public IBlockAccessor GetLockFreeBlockAccessor() => ChunkBlockAccessor;
         public void GlMatrixModeModelView() { }
         public void GlPushMatrix() => modelViewStack.Push((double[])CurrentModelViewMatrixd.Clone());
         public void GlPopMatrix() { if (modelViewStack.Count > 0) CurrentModelViewMatrixd = modelViewStack.Pop(); }
@@ -666,5 +666,113 @@ namespace Vintagestory.Client.NoObf
         }
 
         partial void BeforeStage(EnumRenderStage stage, List<string> ran);
+    }
+}
+
+namespace Vintagestory.Client.NoObf
+{
+    public partial class ClientMain
+    {
+        bool relightTicking;
+
+        /// <summary>The loaded map-chunk columns (x + z · map width in chunks).</summary>
+        public long[] LoadedMapChunkIndices => WorldMap.mapchunks.Keys.ToArray();
+
+        /// <summary>
+        /// The server sends a chunk column: flat rock (it takes all light) up to <paramref name="height"/>, with a
+        /// rock roof over one quarter of the column four blocks higher, open sky above (full sun light).
+        /// Each chunk arrives through OverloadChunkMT and is reported newly loaded; from then on the client's relight
+        /// system ticks every 100 ms, as the game's separate relight thread does.
+        /// </summary>
+        public void LoadChunkColumn(int chunkX, int chunkZ, int height = 100)
+        {
+            var map = WorldMap;
+            var code = new AssetLocation("game", "standin-rock");
+            Block rock = Game.Blocks.FirstOrDefault(b => b.Code == code);
+            if (rock == null) Game.Blocks.Add(rock = new Block { BlockId = Game.Blocks.Count, Code = code, LightAbsorption = 99, BlockMaterial = EnumBlockMaterial.Stone });
+            var mapChunk = new MapChunk();
+            for (int i = 0; i < 32 * 32; i++) mapChunk.RainHeightMap[i] = (ushort)(i / 32 < 16 && i % 32 < 16 ? height + 4 : height - 1);
+            Array.Fill(mapChunk.WorldGenTerrainHeightMap, (ushort)(height - 1));
+            map.mapchunks[MapUtil.Index2dL(chunkX, chunkZ, map.ChunkMapSizeX)] = mapChunk;
+            for (int chunkY = 0; chunkY < map.ChunkMapSizeY; chunkY++)
+            {
+                var chunk = new ClientChunk { MapChunk = mapChunk };
+                for (int index = 0; index < 32 * 32 * 32; index++)
+                {
+                    int y = chunkY * 32 + index / (32 * 32), z = index / 32 % 32, x = index % 32;
+                    if (y < height || (y == height + 4 && x < 16 && z < 16)) chunk.Data[index] = rock.BlockId;
+                    // Under the roof, sun light comes in from its edges, one level less per block.
+                    else chunk.Data.SetSunlight(index, y < height + 4 && x < 16 && z < 16 ? Math.Max(0, map.SunBrightness - Math.Min(16 - x, 16 - z)) : map.SunBrightness);
+                }
+                chunk.Empty = chunkY * 32 >= height;
+                map.OverloadChunkMT(new Packet_ServerChunk { X = chunkX, Y = chunkY, Z = chunkZ }, chunk);
+                eventManager.TriggerChunkDirty(new Vec3i(chunkX, chunkY, chunkZ), chunk, EnumChunkDirtyReason.NewlyLoaded);
+            }
+            if (!relightTicking)
+            {
+                relightTicking = true;
+                eventManager.RegisterGameTickListener(dt => RelightSystem.OnSeperateThreadGameTick(dt), 100);
+            }
+        }
+    }
+}
+
+namespace Vintagestory.Client.NoObf
+{
+    /// <summary>Reads and writes the client's own chunks (the chunks the server sent), as the client's relaxed and lock-free accessors do.</summary>
+    public partial class ClientChunkBlockAccessor : IBlockAccessor
+    {
+        readonly ClientMain game;
+        public ClientChunkBlockAccessor(ClientMain game) { this.game = game; }
+        ClientWorldMap Map => game.WorldMap;
+
+        public int ChunkSize => 32;
+        public int MapSizeX => Map.MapSizeX;
+        public int MapSizeY => Map.MapSizeY;
+        public int MapSizeZ => Map.MapSizeZ;
+
+        (ClientChunk Chunk, int Index) Locate(int x, int y, int z)
+            => (x < 0 || y < 0 || z < 0 ? null : Map.GetChunk(x / 32, y / 32, z / 32), ((y % 32) * 32 + z % 32) * 32 + x % 32);
+
+        public int GetBlockId(BlockPos pos) { var (c, i) = Locate(pos.X, pos.Y, pos.Z); return c == null ? 0 : c.Data[i]; }
+        public Block GetBlock(int x, int y, int z) { var (c, i) = Locate(x, y, z); return game.Game.BlockById(c == null ? 0 : c.Data[i]); }
+        public Block GetBlock(BlockPos pos) => GetBlock(pos.X, pos.Y, pos.Z);
+        public Block GetBlock(BlockPos pos, int layer)
+        {
+            var (c, i) = Locate(pos.X, pos.Y, pos.Z);
+            return game.Game.BlockById(c == null ? 0 : c.Data.GetBlockId(i, layer));
+        }
+        public void SetBlock(int blockId, BlockPos pos) => SetBlock(blockId, pos, BlockLayersAccess.Default);
+        public void SetBlock(int blockId, BlockPos pos, int layer)
+        {
+            var (c, i) = Locate(pos.X, pos.Y, pos.Z);
+            if (c == null) return;
+            if (layer == BlockLayersAccess.Fluid) c.Data.SetFluid(i, blockId); else c.Data[i] = blockId;
+        }
+        public int GetLightLevel(BlockPos pos, EnumLightLevelType type)
+        {
+            var (c, i) = Locate(pos.X, pos.Y, pos.Z);
+            if (c == null) return type == EnumLightLevelType.OnlyBlockLight ? 0 : Map.SunBrightness;
+            int sun = c.Data.GetSunlight(i), block = c.Data.GetBlocklight(i);
+            return type switch { EnumLightLevelType.OnlyBlockLight => block, EnumLightLevelType.OnlySunLight => sun, _ => Math.Max(block, sun) };
+        }
+        public IWorldChunk GetChunk(int chunkX, int chunkY, int chunkZ) => Map.GetChunk(chunkX, chunkY, chunkZ);
+        public IMapChunk GetMapChunk(int chunkX, int chunkZ) => Map.GetMapChunk(chunkX, chunkZ);
+        public IMapRegion GetMapRegion(int regionX, int regionZ) => null;
+        public BlockEntity GetBlockEntity(BlockPos position) => null;
+        public T GetBlockEntity<T>(BlockPos position) where T : BlockEntity => null;
+        public ClimateCondition GetClimateAt(BlockPos pos, EnumGetClimateMode mode = EnumGetClimateMode.NowValues, double totalDays = 0) => game.Game.BlockAccessor.GetClimateAt(pos, mode, totalDays);
+        public void SpawnBlockEntity(string classname, BlockPos position, ItemStack byItemStack = null) { }
+        public void RemoveBlockEntity(BlockPos position) { }
+        public void MarkBlockDirty(BlockPos pos, IPlayer skipPlayer = null) => Map.SetChunkDirty(Map.ChunkIndex3D(pos.X / 32, pos.Y / 32, pos.Z / 32));
+        public void MarkBlockEntityDirty(BlockPos pos) { }
+        public void TriggerNeighbourBlockUpdate(BlockPos pos) { }
+        public void BeginColumn() { }
+    }
+
+    public partial class ClientMain
+    {
+        ClientChunkBlockAccessor chunkAccessor;
+        public ClientChunkBlockAccessor ChunkBlockAccessor => chunkAccessor ??= new ClientChunkBlockAccessor(this);
     }
 }

@@ -29,6 +29,12 @@ public class IxviBexRenderTests
         Assert.Equal(3, platform.PostprocessingRuns);
         Assert.Equal(0, platform.SSAORuns);
         Assert.Equal(3, platform.FinalCompositionRuns);
+
+        // With GTAO switched off its step stops (after the half-second fade) and the engine's SSAO is back.
+        File.WriteAllText(Path.Combine(Vintagestory.API.Config.GamePaths.ModConfig, "ixvibex.json"), "{ \"Gtao\": { \"Enabled\": false } }");
+        game.ClientCommand(".evvirix reload");
+        game.RenderFrames(40);
+        Assert.True(platform.SSAORuns > 0);
     }
 
     [Fact]
@@ -72,5 +78,35 @@ public class IxviBexRenderTests
         Assert.Contains("#define EVVIRIX_DEFERRED 1", ShaderRegistry.GetProgramByName("chunkopaque").FragmentShader.PrefixCode);
         Assert.Contains("#define EVVIRIX_DEFERRED 1", ShaderRegistry.GetProgramByName("entityanimated").VertexShader.PrefixCode);
         Assert.DoesNotContain("EVVIRIX_DEFERRED", ShaderRegistry.GetProgramByName("chunkliquid").FragmentShader.PrefixCode ?? "");
+    }
+
+    [Fact]
+    public void ANewlyLoadedColumnIsBakedAndRedrawn()
+    {
+        using var game = Start();
+        var map = game.Client.WorldMap;
+        game.Client.LoadChunkColumn(0, 0);
+        int loaded = map.DirtyChunks.Count;
+        // A column just loaded settles for 400 ms of real time before its sun bake is queued.
+        game.Tick(1000);
+        Assert.Equal(loaded, map.DirtyChunks.Count);
+        Thread.Sleep(450);
+        game.Tick(2000);
+        var redrawn = map.DirtyChunks.Skip(loaded).ToList();
+        Assert.Equal(Enumerable.Range(0, map.ChunkMapSizeY).Select(y => map.ChunkIndex3D(0, y, 0)), redrawn.OrderBy(i => i));
+    }
+
+    [Fact]
+    public void DistantVistasTurnsOffTheTerrainEdgeFade()
+    {
+        string vistas = Path.Combine(Path.GetTempPath(), "ix-vistas-" + Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(vistas);
+        File.WriteAllText(Path.Combine(vistas, "modinfo.json"), "{ \"type\": \"content\", \"modid\": \"distantvistas\", \"name\": \"Distant Vistas\" }");
+        using var game = Vintagestory.Common.StandInGame.Start(Host.Mods("IxviBex").Append(vistas),
+            dataPath: Path.Combine(Path.GetTempPath(), "ixr-" + Guid.NewGuid().ToString("N")));
+        game.RenderFrames(1);
+        Assert.Contains("#define SM_NO_EDGE_FADE 1", ShaderRegistry.GetProgramByName("chunkopaque").VertexShader.PrefixCode);
+        Assert.DoesNotContain("SM_NO_EDGE_FADE", ShaderRegistry.GetProgramByName("chunkopaque").FragmentShader.PrefixCode);
+        Assert.DoesNotContain("SM_NO_EDGE_FADE", ShaderRegistry.GetProgramByName("standard").VertexShader.PrefixCode);
     }
 }
