@@ -1,6 +1,6 @@
 /*
- * Stand-in parts of the game's blocks and items (not the game) that DarkVision reads: the material
- * and the light a collectible gives off.
+ * Stand-in parts of the game's blocks and items (not the game) that DarkVision reads: the light a
+ * collectible gives off.
  */
 using Vintagestory.API.MathTools;
 
@@ -12,12 +12,12 @@ namespace Vintagestory.API.Common
         public virtual byte[] GetLightHsv(IBlockAccessor blockAccessor, BlockPos pos, ItemStack stack = null) => null;
     }
 
-    public partial class Block : CollectibleObject
+    public partial class Block
     {
         public override byte[] GetLightHsv(IBlockAccessor blockAccessor, BlockPos pos, ItemStack stack = null) => LightHsv;
     }
 
-    public partial class Item : CollectibleObject
+    public partial class Item
     {
         public byte[] LightHsv = new byte[3];
         public override byte[] GetLightHsv(IBlockAccessor blockAccessor, BlockPos pos, ItemStack stack = null) => LightHsv;

@@ -39,8 +39,7 @@ namespace Vintagestory.API.Common
         }
     }
 
-
-    public partial class SimpleParticleProperties
+    public partial class SimpleParticleProperties : IParticlePropertiesProvider
     {
         public Vec3d MinPos;
         public Vec3d AddPos = new Vec3d();
@@ -51,11 +50,6 @@ namespace Vintagestory.API.Common
         public int Color;
         public float MinSize = 1;
         public float MaxSize = 1;
-    }
-
-    public partial interface IWorldAccessor
-    {
-        void SpawnParticles(SimpleParticleProperties particleProperties, IPlayer dualCallByPlayer = null);
     }
 
     public partial class EntityPlayer

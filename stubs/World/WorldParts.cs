@@ -1,29 +1,7 @@
 /*
- * Stand-in parts of the game's worlds and math (not the game): particles counted per world,
- * colour packing and the vector operations the mods call.
+ * Stand-in parts of the game's math (not the game): colour packing and the vector operations the
+ * mods call.
  */
-using Vintagestory.API.Common;
-
-namespace Vintagestory.Client.NoObf
-{
-    public partial class ClientMain
-    {
-        /// <summary>Particles spawned on this client; nothing draws them.</summary>
-        public long ParticlesSpawned { get; private set; }
-        public void SpawnParticles(SimpleParticleProperties particleProperties, IPlayer dualCallByPlayer = null)
-            => ParticlesSpawned += Math.Max(1, (long)particleProperties.MinQuantity);
-    }
-}
-
-namespace Vintagestory.Server
-{
-    public partial class ServerMain
-    {
-        public long ParticlesSpawned { get; private set; }
-        public void SpawnParticles(SimpleParticleProperties particleProperties, IPlayer dualCallByPlayer = null)
-            => ParticlesSpawned += Math.Max(1, (long)particleProperties.MinQuantity);
-    }
-}
 
 namespace Vintagestory.API.MathTools
 {

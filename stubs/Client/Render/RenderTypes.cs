@@ -32,12 +32,11 @@ namespace Vintagestory.API.Client
 
     public partial class MeshData
     {
-        public int[] Indices;
+        public int[] Indices = Array.Empty<int>();
         public int IndicesCount;
 
-        public MeshData(int capacityVertices, int capacityIndices, bool withNormals, bool withUv, bool withRgba, bool withFlags)
+        public MeshData(int capacityVertices, int capacityIndices, bool withNormals, bool withUv, bool withRgba, bool withFlags) : this(capacityVertices)
         {
-            xyz = new float[capacityVertices * 3];
             Indices = new int[capacityIndices];
         }
     }
