@@ -14,7 +14,6 @@ namespace Vintagestory.API.Config
 {
     public static partial class RuntimeEnv
     {
-        public static float GUIScale = 1f;
         public static OS OS = OS.Linux;
     }
 
@@ -217,7 +216,8 @@ namespace Vintagestory.API.Common
         public bool[] SideAo = new bool[6];
         public bool[] SideOpaque = new bool[6];
         public bool AllSidesOpaque { get => SideOpaque.All(s => s); set { for (int i = 0; i < 6; i++) SideOpaque[i] = value; } }
-        public RelaxedReadOnlyDictionary<string, string> Variant = new(new Dictionary<string, string>());
+        /// <summary>The block's variant values, read as a relaxed dictionary (a missing key gives null).</summary>
+        public new RelaxedReadOnlyDictionary<string, string> Variant { get => new(base.Variant); set => base.Variant = value == null ? new() : new(value.Inner); }
 
         public virtual Cuboidf[] GetCollisionBoxes(IBlockAccessor blockAccessor, BlockPos pos) => CollisionBoxes;
         public virtual Cuboidf[] GetSelectionBoxes(IBlockAccessor blockAccessor, BlockPos pos) => SelectionBoxes;
@@ -370,14 +370,8 @@ namespace Vintagestory.API.Common.Entities
         public bool FeetInLiquid, InLava, IsRendered = true;
         public List<EntityBehavior> SidedBehaviors = new();
         public IAnimationManager AnimManager = new AnimationManagerStandIn();
-        public T GetBehavior<T>() where T : EntityBehavior => SidedBehaviors.OfType<T>().FirstOrDefault();
     }
 
-    public abstract partial class EntityBehavior
-    {
-        public Entity entity;
-        protected EntityBehavior(Entity entity) { this.entity = entity; }
-    }
 }
 
 namespace Vintagestory.API.Common
@@ -426,6 +420,8 @@ namespace Vintagestory.API.Util
     {
         readonly IDictionary<TKey, TValue> inner;
         public RelaxedReadOnlyDictionary(IDictionary<TKey, TValue> inner) { this.inner = inner; }
+        public IDictionary<TKey, TValue> Inner => inner;
+        public static implicit operator RelaxedReadOnlyDictionary<TKey, TValue>(Dictionary<TKey, TValue> values) => new(values);
         public TValue this[TKey key] => key != null && inner.TryGetValue(key, out var v) ? v : default;
         public bool ContainsKey(TKey key) => inner.ContainsKey(key);
         public int Count => inner.Count;
@@ -436,6 +432,6 @@ namespace Vintagestory.API.Common
 {
     public partial class ItemStack
     {
-        public int Id => Collectible?.Id ?? 0;
+        public int Id => Collectible is Block block ? block.BlockId : (Collectible as Item)?.ItemId ?? 0;
     }
 }

@@ -620,14 +620,6 @@ namespace Vintagestory.Client.NoObf
     }
 }
 
-namespace Vintagestory.Common
-{
-    public partial class WorldGenBlockAccessorStandIn
-    {
-        /// <summary>World generation reads light as the game's block accessor has it.</summary>
-        public int GetLightLevel(BlockPos pos, EnumLightLevelType type) => server.Game.BlockAccessor.GetLightLevel(pos, type);
-    }
-}
 
 namespace Vintagestory.Client.NoObf
 {

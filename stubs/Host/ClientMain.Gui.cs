@@ -30,7 +30,7 @@ namespace Vintagestory.Client.NoObf
     {
         /// <summary>The elements of the open dialogs, numbered in the order the list shows them.</summary>
         public List<GuiElement> OpenDialogElements() =>
-            ClientApi.Gui.OpenedGuis.SelectMany(dialog => dialog.Composers.Values).SelectMany(composer => composer.Elements).ToList();
+            ClientApi.Gui.OpenedGuis.SelectMany(dialog => dialog.Composers.Values).SelectMany(composer => composer.Elements.SelectMany(element => element.WithChildren())).ToList();
 
         /// <summary>One line per open dialog, then one per element: its number, what it is and where.</summary>
         public List<string> ListDialogs()
@@ -41,7 +41,7 @@ namespace Vintagestory.Client.NoObf
                 foreach (GuiComposer composer in dialog.Composers.Values)
                 {
                     lines.Add($"Dialog {composer.DialogName} ({dialog.GetType().Name}) {composer.Bounds}");
-                    lines.AddRange(composer.Elements.Select(element => $"  #{elements.IndexOf(element)} {element}"));
+                    lines.AddRange(composer.Elements.SelectMany(element => element.WithChildren()).Select(element => $"  #{elements.IndexOf(element)} {element}"));
                 }
             if (lines.Count == 0) lines.Add("No dialog is open.");
             return lines;
@@ -58,8 +58,11 @@ namespace Vintagestory.Client.NoObf
                 dialog.OnMouseDown(mouse);
                 if (mouse.Handled) break;
             }
+            // The button goes up again: elements that act on a completed click (buttons) act now.
+            MouseEvent up = new(x, y);
+            foreach (GuiDialog dialog in Enumerable.Reverse(ClientApi.Gui.OpenedGuis.ToList())) dialog.OnMouseUp(up);
             Game.Pump();
-            return mouse.Handled;
+            return mouse.Handled || up.Handled;
         }
 
         /// <summary>A left click on the middle of the element with that number in ListDialogs.</summary>

@@ -300,6 +300,7 @@ namespace Vintagestory.Client.NoObf
         public void PlaySoundAt(AssetLocation location, BlockPos pos, double yOffset, IPlayer dualCallByPlayer = null, bool randomizePitch = true, float range = 32, float volume = 1)
             => PlayedSounds.Add($"{location} at {pos}");
         public API.Common.Entities.Entity SpawnItemEntity(ItemStack itemstack, Vec3d position, Vec3d velocity = null) => null;
+        public int ParticlesSpawned { get; private set; }
         public void SpawnParticles(IParticlePropertiesProvider particlePropertiesProvider, IPlayer dualCallByPlayer = null) => ParticlesSpawned++;
     }
 }

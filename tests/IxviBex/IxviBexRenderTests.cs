@@ -55,10 +55,8 @@ public class IxviBexRenderTests
         using var game = Start();
         Assert.True(PatchedByIxviBex(typeof(TCTCache), "CalcBlockFaceLight"));
         game.Client.PressKey(GlKeys.F8);
-        var all = game.Client.OpenDialogElements();
-        int strip = all.FindIndex(e => e.Element is GuiElementVerticalTabs);
-        game.Client.ClickElement(strip, Array.FindIndex(((GuiElementVerticalTabs)all[strip].Element).tabs, t => t.Name == "BlockLight"));
-        int Switch() => game.Client.OpenDialogElements().FindIndex(e => e.Element is GuiElementSwitch);
+        IxviBexTests.OpenTab(game, "BlockLight");
+        int Switch() => game.Client.OpenDialogElements().FindIndex(e => e is GuiElementSwitch);
 
         game.Client.ClickElement(Switch());
         Assert.False(PatchedByIxviBex(typeof(TCTCache), "CalcBlockFaceLight"));

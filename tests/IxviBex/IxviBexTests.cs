@@ -26,27 +26,37 @@ public class IxviBexTests
         return JObject.Parse(File.ReadAllText(Path.Combine(GamePaths.ModConfig, "ixvibex.json")));
     }
 
-    static List<(GuiDialog Dialog, GuiElement Element)> Elements(StandInGame game) => game.Client.OpenDialogElements();
+    static List<GuiElement> Elements(StandInGame game) => game.Client.OpenDialogElements();
+
+    /// <summary>What an element reads: a text's or a button's text, else its kind.</summary>
+    static string Label(GuiElement e) => e switch
+    {
+        GuiElementStaticText t => t.Text,
+        GuiElementDynamicText t => t.Text,
+        GuiElementTextButton b => "[" + b.Text + "]",
+        _ => e.GetType().Name,
+    };
+
+    static List<string> Labels(StandInGame game) => Elements(game).Select(Label).ToList();
 
     /// <summary>Clicks the first open-dialog element of type T after the text element that reads <paramref name="label"/>.</summary>
     static void ClickAfter<T>(StandInGame game, string label) where T : GuiElement
     {
         var all = Elements(game);
-        int at = all.FindIndex(e => e.Element.Describe() == "Text \"" + label + "\"");
+        int at = all.FindIndex(e => Label(e) == label);
         Assert.True(at >= 0, "no element " + label);
-        game.Client.ClickElement(all.FindIndex(at, e => e.Element is T));
+        Assert.True(game.Client.ClickElement(all.FindIndex(at, e => e is T)));
     }
 
     static void ClickButton(StandInGame game, string text)
-        => game.Client.ClickElement(Elements(game).FindIndex(e => e.Element.Describe() == "Button \"" + text + "\""));
+        => game.Client.ClickElement(Labels(game).IndexOf("[" + text + "]"));
 
-    static void OpenTab(StandInGame game, string name)
+    internal static void OpenTab(StandInGame game, string name)
     {
-        var all = Elements(game);
-        int strip = all.FindIndex(e => e.Element is GuiElementVerticalTabs);
-        var tabs = ((GuiElementVerticalTabs)all[strip].Element).tabs;
-        game.Client.ClickElement(strip, Array.FindIndex(tabs, t => t.Name == name));
-        Assert.Contains("IxviBex - " + name, Elements(game).Select(e => e.Element.Describe()).First(d => d.StartsWith("Title")));
+        var strip = Elements(game).OfType<GuiElementVerticalTabs>().First();
+        var (x, y) = strip.TabCentre(Array.FindIndex(strip.tabs, t => t.Name == name));
+        game.Client.ClickAt(x, y);
+        Assert.Equal("IxviBex - " + name, Elements(game).OfType<GuiElementDialogTitleBar>().First().Text);
     }
 
     [Fact]
@@ -82,14 +92,14 @@ public class IxviBexTests
     {
         using var game = Start();
         Assert.True(game.Client.PressKey(GlKeys.F8));
-        Assert.Single(game.Client.GuiApi.OpenedGuis);
-        Assert.Contains(Elements(game), e => e.Element.Describe() == "Text \"What's new\"");
+        Assert.Single(game.Client.ClientApi.Gui.OpenedGuis);
+        Assert.Contains("What's new", Labels(game));
         Assert.Equal("GUI toggled.", game.ClientCommand(".evvirix gui"));
-        Assert.Empty(game.Client.GuiApi.OpenedGuis);
+        Assert.Empty(game.Client.ClientApi.Gui.OpenedGuis);
         game.ClientCommand(".evvirix gui");
-        Assert.Single(game.Client.GuiApi.OpenedGuis);
+        Assert.Single(game.Client.ClientApi.Gui.OpenedGuis);
         game.Client.PressKey(GlKeys.F8);
-        Assert.Empty(game.Client.GuiApi.OpenedGuis);
+        Assert.Empty(game.Client.ClientApi.Gui.OpenedGuis);
     }
 
     [Fact]
@@ -97,19 +107,19 @@ public class IxviBexTests
     {
         using var game = Start();
         game.Client.PressKey(GlKeys.F8);
-        var before = Elements(game).Select(e => e.Element.Describe()).ToList();
-        Assert.Equal("Text \"Active\"", before[before.IndexOf("Text \"Default\"") + 1]);
+        var before = Labels(game);
+        Assert.Equal("Active", before[before.IndexOf("Default") + 1]);
 
         // A preset card is its click area, then its name.
         var cards = Elements(game);
-        int name = cards.FindIndex(e => e.Element.Describe() == "Text \"Performance only\"");
-        game.Client.ClickElement(cards.FindLastIndex(name, e => e.Element is IxviBex.Gui.Utils.ClickArea));
-        var after = Elements(game).Select(e => e.Element.Describe()).ToList();
-        Assert.Equal("Text \"Active\"", after[after.IndexOf("Text \"Performance only\"") + 1]);
+        int name = cards.FindIndex(e => Label(e) == "Performance only");
+        game.Client.ClickElement(cards.FindLastIndex(name, e => e is IxviBex.Gui.Utils.ClickArea));
+        var after = Labels(game);
+        Assert.Equal("Active", after[after.IndexOf("Performance only") + 1]);
 
         // The page shows the preset's value, and the config the features read holds it.
         OpenTab(game, "VolumetricFog");
-        Assert.Equal("Switch off", Elements(game).Select(e => e.Element.Describe()).First(d => d.StartsWith("Switch")));
+        Assert.False(Elements(game).OfType<GuiElementSwitch>().First().On);
         var saved = SavedConfig(game);
         Assert.False((bool)saved["VolumetricFog"]["Enabled"]);
         Assert.True((bool)saved["Gtao"]["Enabled"]);
@@ -161,7 +171,7 @@ public class IxviBexTests
 
         game.Client.PressKey(GlKeys.F8);
         OpenTab(game, "Status");
-        Assert.Contains(Elements(game), e => e.Element.Describe() == "Text \"IxviBex found no conflicts.\"");
+        Assert.Contains("IxviBex found no conflicts.", Labels(game));
         ClickButton(game, "Copy to Clipboard");
         Assert.Equal(File.ReadAllText(log).Trim(), game.Client.Input.ClipboardText.Trim());
     }
@@ -178,6 +188,6 @@ public class IxviBexTests
         Assert.Contains("chunkopaque.fsh", File.ReadAllText(Path.Combine(GamePaths.DataPath, "IxviBexLogs", "conflicts.log")));
         game.Client.PressKey(GlKeys.F8);
         OpenTab(game, "Status");
-        Assert.DoesNotContain(Elements(game), e => e.Element.Describe() == "Text \"IxviBex found no conflicts.\"");
+        Assert.DoesNotContain("IxviBex found no conflicts.", Labels(game));
     }
 }
