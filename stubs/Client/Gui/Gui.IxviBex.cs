@@ -298,7 +298,8 @@ namespace Vintagestory.API.Client
             args.Handled = true;
             SetValue(index, true);
         }
-        public override string ToString() => "Tabs [" + string.Join(" | ", tabs.Select((t, i) => (i == ActiveElement ? "*" : "") + t.Name)) + "]";
+        /// <summary>Each tab with the point a click selects it at.</summary>
+        public override string ToString() => "tabs [" + string.Join(" | ", tabs.Select((t, i) => (i == ActiveElement ? "*" : "") + t.Name + " at " + TabCentre(i).X + "," + TabCentre(i).Y)) + "]";
     }
 
     public partial class GuiElementScrollbar : GuiElement
