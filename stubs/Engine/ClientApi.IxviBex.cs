@@ -149,9 +149,10 @@ namespace Vintagestory.API.Client
         void GlEnableCullFace();
     }
 
+    /// <summary>The game's matrix stack (doubles); Top is the matrix in effect.</summary>
     public partial class MatrixStack
     {
-        public float[] Top = Mat4f.Create();
+        public double[] Top = Mat4d.Create();
     }
 
     public partial interface IClientEventAPI
@@ -232,8 +233,8 @@ namespace Vintagestory.Client.NoObf
     public partial class ClientRenderAPI
     {
         public DefaultShaderUniforms ShaderUniforms { get; } = new();
-        public float[] CurrentProjectionMatrix => PMatrix.Top;
-        public float[] CurrentModelviewMatrix => MvMatrix.Top;
+        public float[] CurrentProjectionMatrix => Array.ConvertAll(PMatrix.Top, v => (float)v);
+        public float[] CurrentModelviewMatrix => Array.ConvertAll(MvMatrix.Top, v => (float)v);
         public float[] CurrentShadowProjectionMatrix { get; set; } = Mat4f.Create();
         public double[] CameraMatrixOrigin => Array.ConvertAll(CameraMatrixOriginf, v => (double)v);
         public double[] PerspectiveProjectionMat => Mat4d.Perspective(new double[16], 70 * GameMath.DEG2RAD, FrameWidth / (double)FrameHeight, 0.1, 3000);

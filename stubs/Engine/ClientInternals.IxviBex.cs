@@ -354,6 +354,16 @@ namespace Vintagestory.Client.NoObf
         public static int CloudRenderMode = 0, FieldOfView = 70, GodRayQuality = 1, MaxDynamicLights = 10, MaxFPS = 60, ScreenWidth = 1280, ScreenHeight = 720, ShadowMapQuality = 1, SSAOQuality = 1, ViewDistance = 256, VsyncMode = 1;
     }
 
+    /// <summary>The game's terrain pass into a shadow map: it counts its runs, as nothing is drawn.</summary>
+    public partial class TerrainShadowPass : IRenderer
+    {
+        public int Runs;
+        public double RenderOrder => 0.5;
+        public int RenderRange => 0;
+        public void OnRenderFrame(float deltaTime, EnumRenderStage stage) => Runs++;
+        public void Dispose() { }
+    }
+
     public partial class RenderHandler
     {
         public IRenderer Renderer;
@@ -613,9 +623,16 @@ namespace Vintagestory.Client.NoObf
     public partial class ClientEventManager
     {
         public event Action<Vec3i> OnChunkLoaded;
-        /// <summary>The registered renderers of each stage as RenderHandlers, in stage order.</summary>
-        public List<RenderHandler>[] renderersByStage
-            => Enum.GetValues<EnumRenderStage>().Select(s => Renderers.GetValueOrDefault(s)?.Select(r => new RenderHandler { Renderer = r.Renderer, ProfilingName = r.Name }).ToList() ?? new List<RenderHandler>()).ToArray();
+        /// <summary>
+        /// The registered renderers of each stage, indexed by stage. The game's own terrain shadow passes are there from
+        /// the start, in the two shadow stages.
+        /// </summary>
+        public List<RenderHandler>[] renderersByStage = Enum.GetValues<EnumRenderStage>().Select(stage => stage switch
+        {
+            EnumRenderStage.ShadowFar => new List<RenderHandler> { new() { Renderer = new TerrainShadowPass(), ProfilingName = "ShadowFar-ret-sf" } },
+            EnumRenderStage.ShadowNear => new List<RenderHandler> { new() { Renderer = new TerrainShadowPass(), ProfilingName = "ShadowNear-ret-sn" } },
+            _ => new List<RenderHandler>(),
+        }).ToArray();
         public void TriggerChunkLoaded(Vec3i chunkCoord) => OnChunkLoaded?.Invoke(chunkCoord);
     }
 }
@@ -642,11 +659,17 @@ namespace Vintagestory.Client.NoObf
     public partial class ClientMain
     {
         /// <summary>
-        /// The platform's part of a frame: the post-processing effects (SSAO, bloom, god rays) run before the
+        /// The platform's part of a frame: on the first frame, the mods' shader load; the post-processing effects (SSAO, bloom, god rays) run before the
         /// AfterPostProcessing stage, and the final composition before AfterBlit.
         /// </summary>
         partial void BeforeStage(EnumRenderStage stage, List<string> ran)
         {
+            // The game's shaders are in place by the first frame; the mods then load theirs (the shader reload event).
+            if (!modShadersLoaded)
+            {
+                modShadersLoaded = true;
+                eventManager.TriggerReloadShader();
+            }
             if (stage == EnumRenderStage.AfterPostProcessing)
             {
                 Platform.RenderPostprocessingEffects(RenderApi.CurrentProjectionMatrix);
@@ -658,6 +681,7 @@ namespace Vintagestory.Client.NoObf
         }
 
         partial void BeforeStage(EnumRenderStage stage, List<string> ran);
+        bool modShadersLoaded;
     }
 }
 

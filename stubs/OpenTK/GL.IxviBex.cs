@@ -46,7 +46,17 @@ namespace OpenTK.Graphics.OpenGL
         public static void GetQueryObject(int id, GetQueryObjectParam pname, out long value) => value = pname == GetQueryObjectParam.QueryResultAvailable ? 1 : 0;
 
         public static void ActiveTexture(TextureUnit texture) => activeTexture = (int)texture;
-        public static void BindTexture(TextureTarget target, int texture) { lock (Sync) boundTextures[(activeTexture, target)] = texture; }
+        static readonly Dictionary<int, TextureTarget> textureTargets = new();
+        public static void BindTexture(TextureTarget target, int texture)
+        {
+            lock (Sync)
+            {
+                boundTextures[(activeTexture, target)] = texture;
+                if (texture != 0) textureTargets.TryAdd(texture, target);
+            }
+        }
+        /// <summary>The target a texture was first bound to (its kind: 2D, 3D, array, cube map...), or null.</summary>
+        public static TextureTarget? TargetOf(int texture) { lock (Sync) return textureTargets.TryGetValue(texture, out var t) ? t : null; }
         public static int BoundTexture(TextureUnit unit, TextureTarget target) { lock (Sync) return boundTextures.GetValueOrDefault(((int)unit, target)); }
         public static void BindSampler(int unit, int sampler) { }
         public static void TexParameter(TextureTarget target, TextureParameterName pname, int param) { }
@@ -65,10 +75,20 @@ namespace OpenTK.Graphics.OpenGL
         public static void TexImage2D<T>(TextureTarget target, int level, PixelInternalFormat internalformat, int width, int height, int border, PixelFormat format, PixelType type, T[] pixels) where T : struct { if (level == 0) Store(target, width, height, internalformat); }
         public static void TexImage3D(TextureTarget target, int level, PixelInternalFormat internalformat, int width, int height, int depth, int border, PixelFormat format, PixelType type, IntPtr pixels) { if (level == 0) Store(target, width, height, internalformat); }
         public static void TexImage3D<T>(TextureTarget target, int level, PixelInternalFormat internalformat, int width, int height, int depth, int border, PixelFormat format, PixelType type, T[] pixels) where T : struct { if (level == 0) Store(target, width, height, internalformat); }
-        public static void TexSubImage2D<T>(TextureTarget target, int level, int xoffset, int yoffset, int width, int height, PixelFormat format, PixelType type, T[] pixels) where T : struct { }
-        public static void TexSubImage2D(TextureTarget target, int level, int xoffset, int yoffset, int width, int height, PixelFormat format, PixelType type, IntPtr pixels) { }
-        public static void TexSubImage3D<T>(TextureTarget target, int level, int xoffset, int yoffset, int zoffset, int width, int height, int depth, PixelFormat format, PixelType type, T[] pixels) where T : struct { }
-        public static void TexSubImage3D(TextureTarget target, int level, int xoffset, int yoffset, int zoffset, int width, int height, int depth, PixelFormat format, PixelType type, IntPtr pixels) { }
+        /// <summary>Sub-image uploads per texture id, since nothing keeps the texels.</summary>
+        public static Dictionary<int, int> SubImageUploads { get; } = new();
+        static void Uploaded(TextureTarget target)
+        {
+            lock (Sync)
+            {
+                int tex = boundTextures.GetValueOrDefault((activeTexture, target));
+                SubImageUploads[tex] = SubImageUploads.GetValueOrDefault(tex) + 1;
+            }
+        }
+        public static void TexSubImage2D<T>(TextureTarget target, int level, int xoffset, int yoffset, int width, int height, PixelFormat format, PixelType type, T[] pixels) where T : struct => Uploaded(target);
+        public static void TexSubImage2D(TextureTarget target, int level, int xoffset, int yoffset, int width, int height, PixelFormat format, PixelType type, IntPtr pixels) => Uploaded(target);
+        public static void TexSubImage3D<T>(TextureTarget target, int level, int xoffset, int yoffset, int zoffset, int width, int height, int depth, PixelFormat format, PixelType type, T[] pixels) where T : struct => Uploaded(target);
+        public static void TexSubImage3D(TextureTarget target, int level, int xoffset, int yoffset, int zoffset, int width, int height, int depth, PixelFormat format, PixelType type, IntPtr pixels) => Uploaded(target);
         public static void ClearTexImage(int texture, int level, PixelFormat format, PixelType type, IntPtr data) { }
         public static void ClearTexSubImage(int texture, int level, int xoffset, int yoffset, int zoffset, int width, int height, int depth, PixelFormat format, PixelType type, IntPtr data) { }
         public static void GenerateMipmap(GenerateMipmapTarget target) { }
@@ -122,7 +142,7 @@ namespace OpenTK.Graphics.OpenGL
                 case GetPName.BlendDstAlpha: value = blendDstAlpha; return;
                 case GetPName.CullFaceMode: value = cullFaceMode; return;
                 case GetPName.MajorVersion: value = 4; return;
-                case GetPName.MinorVersion: value = 3; return;
+                case GetPName.MinorVersion: value = 6; return;
                 case GetPName.NumExtensions: value = 0; return;
                 case GetPName.MaxTextureSize: value = 16384; return;
                 case GetPName.MaxArrayTextureLayers: value = 2048; return;
@@ -137,8 +157,8 @@ namespace OpenTK.Graphics.OpenGL
         public static void GetFloat(GetPName pname, float[] data) { if (pname == GetPName.ColorClearValue) ClearColorValue.CopyTo(data, 0); }
         public static string GetString(StringName name) => name switch
         {
-            StringName.Vendor => "Stand-in", StringName.Renderer => "Stand-in (nothing drawn)", StringName.Version => "4.3 stand-in",
-            StringName.ShadingLanguageVersion => "4.30", _ => ""
+            StringName.Vendor => "Stand-in", StringName.Renderer => "Stand-in (nothing drawn)", StringName.Version => "4.6 stand-in",
+            StringName.ShadingLanguageVersion => "4.60", _ => ""
         };
         public static string GetString(StringNameIndexed name, int index) => "";
 

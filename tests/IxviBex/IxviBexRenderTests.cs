@@ -107,4 +107,29 @@ public class IxviBexRenderTests
         Assert.DoesNotContain("SM_NO_EDGE_FADE", ShaderRegistry.GetProgramByName("chunkopaque").FragmentShader.PrefixCode);
         Assert.DoesNotContain("SM_NO_EDGE_FADE", ShaderRegistry.GetProgramByName("standard").VertexShader.PrefixCode);
     }
+
+    [Fact]
+    public void PlacedLightsWithoutShadowCubesAreBakedIntoTheUnshadowedVolume()
+    {
+        string data = Path.Combine(Path.GetTempPath(), "ixr-" + Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(Path.Combine(data, "ModConfig"));
+        File.WriteAllText(Path.Combine(data, "ModConfig", "ixvibex.json"), "{ \"DynamicShadows\": { \"PlacedLightShadows\": false } }");
+        using var game = Vintagestory.Common.StandInGame.Start(Host.Mods("IxviBex"), dataPath: data);
+        var client = game.Client;
+        client.EntityPlayer.Pos.SetPos(16, 101, 16);
+        var lamp = new Block { BlockId = game.Blocks.Count, Code = new AssetLocation("game:lantern"), LightHsv = new byte[] { 7, 4, 14 } };
+        game.Blocks.Add(lamp);
+        client.LoadChunkColumn(0, 0);
+        var chunk = client.WorldMap.GetChunk(0, 3, 0);
+        int index = ((101 % 32) * 32 + 20) * 32 + 20;
+        chunk.Data[index] = lamp.BlockId;
+        chunk.LightPositions.Add(index);
+
+        // The baker works on its own thread; the volume (the newest 3D texture) uploads what it finished each frame.
+        for (int i = 0; i < 20; i++) { game.RenderFrames(1); Thread.Sleep(50); }
+        Assert.Equal(1, ShaderRegistry.GetProgramByName("deferredlighting").UniformValues["ul_on"]);
+        int volume = OpenTK.Graphics.OpenGL.GL.SubImageUploads.Keys.Where(t => OpenTK.Graphics.OpenGL.GL.TargetOf(t) == OpenTK.Graphics.OpenGL.TextureTarget.Texture3D).Max();
+        // The lantern (light 14) reaches its own chunk and the chunks beside it that lie within 14 blocks.
+        Assert.InRange(OpenTK.Graphics.OpenGL.GL.SubImageUploads[volume], 2, 8);
+    }
 }

@@ -69,19 +69,15 @@ namespace Vintagestory.Client.NoObf
 {
     public partial class ClientEventManager
     {
-        /// <summary>The renderers of each stage with their profiling names, in registration order.</summary>
-        public Dictionary<EnumRenderStage, List<(IRenderer Renderer, string Name)>> Renderers { get; } = new();
+        /// <summary>The renderers of each stage with their profiling names, in registration order (read from renderersByStage).</summary>
+        public Dictionary<EnumRenderStage, List<(IRenderer Renderer, string Name)>> Renderers
+            => Enum.GetValues<EnumRenderStage>().ToDictionary(stage => stage, stage => renderersByStage[(int)stage].Select(h => (h.Renderer, h.ProfilingName)).ToList());
 
         public void RegisterRenderer(IRenderer renderer, EnumRenderStage renderStage, string profilingName = null)
-        {
-            if (!Renderers.TryGetValue(renderStage, out var list)) Renderers[renderStage] = list = new();
-            list.Add((renderer, profilingName ?? renderer.GetType().Name));
-        }
+            => renderersByStage[(int)renderStage].Add(new RenderHandler { Renderer = renderer, ProfilingName = profilingName ?? renderer.GetType().Name });
 
         public void UnregisterRenderer(IRenderer renderer, EnumRenderStage renderStage)
-        {
-            if (Renderers.TryGetValue(renderStage, out var list)) list.RemoveAll(r => r.Renderer == renderer);
-        }
+            => renderersByStage[(int)renderStage].RemoveAll(h => h.Renderer == renderer);
     }
 
     public partial class ClientCoreAPI
