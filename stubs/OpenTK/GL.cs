@@ -6,9 +6,8 @@
  */
 namespace OpenTK.Graphics.OpenGL
 {
-    public enum EnableCap { DepthTest = 2929, Blend = 3042 }
+    // EnableCap, BlendingFactor and GetPName: see GLEnums.IxviBex.cs (one list of each).
     public enum FramebufferTarget { ReadFramebuffer = 36008, DrawFramebuffer = 36009, Framebuffer = 36160 }
-    public enum BlendingFactor { Zero = 0, One = 1, SrcColor = 768, OneMinusSrcColor = 769, SrcAlpha = 770, OneMinusSrcAlpha = 771, DstAlpha = 772, DstColor = 774 }
     [System.Flags]
     public enum ClearBufferMask { DepthBufferBit = 256, StencilBufferBit = 1024, ColorBufferBit = 16384 }
 
@@ -62,7 +61,7 @@ namespace OpenTK.Graphics.OpenGL
             viewport[0] = x; viewport[1] = y; viewport[2] = width; viewport[3] = height;
         }
 
-        public static void ClearColor(float red, float green, float blue, float alpha) { }
+        public static void ClearColor(float red, float green, float blue, float alpha) { ClearColorValue[0] = red; ClearColorValue[1] = green; ClearColorValue[2] = blue; ClearColorValue[3] = alpha; }
 
         /// <summary>Counts the clears of each framebuffer id, since nothing is drawn to show them.</summary>
         public static void Clear(ClearBufferMask mask)

@@ -1,0 +1,110 @@
+// IxviBex joined to the renderer: the features run in the frame, the post-process hook, the Harmony patches,
+// the block-light family's unpatch and repatch, and the shader defines the patches inject.
+using HarmonyLib;
+using Newtonsoft.Json.Linq;
+using Vintagestory.API.Client;
+using Vintagestory.API.Common;
+using Vintagestory.Client.NoObf;
+using Xunit;
+
+public class IxviBexRenderTests
+{
+    static Vintagestory.Common.StandInGame Start() => Vintagestory.Common.StandInGame.Start(Host.Mods("IxviBex"),
+        dataPath: Path.Combine(Path.GetTempPath(), "ixr-" + Guid.NewGuid().ToString("N")));
+
+    static bool PatchedByIxviBex(Type type, string method)
+        => Harmony.GetPatchInfo(AccessTools.Method(type, method))?.Owners.Contains("ixvibex") == true;
+
+    [Fact]
+    public void FeaturesRunInTheFrameAndThePostProcessHookReplacesEngineSsao()
+    {
+        using var game = Start();
+        var report = game.RenderFrames(3);
+        Assert.StartsWith("Before: EvvirixFeatureHost (0), EvvirixFeatureHost.AfterCamera (0.005), Evvirix.sunshadows.Before", report[0]);
+        foreach (var runner in new[] { "Evvirix.deferred.Opaque", "Evvirix.cloudshadows.OIT", "Evvirix.waterssr.AfterOIT", "Evvirix.mechshadows.ShadowFar", "Evvirix.dynamicshadows.Opaque" })
+            Assert.Contains(report, line => line.Contains(runner));
+
+        // GTAO's post-processing step draws its own AO and turns the engine's SSAO off for the frame.
+        var platform = game.Client.Platform;
+        Assert.Equal(3, platform.PostprocessingRuns);
+        Assert.Equal(0, platform.SSAORuns);
+        Assert.Equal(3, platform.FinalCompositionRuns);
+
+        // With GTAO switched off its step stops (after the half-second fade) and the engine's SSAO is back.
+        File.WriteAllText(Path.Combine(Vintagestory.API.Config.GamePaths.ModConfig, "ixvibex.json"), "{ \"Gtao\": { \"Enabled\": false } }");
+        game.ClientCommand(".evvirix reload");
+        game.RenderFrames(40);
+        Assert.True(platform.SSAORuns > 0);
+    }
+
+    [Fact]
+    public void EveryPatchClassIsApplied()
+    {
+        using var game = Start();
+        Assert.True(PatchedByIxviBex(typeof(ClientPlatformWindows), "RenderPostprocessingEffects"));
+        Assert.True(PatchedByIxviBex(typeof(ShaderRegistry), "LoadShader"));
+        Assert.True(PatchedByIxviBex(typeof(MeshDataPool), "TryAdd"));
+        Assert.True(PatchedByIxviBex(typeof(Vintagestory.GameContent.EntityShapeRenderer), "RenderItem"));
+        Assert.Equal(23, Harmony.GetAllPatchedMethods().Count(m => Harmony.GetPatchInfo(m).Owners.Contains("ixvibex")));
+        Assert.DoesNotContain(game.Lines, l => l.Contains("[IxviBex]") && l.Contains("unavailable"));
+    }
+
+    [Fact]
+    public void BlockLightSwitchUnpatchesAndRepatchesItsFamily()
+    {
+        using var game = Start();
+        Assert.True(PatchedByIxviBex(typeof(TCTCache), "CalcBlockFaceLight"));
+        game.Client.PressKey(GlKeys.F8);
+        IxviBexTests.OpenTab(game, "BlockLight");
+        int Switch() => game.Client.OpenDialogElements().FindIndex(e => e is GuiElementSwitch);
+
+        game.Client.ClickElement(Switch());
+        Assert.False(PatchedByIxviBex(typeof(TCTCache), "CalcBlockFaceLight"));
+        Assert.False(PatchedByIxviBex(typeof(Vintagestory.Common.WorldMap), "GetLightRGBSVec4f"));
+        Assert.True(PatchedByIxviBex(typeof(ShaderRegistry), "LoadShader"));
+
+        game.Client.ClickElement(Switch());
+        Assert.True(PatchedByIxviBex(typeof(TCTCache), "CalcBlockFaceLight"));
+        Assert.True(PatchedByIxviBex(typeof(Vintagestory.Common.WorldMap), "GetLightRGBSVec4f"));
+    }
+
+    [Fact]
+    public void DeferredDefineIsInjectedIntoTheTerrainShaders()
+    {
+        using var game = Start();
+        game.RenderFrames(1);
+        Assert.Contains("#define EVVIRIX_DEFERRED 1", ShaderRegistry.GetProgramByName("chunkopaque").FragmentShader.PrefixCode);
+        Assert.Contains("#define EVVIRIX_DEFERRED 1", ShaderRegistry.GetProgramByName("entityanimated").VertexShader.PrefixCode);
+        Assert.DoesNotContain("EVVIRIX_DEFERRED", ShaderRegistry.GetProgramByName("chunkliquid").FragmentShader.PrefixCode ?? "");
+    }
+
+    [Fact]
+    public void ANewlyLoadedColumnIsBakedAndRedrawn()
+    {
+        using var game = Start();
+        var map = game.Client.WorldMap;
+        game.Client.LoadChunkColumn(0, 0);
+        int loaded = map.DirtyChunks.Count;
+        // A column just loaded settles for 400 ms of real time before its sun bake is queued.
+        game.Tick(1000);
+        Assert.Equal(loaded, map.DirtyChunks.Count);
+        Thread.Sleep(450);
+        game.Tick(2000);
+        var redrawn = map.DirtyChunks.Skip(loaded).ToList();
+        Assert.Equal(Enumerable.Range(0, map.ChunkMapSizeY).Select(y => map.ChunkIndex3D(0, y, 0)), redrawn.OrderBy(i => i));
+    }
+
+    [Fact]
+    public void DistantVistasTurnsOffTheTerrainEdgeFade()
+    {
+        string vistas = Path.Combine(Path.GetTempPath(), "ix-vistas-" + Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(vistas);
+        File.WriteAllText(Path.Combine(vistas, "modinfo.json"), "{ \"type\": \"content\", \"modid\": \"distantvistas\", \"name\": \"Distant Vistas\" }");
+        using var game = Vintagestory.Common.StandInGame.Start(Host.Mods("IxviBex").Append(vistas),
+            dataPath: Path.Combine(Path.GetTempPath(), "ixr-" + Guid.NewGuid().ToString("N")));
+        game.RenderFrames(1);
+        Assert.Contains("#define SM_NO_EDGE_FADE 1", ShaderRegistry.GetProgramByName("chunkopaque").VertexShader.PrefixCode);
+        Assert.DoesNotContain("SM_NO_EDGE_FADE", ShaderRegistry.GetProgramByName("chunkopaque").FragmentShader.PrefixCode);
+        Assert.DoesNotContain("SM_NO_EDGE_FADE", ShaderRegistry.GetProgramByName("standard").VertexShader.PrefixCode);
+    }
+}
