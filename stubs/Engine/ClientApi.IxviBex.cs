@@ -188,7 +188,7 @@ namespace Vintagestory.Client.NoObf
 
     public partial class ShaderProgramBase
     {
-        public static int shadowmapQuality;
+        public static int shadowmapQuality = ClientSettings.ShadowMapQuality;
         public Dictionary<string, int> uniformLocations = new();
         public Dictionary<string, int> textureLocations = new();
         public Dictionary<string, UBORef> UBOs = new();
