@@ -140,7 +140,7 @@ namespace Vintagestory.API.Client
         public GuiElementDynamicText(ICoreClientAPI capi, string text, CairoFont font, ElementBounds bounds) : base(capi, bounds) { Text = text; Font = font; }
         public void SetNewText(string text, bool autoHeight = false, bool forceRedraw = false, bool async = false) => Text = text;
         public override bool IsPositionInside(int posX, int posY) => false;
-        public override string ToString() => "Text \"" + Text + "\"";
+        public override string ToString() => $"text \"{Text}\" {Bounds}";
     }
 
 
@@ -175,7 +175,7 @@ namespace Vintagestory.API.Client
             Update(currentValue + Math.Sign(args.delta) * step);
             args.SetHandled(true);
         }
-        public override string ToString() => $"Slider {currentValue} ({minValue}..{maxValue})";
+        public override string ToString() => $"slider {currentValue} ({minValue}..{maxValue}) {Bounds}";
     }
 
     public partial class GuiElementListMenu
@@ -219,7 +219,7 @@ namespace Vintagestory.API.Client
             onSelectionChanged?.Invoke(values[next], true);
             args.SetHandled(true);
         }
-        public override string ToString() => "DropDown " + (SelectedIndex >= 0 && SelectedIndex < names.Length ? names[SelectedIndex] : "-") + (listMenu.IsOpened ? " [" + string.Join(" | ", names) + "]" : "");
+        public override string ToString() => "dropdown " + (SelectedIndex >= 0 && SelectedIndex < names.Length ? names[SelectedIndex] : "-") + (listMenu.IsOpened ? " [" + string.Join(" | ", names) + "]" : "");
     }
 
     public partial class GuiElementTextButton : GuiElement
@@ -239,7 +239,7 @@ namespace Vintagestory.API.Client
             args.Handled = true;
             onClick?.Invoke();
         }
-        public override string ToString() => "Button \"" + Text + "\"";
+        public override string ToString() => $"button \"{Text}\" {Bounds}";
     }
 
 
@@ -316,7 +316,7 @@ namespace Vintagestory.API.Client
             onNewScrollbarValue?.Invoke(CurrentYPosition);
             args.SetHandled(true);
         }
-        public override string ToString() => $"Scrollbar {CurrentYPosition:0}/{Math.Max(0, totalHeight - visibleHeight):0}";
+        public override string ToString() => $"scrollbar {CurrentYPosition:0}/{Math.Max(0, totalHeight - visibleHeight):0} {Bounds}";
     }
 
     /// <summary>Holds child elements placed inside its own bounds; mouse events go on to the children.</summary>
