@@ -19,7 +19,10 @@ public class IxviBexRenderTests
     public void FeaturesRunInTheFrameAndThePostProcessHookReplacesEngineSsao()
     {
         using var game = Start();
+        game.Client.LoadChunkColumn(0, 0);
         var report = game.RenderFrames(3);
+        // Every feature's frame work ran without failing (sun shadows with its view hull, deferred, dynamic shadows...).
+        Assert.DoesNotContain(game.Lines, l => l.Contains("[IxviBex]") && (l.Contains("failed") || l.Contains("[Error]")));
         Assert.StartsWith("Before: EvvirixFeatureHost (0), EvvirixFeatureHost.AfterCamera (0.005), Evvirix.sunshadows.Before", report[0]);
         foreach (var runner in new[] { "Evvirix.deferred.Opaque", "Evvirix.cloudshadows.OIT", "Evvirix.waterssr.AfterOIT", "Evvirix.mechshadows.ShadowFar", "Evvirix.dynamicshadows.Opaque" })
             Assert.Contains(report, line => line.Contains(runner));
