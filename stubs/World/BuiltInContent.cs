@@ -3,6 +3,7 @@
 // their plainest form (the landforms are stubs/assets/game/worldgen/landforms.json). The game's real content is far
 // larger; only what the mods name or look up is here.
 using Vintagestory.API.Common;
+using Vintagestory.API.MathTools;
 using Vintagestory.Common;
 using Vintagestory.Server;
 using Vintagestory.Client.NoObf;

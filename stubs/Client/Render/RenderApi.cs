@@ -52,23 +52,6 @@ namespace Vintagestory.API.Client
 
 namespace Vintagestory.Common
 {
-    public partial class ClientEventManager
-    {
-        /// <summary>The renderers of each stage with their profiling names, in registration order.</summary>
-        public Dictionary<EnumRenderStage, List<(IRenderer Renderer, string Name)>> Renderers { get; } = new();
-
-        public void RegisterRenderer(IRenderer renderer, EnumRenderStage renderStage, string profilingName = null)
-        {
-            if (!Renderers.TryGetValue(renderStage, out var list)) Renderers[renderStage] = list = new();
-            list.Add((renderer, profilingName ?? renderer.GetType().Name));
-        }
-
-        public void UnregisterRenderer(IRenderer renderer, EnumRenderStage renderStage)
-        {
-            if (Renderers.TryGetValue(renderStage, out var list)) list.RemoveAll(r => r.Renderer == renderer);
-        }
-    }
-
     public partial class StandInGame
     {
         /// <summary>Renders frames on every client; returns the first client's report of what ran.</summary>
@@ -84,6 +67,19 @@ namespace Vintagestory.Common
 
 namespace Vintagestory.Client.NoObf
 {
+    public partial class ClientEventManager
+    {
+        /// <summary>The renderers of each stage with their profiling names, in registration order (read from renderersByStage).</summary>
+        public Dictionary<EnumRenderStage, List<(IRenderer Renderer, string Name)>> Renderers
+            => Enum.GetValues<EnumRenderStage>().ToDictionary(stage => stage, stage => renderersByStage[(int)stage].Select(h => (h.Renderer, h.ProfilingName)).ToList());
+
+        public void RegisterRenderer(IRenderer renderer, EnumRenderStage renderStage, string profilingName = null)
+            => renderersByStage[(int)renderStage].Add(new RenderHandler { Renderer = renderer, ProfilingName = profilingName ?? renderer.GetType().Name });
+
+        public void UnregisterRenderer(IRenderer renderer, EnumRenderStage renderStage)
+            => renderersByStage[(int)renderStage].RemoveAll(h => h.Renderer == renderer);
+    }
+
     public partial class ClientCoreAPI
     {
         public IRenderAPI Render => client.RenderApi;
@@ -134,6 +130,7 @@ namespace Vintagestory.Client.NoObf
                 foreach (EnumRenderStage stage in Enum.GetValues<EnumRenderStage>())
                 {
                     var ran = new List<string>();
+                    BeforeStage(stage, ran);
                     foreach (string pass in GamePassesByStage.GetValueOrDefault(stage, Array.Empty<string>()))
                     {
                         ShaderProgram program = ShaderRegistry.GetProgramByName(pass);
@@ -203,8 +200,23 @@ namespace Vintagestory.Client.NoObf
         public ClientRenderAPI(ClientMain client)
         {
             this.client = client;
-            FrameBuffers.Add(MakeGameFrameBuffer("primary", 2, true));
+            // The game's frame buffers at their EnumFrameBuffer index: primary (colour, glow, normal, position),
+            // transparent, god rays at 7, the shadow maps at 11 and 12, SSAO and its two blur targets at 13 to 15.
+            FrameBuffers.Add(MakeGameFrameBuffer("primary", 4, true));
             FrameBuffers.Add(MakeGameFrameBuffer("transparent", 2, true));
+            for (int i = 2; i < 16; i++)
+            {
+                FrameBuffers.Add(i switch
+                {
+                    7 => MakeGameFrameBuffer("godrays", 1, false),
+                    11 => MakeGameFrameBuffer("shadowmapfar", 0, true),
+                    12 => MakeGameFrameBuffer("shadowmapnear", 0, true),
+                    13 => MakeGameFrameBuffer("ssao", 1, false),
+                    14 => MakeGameFrameBuffer("ssaoblurv", 1, false),
+                    15 => MakeGameFrameBuffer("ssaoblurh", 1, false),
+                    _ => MakeGameFrameBuffer("buffer" + i, 1, false),
+                });
+            }
             AtlasTextureId = GL.GenTexture();
             GL.Viewport(0, 0, FrameWidth, FrameHeight);
         }

@@ -1,0 +1,193 @@
+// IxviBex's jobs, run through the mod as the start loads it: config and presets, the .evvirix commands,
+// the F8 settings menu (dashboard, status, feature pages, Reset/Reset All/Save), the shader-slot capacity
+// and the conflict report.
+using System.Reflection;
+using Newtonsoft.Json.Linq;
+using Vintagestory.API.Client;
+using Vintagestory.API.Config;
+using Vintagestory.Client.NoObf;
+using Vintagestory.Common;
+using Xunit;
+
+public class IxviBexTests
+{
+    /// <summary>Starts the game with IxviBex (and the given extra mod folders); <paramref name="config"/> is written as ixvibex.json first.</summary>
+    static StandInGame Start(string config = null, params string[] extraMods)
+    {
+        string data = Path.Combine(Path.GetTempPath(), "ix-" + Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(Path.Combine(data, "ModConfig"));
+        if (config != null) File.WriteAllText(Path.Combine(data, "ModConfig", "ixvibex.json"), config);
+        return StandInGame.Start(Host.Mods("IxviBex").Concat(extraMods), dataPath: data);
+    }
+
+    static JObject SavedConfig(StandInGame game)
+    {
+        game.ClientCommand(".evvirix save");
+        return JObject.Parse(File.ReadAllText(Path.Combine(GamePaths.ModConfig, "ixvibex.json")));
+    }
+
+    static List<GuiElement> Elements(StandInGame game) => game.Client.OpenDialogElements();
+
+    /// <summary>What an element reads: a text's or a button's text, else its kind.</summary>
+    static string Label(GuiElement e) => e switch
+    {
+        GuiElementStaticText t => t.Text,
+        GuiElementDynamicText t => t.Text,
+        GuiElementTextButton b => "[" + b.Text + "]",
+        _ => e.GetType().Name,
+    };
+
+    static List<string> Labels(StandInGame game) => Elements(game).Select(Label).ToList();
+
+    /// <summary>Clicks the first open-dialog element of type T after the text element that reads <paramref name="label"/>.</summary>
+    static void ClickAfter<T>(StandInGame game, string label) where T : GuiElement
+    {
+        var all = Elements(game);
+        int at = all.FindIndex(e => Label(e) == label);
+        Assert.True(at >= 0, "no element " + label);
+        Assert.True(game.Client.ClickElement(all.FindIndex(at, e => e is T)));
+    }
+
+    static void ClickButton(StandInGame game, string text)
+        => game.Client.ClickElement(Labels(game).IndexOf("[" + text + "]"));
+
+    internal static void OpenTab(StandInGame game, string name)
+    {
+        var strip = Elements(game).OfType<GuiElementVerticalTabs>().First();
+        var (x, y) = strip.TabCentre(Array.FindIndex(strip.tabs, t => t.Name == name));
+        game.Client.ClickAt(x, y);
+        Assert.Equal("IxviBex - " + name, Elements(game).OfType<GuiElementDialogTitleBar>().First().Text);
+    }
+
+    [Fact]
+    public void ConfigComesFromOwnFileElseFromTheDefaultPreset()
+    {
+        using (var game = Start())
+        {
+            Assert.StartsWith("Reloaded: SubSurface=1.30 | WorldFog=False", game.ClientCommand(".evvirix reload"));
+        }
+        using (var game = Start("{ \"WorldFog\": { \"Enabled\": true }, \"SubSurface\": { \"Strength\": 2.5 } }"))
+        {
+            Assert.StartsWith("Reloaded: SubSurface=2.50 | WorldFog=True", game.ClientCommand(".evvirix reload"));
+        }
+    }
+
+    [Fact]
+    public void SaveAndReloadCommands()
+    {
+        using var game = Start();
+        Assert.Equal("Config Saved.", game.ClientCommand(".evvirix save"));
+        Assert.Contains("[IxviBex] Settings Saved.", game.Client.ChatLines);
+        string path = Path.Combine(GamePaths.ModConfig, "ixvibex.json");
+        var saved = JObject.Parse(File.ReadAllText(path));
+        Assert.False((bool)saved["WorldFog"]["Enabled"]);
+
+        saved["WorldFog"]["Enabled"] = true;
+        File.WriteAllText(path, saved.ToString());
+        Assert.Contains("WorldFog=True", game.ClientCommand(".evvirix reload"));
+    }
+
+    [Fact]
+    public void F8AndGuiCommandToggleTheSettingsMenu()
+    {
+        using var game = Start();
+        Assert.True(game.Client.PressKey(GlKeys.F8));
+        Assert.Single(game.Client.ClientApi.Gui.OpenedGuis);
+        Assert.Contains("What's new", Labels(game));
+        Assert.Equal("GUI toggled.", game.ClientCommand(".evvirix gui"));
+        Assert.Empty(game.Client.ClientApi.Gui.OpenedGuis);
+        game.ClientCommand(".evvirix gui");
+        Assert.Single(game.Client.ClientApi.Gui.OpenedGuis);
+        game.Client.PressKey(GlKeys.F8);
+        Assert.Empty(game.Client.ClientApi.Gui.OpenedGuis);
+    }
+
+    [Fact]
+    public void PresetCardAppliesThePresetToEveryPage()
+    {
+        using var game = Start();
+        game.Client.PressKey(GlKeys.F8);
+        var before = Labels(game);
+        Assert.Equal("Active", before[before.IndexOf("Default") + 1]);
+
+        // A preset card is its click area, then its name.
+        var cards = Elements(game);
+        int name = cards.FindIndex(e => Label(e) == "Performance only");
+        game.Client.ClickElement(cards.FindLastIndex(name, e => e is IxviBex.Gui.Utils.ClickArea));
+        var after = Labels(game);
+        Assert.Equal("Active", after[after.IndexOf("Performance only") + 1]);
+
+        // The page shows the preset's value, and the config the features read holds it.
+        OpenTab(game, "VolumetricFog");
+        Assert.False(Elements(game).OfType<GuiElementSwitch>().First().On);
+        var saved = SavedConfig(game);
+        Assert.False((bool)saved["VolumetricFog"]["Enabled"]);
+        Assert.True((bool)saved["Gtao"]["Enabled"]);
+    }
+
+    [Fact]
+    public void RowChangesReachTheConfigAndResetSaveButtonsWork()
+    {
+        using var game = Start();
+        game.Client.PressKey(GlKeys.F8);
+        OpenTab(game, "Bloom");
+        ClickAfter<GuiElementSlider>(game, "Intensity");
+        float changed = (float)SavedConfig(game)["Bloom"]["Intensity"];
+        Assert.NotEqual(0.6f, changed, 3);
+
+        ClickButton(game, "Reset");
+        Assert.Equal(0.6f, (float)SavedConfig(game)["Bloom"]["Intensity"], 3);
+
+        ClickAfter<GuiElementSlider>(game, "Intensity");
+        OpenTab(game, "WorldFog");
+        ClickAfter<GuiElementSwitch>(game, "Enabled");
+        var saved = SavedConfig(game);
+        Assert.True((bool)saved["WorldFog"]["Enabled"]);
+        // Turning world fog on switches volumetric fog off.
+        Assert.False((bool)saved["VolumetricFog"]["Enabled"]);
+
+        File.Delete(Path.Combine(GamePaths.ModConfig, "ixvibex.json"));
+        ClickButton(game, "Reset All");
+        ClickButton(game, "Save");
+        saved = JObject.Parse(File.ReadAllText(Path.Combine(GamePaths.ModConfig, "ixvibex.json")));
+        Assert.False((bool)saved["WorldFog"]["Enabled"]);
+        Assert.Equal(0.6f, (float)saved["Bloom"]["Intensity"], 3);
+    }
+
+    [Fact]
+    public void ShaderSlotCapacityIsRaised()
+    {
+        using var game = Start();
+        var programs = (Array)typeof(ShaderRegistry).GetField("shaderPrograms", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+        Assert.True(programs.Length >= 1024);
+    }
+
+    [Fact]
+    public void ConflictReportWritesItsLogAndTheStatusPageCopiesIt()
+    {
+        using var game = Start();
+        string log = Path.Combine(GamePaths.DataPath, "IxviBexLogs", "conflicts.log");
+        Assert.True(File.Exists(log));
+
+        game.Client.PressKey(GlKeys.F8);
+        OpenTab(game, "Status");
+        Assert.Contains("IxviBex found no conflicts.", Labels(game));
+        ClickButton(game, "Copy to Clipboard");
+        Assert.Equal(File.ReadAllText(log).Trim(), game.Client.Input.ClipboardText.Trim());
+    }
+
+    [Fact]
+    public void AnotherModsCopyOfAVendoredShaderIsReportedAsAConflict()
+    {
+        string other = Path.Combine(Path.GetTempPath(), "ix-other-" + Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(Path.Combine(other, "assets", "game", "shaders"));
+        File.WriteAllText(Path.Combine(other, "modinfo.json"), "{ \"type\": \"content\", \"modid\": \"othershaders\", \"name\": \"Other Shaders\", \"version\": \"2.0.0\" }");
+        File.WriteAllText(Path.Combine(other, "assets", "game", "shaders", "chunkopaque.fsh"), "#version 330 core\nvoid main() { }\n");
+
+        using var game = Start(null, other);
+        Assert.Contains("chunkopaque.fsh", File.ReadAllText(Path.Combine(GamePaths.DataPath, "IxviBexLogs", "conflicts.log")));
+        game.Client.PressKey(GlKeys.F8);
+        OpenTab(game, "Status");
+        Assert.DoesNotContain("IxviBex found no conflicts.", Labels(game));
+    }
+}
