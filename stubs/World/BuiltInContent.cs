@@ -82,7 +82,8 @@ namespace Vintagestory.GameContent
 
 
             game.RegisterBlock(new BlockLiquidContainerBase { Code = new AssetLocation("game", "woodbucket"), BlockMaterial = EnumBlockMaterial.Wood, CapacityLitres = 10 });
-            foreach (string code in new[] { "waterportion", "saltwaterportion", "rope" }) game.RegisterItem(new Item { Code = new AssetLocation("game", code) });
+            foreach (string code in new[] { "waterportion", "saltwaterportion" }) game.RegisterItem(new Item { Code = new AssetLocation("game", code) });
+            game.RegisterItem(new ItemRope { Code = new AssetLocation("game", "rope") });
             game.RegisterBlock(new Block { Code = new AssetLocation("game", "supportrope-one-new"), BlockMaterial = EnumBlockMaterial.Cloth });
             game.ClassRegistry.BlockEntityClasses["Generic"] = typeof(BlockEntityGeneric);
             game.ClassRegistry.BlockEntityBehaviorClasses["MPWaterWheel"] = typeof(Mechanics.BEBehaviorMPWaterWheel);

@@ -184,6 +184,12 @@ namespace Vintagestory.GameContent
     }
 
     /// <summary>Rope systems attached to blocks.</summary>
+    /// <summary>The rope: used on a block that does not take the interaction itself, it ties a rope to that block.</summary>
+    public partial class ItemRope : Item
+    {
+        public bool TieTo(ICoreAPI api, BlockPos pos) => api.ModLoader.GetModSystem<ClothManager>().AttachedBlocks.Add(pos.Copy());
+    }
+
     public partial class ClothManager : ModSystem
     {
         public HashSet<BlockPos> AttachedBlocks { get; } = new();

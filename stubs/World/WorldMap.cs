@@ -424,6 +424,12 @@ namespace Vintagestory.Common
             Block block = BlockAccessor.GetBlock(pos);
             if (client != null) block.OnBlockInteractStart(client, client.Player, selection);
             bool handled = block.OnBlockInteractStart(Server, player, selection);
+            // What the block leaves alone goes to the held item, as a rope tying itself to the block.
+            if (!handled && player.InventoryManager.ActiveHotbarSlot.Itemstack?.Collectible is Vintagestory.GameContent.ItemRope rope)
+            {
+                handled = rope.TieTo(Server.Api, pos);
+                foreach (var c in Clients) rope.TieTo(c.Api, pos);
+            }
             Pump();
             if (!handled) return false;
 

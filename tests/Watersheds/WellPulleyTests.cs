@@ -14,7 +14,9 @@ public class WellPulleyTests
         game.BlockAccessor.SetBlock(game.StackOf("game:water-still-7").Block.BlockId, pulleyPos.DownCopy(5));
         game.BlockAccessor.SetBlock(game.StackOf("game:rock-granite").Block.BlockId, pulleyPos.DownCopy(6));
         game.PlaceBlock("watersheds:wellpulley-north", pulleyPos);
-        game.Server.ModLoader.GetModSystem<ClothManager>().AttachedBlocks.Add(pulleyPos.Copy());
+        game.SetHeld("Player1", game.StackOf("game:rope"));
+        Assert.True(game.UseBlock("Player1", pulleyPos));
+        game.Tick(300);
         var pulley = (BlockEntityWellPulley)game.BlockAccessor.GetBlockEntity(pulleyPos);
 
         game.SetHeld("Player1", game.StackOf("game:woodbucket"));

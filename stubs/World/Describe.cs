@@ -1,0 +1,33 @@
+// The game's stand-in (not the game): what a player would see of a block and of the hand, in words, for the start.
+using Vintagestory.API.Common;
+using Vintagestory.API.MathTools;
+using Vintagestory.GameContent;
+
+namespace Vintagestory.Common
+{
+    public partial class StandInGame
+    {
+        /// <summary>The block at the position and the plain public state of its block entity, on the server and on each client.</summary>
+        public IEnumerable<string> DescribeBlock(BlockPos pos)
+        {
+            yield return BlockAccessor.GetBlock(pos).Code + (BlockAccessor.GetBlock(pos, BlockLayersAccess.Fluid) is { BlockId: > 0 } fluid ? " in " + fluid.Code : "");
+            var sides = new List<(string, IBlockAccessor)> { ("server", BlockAccessor) };
+            sides.AddRange(Clients.Select(c => ("client " + c.Player.PlayerName, c.BlockAccessor)));
+            foreach (var (side, accessor) in sides)
+            {
+                if (accessor.GetBlockEntity(pos) is not { } be) continue;
+                var state = be.GetType().GetProperties().Where(p => p.PropertyType.IsEnum || p.PropertyType.IsPrimitive).Select(p => $"{p.Name}={p.GetValue(be)}");
+                yield return $"{side}: {be.GetType().Name} {string.Join(" ", state)}";
+            }
+        }
+
+        /// <summary>The stack in the player's hand, with a liquid container's contents.</summary>
+        public string DescribeHeld(string playerName)
+        {
+            var stack = Server.players.First(p => p.PlayerName == playerName).InventoryManager.ActiveHotbarSlot.Itemstack;
+            if (stack == null) return "nothing";
+            var content = (stack.Collectible as BlockLiquidContainerBase)?.GetContent(stack);
+            return $"{stack.StackSize} {stack.Collectible.Code}" + (content != null ? $" holding {content.StackSize} {content.Collectible.Code}" : "");
+        }
+    }
+}
