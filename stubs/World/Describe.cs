@@ -7,7 +7,7 @@ namespace Vintagestory.Common
 {
     public partial class StandInGame
     {
-        /// <summary>The block at the position and the plain public state of its block entity, on the server and on each client.</summary>
+        /// <summary>The block at the position and the plain public state of its block entity and behaviours, on the server and on each client.</summary>
         public IEnumerable<string> DescribeBlock(BlockPos pos)
         {
             yield return BlockAccessor.GetBlock(pos).Code + (BlockAccessor.GetBlock(pos, BlockLayersAccess.Fluid) is { BlockId: > 0 } fluid ? " in " + fluid.Code : "");
@@ -16,8 +16,11 @@ namespace Vintagestory.Common
             foreach (var (side, accessor) in sides)
             {
                 if (accessor.GetBlockEntity(pos) is not { } be) continue;
-                var state = be.GetType().GetProperties().Where(p => p.PropertyType.IsEnum || p.PropertyType.IsPrimitive).Select(p => $"{p.Name}={p.GetValue(be)}");
-                yield return $"{side}: {be.GetType().Name} {string.Join(" ", state)}";
+                foreach (object part in be.Behaviors.Prepend<object>(be))
+                {
+                    var state = part.GetType().GetProperties().Where(p => p.PropertyType.IsEnum || p.PropertyType.IsPrimitive).Select(p => $"{p.Name}={p.GetValue(part)}");
+                    yield return $"{side}: {part.GetType().Name} {string.Join(" ", state)}";
+                }
             }
         }
 
