@@ -29,7 +29,9 @@ namespace Vintagestory.Common
         {
             switch (targetMethod.Name)
             {
-                case "GetBlockEntity": return blockEntities.GetValueOrDefault((BlockPos)args[0]);
+                case "GetBlockEntity":
+                    var be = blockEntities.GetValueOrDefault((BlockPos)args[0]);
+                    return targetMethod.ReturnType.IsInstanceOfType(be) ? be : null;
                 case "MarkBlockEntityDirty": return null;
                 default:
                     try { return targetMethod.Invoke(shared, args); }
