@@ -35,11 +35,10 @@ def mods_in_build():
     solution = (ROOT / "WorldOfMe.slnx").read_text(encoding="utf-8")
     for path in re.findall(r'<Project Path="([0-9]{3}_[^"/]+/[^"]+\.csproj)"', solution):
         project = ROOT / path
-        text = project.read_text(encoding="utf-8")
-        if "<IsMod>true</IsMod>" not in text:
+        # A project beside a modinfo.json is a mod (Directory.Build.props): it builds into out/mods/<project name>/.
+        if not (project.parent / "modinfo.json").is_file():
             continue
-        name = re.search(r"<AssemblyName>(.+?)</AssemblyName>", text)
-        folder = ROOT / "out" / "mods" / (name.group(1) if name else project.stem)
+        folder = ROOT / "out" / "mods" / project.stem
         if not (folder / "modinfo.json").is_file():
             raise SystemExit(f"{folder} is not built: run dotnet build WorldOfMe.slnx first")
         yield folder

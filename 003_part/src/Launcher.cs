@@ -18,7 +18,7 @@ internal class Launcher {
     /// Must stay uppercase with no separators, because the computed hash is formatted that way and
     /// compared case-sensitively.
     /// </summary>
-    const string ExpectedSha256 = "643B859FF1FBDB3E4C7BF784FAC1CB53B3FD6EDC037871D3C7F309E1023E1A2F";
+    const string ExpectedSha256 = "AF0487D49BF2FC667B922F1AC2EA4669E7C5B45D4817840F0ABC1EA81915477F";
 
     static int Main(string[] args) {
         // Only one exact argument turns on verify mode; any other arguments lead to a full
