@@ -18,7 +18,7 @@ internal class Launcher {
     /// Must stay uppercase with no separators, because the computed hash is formatted that way and
     /// compared case-sensitively.
     /// </summary>
-    const string ExpectedSha256 = "AF0487D49BF2FC667B922F1AC2EA4669E7C5B45D4817840F0ABC1EA81915477F";
+    const string ExpectedSha256 = "FCD94456D861AAD9CE9ADE72F53D35E0861B98DDA1899602E3E533287C01F891";
 
     static int Main(string[] args) {
         // Only one exact argument turns on verify mode; any other arguments lead to a full
