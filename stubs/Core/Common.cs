@@ -8,13 +8,6 @@ namespace Vintagestory.API.Common;
 [Flags]
 public enum EnumAppSide { Server = 1, Client = 2, Universal = 3 }
 
-public static partial class EnumAppSideExtensions
-{
-    public static bool IsServer(this EnumAppSide side) => (side & EnumAppSide.Server) != 0;
-    public static bool IsClient(this EnumAppSide side) => (side & EnumAppSide.Client) != 0;
-    public static bool IsUniversal(this EnumAppSide side) => side == EnumAppSide.Universal;
-}
-
 public abstract partial class ModSystem
 {
     public Mod Mod { get; internal set; }
@@ -63,20 +56,13 @@ public partial interface ILogger
 {
     event LogEntryDelegate EntryAdded;
     void Log(EnumLogType logType, string format, params object[] args);
-    void Chat(string format, params object[] args);
     void Event(string format, params object[] args);
-    void StoryEvent(string format, params object[] args);
-    void Build(string format, params object[] args);
     void VerboseDebug(string format, params object[] args);
     void Debug(string format, params object[] args);
     void Notification(string format, params object[] args);
     void Warning(string format, params object[] args);
-    void Warning(Exception e);
     void Error(string format, params object[] args);
     void Error(Exception e);
-    void Fatal(string format, params object[] args);
-    void Fatal(Exception e);
-    void Audit(string format, params object[] args);
 }
 
 /// <summary>Formats each entry as "[Side Level] text", hands it to a sink and raises EntryAdded.</summary>
@@ -107,20 +93,13 @@ public partial class Logger : ILogger
         sink?.Invoke($"[{side} {logType}] {text}");
         (root ?? this).entryAdded?.Invoke(logType, format, args);
     }
-    public void Chat(string format, params object[] args) => Log(EnumLogType.Chat, format, args);
     public void Event(string format, params object[] args) => Log(EnumLogType.Event, format, args);
-    public void StoryEvent(string format, params object[] args) => Log(EnumLogType.StoryEvent, format, args);
-    public void Build(string format, params object[] args) => Log(EnumLogType.Build, format, args);
     public void VerboseDebug(string format, params object[] args) => Log(EnumLogType.VerboseDebug, format, args);
     public void Debug(string format, params object[] args) => Log(EnumLogType.Debug, format, args);
     public void Notification(string format, params object[] args) => Log(EnumLogType.Notification, format, args);
     public void Warning(string format, params object[] args) => Log(EnumLogType.Warning, format, args);
-    public void Warning(Exception e) => Log(EnumLogType.Warning, "{0}", e);
     public void Error(string format, params object[] args) => Log(EnumLogType.Error, format, args);
     public void Error(Exception e) => Log(EnumLogType.Error, "{0}", e);
-    public void Fatal(string format, params object[] args) => Log(EnumLogType.Fatal, format, args);
-    public void Fatal(Exception e) => Log(EnumLogType.Fatal, "{0}", e);
-    public void Audit(string format, params object[] args) => Log(EnumLogType.Audit, format, args);
 }
 
 public partial interface IModLoader
@@ -129,7 +108,6 @@ public partial interface IModLoader
     IEnumerable<ModSystem> Systems { get; }
     Mod GetMod(string modID);
     bool IsModEnabled(string modID);
-    bool IsModSystemEnabled(string fullName);
     T GetModSystem<T>(bool withInheritance = true) where T : ModSystem;
     ModSystem GetModSystem(string fullName);
 }
@@ -143,7 +121,6 @@ public partial interface ICoreAPI
     IEventAPI Event { get; }
     IWorldAccessor World { get; }
     IChatCommandApi ChatCommands { get; }
-    string DataBasePath { get; }
     T LoadModConfig<T>(string filename);
     void StoreModConfig<T>(T jsonSerializeableData, string filename);
     string GetOrCreateDataPath(string foldername);
@@ -168,12 +145,8 @@ public partial class AssetLocation : IEquatable<AssetLocation>
     public static AssetLocation Create(string domainAndPath, string defaultDomain = DefaultDomain)
         => domainAndPath.Contains(':') ? new AssetLocation(domainAndPath) : new AssetLocation(defaultDomain, domainAndPath);
     public AssetLocation Clone() => new AssetLocation(domain, Path);
-    public AssetLocation WithPathPrefix(string prefix) { Path = prefix + Path; return this; }
     public AssetLocation WithPathPrefixOnce(string prefix) { if (!Path.StartsWith(prefix)) Path = prefix + Path; return this; }
-    public AssetLocation WithPathAppendix(string appendix) { Path += appendix; return this; }
     public AssetLocation WithPathAppendixOnce(string appendix) { if (!Path.EndsWith(appendix)) Path += appendix; return this; }
-    public AssetLocation CopyWithPath(string path) => new AssetLocation(domain, path);
-    public AssetLocation CopyWithPathPrefixAndAppendixOnce(string prefix, string appendix) => Clone().WithPathPrefixOnce(prefix).WithPathAppendixOnce(appendix);
     public string FirstCodePart() => Path?.Split('-')[0];
     public bool Equals(AssetLocation other) => other is not null && Domain == other.Domain && Path == other.Path;
     public override bool Equals(object obj) => obj is AssetLocation a && Equals(a);
@@ -282,7 +255,6 @@ public partial interface IEventAPI
     long RegisterGameTickListener(Action<float> onGameTick, int millisecondInterval, int initialDelayOffsetMs = 0);
     void UnregisterGameTickListener(long listenerId);
     long RegisterCallback(Action<float> onDelayedCallback, int millisecondDelay);
-    void UnregisterCallback(long listenerId);
     void RegisterEventBusListener(EventBusListenerDelegate onEvent, double priority = 0.5, string filterByEventName = null);
     void PushEvent(string eventName, Datastructures.IAttribute data = null);
     void EnqueueMainThreadTask(Action action, string code);

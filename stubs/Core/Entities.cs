@@ -24,7 +24,6 @@ namespace Vintagestory.API.Common.Entities
         public ICoreAPI Api;
         public EntityPos Pos = new();
         public EntityPos ServerPos = new();
-        public EntityPos SidedPos => Api?.Side == EnumAppSide.Server ? ServerPos : Pos;
         public bool Alive = true;
         public AssetLocation Code;
         public Vec3d LocalEyePos = new(0, 1.6, 0);

@@ -17,7 +17,6 @@ public partial class BlockPos : IEquatable<BlockPos>
     public BlockPos Copy() => new BlockPos(X, Y, Z, dimension);
     public BlockPos Add(int dx, int dy, int dz) { X += dx; Y += dy; Z += dz; return this; }
     public BlockPos AddCopy(int dx, int dy, int dz) => new BlockPos(X + dx, Y + dy, Z + dz, dimension);
-    public BlockPos UpCopy(int n = 1) => AddCopy(0, n, 0);
     public BlockPos DownCopy(int n = 1) => AddCopy(0, -n, 0);
     public BlockPos NorthCopy(int n = 1) => AddCopy(0, 0, -n);
     public BlockPos SouthCopy(int n = 1) => AddCopy(0, 0, n);
@@ -43,14 +42,12 @@ public partial class Vec3d
     public Vec3d Add(Vec3d v) { X += v.X; Y += v.Y; Z += v.Z; return this; }
     public Vec3d AddCopy(double x, double y, double z) => new Vec3d(X + x, Y + y, Z + z);
     public Vec3d AddCopy(Vec3d v) => new Vec3d(X + v.X, Y + v.Y, Z + v.Z);
-    public Vec3d SubCopy(Vec3d v) => new Vec3d(X - v.X, Y - v.Y, Z - v.Z);
     public Vec3d Mul(double f) { X *= f; Y *= f; Z *= f; return this; }
     public double Length() => Math.Sqrt(X * X + Y * Y + Z * Z);
     public Vec3d Normalize() { var l = Length(); if (l > 0) { X /= l; Y /= l; Z /= l; } return this; }
     public double DistanceTo(Vec3d v) => Math.Sqrt((X - v.X) * (X - v.X) + (Y - v.Y) * (Y - v.Y) + (Z - v.Z) * (Z - v.Z));
     public double DistanceTo(double x, double y, double z) => Math.Sqrt((X - x) * (X - x) + (Y - y) * (Y - y) + (Z - z) * (Z - z));
     public BlockPos AsBlockPos => new BlockPos((int)Math.Floor(X), (int)Math.Floor(Y), (int)Math.Floor(Z));
-    public Vec3f ToVec3f() => new Vec3f((float)X, (float)Y, (float)Z);
     public override string ToString() => $"x={X}, y={Y}, z={Z}";
 }
 
@@ -87,16 +84,12 @@ public partial class Vec2i
 public static partial class GameMath
 {
     public const float PI = MathF.PI;
-    public const float TWOPI = MathF.PI * 2;
     public const float DEG2RAD = MathF.PI / 180f;
-    public const float RAD2DEG = 180f / MathF.PI;
     public static float Clamp(float v, float min, float max) => v < min ? min : v > max ? max : v;
     public static double Clamp(double v, double min, double max) => v < min ? min : v > max ? max : v;
     public static int Clamp(int v, int min, int max) => v < min ? min : v > max ? max : v;
     public static float Lerp(float a, float b, float t) => a + (b - a) * t;
     public static double Lerp(double a, double b, double t) => a + (b - a) * t;
-    public static float Sqrt(float v) => MathF.Sqrt(v);
-    public static double Sqrt(double v) => Math.Sqrt(v);
     public static int Mod(int k, int n) => ((k % n) + n) % n;
     public static float Mod(float k, float n) => ((k % n) + n) % n;
     public static double Mod(double k, double n) => ((k % n) + n) % n;

@@ -16,10 +16,6 @@ namespace Vintagestory.API.Server
     {
         event PlayerDelegate PlayerJoin;
         event PlayerDelegate PlayerNowPlaying;
-        event PlayerDelegate PlayerLeave;
-        event PlayerDelegate PlayerDisconnect;
-        event Action SaveGameLoaded;
-        event Action GameWorldSave;
         void ServerRunPhase(EnumServerRunPhase runPhase, Action handler);
     }
 
@@ -27,7 +23,6 @@ namespace Vintagestory.API.Server
     {
         string ChannelName { get; }
         IServerNetworkChannel RegisterMessageType<T>();
-        IServerNetworkChannel RegisterMessageType(Type type);
         IServerNetworkChannel SetMessageHandler<T>(NetworkClientMessageHandler<T> handler);
         void SendPacket<T>(T message, params IServerPlayer[] players);
         void BroadcastPacket<T>(T message, params IServerPlayer[] exceptPlayers);
@@ -59,7 +54,6 @@ namespace Vintagestory.API.Client
     public partial interface IClientEventAPI : IEventAPI
     {
         event PlayerEventDelegate PlayerJoin;
-        event PlayerEventDelegate PlayerLeave;
         event Action LevelFinalize;
         event Action LeaveWorld;
         event Action BlockTexturesLoaded;
@@ -71,7 +65,6 @@ namespace Vintagestory.API.Client
         string ChannelName { get; }
         bool Connected { get; }
         IClientNetworkChannel RegisterMessageType<T>();
-        IClientNetworkChannel RegisterMessageType(Type type);
         IClientNetworkChannel SetMessageHandler<T>(NetworkServerMessageHandler<T> handler);
         void SendPacket<T>(T message);
     }
@@ -104,7 +97,6 @@ namespace Vintagestory.API.Client
     public partial class KeyCombination
     {
         public int KeyCode;
-        public int? SecondKeyCode;
         public bool Ctrl, Alt, Shift;
         public override string ToString() => (Ctrl ? "CTRL + " : "") + (Alt ? "ALT + " : "") + (Shift ? "SHIFT + " : "") + (GlKeys)KeyCode;
     }
@@ -113,7 +105,6 @@ namespace Vintagestory.API.Client
     {
         public string Code;
         public string Name;
-        public HotkeyType KeyCombinationType;
         public KeyCombination CurrentMapping;
         public ActionConsumable<KeyCombination> Handler;
     }
@@ -126,7 +117,6 @@ namespace Vintagestory.API.Client
         int MouseY { get; }
         void RegisterHotKey(string hotkeyCode, string name, GlKeys key, HotkeyType type = HotkeyType.CharacterControls, bool altPressed = false, bool ctrlPressed = false, bool shiftPressed = false);
         void SetHotKeyHandler(string hotkeyCode, ActionConsumable<KeyCombination> handler);
-        HotKey GetHotKeyByCode(string toggleKeyCombinationCode);
     }
 
     public partial interface ICoreClientAPI : ICoreAPI
@@ -137,7 +127,5 @@ namespace Vintagestory.API.Client
         IInputAPI Input { get; }
         bool IsSinglePlayer { get; }
         void ShowChatMessage(string message);
-        void TriggerChatMessage(string message);
-        void SendChatMessage(string message);
     }
 }

@@ -8,24 +8,17 @@ namespace Vintagestory.API.Config
         /// <summary>The data folder; the host sets it for each run.</summary>
         public static string DataPath { get; set; } = Path.Combine(Path.GetTempPath(), "standin-data");
         public static string ModConfig => Path.Combine(DataPath, "ModConfig");
-        public static string Logs => Path.Combine(DataPath, "Logs");
-        public static string Config => DataPath;
-        public static string Cache => Path.Combine(DataPath, "Cache");
-        public static string Saves => Path.Combine(DataPath, "Saves");
-        public static string AssetsPath => Path.Combine(DataPath, "assets");
     }
 
     public static partial class GameVersion
     {
         public const string ShortGameVersion = "1.22.7";
-        public const string OverallVersion = "1.22.7";
     }
 
     /// <summary>Translations: every domain's lang/en.json, keys stored as "domain:key".</summary>
     public static partial class Lang
     {
         static readonly Dictionary<string, string> entries = new();
-        public static string CurrentLocale => "en";
 
         public static void Load(IAssetManager assets)
         {
@@ -37,8 +30,6 @@ namespace Vintagestory.API.Config
             }
         }
 
-        public static bool HasTranslation(string key) => entries.ContainsKey(key.Contains(':') ? key : "game:" + key);
-
         public static string Get(string key, params object[] args)
         {
             string full = key.Contains(':') ? key : "game:" + key;
@@ -46,7 +37,6 @@ namespace Vintagestory.API.Config
             try { return args == null || args.Length == 0 ? value : string.Format(value, args); } catch (FormatException) { return value; }
         }
 
-        public static string GetIfExists(string key, params object[] args) => HasTranslation(key) ? Get(key, args) : null;
     }
 }
 
@@ -66,11 +56,6 @@ namespace Vintagestory.API.Util
             return ProtoBuf.Serializer.Deserialize<T>(ms);
         }
         public static T Deserialize<T>(byte[] data, T defaultValue) => data == null ? defaultValue : Deserialize<T>(data);
-        public static object Deserialize(Type type, byte[] data)
-        {
-            using var ms = new MemoryStream(data);
-            return ProtoBuf.Serializer.Deserialize(type, ms);
-        }
     }
 }
 

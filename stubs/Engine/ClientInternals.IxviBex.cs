@@ -703,9 +703,7 @@ namespace Vintagestory.Client.NoObf
         public void LoadChunkColumn(int chunkX, int chunkZ, int height = 100)
         {
             var map = WorldMap;
-            var code = new AssetLocation("game", "standin-rock");
-            Block rock = Game.Blocks.FirstOrDefault(b => b.Code == code);
-            if (rock == null) Game.Blocks.Add(rock = new Block { BlockId = Game.Blocks.Count, Code = code, LightAbsorption = 99, BlockMaterial = EnumBlockMaterial.Stone });
+            Block rock = Game.StandInRock();
             var mapChunk = new MapChunk();
             for (int i = 0; i < 32 * 32; i++) mapChunk.RainHeightMap[i] = (ushort)(i / 32 < 16 && i % 32 < 16 ? height + 4 : height - 1);
             Array.Fill(mapChunk.WorldGenTerrainHeightMap, (ushort)(height - 1));

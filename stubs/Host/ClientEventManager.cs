@@ -9,14 +9,12 @@ public partial class ClientEventManager : EventManager, IClientEventAPI
 {
     public ClientEventManager(StandInGame game) : base(game) { }
     public event PlayerEventDelegate PlayerJoin;
-    public event PlayerEventDelegate PlayerLeave;
     public event Action LevelFinalize;
     public event Action LeaveWorld;
     public event Action BlockTexturesLoaded;
     public event ActionBoolReturn ReloadShader;
 
     public void TriggerPlayerJoin(IClientPlayer p) => PlayerJoin?.Invoke(p);
-    public void TriggerPlayerLeave(IClientPlayer p) => PlayerLeave?.Invoke(p);
     public void TriggerLevelFinalize() => LevelFinalize?.Invoke();
     public void TriggerLeaveWorld() => LeaveWorld?.Invoke();
     public void TriggerBlockTexturesLoaded() => BlockTexturesLoaded?.Invoke();

@@ -23,12 +23,11 @@ namespace Vintagestory.Client.NoObf
         public int MouseX { get; set; }
         public int MouseY { get; set; }
         public void RegisterHotKey(string hotkeyCode, string name, GlKeys key, HotkeyType type = HotkeyType.CharacterControls, bool altPressed = false, bool ctrlPressed = false, bool shiftPressed = false)
-            => HotKeys[hotkeyCode] = new HotKey { Code = hotkeyCode, Name = name, KeyCombinationType = type, CurrentMapping = new KeyCombination { KeyCode = (int)key, Alt = altPressed, Ctrl = ctrlPressed, Shift = shiftPressed } };
+            => HotKeys[hotkeyCode] = new HotKey { Code = hotkeyCode, Name = name, CurrentMapping = new KeyCombination { KeyCode = (int)key, Alt = altPressed, Ctrl = ctrlPressed, Shift = shiftPressed } };
         public void SetHotKeyHandler(string hotkeyCode, ActionConsumable<KeyCombination> handler)
         {
             if (HotKeys.TryGetValue(hotkeyCode, out var hk)) hk.Handler = handler;
         }
-        public HotKey GetHotKeyByCode(string toggleKeyCombinationCode) => toggleKeyCombinationCode == null ? null : HotKeys.GetValueOrDefault(toggleKeyCombinationCode);
     }
 
     public partial class ClientCoreAPI : CoreAPIBase, ICoreClientAPI
@@ -49,14 +48,6 @@ namespace Vintagestory.Client.NoObf
         public IInputAPI Input => client.Input;
         public bool IsSinglePlayer => client.Game.IsSinglePlayer;
         public void ShowChatMessage(string message) => client.ShowChat(message);
-        public void TriggerChatMessage(string message) => client.ShowChat(message);
-        /// <summary>A line starting with "/" goes to the server's commands, "." to this client's.</summary>
-        public void SendChatMessage(string message)
-        {
-            if (message.StartsWith('.')) client.Game.ClientCommand(message, client);
-            else if (message.StartsWith('/')) client.Game.ServerCommand(message, client);
-            else client.ShowChat(client.Player.PlayerName + ": " + message);
-        }
     }
 
     public partial class ClientMain : IClientWorldAccessor
@@ -102,7 +93,7 @@ namespace Vintagestory.Client.NoObf
         IBlockAccessor blockAccessorView;
         public IList<Block> Blocks => Game.Blocks;
         public Block GetBlock(int blockId) => Game.BlockById(blockId);
-        public Block GetBlock(AssetLocation blockCode) => Game.Blocks.FirstOrDefault(b => b.Code == blockCode);
+        public Block GetBlock(AssetLocation blockCode) => Game.BlockByCode(blockCode);
 
         /// <summary>Presses a key: every hotkey mapped to it runs its handler until one handles it.</summary>
         public bool PressKey(GlKeys key, bool ctrl = false, bool alt = false, bool shift = false)

@@ -30,7 +30,6 @@ public partial class EventManager : IEventAPI
         listeners.Add(l);
         return l.Id;
     }
-    public void UnregisterCallback(long listenerId) => UnregisterGameTickListener(listenerId);
     public void EnqueueMainThreadTask(Action action, string code) => game.Enqueue(action);
     public void RegisterEventBusListener(EventBusListenerDelegate onEvent, double priority = 0.5, string filterByEventName = null)
     {
@@ -71,17 +70,10 @@ public partial class ServerEventManager : EventManager, IServerEventAPI
     public ServerEventManager(StandInGame game) : base(game) { }
     public event PlayerDelegate PlayerJoin;
     public event PlayerDelegate PlayerNowPlaying;
-    public event PlayerDelegate PlayerLeave;
-    public event PlayerDelegate PlayerDisconnect;
-    public event Action SaveGameLoaded;
-    public event Action GameWorldSave;
     readonly List<(EnumServerRunPhase phase, Action handler)> runPhaseHandlers = new();
     public void ServerRunPhase(EnumServerRunPhase runPhase, Action handler) => runPhaseHandlers.Add((runPhase, handler));
 
     public void TriggerRunPhase(EnumServerRunPhase phase) { foreach (var (p, h) in runPhaseHandlers.ToList()) if (p == phase) h(); }
     public void TriggerPlayerJoin(IServerPlayer p) => PlayerJoin?.Invoke(p);
     public void TriggerPlayerNowPlaying(IServerPlayer p) => PlayerNowPlaying?.Invoke(p);
-    public void TriggerPlayerLeave(IServerPlayer p) { PlayerLeave?.Invoke(p); PlayerDisconnect?.Invoke(p); }
-    public void TriggerSaveGameLoaded() => SaveGameLoaded?.Invoke();
-    public void TriggerGameWorldSave() => GameWorldSave?.Invoke();
 }

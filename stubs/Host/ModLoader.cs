@@ -97,7 +97,6 @@ public partial class ModLoader : IModLoader
 
     public Mod GetMod(string modID) => mods.FirstOrDefault(m => m.Info.ModID == modID);
     public bool IsModEnabled(string modID) => GetMod(modID) != null;
-    public bool IsModSystemEnabled(string fullName) => systems.Any(s => s.GetType().FullName == fullName);
     public T GetModSystem<T>(bool withInheritance = true) where T : ModSystem
         => (T)systems.FirstOrDefault(s => withInheritance ? s is T : s.GetType() == typeof(T));
     public ModSystem GetModSystem(string fullName) => systems.FirstOrDefault(s => s.GetType().FullName == fullName);

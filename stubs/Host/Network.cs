@@ -30,8 +30,7 @@ public partial class ServerNetworkChannel : IServerNetworkChannel
     public string ChannelName { get; }
     public ServerNetworkChannel(StandInGame game, string name) { this.game = game; ChannelName = name; }
 
-    public IServerNetworkChannel RegisterMessageType<T>() => RegisterMessageType(typeof(T));
-    public IServerNetworkChannel RegisterMessageType(Type type) { if (!types.Contains(type)) types.Add(type); return this; }
+    public IServerNetworkChannel RegisterMessageType<T>() { if (!types.Contains(typeof(T))) types.Add(typeof(T)); return this; }
     public IServerNetworkChannel SetMessageHandler<T>(NetworkClientMessageHandler<T> handler)
     {
         if (!types.Contains(typeof(T))) throw new ArgumentException($"Message type {typeof(T).Name} is not registered on channel {ChannelName}");
@@ -78,8 +77,7 @@ public partial class ClientNetworkChannel : IClientNetworkChannel
 
     /// <summary>Connected when the server has a channel of the same name.</summary>
     public bool Connected => game.Server.ServerApi.NetworkApi.channels.ContainsKey(ChannelName);
-    public IClientNetworkChannel RegisterMessageType<T>() => RegisterMessageType(typeof(T));
-    public IClientNetworkChannel RegisterMessageType(Type type) { if (!types.Contains(type)) types.Add(type); return this; }
+    public IClientNetworkChannel RegisterMessageType<T>() { if (!types.Contains(typeof(T))) types.Add(typeof(T)); return this; }
     public IClientNetworkChannel SetMessageHandler<T>(NetworkServerMessageHandler<T> handler)
     {
         if (!types.Contains(typeof(T))) throw new ArgumentException($"Message type {typeof(T).Name} is not registered on channel {ChannelName}");

@@ -13,7 +13,6 @@ namespace Vintagestory.Common
     public abstract partial class CoreAPIBase
     {
         public abstract ILogger Logger { get; }
-        public string DataBasePath => GamePaths.DataPath;
         public string GetOrCreateDataPath(string foldername)
         {
             var path = Path.Combine(GamePaths.DataPath, foldername);
@@ -117,6 +116,6 @@ namespace Vintagestory.Server
         public IBlockAccessor BlockAccessor => Game.BlockAccessor;
         public IList<Block> Blocks => Game.Blocks;
         public Block GetBlock(int blockId) => Game.BlockById(blockId);
-        public Block GetBlock(AssetLocation blockCode) => Game.Blocks.FirstOrDefault(b => b.Code == blockCode);
+        public Block GetBlock(AssetLocation blockCode) => Game.BlockByCode(blockCode);
     }
 }

@@ -53,6 +53,7 @@ public partial class StandInGame : IDisposable
     public void LogError(Exception e) => WriteLine("[Error] " + e);
 
     public Block BlockById(int id) => id >= 0 && id < Blocks.Count ? Blocks[id] : Blocks[0];
+    public Block BlockByCode(AssetLocation code) => Blocks.FirstOrDefault(b => b.Code == code);
 
     public void LoadMods(IEnumerable<string> modFolders)
     {
@@ -73,7 +74,6 @@ public partial class StandInGame : IDisposable
         Server = new ServerMain(this);
         Server.ModLoader = new ModLoader(Server.ServerApi, Server.Logger, Sources.Where(s => ServerLoads == null || s.Info.ModID == "game" || ServerLoads(s.Info.ModID)));
         Server.ModLoader.RunStart(null);
-        Server.eventManager.TriggerSaveGameLoaded();
         foreach (var phase in new[] { EnumServerRunPhase.GameReady, EnumServerRunPhase.WorldReady, EnumServerRunPhase.RunGame }) Server.eventManager.TriggerRunPhase(phase);
         Pump();
     }

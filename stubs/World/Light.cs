@@ -107,22 +107,26 @@ namespace Vintagestory.Common
 
     public partial class StandInGame
     {
+        /// <summary>The block with the code, added to the registry with the next id on first use.</summary>
+        public Block GetOrAddBlock(AssetLocation code, Func<Block> create)
+        {
+            var block = BlockByCode(code);
+            if (block != null) return block;
+            block = create();
+            block.Code = code;
+            return RegisterBlock(block);
+        }
+
+        /// <summary>The stand-in's own rock: it takes all light.</summary>
+        public Block StandInRock() => GetOrAddBlock(new AssetLocation("game", "standin-rock"), () => new Block { BlockMaterial = EnumBlockMaterial.Stone, LightAbsorption = 99 });
+
         /// <summary>Places a block giving off the light level (0 removes it) at the offset from the first client's player; returns where.</summary>
         public BlockPos PlaceLight(int level, int dx, int dy, int dz)
         {
             var pos = Client.EntityPlayer.Pos.AsBlockPos.Add(dx, dy, dz);
             int id = 0;
             if (level > 0)
-            {
-                var code = new AssetLocation("game", "standin-light-" + level);
-                var block = Blocks.FirstOrDefault(b => b.Code == code);
-                if (block == null)
-                {
-                    block = new Block { BlockId = Blocks.Count, Code = code, BlockMaterial = EnumBlockMaterial.Stone, LightHsv = new byte[] { 0, 0, (byte)level } };
-                    Blocks.Add(block);
-                }
-                id = block.BlockId;
-            }
+                id = GetOrAddBlock(new AssetLocation("game", "standin-light-" + level), () => new Block { BlockMaterial = EnumBlockMaterial.Stone, LightHsv = new byte[] { 0, 0, (byte)level } }).BlockId;
             BlockAccessor.SetBlock(id, pos);
             WriteLine($"[Host] Light {level} at {pos}: block light at the player {BlockAccessor.GetLightLevel(Client.EntityPlayer.Pos.AsBlockPos, EnumLightLevelType.OnlyBlockLight)}");
             return pos;
@@ -131,9 +135,7 @@ namespace Vintagestory.Common
         /// <summary>Walls the first client's player into a closed room of stand-in rock (it takes all light) with the given inner radius.</summary>
         public void EncloseInRoom(int radius)
         {
-            var code = new AssetLocation("game", "standin-rock");
-            var rock = Blocks.FirstOrDefault(b => b.Code == code);
-            if (rock == null) Blocks.Add(rock = new Block { BlockId = Blocks.Count, Code = code, BlockMaterial = EnumBlockMaterial.Stone, LightAbsorption = 99 });
+            var rock = StandInRock();
             var center = Client.EntityPlayer.Pos.AsBlockPos;
             int r = radius + 1;
             for (int dx = -r; dx <= r; dx++)

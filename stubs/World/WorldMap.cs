@@ -394,7 +394,7 @@ namespace Vintagestory.Common
         /// <summary>Places the block with the code at the position, with its block entity when it has one.</summary>
         public Block PlaceBlock(string code, BlockPos pos)
         {
-            Block block = Blocks.FirstOrDefault(b => b.Code == new AssetLocation(code)) ?? throw new ArgumentException("No block " + code);
+            Block block = BlockByCode(new AssetLocation(code)) ?? throw new ArgumentException("No block " + code);
             BlockAccessor.SetBlock(block.BlockId, pos);
             if (block.EntityClass != null) BlockAccessor.SpawnBlockEntity(block.EntityClass, pos);
             Pump();
@@ -451,7 +451,7 @@ namespace Vintagestory.Common
         public ItemStack StackOf(string code, int size = 1)
         {
             var location = new AssetLocation(code);
-            CollectibleObject collectible = (CollectibleObject)Blocks.FirstOrDefault(b => b.Code == location) ?? Items.FirstOrDefault(i => i.Code == location);
+            CollectibleObject collectible = (CollectibleObject)BlockByCode(location) ?? Items.FirstOrDefault(i => i.Code == location);
             return collectible == null ? null : new ItemStack { Collectible = collectible, StackSize = size };
         }
     }
