@@ -102,11 +102,10 @@ public partial class ModLoader : IModLoader
     public ModSystem GetModSystem(string fullName) => systems.FirstOrDefault(s => s.GetType().FullName == fullName);
 
     /// <summary>StartPre, Start, AssetsLoaded, AssetsFinalize, then the side's start, each over all systems in order.</summary>
-    public void RunStart(Action beforeAssetsLoaded)
+    public void RunStart()
     {
         Each("StartPre", s => s.StartPre(api));
         Each("Start", s => s.Start(api));
-        beforeAssetsLoaded?.Invoke();
         Each("AssetsLoaded", s => s.AssetsLoaded(api));
         Each("AssetsFinalize", s => s.AssetsFinalize(api));
         if (api is ICoreServerAPI sapi) Each("StartServerSide", s => s.StartServerSide(sapi));

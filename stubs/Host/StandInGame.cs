@@ -73,7 +73,7 @@ public partial class StandInGame : IDisposable
     {
         Server = new ServerMain(this);
         Server.ModLoader = new ModLoader(Server.ServerApi, Server.Logger, Sources.Where(s => ServerLoads == null || s.Info.ModID == "game" || ServerLoads(s.Info.ModID)));
-        Server.ModLoader.RunStart(null);
+        Server.ModLoader.RunStart();
         foreach (var phase in new[] { EnumServerRunPhase.GameReady, EnumServerRunPhase.WorldReady, EnumServerRunPhase.RunGame }) Server.eventManager.TriggerRunPhase(phase);
         Pump();
     }
@@ -105,7 +105,7 @@ public partial class StandInGame : IDisposable
             centity.Initialize(c.ClientApi);
             c.players.Add(new ClientPlayer(uid, name, privileges, centity));
         }
-        client.ModLoader.RunStart(null);
+        client.ModLoader.RunStart();
 
         Server.eventManager.TriggerPlayerJoin(splayer);
         Server.eventManager.TriggerPlayerNowPlaying(splayer);
