@@ -18,7 +18,7 @@ internal class Launcher {
     /// Must stay uppercase with no separators, because the computed hash is formatted that way and
     /// compared case-sensitively.
     /// </summary>
-    const string ExpectedSha256 = "FCD94456D861AAD9CE9ADE72F53D35E0861B98DDA1899602E3E533287C01F891";
+    const string ExpectedSha256 = "A23E2BE192832202DDBE3916E8EC70DC64AFEBE0EC8D5E598EFA8B300E2E500F";
 
     static int Main(string[] args) {
         // Only one exact argument turns on verify mode; any other arguments lead to a full
