@@ -49,15 +49,17 @@ public class LauncherTests {
     }
 
     [Fact]
-    public void InstallCopiesModsAndRestorePutsBackReplacedFiles() {
+    public void InstallTwiceThenRestoreTwiceLeavesModsAsBefore() {
         using var pack = ZipFile.OpenRead(Path.Combine(Root, "003_part", "Pack.zip"));
         var packMods = pack.Entries.Where(e => e.FullName.StartsWith("World-of-me-1.22.7/Mods/") && e.Name != "").ToList();
-        Assert.NotEmpty(packMods);
+        Assert.True(packMods.Count >= 2);
         var home = NewHome();
         var mods = Directory.CreateDirectory(ModsOf(home)).FullName;
-        foreach (var mod in packMods) File.WriteAllText(Path.Combine(mods, mod.Name), "before");
+        // The user's own files stand under half of the pack's names; the other names are free.
+        var own = packMods.Take(packMods.Count / 2).ToList();
+        foreach (var mod in own) File.WriteAllText(Path.Combine(mods, mod.Name), "before");
 
-        // A second install must keep the file that was there first, not the pack's copy.
+        // A second install (an update) must neither back up the first install's copies nor replace the user's backup.
         Launch(home, Built);
         var (code, output) = Launch(home, Built);
         Assert.Equal(0, code);
@@ -66,9 +68,13 @@ public class LauncherTests {
             Assert.NotNull(installed.GetEntry("modinfo.json"));
         }
 
+        // Restore puts the folder back as it was; a second Restore removes only the pack's copies, so the user's files stay.
         var payload = output.Split('\n').Select(l => l.Trim()).Single(l => l.StartsWith("Комплект распакован: "))["Комплект распакован: ".Length..];
-        Assert.Equal(0, Run(home, Built, Path.Combine(Root, ".tools", "pwsh"), "-NoProfile", "-File", Path.Combine(payload, "Install.ps1"), "-Restore").Code);
-        foreach (var mod in packMods) Assert.Equal("before", File.ReadAllText(Path.Combine(mods, mod.Name)));
+        for (var i = 0; i < 2; i++) {
+            Assert.Equal(0, Run(home, Built, Path.Combine(Root, ".tools", "pwsh"), "-NoProfile", "-File", Path.Combine(payload, "Install.ps1"), "-Restore").Code);
+            Assert.Equal(own.Select(m => m.Name).Order(), Directory.GetFiles(mods).Select(Path.GetFileName).Order());
+            foreach (var mod in own) Assert.Equal("before", File.ReadAllText(Path.Combine(mods, mod.Name)));
+        }
         Directory.Delete(home, true);
     }
 
