@@ -18,7 +18,7 @@ internal class Launcher {
     /// Must stay uppercase with no separators, because the computed hash is formatted that way and
     /// compared case-sensitively.
     /// </summary>
-    const string ExpectedSha256 = "A23E2BE192832202DDBE3916E8EC70DC64AFEBE0EC8D5E598EFA8B300E2E500F";
+    const string ExpectedSha256 = "A129273ADEEC5650EB11E100847BD14203589A69250D8E555895792792C0DEE8";
 
     static int Main(string[] args) {
         // Only one exact argument turns on verify mode; any other arguments lead to a full
