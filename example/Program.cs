@@ -21,6 +21,8 @@ foreach (var (name, verb) in new Dictionary<string, (string help, Action<string[
     ["dialogs"] = ("dialogs [NAME]: list the open dialogs' elements, numbered", a => Print(ClientOf(a).ListDialogs())),
     ["click"] = ("click N [NAME] | click X Y [NAME]: left-click element N of the list, or a screen point", a =>
         Console.WriteLine((a.Length > 1 && int.TryParse(a[1], out var y) ? ClientOf(a[2..]).ClickAt(int.Parse(a[0]), y) : ClientOf(a[1..]).ClickElement(int.Parse(a[0]))) ? "(handled)" : "(nothing there)")),
+    ["wheel"] = ("wheel X Y DELTA [NAME]: turn the mouse wheel at a screen point (negative scrolls down)", a =>
+        Console.WriteLine(ClientOf(a[3..]).MouseWheel(int.Parse(a[0]), int.Parse(a[1]), int.Parse(a[2])) ? "(handled)" : "(nothing there)")),
     ["shape"] = ("shape PLAYER [NAME]: how that player's client NAME builds PLAYER's shape and skin", a => Print(ClientOf(a[1..]).DescribePlayer(a[0]))),
     ["charsel"] = ("charsel [NAME]: open the character dialog", a => ClientOf(a).OpenCharacterDialog()),
     ["place"] = ("place CODE X Y Z: place a block (with its block entity)", a => game.PlaceBlock(a[0], new Vintagestory.API.MathTools.BlockPos(int.Parse(a[1]), int.Parse(a[2]), int.Parse(a[3])))),

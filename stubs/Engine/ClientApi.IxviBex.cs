@@ -278,11 +278,18 @@ namespace Vintagestory.Client.NoObf
         public TextureAtlasPosition this[AssetLocation textureLocation] => null;
     }
 
+    /// <summary>The client's settings of one type by name: a key that names a ClientSettings field of that
+    /// type ("viewDistance" is ClientSettings.ViewDistance) reads and writes that field; others are kept here.</summary>
     public partial class SettingsValue<T> : ISettingsValue<T>
     {
         readonly Dictionary<string, T> values = new();
-        public T Get(string key, T defaultValue = default) => values.TryGetValue(key, out var v) ? v : defaultValue;
-        public void Set(string key, T value) => values[key] = value;
+        static System.Reflection.FieldInfo Field(string key) =>
+            typeof(ClientSettings).GetField(key, System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.IgnoreCase) is { } f && f.FieldType == typeof(T) ? f : null;
+        public T Get(string key, T defaultValue = default) => Field(key) is { } f ? (T)f.GetValue(null) : values.TryGetValue(key, out var v) ? v : defaultValue;
+        public void Set(string key, T value)
+        {
+            if (Field(key) is { } f) f.SetValue(null, value); else values[key] = value;
+        }
     }
 
     public partial class ClientSettingsStore : ISettings

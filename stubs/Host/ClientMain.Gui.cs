@@ -1,5 +1,6 @@
 // The game's stand-in (see README): a client's GUI: its open dialogs, and the mouse and keyboard the
-// host works them with (list the open dialogs' elements, click a point or an element, press a key).
+// host works them with (list the open dialogs' elements, click a point or an element, turn the wheel,
+// press a key).
 using Vintagestory.API.Client;
 using Vintagestory.API.Common;
 using Vintagestory.GameContent;
@@ -63,6 +64,23 @@ namespace Vintagestory.Client.NoObf
             foreach (GuiDialog dialog in Enumerable.Reverse(ClientApi.Gui.OpenedGuis.ToList())) dialog.OnMouseUp(up);
             Game.Pump();
             return mouse.Handled || up.Handled;
+        }
+
+        /// <summary>The mouse moves to a screen point and its wheel turns (negative scrolls down): the most recently
+        /// opened dialog takes it first.</summary>
+        public bool MouseWheel(int x, int y, int delta)
+        {
+            ClientApi.Activate();
+            Input.MouseX = x;
+            Input.MouseY = y;
+            MouseWheelEventArgs args = new() { delta = delta, deltaPrecise = delta };
+            foreach (GuiDialog dialog in Enumerable.Reverse(ClientApi.Gui.OpenedGuis.ToList()))
+            {
+                dialog.OnMouseWheel(args);
+                if (args.IsHandled) break;
+            }
+            Game.Pump();
+            return args.IsHandled;
         }
 
         /// <summary>A left click on the middle of the element with that number in ListDialogs.</summary>

@@ -112,6 +112,7 @@ public partial class StandInGame : IDisposable
         Pump();
         client.Activate();
         client.eventManager.TriggerBlockTexturesLoaded();
+        client.EnsureShadersLoaded();
         client.eventManager.TriggerLevelFinalize();
         foreach (var c in Clients) { c.Activate(); c.eventManager.TriggerPlayerJoin(c.players.First(p => p.PlayerUID == uid)); }
         Pump();

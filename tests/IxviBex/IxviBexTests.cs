@@ -155,6 +155,43 @@ public class IxviBexTests
     }
 
     [Fact]
+    public void VolumetricFogSwitchShowsTheConfigAndTurnsOnAndOff()
+    {
+        using var game = Start();
+        game.Client.PressKey(GlKeys.F8);
+        OpenTab(game, "VolumetricFog");
+        Assert.True(Elements(game).OfType<GuiElementSwitch>().First().On);
+        ClickAfter<GuiElementSwitch>(game, "Enabled");
+        Assert.False((bool)SavedConfig(game)["VolumetricFog"]["Enabled"]);
+        ClickAfter<GuiElementSwitch>(game, "Enabled");
+        Assert.True((bool)SavedConfig(game)["VolumetricFog"]["Enabled"]);
+    }
+
+    [Fact]
+    public void TheWheelScrollsALongPageSoItsLastRowCanBeChanged()
+    {
+        using var game = Start();
+        game.Client.PressKey(GlKeys.F8);
+        OpenTab(game, "VolumetricFog");
+        var dialog = game.Client.ClientApi.Gui.OpenedGuis.Single().Composers.Values.Single().Bounds;
+        var saturation = Elements(game).OfType<GuiElementSlider>().Last();
+        Assert.False(dialog.PointInside(saturation.Bounds.renderX, saturation.Bounds.renderY));
+
+        // Over a row's label, not a slider: the page scrolls to its end.
+        var label = Elements(game).First(e => Label(e) == "Brightness").Bounds;
+        Assert.True(game.Client.MouseWheel((int)label.renderX + 5, (int)label.renderY + 5, -100));
+        Assert.True(dialog.PointInside(saturation.Bounds.renderX, saturation.Bounds.renderY + saturation.Bounds.OuterHeight));
+
+        Assert.True(game.Client.ClickElement(Elements(game).IndexOf(saturation)));
+        ClickAfter<GuiElementSwitch>(game, "Room fog");
+        ClickButton(game, "Save");
+        var saved = JObject.Parse(File.ReadAllText(Path.Combine(GamePaths.ModConfig, "ixvibex.json")));
+        Assert.Equal(saturation.GetValue() / 2f, (float)saved["VolumetricFog"]["ColoredGlassSaturation"]);
+        Assert.NotEqual(8f, (float)saved["VolumetricFog"]["ColoredGlassSaturation"]);
+        Assert.False((bool)saved["VolumetricFog"]["RoomColoredGlass"]);
+    }
+
+    [Fact]
     public void ShaderSlotCapacityIsRaised()
     {
         using var game = Start();
@@ -183,11 +220,28 @@ public class IxviBexTests
         Directory.CreateDirectory(Path.Combine(other, "assets", "game", "shaders"));
         File.WriteAllText(Path.Combine(other, "modinfo.json"), "{ \"type\": \"content\", \"modid\": \"othershaders\", \"name\": \"Other Shaders\", \"version\": \"2.0.0\" }");
         File.WriteAllText(Path.Combine(other, "assets", "game", "shaders", "chunkopaque.fsh"), "#version 330 core\nvoid main() { }\n");
+        // Its final composition lacks the uniforms Bloom needs.
+        File.WriteAllText(Path.Combine(other, "assets", "game", "shaders", "final.fsh"), "#version 330 core\nuniform sampler2D primaryScene;\nout vec4 outColor;\nvoid main() { outColor = texture(primaryScene, vec2(0.5)); }\n");
 
         using var game = Start(null, other);
-        Assert.Contains("chunkopaque.fsh", File.ReadAllText(Path.Combine(GamePaths.DataPath, "IxviBexLogs", "conflicts.log")));
+        string log = File.ReadAllText(Path.Combine(GamePaths.DataPath, "IxviBexLogs", "conflicts.log"));
+        Assert.Contains("chunkopaque.fsh", log);
+        Assert.Matches(@"final\.fsh +Other Shaders 2\.0\.0\r?\n +off: Bloom,", log);
         game.Client.PressKey(GlKeys.F8);
         OpenTab(game, "Status");
-        Assert.DoesNotContain("IxviBex found no conflicts.", Labels(game));
+        var labels = Labels(game);
+        Assert.DoesNotContain("IxviBex found no conflicts.", labels);
+        Assert.Contains("Off: Bloom,", labels[labels.IndexOf("final.fsh") + 1]);
+    }
+
+    [Fact]
+    public void APlayerWhoJoinsLaterWritesTheConflictLogInTheirOwnDataFolder()
+    {
+        using var game = Start();
+        string hostLog = Path.Combine(GamePaths.DataPath, "IxviBexLogs", "conflicts.log");
+        File.Delete(hostLog);
+        game.JoinPlayer("Player2");
+        Assert.True(File.Exists(Path.Combine(GamePaths.DataPath, "Clients", "Player2", "IxviBexLogs", "conflicts.log")));
+        Assert.False(File.Exists(hostLog));
     }
 }

@@ -319,7 +319,8 @@ namespace Vintagestory.API.Client
         public override string ToString() => $"scrollbar {CurrentYPosition:0}/{Math.Max(0, totalHeight - visibleHeight):0} {Bounds}";
     }
 
-    /// <summary>Holds child elements placed inside its own bounds; mouse events go on to the children.</summary>
+    /// <summary>Holds child elements placed inside its own bounds; mouse events go on to the children. When composed,
+    /// it takes the height of what it holds (down to its lowest child's bottom edge), so a scrollbar can span it.</summary>
     public partial class GuiElementContainer : GuiElement
     {
         public List<GuiElement> Elements = new();
@@ -331,6 +332,8 @@ namespace Vintagestory.API.Client
         }
         public override void ComposeElements(Context ctx, ImageSurface surface)
         {
+            Bounds.fixedHeight = Elements.Select(e => e.Bounds.fixedY + e.Bounds.fixedHeight + 2 * e.Bounds.fixedPaddingY).DefaultIfEmpty(0).Max();
+            Bounds.CalcWorldBounds();
             foreach (var e in Elements) e.ComposeElements(ctx, surface);
         }
         public override void RenderInteractiveElements(float deltaTime)

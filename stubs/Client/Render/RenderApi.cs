@@ -109,7 +109,7 @@ namespace Vintagestory.Client.NoObf
             [EnumRenderStage.AfterFinalComposition] = new[] { "final" },
         };
 
-        /// <summary>Loads the game's shader programs once, before the first frame (the mods have started by then).</summary>
+        /// <summary>Loads the game's shader programs once, before the level is finalized (the mods have started by then).</summary>
         public void EnsureShadersLoaded()
         {
             if (shadersLoaded) return;
