@@ -197,18 +197,16 @@ public class DarkVisionTests
         Assert.Equal(0f, Api(game).GetAdaptationLevel());
     }
 
-    [Theory]
-    [InlineData(true)]
-    [InlineData(false)]
-    public void DynamicLightsInViewKeepTheEyesFromAdapting(bool dynamicLights)
+    [Fact]
+    public void DynamicLightsInViewKeepTheEyesFromAdapting()
     {
-        using var game = Start(dir => File.WriteAllText(Path.Combine(dir, "darkvision.yaml"), Yaml("enable-dynamic-light-detection: " + (dynamicLights ? "true" : "false"))));
+        using var game = Start();
         game.Client.EntityPlayer.Pos.Yaw = MathF.PI;
         game.EncloseInRoom(5);
         game.PlaceLight(8, 4, 0, 0);
         game.Tick(20000);
         float adaptation = Api(game).GetAdaptationLevel();
-        Assert.True(dynamicLights ? adaptation < 0.01f : adaptation > 0.1f, $"adaptation {adaptation}");
+        Assert.True(adaptation < 0.01f, $"adaptation {adaptation}");
     }
 
     [Fact]

@@ -57,7 +57,7 @@ public class IxviBexRenderTests
     {
         using var game = Start();
         Assert.True(PatchedByIxviBex(typeof(TCTCache), "CalcBlockFaceLight"));
-        game.Client.PressKey(GlKeys.F8);
+        game.Client.KeyDown(GlKeys.F8);
         IxviBexTests.OpenTab(game, "BlockLight");
         int Switch() => game.Client.OpenDialogElements().FindIndex(e => e is GuiElementSwitch);
 

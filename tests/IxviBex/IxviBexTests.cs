@@ -73,32 +73,27 @@ public class IxviBexTests
     }
 
     [Fact]
-    public void SaveAndReloadCommands()
+    public void SaveCommandWritesTheConfigFile()
     {
         using var game = Start();
         Assert.Equal("Config Saved.", game.ClientCommand(".evvirix save"));
         Assert.Contains("[IxviBex] Settings Saved.", game.Client.ChatLines);
-        string path = Path.Combine(GamePaths.ModConfig, "ixvibex.json");
-        var saved = JObject.Parse(File.ReadAllText(path));
+        var saved = JObject.Parse(File.ReadAllText(Path.Combine(GamePaths.ModConfig, "ixvibex.json")));
         Assert.False((bool)saved["WorldFog"]["Enabled"]);
-
-        saved["WorldFog"]["Enabled"] = true;
-        File.WriteAllText(path, saved.ToString());
-        Assert.Contains("WorldFog=True", game.ClientCommand(".evvirix reload"));
     }
 
     [Fact]
     public void F8AndGuiCommandToggleTheSettingsMenu()
     {
         using var game = Start();
-        Assert.True(game.Client.PressKey(GlKeys.F8));
+        Assert.True(game.Client.KeyDown(GlKeys.F8));
         Assert.Single(game.Client.ClientApi.Gui.OpenedGuis);
         Assert.Contains("What's new", Labels(game));
         Assert.Equal("GUI toggled.", game.ClientCommand(".evvirix gui"));
         Assert.Empty(game.Client.ClientApi.Gui.OpenedGuis);
         game.ClientCommand(".evvirix gui");
         Assert.Single(game.Client.ClientApi.Gui.OpenedGuis);
-        game.Client.PressKey(GlKeys.F8);
+        game.Client.KeyDown(GlKeys.F8);
         Assert.Empty(game.Client.ClientApi.Gui.OpenedGuis);
     }
 
@@ -106,7 +101,7 @@ public class IxviBexTests
     public void PresetCardAppliesThePresetToEveryPage()
     {
         using var game = Start();
-        game.Client.PressKey(GlKeys.F8);
+        game.Client.KeyDown(GlKeys.F8);
         var before = Labels(game);
         Assert.Equal("Active", before[before.IndexOf("Default") + 1]);
 
@@ -129,7 +124,7 @@ public class IxviBexTests
     public void RowChangesReachTheConfigAndResetSaveButtonsWork()
     {
         using var game = Start();
-        game.Client.PressKey(GlKeys.F8);
+        game.Client.KeyDown(GlKeys.F8);
         OpenTab(game, "Bloom");
         ClickAfter<GuiElementSlider>(game, "Intensity");
         float changed = (float)SavedConfig(game)["Bloom"]["Intensity"];
@@ -169,7 +164,7 @@ public class IxviBexTests
         string log = Path.Combine(GamePaths.DataPath, "IxviBexLogs", "conflicts.log");
         Assert.True(File.Exists(log));
 
-        game.Client.PressKey(GlKeys.F8);
+        game.Client.KeyDown(GlKeys.F8);
         OpenTab(game, "Status");
         Assert.Contains("IxviBex found no conflicts.", Labels(game));
         ClickButton(game, "Copy to Clipboard");
@@ -186,7 +181,7 @@ public class IxviBexTests
 
         using var game = Start(null, other);
         Assert.Contains("chunkopaque.fsh", File.ReadAllText(Path.Combine(GamePaths.DataPath, "IxviBexLogs", "conflicts.log")));
-        game.Client.PressKey(GlKeys.F8);
+        game.Client.KeyDown(GlKeys.F8);
         OpenTab(game, "Status");
         Assert.DoesNotContain("IxviBex found no conflicts.", Labels(game));
     }

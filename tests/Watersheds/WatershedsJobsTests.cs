@@ -43,8 +43,22 @@ public class WatershedsJobsTests
         int before = WatershedsConfigAccess.Instance.FlowSimulation.FlowStageIterationsPerChunk;
         Assert.Contains("can't be changed", game.ServerCommand("/watersheds testconfigchange FlowSimulation FlowStageIterationsPerChunk " + (before + 1)));
         Assert.Equal(before, WatershedsConfigAccess.Instance.FlowSimulation.FlowStageIterationsPerChunk);
+    }
+
+    [Fact]
+    public void ClearStreamMapsDropsTheCachedAndStoredMapsSoTheyAreBuiltAgain()
+    {
+        using var game = Host.Start("Watersheds");
+        game.GenerateChunkColumn(15926, 15961);
+        var storage = WatershedsMod.Instance.watershedGeneration.chunkStorage;
+        var drain = storage.GetSmall((15926, 15961)).StreamsInfluencingThisChunk.Value.First();
+        var map = storage.TryGetCachedStreamMap((drain.X, drain.Z));
+        Assert.NotNull(map);
+        Assert.True(SpinWait.SpinUntil(() => storage.StreamMapDatabase.RetrieveSmall((drain.X, drain.Z)) != null, 10000));
 
         Assert.Contains("cleared", game.ServerCommand("/watersheds clearstreammaps"));
+        Assert.Null(storage.StreamMapDatabase.RetrieveSmall((drain.X, drain.Z)));
+        Assert.NotSame(map, storage.TryGetCachedStreamMap((drain.X, drain.Z)));
     }
 }
 

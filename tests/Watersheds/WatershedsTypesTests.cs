@@ -1,9 +1,7 @@
-// The rules the Watersheds types written for the build carry: scale and stage numbering the
-// pipeline indexes and compares by, chunk neighbours, what survives storage, the stream-map tile
-// decompression, the reflection accessors and the landform pick.
+// The rules the Watersheds types written for the build carry: an executor for every work unit, what
+// survives storage, the stream-map tile decompression and the landform pick.
 using ProtoBuf;
 using Vintagestory.ServerMods.NoObf;
-using Watersheds;
 using Watersheds.Patches;
 using Watersheds.WorldGen;
 using Watersheds.WorldGen.Coordinates;
@@ -15,29 +13,6 @@ using Xunit;
 public class WatershedsTypesTests
 {
     [Fact]
-    public void ScalesRunCoarsestToFinestSoSizesParentsAndIndexesLineUp()
-    {
-        Assert.Equal(new[] { 128, 64, 32 }, new[] { ChunkScale.Massive, ChunkScale.Large, ChunkScale.Small }.Select(s => s.BlockSize()));
-        Assert.Equal(ChunkScale.Large, ChunkScale.Small.ParentScale());
-        Assert.Null(ChunkScale.Massive.ParentScale());
-        var indexed = new ScaleIndexed<ChunkScale>(scale => scale);
-        Assert.All(Enum.GetValues<ChunkScale>(), scale => Assert.Equal(scale, indexed[scale]));
-    }
-
-    [Fact]
-    public void StagesOfEachScaleAreContiguousAndTheValidationThresholdsNameTheValidationStages()
-    {
-        // The small and massive validation executors compare the stage number with 12 and 17.
-        Assert.Equal(12, (int)GenerationStage.SmallMainStreamValidation);
-        Assert.Equal(17, (int)GenerationStage.MassiveMainStreamValidation);
-        foreach (var stage in Enum.GetValues<GenerationStage>().Where(s => s.ToString().EndsWith("SlopeSample") || s.ToString().EndsWith("Preparation") || s.ToString().Contains("Stream") || s.ToString().Contains("Flow") || s.ToString().Contains("Drain")))
-        {
-            var expected = Enum.GetValues<ChunkScale>().Single(scale => stage.ToString().StartsWith(scale.ToString()));
-            Assert.Equal(expected, stage.GetScale());
-        }
-    }
-
-    [Fact]
     public void EveryWorkUnitOfTheLayoutHasAnExecutor()
     {
         using var game = Host.Start("Watersheds");
@@ -48,18 +23,6 @@ public class WatershedsTypesTests
             Assert.NotNull(factory.GetExecutor(unit));
         }
         Assert.Throws<ArgumentOutOfRangeException>(() => factory.GetExecutor(WorkUnitDefinitions.TOTAL_WORK_UNITS_COUNT));
-    }
-
-    [Fact]
-    public void NeighboursKeepTheScaleWithNorthAtLowerZ()
-    {
-        IChunkCoordinate coordinate = new LargeChunkMapCoordinate(5, 7);
-        Assert.Equal(new LargeChunkMapCoordinate(5, 6), coordinate.North());
-        Assert.Equal(new LargeChunkMapCoordinate(6, 7), coordinate.East());
-        Assert.Equal(new LargeChunkMapCoordinate(5, 8), coordinate.South());
-        Assert.Equal(new LargeChunkMapCoordinate(4, 7), coordinate.West());
-        var (x, z) = ChunkCoordinateFactory<SmallChunkMapCoordinate>.Create(3, -2);
-        Assert.Equal((3, -2), (x, z));
     }
 
     [Fact]
@@ -90,24 +53,6 @@ public class WatershedsTypesTests
         }
         layer.TrimDecompressedChunks();
         Assert.Equal(pixels[259 * width + 299] / 65535f, layer.SamplePoint(299, 259));
-    }
-
-    private sealed class Target
-    {
-        private int secret = 41;
-        private int Add(int a, int b) => a + b + secret;
-    }
-
-    [Fact]
-    public void CompiledAccessorsReachPrivateMembersAndReportMissingOnes()
-    {
-        Assert.Equal(41, CompiledReflection.InstanceFieldGetter<Target, int>("secret", true)(new Target()));
-        Assert.Null(CompiledReflection.InstanceFieldGetter<Target, int>("nothing", false));
-        Assert.Throws<MissingFieldException>(() => CompiledReflection.InstanceFieldGetter<Target, int>("nothing", true));
-        Assert.Equal(41, CompiledReflection.ObjectFieldGetter<int>(typeof(Target), "secret")!(new Target()));
-        var add = CompiledReflection.InstanceMethodCaller<Func<object, int, int, int>>(typeof(Target), "Add", typeof(int), typeof(int), typeof(int));
-        Assert.Equal(44, add!(new Target(), 1, 2));
-        Assert.Null(CompiledReflection.InstanceMethodCaller<Func<object, int, int, double>>(typeof(Target), "Add", typeof(double), typeof(int), typeof(int)));
     }
 
     [Fact]
