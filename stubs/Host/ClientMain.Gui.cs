@@ -98,7 +98,8 @@ namespace Vintagestory.Client.NoObf
             Game.Pump();
         }
 
-        /// <summary>A key goes to the most recently opened dialog first, then to the hotkeys.</summary>
+        /// <summary>A key goes to the most recently opened dialog first, then to the hotkeys mapped to it until
+        /// one handler handles it.</summary>
         public bool KeyDown(GlKeys key, bool ctrl = false, bool alt = false, bool shift = false)
         {
             ClientApi.Activate();
@@ -108,8 +109,14 @@ namespace Vintagestory.Client.NoObf
                 dialog.OnKeyDown(args);
                 if (args.Handled) break;
             }
+            foreach (var hk in Input.HotKeys.Values.ToList())
+            {
+                if (args.Handled) break;
+                var m = hk.CurrentMapping;
+                args.Handled = m.KeyCode == (int)key && m.Ctrl == ctrl && m.Alt == alt && m.Shift == shift && hk.Handler != null && hk.Handler(m);
+            }
             Game.Pump();
-            return args.Handled || PressKey(key, ctrl, alt, shift);
+            return args.Handled;
         }
     }
 }

@@ -94,21 +94,5 @@ namespace Vintagestory.Client.NoObf
         public IList<Block> Blocks => Game.Blocks;
         public Block GetBlock(int blockId) => Game.BlockById(blockId);
         public Block GetBlock(AssetLocation blockCode) => Game.BlockByCode(blockCode);
-
-        /// <summary>Presses a key: every hotkey mapped to it runs its handler until one handles it.</summary>
-        public bool PressKey(GlKeys key, bool ctrl = false, bool alt = false, bool shift = false)
-        {
-            Activate();
-            foreach (var hk in Input.HotKeys.Values.ToList())
-            {
-                var m = hk.CurrentMapping;
-                if (m.KeyCode == (int)key && m.Ctrl == ctrl && m.Alt == alt && m.Shift == shift && hk.Handler != null && hk.Handler(m))
-                {
-                    Game.Pump();
-                    return true;
-                }
-            }
-            return false;
-        }
     }
 }
