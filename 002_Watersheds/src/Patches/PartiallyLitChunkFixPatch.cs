@@ -29,10 +29,10 @@ public static class PartiallyLitChunkFixPatch
 
     private static void OnChunkColumnLoaded(Vec2i chunkCoord, IWorldChunk[] chunks)
     {
-        if (chunks == null || chunks.Length == 0 || chunks[0]?.GetModdata(StreamWaterModdataKey) == null) return;
+        if (chunks[0].GetModdata(StreamWaterModdataKey) == null) return;
         foreach (IWorldChunk chunk in chunks)
         {
-            chunk?.MarkModified();
+            chunk.MarkModified();
         }
     }
 }

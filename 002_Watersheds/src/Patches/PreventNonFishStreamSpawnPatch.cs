@@ -14,7 +14,6 @@ public static class PreventNonFishStreamSpawnPatch
     /// <summary>False (no spawn) for a non-fish water creature whose spawn position holds stream water.</summary>
     public static bool OnTrySpawnEntity(IBlockAccessor blockAccessor, ref EntityProperties properties, Vec3d spawnPosition, long herdId)
     {
-        if (properties == null || spawnPosition == null) return true;
         if (!StreamWaterSpawnHelper.ShouldPreventStreamSpawn(properties)) return true;
         return !StreamWaterSpawnHelper.IsStreamWaterBlock(blockAccessor, spawnPosition.AsBlockPos);
     }

@@ -105,7 +105,7 @@ public readonly struct PixelMapCoordinate : IMapCoordinate, IEquatable<PixelMapC
 /// Immutable base map coordinate.
 /// </summary>
 [ProtoContract]
-public readonly struct MapCoordinate : IMapCoordinate, IEquatable<MapCoordinate>
+public readonly struct MapCoordinate : IMapCoordinate
 {
     /// <summary>
     /// An integer pair with no scale of its own. Unlike the other structs it has no conversions or
@@ -245,7 +245,7 @@ public readonly struct WorldMapCoordinate : IMapCoordinate, IEquatable<WorldMapC
 /// Immutable SmallChunk coordinate (32×32 world blocks)
 /// </summary>
 [ProtoContract]
-public readonly struct SmallChunkMapCoordinate : IMapCoordinate, IChunkCoordinate, IEquatable<SmallChunkMapCoordinate>
+public readonly struct SmallChunkMapCoordinate : IMapCoordinate, IChunkCoordinate
 {
     /// <summary>
     /// This is the side length in blocks. ToWorldCoordinate and GetCenterWorldCoordinate multiply
@@ -382,7 +382,7 @@ public readonly struct SmallChunkMapCoordinate : IMapCoordinate, IChunkCoordinat
 /// Immutable LargeChunk coordinate (contains 2x2 SmallChunks)
 /// </summary>
 [ProtoContract]
-public readonly struct LargeChunkMapCoordinate : IMapCoordinate, IChunkCoordinate, IEquatable<LargeChunkMapCoordinate>
+public readonly struct LargeChunkMapCoordinate : IMapCoordinate, IChunkCoordinate
 {
     /// <summary>
     /// Sixty-four blocks is twice the small chunk size. The child methods below hard-code the 2 × 2
@@ -588,7 +588,7 @@ public readonly struct LargeChunkMapCoordinate : IMapCoordinate, IChunkCoordinat
 /// Immutable MassiveChunk coordinate (contains 2x2 LargeChunks = 128x128 world blocks)
 /// </summary>
 [ProtoContract]
-public readonly struct MassiveChunkMapCoordinate : IMapCoordinate, IChunkCoordinate, IEquatable<MassiveChunkMapCoordinate>
+public readonly struct MassiveChunkMapCoordinate : IMapCoordinate, IChunkCoordinate
 {
     /// <summary>
     /// This is the divisor WorldMapCoordinate.ToMassiveChunkCoordinate uses, twice the large chunk

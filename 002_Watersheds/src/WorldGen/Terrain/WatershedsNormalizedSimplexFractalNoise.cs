@@ -3,7 +3,7 @@
  * gradient noise in [-1, 1] at twice the previous octave's frequency. ForColumn fixes the column
  * (x, z) and the landform-blended amplitudes and thresholds of every octave, so a column only
  * varies with Y. An octave contributes its amplitude times (noise - threshold); the sum is the raw
- * density, and NoiseValueCurve squashes it into (0, 1), the range landform Y thresholds use. Near
+ * density, and NoiseValueCurveInverse turns a landform Y threshold in (0, 1) into that scale. Near
  * streams the positive (mound) part of each octave is damped, more so for the finer octaves:
  * the asymmetric mound canyoning that carves through bumps in a stream's way.
  */
@@ -53,12 +53,10 @@ public class WatershedsNormalizedSimplexFractalNoise
     public ColumnNoise ForColumn(double thresholdNoiseScale, double[] amps, double[] thresholds, double x, double z)
         => new(this, thresholdNoiseScale, amps, thresholds, x, z);
 
-    /// <summary>Squashes a raw density into (0, 1); 0 maps to 0.5.</summary>
-    public static double NoiseValueCurve(double value) => 0.5 + (0.5 * value / Math.Sqrt(1 + (value * value)));
-
     /// <summary>
-    /// Inverse of NoiseValueCurve: the raw density that curves to the given value. 1 or more gives
-    /// positive infinity, 0 or less negative infinity.
+    /// The raw density that the curve 0.5 + 0.5 v / sqrt(1 + v^2), which squashes densities into
+    /// (0, 1) with 0 at 0.5, maps to the given value. 1 or more gives positive infinity, 0 or less
+    /// negative infinity.
     /// </summary>
     public static double NoiseValueCurveInverse(double curved)
     {
