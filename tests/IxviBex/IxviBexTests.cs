@@ -153,7 +153,7 @@ public class IxviBexTests
     public void VolumetricFogSwitchShowsTheConfigAndTurnsOnAndOff()
     {
         using var game = Start();
-        game.Client.PressKey(GlKeys.F8);
+        game.Client.KeyDown(GlKeys.F8);
         OpenTab(game, "VolumetricFog");
         Assert.True(Elements(game).OfType<GuiElementSwitch>().First().On);
         ClickAfter<GuiElementSwitch>(game, "Enabled");
@@ -166,7 +166,7 @@ public class IxviBexTests
     public void TheWheelScrollsALongPageSoItsLastRowCanBeChanged()
     {
         using var game = Start();
-        game.Client.PressKey(GlKeys.F8);
+        game.Client.KeyDown(GlKeys.F8);
         OpenTab(game, "VolumetricFog");
         var dialog = game.Client.ClientApi.Gui.OpenedGuis.Single().Composers.Values.Single().Bounds;
         var saturation = Elements(game).OfType<GuiElementSlider>().Last();
