@@ -193,7 +193,7 @@ namespace Vintagestory.Client.NoObf
         public Dictionary<string, int> textureLocations = new();
         public Dictionary<string, UBORef> UBOs = new();
 
-        void Set(string name, object value) { if (HasUniform(name)) UniformValues[name] = value; }
+        void Set(string name, object value) => Record(name, value);
         public void Uniform(string uniformName, Vec2f value) => Set(uniformName, value);
         public void Uniform(string uniformName, Vec3f value) => Set(uniformName, value);
         public void Uniform(string uniformName, Vec4f value) => Set(uniformName, value);
@@ -209,10 +209,7 @@ namespace Vintagestory.Client.NoObf
             if (!textureLocations.TryGetValue(samplerName, out int unit)) textureLocations[samplerName] = unit = textureLocations.Count;
             BindTexture2D(samplerName, textureId, unit);
         }
-        public void BindTextureCube(string samplerName, int textureId, int textureNumber)
-        {
-            if (HasUniform(samplerName)) BoundTextures[samplerName] = textureId;
-        }
+        public void BindTextureCube(string samplerName, int textureId, int textureNumber) => Record(samplerName, textureId, texture: true);
     }
 
     public partial class ClientShaderAPI

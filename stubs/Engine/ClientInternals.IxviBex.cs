@@ -321,7 +321,7 @@ namespace Vintagestory.Client.NoObf
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void RenderFinalComposition() => FinalCompositionRuns++;
 
-        public void RenderFullscreenTriangle(MeshRef quad = null) => FullscreenDraws++;
+        public void RenderFullscreenTriangle(MeshRef quad = null) { FullscreenDraws++; GL.Drawn(); }
 
         /// <summary>(Re)binds one of the game's frame buffers as the target.</summary>
         public void LoadFrameBuffer(EnumFrameBuffer which)

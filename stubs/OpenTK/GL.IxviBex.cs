@@ -2,8 +2,9 @@
  * Stand-in for OpenTK's GL calls (not OpenTK, no GPU): the further calls the render add-on makes.
  * Ids are handed out for buffers and queries too; the state these calls set (bound textures per
  * unit, texture sizes and formats, blend, cull, depth mask, scissor, draw buffers, pixel store) is
- * kept and read back through Get*. Uniform locations are those the linked program declares.
- * Queries report zero samples and zero time, as nothing is drawn.
+ * kept and read back through Get*. Uniform locations are those the linked program declares; a value
+ * set at a location goes to the program in use. A samples-passed query counts the meshes drawn while
+ * it was open; time queries report zero, as nothing is drawn.
  */
 using Vintagestory.Client.NoObf;
 
@@ -39,11 +40,27 @@ namespace OpenTK.Graphics.OpenGL
         public static void GenQueries(int n, int[] ids) { for (int i = 0; i < n; i++) ids[i] = GenQuery(); }
         public static void DeleteQuery(int id) { lock (Sync) queries.Remove(id); }
         public static void DeleteQueries(int n, int[] ids) { for (int i = 0; i < n; i++) DeleteQuery(ids[i]); }
-        public static void BeginQuery(QueryTarget target, int id) { }
-        public static void EndQuery(QueryTarget target) { }
+        static readonly Dictionary<QueryTarget, (int Id, long Start)> openQueries = new();
+        static readonly Dictionary<int, long> queryResults = new();
+        static long samplesDrawn;
+        /// <summary>A draw: it covers the viewport, and the samples-passed queries open at the time count it.</summary>
+        public static void Drawn() { lock (Sync) samplesDrawn += (long)viewport[2] * viewport[3]; }
+        public static void BeginQuery(QueryTarget target, int id) { lock (Sync) openQueries[target] = (id, samplesDrawn); }
+        public static void EndQuery(QueryTarget target)
+        {
+            lock (Sync)
+            {
+                if (!openQueries.Remove(target, out var open)) return;
+                long samples = samplesDrawn - open.Start;
+                queryResults[open.Id] = target switch { QueryTarget.SamplesPassed => samples, QueryTarget.AnySamplesPassed => samples > 0 ? 1 : 0, _ => 0 };
+            }
+        }
         public static void QueryCounter(int id, QueryCounterTarget target) { }
-        public static void GetQueryObject(int id, GetQueryObjectParam pname, out int value) => value = pname == GetQueryObjectParam.QueryResultAvailable ? 1 : 0;
-        public static void GetQueryObject(int id, GetQueryObjectParam pname, out long value) => value = pname == GetQueryObjectParam.QueryResultAvailable ? 1 : 0;
+        public static void GetQueryObject(int id, GetQueryObjectParam pname, out int value) { GetQueryObject(id, pname, out long v); value = (int)Math.Min(int.MaxValue, v); }
+        public static void GetQueryObject(int id, GetQueryObjectParam pname, out long value)
+        {
+            lock (Sync) value = pname == GetQueryObjectParam.QueryResultAvailable ? 1 : queryResults.GetValueOrDefault(id);
+        }
 
         public static void ActiveTexture(TextureUnit texture) => activeTexture = (int)texture;
         static readonly Dictionary<int, TextureTarget> textureTargets = new();
@@ -164,18 +181,13 @@ namespace OpenTK.Graphics.OpenGL
 
         /// <summary>The index of a uniform the linked program declares, or -1.</summary>
         public static int GetUniformLocation(int program, string name)
-        {
-            var prog = ShaderRegistry.Programs.FirstOrDefault(p => p.ProgramId == program);
-            if (prog == null) return -1;
-            int i = 0;
-            foreach (string u in prog.Uniforms.Keys) { if (u == name) return i; i++; }
-            return -1;
-        }
+            => ShaderRegistry.Programs.FirstOrDefault(p => p.ProgramId == program)?.uniformLocations.GetValueOrDefault(name, -1) ?? -1;
+        static void SetUniform(int location, object value) => ShaderRegistry.Programs.FirstOrDefault(p => p.ProgramId == currentProgram && currentProgram != 0)?.UniformAt(location, value);
         public static int GetUniformBlockIndex(int program, string name) => -1;
         public static void GetActiveUniformBlock(int program, int index, ActiveUniformBlockParameter pname, out int value) => value = 0;
         public static void UniformBlockBinding(int program, int index, int binding) { }
-        public static void Uniform1(int location, int v) { }
-        public static void Uniform1(int location, float v) { }
-        public static void Uniform3(int location, float x, float y, float z) { }
+        public static void Uniform1(int location, int v) => SetUniform(location, v);
+        public static void Uniform1(int location, float v) => SetUniform(location, v);
+        public static void Uniform3(int location, float x, float y, float z) => SetUniform(location, new Vintagestory.API.MathTools.Vec3f(x, y, z));
     }
 }

@@ -117,7 +117,7 @@ namespace Vintagestory.Client.NoObf
             ShaderRegistry.Load(Game.Assets, Logger);
         }
 
-        /// <summary>Renders frames; returns one line per stage that ran something in the last frame.</summary>
+        /// <summary>Renders frames; returns one line per stage that ran something in the last frame, then one per program it used.</summary>
         public List<string> RenderFrames(int frames, float deltaTime = 1 / 60f)
         {
             Activate();
@@ -126,6 +126,7 @@ namespace Vintagestory.Client.NoObf
             for (int i = 0; i < frames; i++)
             {
                 report.Clear();
+                lock (ShaderProgramBase.UsedThisFrame) ShaderProgramBase.UsedThisFrame.Clear();
                 RenderApi.CurrentFrameBuffer = RenderApi.FrameBuffers[0];
                 foreach (EnumRenderStage stage in Enum.GetValues<EnumRenderStage>())
                 {
@@ -155,6 +156,9 @@ namespace Vintagestory.Client.NoObf
                 }
                 FramesRendered++;
             }
+            // Then each program the last frame used, with the uniforms and samplers set on it.
+            lock (ShaderProgramBase.UsedThisFrame)
+                report.AddRange(ShaderProgramBase.UsedThisFrame.Select(p => $"  {p.Key}: {(p.Value.Count == 0 ? "-" : string.Join(" ", p.Value))}"));
             return report;
         }
 
@@ -192,7 +196,8 @@ namespace Vintagestory.Client.NoObf
         FrameBufferRef current;
         public int FrameWidth { get; set; } = 1280;
         public int FrameHeight { get; set; } = 720;
-        public List<FrameBufferRef> FrameBuffers { get; } = new();
+        /// <summary>The platform's list of the game's framebuffers.</summary>
+        public List<FrameBufferRef> FrameBuffers => client.Platform.FrameBuffers;
         public int AtlasTextureId { get; }
         /// <summary>Meshes drawn since the start, as nothing shows them.</summary>
         public long MeshesRendered { get; private set; }
@@ -201,13 +206,15 @@ namespace Vintagestory.Client.NoObf
         {
             this.client = client;
             // The game's frame buffers at their EnumFrameBuffer index: primary (colour, glow, normal, position),
-            // transparent, god rays at 7, the shadow maps at 11 and 12, SSAO and its two blur targets at 13 to 15.
+            // transparent, the liquid depth at 5, god rays at 7, the shadow maps at 11 and 12, SSAO and its two blur targets at 13 to 15.
+            FrameBuffers.Clear();
             FrameBuffers.Add(MakeGameFrameBuffer("primary", 4, true));
             FrameBuffers.Add(MakeGameFrameBuffer("transparent", 2, true));
             for (int i = 2; i < 16; i++)
             {
                 FrameBuffers.Add(i switch
                 {
+                    5 => MakeGameFrameBuffer("buffer5", 1, true),
                     7 => MakeGameFrameBuffer("godrays", 1, false),
                     11 => MakeGameFrameBuffer("shadowmapfar", 0, true),
                     12 => MakeGameFrameBuffer("shadowmapnear", 0, true),
@@ -265,7 +272,9 @@ namespace Vintagestory.Client.NoObf
         public void DeleteMesh(MeshRef meshRef) => meshRef.Disposed = true;
         public void RenderMesh(MeshRef meshRef)
         {
-            if (meshRef != null && !meshRef.Disposed) MeshesRendered++;
+            if (meshRef == null || meshRef.Disposed) return;
+            MeshesRendered++;
+            GL.Drawn();
         }
 
         public void GenTexture(RawTexture data) => data.TextureId = GL.GenTexture();

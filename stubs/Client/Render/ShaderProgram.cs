@@ -2,7 +2,8 @@
  * Stand-in for the game client's shader program classes (Vintagestory.Client.NoObf). Use, Stop and
  * BindTexture2D are real methods that the render frame calls, so Harmony patches on them run; they
  * are kept from being inlined for that reason. Compiling parses the declared attributes, uniforms
- * and samplers out of the sources; a GL program id is handed out, nothing is sent to a GPU.
+ * and samplers out of the sources; a GL program id is handed out, nothing is sent to a GPU. The
+ * programs used in a frame are kept with the uniforms and samplers set on them, for the frame's report.
  */
 using System.Runtime.CompilerServices;
 using System.Text.RegularExpressions;
@@ -53,12 +54,35 @@ namespace Vintagestory.Client.NoObf
 
         public bool HasUniform(string uniformName) => Uniforms.ContainsKey(uniformName);
 
+        /// <summary>The programs used in the frame being drawn, by pass name, each with the uniforms and samplers set on it.</summary>
+        public static readonly SortedDictionary<string, SortedSet<string>> UsedThisFrame = new();
+
+        /// <summary>Keeps a declared uniform's value (a sampler's texture id goes to BoundTextures) and notes it for the frame.</summary>
+        protected void Record(string uniformName, object value, bool texture = false)
+        {
+            if (!HasUniform(uniformName)) return;
+            if (texture) BoundTextures[uniformName] = (int)value;
+            else UniformValues[uniformName] = value;
+            lock (UsedThisFrame)
+            {
+                if (!UsedThisFrame.TryGetValue(PassName ?? "", out var set)) UsedThisFrame[PassName ?? ""] = set = new SortedSet<string>();
+                set.Add(uniformName);
+            }
+        }
+
+        /// <summary>A value set through GL at a uniform's location (its place among the declared uniforms).</summary>
+        public void UniformAt(int location, object value)
+        {
+            if (location >= 0 && location < Uniforms.Count) Record(Uniforms.Keys.ElementAt(location), value);
+        }
+
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void Use()
         {
             if (Disposed) return;
             GL.UseProgram(ProgramId);
             CurrentShaderProgram = this;
+            lock (UsedThisFrame) UsedThisFrame.TryAdd(PassName ?? "", new SortedSet<string>());
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
@@ -69,20 +93,11 @@ namespace Vintagestory.Client.NoObf
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public void BindTexture2D(string samplerName, int textureId, int textureNumber)
-        {
-            if (HasUniform(samplerName)) BoundTextures[samplerName] = textureId;
-        }
+        public void BindTexture2D(string samplerName, int textureId, int textureNumber) => Record(samplerName, textureId, texture: true);
 
-        public void Uniform(string uniformName, float value)
-        {
-            if (HasUniform(uniformName)) UniformValues[uniformName] = value;
-        }
+        public void Uniform(string uniformName, float value) => Record(uniformName, value);
 
-        public void Uniform(string uniformName, int value)
-        {
-            if (HasUniform(uniformName)) UniformValues[uniformName] = value;
-        }
+        public void Uniform(string uniformName, int value) => Record(uniformName, value);
     }
 
     public partial class ShaderProgram : ShaderProgramBase, IShaderProgram
@@ -107,6 +122,7 @@ namespace Vintagestory.Client.NoObf
 
             Uniforms.Clear();
             foreach (Match m in UniformDecl.Matches(vertex + "\n" + fragment)) Uniforms[m.Groups[2].Value] = m.Groups[1].Value;
+            uniformLocations = Uniforms.Keys.Select((name, location) => (name, location)).ToDictionary(u => u.name, u => u.location);
             Attributes.Clear();
             foreach (Match m in AttributeDecl.Matches(vertex)) Attributes.Add(m.Groups[1].Value);
             foreach (string name in UniformValues.Keys.Where(k => !Uniforms.ContainsKey(k)).ToList()) UniformValues.Remove(name);

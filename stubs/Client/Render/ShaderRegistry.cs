@@ -1,7 +1,7 @@
 /*
  * Stand-in for the game client's shader registry (Vintagestory.Client.NoObf): the programs by pass
  * id and name, loaded from "<domain>:shaders/<pass>.vsh|.fsh" assets with #include lines resolved
- * from "shaders/includes/". The game's own shader files are not part of the stand-in, so a game
+ * from "shaderincludes/", then "shaders/". The game's own shader files are not part of the stand-in, so a game
  * pass with no such asset gets a blank placeholder source that declares the texture its pass binds.
  * LoadShaderProgram and LoadShader are real methods, so Harmony patches on them run.
  */
@@ -20,7 +20,18 @@ namespace Vintagestory.Client.NoObf
             ("standard", "tex"), ("instanced", "tex"), ("chunkopaque", "terrainTex"), ("chunktopsoil", "terrainTex"),
             ("chunkliquid", "terrainTex"), ("chunktransparent", "terrainTex"), ("entityanimated", "entityTex"),
             ("particlescube", "tex"), ("particlesquad", "particleTex"), ("particlesquad2d", "particleTex"),
-            ("findbright", "glowTex"), ("final", "primaryScene")
+            ("findbright", "glowTex"), ("final", "primaryScene"), ("simpleraymarching", "tex")
+        };
+
+        /// <summary>The uniforms a game pass's placeholder declares besides its sampler: those the mods set on it.</summary>
+        static readonly Dictionary<string, string[]> PlaceholderUniforms = new()
+        {
+            ["simpleraymarching"] = new[]
+            {
+                "vec3 sunPosScreenIn", "vec3 sunPos3dIn", "vec3 playerViewVector", "float lf_Intensity", "float lf_SunOcclusion", "float lf_CloudFade",
+                "float lf_Brightness", "float lf_StreakBrightness", "float lf_PointBrightness", "float lf_StreakLen", "float lf_ColorMid1", "float lf_ColorMid2",
+                "vec3 lf_TintCenter", "vec3 lf_TintMid", "vec3 lf_TintEdge"
+            },
         };
 
         private static string[] shaderNames = new string[100];
@@ -94,8 +105,9 @@ namespace Vintagestory.Client.NoObf
             {
                 string file = m.Groups[1].Value;
                 if (!includes.Add(file)) return "";
-                IAsset include = assets?.TryGet(new AssetLocation($"{program.AssetDomain ?? "game"}:shaders/includes/{file}"))
-                    ?? assets?.TryGet(new AssetLocation($"game:shaders/includes/{file}"));
+                IAsset include = assets?.TryGet(new AssetLocation($"{program.AssetDomain ?? "game"}:shaderincludes/{file}"))
+                    ?? assets?.TryGet(new AssetLocation($"game:shaderincludes/{file}"))
+                    ?? assets?.TryGet(new AssetLocation($"game:shaders/{file}"));
                 return include == null ? "" : HandleIncludes(program, include.ToText(), includes);
             }, RegexOptions.Multiline);
         }
@@ -117,7 +129,9 @@ namespace Vintagestory.Client.NoObf
             if (sampler == null) return null;
             return type == EnumShaderType.VertexShader
                 ? "#version 330 core\nlayout(location = 0) in vec3 vertexPositionIn;\nvoid main() { gl_Position = vec4(vertexPositionIn, 1.0); }\n"
-                : $"#version 330 core\nuniform sampler2D {sampler};\nout vec4 outColor;\nvoid main() {{ outColor = texture({sampler}, vec2(0.5)); }}\n";
+                : $"#version 330 core\nuniform sampler2D {sampler};\n"
+                    + string.Concat(PlaceholderUniforms.GetValueOrDefault(pass, Array.Empty<string>()).Select(u => $"uniform {u};\n"))
+                    + $"out vec4 outColor;\nvoid main() {{ outColor = texture({sampler}, vec2(0.5)); }}\n";
         }
     }
 }
