@@ -335,6 +335,25 @@ namespace Vintagestory.Client.NoObf
         public TextureAtlasPosition this[string textureCode] => null;
         readonly Dictionary<AssetLocation, TextureAtlasPosition> byLocation = new();
         public TextureAtlasPosition this[AssetLocation textureLocation] => byLocation.GetValueOrDefault(textureLocation);
+
+        /// <summary>The blocks' textures, each a 32 by 32 tile of one page (the texture textureId), by its base path.</summary>
+        public void InsertBlockTextures(IEnumerable<Block> blocks, int textureId)
+        {
+            if (AtlasTextures.Count == 0) AtlasTextures.Add(new LoadedTexture(null, textureId, Size.Width, Size.Height));
+            const int tile = 32;
+            foreach (var location in blocks.SelectMany(b => b?.Textures.Values ?? Enumerable.Empty<AssetLocation>()).Distinct())
+            {
+                if (byLocation.ContainsKey(location)) continue;
+                int n = byLocation.Count, perRow = Size.Width / tile;
+                float x = n % perRow * tile, y = n / perRow * tile;
+                byLocation[location] = new TextureAtlasPosition
+                {
+                    atlasNumber = 0, atlasTextureId = textureId,
+                    x1 = x / Size.Width, y1 = y / Size.Height, x2 = (x + tile) / Size.Width, y2 = (y + tile) / Size.Height
+                };
+            }
+            Positions = byLocation.Values.ToArray();
+        }
     }
 
 

@@ -351,7 +351,7 @@ namespace Vintagestory.Client.NoObf
     {
         public static bool AllowSSBOs = true, Bloom = true, FXAA = true, Occlusionculling = true, WavingFoliage = true, LiquidFoamAndShinyEffect = true;
         public static float BrightnessLevel = 1, ExtraContrastLevel = 0, GammaLevel = 2.2f, Minbrightness = 0, LodBias = 0.5f, LodBiasFar = 0.5f, SSAA = 1;
-        public static int CloudRenderMode = 0, FieldOfView = 70, GodRayQuality = 1, MaxDynamicLights = 10, MaxFPS = 60, ScreenWidth = 1280, ScreenHeight = 720, ShadowMapQuality = 1, SSAOQuality = 1, ViewDistance = 256, VsyncMode = 1;
+        public static int CloudRenderMode = 1, FieldOfView = 70, GodRayQuality = 1, MaxDynamicLights = 10, MaxFPS = 60, ScreenWidth = 1280, ScreenHeight = 720, ShadowMapQuality = 1, SSAOQuality = 1, ViewDistance = 256, VsyncMode = 1;
     }
 
     /// <summary>The game's terrain pass into a shadow map: it counts its runs, as nothing is drawn.</summary>
@@ -659,7 +659,7 @@ namespace Vintagestory.Client.NoObf
     public partial class ClientMain
     {
         /// <summary>
-        /// The platform's part of a frame: on the first frame, the mods' shader load; the post-processing effects (SSAO, bloom, god rays) run before the
+        /// The platform's part of a frame: on the first frame, the mods' shader load; the drop-shadow intensity; the post-processing effects (SSAO, bloom, god rays) run before the
         /// AfterPostProcessing stage, and the final composition before AfterBlit.
         /// </summary>
         partial void BeforeStage(EnumRenderStage stage, List<string> ran)
@@ -670,6 +670,8 @@ namespace Vintagestory.Client.NoObf
                 modShadersLoaded = true;
                 eventManager.TriggerReloadShader();
             }
+            // The sun's shadows are as strong as the daylight.
+            if (stage == EnumRenderStage.Before) RenderApi.ShaderUniforms.DropShadowIntensity = Calendar.DayLightStrength;
             if (stage == EnumRenderStage.AfterPostProcessing)
             {
                 Platform.RenderPostprocessingEffects(RenderApi.CurrentProjectionMatrix);

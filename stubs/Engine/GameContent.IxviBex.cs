@@ -146,25 +146,57 @@ namespace Vintagestory.GameContent
 
 namespace Vintagestory.GameContent.Mechanics
 {
+    /// <summary>Draws the instances of one kind of mechanical block (its code) with the program in use, one mesh each.</summary>
     public partial class MechBlockRenderer
     {
         public int Frames;
-        public virtual void OnRenderFrame(float deltaTime, IShaderProgram prog) => Frames++;
+        public readonly AssetLocation BlockCode;
+        public readonly List<BlockEntityBehavior> Instances = new();
+        readonly ICoreClientAPI capi;
+        readonly MeshRef mesh;
+        public MechBlockRenderer(ICoreClientAPI capi, AssetLocation blockCode)
+        {
+            this.capi = capi;
+            BlockCode = blockCode;
+            mesh = capi.Render.UploadMesh(new MeshData(4, 6, false, true, true, true));
+        }
+        public virtual void OnRenderFrame(float deltaTime, IShaderProgram prog)
+        {
+            Frames++;
+            foreach (var _ in Instances) capi.Render.RenderMesh(mesh);
+        }
     }
 
+    /// <summary>The mechanical network's renderer: one block renderer for each kind of mechanical block placed.</summary>
     public partial class MechNetworkRenderer : IRenderer
     {
         List<MechBlockRenderer> MechBlockRenderer = new();
+        readonly ICoreClientAPI capi;
+        public MechNetworkRenderer(ICoreClientAPI capi) { this.capi = capi; }
         public double RenderOrder => 0.5;
         public int RenderRange => 24;
         public void OnRenderFrame(float deltaTime, EnumRenderStage stage) { foreach (var r in MechBlockRenderer) r.OnRenderFrame(deltaTime, null); }
         public void Dispose() { }
+
+        public void AddDevice(BlockEntityBehavior device)
+        {
+            var code = device.Blockentity.Block?.Code;
+            var renderer = MechBlockRenderer.FirstOrDefault(r => Equals(r.BlockCode, code));
+            if (renderer == null) MechBlockRenderer.Add(renderer = new MechBlockRenderer(capi, code));
+            renderer.Instances.Add(device);
+        }
+
+        public void RemoveDevice(BlockEntityBehavior device)
+        {
+            foreach (var renderer in MechBlockRenderer) renderer.Instances.Remove(device);
+            MechBlockRenderer.RemoveAll(r => r.Instances.Count == 0);
+        }
     }
 
     public partial class MechanicalPowerMod : ModSystem
     {
         public MechNetworkRenderer Renderer;
-        public override void StartClientSide(ICoreClientAPI api) => Renderer = new MechNetworkRenderer();
+        public override void StartClientSide(ICoreClientAPI api) => Renderer = new MechNetworkRenderer(api);
     }
 }
 

@@ -1,8 +1,9 @@
 /*
  * Stand-in for the FluffyClouds mod (not that mod): its mod system holds a cloud map of tiles
  * around the player, which the render add-on reads for cloud shadows. The tiles are a fixed
- * field of cloud cover from a simple hash, so every run sees the same clouds.
+ * field of cloud cover from a simple hash, so every run sees the same clouds; they are uploaded as a texture.
  */
+using OpenTK.Graphics.OpenGL;
 using Vintagestory.API.Client;
 using Vintagestory.API.Common;
 using Vintagestory.API.MathTools;
@@ -42,6 +43,14 @@ namespace FluffyClouds
     {
         CloudRendererMap map;
         public override bool ShouldLoad(EnumAppSide forSide) => forSide == EnumAppSide.Client;
-        public override void StartClientSide(ICoreClientAPI api) => map = new CloudRendererMap();
+        public override void StartClientSide(ICoreClientAPI api)
+        {
+            map = new CloudRendererMap();
+            // The tiles as a texture, one texel a tile, as the cloud renderer uploads them for its shader.
+            map.TextureMap = GL.GenTexture();
+            GL.BindTexture(TextureTarget.Texture2D, map.TextureMap);
+            GL.TexImage2D(TextureTarget.Texture2D, 0, PixelInternalFormat.Rgba, map.CloudTileLength, map.CloudTileLength, 0, PixelFormat.Rgba, PixelType.UnsignedByte, IntPtr.Zero);
+            GL.BindTexture(TextureTarget.Texture2D, 0);
+        }
     }
 }

@@ -111,6 +111,7 @@ public partial class StandInGame : IDisposable
         Server.eventManager.TriggerPlayerNowPlaying(splayer);
         Pump();
         client.Activate();
+        client.BlockAtlasManager.InsertBlockTextures(Blocks, client.RenderApi.AtlasTextureId);
         client.eventManager.TriggerBlockTexturesLoaded();
         client.eventManager.TriggerLevelFinalize();
         foreach (var c in Clients) { c.Activate(); c.eventManager.TriggerPlayerJoin(c.players.First(p => p.PlayerUID == uid)); }

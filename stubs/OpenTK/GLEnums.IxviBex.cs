@@ -34,7 +34,7 @@ namespace OpenTK.Graphics.OpenGL
     public enum PixelFormat { DepthComponent = 6402, Red = 6403, Rgb = 6407, Rgba = 6408, Bgra = 32993, Rg = 33319, RgInteger = 33320, RGInteger = 33320 }
     public enum PixelInternalFormat
     {
-        Rgba8 = 32856, Rgb10A2 = 32857, DepthComponent16 = 33189, DepthComponent24 = 33190, DepthComponent32 = 33191,
+        Rgba = 6408, Rgba8 = 32856, Rgb10A2 = 32857, DepthComponent16 = 33189, DepthComponent24 = 33190, DepthComponent32 = 33191,
         R8 = 33321, Rg8 = 33323, R16f = 33325, R32f = 33326, Rg16f = 33327, Rg32f = 33328, R32ui = 33334, Rg32ui = 33340, RG32ui = 33340,
         Rgba32f = 34836, Rgba16f = 34842, Rgb16f = 34843, R11fG11fB10f = 35898, Srgb8Alpha8 = 35907
     }

@@ -50,6 +50,8 @@ namespace Vintagestory.API.Common
         public string EntityClass;
         public BlockBehavior[] BlockBehaviors = Array.Empty<BlockBehavior>();
         public BlockEntityBehaviorType[] BlockEntityBehaviors = Array.Empty<BlockEntityBehaviorType>();
+        /// <summary>The block's textures by name: each one's base path (e.g. game:block/wood/planks/oak1).</summary>
+        public Dictionary<string, AssetLocation> Textures = new();
         public bool IsLiquid() => LiquidCode != null;
 
         public virtual bool OnBlockInteractStart(IWorldAccessor world, IPlayer byPlayer, BlockSelection blockSel) => false;
@@ -254,7 +256,11 @@ namespace Vintagestory.API.Common
             Pos = new BlockPos(tree.GetInt("posx"), tree.GetInt("posy"), tree.GetInt("posz"));
         }
 
-        public virtual void OnBlockRemoved() => StopTicking();
+        public virtual void OnBlockRemoved()
+        {
+            StopTicking();
+            foreach (var behavior in Behaviors) behavior.OnBlockRemoved();
+        }
         public virtual void OnBlockUnloaded() => StopTicking();
         public virtual void OnBlockPlaced(ItemStack byItemStack = null) { }
         public virtual bool OnTesselation(ITerrainMeshPool mesher, ITesselatorAPI tessThreadTesselator) => false;
@@ -279,5 +285,6 @@ namespace Vintagestory.API.Common
         public BlockPos Pos => Blockentity?.Pos;
         protected BlockEntityBehavior(BlockEntity blockentity) { Blockentity = blockentity; }
         public virtual void Initialize(ICoreAPI api, JsonObject properties) { }
+        public virtual void OnBlockRemoved() { }
     }
 }

@@ -12,8 +12,8 @@ using Vintagestory.API.MathTools;
 namespace Vintagestory.GameContent
 {
     /// <summary>
-    /// Reads a block type: code, class, entityClass, entityBehaviors (names), blockmaterial and
-    /// variantgroups, one block per combination of variant states (code-state1-state2...).
+    /// Reads a block type: code, class, entityClass, entityBehaviors (names), blockmaterial, textures (their base
+    /// paths) and variantgroups, one block per combination of variant states (code-state1-state2...).
     /// </summary>
     public static partial class BlockTypeLoader
     {
@@ -41,6 +41,8 @@ namespace Vintagestory.GameContent
                 block.EntityClass = (string)json["entityClass"];
                 block.BlockEntityBehaviors = behaviors;
                 block.BlockMaterial = material;
+                block.Textures = ((Newtonsoft.Json.Linq.JObject)json["textures"])?.Properties()
+                    .ToDictionary(t => t.Name, t => new AssetLocation((string)t.Value["base"])) ?? new Dictionary<string, AssetLocation>();
                 return block;
             }).ToList();
         }

@@ -278,7 +278,7 @@ namespace Vintagestory.GameContent.Mechanics
         public MechPowerPath(BlockFacing facing, float gearingRatio, BlockPos fromPos = null, bool inverted = false) { OutFacing = facing; this.gearingRatio = gearingRatio; this.fromPos = fromPos; invert = inverted; }
     }
 
-    /// <summary>A water wheel: turns when water flows past its rim (CheckWater), in the propagation direction set.</summary>
+    /// <summary>A water wheel: turns when water flows past its rim (CheckWater), in the propagation direction set; on a client the mechanical renderer draws it.</summary>
     public partial class BEBehaviorMPWaterWheel : BlockEntityBehavior
     {
         protected BlockFacing facing = BlockFacing.NORTH;
@@ -299,6 +299,13 @@ namespace Vintagestory.GameContent.Mechanics
         {
             facing = BlockFacing.FromCode(Blockentity.Block?.LastCodePart()) ?? BlockFacing.NORTH;
             if (api.Side == EnumAppSide.Server) Blockentity.RegisterGameTickListener(_ => CheckWater(), 1000);
+            // On a client the wheel is drawn by the mechanical network's renderer.
+            else api.ModLoader.GetModSystem<MechanicalPowerMod>()?.Renderer?.AddDevice(this);
+        }
+
+        public override void OnBlockRemoved()
+        {
+            if (Api?.Side == EnumAppSide.Client) Api.ModLoader.GetModSystem<MechanicalPowerMod>()?.Renderer?.RemoveDevice(this);
         }
 
         public void SetPropagationDirection(MechPowerPath path) => PropagationDirection = path;

@@ -113,7 +113,7 @@ namespace Vintagestory.Client.NoObf
         protected override StandInGame GameForRegistry => client.Game;
         public ITesselatorAPI Tesselator { get; } = new TesselatorStandIn();
         public ITesselatorManager TesselatorManager { get; } = new TesselatorStandIn();
-        public ITextureAtlasAPI BlockTextureAtlas { get; } = new TextureAtlasStandIn();
+        public ITextureAtlasAPI BlockTextureAtlas => client.BlockAtlasManager;
         public List<string> IngameErrors { get; } = new();
         public void TriggerIngameError(object sender, string errorCode, string text) => IngameErrors.Add(errorCode + ": " + text);
     }
