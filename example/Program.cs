@@ -27,6 +27,7 @@ foreach (var (name, verb) in new Dictionary<string, (string help, Action<string[
     ["hold"] = ("hold CODE|nothing: put a stack of the block or item in the first player's hand", a => game.SetHeld(game.Client.Player.PlayerName, a[0] == "nothing" ? null : game.StackOf(a[0]))),
     ["use"] = ("use X Y Z [ctrl] [MS]: the first player uses the block there, holding the button MS of game time", a => Console.WriteLine(game.UseBlock(game.Client.Player.PlayerName, new Vintagestory.API.MathTools.BlockPos(int.Parse(a[0]), int.Parse(a[1]), int.Parse(a[2])), a.Contains("ctrl"), a.Skip(3).Where(w => w != "ctrl").Select(int.Parse).FirstOrDefault()) ? "(handled)" : "(not handled)")),
     ["block"] = ("block X Y Z: the block there and its block entity's state on each side", a => Print(game.DescribeBlock(new Vintagestory.API.MathTools.BlockPos(int.Parse(a[0]), int.Parse(a[1]), int.Parse(a[2]))))),
+    ["move"] = ("move X Y Z: the first player moves there (feet position)", a => game.MovePlayer(game.Client.Player.PlayerName, D(a[0]), D(a[1]), D(a[2]))),
     ["hand"] = ("hand: what the first player holds", a => Console.WriteLine(game.DescribeHeld(game.Client.Player.PlayerName))),
     ["break"] = ("break X Y Z: the first player breaks the block there", a => game.BreakBlock(game.Client.Player.PlayerName, new Vintagestory.API.MathTools.BlockPos(int.Parse(a[0]), int.Parse(a[1]), int.Parse(a[2])))),
     ["suspend"] = ("suspend on [MS] | suspend off: suspend the server (waiting at most MS for its handlers) or resume it", a => Console.WriteLine(game.Server.Suspend(a[0] == "on", a.Length > 1 ? int.Parse(a[1]) : 60000) ? "(done)" : "(a handler kept waiting; resumed)")),
@@ -51,6 +52,7 @@ while ((line = Console.ReadLine()) != null)
     try { Typed(line, game.Client); } catch (Exception e) { Console.WriteLine("Error: " + e.Message); }
 }
 
+double D(string s) => double.Parse(s, System.Globalization.CultureInfo.InvariantCulture);
 Vintagestory.Client.NoObf.ClientMain ClientOf(string[] name) => name.Length == 0 ? game.Client : game.Clients.First(c => c.Player.PlayerName == name[0]);
 void Print(IEnumerable<string> lines) { foreach (var l in lines) Console.WriteLine(l); }
 

@@ -401,6 +401,16 @@ namespace Vintagestory.Common
             return block;
         }
 
+        /// <summary>Moves the player to the position (feet), on the server and on every client, and tells the fluid at the feet.</summary>
+        public void MovePlayer(string playerName, double x, double y, double z)
+        {
+            var player = Server.players.First(p => p.PlayerName == playerName);
+            player.Entity.Pos.SetPos(x, y, z);
+            foreach (var client in Clients) client.players.FirstOrDefault(p => p.PlayerUID == player.PlayerUID)?.Entity?.Pos.SetPos(x, y, z);
+            Block fluid = BlockAccessor.GetBlock(new BlockPos((int)Math.Floor(x), (int)Math.Floor(y), (int)Math.Floor(z)), BlockLayersAccess.Fluid);
+            WriteLine($"[Host] {playerName} at {x} {y} {z}, at the feet: {(fluid?.BlockId > 0 ? fluid.Code.ToString() : "no fluid")}");
+        }
+
         /// <summary>The player's hand: the stack in the active hotbar slot on the server (null empties it).</summary>
         public void SetHeld(string playerName, ItemStack stack)
         {
