@@ -119,7 +119,7 @@ namespace Vintagestory.GameContent
         CloudTilesState committedState = new();
     }
 
-    public partial class WeatherSystemBase : ModSystem
+    public abstract partial class WeatherSystemBase : ModSystem
     {
         public float CloudLevelRel = 0.95f;
     }

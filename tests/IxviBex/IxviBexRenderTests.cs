@@ -135,4 +135,84 @@ public class IxviBexRenderTests
         // The lantern (light 14) reaches its own chunk and the chunks beside it that lie within 14 blocks.
         Assert.InRange(OpenTK.Graphics.OpenGL.GL.SubImageUploads[volume], 2, 8);
     }
+
+    /// <summary>The programs the report's last frame used, each with what was set on it ("name" or "name=value").</summary>
+    static Dictionary<string, HashSet<string>> ProgramsUsed(List<string> report)
+        => report.Where(l => l.StartsWith("  ")).Select(l => l.Trim().Split(": ", 2))
+            .ToDictionary(p => p[0], p => p[1].Split(' ').ToHashSet());
+
+    static float Value(string pass, string uniform) => Convert.ToSingle(ShaderRegistry.GetProgramByName(pass).UniformValues.GetValueOrDefault(uniform, 0f));
+
+    [Fact]
+    public void EachFeatureDrawsWithItsProgramFromTheFrameAndStopsWhenSwitchedOff()
+    {
+        string data = Path.Combine(Path.GetTempPath(), "ixr-" + Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(Path.Combine(data, "ModConfig"));
+        string config = Path.Combine(data, "ModConfig", "ixvibex.json");
+        File.WriteAllText(config, "{ \"ColorGrading\": { \"Enabled\": true }, \"WorldFog\": { \"Enabled\": true } }");
+        using var game = Vintagestory.Common.StandInGame.Start(Host.Mods("IxviBex", "FluffyClouds", "Watersheds"), dataPath: data);
+        var client = game.Client;
+        // The cloud mode as the client's settings answer it (the cloud map of FluffyClouds).
+        client.Settings.Int.Set("cloudRenderMode", ClientSettings.CloudRenderMode);
+        // A placed lamp in the client's chunk (dynamic shadows), a water wheel (mechanical shadows), a stream to walk into.
+        // (The lamp's light position is put in the client's own chunk by hand, as the chunks the client holds are not the server's.)
+        game.MovePlayer(client.Player.PlayerName, 16, 101, 16);
+        client.LoadChunkColumn(0, 0);
+        var lamp = game.PlaceLight(14, 4, 0, 4);
+        int lampIndex = ((lamp.Y % 32) * 32 + lamp.Z) * 32 + lamp.X;
+        client.WorldMap.GetChunk(0, 3, 0).Data[lampIndex] = game.BlockAccessor.GetBlock(lamp).BlockId;
+        client.WorldMap.GetChunk(0, 3, 0).LightPositions.Add(lampIndex);
+        game.PlaceBlock("game:waterwheel-north", new Vintagestory.API.MathTools.BlockPos(18, 101, 16));
+        var near = ProgramsUsed(game.RenderFrames(20));
+        Assert.Contains("dl_count=1", near["deferredlighting"]);
+        Assert.True(near.ContainsKey("deferredlightshadow"));
+        Assert.True(near.ContainsKey("mechshadowmap"));
+        game.GenerateChunkColumn(15926, 15961);
+        game.MovePlayer(client.Player.PlayerName, 509632.5, 124, 510752.5);
+        game.RenderFrames(10);
+        game.MovePlayer(client.Player.PlayerName, 509632.5, 122, 510752.5);
+        game.RenderFrames(10);
+        game.MovePlayer(client.Player.PlayerName, 509632.5, 122, 510753.5);
+        var used = ProgramsUsed(game.RenderFrames(10));
+        Assert.DoesNotContain(game.Lines, l => l.Contains("[IxviBex]") && (l.Contains("failed") || l.Contains("[Error]") || l.Contains("no ") && l.Contains("composite")));
+
+        // Features drawing with their own programs.
+        foreach (var program in new[] { "chunksunshadow", "deferredlighting", "gtao", "godrays_pass", "bloom", "vfscatter", "cloudshadowmap", "ssr", "ssrcomposite" })
+            Assert.True(used.ContainsKey(program), program + " was not used");
+        // Their results composited in the game's programs, with values from the frame.
+        Assert.Contains("sm_bloomEnabled=1", used["final"]);
+        Assert.Contains("vf_Enabled=1", used["final"]);
+        Assert.Contains("vfScatterTex", used["final"]);
+        Assert.Equal(1f, Value("final", "cg_enabled"));
+        Assert.True(Value("simpleraymarching", "lf_Intensity") > 0);
+        Assert.Contains("sunPosScreenIn", used["simpleraymarching"]);
+        Assert.True(Value("chunktopsoil", "tl_Strength") > 0);
+        Assert.True(Value("chunkopaque", "wf_Intensity") > 0);
+        Assert.True(Value("instanced", "ox_Strength") > 0);
+        Assert.Contains("sc_on=1", used["instanced"]);
+        Assert.Contains("cs_on=1", used["chunkliquid"]);
+        Assert.True(Value("chunkliquid", "rp_count") > 0);
+        Assert.True(Value("ssrcomposite", "rp_count") > 0);
+        Assert.Contains("sm_specMapOn=1", used["chunkopaque"]);
+        // The oak planks' specular map is on its own page beside the block atlas, bound when the atlas is.
+        int specularUnit = (int)ShaderRegistry.GetProgramByName("chunkopaque").UniformValues["specularTex"];
+        Assert.True(OpenTK.Graphics.OpenGL.GL.SubImageUploads.GetValueOrDefault(OpenTK.Graphics.OpenGL.GL.BoundTexture(OpenTK.Graphics.OpenGL.TextureUnit.Texture0 + specularUnit, OpenTK.Graphics.OpenGL.TextureTarget.Texture2D)) > 0);
+
+        // Switched off, each stops (after its half-second fade).
+        File.WriteAllText(config, "{" + string.Join(",", new[] { "SubSurface", "WorldFog", "LensFlare", "VolumetricFog", "Specular", "Water", "WaterRipples", "Bloom", "Gtao", "GodRays",
+            "ColorGrading", "MechShadows", "Deferred", "Overexposure", "DynamicShadows", "SunShadows", "ShadowColor", "CloudShadows" }.Select(s => $"\"{s}\": {{ \"Enabled\": false }}")) + "}");
+        game.ClientCommand(".evvirix reload");
+        game.RenderFrames(40);
+        used = ProgramsUsed(game.RenderFrames(1));
+        foreach (var program in new[] { "chunksunshadow", "deferredlighting", "gtao", "godrays_pass", "bloom", "vfscatter", "mechshadowmap", "cloudshadowmap", "deferredlightshadow", "ssr", "ssrcomposite" })
+            Assert.False(used.ContainsKey(program), program + " was still used");
+        Assert.Equal(0f, Value("final", "cg_enabled"));
+        Assert.Equal(0f, Value("final", "vf_Enabled"));
+        Assert.Equal(0f, Value("final", "sm_bloomEnabled"));
+        Assert.Equal(0f, Value("simpleraymarching", "lf_Intensity"));
+        Assert.Equal(0f, Value("chunkopaque", "wf_Intensity"));
+        Assert.Equal(0f, Value("chunktopsoil", "tl_Strength"));
+        Assert.Equal(0f, Value("instanced", "ox_Strength"));
+        Assert.Equal(0f, Value("chunkliquid", "rp_count"));
+    }
 }

@@ -156,9 +156,16 @@ namespace Vintagestory.Client.NoObf
                 }
                 FramesRendered++;
             }
-            // Then each program the last frame used, with the uniforms and samplers set on it.
+            // Then each program the last frame used, with the uniforms and samplers set on it (a number's value after '=').
             lock (ShaderProgramBase.UsedThisFrame)
-                report.AddRange(ShaderProgramBase.UsedThisFrame.Select(p => $"  {p.Key}: {(p.Value.Count == 0 ? "-" : string.Join(" ", p.Value))}"));
+            {
+                foreach (var (pass, set) in ShaderProgramBase.UsedThisFrame)
+                {
+                    var values = ShaderRegistry.GetProgramByName(pass)?.UniformValues;
+                    string Shown(string u) => values?.GetValueOrDefault(u) is float or int ? $"{u}={Convert.ToSingle(values[u]).ToString("0.###", System.Globalization.CultureInfo.InvariantCulture)}" : u;
+                    report.Add($"  {pass}: {(set.Count == 0 ? "-" : string.Join(" ", set.Select(Shown)))}");
+                }
+            }
             return report;
         }
 
