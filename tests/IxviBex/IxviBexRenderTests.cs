@@ -112,6 +112,21 @@ public class IxviBexRenderTests
     }
 
     [Fact]
+    public void AnotherModsTerrainVertexShaderIsReplacedByIxviBexsOwn()
+    {
+        string other = Path.Combine(Path.GetTempPath(), "ix-othershaders-" + Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(Path.Combine(other, "assets", "game", "shaders"));
+        File.WriteAllText(Path.Combine(other, "modinfo.json"), "{ \"type\": \"content\", \"modid\": \"othershaders\", \"name\": \"Other Shaders\" }");
+        File.WriteAllText(Path.Combine(other, "assets", "game", "shaders", "chunkopaque.vsh"), "#version 330 core\n// another mod's terrain vertex shader\nvoid main() { }\n");
+        using var game = Vintagestory.Common.StandInGame.Start(Host.Mods("IxviBex").Append(other),
+            dataPath: Path.Combine(Path.GetTempPath(), "ixr-" + Guid.NewGuid().ToString("N")));
+        Assert.Contains("another mod's", game.Client.ClientApi.Assets.TryGet(new AssetLocation("game:shaders/chunkopaque.vsh")).ToText());
+        game.RenderFrames(1);
+        Assert.Contains("IxviBex: vendored engine chunkopaque.vsh", ShaderRegistry.GetProgramByName("chunkopaque").VertexShader.Code);
+        Assert.Contains("IxviBex: vendored engine chunktopsoil.vsh", ShaderRegistry.GetProgramByName("chunktopsoil").VertexShader.Code);
+    }
+
+    [Fact]
     public void PlacedLightsWithoutShadowCubesAreBakedIntoTheUnshadowedVolume()
     {
         string data = Path.Combine(Path.GetTempPath(), "ixr-" + Guid.NewGuid().ToString("N"));
