@@ -659,7 +659,8 @@ namespace Vintagestory.Client.NoObf
     public partial class ClientMain
     {
         /// <summary>
-        /// The platform's part of a frame: on the first frame, the mods' shader load; the drop-shadow intensity; the post-processing effects (SSAO, bloom, god rays) run before the
+        /// The platform's part of a frame: on the first frame, the mods' shader load; the drop-shadow intensity, set from
+        /// the daylight before the Before stage; the post-processing effects (SSAO, bloom, god rays) run before the
         /// AfterPostProcessing stage, and the final composition before AfterBlit.
         /// </summary>
         partial void BeforeStage(EnumRenderStage stage, List<string> ran)

@@ -3,8 +3,8 @@
  * Ids are handed out for buffers and queries too; the state these calls set (bound textures per
  * unit, texture sizes and formats, blend, cull, depth mask, scissor, draw buffers, pixel store) is
  * kept and read back through Get*. Uniform locations are those the linked program declares; a value
- * set at a location goes to the program in use. A samples-passed query counts the meshes drawn while
- * it was open; time queries report zero, as nothing is drawn.
+ * set at a location goes to the program in use. A samples-passed query counts the samples of the
+ * draws made while it was open (each draw covers the viewport); time queries report zero.
  */
 using Vintagestory.Client.NoObf;
 
