@@ -1,8 +1,9 @@
 /*
  * Stand-in for the game client's shader registry (Vintagestory.Client.NoObf): the programs by pass
  * id and name, loaded from "<domain>:shaders/<pass>.vsh|.fsh" assets with #include lines resolved
- * from "shaderincludes/", then "shaders/". The game's own shader files are not part of the stand-in, so a game
- * pass with no such asset gets a blank placeholder source that declares the texture its pass binds.
+ * from "shaderincludes/", then "shaders/". The game's own shader files are not part of the stand-in,
+ * so a game pass with no such asset gets a blank placeholder source that declares the texture its
+ * pass binds and the uniforms the mods set on it.
  * LoadShaderProgram and LoadShader are real methods, so Harmony patches on them run.
  */
 using System.Runtime.CompilerServices;
