@@ -193,7 +193,7 @@ namespace Vintagestory.Client.NoObf
         public Dictionary<string, int> textureLocations = new();
         public Dictionary<string, UBORef> UBOs = new();
 
-        void Set(string name, object value) { if (HasUniform(name)) UniformValues[name] = value; }
+        void Set(string name, object value) => Record(name, value);
         public void Uniform(string uniformName, Vec2f value) => Set(uniformName, value);
         public void Uniform(string uniformName, Vec3f value) => Set(uniformName, value);
         public void Uniform(string uniformName, Vec4f value) => Set(uniformName, value);
@@ -209,10 +209,7 @@ namespace Vintagestory.Client.NoObf
             if (!textureLocations.TryGetValue(samplerName, out int unit)) textureLocations[samplerName] = unit = textureLocations.Count;
             BindTexture2D(samplerName, textureId, unit);
         }
-        public void BindTextureCube(string samplerName, int textureId, int textureNumber)
-        {
-            if (HasUniform(samplerName)) BoundTextures[samplerName] = textureId;
-        }
+        public void BindTextureCube(string samplerName, int textureId, int textureNumber) => Record(samplerName, textureId, texture: true);
     }
 
     public partial class ClientShaderAPI
@@ -345,6 +342,25 @@ namespace Vintagestory.Client.NoObf
         public TextureAtlasPosition this[string textureCode] => null;
         readonly Dictionary<AssetLocation, TextureAtlasPosition> byLocation = new();
         public TextureAtlasPosition this[AssetLocation textureLocation] => byLocation.GetValueOrDefault(textureLocation);
+
+        /// <summary>The blocks' textures, each a 32 by 32 tile of one page (the texture textureId), by its base path.</summary>
+        public void InsertBlockTextures(IEnumerable<Block> blocks, int textureId)
+        {
+            if (AtlasTextures.Count == 0) AtlasTextures.Add(new LoadedTexture(null, textureId, Size.Width, Size.Height));
+            const int tile = 32;
+            foreach (var location in blocks.SelectMany(b => b?.Textures.Values ?? Enumerable.Empty<AssetLocation>()).Distinct())
+            {
+                if (byLocation.ContainsKey(location)) continue;
+                int n = byLocation.Count, perRow = Size.Width / tile;
+                float x = n % perRow * tile, y = n / perRow * tile;
+                byLocation[location] = new TextureAtlasPosition
+                {
+                    atlasNumber = 0, atlasTextureId = textureId,
+                    x1 = x / Size.Width, y1 = y / Size.Height, x2 = (x + tile) / Size.Width, y2 = (y + tile) / Size.Height
+                };
+            }
+            Positions = byLocation.Values.ToArray();
+        }
     }
 
 

@@ -111,6 +111,7 @@ public partial class StandInGame : IDisposable
         Server.eventManager.TriggerPlayerNowPlaying(splayer);
         Pump();
         client.Activate();
+        client.BlockAtlasManager.InsertBlockTextures(Blocks, client.RenderApi.AtlasTextureId);
         client.eventManager.TriggerBlockTexturesLoaded();
         client.EnsureShadersLoaded();
         client.eventManager.TriggerLevelFinalize();
