@@ -167,8 +167,6 @@ public class IxviBexRenderTests
         File.WriteAllText(config, "{ \"ColorGrading\": { \"Enabled\": true }, \"WorldFog\": { \"Enabled\": true } }");
         using var game = Vintagestory.Common.StandInGame.Start(Host.Mods("IxviBex", "FluffyClouds", "Watersheds"), dataPath: data);
         var client = game.Client;
-        // The cloud mode as the client's settings answer it (the cloud map of FluffyClouds).
-        client.Settings.Int.Set("cloudRenderMode", ClientSettings.CloudRenderMode);
         // A placed lamp in the client's chunk (dynamic shadows), a water wheel (mechanical shadows), a stream to walk into.
         // (The lamp's light position is put in the client's own chunk by hand, as the chunks the client holds are not the server's.)
         game.MovePlayer(client.Player.PlayerName, 16, 101, 16);
