@@ -37,7 +37,7 @@ foreach (var (name, verb) in new Dictionary<string, (string help, Action<string[
     ["look"] = ("look YAW PITCH: the player looks that way (degrees; yaw 0 is +X, 90 is +Z)", a => { var pos = game.Client.EntityPlayer.Pos; pos.Yaw = float.Parse(a[0]) * MathF.PI / 180; pos.Pitch = float.Parse(a[1]) * MathF.PI / 180; }),
     ["stat"] = ("stat CATEGORY VALUE: the game sets a stat value on the player (e.g. stat dv-maxBrightness 0.5)", a => game.Client.EntityPlayer.Stats.Set(a[0], "host", float.Parse(a[1], System.Globalization.CultureInfo.InvariantCulture))),
     ["reloadshaders"] = ("reloadshaders: the game reloads its shaders and the mods theirs", a => Console.WriteLine(game.Client.ReloadShaders() ? "(reloaded)" : "(failed)")),
-    ["chunk"] = ("chunk CHUNKX CHUNKZ: the server sends that chunk column to the client (flat rock, a roof over one corner)", a => game.Client.LoadChunkColumn(int.Parse(a[0]), int.Parse(a[1]))),
+    ["chunk"] = ("chunk CHUNKX CHUNKZ: the server sends its chunk column (generated when it has none there) to the client", a => { game.Server.SendChunkColumn(game.Client, int.Parse(a[0]), int.Parse(a[1])); game.Pump(); }),
 }) verbs[name] = verb;
 
 Console.WriteLine("Ready. Type /command, .command, help, or quit.");

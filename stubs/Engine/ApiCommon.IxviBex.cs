@@ -165,12 +165,30 @@ namespace Vintagestory.API.MathTools
         public int X, Y, Z, FacingFlags, OppositeFlags, OppositeFlagsHidden, extIndexOffset;
     }
 
+    /// <summary>
+    /// The cells in front of each block face (sides in facing order) around its centre cell: the two neighbours along the
+    /// face's first axis (-, +), the two along its second, then the four diagonals (--, -+, +-, ++); each with its
+    /// offset in the tesselator's extended (34-wide) arrays.
+    /// </summary>
     public static partial class CubeFaceVertices
     {
         public static Vec3iAndFacingFlags[][] blockFaceVerticesCentered = new Vec3iAndFacingFlags[6][];
         static CubeFaceVertices()
         {
-            for (int i = 0; i < 6; i++) blockFaceVerticesCentered[i] = new Vec3iAndFacingFlags[] { new(), new(), new(), new() };
+            var steps = new (int U, int W)[] { (-1, 0), (1, 0), (0, -1), (0, 1), (-1, -1), (-1, 1), (1, -1), (1, 1) };
+            for (int side = 0; side < 6; side++)
+            {
+                var n = BlockFacing.ALLNORMALI[side];
+                int[] normal = { n.X, n.Y, n.Z };
+                int axis = Array.FindIndex(normal, v => v != 0);
+                blockFaceVerticesCentered[side] = steps.Select(step =>
+                {
+                    var o = (int[])normal.Clone();
+                    o[(axis + 1) % 3] += step.U;
+                    o[(axis + 2) % 3] += step.W;
+                    return new Vec3iAndFacingFlags { X = o[0], Y = o[1], Z = o[2], extIndexOffset = (o[1] * 34 + o[2]) * 34 + o[0] };
+                }).ToArray();
+            }
         }
     }
 

@@ -329,7 +329,9 @@ namespace Vintagestory.Client.NoObf
     public partial class TextureAtlasManager : ITextureAtlasAPI
     {
         public TextureAtlasPosition[] Positions { get; set; } = Array.Empty<TextureAtlasPosition>();
-        public List<LoadedTexture> AtlasTextures { get; } = new();
+        /// <summary>The atlas's pages: one blank page, as the stand-in ships no art.</summary>
+        public List<LoadedTexture> AtlasTextures { get; } = new() { BlankPage() };
+        static LoadedTexture BlankPage() { var page = new LoadedTexture(null); page.Upload(4096, 4096); return page; }
         public Size2i Size { get; } = new(4096, 4096);
         public float SubPixelPaddingX => 0;
         public float SubPixelPaddingY => 0;

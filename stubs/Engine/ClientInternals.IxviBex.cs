@@ -106,7 +106,14 @@ namespace Vintagestory.Common
         public int paletteCount = 1;
         readonly int[] ids = new int[32 * 32 * 32];
         public int GetUnsafe_PaletteCheck(int index3d) => ids[index3d];
-        public void Set(int index3d, int value) => ids[index3d] = value;
+        /// <summary>Sets a block id; a block new to this layer joins its palette.</summary>
+        public void Set(int index3d, int value)
+        {
+            ids[index3d] = value;
+            if (Array.IndexOf(palette, value, 0, paletteCount) >= 0) return;
+            if (paletteCount == palette.Length) Array.Resize(ref palette, palette.Length * 2);
+            palette[paletteCount++] = value;
+        }
     }
 
     /// <summary>A chunk's blocks (one layer, plus fluids) and its light.</summary>
@@ -131,6 +138,7 @@ namespace Vintagestory.Common
         public int GetSunlight(int index3d) => sunlight[index3d];
         public int GetBlocklight(int index3d) => blocklight[index3d];
         public void SetSunlight(int index3d, int value) => sunlight[index3d] = value;
+        public void SetBlocklight(int index3d, int value) => blocklight[index3d] = value;
     }
 
     public partial class WorldChunk : Vintagestory.Server.ModdataHolder, IWorldChunk
@@ -247,7 +255,14 @@ namespace Vintagestory.Client.NoObf
 
         public void SetChunkDirty(long index3d, bool priority = false, bool relight = false, bool edgeOnly = false, bool withHeightmap = false, bool sync = false, bool delayed = false)
         {
-            lock (DirtyChunks) DirtyChunks.Add(index3d);
+            lock (DirtyChunks) { DirtyChunks.Add(index3d); toTesselate.Add(index3d); }
+        }
+
+        readonly HashSet<long> toTesselate = new();
+        /// <summary>The chunks marked dirty since the last call: the tesselator's work.</summary>
+        public long[] TakeDirtyChunks()
+        {
+            lock (DirtyChunks) { var due = toTesselate.ToArray(); toTesselate.Clear(); return due; }
         }
 
         /// <summary>A chunk arrives from the server: it replaces the one held, and the client marks it dirty.</summary>
@@ -405,80 +420,162 @@ namespace Vintagestory.Client.NoObf
 
         public TCTCache(ChunkTesselator tess) { tct = tess; }
 
-        /// <summary>The light a block face receives: the neighbour cell's packed rgb-sun value.</summary>
+        /// <summary>The light a block face receives: the neighbour cell's packed light, the same at the face's four corners.</summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
         public long CalcBlockFaceLight(int tileSide, int extNeibIndex3d)
         {
             int[] rgbs = tct.LightExt;
-            return extNeibIndex3d >= 0 && extNeibIndex3d < rgbs.Length ? (uint)rgbs[extNeibIndex3d] : 0;
+            int light = extNeibIndex3d >= 0 && extNeibIndex3d < rgbs.Length ? rgbs[extNeibIndex3d] : 0;
+            Array.Fill(CurrentLightRGBByCorner, light);
+            return (uint)light;
         }
     }
 
+    /// <summary>Plants: two diagonal quads through the block, lit with the block's own cell.</summary>
     public static partial class CrossTesselator
     {
+        static readonly float[] Corners = { 0, 0, 0, 1, 0, 1, 1, 1, 1, 0, 1, 0, 1, 0, 0, 0, 0, 1, 0, 1, 1, 1, 1, 0 };
+
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public static void DrawCross(TCTCache vars, float vOffset) { }
+        public static void DrawCross(TCTCache vars, float vOffset)
+        {
+            MeshData pool = vars.tct.GetPoolForPass(vars.block.RenderPass, 1)[0];
+            int light = vars.tct.LightExt[vars.extIndex3d];
+            for (int i = 0; i < Corners.Length; i += 3)
+                ChunkTesselator.AddVertex(pool, vars.finalX + Corners[i], vars.finalY + Corners[i + 1] + vOffset, vars.finalZ + Corners[i + 2], light);
+        }
     }
 
+    /// <summary>Blocks with a shape: the shape's vertices moved to the block, lit with the block's own cell.</summary>
     public static partial class JsonTesselator
     {
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public static void AddJsonModelDataToMesh(MeshData sourceMesh, int lodlevel, TCTCache vars, IMeshPoolSupplier poolSupplier, float[] matrix, IJsonTesselatorHooks hooks, int drawFaceFlags) { }
+        public static void AddJsonModelDataToMesh(MeshData sourceMesh, int lodlevel, TCTCache vars, IMeshPoolSupplier poolSupplier, float[] matrix, IJsonTesselatorHooks hooks, int drawFaceFlags)
+        {
+            MeshData pool = poolSupplier.GetMeshPoolForPass(0, vars.block.RenderPass, lodlevel);
+            int light = vars.tct.LightExt[vars.extIndex3d];
+            for (int i = 0; i < sourceMesh.VerticesCount; i++)
+                ChunkTesselator.AddVertex(pool, vars.finalX + sourceMesh.xyz[i * 3], vars.finalY + sourceMesh.xyz[i * 3 + 1], vars.finalZ + sourceMesh.xyz[i * 3 + 2], light);
+        }
     }
 
-    /// <summary>Meshes one chunk: reads the chunk and its one-block border into the extended arrays, then each block.</summary>
+    /// <summary>
+    /// Meshes one chunk: reads the chunk and its one-block border into the extended arrays, then each block by its
+    /// draw type (a face per side not hidden by a solid neighbour, a cross, or its shape) into one mesh per render pass.
+    /// </summary>
     public partial class ChunkTesselator : IMeshPoolSupplier
     {
         readonly ClientMain game;
         int[] currentChunkRgbsExt = new int[34 * 34 * 34];
         Block[] currentChunkBlocksExt = new Block[34 * 34 * 34];
+        MeshData[][] pools = NewPools();
+        readonly Dictionary<Block, MeshData> shapes = new();
         public int[] LightExt => currentChunkRgbsExt;
         public int ChunksTesselated;
+        /// <summary>Block faces meshed with some light on them, over all runs.</summary>
+        public int LitFaces;
 
         public ChunkTesselator(ClientMain game) { this.game = game; }
 
-        public MeshData GetMeshPoolForPass(int textureid, EnumChunkRenderPass forRenderPass, int lodLevel) => new MeshData(4, 6, false, true, true, true);
-        public MeshData[] GetPoolForPass(EnumChunkRenderPass pass, int lodLevel) => new[] { new MeshData(4, 6, false, true, true, true) };
+        static MeshData[][] NewPools() => Enum.GetValues<EnumChunkRenderPass>().Select(_ => new[] { new MeshData(4, 6, false, true, true, true) }).ToArray();
+        public MeshData GetMeshPoolForPass(int textureid, EnumChunkRenderPass forRenderPass, int lodLevel) => pools[(int)forRenderPass][0];
+        public MeshData[] GetPoolForPass(EnumChunkRenderPass pass, int lodLevel) => pools[(int)pass];
+        /// <summary>The last meshed chunk's mesh of each render pass.</summary>
+        public MeshData[] Meshes => pools.Select(p => p[0]).ToArray();
 
-        /// <summary>Fills the extended arrays of a chunk; false when the chunk is missing.</summary>
+        /// <summary>Adds a vertex with its packed light (A sun, then R, G, B block light; low byte first).</summary>
+        public static void AddVertex(MeshData mesh, float x, float y, float z, int light)
+        {
+            mesh.AddVertex(x, y, z);
+            if (mesh.Rgba.Length < mesh.VerticesCount * 4) Array.Resize(ref mesh.Rgba, Math.Max(16, mesh.Rgba.Length * 2));
+            BitConverter.TryWriteBytes(mesh.Rgba.AsSpan((mesh.VerticesCount - 1) * 4), light);
+        }
+
+        /// <summary>Fills the extended arrays of a chunk and its border from the neighbouring chunks; false when the chunk is missing.</summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
         public bool BeginProcessChunk(int chunkX, int chunkY, int chunkZ, bool skipChunkCenter)
         {
-            var chunk = game.WorldMap.GetChunk(chunkX, chunkY, chunkZ);
-            if (chunk == null) return false;
-            for (int y = 0; y < 32; y++)
-                for (int z = 0; z < 32; z++)
-                    for (int x = 0; x < 32; x++)
+            var map = game.WorldMap;
+            if (map.GetChunk(chunkX, chunkY, chunkZ) == null) return false;
+            for (int ey = 0; ey < 34; ey++)
+                for (int ez = 0; ez < 34; ez++)
+                    for (int ex = 0; ex < 34; ex++)
                     {
-                        int index = (y * 32 + z) * 32 + x;
-                        int ext = ((y + 1) * 34 + z + 1) * 34 + x + 1;
+                        int x = chunkX * 32 + ex - 1, y = chunkY * 32 + ey - 1, z = chunkZ * 32 + ez - 1;
+                        var chunk = x < 0 || y < 0 || z < 0 || x >= map.MapSizeX || y >= map.MapSizeY || z >= map.MapSizeZ ? null : map.GetChunk(x / 32, y / 32, z / 32);
+                        int ext = (ey * 34 + ez) * 34 + ex;
+                        if (chunk == null) { currentChunkBlocksExt[ext] = null; currentChunkRgbsExt[ext] = y >= map.MapSizeY ? map.SunBrightness << 24 : 0; continue; }
+                        int index = ((y % 32) * 32 + z % 32) * 32 + x % 32, block = chunk.Data.GetBlocklight(index);
                         currentChunkBlocksExt[ext] = game.Blocks[Math.Clamp(chunk.Data[index], 0, game.Blocks.Count - 1)];
-                        currentChunkRgbsExt[ext] = chunk.Data.GetSunlight(index) << 24 | chunk.Data.GetBlocklight(index);
+                        currentChunkRgbsExt[ext] = chunk.Data.GetSunlight(index) << 24 | block << 16 | block << 8 | block;
                     }
             return true;
         }
 
-        /// <summary>Meshes a chunk: the extended arrays, then one face-light lookup per block face.</summary>
+        /// <summary>Meshes a chunk into fresh per-pass meshes; returns the number of faces and shapes drawn.</summary>
         public int TesselateChunk(int chunkX, int chunkY, int chunkZ)
         {
+            pools = NewPools();
             if (!BeginProcessChunk(chunkX, chunkY, chunkZ, false)) return 0;
             var vars = new TCTCache(this);
-            int faces = 0;
-            for (int ext = 34 * 34 + 34 + 1; ext < currentChunkBlocksExt.Length - 34 * 34 - 34 - 1; ext++)
-            {
-                var block = currentChunkBlocksExt[ext];
-                if (block == null || block.BlockId == 0) continue;
-                vars.block = block;
-                vars.extIndex3d = ext;
-                for (int side = 0; side < 6; side++)
-                {
-                    var n = BlockFacing.ALLNORMALI[side];
-                    vars.CalcBlockFaceLight(side, ext + (n.Y * 34 + n.Z) * 34 + n.X);
-                    faces++;
-                }
-            }
+            int drawn = 0;
+            for (int y = 0; y < 32; y++)
+                for (int z = 0; z < 32; z++)
+                    for (int x = 0; x < 32; x++)
+                    {
+                        int ext = ((y + 1) * 34 + z + 1) * 34 + x + 1;
+                        var block = currentChunkBlocksExt[ext];
+                        if (block == null || block.BlockId == 0) continue;
+                        vars.block = block;
+                        vars.extIndex3d = ext;
+                        (vars.finalX, vars.finalY, vars.finalZ) = (x, y, z);
+                        switch (block.DrawType)
+                        {
+                            case EnumDrawType.Cross: CrossTesselator.DrawCross(vars, 0); drawn++; break;
+                            case EnumDrawType.JSON: JsonTesselator.AddJsonModelDataToMesh(ShapeOf(block), 1, vars, this, null, null, 0); drawn++; break;
+                            default: drawn += DrawFaces(vars); break;
+                        }
+                    }
             ChunksTesselated++;
-            return faces;
+            return drawn;
+        }
+
+        int DrawFaces(TCTCache vars)
+        {
+            int drawn = 0;
+            MeshData pool = pools[(int)vars.block.RenderPass][0];
+            for (int side = 0; side < 6; side++)
+            {
+                var n = BlockFacing.ALLNORMALI[side];
+                int neighbour = vars.extIndex3d + (n.Y * 34 + n.Z) * 34 + n.X;
+                var nb = currentChunkBlocksExt[neighbour];
+                if (nb != null && nb.BlockId != 0 && !nb.IsLiquid() && nb.SideSolid[BlockFacing.ALLFACES[side].Opposite.Index]) continue;
+                vars.CalcBlockFaceLight(side, neighbour);
+                // The face's corners: on the side's plane, spanned by the two other axes.
+                int[] normal = { n.X, n.Y, n.Z };
+                int axis = Array.FindIndex(normal, v => v != 0), u = (axis + 1) % 3, w = (axis + 2) % 3;
+                var corner = new float[3];
+                for (int c = 0; c < 4; c++)
+                {
+                    corner[axis] = normal[axis] > 0 ? 1 : 0;
+                    corner[u] = c >> 1;
+                    corner[w] = c & 1;
+                    AddVertex(pool, vars.finalX + corner[0], vars.finalY + corner[1], vars.finalZ + corner[2], vars.CurrentLightRGBByCorner[c]);
+                }
+                if (vars.CurrentLightRGBByCorner.Any(l => l != 0)) LitFaces++;
+                drawn++;
+            }
+            return drawn;
+        }
+
+        /// <summary>A block's shape as a mesh: the corners of its collision boxes.</summary>
+        MeshData ShapeOf(Block block)
+        {
+            if (shapes.TryGetValue(block, out var mesh)) return mesh;
+            mesh = new MeshData(8);
+            foreach (var box in block.CollisionBoxes ?? Array.Empty<Cuboidf>())
+                for (int c = 0; c < 8; c++) mesh.AddVertex((c & 1) == 0 ? box.X1 : box.X2, (c & 2) == 0 ? box.Y1 : box.Y2, (c & 4) == 0 ? box.Z1 : box.Z2);
+            return shapes[block] = mesh;
         }
     }
 
@@ -670,7 +767,11 @@ namespace Vintagestory.Client.NoObf
                 modShadersLoaded = true;
                 eventManager.TriggerReloadShader();
             }
-            if (stage == EnumRenderStage.AfterPostProcessing)
+            if (stage == EnumRenderStage.Before)
+            {
+                BeforeEntities(1 / 60f);
+            }
+            else if (stage == EnumRenderStage.AfterPostProcessing)
             {
                 Platform.RenderPostprocessingEffects(RenderApi.CurrentProjectionMatrix);
             }
@@ -682,52 +783,6 @@ namespace Vintagestory.Client.NoObf
 
         partial void BeforeStage(EnumRenderStage stage, List<string> ran);
         bool modShadersLoaded;
-    }
-}
-
-namespace Vintagestory.Client.NoObf
-{
-    public partial class ClientMain
-    {
-        bool relightTicking;
-
-        /// <summary>The loaded map-chunk columns (x + z · map width in chunks).</summary>
-        public long[] LoadedMapChunkIndices => WorldMap.mapchunks.Keys.ToArray();
-
-        /// <summary>
-        /// The server sends a chunk column: flat rock (it takes all light) up to <paramref name="height"/>, with a
-        /// rock roof over one quarter of the column four blocks higher, open sky above (full sun light).
-        /// Each chunk arrives through OverloadChunkMT and is reported newly loaded; from then on the client's relight
-        /// system ticks every 100 ms, as the game's separate relight thread does.
-        /// </summary>
-        public void LoadChunkColumn(int chunkX, int chunkZ, int height = 100)
-        {
-            var map = WorldMap;
-            Block rock = Game.StandInRock();
-            var mapChunk = new MapChunk();
-            for (int i = 0; i < 32 * 32; i++) mapChunk.RainHeightMap[i] = (ushort)(i / 32 < 16 && i % 32 < 16 ? height + 4 : height - 1);
-            Array.Fill(mapChunk.WorldGenTerrainHeightMap, (ushort)(height - 1));
-            map.mapchunks[MapUtil.Index2dL(chunkX, chunkZ, map.ChunkMapSizeX)] = mapChunk;
-            for (int chunkY = 0; chunkY < map.ChunkMapSizeY; chunkY++)
-            {
-                var chunk = new ClientChunk { MapChunk = mapChunk };
-                for (int index = 0; index < 32 * 32 * 32; index++)
-                {
-                    int y = chunkY * 32 + index / (32 * 32), z = index / 32 % 32, x = index % 32;
-                    if (y < height || (y == height + 4 && x < 16 && z < 16)) chunk.Data[index] = rock.BlockId;
-                    // Under the roof, sun light comes in from its edges, one level less per block.
-                    else chunk.Data.SetSunlight(index, y < height + 4 && x < 16 && z < 16 ? Math.Max(0, map.SunBrightness - Math.Min(16 - x, 16 - z)) : map.SunBrightness);
-                }
-                chunk.Empty = chunkY * 32 >= height;
-                map.OverloadChunkMT(new Packet_ServerChunk { X = chunkX, Y = chunkY, Z = chunkZ }, chunk);
-                eventManager.TriggerChunkDirty(new Vec3i(chunkX, chunkY, chunkZ), chunk, EnumChunkDirtyReason.NewlyLoaded);
-            }
-            if (!relightTicking)
-            {
-                relightTicking = true;
-                eventManager.RegisterGameTickListener(dt => RelightSystem.OnSeperateThreadGameTick(dt), 100);
-            }
-        }
     }
 }
 

@@ -27,6 +27,20 @@ namespace Vintagestory.GameContent
         public BlockBehaviorTrapDoor(Block block) : base(block) { }
     }
 
+    /// <summary>A door or trapdoor: using it opens or closes its block entity's door, and the server sends the state to the clients.</summary>
+    public partial class BlockBaseDoor : Block
+    {
+        public override bool OnBlockInteractStart(IWorldAccessor world, IPlayer byPlayer, BlockSelection blockSel)
+        {
+            var be = world.BlockAccessor.GetBlockEntity(blockSel.Position);
+            if (be?.GetBehavior<BEBehaviorDoor>() is { } door) door.ToggleDoorState(byPlayer, !door.Opened);
+            else if (be?.GetBehavior<BEBehaviorTrapDoor>() is { } trapdoor) trapdoor.ToggleDoorState(byPlayer, !trapdoor.Opened);
+            else return false;
+            be.MarkDirty(true);
+            return true;
+        }
+    }
+
     public partial class BlockMultiblock : Block
     {
         public Vec3i OffsetInv = new();
@@ -42,11 +56,13 @@ namespace Vintagestory.GameContent
         public float RotateYRad;
         public BlockBehaviorDoor doorBh;
         public BEBehaviorDoor(BlockEntity blockentity) : base(blockentity) { }
+        public override void Initialize(ICoreAPI api, JsonObject properties) => doorBh = Block.GetBehavior<BlockBehaviorDoor>();
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void ToggleDoorState(IPlayer byPlayer, bool opened) => Opened = opened;
+        public override void ToTreeAttributes(ITreeAttribute tree) => tree.SetBool("opened", Opened);
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public void FromTreeAttributes(TreeAttribute tree, IWorldAccessor worldAccessForResolve) { }
+        public override void FromTreeAttributes(ITreeAttribute tree, IWorldAccessor worldAccessForResolve) => Opened = tree.GetBool("opened");
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void OnBlockPlaced(ItemStack byItemStack = null) { }
     }
@@ -59,8 +75,9 @@ namespace Vintagestory.GameContent
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void ToggleDoorState(IPlayer byPlayer, bool opened) => Opened = opened;
+        public override void ToTreeAttributes(ITreeAttribute tree) => tree.SetBool("opened", Opened);
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public void FromTreeAttributes(TreeAttribute tree, IWorldAccessor worldAccessForResolve) { }
+        public override void FromTreeAttributes(ITreeAttribute tree, IWorldAccessor worldAccessForResolve) => Opened = tree.GetBool("opened");
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void OnBlockPlaced(ItemStack byItemStack = null) { }
     }
@@ -75,7 +92,7 @@ namespace Vintagestory.GameContent
         public virtual void loadModelMatrix(Entity entity, float dt, bool isShadowPass) { }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public override void BeforeRender(float dt) { lightrgbs = capi.World.BlockAccessor.GetLightRGBs(entity.Pos.AsBlockPos); }
+        public override void BeforeRender(float dt) { var pos = entity.Pos.AsBlockPos; lightrgbs = ((Vintagestory.Client.NoObf.ClientMain)capi.World).WorldMap.GetLightRGBSVec4f(pos.X, pos.Y, pos.Z); }
 
         public virtual void DoRender3DOpaqueBatched(float dt, bool isShadowPass) { }
         public bool DoRenderHeldItem = true;

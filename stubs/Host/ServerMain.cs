@@ -43,7 +43,7 @@ namespace Vintagestory.Common
         public Block GetBlock(BlockPos pos) => game.BlockById(GetBlockId(pos));
         public Block GetBlock(int x, int y, int z) => GetBlock(new BlockPos(x, y, z));
         public int GetBlockId(BlockPos pos) => ids.TryGetValue(pos, out var id) ? id : 0;
-        public void SetBlock(int blockId, BlockPos pos) { if (blockId == 0) ids.Remove(pos.Copy()); else ids[pos.Copy()] = blockId; }
+        public void SetBlock(int blockId, BlockPos pos) { if (blockId == 0) ids.Remove(pos.Copy()); else ids[pos.Copy()] = blockId; game.Server?.BlockChangedAt(pos); }
     }
 }
 

@@ -97,6 +97,7 @@ public partial class StandInGame : IDisposable
             centity.Initialize(client.ClientApi);
             var cp = new ClientPlayer(other.PlayerUID, other.PlayerName, other.Privileges, centity);
             client.players.Add(cp);
+            client.LoadedEntities[centity.EntityId] = centity;
             if (other == splayer) client.player = cp;
         }
         foreach (var c in Clients.Where(c => c != client))
@@ -104,6 +105,7 @@ public partial class StandInGame : IDisposable
             var centity = new EntityPlayer { PlayerUID = uid, Code = new AssetLocation("game:player") };
             centity.Initialize(c.ClientApi);
             c.players.Add(new ClientPlayer(uid, name, privileges, centity));
+            c.LoadedEntities[centity.EntityId] = centity;
         }
         client.ModLoader.RunStart();
 

@@ -247,11 +247,13 @@ namespace Vintagestory.API.Common
             tree.SetInt("posy", Pos.Y);
             tree.SetInt("posz", Pos.Z);
             tree.SetString("blockCode", Block?.Code?.ToString());
+            foreach (var behavior in Behaviors) behavior.ToTreeAttributes(tree);
         }
 
         public virtual void FromTreeAttributes(ITreeAttribute tree, IWorldAccessor worldAccessForResolve)
         {
             Pos = new BlockPos(tree.GetInt("posx"), tree.GetInt("posy"), tree.GetInt("posz"));
+            foreach (var behavior in Behaviors) behavior.FromTreeAttributes(tree, worldAccessForResolve);
         }
 
         public virtual void OnBlockRemoved() => StopTicking();
@@ -279,5 +281,7 @@ namespace Vintagestory.API.Common
         public BlockPos Pos => Blockentity?.Pos;
         protected BlockEntityBehavior(BlockEntity blockentity) { Blockentity = blockentity; }
         public virtual void Initialize(ICoreAPI api, JsonObject properties) { }
+        public virtual void ToTreeAttributes(ITreeAttribute tree) { }
+        public virtual void FromTreeAttributes(ITreeAttribute tree, IWorldAccessor worldAccessForResolve) { }
     }
 }

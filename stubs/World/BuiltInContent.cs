@@ -1,7 +1,9 @@
 // The game's stand-in (not the game): the few built-in blocks and the world-generation asset the world generators
-// need (rock, mantle, water in its flow directions and levels, salt water, ice, soils; a small landform set), in
+// need (rock, mantle, water in its flow directions and levels, salt water, ice, soils; a small landform set; a door,
+// a trapdoor and a torch), in
 // their plainest form (the landforms are stubs/assets/game/worldgen/landforms.json). The game's real content is far
 // larger; only what the mods name or look up is here.
+using Vintagestory.API.Client;
 using Vintagestory.API.Common;
 using Vintagestory.API.MathTools;
 using Vintagestory.Common;
@@ -62,7 +64,7 @@ namespace Vintagestory.GameContent
             if (game == null || game.Blocks.Any(b => b.Code?.Path == "rock-granite")) return;
 
             void Add(string code, EnumBlockMaterial material, string liquidCode = null, int liquidLevel = 0, int replaceable = 0)
-                => game.RegisterBlock(new Block { Code = new AssetLocation("game", code), BlockMaterial = material, LiquidCode = liquidCode, LiquidLevel = liquidLevel, Replaceable = replaceable, CollisionBoxes = liquidCode == null ? new[] { new Cuboidf(0, 0, 0, 1, 1, 1) } : Array.Empty<Cuboidf>() });
+                => game.RegisterBlock(new Block { Code = new AssetLocation("game", code), BlockMaterial = material, LiquidCode = liquidCode, LiquidLevel = liquidLevel, Replaceable = replaceable, LightAbsorption = liquidCode == null ? 99 : 0, CollisionBoxes = liquidCode == null ? new[] { new Cuboidf(0, 0, 0, 1, 1, 1) } : Array.Empty<Cuboidf>() });
 
             Add("rock-granite", EnumBlockMaterial.Stone);
             Add("rock-limestone", EnumBlockMaterial.Stone);
@@ -95,6 +97,18 @@ namespace Vintagestory.GameContent
                     BlockEntityBehaviors = new[] { new BlockEntityBehaviorType { Name = "MPWaterWheel" } },
                 });
             }
+            // A door and a trapdoor (used, they open or close), and a torch that gives off light.
+            game.ClassRegistry.BlockEntityBehaviorClasses["Door"] = typeof(BEBehaviorDoor);
+            game.ClassRegistry.BlockEntityBehaviorClasses["TrapDoor"] = typeof(BEBehaviorTrapDoor);
+            var door = new BlockBaseDoor { Code = new AssetLocation("game", "door"), BlockMaterial = EnumBlockMaterial.Wood, EntityClass = "Generic", DrawType = EnumDrawType.JSON, LightAbsorption = 99,
+                BlockEntityBehaviors = new[] { new BlockEntityBehaviorType { Name = "Door" } }, CollisionBoxes = new[] { new Cuboidf(0, 0, 0, 1, 1, 0.125f) } };
+            door.BlockBehaviors = new BlockBehavior[] { new BlockBehaviorDoor(door) };
+            game.RegisterBlock(door);
+            var trapdoor = new BlockBaseDoor { Code = new AssetLocation("game", "trapdoor"), BlockMaterial = EnumBlockMaterial.Wood, EntityClass = "Generic", DrawType = EnumDrawType.JSON, LightAbsorption = 99,
+                BlockEntityBehaviors = new[] { new BlockEntityBehaviorType { Name = "TrapDoor" } }, CollisionBoxes = new[] { new Cuboidf(0, 0, 0, 1, 0.1875f, 1) } };
+            trapdoor.BlockBehaviors = new BlockBehavior[] { new BlockBehaviorTrapDoor(trapdoor) };
+            game.RegisterBlock(trapdoor);
+            game.RegisterBlock(new Block { Code = new AssetLocation("game", "torch"), BlockMaterial = EnumBlockMaterial.Wood, DrawType = EnumDrawType.JSON, LightHsv = new byte[] { 4, 2, 14 }, CollisionBoxes = new[] { new Cuboidf(0.4375f, 0, 0.4375f, 0.5625f, 0.625f, 0.5625f) } });
             loadedBlockTypes = false;
             this.game = game;
         }

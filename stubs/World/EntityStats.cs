@@ -55,7 +55,5 @@ namespace Vintagestory.API.Common
     public partial class EntityPlayer
     {
         public EntityStats Stats { get; } = new();
-        /// <summary>The light the player's entity gives off itself.</summary>
-        public byte[] LightHsv { get; set; }
     }
 }

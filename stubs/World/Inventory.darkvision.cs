@@ -17,12 +17,6 @@ namespace Vintagestory.API.Common
         public Dictionary<string, IInventory> Inventories { get; } = new() { ["character"] = new InventoryGeneric(15, "character", null) };
         public IInventory GetOwnInventory(string className) => Inventories.GetValueOrDefault(className);
     }
-
-    public partial class EntityPlayer
-    {
-        public ItemSlot RightHandItemSlot { get; set; } = new ItemSlot();
-        public ItemSlot LeftHandItemSlot { get; set; } = new ItemSlot();
-    }
 }
 
 namespace Vintagestory.API.Common.Entities

@@ -128,6 +128,7 @@ namespace Vintagestory.Common
             if (level > 0)
                 id = GetOrAddBlock(new AssetLocation("game", "standin-light-" + level), () => new Block { BlockMaterial = EnumBlockMaterial.Stone, LightHsv = new byte[] { 0, 0, (byte)level } }).BlockId;
             BlockAccessor.SetBlock(id, pos);
+            Pump();
             WriteLine($"[Host] Light {level} at {pos}: block light at the player {BlockAccessor.GetLightLevel(Client.EntityPlayer.Pos.AsBlockPos, EnumLightLevelType.OnlyBlockLight)}");
             return pos;
         }
@@ -143,6 +144,7 @@ namespace Vintagestory.Common
                     for (int dz = -r; dz <= r; dz++)
                         if (Math.Abs(dx) == r || dy == -r || dy == r + 1 || Math.Abs(dz) == r)
                             BlockAccessor.SetBlock(rock.BlockId, center.AddCopy(dx, dy, dz));
+            Pump();
             WriteLine($"[Host] Walled in at {center}: sun light {BlockAccessor.GetLightLevel(center, EnumLightLevelType.OnlySunLight)}, block light {BlockAccessor.GetLightLevel(center, EnumLightLevelType.OnlyBlockLight)}");
         }
     }

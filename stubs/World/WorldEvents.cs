@@ -75,7 +75,6 @@ namespace Vintagestory.Common
         }
 
         public void TriggerChunkColumnLoaded(Vec2i chunkCoord, IWorldChunk[] chunks) => ChunkColumnLoaded?.Invoke(chunkCoord, chunks);
-        public void TriggerChunkColumnUnloaded(Vec3i chunkCoord) => ChunkColumnUnloaded?.Invoke(chunkCoord);
         public void TriggerDidPlaceBlock(IServerPlayer byPlayer, int oldBlockId, BlockSelection blockSel, ItemStack withItemStack)
             => DidPlaceBlock?.Invoke(byPlayer, oldBlockId, blockSel, withItemStack);
 

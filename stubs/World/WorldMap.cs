@@ -173,13 +173,6 @@ namespace Vintagestory.Server
             return column;
         }
 
-        /// <summary>Unloads a chunk column: raises the unload event and forgets its chunks.</summary>
-        public void UnloadChunkColumn(int chunkX, int chunkZ)
-        {
-            lock (sync) for (int y = 0; y < ChunkColumnHeight; y++) chunks.Remove((chunkX, y, chunkZ));
-            server.eventManager.TriggerChunkColumnUnloaded(new Vec3i(chunkX, 0, chunkZ));
-        }
-
         /// <summary>The block id at a world position on the given layer (0 where nothing is generated).</summary>
         public int GetBlockId(int x, int y, int z, int layer)
         {
@@ -401,11 +394,17 @@ namespace Vintagestory.Common
             return block;
         }
 
-        /// <summary>The player's hand: the stack in the active hotbar slot on the server (null empties it).</summary>
+        /// <summary>The player's hand: the stack in the active hotbar slot on the server (null empties it), synced to every client's view of the player.</summary>
         public void SetHeld(string playerName, ItemStack stack)
         {
             var player = Server.players.First(p => p.PlayerName == playerName);
             player.InventoryManager.ActiveHotbarSlot.Itemstack = stack;
+            foreach (var client in Clients)
+            {
+                var slot = client.PlayerByUid(player.PlayerUID).InventoryManager.ActiveHotbarSlot;
+                Enqueue(() => slot.Itemstack = stack?.Clone());
+            }
+            Pump();
         }
 
         /// <summary>
@@ -470,7 +469,11 @@ namespace Vintagestory.Common
 #pragma warning disable CS0618
             foreach (var behavior in block.BlockBehaviors) behavior.OnBlockBroken(Server, pos, player, ref handling);
 #pragma warning restore CS0618
-            if (handling != EnumHandling.PreventDefault) BlockAccessor.SetBlock(0, pos);
+            if (handling != EnumHandling.PreventDefault)
+            {
+                block.OnBlockRemoved(Server, pos);
+                BlockAccessor.SetBlock(0, pos);
+            }
             Pump();
         }
     }

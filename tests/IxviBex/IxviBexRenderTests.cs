@@ -12,6 +12,20 @@ public class IxviBexRenderTests
     static Vintagestory.Common.StandInGame Start() => Vintagestory.Common.StandInGame.Start(Host.Mods("IxviBex"),
         dataPath: Path.Combine(Path.GetTempPath(), "ixr-" + Guid.NewGuid().ToString("N")));
 
+    /// <summary>The start's `chunk` verb: the server sends its column to the client.</summary>
+    static void Chunk(Vintagestory.Common.StandInGame game, int chunkX, int chunkZ)
+    {
+        game.Server.SendChunkColumn(game.Client, chunkX, chunkZ);
+        game.Pump();
+    }
+
+    /// <summary>A rock roof over one corner of column 0,0 (blocks 0..15 at height 104), placed as the start's `place` does.</summary>
+    static void Roof(Vintagestory.Common.StandInGame game)
+    {
+        for (int x = 0; x < 16; x++)
+            for (int z = 0; z < 16; z++) game.PlaceBlock("game:rock-granite", new Vintagestory.API.MathTools.BlockPos(x, 104, z));
+    }
+
     static bool PatchedByIxviBex(Type type, string method)
         => Harmony.GetPatchInfo(AccessTools.Method(type, method))?.Owners.Contains("ixvibex") == true;
 
@@ -19,7 +33,7 @@ public class IxviBexRenderTests
     public void FeaturesRunInTheFrameAndThePostProcessHookReplacesEngineSsao()
     {
         using var game = Start();
-        game.Client.LoadChunkColumn(0, 0);
+        Chunk(game, 0, 0);
         var report = game.RenderFrames(3);
         // Every feature's frame work ran without failing (sun shadows with its view hull, deferred, dynamic shadows...).
         Assert.DoesNotContain(game.Lines, l => l.Contains("[IxviBex]") && (l.Contains("failed") || l.Contains("[Error]")));
@@ -86,7 +100,8 @@ public class IxviBexRenderTests
     {
         using var game = Start();
         var map = game.Client.WorldMap;
-        game.Client.LoadChunkColumn(0, 0);
+        Roof(game);
+        Chunk(game, 0, 0);
         int loaded = map.DirtyChunks.Count;
         // A column just loaded settles for 400 ms of real time before its sun bake is queued.
         game.Tick(1000);
@@ -120,19 +135,14 @@ public class IxviBexRenderTests
         using var game = Vintagestory.Common.StandInGame.Start(Host.Mods("IxviBex"), dataPath: data);
         var client = game.Client;
         client.EntityPlayer.Pos.SetPos(16, 101, 16);
-        var lamp = new Block { BlockId = game.Blocks.Count, Code = new AssetLocation("game:lantern"), LightHsv = new byte[] { 7, 4, 14 } };
-        game.Blocks.Add(lamp);
-        client.LoadChunkColumn(0, 0);
-        var chunk = client.WorldMap.GetChunk(0, 3, 0);
-        int index = ((101 % 32) * 32 + 20) * 32 + 20;
-        chunk.Data[index] = lamp.BlockId;
-        chunk.LightPositions.Add(index);
+        game.PlaceBlock("game:torch", new Vintagestory.API.MathTools.BlockPos(20, 101, 20));
+        Chunk(game, 0, 0);
 
         // The baker works on its own thread; the volume (the newest 3D texture) uploads what it finished each frame.
         for (int i = 0; i < 20; i++) { game.RenderFrames(1); Thread.Sleep(50); }
         Assert.Equal(1, ShaderRegistry.GetProgramByName("deferredlighting").UniformValues["ul_on"]);
         int volume = OpenTK.Graphics.OpenGL.GL.SubImageUploads.Keys.Where(t => OpenTK.Graphics.OpenGL.GL.TargetOf(t) == OpenTK.Graphics.OpenGL.TextureTarget.Texture3D).Max();
-        // The lantern (light 14) reaches its own chunk and the chunks beside it that lie within 14 blocks.
+        // The torch (light 14) reaches its own chunk and the chunks beside it that lie within 14 blocks.
         Assert.InRange(OpenTK.Graphics.OpenGL.GL.SubImageUploads[volume], 2, 8);
     }
 }
