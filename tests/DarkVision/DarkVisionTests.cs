@@ -168,11 +168,11 @@ public class DarkVisionTests
         Assert.Equal(adapted * 0.25f, Api(game).GetCurrentMinUnlitBright(), 3);
         Assert.Equal(0.8f, Api(game).GetDesaturationStrength(), 3);
 
-        var torch = new Item { Code = new AssetLocation("game:torch"), LightHsv = new byte[] { 4, 2, 14 } };
-        player.RightHandItemSlot.Itemstack = new ItemStack(torch);
+        // `hold` of a torch: the held stack reaches the client's view of the player, and its light caps the adaptation.
+        game.SetHeld(game.Client.Player.PlayerName, game.StackOf("game:torch"));
         game.Tick(60000);
         Assert.Equal(0.3f, Api(game).GetAdaptationLevel(), 2);
-        player.RightHandItemSlot.Itemstack = null;
+        game.SetHeld(game.Client.Player.PlayerName, null);
 
         var device = new Item { Code = new AssetLocation("game:nightvisiondevice") };
         game.Client.player.InventoryManager.GetOwnInventory("character")[12].Itemstack = new ItemStack(device);

@@ -83,6 +83,13 @@ public class IxviBexRenderTests
         game.Client.ClickElement(Switch());
         Assert.True(PatchedByIxviBex(typeof(TCTCache), "CalcBlockFaceLight"));
         Assert.True(PatchedByIxviBex(typeof(Vintagestory.Common.WorldMap), "GetLightRGBSVec4f"));
+
+        // Once the client's world meshes, the roof's faces are lit through the patched face light.
+        Assert.Equal(0, game.Client.TerrainChunkTesselator.LitFaces);
+        Roof(game);
+        Chunk(game, 0, 0);
+        game.Tick(200);
+        Assert.True(game.Client.TerrainChunkTesselator.LitFaces > 0);
     }
 
     [Fact]
@@ -110,6 +117,89 @@ public class IxviBexRenderTests
         game.Tick(2000);
         var redrawn = map.DirtyChunks.Skip(loaded).ToList();
         Assert.Equal(Enumerable.Range(0, map.ChunkMapSizeY).Select(y => map.ChunkIndex3D(0, y, 0)), redrawn.OrderBy(i => i));
+    }
+
+    static object DeferredUniform(string name) => ShaderRegistry.GetProgramByName("deferredlighting").UniformValues.GetValueOrDefault(name);
+
+    /// <summary>A column just loaded or changed settles for 400 ms of real time, then its sun bake runs on the relight ticks.</summary>
+    static void Settle(Vintagestory.Common.StandInGame game)
+    {
+        game.Tick(1000);
+        Thread.Sleep(450);
+        game.Tick(2000);
+    }
+
+    [Fact]
+    public void ChangesNearThePlayerReachTheClientWhereTheyAreRebakedRemeshedAndHeard()
+    {
+        using var game = Start();
+        var client = game.Client;
+        var map = client.WorldMap;
+        client.EntityPlayer.Pos.SetPos(16, 101, 16);
+        Roof(game);
+        Chunk(game, 0, 0);
+        Settle(game);
+        game.RenderFrames(2);
+        Assert.Equal(0, DeferredUniform("dl_count"));
+        var column = Enumerable.Range(0, map.ChunkMapSizeY).Select(y => map.ChunkIndex3D(0, y, 0));
+
+        // A rock placed beside the roof: the client holds it (its chunk's palette too) and the shade under it.
+        var rockPos = new Vintagestory.API.MathTools.BlockPos(20, 104, 20);
+        int rock = game.PlaceBlock("game:rock-granite", rockPos).BlockId;
+        Assert.Equal(rock, client.ChunkBlockAccessor.GetBlockId(rockPos));
+        Assert.Contains(rock, map.GetChunk(0, 3, 0).Data.blocksLayer.palette);
+        Assert.InRange(client.ChunkBlockAccessor.GetLightLevel(rockPos.DownCopy(), EnumLightLevelType.OnlySunLight), 1, 23);
+        game.Tick(200);
+        int dirty = map.DirtyChunks.Count, meshed = client.TerrainChunkTesselator.ChunksTesselated;
+        // The sun kick re-bakes the column, which is redrawn and meshed again.
+        Settle(game);
+        Assert.Equal(column, map.DirtyChunks.Skip(dirty).Order());
+        Assert.True(client.TerrainChunkTesselator.ChunksTesselated >= meshed + column.Count());
+
+        // A light placed near the player: its light reaches the client, and the dynamic shadows heard of it.
+        var lightPos = game.PlaceLight(14, 2, 0, 0);
+        Assert.Equal(13, client.ChunkBlockAccessor.GetLightLevel(lightPos.AddCopy(-1, 0, 0), EnumLightLevelType.OnlyBlockLight));
+        game.RenderFrames(2);
+        Assert.Equal(1, DeferredUniform("dl_count"));
+
+        // Broken, it is gone from the client's world and from the dynamic shadows.
+        game.BreakBlock(client.Player.PlayerName, lightPos);
+        Assert.Equal(0, client.ChunkBlockAccessor.GetBlockId(lightPos));
+        game.RenderFrames(2);
+        Assert.Equal(0, DeferredUniform("dl_count"));
+    }
+
+    [Fact]
+    public void ADoorOpenedOnTheClientRebakesItsColumn()
+    {
+        using var game = Start();
+        var map = game.Client.WorldMap;
+        game.Client.EntityPlayer.Pos.SetPos(16, 101, 16);
+        Roof(game);
+        var door = new Vintagestory.API.MathTools.BlockPos(16, 101, 10);
+        game.PlaceBlock("game:door", door);
+        Chunk(game, 0, 0);
+        Settle(game);
+        int dirty = map.DirtyChunks.Count;
+        Settle(game);
+        Assert.Equal(dirty, map.DirtyChunks.Count);
+
+        Assert.True(game.UseBlock(game.Client.Player.PlayerName, door));
+        Assert.True(game.Client.BlockAccessor.GetBlockEntity(door).GetBehavior<Vintagestory.GameContent.BEBehaviorDoor>().Opened);
+        Settle(game);
+        Assert.Equal(Enumerable.Range(0, map.ChunkMapSizeY).Select(y => map.ChunkIndex3D(0, y, 0)), map.DirtyChunks.Skip(dirty).Order());
+    }
+
+    [Fact]
+    public void AHeldLightIsAPointLightForTheDynamicShadows()
+    {
+        using var game = Start();
+        game.RenderFrames(2);
+        Assert.Equal(0, DeferredUniform("dl_count"));
+        game.SetHeld(game.Client.Player.PlayerName, game.StackOf("game:torch"));
+        game.RenderFrames(2);
+        Assert.Equal(1, game.Client.RenderApi.ShaderUniforms.PointLightsCount);
+        Assert.Equal(1, DeferredUniform("dl_count"));
     }
 
     [Fact]
