@@ -497,12 +497,20 @@ namespace Vintagestory.Client.NoObf
         {
             var map = game.WorldMap;
             if (map.GetChunk(chunkX, chunkY, chunkZ) == null) return false;
+            // The chunk and its 26 neighbours, by offset (-1, 0, 1 on each axis).
+            var around = new ClientChunk[27];
+            for (int i = 0; i < 27; i++)
+            {
+                int cx = chunkX + i % 3 - 1, cy = chunkY + i / 9 - 1, cz = chunkZ + i / 3 % 3 - 1;
+                around[i] = map.IsValidChunkPos(cx, cy, cz) ? map.GetChunk(cx, cy, cz) : null;
+            }
+            static int Side(int e) => e == 0 ? 0 : e == 33 ? 2 : 1;
             for (int ey = 0; ey < 34; ey++)
                 for (int ez = 0; ez < 34; ez++)
                     for (int ex = 0; ex < 34; ex++)
                     {
                         int x = chunkX * 32 + ex - 1, y = chunkY * 32 + ey - 1, z = chunkZ * 32 + ez - 1;
-                        var chunk = x < 0 || y < 0 || z < 0 || x >= map.MapSizeX || y >= map.MapSizeY || z >= map.MapSizeZ ? null : map.GetChunk(x / 32, y / 32, z / 32);
+                        var chunk = around[Side(ey) * 9 + Side(ez) * 3 + Side(ex)];
                         int ext = (ey * 34 + ez) * 34 + ex;
                         if (chunk == null) { currentChunkBlocksExt[ext] = null; currentChunkRgbsExt[ext] = y >= map.MapSizeY ? map.SunBrightness << 24 : 0; continue; }
                         int index = ((y % 32) * 32 + z % 32) * 32 + x % 32, block = chunk.Data.GetBlocklight(index);

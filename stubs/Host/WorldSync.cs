@@ -191,33 +191,54 @@ namespace Vintagestory.Common
         /// </summary>
         public void SpreadSunLight(IList<Block> blockTypes, int minX, int minY, int minZ, int maxX, int maxY, int maxZ)
         {
-            WorldChunk ChunkAt(int x, int y, int z) => x < 0 || y < 0 || z < 0 ? null : chunkProvider.GetUnpackedChunkFast(x / 32, y / 32, z / 32) as WorldChunk;
+            // The box and a one-block shell around it as flat arrays (x, then z, then y); the shell's light only comes in.
+            int x0 = minX - 1, y0 = minY - 1, z0 = minZ - 1, sx = maxX - minX + 3, sz = maxZ - minZ + 3, sy = maxY - minY + 3;
+            var sun = new int[sx * sy * sz];
+            var absorption = new int[sun.Length];
+            var raised = new bool[sun.Length];
+            WorldChunk chunk = null;
+            (int X, int Y, int Z) held = (int.MinValue, 0, 0);
+            WorldChunk ChunkAt(int x, int y, int z)
+            {
+                if (x < 0 || y < 0 || z < 0) return null;
+                if (held != (x / 32, y / 32, z / 32)) { held = (x / 32, y / 32, z / 32); chunk = chunkProvider.GetUnpackedChunkFast(held.X, held.Y, held.Z) as WorldChunk; }
+                return chunk;
+            }
             static int Index(int x, int y, int z) => ((y % 32) * 32 + z % 32) * 32 + x % 32;
-            var offsets = new[] { (1, 0, 0), (-1, 0, 0), (0, 0, 1), (0, 0, -1), (0, -1, 0), (0, 1, 0) };
-            // Every lit cell of the box and of the shell around it spreads (the shell's light only into the box).
-            var queue = new Queue<(int X, int Y, int Z, int Level)>();
-            for (int x = minX - 1; x <= maxX + 1; x++)
-                for (int z = minZ - 1; z <= maxZ + 1; z++)
-                    for (int y = minY - 1; y <= maxY + 1; y++)
-                    {
-                        int level = ChunkAt(x, y, z)?.Data.GetSunlight(Index(x, y, z)) ?? 0;
-                        if (level > 1) queue.Enqueue((x, y, z, level));
-                    }
+            var queue = new Queue<int>();
+            for (int i = 0; i < sun.Length; i++)
+            {
+                int x = x0 + i % sx, z = z0 + i / sx % sz, y = y0 + i / (sx * sz);
+                var c = ChunkAt(x, y, z);
+                if (c == null) { absorption[i] = -1; continue; }
+                int id = c.Data[Index(x, y, z)];
+                sun[i] = c.Data.GetSunlight(Index(x, y, z));
+                absorption[i] = id > 0 && id < blockTypes.Count ? blockTypes[id].LightAbsorption : 0;
+                if (sun[i] > 1) queue.Enqueue(i);
+            }
+            int[] steps = { 1, -1, sx, -sx, sx * sz, -sx * sz };
             while (queue.Count > 0)
             {
-                var (x, y, z, level) = queue.Dequeue();
-                foreach (var (dx, dy, dz) in offsets)
+                int i = queue.Dequeue();
+                int x = i % sx, z = i / sx % sz, y = i / (sx * sz);
+                for (int k = 0; k < 6; k++)
                 {
-                    int nx = x + dx, ny = y + dy, nz = z + dz;
-                    if (nx < minX || ny < minY || nz < minZ || nx > maxX || ny > maxY || nz > maxZ) continue;
-                    var chunk = ChunkAt(nx, ny, nz);
-                    if (chunk == null) continue;
-                    int index = Index(nx, ny, nz), id = chunk.Data[index];
-                    int next = level - 1 - (id > 0 && id < blockTypes.Count ? blockTypes[id].LightAbsorption : 0);
-                    if (next <= chunk.Data.GetSunlight(index)) continue;
-                    chunk.Data.SetSunlight(index, next);
-                    queue.Enqueue((nx, ny, nz, next));
+                    // Neighbours in the shell (or beyond) are left as they are.
+                    if (k == 0 && x >= sx - 2 || k == 1 && x <= 1 || k == 2 && z >= sz - 2 || k == 3 && z <= 1 || k == 4 && y >= sy - 2 || k == 5 && y <= 1) continue;
+                    int n = i + steps[k];
+                    if (absorption[n] < 0) continue;
+                    int next = sun[i] - 1 - absorption[n];
+                    if (next <= sun[n]) continue;
+                    sun[n] = next;
+                    raised[n] = true;
+                    queue.Enqueue(n);
                 }
+            }
+            for (int i = 0; i < sun.Length; i++)
+            {
+                if (!raised[i]) continue;
+                int x = x0 + i % sx, z = z0 + i / sx % sz, y = y0 + i / (sx * sz);
+                ChunkAt(x, y, z).Data.SetSunlight(Index(x, y, z), sun[i]);
             }
         }
     }
