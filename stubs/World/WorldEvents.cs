@@ -13,7 +13,8 @@ namespace Vintagestory.Common
         public event TrySpawnEntityDelegate OnTrySpawnEntity;
         public event BlockPlacedDelegate DidPlaceBlock;
         public event ChunkColumnLoadedDelegate ChunkColumnLoaded;
-        public event ChunkColumnUnloadDelegate ChunkColumnUnloaded;
+        /// <summary>Nothing unloads chunk columns in the stand-in, so no handler is kept.</summary>
+        public event ChunkColumnUnloadDelegate ChunkColumnUnloaded { add { } remove { } }
         public event SuspendServerDelegate ServerSuspend;
         public event ResumeServerDelegate ServerResume;
 
