@@ -160,7 +160,6 @@ public class DarkVisionTests
     public void TickAdaptsTheEyesToTheLightAroundThePlayer()
     {
         using var game = Start();
-        var player = game.Client.EntityPlayer;
         game.EncloseInRoom(3);
         game.Tick(20000);
         float adapted = Api(game).GetAdaptationLevel();
