@@ -333,7 +333,9 @@ namespace Vintagestory.Client.NoObf
     public partial class TextureAtlasManager : ITextureAtlasAPI
     {
         public TextureAtlasPosition[] Positions { get; set; } = Array.Empty<TextureAtlasPosition>();
-        public List<LoadedTexture> AtlasTextures { get; } = new();
+        /// <summary>The atlas's pages: one blank page, as the stand-in ships no art.</summary>
+        public List<LoadedTexture> AtlasTextures { get; } = new() { BlankPage() };
+        static LoadedTexture BlankPage() { var page = new LoadedTexture(null); page.Upload(4096, 4096); return page; }
         public Size2i Size { get; } = new(4096, 4096);
         public float SubPixelPaddingX => 0;
         public float SubPixelPaddingY => 0;
@@ -343,10 +345,10 @@ namespace Vintagestory.Client.NoObf
         readonly Dictionary<AssetLocation, TextureAtlasPosition> byLocation = new();
         public TextureAtlasPosition this[AssetLocation textureLocation] => byLocation.GetValueOrDefault(textureLocation);
 
-        /// <summary>The blocks' textures, each a 32 by 32 tile of one page (the texture textureId), by its base path.</summary>
+        /// <summary>The blocks' textures, each a 32 by 32 tile of one page (the texture textureId, in place of the blank one), by its base path.</summary>
         public void InsertBlockTextures(IEnumerable<Block> blocks, int textureId)
         {
-            if (AtlasTextures.Count == 0) AtlasTextures.Add(new LoadedTexture(null, textureId, Size.Width, Size.Height));
+            if (AtlasTextures[0].TextureId != textureId) AtlasTextures[0] = new LoadedTexture(null, textureId, Size.Width, Size.Height);
             const int tile = 32;
             foreach (var location in blocks.SelectMany(b => b?.Textures.Values ?? Enumerable.Empty<AssetLocation>()).Distinct())
             {

@@ -13,7 +13,8 @@ namespace Vintagestory.Common
         public event TrySpawnEntityDelegate OnTrySpawnEntity;
         public event BlockPlacedDelegate DidPlaceBlock;
         public event ChunkColumnLoadedDelegate ChunkColumnLoaded;
-        public event ChunkColumnUnloadDelegate ChunkColumnUnloaded;
+        /// <summary>Nothing unloads chunk columns in the stand-in, so no handler is kept.</summary>
+        public event ChunkColumnUnloadDelegate ChunkColumnUnloaded { add { } remove { } }
         public event SuspendServerDelegate ServerSuspend;
         public event ResumeServerDelegate ServerResume;
 
@@ -75,7 +76,6 @@ namespace Vintagestory.Common
         }
 
         public void TriggerChunkColumnLoaded(Vec2i chunkCoord, IWorldChunk[] chunks) => ChunkColumnLoaded?.Invoke(chunkCoord, chunks);
-        public void TriggerChunkColumnUnloaded(Vec3i chunkCoord) => ChunkColumnUnloaded?.Invoke(chunkCoord);
         public void TriggerDidPlaceBlock(IServerPlayer byPlayer, int oldBlockId, BlockSelection blockSel, ItemStack withItemStack)
             => DidPlaceBlock?.Invoke(byPlayer, oldBlockId, blockSel, withItemStack);
 

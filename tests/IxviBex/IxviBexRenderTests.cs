@@ -12,6 +12,20 @@ public class IxviBexRenderTests
     static Vintagestory.Common.StandInGame Start() => Vintagestory.Common.StandInGame.Start(Host.Mods("IxviBex"),
         dataPath: Path.Combine(Path.GetTempPath(), "ixr-" + Guid.NewGuid().ToString("N")));
 
+    /// <summary>The start's `chunk` verb: the server sends its column to the client.</summary>
+    static void Chunk(Vintagestory.Common.StandInGame game, int chunkX, int chunkZ)
+    {
+        game.Server.SendChunkColumn(game.Client, chunkX, chunkZ);
+        game.Pump();
+    }
+
+    /// <summary>A rock roof over one corner of column 0,0 (blocks 0..15 at height 104), placed as the start's `place` does.</summary>
+    static void Roof(Vintagestory.Common.StandInGame game)
+    {
+        for (int x = 0; x < 16; x++)
+            for (int z = 0; z < 16; z++) game.PlaceBlock("game:rock-granite", new Vintagestory.API.MathTools.BlockPos(x, 104, z));
+    }
+
     static bool PatchedByIxviBex(Type type, string method)
         => Harmony.GetPatchInfo(AccessTools.Method(type, method))?.Owners.Contains("ixvibex") == true;
 
@@ -19,7 +33,7 @@ public class IxviBexRenderTests
     public void FeaturesRunInTheFrameAndThePostProcessHookReplacesEngineSsao()
     {
         using var game = Start();
-        game.Client.LoadChunkColumn(0, 0);
+        Chunk(game, 0, 0);
         var report = game.RenderFrames(3);
         // Every feature's frame work ran without failing (sun shadows with its view hull, deferred, dynamic shadows...).
         Assert.DoesNotContain(game.Lines, l => l.Contains("[IxviBex]") && (l.Contains("failed") || l.Contains("[Error]")));
@@ -69,6 +83,13 @@ public class IxviBexRenderTests
         game.Client.ClickElement(Switch());
         Assert.True(PatchedByIxviBex(typeof(TCTCache), "CalcBlockFaceLight"));
         Assert.True(PatchedByIxviBex(typeof(Vintagestory.Common.WorldMap), "GetLightRGBSVec4f"));
+
+        // Once the client's world meshes, the roof's faces are lit through the patched face light.
+        Assert.Equal(0, game.Client.TerrainChunkTesselator.LitFaces);
+        Roof(game);
+        Chunk(game, 0, 0);
+        game.Tick(200);
+        Assert.True(game.Client.TerrainChunkTesselator.LitFaces > 0);
     }
 
     [Fact]
@@ -86,7 +107,8 @@ public class IxviBexRenderTests
     {
         using var game = Start();
         var map = game.Client.WorldMap;
-        game.Client.LoadChunkColumn(0, 0);
+        Roof(game);
+        Chunk(game, 0, 0);
         int loaded = map.DirtyChunks.Count;
         // A column just loaded settles for 400 ms of real time before its sun bake is queued.
         game.Tick(1000);
@@ -95,6 +117,89 @@ public class IxviBexRenderTests
         game.Tick(2000);
         var redrawn = map.DirtyChunks.Skip(loaded).ToList();
         Assert.Equal(Enumerable.Range(0, map.ChunkMapSizeY).Select(y => map.ChunkIndex3D(0, y, 0)), redrawn.OrderBy(i => i));
+    }
+
+    static object DeferredUniform(string name) => ShaderRegistry.GetProgramByName("deferredlighting").UniformValues.GetValueOrDefault(name);
+
+    /// <summary>A column just loaded or changed settles for 400 ms of real time, then its sun bake runs on the relight ticks.</summary>
+    static void Settle(Vintagestory.Common.StandInGame game)
+    {
+        game.Tick(1000);
+        Thread.Sleep(450);
+        game.Tick(2000);
+    }
+
+    [Fact]
+    public void ChangesNearThePlayerReachTheClientWhereTheyAreRebakedRemeshedAndHeard()
+    {
+        using var game = Start();
+        var client = game.Client;
+        var map = client.WorldMap;
+        client.EntityPlayer.Pos.SetPos(16, 101, 16);
+        Roof(game);
+        Chunk(game, 0, 0);
+        Settle(game);
+        game.RenderFrames(2);
+        Assert.Equal(0, DeferredUniform("dl_count"));
+        var column = Enumerable.Range(0, map.ChunkMapSizeY).Select(y => map.ChunkIndex3D(0, y, 0));
+
+        // A rock placed beside the roof: the client holds it (its chunk's palette too) and the shade under it.
+        var rockPos = new Vintagestory.API.MathTools.BlockPos(20, 104, 20);
+        int rock = game.PlaceBlock("game:rock-granite", rockPos).BlockId;
+        Assert.Equal(rock, client.ChunkBlockAccessor.GetBlockId(rockPos));
+        Assert.Contains(rock, map.GetChunk(0, 3, 0).Data.blocksLayer.palette);
+        Assert.InRange(client.ChunkBlockAccessor.GetLightLevel(rockPos.DownCopy(), EnumLightLevelType.OnlySunLight), 1, 23);
+        game.Tick(200);
+        int dirty = map.DirtyChunks.Count, meshed = client.TerrainChunkTesselator.ChunksTesselated;
+        // The sun kick re-bakes the column, which is redrawn and meshed again.
+        Settle(game);
+        Assert.Equal(column, map.DirtyChunks.Skip(dirty).Order());
+        Assert.True(client.TerrainChunkTesselator.ChunksTesselated >= meshed + column.Count());
+
+        // A light placed near the player: its light reaches the client, and the dynamic shadows heard of it.
+        var lightPos = game.PlaceLight(14, 2, 0, 0);
+        Assert.Equal(13, client.ChunkBlockAccessor.GetLightLevel(lightPos.AddCopy(-1, 0, 0), EnumLightLevelType.OnlyBlockLight));
+        game.RenderFrames(2);
+        Assert.Equal(1, DeferredUniform("dl_count"));
+
+        // Broken, it is gone from the client's world and from the dynamic shadows.
+        game.BreakBlock(client.Player.PlayerName, lightPos);
+        Assert.Equal(0, client.ChunkBlockAccessor.GetBlockId(lightPos));
+        game.RenderFrames(2);
+        Assert.Equal(0, DeferredUniform("dl_count"));
+    }
+
+    [Fact]
+    public void ADoorOpenedOnTheClientRebakesItsColumn()
+    {
+        using var game = Start();
+        var map = game.Client.WorldMap;
+        game.Client.EntityPlayer.Pos.SetPos(16, 101, 16);
+        Roof(game);
+        var door = new Vintagestory.API.MathTools.BlockPos(16, 101, 10);
+        game.PlaceBlock("game:door", door);
+        Chunk(game, 0, 0);
+        Settle(game);
+        int dirty = map.DirtyChunks.Count;
+        Settle(game);
+        Assert.Equal(dirty, map.DirtyChunks.Count);
+
+        Assert.True(game.UseBlock(game.Client.Player.PlayerName, door));
+        Assert.True(game.Client.BlockAccessor.GetBlockEntity(door).GetBehavior<Vintagestory.GameContent.BEBehaviorDoor>().Opened);
+        Settle(game);
+        Assert.Equal(Enumerable.Range(0, map.ChunkMapSizeY).Select(y => map.ChunkIndex3D(0, y, 0)), map.DirtyChunks.Skip(dirty).Order());
+    }
+
+    [Fact]
+    public void AHeldLightIsAPointLightForTheDynamicShadows()
+    {
+        using var game = Start();
+        game.RenderFrames(2);
+        Assert.Equal(0, DeferredUniform("dl_count"));
+        game.SetHeld(game.Client.Player.PlayerName, game.StackOf("game:torch"));
+        game.RenderFrames(2);
+        Assert.Equal(1, game.Client.RenderApi.ShaderUniforms.PointLightsCount);
+        Assert.Equal(1, DeferredUniform("dl_count"));
     }
 
     [Fact]
@@ -135,19 +240,14 @@ public class IxviBexRenderTests
         using var game = Vintagestory.Common.StandInGame.Start(Host.Mods("IxviBex"), dataPath: data);
         var client = game.Client;
         client.EntityPlayer.Pos.SetPos(16, 101, 16);
-        var lamp = new Block { BlockId = game.Blocks.Count, Code = new AssetLocation("game:lantern"), LightHsv = new byte[] { 7, 4, 14 } };
-        game.Blocks.Add(lamp);
-        client.LoadChunkColumn(0, 0);
-        var chunk = client.WorldMap.GetChunk(0, 3, 0);
-        int index = ((101 % 32) * 32 + 20) * 32 + 20;
-        chunk.Data[index] = lamp.BlockId;
-        chunk.LightPositions.Add(index);
+        game.PlaceBlock("game:torch", new Vintagestory.API.MathTools.BlockPos(20, 101, 20));
+        Chunk(game, 0, 0);
 
         // The baker works on its own thread; the volume (the newest 3D texture) uploads what it finished each frame.
         for (int i = 0; i < 20; i++) { game.RenderFrames(1); Thread.Sleep(50); }
         Assert.Equal(1, ShaderRegistry.GetProgramByName("deferredlighting").UniformValues["ul_on"]);
         int volume = OpenTK.Graphics.OpenGL.GL.SubImageUploads.Keys.Where(t => OpenTK.Graphics.OpenGL.GL.TargetOf(t) == OpenTK.Graphics.OpenGL.TextureTarget.Texture3D).Max();
-        // The lantern (light 14) reaches its own chunk and the chunks beside it that lie within 14 blocks.
+        // The torch (light 14) reaches its own chunk and the chunks beside it that lie within 14 blocks.
         Assert.InRange(OpenTK.Graphics.OpenGL.GL.SubImageUploads[volume], 2, 8);
     }
 
@@ -167,14 +267,10 @@ public class IxviBexRenderTests
         File.WriteAllText(config, "{ \"ColorGrading\": { \"Enabled\": true }, \"WorldFog\": { \"Enabled\": true } }");
         using var game = Vintagestory.Common.StandInGame.Start(Host.Mods("IxviBex", "FluffyClouds", "Watersheds"), dataPath: data);
         var client = game.Client;
-        // A placed lamp in the client's chunk (dynamic shadows), a water wheel (mechanical shadows), a stream to walk into.
-        // (The lamp's light position is put in the client's own chunk by hand, as the chunks the client holds are not the server's.)
+        // A placed lamp in the column the client holds (dynamic shadows), a water wheel (mechanical shadows), a stream to walk into.
         game.MovePlayer(client.Player.PlayerName, 16, 101, 16);
-        client.LoadChunkColumn(0, 0);
-        var lamp = game.PlaceLight(14, 4, 0, 4);
-        int lampIndex = ((lamp.Y % 32) * 32 + lamp.Z) * 32 + lamp.X;
-        client.WorldMap.GetChunk(0, 3, 0).Data[lampIndex] = game.BlockAccessor.GetBlock(lamp).BlockId;
-        client.WorldMap.GetChunk(0, 3, 0).LightPositions.Add(lampIndex);
+        game.Server.SendChunkColumn(client, 0, 0);
+        game.PlaceLight(14, 4, 0, 4);
         game.PlaceBlock("game:waterwheel-north", new Vintagestory.API.MathTools.BlockPos(18, 101, 16));
         var near = ProgramsUsed(game.RenderFrames(20));
         Assert.Contains("dl_count=1", near["deferredlighting"]);
