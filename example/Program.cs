@@ -30,13 +30,15 @@ foreach (var (name, verb) in new Dictionary<string, (string help, Action<string[
     ["hand"] = ("hand: what the first player holds", a => Console.WriteLine(game.DescribeHeld(game.Client.Player.PlayerName))),
     ["break"] = ("break X Y Z: the first player breaks the block there", a => game.BreakBlock(game.Client.Player.PlayerName, new Vintagestory.API.MathTools.BlockPos(int.Parse(a[0]), int.Parse(a[1]), int.Parse(a[2])))),
     ["suspend"] = ("suspend on [MS] | suspend off: suspend the server (waiting at most MS for its handlers) or resume it", a => Console.WriteLine(game.Server.Suspend(a[0] == "on", a.Length > 1 ? int.Parse(a[1]) : 60000) ? "(done)" : "(a handler kept waiting; resumed)")),
-    ["gen"] = ("gen CHUNKX CHUNKZ: generate a chunk column through the world generators and print its top view", a => { game.GenerateChunkColumn(int.Parse(a[0]), int.Parse(a[1])); Console.WriteLine(game.ChunkColumnTopView(int.Parse(a[0]), int.Parse(a[1]))); }),
+    ["gen"] = ("gen CHUNKX CHUNKZ: generate a chunk column through the world generators (once) and print its top view", a => { game.GenerateChunkColumn(int.Parse(a[0]), int.Parse(a[1])); Console.WriteLine(game.ChunkColumnTopView(int.Parse(a[0]), int.Parse(a[1]))); }),
     ["frames"] = ("frames N: render N frames; prints what the last one ran", a => game.RenderFrames(int.Parse(a[0])).ForEach(Console.WriteLine)),
     ["light"] = ("light LEVEL DX DY DZ: a block giving off that light (0 removes it) at that offset from the player", a => game.PlaceLight(int.Parse(a[0]), int.Parse(a[1]), int.Parse(a[2]), int.Parse(a[3]))),
     ["room"] = ("room R: wall the player into a closed, dark room of inner radius R", a => game.EncloseInRoom(int.Parse(a[0]))),
     ["look"] = ("look YAW PITCH: the player looks that way (degrees; yaw 0 is +X, 90 is +Z)", a => { var pos = game.Client.EntityPlayer.Pos; pos.Yaw = float.Parse(a[0]) * MathF.PI / 180; pos.Pitch = float.Parse(a[1]) * MathF.PI / 180; }),
     ["stat"] = ("stat CATEGORY VALUE: the game sets a stat value on the player (e.g. stat dv-maxBrightness 0.5)", a => game.Client.EntityPlayer.Stats.Set(a[0], "host", float.Parse(a[1], System.Globalization.CultureInfo.InvariantCulture))),
     ["reloadshaders"] = ("reloadshaders: the game reloads its shaders and the mods theirs", a => Console.WriteLine(game.Client.ReloadShaders() ? "(reloaded)" : "(failed)")),
+    ["tp"] = ("tp X Y Z: the first player stands at that position", a => game.MovePlayer(game.Client.Player.PlayerName, double.Parse(a[0]), double.Parse(a[1]), double.Parse(a[2]))),
+    ["spawn"] = ("spawn CODE X Y Z: the server's spawn check tries an entity of that type in the block there", a => Console.WriteLine(game.TrySpawnEntity(a[0], new Vintagestory.API.MathTools.BlockPos(int.Parse(a[1]), int.Parse(a[2]), int.Parse(a[3]))) ? "(allowed)" : "(refused)")),
     ["chunk"] = ("chunk CHUNKX CHUNKZ: the server sends that chunk column to the client (flat rock, a roof over one corner)", a => game.Client.LoadChunkColumn(int.Parse(a[0]), int.Parse(a[1]))),
 }) verbs[name] = verb;
 

@@ -34,16 +34,20 @@ namespace Vintagestory.Common
         }
     }
 
-    /// <summary>A sparse in-memory block store shared by both sides; air (id 0) where nothing was set.</summary>
+    /// <summary>
+    /// The server's block accessor over the world map's chunks: a position reads the chunk's solid layer, then its fluid
+    /// layer where the solid one is air (id 0 where no chunk is). SetBlock is the one write path of every block change;
+    /// where no chunk holds the position yet, writing makes an empty one.
+    /// </summary>
     public partial class BlockAccessorStandIn : IBlockAccessor
     {
         readonly StandInGame game;
-        readonly Dictionary<BlockPos, int> ids = new();
         public BlockAccessorStandIn(StandInGame game) { this.game = game; }
-        public Block GetBlock(BlockPos pos) => game.BlockById(GetBlockId(pos));
+        public Block GetBlock(BlockPos pos) => GetBlock(pos, BlockLayersAccess.Default);
         public Block GetBlock(int x, int y, int z) => GetBlock(new BlockPos(x, y, z));
-        public int GetBlockId(BlockPos pos) => ids.TryGetValue(pos, out var id) ? id : 0;
-        public void SetBlock(int blockId, BlockPos pos) { if (blockId == 0) ids.Remove(pos.Copy()); else ids[pos.Copy()] = blockId; }
+        public int GetBlockId(BlockPos pos) => Map?.GetBlockId(pos.X, pos.Y, pos.Z, BlockLayersAccess.Solid) ?? 0;
+        /// <summary>A liquid goes into the fluid layer, anything else into the solid layer.</summary>
+        public void SetBlock(int blockId, BlockPos pos) => SetBlock(blockId, pos, game.BlockById(blockId).IsLiquid() ? BlockLayersAccess.Fluid : BlockLayersAccess.Solid);
     }
 }
 

@@ -21,7 +21,7 @@ public partial class StandInGame : IDisposable
     /// <summary>Every line the game printed (log and chat), in order.</summary>
     public List<string> Lines { get; } = new();
     public Action<string> Output { get; set; }
-    public List<Block> Blocks { get; } = new() { new Block { BlockId = 0, Code = new AssetLocation("game:air") } };
+    public List<Block> Blocks { get; } = new() { new Block { BlockId = 0, Code = new AssetLocation("game:air"), Replaceable = 9999 } };
     public BlockAccessorStandIn BlockAccessor { get; }
     /// <summary>Decides which mods the server loads (by mod id); all when null.</summary>
     public Func<string, bool> ServerLoads { get; set; }

@@ -72,6 +72,27 @@ namespace Vintagestory.GameContent
             Add("sand-granite", EnumBlockMaterial.Sand);
             Add("lakeice", EnumBlockMaterial.Ice);
             Add("saltwater-still-7", EnumBlockMaterial.Liquid, "saltwater", 7, 9500);
+            // What the stream bank and bed decoration look up by code: tall plants, driftwood, rotten logs, loose stones,
+            // flints and boulders, aquatic plants.
+            foreach (string plant in new[] { "coopersreed", "papyrus", "tule", "brownsedge" }) Add($"tallplant-{plant}-land-normal-free", EnumBlockMaterial.Plant);
+            for (int i = 1; i <= 4; i++) Add("flotsam-driftwood-" + i, EnumBlockMaterial.Wood);
+            foreach (string part in new[] { "east", "mid", "west" }) Add("rottenlog-" + part, EnumBlockMaterial.Wood);
+            foreach (string loose in new[] { "loosestones", "looseflints", "looseboulders" })
+            {
+                foreach (string rock in new[] { "granite", "limestone" }) Add($"{loose}-{rock}-free", EnumBlockMaterial.Stone);
+            }
+            foreach (string aquatic in new[] { "hornwort", "milfoilnorthern", "milfoilspiked", "muskgrass", "watercrowfoot" })
+            {
+                foreach (string part in new[] { "section", "top" }) Add($"aquatic-{aquatic}-{part}", EnumBlockMaterial.Plant);
+            }
+            Add("aquaticplant-milfoilfeather", EnumBlockMaterial.Plant);
+            // What the vegetation pass grows: an oak, bamboo, a fern tree, tall grass and seaweed.
+            Add("log-oak", EnumBlockMaterial.Wood);
+            Add("leaves-oak", EnumBlockMaterial.Leaves);
+            Add("tallgrass", EnumBlockMaterial.Plant);
+            Add("seaweed", EnumBlockMaterial.Plant);
+            game.RegisterBlock(new BlockBamboo { Code = new AssetLocation("game", "bamboo"), BlockMaterial = EnumBlockMaterial.Plant });
+            game.RegisterBlock(new BlockFernTree { Code = new AssetLocation("game", "ferntree"), BlockMaterial = EnumBlockMaterial.Plant });
             foreach (string liquid in new[] { "water", "rapidwater" })
             {
                 foreach (string direction in new[] { "still", "n", "e", "s", "w" })

@@ -10,7 +10,7 @@ namespace Vintagestory.Common
         /// <summary>The block at the position and the plain public state of its block entity and behaviours, on the server and on each client.</summary>
         public IEnumerable<string> DescribeBlock(BlockPos pos)
         {
-            yield return BlockAccessor.GetBlock(pos).Code + (BlockAccessor.GetBlock(pos, BlockLayersAccess.Fluid) is { BlockId: > 0 } fluid ? " in " + fluid.Code : "");
+            yield return BlockAccessor.GetBlock(pos, BlockLayersAccess.Solid).Code + (BlockAccessor.GetBlock(pos, BlockLayersAccess.Fluid) is { BlockId: > 0 } fluid ? " in " + fluid.Code : "");
             var sides = new List<(string, IBlockAccessor)> { ("server", BlockAccessor) };
             sides.AddRange(Clients.Select(c => ("client " + c.Player.PlayerName, c.BlockAccessor)));
             foreach (var (side, accessor) in sides)

@@ -243,14 +243,24 @@ namespace Vintagestory.GameContent
         public Dictionary<string, StoryStructureLocation> Structures = new();
     }
 
+    /// <summary>Grows as a stalk of itself on the ground block at pos.</summary>
     public partial class BlockBamboo : Block
     {
-        public virtual void GrowTree(IBlockAccessor blockAccessor, BlockPos pos, TreeGenParams treegenParams, IRandom random) { }
+        public virtual void GrowTree(IBlockAccessor blockAccessor, BlockPos pos, TreeGenParams treegenParams, IRandom random)
+        {
+            int height = 5 + random.NextInt(4);
+            for (int y = 1; y <= height; y++) TreeGen.PlaceIfReplaceable(blockAccessor, BlockId, pos.AddCopy(0, y, 0));
+        }
     }
 
+    /// <summary>Grows as a short trunk of itself on the ground block at pos.</summary>
     public partial class BlockFernTree : Block
     {
-        public virtual void GrowTree(IBlockAccessor blockAccessor, BlockPos pos, TreeGenParams treeGenParams, IRandom rand) { }
+        public virtual void GrowTree(IBlockAccessor blockAccessor, BlockPos pos, TreeGenParams treeGenParams, IRandom rand)
+        {
+            int height = 3 + rand.NextInt(3);
+            for (int y = 1; y <= height; y++) TreeGen.PlaceIfReplaceable(blockAccessor, BlockId, pos.AddCopy(0, y, 0));
+        }
     }
 
     public partial class BEBehaviorRightClickConstructable : BlockEntityBehavior

@@ -2,7 +2,7 @@
  * Stand-in for the game's light levels on the block accessor (not the game): block light spreads
  * from every block whose light value is above zero, losing one level per block and the light
  * absorption of each block it enters; sun light is full in a column with no light-absorbing block
- * above, and none below one. The light map is rebuilt when the placed blocks change.
+ * above, and none below one. The light map is rebuilt when the world's blocks change.
  */
 using Vintagestory.API.MathTools;
 
@@ -19,6 +19,7 @@ namespace Vintagestory.API.Common
 namespace Vintagestory.Common
 {
     using Vintagestory.API.Common;
+    using Vintagestory.Server;
 
     public partial class StandInGame
     {
@@ -38,12 +39,13 @@ namespace Vintagestory.Common
     {
         readonly Dictionary<BlockPos, int> blockLight = new();
         readonly Dictionary<(int, int), int> sunBlockedBelow = new();
-        int lightBuiltForCount = -1;
-        long lightBuiltAt = -1;
+        long lightBuiltForVersion = -1;
         int lightBuiltForBlocks = -1;
 
+        /// <summary>Below the world (y under 0, where no block can be) there is no light.</summary>
         public int GetLightLevel(BlockPos pos, EnumLightLevelType type)
         {
+            if (pos.Y < 0) return 0;
             EnsureLight();
             int block = blockLight.GetValueOrDefault(pos);
             int sun = sunBlockedBelow.TryGetValue((pos.X, pos.Z), out int topY) && pos.Y <= topY ? 0 : game.SunLightLevel;
@@ -58,27 +60,30 @@ namespace Vintagestory.Common
             };
         }
 
-        /// <summary>Rebuilt when the number of placed blocks, the block types or the clock changed since the last build.</summary>
+        /// <summary>Rebuilt when a block of the world or the block types changed since the last build.</summary>
         void EnsureLight()
         {
-            if (lightBuiltForCount == ids.Count && lightBuiltAt == game.ElapsedMilliseconds && lightBuiltForBlocks == game.Blocks.Count) return;
-            lightBuiltForCount = ids.Count;
-            lightBuiltAt = game.ElapsedMilliseconds;
+            if (Map == null || (lightBuiltForVersion == Map.Version && lightBuiltForBlocks == game.Blocks.Count)) return;
+            lightBuiltForVersion = Map.Version;
             lightBuiltForBlocks = game.Blocks.Count;
 
             blockLight.Clear();
             sunBlockedBelow.Clear();
             var queue = new Queue<(BlockPos pos, int level)>();
-            foreach (var (pos, id) in ids)
+            foreach (var (at, chunk) in Map.AllChunks())
+            for (int index = 0; index < ChunkDataStandIn.Size * ChunkDataStandIn.Size * ChunkDataStandIn.Size; index++)
             {
+                int id = chunk.Data[index];
+                if (id == 0) continue;
+                int x = at.X * 32 + index % 32, y = at.Y * 32 + index / 1024, z = at.Z * 32 + index / 32 % 32;
                 Block block = game.BlockById(id);
                 if (block.LightAbsorption > 0)
                 {
-                    var column = (pos.X, pos.Z);
-                    sunBlockedBelow[column] = Math.Max(sunBlockedBelow.GetValueOrDefault(column, int.MinValue), pos.Y);
+                    var column = (x, z);
+                    sunBlockedBelow[column] = Math.Max(sunBlockedBelow.GetValueOrDefault(column, int.MinValue), y);
                 }
                 int level = block.LightHsv?.Length >= 3 ? block.LightHsv[2] : 0;
-                if (level > blockLight.GetValueOrDefault(pos)) { blockLight[pos] = level; queue.Enqueue((pos, level)); }
+                if (level > 0 && level > blockLight.GetValueOrDefault(new BlockPos(x, y, z))) { blockLight[new BlockPos(x, y, z)] = level; queue.Enqueue((new BlockPos(x, y, z), level)); }
             }
 
             // Breadth-first spread: a neighbour gets level - 1 - its absorption when that is brighter than what it has.

@@ -312,11 +312,17 @@ namespace Vintagestory.ServerMods
     {
         readonly NormalizedSimplexNoise noise;
         readonly ICoreServerAPI api;
-        public MapLayerLandformsStandIn(long seed, ICoreServerAPI api) : base(seed) { noise = NormalizedSimplexNoise.FromDefaultOctaves(2, 1.0, 0.5, seed); this.api = api; }
-        public static Func<int> LandformCount = () => 1;
+        readonly int count;
+        /// <summary>Counts the landforms of worldgen/landforms.json, each variant and its mutations.</summary>
+        public MapLayerLandformsStandIn(long seed, ICoreServerAPI api) : base(seed)
+        {
+            noise = NormalizedSimplexNoise.FromDefaultOctaves(2, 1.0, 0.5, seed);
+            this.api = api;
+            var landforms = api.Assets.TryGet(new AssetLocation("worldgen/landforms.json"))?.ToObject<LandformsWorldProperty>();
+            count = Math.Max(1, landforms?.Variants?.Sum(v => 1 + (v.Mutations?.Length ?? 0)) ?? 1);
+        }
         public override int[] GenLayer(int xCoord, int zCoord, int sizeX, int sizeZ)
         {
-            int count = Math.Max(1, LandformCount());
             var result = new int[sizeX * sizeZ];
             for (int z = 0; z < sizeZ; z++)
                 for (int x = 0; x < sizeX; x++)
@@ -418,12 +424,88 @@ namespace Vintagestory.ServerMods
         public void PlaceTallGrass(int x, int posY, int z, IServerChunk[] chunks, float rainRel, float tempRel, float temp, float forestRel, int biome) { }
     }
 
+    /// <summary>
+    /// The built-in vegetation pass in its plainest form: per chunk column, a few trees by the region's forest map (an
+    /// oak, a bamboo or a fern tree) and a few block patches (tall grass on land, seaweed under water), each on the top
+    /// solid block of a random block column (for an underwater patch, one with water over it).
+    /// </summary>
     public partial class GenVegetationAndPatches : ModStdWorldGen
     {
+        ICoreServerAPI sapi;
+        IWorldGenBlockAccessor blockAccessor;
+        LCGRandom rnd;
+        TreeGen treeGen;
+        GameContent.BlockBamboo bamboo;
+        GameContent.BlockFernTree fernTree;
+        BlockPatch[] patches = Array.Empty<BlockPatch>();
+
         public override bool ShouldLoad(EnumAppSide side) => side == EnumAppSide.Server;
         public override double ExecuteOrder() => 0.5;
-        public override void StartServerSide(ICoreServerAPI api) => api.Event.ChunkColumnGeneration(OnChunkColumnGen, EnumWorldGenPass.Vegetation, "standard");
-        private void OnChunkColumnGen(IChunkColumnGenerateRequest request) { }
+        public override void StartServerSide(ICoreServerAPI api)
+        {
+            sapi = api;
+            api.Event.InitWorldGenerator(InitWorldGen, "standard");
+            api.Event.GetWorldgenBlockAccessor(chunkProvider => blockAccessor = chunkProvider.GetBlockAccessor(true));
+            api.Event.ChunkColumnGeneration(OnChunkColumnGen, EnumWorldGenPass.Vegetation, "standard");
+        }
+
+        void InitWorldGen()
+        {
+            rnd = new LCGRandom(sapi.WorldManager.Seed + 87);
+            Block Get(string code) => sapi.World.GetBlock(new AssetLocation(code));
+            treeGen = new TreeGen { LogBlockId = Get("game:log-oak")?.BlockId ?? 0, LeavesBlockId = Get("game:leaves-oak")?.BlockId ?? 0 };
+            bamboo = Get("game:bamboo") as GameContent.BlockBamboo;
+            fernTree = Get("game:ferntree") as GameContent.BlockFernTree;
+            patches = new[]
+            {
+                new BlockPatch { blockCodes = new[] { new AssetLocation("game:tallgrass") } },
+                new BlockPatch { blockCodes = new[] { new AssetLocation("game:seaweed") }, Underwater = true },
+            };
+            foreach (var patch in patches) patch.Blocks = patch.blockCodes.Select(sapi.World.GetBlock).Where(b => b != null).ToArray();
+        }
+
+        private void OnChunkColumnGen(IChunkColumnGenerateRequest request)
+        {
+            if (blockAccessor == null || rnd == null) return;
+            rnd.InitPositionSeed(request.ChunkX, request.ChunkZ);
+            var forestMap = request.Chunks[0].MapChunk?.MapRegion?.ForestMap;
+            int regionChunks = sapi.WorldManager.RegionSize / 32;
+            float forest = forestMap?.Data.Length > 0
+                ? forestMap.GetUnpaddedColorLerped((float)(request.ChunkX % regionChunks) / regionChunks * forestMap.InnerSize, (float)(request.ChunkZ % regionChunks) / regionChunks * forestMap.InnerSize) / 255f
+                : 0;
+            int trees = (int)(forest * 8 + rnd.NextFloat());
+            for (int i = 0; i < trees; i++)
+            {
+                var pos = TopSolid(request, rnd.NextInt(32), rnd.NextInt(32));
+                if (pos == null) continue;
+                switch (rnd.NextInt(3))
+                {
+                    case 0: treeGen.GrowTree(blockAccessor, pos, new TreeGenParams(), rnd); break;
+                    case 1: bamboo?.GrowTree(blockAccessor, pos, new TreeGenParams(), rnd); break;
+                    default: fernTree?.GrowTree(blockAccessor, pos, new TreeGenParams(), rnd); break;
+                }
+            }
+            foreach (var patch in patches.Where(p => p.Blocks.Length > 0))
+            {
+                for (int i = 0; i < 4; i++)
+                {
+                    BlockPos pos = null;
+                    for (int tries = 0; tries < 16 && (pos == null || (patch.Underwater && blockAccessor.GetBlock(pos.AddCopy(0, 1, 0), BlockLayersAccess.Fluid).BlockId == 0)); tries++)
+                        pos = TopSolid(request, rnd.NextInt(32), rnd.NextInt(32));
+                    if (pos != null) patch.Generate(blockAccessor, rnd, pos.X, pos.Y, pos.Z, patch.Blocks[0].BlockId);
+                }
+            }
+        }
+
+        /// <summary>The top solid block of the block column, or null when the column has none.</summary>
+        static BlockPos TopSolid(IChunkColumnGenerateRequest request, int lx, int lz)
+        {
+            for (int y = request.Chunks.Length * 32 - 1; y > 0; y--)
+            {
+                if (request.Chunks[y / 32].Data[GenBlockLayers.ChunkIndex3d(lx, y % 32, lz)] != 0) return new BlockPos(request.ChunkX * 32 + lx, y, request.ChunkZ * 32 + lz);
+            }
+            return null;
+        }
     }
 
     public partial class GenRockStrataNew : ModStdWorldGen
@@ -443,15 +525,48 @@ namespace Vintagestory.ServerMods
         public float Chance;
     }
 
+    /// <summary>A tree: a trunk of logs on the ground block at pos, crowned with leaves where the space is replaceable.</summary>
     public partial class TreeGen
     {
-        public virtual void GrowTree(IBlockAccessor ba, BlockPos pos, TreeGenParams treeGenParams, IRandom random) { }
+        public int LogBlockId, LeavesBlockId;
+
+        public virtual void GrowTree(IBlockAccessor ba, BlockPos pos, TreeGenParams treeGenParams, IRandom random)
+        {
+            int height = (int)((4 + random.NextInt(3)) * treeGenParams.size);
+            for (int y = 1; y <= height; y++) PlaceIfReplaceable(ba, LogBlockId, pos.AddCopy(0, y, 0));
+            for (int dy = height - 1; dy <= height + 1; dy++)
+                for (int dx = -2; dx <= 2; dx++)
+                    for (int dz = -2; dz <= 2; dz++)
+                        if (Math.Abs(dx) + Math.Abs(dz) <= 3 - Math.Max(0, dy - height)) PlaceIfReplaceable(ba, LeavesBlockId, pos.AddCopy(dx, dy, dz));
+        }
+
+        /// <summary>Sets the block where the space holds a block of replaceability 6000 or more (air among them).</summary>
+        public static void PlaceIfReplaceable(IBlockAccessor ba, int blockId, BlockPos pos)
+        {
+            if (blockId != 0 && ba.GetBlock(pos).Replaceable >= 6000) ba.SetBlock(blockId, pos);
+        }
     }
 
+    /// <summary>A patch of blocks around its origin: each on the top solid block near a spot, on land or under water.</summary>
     public partial class BlockPatch
     {
         public AssetLocation[] blockCodes;
-        public virtual void Generate(IBlockAccessor blockAccessor, IRandom rnd, int posX, int posY, int posZ, int firstBlockId) { }
+        public Block[] Blocks = Array.Empty<Block>();
+        public bool Underwater;
+        public int Quantity = 8;
+
+        public virtual void Generate(IBlockAccessor blockAccessor, IRandom rnd, int posX, int posY, int posZ, int firstBlockId)
+        {
+            for (int i = 0; i < Quantity; i++)
+            {
+                var pos = new BlockPos(posX + rnd.NextInt(7) - 3, posY + 8, posZ + rnd.NextInt(7) - 3);
+                while (pos.Y > posY - 8 && blockAccessor.GetBlock(pos, BlockLayersAccess.Solid).BlockId == 0) pos.Y--;
+                pos.Y++;
+                Block block = i == 0 ? Blocks.FirstOrDefault(b => b.BlockId == firstBlockId) ?? Blocks[0] : Blocks[rnd.NextInt(Blocks.Length)];
+                if (Underwater) block.TryPlaceBlockForWorldGenUnderwater(blockAccessor, pos, BlockFacing.UP, rnd, 1, 6);
+                else block.TryPlaceBlockForWorldGen(blockAccessor, pos, BlockFacing.UP, rnd);
+            }
+        }
     }
 
     public partial class LakeBedBlockCodeByMin
@@ -486,18 +601,57 @@ namespace Vintagestory.ServerMods
         }
     }
 
-    /// <summary>The built-in /wgen command handlers; RegenChunks and Regen are the parts Watersheds wraps.</summary>
+    /// <summary>
+    /// The built-in /wgen command, its regen part only: `/wgen regen [RANGE]` regenerates the chunk columns within RANGE
+    /// (default 1) of the calling player's column through the world generators. RegenChunks and Regen are the parts
+    /// Watersheds wraps.
+    /// </summary>
     public partial class WgenCommands : ModSystem
     {
         ICoreServerAPI api;
         public override bool ShouldLoad(EnumAppSide side) => side == EnumAppSide.Server;
-        public override void StartServerSide(ICoreServerAPI api) => this.api = api;
+        public override void StartServerSide(ICoreServerAPI api)
+        {
+            this.api = api;
+            api.ChatCommands.Create("wgen")
+                .WithDescription("World generation commands.")
+                .RequiresPrivilege(Privilege.root)
+                .BeginSubCommand("regen")
+                    .WithDescription("Regenerates the chunk columns around you. Usage: regen [range]")
+                    .WithArgs(api.ChatCommands.Parsers.OptionalWord("range"))
+                    .HandleWith(OnRegen)
+                .EndSubCommand();
+        }
+
+        TextCommandResult OnRegen(TextCommandCallingArgs args)
+        {
+            if (args.Caller.Entity == null) return TextCommandResult.Error("Only a player can regenerate the chunks around them.");
+            if (!int.TryParse(args[0] as string ?? "1", out int range) || range < 0) return TextCommandResult.Error("The range must be a whole number, 0 or more.");
+            var center = args.Caller.Entity.Pos.AsBlockPos;
+            int regionChunks = api.WorldManager.RegionSize / 32;
+            var coords = new List<Vec2i>();
+            var regCoords = new HashSet<Vec2i>();
+            for (int dx = -range; dx <= range; dx++)
+                for (int dz = -range; dz <= range; dz++)
+                {
+                    var coord = new Vec2i((center.X >> 5) + dx, (center.Z >> 5) + dz);
+                    coords.Add(coord);
+                    regCoords.Add(new Vec2i(coord.X / regionChunks, coord.Y / regionChunks));
+                }
+            return RegenChunks(args.Caller, coords, regCoords, null, true);
+        }
 
         private TextCommandResult RegenChunks(Caller caller, List<Vec2i> coords, HashSet<Vec2i> regCoords, string landform = null, bool aroundPlayer = false, bool deleteRegion = false)
             => Regen(caller, false, landform, coords, regCoords, aroundPlayer, deleteRegion);
 
+        /// <summary>Drops each column (its chunks and map chunk, with deleteRegion its region too), generates it anew, then raises "wgenregendone".</summary>
         private TextCommandResult Regen(Caller caller, bool nodeco, string landform, List<Vec2i> coords, HashSet<Vec2i> regCoords, bool aroundPlayer, bool deleteRegion)
-            => TextCommandResult.Success($"Regenerated {coords?.Count ?? 0} chunk columns");
+        {
+            var map = ((Vintagestory.Server.ServerCoreAPI)api).WorldMap;
+            foreach (var coord in coords) map.RegenerateChunkColumn(coord.X, coord.Y, deleteRegion);
+            api.Event.PushEvent("wgenregendone");
+            return TextCommandResult.Success($"Regenerated {coords.Count} chunk columns");
+        }
     }
 }
 

@@ -114,27 +114,15 @@ namespace Vintagestory.Common
 
         public Block GetBlock(BlockPos pos, int layer)
         {
-            if (layer == BlockLayersAccess.Fluid) return game.BlockById(fluids.TryGetValue(pos, out var f) ? f : Map?.GetBlockId(pos.X, pos.Y, pos.Z, layer) ?? 0);
-            if (layer == BlockLayersAccess.MostSolid || layer == BlockLayersAccess.Default)
-            {
-                var solid = GetBlock(pos);
-                if (solid.BlockId != 0 || layer == BlockLayersAccess.MostSolid) return solid;
-                var fluid = GetBlock(pos, BlockLayersAccess.Fluid);
-                return fluid.BlockId != 0 ? fluid : solid;
-            }
-            return GetBlock(pos);
+            int solid = GetBlockId(pos);
+            if (layer == BlockLayersAccess.Fluid || (layer == BlockLayersAccess.Default && solid == 0)) return game.BlockById(Map?.GetBlockId(pos.X, pos.Y, pos.Z, BlockLayersAccess.Fluid) ?? 0);
+            return game.BlockById(solid);
         }
 
-        readonly Dictionary<BlockPos, int> fluids = new();
-
+        /// <summary>Writes the block into the chunk's fluid layer, or else its solid layer.</summary>
         public void SetBlock(int blockId, BlockPos pos, int layer)
         {
-            if (layer == BlockLayersAccess.Fluid)
-            {
-                if (Map?.SetBlockId(pos.X, pos.Y, pos.Z, blockId, layer) != true) { if (blockId == 0) fluids.Remove(pos); else fluids[pos.Copy()] = blockId; }
-                return;
-            }
-            SetBlock(blockId, pos);
+            Map?.SetBlockId(pos.X, pos.Y, pos.Z, blockId, layer == BlockLayersAccess.Fluid ? layer : BlockLayersAccess.Solid, createChunk: true);
         }
 
         public IWorldChunk GetChunk(int chunkX, int chunkY, int chunkZ) => Map?.GetChunk(chunkX, chunkY, chunkZ);

@@ -47,7 +47,7 @@ namespace Vintagestory.Server
     public partial class ServerChunkStandIn : ModdataHolder, IServerChunk
     {
         public ServerChunkStandIn(IMapChunk mapChunk) { MapChunk = mapChunk; }
-        public IMapChunk MapChunk { get; }
+        public IMapChunk MapChunk { get; internal set; }
         public IChunkBlocks Data { get; } = new ChunkDataStandIn();
         public int ModifiedCount { get; private set; }
         public void MarkModified() => ModifiedCount++;
@@ -165,10 +165,12 @@ namespace Vintagestory.Server
                 for (int y = 0; y < column.Length; y++)
                 {
                     if (!chunks.TryGetValue((chunkX, y, chunkZ), out column[y])) chunks[(chunkX, y, chunkZ)] = column[y] = new ServerChunkStandIn(mapChunk);
+                    else column[y].MapChunk ??= mapChunk;
                 }
             }
             var request = new ChunkColumnGenerateRequestStandIn(column, chunkX, chunkZ);
             server.SupplyChunks.runGenerators(request, saveGame.WorldType);
+            lock (sync) { generatedColumns.Add((chunkX, chunkZ)); Version++; }
             events.TriggerChunkColumnLoaded(new Vec2i(chunkX, chunkZ), column);
             return column;
         }
@@ -176,8 +178,26 @@ namespace Vintagestory.Server
         /// <summary>Unloads a chunk column: raises the unload event and forgets its chunks.</summary>
         public void UnloadChunkColumn(int chunkX, int chunkZ)
         {
-            lock (sync) for (int y = 0; y < ChunkColumnHeight; y++) chunks.Remove((chunkX, y, chunkZ));
+            lock (sync)
+            {
+                for (int y = 0; y < ChunkColumnHeight; y++) chunks.Remove((chunkX, y, chunkZ));
+                generatedColumns.Remove((chunkX, chunkZ));
+                Version++;
+            }
             server.eventManager.TriggerChunkColumnUnloaded(new Vec3i(chunkX, 0, chunkZ));
+        }
+
+        /// <summary>Forgets the column's chunks and map chunk (with deleteRegion its map region too) and generates it anew.</summary>
+        public IServerChunk[] RegenerateChunkColumn(int chunkX, int chunkZ, bool deleteRegion)
+        {
+            UnloadChunkColumn(chunkX, chunkZ);
+            int regionChunks = RegionSize / ChunkSizeConst;
+            lock (sync)
+            {
+                mapChunks.Remove((chunkX, chunkZ));
+                if (deleteRegion) regions.Remove(MapRegionIndex2D(chunkX / regionChunks, chunkZ / regionChunks));
+            }
+            return GenerateChunkColumn(chunkX, chunkZ);
         }
 
         /// <summary>The block id at a world position on the given layer (0 where nothing is generated).</summary>
@@ -190,16 +210,26 @@ namespace Vintagestory.Server
             return layer == BlockLayersAccess.Fluid ? chunk.Data.GetFluid(index) : chunk.Data[index];
         }
 
-        public bool SetBlockId(int x, int y, int z, int blockId, int layer)
+        /// <summary>Sets the block id on the layer; where no chunk is, nothing, or with createChunk an empty chunk takes it.</summary>
+        public bool SetBlockId(int x, int y, int z, int blockId, int layer, bool createChunk = false)
         {
             if (y < 0 || y >= MapSizeY) return false;
             var chunk = GetChunk(x >> 5, y >> 5, z >> 5);
+            if (chunk == null && createChunk && blockId != 0) lock (sync) chunks[(x >> 5, y >> 5, z >> 5)] = (ServerChunkStandIn)(chunk = new ServerChunkStandIn(null));
             if (chunk == null) return false;
             int index = ((y & 31) * 32 + (z & 31)) * 32 + (x & 31);
             if (layer == BlockLayersAccess.Fluid) chunk.Data.SetFluid(index, blockId); else chunk.Data[index] = blockId;
             chunk.MarkModified();
+            lock (sync) Version++;
             return true;
         }
+
+        /// <summary>Counts every change of a block (and every generated or unloaded column), for what is built from the blocks.</summary>
+        public long Version { get; private set; }
+        readonly HashSet<(int, int)> generatedColumns = new();
+        public bool IsGenerated(int chunkX, int chunkZ) { lock (sync) return generatedColumns.Contains((chunkX, chunkZ)); }
+        /// <summary>Each chunk with its chunk coordinates.</summary>
+        public List<((int X, int Y, int Z) Pos, ServerChunkStandIn Chunk)> AllChunks() { lock (sync) return chunks.Select(kv => (kv.Key, kv.Value)).ToList(); }
     }
 
     public partial class ChunkColumnGenerateRequestStandIn : IChunkColumnGenerateRequest
@@ -327,10 +357,12 @@ namespace Vintagestory.Common
             return item;
         }
 
-        /// <summary>Generates a chunk column through the registered world generators and returns it.</summary>
+        /// <summary>Generates a chunk column through the registered world generators, unless it is generated already, and returns it.</summary>
         public IServerChunk[] GenerateChunkColumn(int chunkX, int chunkZ)
         {
-            var column = Server.ServerApi.WorldMap.GenerateChunkColumn(chunkX, chunkZ);
+            var map = Server.ServerApi.WorldMap;
+            if (map.IsGenerated(chunkX, chunkZ)) return Enumerable.Range(0, map.ChunkColumnHeight).Select(y => map.GetChunk(chunkX, y, chunkZ)).ToArray();
+            var column = map.GenerateChunkColumn(chunkX, chunkZ);
             Pump();
             return column;
         }
@@ -344,13 +376,15 @@ namespace Vintagestory.Common
         /// <summary>
         /// A 32 x 32 top view of a generated chunk column (north up): per column its surface, '~' for water on top,
         /// else the top block's material (# stone, : soil, . sand, , gravel, " plant, ? other), followed by the
-        /// height range of the surface and of the water on top, and how many water columns lie over gravel or sand.
+        /// height range of the surface and of the water on top, and how many water columns lie over each material (the
+        /// stream bed, or a loose stone or plant on it).
         /// </summary>
         public string ChunkColumnTopView(int chunkX, int chunkZ)
         {
             var map = Server.ServerApi.WorldMap;
             var sb = new System.Text.StringBuilder();
-            int min = int.MaxValue, max = int.MinValue, water = 0, waterMin = int.MaxValue, waterMax = int.MinValue, looseBed = 0;
+            int min = int.MaxValue, max = int.MinValue, water = 0, waterMin = int.MaxValue, waterMax = int.MinValue;
+            var beds = new SortedDictionary<string, int>();
             for (int z = 0; z < 32; z++)
             {
                 for (int x = 0; x < 32; x++)
@@ -367,12 +401,13 @@ namespace Vintagestory.Common
                             c = '~'; water++; waterMin = Math.Min(waterMin, y); waterMax = Math.Max(waterMax, y);
                             int bedY = y;
                             while (bedY > 0 && map.GetBlockId(wx, bedY, wz, BlockLayersAccess.Solid) == 0) bedY--;
-                            if (BlockById(map.GetBlockId(wx, bedY, wz, BlockLayersAccess.Solid)).BlockMaterial is EnumBlockMaterial.Gravel or EnumBlockMaterial.Sand) looseBed++;
+                            string bed = BlockById(map.GetBlockId(wx, bedY, wz, BlockLayersAccess.Solid)).BlockMaterial.ToString().ToLowerInvariant();
+                            beds[bed] = beds.GetValueOrDefault(bed) + 1;
                         }
                         else c = BlockById(solid).BlockMaterial switch
                         {
                             EnumBlockMaterial.Stone => '#', EnumBlockMaterial.Soil => ':', EnumBlockMaterial.Sand => '.',
-                            EnumBlockMaterial.Gravel => ',', EnumBlockMaterial.Plant => '"', _ => '?',
+                            EnumBlockMaterial.Gravel => ',', EnumBlockMaterial.Plant or EnumBlockMaterial.Leaves => '"', _ => '?',
                         };
                         min = Math.Min(min, y); max = Math.Max(max, y);
                         break;
@@ -381,7 +416,7 @@ namespace Vintagestory.Common
                 }
                 sb.AppendLine();
             }
-            sb.Append($"surface y {min}..{max}, {water} water columns" + (water > 0 ? $" (water y {waterMin}..{waterMax}, {looseBed} over a gravel or sand bed)" : ""));
+            sb.Append($"surface y {min}..{max}, {water} water columns" + (water > 0 ? $" (water y {waterMin}..{waterMax}; under the water: {string.Join(", ", beds.Select(b => $"{b.Value} {b.Key}"))})" : ""));
             return sb.ToString();
         }
     }
@@ -391,12 +426,18 @@ namespace Vintagestory.Common
 {
     public partial class StandInGame
     {
-        /// <summary>Places the block with the code at the position, with its block entity when it has one.</summary>
-        public Block PlaceBlock(string code, BlockPos pos)
+        /// <summary>
+        /// The player (the first when none is named) places the block with the code at the position, with its block entity
+        /// when it has one; then the server raises DidPlaceBlock.
+        /// </summary>
+        public Block PlaceBlock(string code, BlockPos pos, string playerName = null)
         {
             Block block = BlockByCode(new AssetLocation(code)) ?? throw new ArgumentException("No block " + code);
+            var player = Server.players.FirstOrDefault(p => playerName == null || p.PlayerName == playerName);
+            int oldBlockId = BlockAccessor.GetBlock(pos, block.IsLiquid() ? BlockLayersAccess.Fluid : BlockLayersAccess.Solid).BlockId;
             BlockAccessor.SetBlock(block.BlockId, pos);
             if (block.EntityClass != null) BlockAccessor.SpawnBlockEntity(block.EntityClass, pos);
+            Server.eventManager.TriggerDidPlaceBlock(player, oldBlockId, new BlockSelection { Position = pos.Copy(), Face = BlockFacing.UP }, new ItemStack(block));
             Pump();
             return block;
         }
@@ -472,6 +513,31 @@ namespace Vintagestory.Common
 #pragma warning restore CS0618
             if (handling != EnumHandling.PreventDefault) BlockAccessor.SetBlock(0, pos);
             Pump();
+        }
+
+        /// <summary>The player stands at the position, on the server and on every client.</summary>
+        public void MovePlayer(string playerName, double x, double y, double z)
+        {
+            var player = Server.players.First(p => p.PlayerName == playerName);
+            player.Entity.Pos.SetPos(x, y, z);
+            player.Entity.ServerPos.SetPos(x, y, z);
+            foreach (var c in Clients) c.players.First(p => p.PlayerUID == player.PlayerUID).Entity.Pos.SetPos(x, y, z);
+        }
+
+        /// <summary>The entity types the stand-in knows: a freshwater and a saltwater fish, a sea creature and a land animal.</summary>
+        public List<EntityProperties> EntityTypes { get; } = new()
+        {
+            new EntityProperties { Code = new AssetLocation("game:fish-freshwater-trout"), Habitat = EnumHabitat.Underwater },
+            new EntityProperties { Code = new AssetLocation("game:fish-saltwater-tuna"), Habitat = EnumHabitat.Underwater },
+            new EntityProperties { Code = new AssetLocation("game:jellyfish"), Habitat = EnumHabitat.Sea },
+            new EntityProperties { Code = new AssetLocation("game:wolf"), Habitat = EnumHabitat.Land },
+        };
+
+        /// <summary>The server's spawn check for an entity of the type standing in the block at the position: false when a handler refuses it.</summary>
+        public bool TrySpawnEntity(string code, BlockPos pos)
+        {
+            var properties = EntityTypes.FirstOrDefault(t => t.Code == new AssetLocation(code)) ?? throw new ArgumentException("No entity type " + code);
+            return Server.eventManager.TriggerTrySpawnEntity(BlockAccessor, ref properties, new Vec3d(pos.X + 0.5, pos.Y, pos.Z + 0.5), 0);
         }
     }
 }

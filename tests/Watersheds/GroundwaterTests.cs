@@ -1,4 +1,5 @@
-// Groundwater: breaking a porous block inside a column's wet band lets water seep in from the walls, once; the seep ends.
+// Groundwater: breaking generated soil inside a column's wet band lets water seep in from the walls, once;
+// placing a block into the seep's target ends it, and a seep left alone ends by itself.
 using Vintagestory.API.Common;
 using Vintagestory.API.MathTools;
 using Vintagestory.API.Util;
@@ -8,27 +9,44 @@ using Xunit;
 public class GroundwaterTests
 {
     [Fact]
-    public void BreakingSoilInTheWetBandPlacesWaterOnlyTheFirstTime()
+    public void BreakingSoilInTheWetBandStartsASeepOnlyTheFirstTimeAndPlacingIntoItsTargetEndsIt()
     {
         // Groundwater is off unless the config turns it on.
         string dataPath = Path.Combine(Path.GetTempPath(), "standin-" + Guid.NewGuid().ToString("N"));
         Directory.CreateDirectory(Path.Combine(dataPath, "ModConfig", "Watersheds"));
         File.WriteAllText(Path.Combine(dataPath, "ModConfig", "Watersheds", "ExtraFeaturesConfig.json"), "{ \"Groundwater\": { \"Enabled\": true, \"DripTimeSeconds\": 0.2, \"SeepIntervalSeconds\": 0.05 } }");
         using var game = Vintagestory.Common.StandInGame.Start(Host.Mods("Watersheds"), dataPath: dataPath);
-        var column = game.GenerateChunkColumn(500, 500);
-        // The wet band the terrain pass records: surface 120, groundwater 8 deep, so y 113..118.
+        var column = game.GenerateChunkColumn(15926, 15961);
+        // The wet band the terrain pass records (it lies where the flow is strong): here from the top solid block down.
+        var map = game.Server.ServerApi.WorldMap;
         var data = new GroundwaterColumnData(32);
-        Array.Fill(data.SurfaceY, (ushort)120);
-        Array.Fill(data.GroundwaterDepth, (byte)8);
+        for (int lx = 0; lx < 32; lx++)
+            for (int lz = 0; lz < 32; lz++)
+            {
+                data.SurfaceY[GroundwaterColumnData.GetMapIndex(lx, lz)] = (ushort)(Enumerable.Range(0, map.MapSizeY).Last(y => map.GetBlockId(15926 * 32 + lx, y, 15961 * 32 + lz, BlockLayersAccess.Solid) != 0) + 2);
+                data.GroundwaterDepth[GroundwaterColumnData.GetMapIndex(lx, lz)] = 8;
+            }
         column[0].SetModdata("watershedGroundwater", SerializerUtil.Serialize(data));
 
-        int soil = game.StackOf("game:soil-medium-normal").Block.BlockId;
-        var pos = new BlockPos(500 * 32 + 10, 116, 500 * 32 + 10);
-        for (int dx = -6; dx <= 6; dx++) for (int dz = -6; dz <= 6; dz++) game.BlockAccessor.SetBlock(soil, pos.AddCopy(dx, 0, dz));
+        // Generated soil in the wet band with walls that can seep.
+        var wet = (from lx in Enumerable.Range(2, 28) from lz in Enumerable.Range(2, 28) from y in Enumerable.Range(100, 40)
+                   where data.IsInGroundwaterZone(GroundwaterColumnData.GetMapIndex(lx, lz), y)
+                   let at = new BlockPos(15926 * 32 + lx, y, 15961 * 32 + lz)
+                   where game.BlockAccessor.GetBlock(at).Code.Path.StartsWith("soil-") && GroundwaterStructure.FindValidDrippingWalls(game.Server, at).Length > 0
+                   select at).Take(2).ToList();
+        Assert.Equal(2, wet.Count);
 
+        var pos = wet[0];
+        var walls = new[] { pos.NorthCopy(), pos.EastCopy(), pos.SouthCopy(), pos.WestCopy() };
         game.BreakBlock("Player1", pos);
         Assert.StartsWith("water-still-2", game.BlockAccessor.GetBlock(pos, BlockLayersAccess.Fluid).Code.Path);
-        var walls = new[] { pos.NorthCopy(), pos.EastCopy(), pos.SouthCopy(), pos.WestCopy() };
+        Assert.Contains(walls, w => game.BlockAccessor.GetBlockEntity(w) is BlockEntityGroundwater);
+        game.PlaceBlock("game:soil-medium-normal", pos);
+        Assert.DoesNotContain(walls, w => game.BlockAccessor.GetBlockEntity(w) is BlockEntityGroundwater);
+
+        pos = wet[1];
+        walls = new[] { pos.NorthCopy(), pos.EastCopy(), pos.SouthCopy(), pos.WestCopy() };
+        game.BreakBlock("Player1", pos);
         Assert.Contains(walls, w => game.BlockAccessor.GetBlockEntity(w) is BlockEntityGroundwater);
         Thread.Sleep(250);
         game.Tick(100);
@@ -36,7 +54,7 @@ public class GroundwaterTests
         Assert.DoesNotContain(walls, w => game.BlockAccessor.GetBlockEntity(w) is BlockEntityGroundwater);
 
         game.BlockAccessor.SetBlock(0, pos, BlockLayersAccess.Fluid);
-        game.BlockAccessor.SetBlock(soil, pos);
+        game.PlaceBlock("game:soil-medium-normal", pos);
         game.BreakBlock("Player1", pos);
         Assert.Equal(0, game.BlockAccessor.GetBlock(pos, BlockLayersAccess.Fluid).BlockId);
     }

@@ -1,6 +1,8 @@
 // Watersheds' Harmony patches: every target is found in the game, and the suspend hook clears its pause once a
-// suspend that Watersheds' generation keeps waiting on gives up.
+// suspend that Watersheds' generation keeps waiting on gives up; the vegetation prefixes keep trees and patches out
+// of stream beds while the bank and bed decoration places plants and stones.
 using HarmonyLib;
+using Vintagestory.API.Common;
 using Vintagestory.Common;
 using Watersheds.Patches;
 using Xunit;
@@ -19,5 +21,35 @@ public class PatchesTests
 
         Assert.False(game.Server.Suspend(true, 50));
         Assert.False(WorldgenPauseCoordination.PauseRequested);
+    }
+
+    [Fact]
+    public void AGeneratedStreamHasBankPlantsAndBedStonesAndNoTreeOrPatchInItsBed()
+    {
+        using var game = Host.Start("Watersheds");
+        game.GenerateChunkColumn(15926, 15961);
+        string view = game.ChunkColumnTopView(15926, 15961);
+        Assert.Contains("\"", view);
+        Assert.Matches(@"under the water: .*\d+ stone", view);
+
+        var map = game.Server.ServerApi.WorldMap;
+        var inBed = typeof(Watersheds.WatershedsMod).Assembly.GetType("Watersheds.Patches.StreamInfluenceSampling").GetMethod("IsInsideAnyStreamBed");
+        var vegetation = new[] { "log-oak", "leaves-oak", "tallgrass", "seaweed", "bamboo", "ferntree" };
+        int bankPlants = 0, grown = 0;
+        for (int x = 15926 * 32; x < 15927 * 32; x++)
+            for (int z = 15961 * 32; z < 15962 * 32; z++)
+            {
+                bool streamBed = (bool)inBed.Invoke(null, new object[] { x, z });
+                for (int y = map.MapSizeY - 1; y > 0; y--)
+                {
+                    string code = game.BlockById(map.GetBlockId(x, y, z, BlockLayersAccess.Solid)).Code.Path;
+                    if (code.StartsWith("tallplant-")) bankPlants++;
+                    if (!vegetation.Contains(code)) continue;
+                    grown++;
+                    Assert.False(streamBed, $"{code} stands in the stream bed at {x} {y} {z}");
+                }
+            }
+        Assert.True(bankPlants > 0);
+        Assert.True(grown > 0);
     }
 }

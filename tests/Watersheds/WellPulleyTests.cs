@@ -1,4 +1,4 @@
-// The well pulley: hang a bucket, lower it into the well water, raise it full and take it back.
+// The well pulley: hang a bucket over a generated stream, lower it into the water, raise it full and take it back.
 using Vintagestory.API.MathTools;
 using Vintagestory.GameContent;
 using Watersheds.BlockEntities;
@@ -9,10 +9,14 @@ public class WellPulleyTests
     [Fact]
     public void ABucketHungOnAPulleyWithARopeComesBackUpFullOfWellWater()
     {
+        // The pulley hangs three blocks over the top of a generated stream's water.
         using var game = Host.Start("Watersheds");
-        var pulleyPos = new BlockPos(100, 110, 100);
-        game.BlockAccessor.SetBlock(game.StackOf("game:water-still-7").Block.BlockId, pulleyPos.DownCopy(5));
-        game.BlockAccessor.SetBlock(game.StackOf("game:rock-granite").Block.BlockId, pulleyPos.DownCopy(6));
+        game.GenerateChunkColumn(15926, 15961);
+        var map = game.Server.ServerApi.WorldMap;
+        var pulleyPos = (from x in Enumerable.Range(15926 * 32, 32) from z in Enumerable.Range(15961 * 32, 32)
+                         let top = Enumerable.Range(0, map.MapSizeY).Last(y => map.GetBlockId(x, y, z, 1) != 0 || map.GetBlockId(x, y, z, 2) != 0)
+                         where map.GetBlockId(x, top, z, 2) != 0 && map.GetBlockId(x, top, z, 1) == 0
+                         select new BlockPos(x, top + 3, z)).First();
         game.PlaceBlock("watersheds:wellpulley-north", pulleyPos);
         game.SetHeld("Player1", game.StackOf("game:rope"));
         Assert.True(game.UseBlock("Player1", pulleyPos));

@@ -91,8 +91,8 @@ public class WgenCommandsPatches {
                 // The private Regen method is found by its exact parameter list, and false is
                 // passed as its second argument.
                 __result = Traverse.Create(__instance)
-                    .Method("Regen", typeof(Caller), typeof(bool), typeof(string),
-                        typeof(List<Vec2i>), typeof(HashSet<Vec2i>), typeof(bool), typeof(bool))
+                    .Method("Regen", new[] { typeof(Caller), typeof(bool), typeof(string),
+                        typeof(List<Vec2i>), typeof(HashSet<Vec2i>), typeof(bool), typeof(bool) })
                     .GetValue<TextCommandResult>(caller, false, landform, coords, regCoords, aroundPlayer, deleteRegion);
             }
             catch
