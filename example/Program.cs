@@ -23,7 +23,7 @@ foreach (var (name, verb) in new Dictionary<string, (string help, Action<string[
         Console.WriteLine((a.Length > 1 && int.TryParse(a[1], out var y) ? ClientOf(a[2..]).ClickAt(int.Parse(a[0]), y) : ClientOf(a[1..]).ClickElement(int.Parse(a[0]))) ? "(handled)" : "(nothing there)")),
     ["shape"] = ("shape PLAYER [NAME]: how that player's client NAME builds PLAYER's shape and skin", a => Print(ClientOf(a[1..]).DescribePlayer(a[0]))),
     ["charsel"] = ("charsel [NAME]: open the character dialog", a => ClientOf(a).OpenCharacterDialog()),
-    ["place"] = ("place CODE X Y Z: place a block (with its block entity)", a => game.PlaceBlock(a[0], new Vintagestory.API.MathTools.BlockPos(int.Parse(a[1]), int.Parse(a[2]), int.Parse(a[3])))),
+    ["place"] = ("place CODE X Y Z: the first player places a block (with its block entity)", a => game.PlaceBlock(a[0], new Vintagestory.API.MathTools.BlockPos(int.Parse(a[1]), int.Parse(a[2]), int.Parse(a[3])))),
     ["hold"] = ("hold CODE|nothing: put a stack of the block or item in the first player's hand", a => game.SetHeld(game.Client.Player.PlayerName, a[0] == "nothing" ? null : game.StackOf(a[0]))),
     ["use"] = ("use X Y Z [ctrl] [MS]: the first player uses the block there, holding the button MS of game time", a => Console.WriteLine(game.UseBlock(game.Client.Player.PlayerName, new Vintagestory.API.MathTools.BlockPos(int.Parse(a[0]), int.Parse(a[1]), int.Parse(a[2])), a.Contains("ctrl"), a.Skip(3).Where(w => w != "ctrl").Select(int.Parse).FirstOrDefault()) ? "(handled)" : "(not handled)")),
     ["block"] = ("block X Y Z: the block there and its block entity's state on each side", a => Print(game.DescribeBlock(new Vintagestory.API.MathTools.BlockPos(int.Parse(a[0]), int.Parse(a[1]), int.Parse(a[2]))))),
