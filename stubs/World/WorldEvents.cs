@@ -130,6 +130,7 @@ namespace Vintagestory.Common
         public IMapRegion GetMapRegion(int regionX, int regionZ) => Map?.GetMapRegion(regionX, regionZ);
 
         public BlockEntity GetBlockEntity(BlockPos position) => blockEntities.TryGetValue(position, out var be) ? be : null;
+        public List<BlockPos> BlockEntityPositions => blockEntities.Keys.ToList();
         public T GetBlockEntity<T>(BlockPos position) where T : BlockEntity => GetBlockEntity(position) as T;
 
         /// <summary>Creates the registered block entity class at the position and initializes it on the server.</summary>

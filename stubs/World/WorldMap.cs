@@ -187,9 +187,11 @@ namespace Vintagestory.Server
             server.eventManager.TriggerChunkColumnUnloaded(new Vec3i(chunkX, 0, chunkZ));
         }
 
-        /// <summary>Forgets the column's chunks and map chunk (with deleteRegion its map region too) and generates it anew.</summary>
+        /// <summary>Forgets the column's chunks, block entities and map chunk (with deleteRegion its map region too) and generates it anew.</summary>
         public IServerChunk[] RegenerateChunkColumn(int chunkX, int chunkZ, bool deleteRegion)
         {
+            var blockAccessor = server.Game.BlockAccessor;
+            foreach (var pos in blockAccessor.BlockEntityPositions.Where(p => p.X >> 5 == chunkX && p.Z >> 5 == chunkZ)) blockAccessor.RemoveBlockEntity(pos);
             UnloadChunkColumn(chunkX, chunkZ);
             int regionChunks = RegionSize / ChunkSizeConst;
             lock (sync)

@@ -53,7 +53,8 @@ public class WatershedsJobsTests
         using var game = Host.Start("Watersheds");
         game.GenerateChunkColumn(15926, 15961);
         string before = game.ChunkColumnTopView(15926, 15961);
-        game.PlaceBlock("game:rock-granite", new Vintagestory.API.MathTools.BlockPos(15926 * 32 + 20, 200, 15961 * 32 + 20));
+        var pulley = new Vintagestory.API.MathTools.BlockPos(15926 * 32 + 20, 200, 15961 * 32 + 20);
+        game.PlaceBlock("watersheds:wellpulley-north", pulley);
         game.MovePlayer("Player1", 15926 * 32 + 8, 130, 15961 * 32 + 8);
 
         Assert.Contains("set to 15", game.ServerCommand("/watersheds testconfigchange StraightStream Dimensions.BedLowestDepth 15"));
@@ -61,7 +62,8 @@ public class WatershedsJobsTests
         Assert.Equal("Regenerated 1 chunk columns", game.ServerCommand("/wgen regen 0"));
         string after = game.ChunkColumnTopView(15926, 15961);
         Assert.NotEqual(before.Split('\n').Last(), after.Split('\n').Last());
-        Assert.Equal(0, game.BlockAccessor.GetBlockId(new Vintagestory.API.MathTools.BlockPos(15926 * 32 + 20, 200, 15961 * 32 + 20)));
+        Assert.Equal(0, game.BlockAccessor.GetBlockId(pulley));
+        Assert.Null(game.BlockAccessor.GetBlockEntity(pulley));
         // The regen raised "wgenregendone", so the next one runs too.
         Assert.Equal("Regenerated 1 chunk columns", game.ServerCommand("/wgen regen 0"));
     }
