@@ -13,8 +13,7 @@ namespace Vintagestory.Common
         public event TrySpawnEntityDelegate OnTrySpawnEntity;
         public event BlockPlacedDelegate DidPlaceBlock;
         public event ChunkColumnLoadedDelegate ChunkColumnLoaded;
-        /// <summary>Nothing unloads chunk columns in the stand-in, so no handler is kept.</summary>
-        public event ChunkColumnUnloadDelegate ChunkColumnUnloaded { add { } remove { } }
+        public event ChunkColumnUnloadDelegate ChunkColumnUnloaded;
         public event SuspendServerDelegate ServerSuspend;
         public event ResumeServerDelegate ServerResume;
 
@@ -76,6 +75,7 @@ namespace Vintagestory.Common
         }
 
         public void TriggerChunkColumnLoaded(Vec2i chunkCoord, IWorldChunk[] chunks) => ChunkColumnLoaded?.Invoke(chunkCoord, chunks);
+        public void TriggerChunkColumnUnloaded(Vec3i chunkCoord) => ChunkColumnUnloaded?.Invoke(chunkCoord);
         public void TriggerDidPlaceBlock(IServerPlayer byPlayer, int oldBlockId, BlockSelection blockSel, ItemStack withItemStack)
             => DidPlaceBlock?.Invoke(byPlayer, oldBlockId, blockSel, withItemStack);
 
@@ -114,27 +114,16 @@ namespace Vintagestory.Common
 
         public Block GetBlock(BlockPos pos, int layer)
         {
-            if (layer == BlockLayersAccess.Fluid) return game.BlockById(fluids.TryGetValue(pos, out var f) ? f : Map?.GetBlockId(pos.X, pos.Y, pos.Z, layer) ?? 0);
-            if (layer == BlockLayersAccess.MostSolid || layer == BlockLayersAccess.Default)
-            {
-                var solid = GetBlock(pos);
-                if (solid.BlockId != 0 || layer == BlockLayersAccess.MostSolid) return solid;
-                var fluid = GetBlock(pos, BlockLayersAccess.Fluid);
-                return fluid.BlockId != 0 ? fluid : solid;
-            }
-            return GetBlock(pos);
+            int solid = GetBlockId(pos);
+            if (layer == BlockLayersAccess.Fluid || (layer == BlockLayersAccess.Default && solid == 0)) return game.BlockById(Map?.GetBlockId(pos.X, pos.Y, pos.Z, BlockLayersAccess.Fluid) ?? 0);
+            return game.BlockById(solid);
         }
 
-        readonly Dictionary<BlockPos, int> fluids = new();
-
+        /// <summary>Writes the block into the chunk's fluid layer, or else its solid layer.</summary>
         public void SetBlock(int blockId, BlockPos pos, int layer)
         {
-            if (layer == BlockLayersAccess.Fluid)
-            {
-                if (Map?.SetBlockId(pos.X, pos.Y, pos.Z, blockId, layer) != true) { if (blockId == 0) fluids.Remove(pos); else fluids[pos.Copy()] = blockId; }
-                return;
-            }
-            SetBlock(blockId, pos);
+            Map?.SetBlockId(pos.X, pos.Y, pos.Z, blockId, layer == BlockLayersAccess.Fluid ? layer : BlockLayersAccess.Solid, createChunk: true);
+            game.Server?.BlockChangedAt(pos);
         }
 
         public IWorldChunk GetChunk(int chunkX, int chunkY, int chunkZ) => Map?.GetChunk(chunkX, chunkY, chunkZ);
@@ -142,6 +131,7 @@ namespace Vintagestory.Common
         public IMapRegion GetMapRegion(int regionX, int regionZ) => Map?.GetMapRegion(regionX, regionZ);
 
         public BlockEntity GetBlockEntity(BlockPos position) => blockEntities.TryGetValue(position, out var be) ? be : null;
+        public List<BlockPos> BlockEntityPositions => blockEntities.Keys.ToList();
         public T GetBlockEntity<T>(BlockPos position) where T : BlockEntity => GetBlockEntity(position) as T;
 
         /// <summary>Creates the registered block entity class at the position and initializes it on the server.</summary>

@@ -268,11 +268,11 @@ public class IxviBexRenderTests
         using var game = Vintagestory.Common.StandInGame.Start(Host.Mods("IxviBex", "FluffyClouds", "Watersheds"), dataPath: data);
         var client = game.Client;
         // A placed lamp in the column the client holds (dynamic shadows), a water wheel (mechanical shadows), a stream to walk into.
-        game.MovePlayer(client.Player.PlayerName, 16, 101, 16);
+        game.MovePlayer(client.Player.PlayerName, 16, 200, 16);
         game.Server.SendChunkColumn(client, 0, 0);
         game.PlaceLight(14, 4, 0, 4);
-        game.PlaceBlock("game:waterwheel-north", new Vintagestory.API.MathTools.BlockPos(18, 101, 16));
-        var near = ProgramsUsed(game.RenderFrames(20));
+        game.PlaceBlock("game:waterwheel-north", new Vintagestory.API.MathTools.BlockPos(18, 200, 16));
+        var near = ProgramsUsed(game.RenderFrames(40));
         Assert.Contains("dl_count=1", near["deferredlighting"]);
         Assert.True(near.ContainsKey("deferredlightshadow"));
         Assert.True(near.ContainsKey("mechshadowmap"));
@@ -286,12 +286,14 @@ public class IxviBexRenderTests
         Assert.DoesNotContain(game.Lines, l => l.Contains("[IxviBex]") && (l.Contains("failed") || l.Contains("[Error]") || l.Contains("no ") && l.Contains("composite")));
 
         // Features drawing with their own programs.
-        foreach (var program in new[] { "chunksunshadow", "deferredlighting", "gtao", "godrays_pass", "bloom", "vfscatter", "cloudshadowmap", "ssr", "ssrcomposite" })
+        foreach (var program in new[] { "chunksunshadow", "deferredlighting", "gtao", "godrays_pass", "bloom", "cloudshadowmap", "ssr", "ssrcomposite" })
             Assert.True(used.ContainsKey(program), program + " was not used");
+        // The fog, which a camera in water or underground turns off, on the frames above ground.
+        Assert.True(near.ContainsKey("vfscatter"));
+        Assert.Contains("vf_Enabled=1", near["final"]);
+        Assert.Contains("vfScatterTex", near["final"]);
         // Their results composited in the game's programs, with values from the frame.
         Assert.Contains("sm_bloomEnabled=1", used["final"]);
-        Assert.Contains("vf_Enabled=1", used["final"]);
-        Assert.Contains("vfScatterTex", used["final"]);
         Assert.Equal(1f, Value("final", "cg_enabled"));
         Assert.True(Value("simpleraymarching", "lf_Intensity") > 0);
         Assert.Contains("sunPosScreenIn", used["simpleraymarching"]);
