@@ -1,23 +1,23 @@
-// The map generator replacement: a region's maps, generated the way the game asks for them.
+// The map generator replacement: a region's maps, generated the way the game asks for them, and what the
+// world's generation makes of them.
 using Vintagestory.API.Common;
+using Vintagestory.API.MathTools;
 using Vintagestory.API.Server;
 using Vintagestory.Common;
 using Vintagestory.Server;
+using Watersheds;
+using Watersheds.WorldGen;
+using Watersheds.WorldGen.Coordinates;
 using Watersheds.WorldGen.GenMapsReplacement;
+using Watersheds.WorldGen.Terrain;
 using Xunit;
 
 public class GenMapsTests
 {
-    private static (int[] Landform, int[] Ocean, int[] Climate, int[] Forest) RegionMaps(int seed)
+    private static (int[] Landform, int[] Ocean, int[] Climate, int[] Forest, int[] Beach) RegionMaps(int seed)
     {
         using var game = Host.Start("Watersheds");
         game.Server.Seed = seed;
-        // The world's landforms, which the landform map picks among.
-        string assets = Path.Combine(Path.GetTempPath(), "ws-genmaps-assets");
-        Directory.CreateDirectory(Path.Combine(assets, "game", "worldgen"));
-        File.WriteAllText(Path.Combine(assets, "game", "worldgen", "landforms.json"),
-            "{\"code\":\"landforms\",\"variants\":[{\"code\":\"plains\"},{\"code\":\"hills\"},{\"code\":\"mountains\"}]}");
-        game.Assets.AddOrigin(assets);
         var events = game.Server.eventManager;
         events.EnsureWorldGenInitialized("standard");
         var region = new MapRegionStandIn();
@@ -28,8 +28,7 @@ public class GenMapsTests
         int side = game.Server.ServerApi.WorldManager.RegionSize / Vintagestory.ServerMods.TerraGenConfig.climateMapScale;
         int pad = region.ClimateMap.TopLeftPadding;
         Assert.Equal(genMaps.climateGen.GenLayer(3 * side - pad, 4 * side - pad, side + 2 * pad, side + 2 * pad), region.ClimateMap.Data);
-        Assert.NotNull(genMaps.coastalGen);
-        return (region.LandformMap.Data, region.OceanMap.Data, region.ClimateMap.Data, region.ForestMap.Data);
+        return (region.LandformMap.Data, region.OceanMap.Data, region.ClimateMap.Data, region.ForestMap.Data, region.BeachMap.Data);
     }
 
     [Fact]
@@ -39,7 +38,7 @@ public class GenMapsTests
         var again = RegionMaps(4242);
         var other = RegionMaps(777);
 
-        foreach (int[] map in new[] { first.Landform, first.Climate, first.Forest })
+        foreach (int[] map in new[] { first.Landform, first.Climate, first.Forest, first.Beach })
         {
             Assert.True(map.Distinct().Count() > 1, "a region map varies across the region");
         }
@@ -48,7 +47,52 @@ public class GenMapsTests
         Assert.Equal(first.Ocean, again.Ocean);
         Assert.Equal(first.Climate, again.Climate);
         Assert.Equal(first.Forest, again.Forest);
+        Assert.Equal(first.Beach, again.Beach);
         Assert.NotEqual(first.Climate, other.Climate);
         Assert.NotEqual(first.Landform, other.Landform);
+    }
+
+    [Fact]
+    public void LandformsComeOutInTheShareOfTheirWeights()
+    {
+        using var game = Host.Start("Watersheds");
+        game.Server.eventManager.EnsureWorldGenInitialized("standard");
+        var genMaps = game.Server.ModLoader.GetModSystem<WatershedsGenMaps>(true);
+        var landforms = WatershedsNoiseLandforms.Landforms;
+
+        int[] map = genMaps.landformsGen.GenLayer(0, 0, 600, 600);
+        float totalWeight = landforms.Variants.Sum(v => v.Weight);
+        foreach (var variant in landforms.Variants)
+        {
+            double share = map.Count(index => index == variant.Index) / (double)map.Length;
+            Assert.InRange(share, variant.Weight / totalWeight - 0.05, variant.Weight / totalWeight + 0.05);
+        }
+    }
+
+    [Fact]
+    public void AShoreColumnAtSeaLevelIsSandWhereTheBeachMapIsStrong()
+    {
+        using var game = Host.Start("Watersheds");
+        var map = game.Server.ServerApi.WorldMap;
+        int sand = 0, soil = 0;
+        // Two chunks on the shore of the lake south of the README's start.
+        foreach (var (chunkX, chunkZ) in new[] { (15918, 15965), (15934, 15965) })
+        {
+            var column = game.GenerateChunkColumn(chunkX, chunkZ);
+            var corners = new Mapping.RegionMapCorners(column[0].MapChunk.MapRegion.BeachMap, 16, new MapCoordinate(chunkX % 16, chunkZ % 16));
+            for (int lx = 0; lx < 32; lx++)
+            {
+                for (int lz = 0; lz < 32; lz++)
+                {
+                    int x = chunkX * 32 + lx, z = chunkZ * 32 + lz, y = WatershedsMod.SeaLevel - 1;
+                    if (map.GetBlockId(x, y, z, BlockLayersAccess.Solid) == 0 || map.GetBlockId(x, y + 1, z, BlockLayersAccess.Solid) != 0 || map.GetBlockId(x, y + 1, z, BlockLayersAccess.Fluid) != 0) continue;
+                    bool isSand = game.BlockById(map.GetBlockId(x, y, z, BlockLayersAccess.Solid)).BlockMaterial == EnumBlockMaterial.Sand;
+                    float beach = GameMath.BiLerp(corners.UpLeft, corners.UpRight, corners.BotLeft, corners.BotRight, lx / 32f, lz / 32f) / 255f;
+                    Assert.Equal(beach > 0.5f, isSand);
+                    if (isSand) sand++; else soil++;
+                }
+            }
+        }
+        Assert.True(sand > 0 && soil > 0, $"{sand} sand and {soil} other shore columns");
     }
 }

@@ -1,11 +1,12 @@
 // The water-flow passes of the watershed pipeline, run through the pipeline's own executors on
-// chunks the test lays out.
+// chunks the test lays out, and the pathing rule that decides which neighbours feed a stream.
 using Watersheds;
 using Watersheds.Config;
 using Watersheds.WorldGen;
 using Watersheds.WorldGen.Coordinates;
 using Watersheds.WorldGen.WatershedChunks;
 using Watersheds.WorldGen.WatershedGenerationPipeline;
+using Watersheds.WorldGen.WatershedGenerationPipeline.PathingStages.Small;
 using Watersheds.WorldGen.WatershedGenerationPipeline.SlopeSampleStages;
 using Watersheds.WorldGen.WatershedGenerationPipeline.WaterFlowStages.WaterFlowCommon;
 using Watersheds.WorldGen.WatershedGenerationPipeline.WorkQueue;
@@ -19,12 +20,14 @@ public class WaterFlowTests
     }
 
     // Headings: west 0, north 90, east 180, south 270.
-    private static SmallWatershedChunk Chunk(WatershedGeneration gen, int x, int z, double heading, double rainfall, bool drain = false)
+    private static SmallWatershedChunk Chunk(WatershedGeneration gen, int x, int z, double heading, double rainfall, bool drain = false, ChunkType? type = null)
     {
         int height = drain ? WatershedsMod.SeaLevel - 20 : WatershedsMod.SeaLevel + 20;
         var slope = new Slope(10, heading, height);
         var data = ImmutableUnitCreator.CreateSlopeSampleData(new MapCoordinate(x * 32, z * 32), new FlowStage(slope, 0, rainfall), false, 4, [height], [new MapCoordinate(x * 32, z * 32)]);
-        var chunk = new SmallWatershedChunk(new SmallChunkMapCoordinate(x, z), slope, gen, data);
+        var chunk = type == null
+            ? new SmallWatershedChunk(new SmallChunkMapCoordinate(x, z), slope, gen, data)
+            : new SmallWatershedChunk(new SmallChunkMapCoordinate(x, z), slope, gen, data) { Type = type.Value };
         chunk.PublishNewChunk(WorkUnitDefinitions.SMALL_SLOPE_SAMPLE, gen.chunkStorage);
         return chunk;
     }
@@ -95,5 +98,40 @@ public class WaterFlowTests
         factory.GetExecutor(first).Execute(chunk, first, context);
         factory.GetExecutor(first).Execute(chunk, first, context);
         Assert.Equal(WatershedsConfigAccess.PRE_FLOW_STAGES + 1, chunk.WaterFlowData!.FlowStageCount);
+    }
+
+    private sealed class Pathing : SmallMainStreamPathingGeneration
+    {
+        public bool Feeds(SmallWatershedChunk adjacent, SmallWatershedChunk current, int angleTowardsCurrent)
+            => IsValidFlow(adjacent, current, angleTowardsCurrent, out _);
+    }
+
+    [Fact]
+    public void ADrainTakesInflowFromLandAndFromDrainsButNotFromABlockingChunk()
+    {
+        using var game = Host.Start("Watersheds");
+        var gen = WatershedsMod.Instance.watershedGeneration;
+        WatershedsConfigAccess.Instance.FlowSimulation.PeakAnglePressureTowardsDrain = 0;
+
+        // The drain at (12, 5) gets a drain from the east and land from the south heading into it,
+        // and a lake from the west heading into it too.
+        var drain = Chunk(gen, 12, 5, 0, 5, drain: true);
+        var drainEast = Chunk(gen, 13, 5, 0, 4, drain: true);
+        var landSouth = Chunk(gen, 12, 6, 90, 3);
+        var lakeWest = Chunk(gen, 11, 5, 180, 2, type: ChunkType.LAKE);
+        var factory = new ExecutorFactory(game.Server.ServerApi, 512, null);
+        var context = new Context(gen);
+        foreach (var chunk in new[] { drain, drainEast, landSouth, lakeWest })
+        {
+            factory.GetExecutor(WorkUnitDefinitions.SMALL_DRAIN_PRESSURE).Execute(chunk, WorkUnitDefinitions.SMALL_DRAIN_PRESSURE, context);
+            factory.GetExecutor(WorkUnitDefinitions.GetSmallFlowWorkUnit(0)).Execute(chunk, WorkUnitDefinitions.GetSmallFlowWorkUnit(0), context);
+        }
+
+        var pathing = new Pathing { watershedGeneration = gen };
+        Assert.True(pathing.Feeds(drainEast, drain, 0));
+        Assert.True(pathing.Feeds(landSouth, drain, 90));
+        Assert.False(pathing.Feeds(lakeWest, drain, 180));
+        // A neighbour heading away feeds nothing.
+        Assert.False(pathing.Feeds(drain, drainEast, 180));
     }
 }

@@ -26,10 +26,9 @@ public readonly struct LandformHeightWindowFilter
     /// <summary>True when the landform has no window or the sampled height lies within [min, max].</summary>
     public bool Allows(int landformIndex)
     {
-        if (windowsByIndex == null || readMin == null || readMax == null) return true;
+        if (windowsByIndex == null) return true;
         if (landformIndex < 0 || landformIndex >= windowsByIndex.Length) return true;
-        object? window = windowsByIndex.GetValue(landformIndex);
-        if (window == null) return true;
+        object window = windowsByIndex.GetValue(landformIndex)!;
         return sampledHeight >= readMin(window) && sampledHeight <= readMax(window);
     }
 }

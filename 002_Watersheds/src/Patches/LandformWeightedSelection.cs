@@ -16,8 +16,7 @@ public static class LandformWeightedSelection
     public static int PickVariantIndex(LandformsWorldProperty landforms, int temp, int rain, in LandformHeightWindowFilter heightWindow,
         ref long rngState, long mapGenSeed, int fallbackId)
     {
-        LandformVariant[]? variants = landforms?.Variants;
-        if (variants == null || variants.Length == 0) return fallbackId;
+        LandformVariant[] variants = landforms.Variants;
 
         float totalWeight = 0;
         for (int i = 0; i < variants.Length; i++)
@@ -41,11 +40,7 @@ public static class LandformWeightedSelection
     /// <summary>A fitting mutation of the parent by its chance at this position, else the parent itself.</summary>
     public static int PickMutationOrParentIndex(LandformsWorldProperty landforms, int parentIndex, int x, int z, int temp, int rain, long mapGenSeed)
     {
-        LandformVariant[]? byIndex = landforms?.LandFormsByIndex;
-        if (byIndex == null || parentIndex < 0 || parentIndex >= byIndex.Length) return parentIndex;
-        LandformVariant parent = byIndex[parentIndex];
-        if (parent.Mutations == null || parent.Mutations.Length == 0) return parentIndex;
-
+        LandformVariant parent = landforms.LandFormsByIndex[parentIndex];
         long rngState = PositionalLcgRng.ThreadLocalPositionSeed(mapGenSeed, x, z);
         foreach (LandformVariant mutation in parent.Mutations)
         {

@@ -1,6 +1,6 @@
 /*
- * How a stage obtained the chunk it works on: already at hand, generated now, from the memory
- * cache or from the database, or not at all (outside the world, or a failure).
+ * How a stage obtained the chunk it works on: already at hand, generated now, or not at all
+ * (outside the world, or a failure).
  */
 namespace Watersheds.WorldGen.WatershedGenerationPipeline
 {
@@ -8,8 +8,6 @@ namespace Watersheds.WorldGen.WatershedGenerationPipeline
     {
         Found,
         Generated,
-        FromCache,
-        FromFileStorage,
         OutOfBounds,
         Failure,
     }

@@ -108,7 +108,7 @@ public abstract class MainStreamPathingStage<TCoordinate, TChunk, TPathingData, 
 
     /// <summary>
     /// Decides whether adjacentChunk can feed water into currentChunk and, if so, how many pathing
-    /// iterations that inflow stays usable for. Rejections run in order: blocking or drain type, rough
+    /// iterations that inflow stays usable for. Rejections run in order: blocking type, rough
     /// terrain, story-structure exclusion, missing flow. A drain current chunk needs only
     /// direction, while others also need height and a combined direction, unless the adjacent slope
     /// is too flat to have a direction.
@@ -126,9 +126,8 @@ public abstract class MainStreamPathingStage<TCoordinate, TChunk, TPathingData, 
         var adjacentType = GetEffectiveChunkType(adjacentChunk);
         var currentType = GetEffectiveChunkType(currentChunk);
 
-        // chunks that break or absorb a stream's flow may not supply candidates to it; drains
-        // absorb it too, so a stream never runs on from one drain through another
-        if (adjacentType.IsBlockingType() || adjacentType.IsDrainType())
+        // chunks that break or absorb a stream's flow may not supply candidates to it
+        if (adjacentType.IsBlockingType())
             return false;
 
         // terrain merely too rough for streams may not supply candidates either
