@@ -11,4 +11,13 @@ public static class Host
         => StandInGame.DefaultModFolders().Where(d => names.Length == 0 || names.Contains(Path.GetFileName(d))).ToArray();
 
     public static StandInGame Start(params string[] modNames) => StandInGame.Start(Mods(modNames));
+
+    /// <summary>A new data folder for the game, its ModConfig holding the given files (name, text).</summary>
+    public static string DataFolder(params (string name, string text)[] modConfig)
+    {
+        string data = Path.Combine(Path.GetTempPath(), "standin-" + Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(Path.Combine(data, "ModConfig"));
+        foreach (var (name, text) in modConfig) File.WriteAllText(Path.Combine(data, "ModConfig", name), text);
+        return data;
+    }
 }

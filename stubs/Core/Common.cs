@@ -30,10 +30,7 @@ public partial class ModInfo
     [JsonProperty("name")] public string Name { get; set; }
     [JsonProperty("version")] public string Version { get; set; } = "1.0.0";
     [JsonProperty("description")] public string Description { get; set; }
-    [JsonProperty("authors")] public string[] Authors { get; set; } = Array.Empty<string>();
     [JsonProperty("side")] public EnumAppSide Side { get; set; } = EnumAppSide.Universal;
-    [JsonProperty("requiredOnClient")] public bool RequiredOnClient { get; set; } = true;
-    [JsonProperty("requiredOnServer")] public bool RequiredOnServer { get; set; } = true;
 }
 
 public partial class Mod

@@ -290,7 +290,6 @@ namespace Vintagestory.API.Common
         bool Disposed => false;
         HashSet<int> LightPositions { get => null; set { } }
         void Unpack_ReadOnly() { }
-        bool Unpack() => true;
         int GetLightAbsorptionAt(int index3d, BlockPos blockPos, IList<Block> blockTypes)
         {
             int id = Data[index3d];

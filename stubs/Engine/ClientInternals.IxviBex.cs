@@ -154,11 +154,6 @@ namespace Vintagestory.Common
         public void Unpack_ReadOnly() { }
         public bool Unpack() => true;
         public void MarkModified() { }
-        public int GetLightAbsorptionAt(int index3d, BlockPos blockPos, IList<Block> blockTypes)
-        {
-            int id = Data[index3d];
-            return id >= 0 && id < blockTypes.Count && blockTypes[id] != null ? blockTypes[id].LightAbsorption : 0;
-        }
     }
 
     public partial class MapChunk : Vintagestory.Server.ModdataHolder, IMapChunk
@@ -225,7 +220,6 @@ namespace Vintagestory.Client.NoObf
     public partial class ClientChunk : WorldChunk
     {
         public bool LoadedFromServer = true;
-        public new bool Unpack() => true;
     }
 
     public partial class Packet_ServerChunk
@@ -322,21 +316,19 @@ namespace Vintagestory.Client.NoObf
     {
         bool RenderSSAO = true, RenderBloom = true, RenderGodRays = true;
         MeshRef screenQuad = new();
-        public int PostprocessingRuns, FinalCompositionRuns, SSAORuns, BloomRuns, GodRayRuns, FullscreenDraws;
+        public int PostprocessingRuns, FinalCompositionRuns, SSAORuns;
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void RenderPostprocessingEffects(float[] projectMatrix)
         {
             PostprocessingRuns++;
             if (RenderSSAO) SSAORuns++;
-            if (RenderBloom) BloomRuns++;
-            if (RenderGodRays) GodRayRuns++;
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void RenderFinalComposition() => FinalCompositionRuns++;
 
-        public void RenderFullscreenTriangle(MeshRef quad = null) { FullscreenDraws++; GL.Drawn(); }
+        public void RenderFullscreenTriangle(MeshRef quad = null) => GL.Drawn();
 
         /// <summary>(Re)binds one of the game's frame buffers as the target.</summary>
         public void LoadFrameBuffer(EnumFrameBuffer which)

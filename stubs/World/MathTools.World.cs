@@ -97,7 +97,6 @@ namespace Vintagestory.API.MathTools
         long state;
         public LCGRandom() : this(0) { }
         public LCGRandom(long seed) { worldSeed = seed; state = seed; }
-        public void SetWorldSeed(long seed) => state = seed;
         public void InitPositionSeed(int x, int z) => state = Mix(worldSeed, x, z, 0);
         public void InitPositionSeed(int x, int y, int z) => state = Mix(worldSeed, x, z, y);
         static long Mix(long seed, long a, long b, long c)
@@ -278,7 +277,6 @@ namespace Vintagestory.API.MathTools
             h ^= 12; h ^= h >> 16; h *= 0x85ebca6b; h ^= h >> 13; h *= 0xc2b2ae35; h ^= h >> 16;
             return (int)h;
         }
-        public static int MurmurHash3Mod(int x, int y, int z, int mod) => GameMath.Mod(MurmurHash3(x, y, z), mod);
     }
 
     public static partial class ColorUtil
@@ -367,7 +365,6 @@ namespace Vintagestory.API.Datastructures
         public JsonObject(Newtonsoft.Json.Linq.JToken token) { this.token = token; }
         public bool Exists => token != null && token.Type != Newtonsoft.Json.Linq.JTokenType.Null;
         public JsonObject this[string key] => new((token as Newtonsoft.Json.Linq.JObject)?[key]);
-        public int AsInt(int defaultValue = 0) => Exists ? token.ToObject<int>() : defaultValue;
         public float AsFloat(float defaultValue = 0) => Exists ? token.ToObject<float>() : defaultValue;
         public bool AsBool(bool defaultValue = false) => Exists ? token.ToObject<bool>() : defaultValue;
         public string AsString(string defaultValue = null) => Exists ? token.ToObject<string>() : defaultValue;

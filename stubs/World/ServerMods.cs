@@ -219,8 +219,8 @@ namespace Vintagestory.ServerMods
     public partial class GenMaps : ModSystem
     {
         protected ICoreServerAPI sapi;
-        public MapLayerBase climateGen, forestGen, bushGen, flowerGen, beachGen, geologicprovinceGen, landformsGen, upheavelGen, oceanGen;
-        public int noiseSizeClimate, noiseSizeOcean, noiseSizeForest, noiseSizeShrubs, noiseSizeGeoProv, noiseSizeLandform, noiseSizeUpheavel, noiseSizeBeach;
+        public MapLayerBase climateGen, forestGen, bushGen, beachGen, landformsGen, upheavelGen, oceanGen;
+        public int noiseSizeClimate, noiseSizeOcean, noiseSizeForest, noiseSizeShrubs, noiseSizeLandform, noiseSizeUpheavel;
         public List<XZ> requireLandAt = new();
 
         public override bool ShouldLoad(EnumAppSide side) => true;

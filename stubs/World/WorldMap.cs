@@ -101,7 +101,8 @@ namespace Vintagestory.Server
         public int MapSizeX { get; set; } = 1024000;
         public int MapSizeY { get; set; } = 256;
         public int MapSizeZ { get; set; } = 1024000;
-        public int RegionSize => 512;
+        /// <summary>The block accessor's region size, the one the game has.</summary>
+        public int RegionSize => ((IBlockAccessor)server.Game.BlockAccessor).RegionSize;
         public int ChunkSize => ChunkSizeConst;
         public int Seed => server.Seed;
         public int SeaLevel { get; private set; } = 110;

@@ -16,10 +16,8 @@ public class DarkVisionTests
     /// <summary>Starts the game with DarkVision; <paramref name="prepare"/> may first write files into the mod config folder.</summary>
     static StandInGame Start(Action<string> prepare = null)
     {
-        string data = Path.Combine(Path.GetTempPath(), "dv-" + Guid.NewGuid().ToString("N"));
-        string modConfig = Path.Combine(data, "ModConfig");
-        Directory.CreateDirectory(modConfig);
-        prepare?.Invoke(modConfig);
+        string data = Host.DataFolder();
+        prepare?.Invoke(Path.Combine(data, "ModConfig"));
         return StandInGame.Start(Host.Mods("DarkVision"), dataPath: data);
     }
 

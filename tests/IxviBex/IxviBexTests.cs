@@ -14,9 +14,7 @@ public class IxviBexTests
     /// <summary>Starts the game with IxviBex (and the given extra mod folders); <paramref name="config"/> is written as ixvibex.json first.</summary>
     static StandInGame Start(string config = null, params string[] extraMods)
     {
-        string data = Path.Combine(Path.GetTempPath(), "ix-" + Guid.NewGuid().ToString("N"));
-        Directory.CreateDirectory(Path.Combine(data, "ModConfig"));
-        if (config != null) File.WriteAllText(Path.Combine(data, "ModConfig", "ixvibex.json"), config);
+        string data = config == null ? Host.DataFolder() : Host.DataFolder(("ixvibex.json", config));
         return StandInGame.Start(Host.Mods("IxviBex").Concat(extraMods), dataPath: data);
     }
 

@@ -19,12 +19,7 @@ public class VanityTests
 {
     static StandInGame Start(Dictionary<string, bool> serverMask = null, Func<string, bool> serverLoads = null, params string[] mods)
     {
-        string dataPath = Path.Combine(Path.GetTempPath(), "vanity-test-" + Guid.NewGuid().ToString("N"));
-        if (serverMask != null)
-        {
-            Directory.CreateDirectory(Path.Combine(dataPath, "ModConfig"));
-            File.WriteAllText(Path.Combine(dataPath, "ModConfig", "Vanity-Server.json"), JsonConvert.SerializeObject(serverMask));
-        }
+        string dataPath = serverMask == null ? Host.DataFolder() : Host.DataFolder(("Vanity-Server.json", JsonConvert.SerializeObject(serverMask)));
         return StandInGame.Start(Host.Mods(mods.Length == 0 ? ["Vanity"] : mods), dataPath: dataPath, serverLoads: serverLoads);
     }
 
@@ -164,9 +159,7 @@ public class VanityTests
     [Fact]
     public void UnreadableConfigIsReplacedWithDefaults()
     {
-        string dataPath = Path.Combine(Path.GetTempPath(), "vanity-test-" + Guid.NewGuid().ToString("N"));
-        Directory.CreateDirectory(Path.Combine(dataPath, "ModConfig"));
-        File.WriteAllText(Path.Combine(dataPath, "ModConfig", "Vanity.json"), "{ \"Head\": ");
+        string dataPath = Host.DataFolder(("Vanity.json", "{ \"Head\": "));
         using var game = StandInGame.Start(Host.Mods("Vanity"), dataPath: dataPath);
         Assert.Contains(game.Lines, l => l.Contains("Failed to load config 'Vanity.json'"));
         var config = JsonConvert.DeserializeObject<Dictionary<EnumGearType, bool>>(File.ReadAllText(Path.Combine(dataPath, "ModConfig", "Vanity.json")));

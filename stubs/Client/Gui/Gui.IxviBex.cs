@@ -19,10 +19,7 @@ namespace Cairo
         public void Clip() { }
         public void FillPreserve() { }
         public void Stroke() => Path.Clear();
-        public void NewPath() => Path.Clear();
         public void ClosePath() { }
-        public void MoveTo(double x, double y) { }
-        public void LineTo(double x, double y) { }
         public void Arc(double xc, double yc, double radius, double angle1, double angle2) => Path.Add([xc - radius, yc - radius, 2 * radius, 2 * radius]);
     }
 }
