@@ -7,10 +7,12 @@ namespace Vintagestory.Common
 {
     public partial class StandInGame
     {
-        /// <summary>The block at the position and the plain public state of its block entity and behaviours, on the server and on each client.</summary>
+        /// <summary>The block at the position, the block each client's world holds there, and the plain public state of its block entity and behaviours, on the server and on each client.</summary>
         public IEnumerable<string> DescribeBlock(BlockPos pos)
         {
             yield return BlockAccessor.GetBlock(pos, BlockLayersAccess.Solid).Code + (BlockAccessor.GetBlock(pos, BlockLayersAccess.Fluid) is { BlockId: > 0 } fluid ? " in " + fluid.Code : "");
+            foreach (var c in Clients)
+                yield return $"client {c.Player.PlayerName} holds: " + (c.WorldMap.GetChunk(pos.X / 32, pos.Y / 32, pos.Z / 32) == null ? "(no chunk here)" : c.ChunkBlockAccessor.GetBlock(pos).Code.ToString());
             var sides = new List<(string, IBlockAccessor)> { ("server", BlockAccessor) };
             sides.AddRange(Clients.Select(c => ("client " + c.Player.PlayerName, c.BlockAccessor)));
             foreach (var (side, accessor) in sides)
