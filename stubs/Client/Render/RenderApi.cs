@@ -127,6 +127,7 @@ namespace Vintagestory.Client.NoObf
             {
                 report.Clear();
                 lock (ShaderProgramBase.UsedThisFrame) ShaderProgramBase.UsedThisFrame.Clear();
+                PlaceCamera();
                 RenderApi.CurrentFrameBuffer = RenderApi.FrameBuffers[0];
                 foreach (EnumRenderStage stage in Enum.GetValues<EnumRenderStage>())
                 {
@@ -167,6 +168,20 @@ namespace Vintagestory.Client.NoObf
                 }
             }
             return report;
+        }
+
+        /// <summary>
+        /// Before anything of the frame runs, the camera is placed at the player's eyes (first person), and the player's
+        /// properties tell how deep the eyes are under the surface of the liquid they are in (the top of its highest block).
+        /// </summary>
+        void PlaceCamera()
+        {
+            if (EntityPlayer is not { } player) return;
+            var eyes = player.CameraPos.Set(player.Pos.X + player.LocalEyePos.X, player.Pos.Y + player.LocalEyePos.Y, player.Pos.Z + player.LocalEyePos.Z);
+            var pos = new Vintagestory.API.MathTools.BlockPos((int)Math.Floor(eyes.X), (int)Math.Floor(eyes.Y), (int)Math.Floor(eyes.Z));
+            int top = pos.Y;
+            while (BlockAccessor.GetBlock(pos.Set(pos.X, top, pos.Z), BlockLayersAccess.Fluid).IsLiquid()) top++;
+            playerProperties.EyesInWaterDepth = top > (int)Math.Floor(eyes.Y) ? (float)(top - eyes.Y) : 0;
         }
 
         int TextureOfPass(string pass) => pass switch
