@@ -259,6 +259,24 @@ public class IxviBexRenderTests
     static float Value(string pass, string uniform) => Convert.ToSingle(ShaderRegistry.GetProgramByName(pass).UniformValues.GetValueOrDefault(uniform, 0f));
 
     [Fact]
+    public void TheFogRunsAtTheCameraInTheOpenAndStopsUnderARoofOrWithTheEyesUnderWater()
+    {
+        using var game = Start();
+        Chunk(game, 0, 0);
+        Roof(game);
+        string name = game.Client.Player.PlayerName;
+        game.MovePlayer(name, 24, 100, 24);
+        Assert.True(ProgramsUsed(game.RenderFrames(40)).ContainsKey("vfscatter"));
+        game.MovePlayer(name, 4, 100, 4);
+        Assert.False(ProgramsUsed(game.RenderFrames(1)).ContainsKey("vfscatter"));
+        game.MovePlayer(name, 24, 100, 24);
+        game.PlaceBlock("game:saltwater-still-7", new Vintagestory.API.MathTools.BlockPos(24, 101, 24));
+        Assert.False(ProgramsUsed(game.RenderFrames(1)).ContainsKey("vfscatter"));
+        game.MovePlayer(name, 24, 99, 24);
+        Assert.True(ProgramsUsed(game.RenderFrames(1)).ContainsKey("vfscatter"));
+    }
+
+    [Fact]
     public void EachFeatureDrawsWithItsProgramFromTheFrameAndStopsWhenSwitchedOff()
     {
         string data = Path.Combine(Path.GetTempPath(), "ixr-" + Guid.NewGuid().ToString("N"));

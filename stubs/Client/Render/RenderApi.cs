@@ -125,6 +125,9 @@ namespace Vintagestory.Client.NoObf
             var report = new List<string>();
             for (int i = 0; i < frames; i++)
             {
+                // The clock moves on by the frame's time (running what falls due), as the game's does while it renders.
+                Game.Tick((int)Math.Round(deltaTime * 1000));
+                Activate();
                 report.Clear();
                 lock (ShaderProgramBase.UsedThisFrame) ShaderProgramBase.UsedThisFrame.Clear();
                 PlaceCamera();
