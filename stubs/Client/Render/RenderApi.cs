@@ -1,7 +1,8 @@
 /*
  * Stand-in for the game client's render API and its frame (not the game): it draws nothing. The
  * render API hands out GL ids for meshes, textures and framebuffers and keeps the GL state its calls
- * set. A frame runs the stages in order; in each, the game's own passes are bound, given their
+ * set. A frame moves the clock on by its time, puts the camera at the player's eyes, then runs the
+ * stages in order; in each, the game's own passes are bound, given their
  * texture and stopped (so patches on ShaderProgramBase run), then the renderers registered for that
  * stage run in ascending RenderOrder.
  */
