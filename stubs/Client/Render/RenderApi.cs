@@ -1,7 +1,8 @@
 /*
  * Stand-in for the game client's render API and its frame (not the game): it draws nothing. The
  * render API hands out GL ids for meshes, textures and framebuffers and keeps the GL state its calls
- * set. A frame runs the stages in order; in each, the game's own passes are bound, given their
+ * set. A frame moves the clock on by its time, puts the camera at the player's eyes, then runs the
+ * stages in order; in each, the game's own passes are bound, given their
  * texture and stopped (so patches on ShaderProgramBase run), then the renderers registered for that
  * stage run in ascending RenderOrder.
  */
@@ -125,8 +126,12 @@ namespace Vintagestory.Client.NoObf
             var report = new List<string>();
             for (int i = 0; i < frames; i++)
             {
+                // The clock moves on by the frame's time (running what falls due), as the game's does while it renders.
+                Game.Tick((int)Math.Round(deltaTime * 1000));
+                Activate();
                 report.Clear();
                 lock (ShaderProgramBase.UsedThisFrame) ShaderProgramBase.UsedThisFrame.Clear();
+                PlaceCamera();
                 RenderApi.CurrentFrameBuffer = RenderApi.FrameBuffers[0];
                 foreach (EnumRenderStage stage in Enum.GetValues<EnumRenderStage>())
                 {
@@ -167,6 +172,20 @@ namespace Vintagestory.Client.NoObf
                 }
             }
             return report;
+        }
+
+        /// <summary>
+        /// Before anything of the frame runs, the camera is placed at the player's eyes (first person), and the player's
+        /// properties tell how deep the eyes are under the surface of the liquid they are in (the top of its highest block).
+        /// </summary>
+        void PlaceCamera()
+        {
+            if (EntityPlayer is not { } player) return;
+            var eyes = player.CameraPos.Set(player.Pos.X + player.LocalEyePos.X, player.Pos.Y + player.LocalEyePos.Y, player.Pos.Z + player.LocalEyePos.Z);
+            var pos = new Vintagestory.API.MathTools.BlockPos((int)Math.Floor(eyes.X), (int)Math.Floor(eyes.Y), (int)Math.Floor(eyes.Z));
+            int top = pos.Y;
+            while (BlockAccessor.GetBlock(pos.Set(pos.X, top, pos.Z), BlockLayersAccess.Fluid).IsLiquid()) top++;
+            playerProperties.EyesInWaterDepth = top > (int)Math.Floor(eyes.Y) ? (float)(top - eyes.Y) : 0;
         }
 
         int TextureOfPass(string pass) => pass switch
