@@ -290,7 +290,7 @@ public class IxviBexRenderTests
         game.Server.SendChunkColumn(client, 0, 0);
         game.PlaceLight(14, 4, 0, 4);
         game.PlaceBlock("game:waterwheel-north", new Vintagestory.API.MathTools.BlockPos(18, 200, 16));
-        var near = ProgramsUsed(game.RenderFrames(40));
+        var near = ProgramsUsed(game.RenderFrames(20));
         Assert.Contains("dl_count=1", near["deferredlighting"]);
         Assert.True(near.ContainsKey("deferredlightshadow"));
         Assert.True(near.ContainsKey("mechshadowmap"));

@@ -176,7 +176,8 @@ namespace Vintagestory.Client.NoObf
 
         /// <summary>
         /// Before anything of the frame runs, the camera is placed at the player's eyes (first person), and the player's
-        /// properties tell how deep the eyes are under the surface of the liquid they are in (the top of its highest block).
+        /// properties tell how deep the eyes are under the surface of the liquid they are in (the top of its highest block)
+        /// and the sun light where the player stands.
         /// </summary>
         void PlaceCamera()
         {
@@ -186,6 +187,7 @@ namespace Vintagestory.Client.NoObf
             int top = pos.Y;
             while (BlockAccessor.GetBlock(pos.Set(pos.X, top, pos.Z), BlockLayersAccess.Fluid).IsLiquid()) top++;
             playerProperties.EyesInWaterDepth = top > (int)Math.Floor(eyes.Y) ? (float)(top - eyes.Y) : 0;
+            playerProperties.sunSlight = BlockAccessor.GetLightLevel(player.Pos.AsBlockPos, EnumLightLevelType.OnlySunLight);
         }
 
         int TextureOfPass(string pass) => pass switch
