@@ -20,4 +20,19 @@ public static class Host
         foreach (var (name, text) in modConfig) File.WriteAllText(Path.Combine(data, "ModConfig", name), text);
         return data;
     }
+
+    /// <summary>A new content mod folder: its modinfo.json and the given assets (path under assets/, text).</summary>
+    public static string ContentMod(string modinfo, params (string asset, string text)[] assets)
+    {
+        string folder = Path.Combine(Path.GetTempPath(), "standin-mod-" + Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(folder);
+        File.WriteAllText(Path.Combine(folder, "modinfo.json"), modinfo);
+        foreach (var (asset, text) in assets)
+        {
+            string path = Path.Combine(folder, "assets", asset);
+            Directory.CreateDirectory(Path.GetDirectoryName(path));
+            File.WriteAllText(path, text);
+        }
+        return folder;
+    }
 }

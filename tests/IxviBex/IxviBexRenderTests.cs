@@ -9,8 +9,7 @@ using Xunit;
 
 public class IxviBexRenderTests
 {
-    static Vintagestory.Common.StandInGame Start() => Vintagestory.Common.StandInGame.Start(Host.Mods("IxviBex"),
-        dataPath: Path.Combine(Path.GetTempPath(), "ixr-" + Guid.NewGuid().ToString("N")));
+    static Vintagestory.Common.StandInGame Start() => Vintagestory.Common.StandInGame.Start(Host.Mods("IxviBex"), dataPath: Host.DataFolder());
 
     /// <summary>The start's `chunk` verb: the server sends its column to the client.</summary>
     static void Chunk(Vintagestory.Common.StandInGame game, int chunkX, int chunkZ)
@@ -205,11 +204,8 @@ public class IxviBexRenderTests
     [Fact]
     public void DistantVistasTurnsOffTheTerrainEdgeFade()
     {
-        string vistas = Path.Combine(Path.GetTempPath(), "ix-vistas-" + Guid.NewGuid().ToString("N"));
-        Directory.CreateDirectory(vistas);
-        File.WriteAllText(Path.Combine(vistas, "modinfo.json"), "{ \"type\": \"content\", \"modid\": \"distantvistas\", \"name\": \"Distant Vistas\" }");
-        using var game = Vintagestory.Common.StandInGame.Start(Host.Mods("IxviBex").Append(vistas),
-            dataPath: Path.Combine(Path.GetTempPath(), "ixr-" + Guid.NewGuid().ToString("N")));
+        string vistas = Host.ContentMod("{ \"type\": \"content\", \"modid\": \"distantvistas\", \"name\": \"Distant Vistas\" }");
+        using var game = Vintagestory.Common.StandInGame.Start(Host.Mods("IxviBex").Append(vistas), dataPath: Host.DataFolder());
         game.RenderFrames(1);
         Assert.Contains("#define SM_NO_EDGE_FADE 1", ShaderRegistry.GetProgramByName("chunkopaque").VertexShader.PrefixCode);
         Assert.DoesNotContain("SM_NO_EDGE_FADE", ShaderRegistry.GetProgramByName("chunkopaque").FragmentShader.PrefixCode);
@@ -219,12 +215,9 @@ public class IxviBexRenderTests
     [Fact]
     public void AnotherModsTerrainVertexShaderIsReplacedByIxviBexsOwn()
     {
-        string other = Path.Combine(Path.GetTempPath(), "ix-othershaders-" + Guid.NewGuid().ToString("N"));
-        Directory.CreateDirectory(Path.Combine(other, "assets", "game", "shaders"));
-        File.WriteAllText(Path.Combine(other, "modinfo.json"), "{ \"type\": \"content\", \"modid\": \"othershaders\", \"name\": \"Other Shaders\" }");
-        File.WriteAllText(Path.Combine(other, "assets", "game", "shaders", "chunkopaque.vsh"), "#version 330 core\n// another mod's terrain vertex shader\nvoid main() { }\n");
-        using var game = Vintagestory.Common.StandInGame.Start(Host.Mods("IxviBex").Append(other),
-            dataPath: Path.Combine(Path.GetTempPath(), "ixr-" + Guid.NewGuid().ToString("N")));
+        string other = Host.ContentMod("{ \"type\": \"content\", \"modid\": \"othershaders\", \"name\": \"Other Shaders\" }",
+            ("game/shaders/chunkopaque.vsh", "#version 330 core\n// another mod's terrain vertex shader\nvoid main() { }\n"));
+        using var game = Vintagestory.Common.StandInGame.Start(Host.Mods("IxviBex").Append(other), dataPath: Host.DataFolder());
         Assert.Contains("another mod's", game.Client.ClientApi.Assets.TryGet(new AssetLocation("game:shaders/chunkopaque.vsh")).ToText());
         game.RenderFrames(1);
         Assert.Contains("IxviBex: vendored engine chunkopaque.vsh", ShaderRegistry.GetProgramByName("chunkopaque").VertexShader.Code);
@@ -234,9 +227,7 @@ public class IxviBexRenderTests
     [Fact]
     public void PlacedLightsWithoutShadowCubesAreBakedIntoTheUnshadowedVolume()
     {
-        string data = Path.Combine(Path.GetTempPath(), "ixr-" + Guid.NewGuid().ToString("N"));
-        Directory.CreateDirectory(Path.Combine(data, "ModConfig"));
-        File.WriteAllText(Path.Combine(data, "ModConfig", "ixvibex.json"), "{ \"DynamicShadows\": { \"PlacedLightShadows\": false } }");
+        string data = Host.DataFolder(("ixvibex.json", "{ \"DynamicShadows\": { \"PlacedLightShadows\": false } }"));
         using var game = Vintagestory.Common.StandInGame.Start(Host.Mods("IxviBex"), dataPath: data);
         var client = game.Client;
         client.EntityPlayer.Pos.SetPos(16, 101, 16);
@@ -279,10 +270,8 @@ public class IxviBexRenderTests
     [Fact]
     public void EachFeatureDrawsWithItsProgramFromTheFrameAndStopsWhenSwitchedOff()
     {
-        string data = Path.Combine(Path.GetTempPath(), "ixr-" + Guid.NewGuid().ToString("N"));
-        Directory.CreateDirectory(Path.Combine(data, "ModConfig"));
+        string data = Host.DataFolder(("ixvibex.json", "{ \"ColorGrading\": { \"Enabled\": true }, \"WorldFog\": { \"Enabled\": true } }"));
         string config = Path.Combine(data, "ModConfig", "ixvibex.json");
-        File.WriteAllText(config, "{ \"ColorGrading\": { \"Enabled\": true }, \"WorldFog\": { \"Enabled\": true } }");
         using var game = Vintagestory.Common.StandInGame.Start(Host.Mods("IxviBex", "FluffyClouds", "Watersheds"), dataPath: data);
         var client = game.Client;
         // A placed lamp in the column the client holds (dynamic shadows), a water wheel (mechanical shadows), a stream to walk into.

@@ -209,12 +209,10 @@ public class IxviBexTests
     [Fact]
     public void AnotherModsCopyOfAVendoredShaderIsReportedAsAConflict()
     {
-        string other = Path.Combine(Path.GetTempPath(), "ix-other-" + Guid.NewGuid().ToString("N"));
-        Directory.CreateDirectory(Path.Combine(other, "assets", "game", "shaders"));
-        File.WriteAllText(Path.Combine(other, "modinfo.json"), "{ \"type\": \"content\", \"modid\": \"othershaders\", \"name\": \"Other Shaders\", \"version\": \"2.0.0\" }");
-        File.WriteAllText(Path.Combine(other, "assets", "game", "shaders", "chunkopaque.fsh"), "#version 330 core\nvoid main() { }\n");
-        // Its final composition lacks the uniforms Bloom needs.
-        File.WriteAllText(Path.Combine(other, "assets", "game", "shaders", "final.fsh"), "#version 330 core\nuniform sampler2D primaryScene;\nout vec4 outColor;\nvoid main() { outColor = texture(primaryScene, vec2(0.5)); }\n");
+        string other = Host.ContentMod("{ \"type\": \"content\", \"modid\": \"othershaders\", \"name\": \"Other Shaders\", \"version\": \"2.0.0\" }",
+            ("game/shaders/chunkopaque.fsh", "#version 330 core\nvoid main() { }\n"),
+            // Its final composition lacks the uniforms Bloom needs.
+            ("game/shaders/final.fsh", "#version 330 core\nuniform sampler2D primaryScene;\nout vec4 outColor;\nvoid main() { outColor = texture(primaryScene, vec2(0.5)); }\n"));
 
         using var game = Start(null, other);
         string log = File.ReadAllText(Path.Combine(GamePaths.DataPath, "IxviBexLogs", "conflicts.log"));
