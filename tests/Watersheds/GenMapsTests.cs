@@ -85,7 +85,7 @@ public class GenMapsTests
                 for (int lz = 0; lz < 32; lz++)
                 {
                     int x = chunkX * 32 + lx, z = chunkZ * 32 + lz, y = WatershedsMod.SeaLevel - 1;
-                    if (map.GetBlockId(x, y, z, BlockLayersAccess.Solid) == 0 || map.GetBlockId(x, y + 1, z, BlockLayersAccess.Solid) != 0 || map.GetBlockId(x, y + 1, z, BlockLayersAccess.Fluid) != 0) continue;
+                    if (map.GetBlockId(x, y, z, BlockLayersAccess.Solid) == 0 || map.GetBlockId(x, y, z, BlockLayersAccess.Fluid) != 0 || map.GetBlockId(x, y + 1, z, BlockLayersAccess.Solid) != 0 || map.GetBlockId(x, y + 1, z, BlockLayersAccess.Fluid) != 0) continue;
                     bool isSand = game.BlockById(map.GetBlockId(x, y, z, BlockLayersAccess.Solid)).BlockMaterial == EnumBlockMaterial.Sand;
                     float beach = GameMath.BiLerp(corners.UpLeft, corners.UpRight, corners.BotLeft, corners.BotRight, lx / 32f, lz / 32f) / 255f;
                     Assert.Equal(beach > 0.5f, isSand);
