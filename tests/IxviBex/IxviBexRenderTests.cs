@@ -276,12 +276,13 @@ public class IxviBexRenderTests
         Assert.Contains("dl_count=1", near["deferredlighting"]);
         Assert.True(near.ContainsKey("deferredlightshadow"));
         Assert.True(near.ContainsKey("mechshadowmap"));
-        game.GenerateChunkColumn(15926, 15961);
-        game.MovePlayer(client.Player.PlayerName, 509632.5, 124, 510752.5);
+        game.GenerateChunkColumn(15930, 15967);
+        game.GenerateChunkColumn(15930, 15970);
+        game.MovePlayer(client.Player.PlayerName, 509771.5, 121, 511056.5);
         game.RenderFrames(10);
-        game.MovePlayer(client.Player.PlayerName, 509632.5, 122, 510752.5);
+        game.MovePlayer(client.Player.PlayerName, 509771.5, 119, 511056.5);
         game.RenderFrames(10);
-        game.MovePlayer(client.Player.PlayerName, 509632.5, 122, 510753.5);
+        game.MovePlayer(client.Player.PlayerName, 509771.5, 119, 511057.5);
         var used = ProgramsUsed(game.RenderFrames(10));
         Assert.DoesNotContain(game.Lines, l => l.Contains("[IxviBex]") && (l.Contains("failed") || l.Contains("[Error]") || l.Contains("no ") && l.Contains("composite")));
 

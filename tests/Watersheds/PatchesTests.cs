@@ -27,8 +27,9 @@ public class PatchesTests
     public void AGeneratedStreamHasBankPlantsAndBedStonesAndNoTreeOrPatchInItsBed()
     {
         using var game = Host.Start("Watersheds");
-        game.GenerateChunkColumn(15926, 15961);
-        string view = game.ChunkColumnTopView(15926, 15961);
+        game.GenerateChunkColumn(15930, 15967);
+        game.GenerateChunkColumn(15930, 15970);
+        string view = game.ChunkColumnTopView(15930, 15970);
         Assert.Contains("\"", view);
         Assert.Matches(@"under the water: .*\d+ stone", view);
 
@@ -36,8 +37,8 @@ public class PatchesTests
         var inBed = typeof(Watersheds.WatershedsMod).Assembly.GetType("Watersheds.Patches.StreamInfluenceSampling").GetMethod("IsInsideAnyStreamBed");
         var vegetation = new[] { "log-oak", "leaves-oak", "tallgrass", "seaweed", "bamboo", "ferntree" };
         int bankPlants = 0, grown = 0;
-        for (int x = 15926 * 32; x < 15927 * 32; x++)
-            for (int z = 15961 * 32; z < 15962 * 32; z++)
+        for (int x = 15930 * 32; x < 15931 * 32; x++)
+            for (int z = 15970 * 32; z < 15971 * 32; z++)
             {
                 bool streamBed = (bool)inBed.Invoke(null, new object[] { x, z });
                 for (int y = map.MapSizeY - 1; y > 0; y--)

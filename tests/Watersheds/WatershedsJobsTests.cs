@@ -65,16 +65,17 @@ public class WatershedsJobsTests
     public void ARegenAfterAConfigChangeRegeneratesTheColumnsAroundThePlayerWithTheNewValue()
     {
         using var game = Host.Start("Watersheds");
-        game.GenerateChunkColumn(15926, 15961);
-        string before = game.ChunkColumnTopView(15926, 15961);
-        var pulley = new Vintagestory.API.MathTools.BlockPos(15926 * 32 + 20, 200, 15961 * 32 + 20);
+        game.GenerateChunkColumn(15930, 15967);
+        game.GenerateChunkColumn(15930, 15970);
+        string before = game.ChunkColumnTopView(15930, 15970);
+        var pulley = new Vintagestory.API.MathTools.BlockPos(15930 * 32 + 20, 200, 15970 * 32 + 20);
         game.PlaceBlock("watersheds:wellpulley-north", pulley);
-        game.MovePlayer("Player1", 15926 * 32 + 8, 130, 15961 * 32 + 8);
+        game.MovePlayer("Player1", 15930 * 32 + 8, 130, 15970 * 32 + 8);
 
         Assert.Contains("set to 15", game.ServerCommand("/watersheds testconfigchange StraightStream Dimensions.BedLowestDepth 15"));
         game.ServerCommand("/watersheds clearstreammaps");
         Assert.Equal("Regenerated 1 chunk columns", game.ServerCommand("/wgen regen 0"));
-        string after = game.ChunkColumnTopView(15926, 15961);
+        string after = game.ChunkColumnTopView(15930, 15970);
         Assert.NotEqual(before.Split('\n').Last(), after.Split('\n').Last());
         Assert.Equal(0, game.BlockAccessor.GetBlockId(pulley));
         Assert.Null(game.BlockAccessor.GetBlockEntity(pulley));

@@ -9,13 +9,14 @@ public class WellPulleyTests
     [Fact]
     public void ABucketHungOnAPulleyWithARopeComesBackUpFullOfWellWater()
     {
-        // The pulley hangs three blocks over the top of a generated stream's water.
+        // The pulley hangs three blocks over the top of a generated stream's fresh water (towards its mouth the stream is salt).
         using var game = Host.Start("Watersheds");
-        game.GenerateChunkColumn(15926, 15961);
+        game.GenerateChunkColumn(15930, 15967);
+        game.GenerateChunkColumn(15930, 15970);
         var map = game.Server.ServerApi.WorldMap;
-        var pulleyPos = (from x in Enumerable.Range(15926 * 32, 32) from z in Enumerable.Range(15961 * 32, 32)
+        var pulleyPos = (from x in Enumerable.Range(15930 * 32, 32) from z in Enumerable.Range(15970 * 32, 32)
                          let top = Enumerable.Range(0, map.MapSizeY).Last(y => map.GetBlockId(x, y, z, 1) != 0 || map.GetBlockId(x, y, z, 2) != 0)
-                         where map.GetBlockId(x, top, z, 2) != 0 && map.GetBlockId(x, top, z, 1) == 0
+                         where map.GetBlockId(x, top, z, 2) != 0 && map.GetBlockId(x, top, z, 1) == 0 && game.BlockById(map.GetBlockId(x, top, z, 2)).Code.Path.StartsWith("water-")
                          select new BlockPos(x, top + 3, z)).First();
         game.PlaceBlock("watersheds:wellpulley-north", pulleyPos);
         game.SetHeld("Player1", game.StackOf("game:rope"));
