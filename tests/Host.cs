@@ -17,7 +17,12 @@ public static class Host
     {
         string data = Path.Combine(Path.GetTempPath(), "standin-" + Guid.NewGuid().ToString("N"));
         Directory.CreateDirectory(Path.Combine(data, "ModConfig"));
-        foreach (var (name, text) in modConfig) File.WriteAllText(Path.Combine(data, "ModConfig", name), text);
+        foreach (var (name, text) in modConfig)
+        {
+            string path = Path.Combine(data, "ModConfig", name);
+            Directory.CreateDirectory(Path.GetDirectoryName(path));
+            File.WriteAllText(path, text);
+        }
         return data;
     }
 

@@ -12,9 +12,7 @@ public class GroundwaterTests
     public void BreakingSoilInTheWetBandStartsASeepOnlyTheFirstTimeAndPlacingIntoItsTargetEndsIt()
     {
         // Groundwater is off unless the config turns it on.
-        string dataPath = Path.Combine(Path.GetTempPath(), "standin-" + Guid.NewGuid().ToString("N"));
-        Directory.CreateDirectory(Path.Combine(dataPath, "ModConfig", "Watersheds"));
-        File.WriteAllText(Path.Combine(dataPath, "ModConfig", "Watersheds", "ExtraFeaturesConfig.json"), "{ \"Groundwater\": { \"Enabled\": true, \"DripTimeSeconds\": 0.2, \"SeepIntervalSeconds\": 0.05 } }");
+        string dataPath = Host.DataFolder(("Watersheds/ExtraFeaturesConfig.json", "{ \"Groundwater\": { \"Enabled\": true, \"DripTimeSeconds\": 0.2, \"SeepIntervalSeconds\": 0.05 } }"));
         using var game = Vintagestory.Common.StandInGame.Start(Host.Mods("Watersheds"), dataPath: dataPath);
         var column = game.GenerateChunkColumn(15926, 15961);
         // The wet band the terrain pass records (it lies where the flow is strong): here from the top solid block down.

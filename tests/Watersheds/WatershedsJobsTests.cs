@@ -89,7 +89,7 @@ public class WatershedsStartTests
     [Fact]
     public void TheStartWritesConfigAndDatabasesAndAReopenedSaveKeepsItsLockedValues()
     {
-        string dataPath = Path.Combine(Path.GetTempPath(), "standin-" + Guid.NewGuid().ToString("N"));
+        string dataPath = Host.DataFolder();
         using (Vintagestory.Common.StandInGame.Start(Host.Mods("Watersheds"), dataPath: dataPath)) { }
         string flowConfig = Path.Combine(dataPath, "ModConfig", "Watersheds", "FlowSimulationConfig.json");
         Assert.True(File.Exists(Path.Combine(dataPath, "ModConfig", "Watersheds", "Meandering", "StreamWaterConfig.json")));
