@@ -18,7 +18,7 @@ internal class Launcher {
     /// Must stay uppercase with no separators, because the computed hash is formatted that way and
     /// compared case-sensitively.
     /// </summary>
-    const string ExpectedSha256 = "A129273ADEEC5650EB11E100847BD14203589A69250D8E555895792792C0DEE8";
+    const string ExpectedSha256 = "3422F89178262E4658E0CA1D28FE9C9761EACAF2CFC44ABAD5471A2D2902ED48";
 
     static int Main(string[] args) {
         // Only one exact argument turns on verify mode; any other arguments lead to a full
