@@ -283,8 +283,7 @@ public class IxviBexRenderTests
         Assert.Contains("dl_count=1", near["deferredlighting"]);
         Assert.True(near.ContainsKey("deferredlightshadow"));
         Assert.True(near.ContainsKey("mechshadowmap"));
-        game.GenerateChunkColumn(15930, 15967);
-        game.GenerateChunkColumn(15930, 15970);
+        Host.GenerateTheStream(game);
         game.MovePlayer(client.Player.PlayerName, 509771.5, 121, 511056.5);
         game.RenderFrames(10);
         game.MovePlayer(client.Player.PlayerName, 509771.5, 119, 511056.5);

@@ -27,8 +27,7 @@ public class PatchesTests
     public void AGeneratedStreamHasBankPlantsAndBedStonesAndNoTreeOrPatchInItsBed()
     {
         using var game = Host.Start("Watersheds");
-        game.GenerateChunkColumn(15930, 15967);
-        game.GenerateChunkColumn(15930, 15970);
+        Host.GenerateTheStream(game);
         string view = game.ChunkColumnTopView(15930, 15970);
         Assert.Contains("\"", view);
         Assert.Matches(@"under the water: .*\d+ stone", view);

@@ -32,9 +32,7 @@ public class StreamSpawnTests
     public void TheSpawnCheckRefusesASaltwaterFishInAGeneratedStreamAndAllowsItBesideIt()
     {
         using var game = Host.Start("Watersheds");
-        // The lake-shore column the stream drains into first, so that its stream is pathed; then a column on that stream.
-        game.GenerateChunkColumn(15930, 15967);
-        var data = SerializerUtil.Deserialize<StreamWaterChunkData>(game.GenerateChunkColumn(15930, 15970)[0].GetModdata(StreamWaterCache.MODDATA_KEY));
+        var data = SerializerUtil.Deserialize<StreamWaterChunkData>(Host.GenerateTheStream(game)[0].GetModdata(StreamWaterCache.MODDATA_KEY));
         var entry = data.StreamWaterList.MaxBy(e => e.WorldY);
         var stream = new BlockPos(15930 * 32 + entry.LocalX, entry.WorldY, 15970 * 32 + entry.LocalZ);
         var beside = data.StreamWaterList.Select(e => new BlockPos(15930 * 32 + e.LocalX, e.WorldY + 3, 15970 * 32 + e.LocalZ)).First(p => game.BlockAccessor.GetBlock(p).BlockId == 0);

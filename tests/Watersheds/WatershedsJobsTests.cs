@@ -65,8 +65,7 @@ public class WatershedsJobsTests
     public void ARegenAfterAConfigChangeRegeneratesTheColumnsAroundThePlayerWithTheNewValue()
     {
         using var game = Host.Start("Watersheds");
-        game.GenerateChunkColumn(15930, 15967);
-        game.GenerateChunkColumn(15930, 15970);
+        Host.GenerateTheStream(game);
         string before = game.ChunkColumnTopView(15930, 15970);
         var pulley = new Vintagestory.API.MathTools.BlockPos(15930 * 32 + 20, 200, 15970 * 32 + 20);
         game.PlaceBlock("watersheds:wellpulley-north", pulley);

@@ -11,8 +11,7 @@ public class WellPulleyTests
     {
         // The pulley hangs three blocks over the top of a generated stream's fresh water (towards its mouth the stream is salt).
         using var game = Host.Start("Watersheds");
-        game.GenerateChunkColumn(15930, 15967);
-        game.GenerateChunkColumn(15930, 15970);
+        Host.GenerateTheStream(game);
         var map = game.Server.ServerApi.WorldMap;
         var pulleyPos = (from x in Enumerable.Range(15930 * 32, 32) from z in Enumerable.Range(15970 * 32, 32)
                          let top = Enumerable.Range(0, map.MapSizeY).Last(y => map.GetBlockId(x, y, z, 1) != 0 || map.GetBlockId(x, y, z, 2) != 0)
