@@ -385,7 +385,8 @@ namespace Vintagestory.ServerMods
         /// <summary>
         /// Places the surface layers of one column, the plainest form: from pos.Y down to the first solid block, then
         /// the top of the rock becomes lakebed (gravel) under water, sand where the column counts as ocean, else soil,
-        /// one to three blocks deep by rain. Returns the y of the top solid block.
+        /// three to five blocks deep by rain, as the game's soil runs a few blocks deep. Returns the y of the top solid
+        /// block.
         /// </summary>
         private int PutLayers(double posRand, int lx, int lz, int posyoffs, BlockPos pos, IServerChunk[] chunks, float rainRel, float temp, int unscaledTemp, ushort[] heightMap, int biome)
         {
@@ -402,7 +403,7 @@ namespace Vintagestory.ServerMods
                 ? blockLayerConfig.LakeBedLayer.GetSuitable(temp, rainRel, (float)(y - seaLevel) / Math.Max(1, mapheight - seaLevel), rnd, rockId)
                 : api.World.GetBlock(new AssetLocation(isOcean ? "game:sand-" + api.World.Blocks[rockId].LastCodePart() : "game:soil-medium-normal"))?.BlockId ?? 0;
             if (layerId == 0) return y;
-            int depth = underWater ? 1 : 1 + (int)(rainRel * 2.99f);
+            int depth = underWater ? 1 : 3 + (int)(rainRel * 2.99f);
             for (int i = 0; i < depth && y - i > 0; i++)
             {
                 var data = chunks[(y - i) / 32].Data;

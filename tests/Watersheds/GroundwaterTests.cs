@@ -14,22 +14,14 @@ public class GroundwaterTests
         // Groundwater is off unless the config turns it on.
         string dataPath = Host.DataFolder(("Watersheds/ExtraFeaturesConfig.json", "{ \"Groundwater\": { \"Enabled\": true, \"DripTimeSeconds\": 0.2, \"SeepIntervalSeconds\": 0.05 } }"));
         using var game = Vintagestory.Common.StandInGame.Start(Host.Mods("Watersheds"), dataPath: dataPath);
-        var column = game.GenerateChunkColumn(15926, 15961);
-        // The wet band the terrain pass records (it lies where the flow is strong): here from the top solid block down.
-        var map = game.Server.ServerApi.WorldMap;
-        var data = new GroundwaterColumnData(32);
-        for (int lx = 0; lx < 32; lx++)
-            for (int lz = 0; lz < 32; lz++)
-            {
-                data.SurfaceY[GroundwaterColumnData.GetMapIndex(lx, lz)] = (ushort)(Enumerable.Range(0, map.MapSizeY).Last(y => map.GetBlockId(15926 * 32 + lx, y, 15961 * 32 + lz, BlockLayersAccess.Solid) != 0) + 2);
-                data.GroundwaterDepth[GroundwaterColumnData.GetMapIndex(lx, lz)] = 8;
-            }
-        column[0].SetModdata("watershedGroundwater", SerializerUtil.Serialize(data));
+        // The lake shore the stream drains into: its shore land lies in the wet band the terrain pass records.
+        var column = game.GenerateChunkColumn(15930, 15967);
+        var data = SerializerUtil.Deserialize<GroundwaterColumnData>((byte[])column[0].GetModdata("watershedGroundwater"));
 
         // Generated soil in the wet band with walls that can seep.
         var wet = (from lx in Enumerable.Range(2, 28) from lz in Enumerable.Range(2, 28) from y in Enumerable.Range(100, 40)
                    where data.IsInGroundwaterZone(GroundwaterColumnData.GetMapIndex(lx, lz), y)
-                   let at = new BlockPos(15926 * 32 + lx, y, 15961 * 32 + lz)
+                   let at = new BlockPos(15930 * 32 + lx, y, 15967 * 32 + lz)
                    where game.BlockAccessor.GetBlock(at).Code.Path.StartsWith("soil-") && GroundwaterStructure.FindValidDrippingWalls(game.Server, at).Length > 0
                    select at).Take(2).ToList();
         Assert.Equal(2, wet.Count);

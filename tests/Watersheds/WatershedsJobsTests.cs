@@ -19,7 +19,7 @@ public class WatershedsJobsTests
         int surface = Enumerable.Range(0, map.MapSizeY).Last(y => map.GetBlockId(16000 * 32 + 5, y, 16000 * 32 + 7, BlockLayersAccess.Solid) != 0);
         Assert.InRange(surface, WatershedsMod.SeaLevel - 60, map.MapSizeY - 1);
         Assert.Equal(EnumBlockMaterial.Soil, game.BlockById(map.GetBlockId(16000 * 32 + 5, surface, 16000 * 32 + 7, BlockLayersAccess.Solid)).BlockMaterial);
-        Assert.Equal(EnumBlockMaterial.Stone, game.BlockById(map.GetBlockId(16000 * 32 + 5, surface - 3, 16000 * 32 + 7, BlockLayersAccess.Solid)).BlockMaterial);
+        Assert.Equal(EnumBlockMaterial.Stone, game.BlockById(map.GetBlockId(16000 * 32 + 5, surface - 5, 16000 * 32 + 7, BlockLayersAccess.Solid)).BlockMaterial);
 
         var chunk = WatershedsMod.Instance.watershedGeneration.chunkStorage.GetSmall((16000, 16000));
         Assert.NotNull(chunk);
