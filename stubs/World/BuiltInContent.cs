@@ -132,6 +132,8 @@ namespace Vintagestory.GameContent
             trapdoor.BlockBehaviors = new BlockBehavior[] { new BlockBehaviorTrapDoor(trapdoor) };
             game.RegisterBlock(trapdoor);
             game.RegisterBlock(new Block { Code = new AssetLocation("game", "torch"), BlockMaterial = EnumBlockMaterial.Wood, DrawType = EnumDrawType.JSON, LightHsv = new byte[] { 4, 2, 14 }, CollisionBoxes = new[] { new Cuboidf(0.4375f, 0, 0.4375f, 0.5625f, 0.625f, 0.5625f) } });
+            // Each built-in block names its texture (a blank tile of the block atlas: the stand-in ships no art).
+            foreach (var block in game.Blocks.Where(b => b is { BlockId: > 0, Textures.Count: 0 })) block.Textures["all"] = new AssetLocation("game", "block/" + block.Code.Path);
             loadedBlockTypes = false;
             this.game = game;
         }
