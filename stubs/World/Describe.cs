@@ -7,7 +7,7 @@ namespace Vintagestory.Common
 {
     public partial class StandInGame
     {
-        /// <summary>The block at the position, the block each client's world holds there, and the plain public state of its block entity and behaviours, on the server and on each client.</summary>
+        /// <summary>The block at the position, the block each client's world holds there, and the plain public state (properties and fields) of its block entity and behaviours, on the server and on each client.</summary>
         public IEnumerable<string> DescribeBlock(BlockPos pos)
         {
             yield return BlockAccessor.GetBlock(pos, BlockLayersAccess.Solid).Code + (BlockAccessor.GetBlock(pos, BlockLayersAccess.Fluid) is { BlockId: > 0 } fluid ? " in " + fluid.Code : "");
@@ -20,7 +20,9 @@ namespace Vintagestory.Common
                 if (accessor.GetBlockEntity(pos) is not { } be) continue;
                 foreach (object part in be.Behaviors.Prepend<object>(be))
                 {
-                    var state = part.GetType().GetProperties().Where(p => p.PropertyType.IsEnum || p.PropertyType.IsPrimitive).Select(p => $"{p.Name}={p.GetValue(part)}");
+                    var members = part.GetType().GetProperties().Select(p => (p.Name, Type: p.PropertyType, Value: (Func<object, object>)p.GetValue))
+                        .Concat(part.GetType().GetFields().Select(f => (f.Name, Type: f.FieldType, Value: (Func<object, object>)f.GetValue)));
+                    var state = members.Where(m => m.Type.IsEnum || m.Type.IsPrimitive).Select(m => $"{m.Name}={m.Value(part)}");
                     yield return $"{side}: {part.GetType().Name} {string.Join(" ", state)}";
                 }
             }
