@@ -185,6 +185,19 @@ public class IxviBexTests
     }
 
     [Fact]
+    public void ARowOfTheOpenModeDropDownBelowThePagesLastRowIsChosenByAClick()
+    {
+        using var game = Start();
+        game.Client.KeyDown(GlKeys.F8);
+        OpenTab(game, "Water Ripples");
+        var mode = Elements(game).OfType<GuiElementDropDown>().Single();
+        game.Client.ClickElement(Elements(game).IndexOf(mode));
+        var (x, y) = mode.RowCentre(1);
+        Assert.True(game.Client.ClickAt(x, y));
+        Assert.Equal("Ssr", (string)SavedConfig(game)["WaterRipples"]["Mode"]);
+    }
+
+    [Fact]
     public void ShaderSlotCapacityIsRaised()
     {
         using var game = Start();

@@ -216,7 +216,15 @@ namespace Vintagestory.API.Client
             onSelectionChanged?.Invoke(values[next], true);
             args.SetHandled(true);
         }
-        public override string ToString() => "dropdown " + (SelectedIndex >= 0 && SelectedIndex < names.Length ? names[SelectedIndex] : "-") + (listMenu.IsOpened ? " [" + string.Join(" | ", names) + "]" : "");
+        /// <summary>The screen centre of a row of the list, for a click on it.</summary>
+        public (int X, int Y) RowCentre(int row)
+        {
+            Bounds.CalcWorldBounds();
+            return ((int)(Bounds.renderX + Bounds.OuterWidth / 2), (int)(Bounds.renderY + Bounds.OuterHeight * (row + 1.5)));
+        }
+        /// <summary>The selected row; while the list is open, each row with the point a click selects it at.</summary>
+        public override string ToString() => "dropdown " + (SelectedIndex >= 0 && SelectedIndex < names.Length ? names[SelectedIndex] : "-")
+            + (listMenu.IsOpened ? " [" + string.Join(" | ", names.Select((n, i) => n + " at " + RowCentre(i).X + "," + RowCentre(i).Y)) + "]" : "");
     }
 
     public partial class GuiElementTextButton : GuiElement
@@ -317,7 +325,8 @@ namespace Vintagestory.API.Client
     }
 
     /// <summary>Holds child elements placed inside its own bounds; mouse events go on to the children. When composed,
-    /// it takes the height of what it holds (down to its lowest child's bottom edge), so a scrollbar can span it.</summary>
+    /// it takes the height of what it holds (down to its lowest child's bottom edge), so a scrollbar can span it. A
+    /// point is inside it also where a child reaches beyond it (an open drop-down's list below its last row).</summary>
     public partial class GuiElementContainer : GuiElement
     {
         public List<GuiElement> Elements = new();
@@ -337,6 +346,7 @@ namespace Vintagestory.API.Client
         {
             foreach (var e in Elements) e.RenderInteractiveElements(deltaTime);
         }
+        public override bool IsPositionInside(int posX, int posY) => base.IsPositionInside(posX, posY) || Elements.Any(e => e.IsPositionInside(posX, posY));
         public override void OnMouseDownOnElement(ICoreClientAPI api, MouseEvent args)
         {
             for (int i = Elements.Count - 1; i >= 0 && !args.Handled; i--) Elements[i].OnMouseDown(api, args);
