@@ -268,6 +268,20 @@ public class IxviBexRenderTests
     }
 
     [Fact]
+    public void TheWaterSsrFollowsThePlayersEyes()
+    {
+        using var game = Start();
+        string name = game.Client.Player.PlayerName;
+        game.MovePlayer(name, 24, 100, 24);
+        game.RenderFrames(2);
+        game.MovePlayer(name, 26, 101, 24);
+        var used = ProgramsUsed(game.RenderFrames(1));
+        Assert.Contains("ssr_playerPos=(26,102.6,24)", used["ssrcomposite"]);
+        Assert.Contains("ssr_flatFogStart=-102.6", used["ssrcomposite"]);
+        Assert.Contains("ssr_camDelta=(2,1,0)", used["ssrtaa"]);
+    }
+
+    [Fact]
     public void EachFeatureDrawsWithItsProgramFromTheFrameAndStopsWhenSwitchedOff()
     {
         string data = Host.DataFolder(("ixvibex.json", "{ \"ColorGrading\": { \"Enabled\": true }, \"WorldFog\": { \"Enabled\": true } }"));
@@ -303,7 +317,7 @@ public class IxviBexRenderTests
         Assert.Contains("sm_bloomEnabled=1", used["final"]);
         Assert.Equal(1f, Value("final", "cg_enabled"));
         Assert.True(Value("simpleraymarching", "lf_Intensity") > 0);
-        Assert.Contains("sunPosScreenIn", used["simpleraymarching"]);
+        Assert.Contains(used["simpleraymarching"], u => u.StartsWith("sunPosScreenIn="));
         Assert.True(Value("chunktopsoil", "tl_Strength") > 0);
         Assert.True(Value("chunkopaque", "wf_Intensity") > 0);
         Assert.True(Value("instanced", "ox_Strength") > 0);

@@ -161,13 +161,19 @@ namespace Vintagestory.Client.NoObf
                 }
                 FramesRendered++;
             }
-            // Then each program the last frame used, with the uniforms and samplers set on it (a number's value after '=').
+            // Then each program the last frame used, with the uniforms and samplers set on it (a number's or a vec3's value after '=').
             lock (ShaderProgramBase.UsedThisFrame)
             {
                 foreach (var (pass, set) in ShaderProgramBase.UsedThisFrame)
                 {
                     var values = ShaderRegistry.GetProgramByName(pass)?.UniformValues;
-                    string Shown(string u) => values?.GetValueOrDefault(u) is float or int ? $"{u}={Convert.ToSingle(values[u]).ToString("0.###", System.Globalization.CultureInfo.InvariantCulture)}" : u;
+                    static string Number(float f) => f.ToString("0.###", System.Globalization.CultureInfo.InvariantCulture);
+                    string Shown(string u) => values?.GetValueOrDefault(u) switch
+                    {
+                        float or int => $"{u}={Number(Convert.ToSingle(values[u]))}",
+                        Vintagestory.API.MathTools.Vec3f v => $"{u}=({Number(v.X)},{Number(v.Y)},{Number(v.Z)})",
+                        _ => u,
+                    };
                     report.Add($"  {pass}: {(set.Count == 0 ? "-" : string.Join(" ", set.Select(Shown)))}");
                 }
             }
@@ -177,12 +183,15 @@ namespace Vintagestory.Client.NoObf
         /// <summary>
         /// Before anything of the frame runs, the camera is placed at the player's eyes (first person), and the player's
         /// properties tell how deep the eyes are under the surface of the liquid they are in (the top of its highest block)
-        /// and the sun light where the player stands.
+        /// and the sun light where the player stands. The shaders' player position is those eyes, in world coordinates
+        /// (the shaders' reference origin, playerReferencePos, stays at the world's).
         /// </summary>
         void PlaceCamera()
         {
             if (EntityPlayer is not { } player) return;
             var eyes = player.CameraPos.Set(player.Pos.X + player.LocalEyePos.X, player.Pos.Y + player.LocalEyePos.Y, player.Pos.Z + player.LocalEyePos.Z);
+            var uniforms = RenderApi.ShaderUniforms;
+            uniforms.PlayerPosForFoam.Set(uniforms.PlayerPos.Set((float)eyes.X, (float)eyes.Y, (float)eyes.Z));
             var pos = new Vintagestory.API.MathTools.BlockPos((int)Math.Floor(eyes.X), (int)Math.Floor(eyes.Y), (int)Math.Floor(eyes.Z));
             int top = pos.Y;
             while (BlockAccessor.GetBlock(pos.Set(pos.X, top, pos.Z), BlockLayersAccess.Fluid).IsLiquid()) top++;
