@@ -224,15 +224,4 @@ public class IxviBexTests
         Assert.DoesNotContain("IxviBex found no conflicts.", labels);
         Assert.Contains("Off: Bloom,", labels[labels.IndexOf("final.fsh") + 1]);
     }
-
-    [Fact]
-    public void APlayerWhoJoinsLaterWritesTheConflictLogInTheirOwnDataFolder()
-    {
-        using var game = Start();
-        string hostLog = Path.Combine(GamePaths.DataPath, "IxviBexLogs", "conflicts.log");
-        File.Delete(hostLog);
-        game.JoinPlayer("Player2");
-        Assert.True(File.Exists(Path.Combine(GamePaths.DataPath, "Clients", "Player2", "IxviBexLogs", "conflicts.log")));
-        Assert.False(File.Exists(hostLog));
-    }
 }

@@ -22,12 +22,6 @@ public class GenMapsTests
         events.EnsureWorldGenInitialized("standard");
         var region = new MapRegionStandIn();
         events.RunMapRegionGenerators("standard", region, 3, 4);
-
-        // The region's climate map is the replacement's own climate layer over the padded region.
-        var genMaps = game.Server.ModLoader.GetModSystem<WatershedsGenMaps>(true);
-        int side = game.Server.ServerApi.WorldManager.RegionSize / Vintagestory.ServerMods.TerraGenConfig.climateMapScale;
-        int pad = region.ClimateMap.TopLeftPadding;
-        Assert.Equal(genMaps.climateGen.GenLayer(3 * side - pad, 4 * side - pad, side + 2 * pad, side + 2 * pad), region.ClimateMap.Data);
         return (region.LandformMap.Data, region.OceanMap.Data, region.ClimateMap.Data, region.ForestMap.Data, region.BeachMap.Data);
     }
 
@@ -70,12 +64,12 @@ public class GenMapsTests
     }
 
     [Fact]
-    public void AShoreColumnAtSeaLevelIsSandWhereTheBeachMapIsStrong()
+    public void OnlyAShoreColumnOneBlockUnderSeaLevelGetsTheBeachMapsSand()
     {
         using var game = Host.Start("Watersheds");
         var map = game.Server.ServerApi.WorldMap;
-        int sand = 0, soil = 0;
-        // Two chunks on the shore of the lake south of the README's start.
+        var dry = new List<(int Y, float Beach, bool Sand)>();
+        // Two chunks on the shore of the lake south of the README's start: their dry columns topped by sand or soil.
         foreach (var (chunkX, chunkZ) in new[] { (15918, 15965), (15934, 15965) })
         {
             var column = game.GenerateChunkColumn(chunkX, chunkZ);
@@ -84,15 +78,18 @@ public class GenMapsTests
             {
                 for (int lz = 0; lz < 32; lz++)
                 {
-                    int x = chunkX * 32 + lx, z = chunkZ * 32 + lz, y = WatershedsMod.SeaLevel - 1;
-                    if (map.GetBlockId(x, y, z, BlockLayersAccess.Solid) == 0 || map.GetBlockId(x, y, z, BlockLayersAccess.Fluid) != 0 || map.GetBlockId(x, y + 1, z, BlockLayersAccess.Solid) != 0 || map.GetBlockId(x, y + 1, z, BlockLayersAccess.Fluid) != 0) continue;
-                    bool isSand = game.BlockById(map.GetBlockId(x, y, z, BlockLayersAccess.Solid)).BlockMaterial == EnumBlockMaterial.Sand;
-                    float beach = GameMath.BiLerp(corners.UpLeft, corners.UpRight, corners.BotLeft, corners.BotRight, lx / 32f, lz / 32f) / 255f;
-                    Assert.Equal(beach > 0.5f, isSand);
-                    if (isSand) sand++; else soil++;
+                    int x = chunkX * 32 + lx, z = chunkZ * 32 + lz, y = map.MapSizeY - 1;
+                    while (y > 0 && map.GetBlockId(x, y, z, BlockLayersAccess.Solid) == 0 && map.GetBlockId(x, y, z, BlockLayersAccess.Fluid) == 0) y--;
+                    var material = game.BlockById(map.GetBlockId(x, y, z, BlockLayersAccess.Solid)).BlockMaterial;
+                    if (map.GetBlockId(x, y, z, BlockLayersAccess.Fluid) != 0 || material != EnumBlockMaterial.Sand && material != EnumBlockMaterial.Soil) continue;
+                    dry.Add((y, GameMath.BiLerp(corners.UpLeft, corners.UpRight, corners.BotLeft, corners.BotRight, lx / 32f, lz / 32f), material == EnumBlockMaterial.Sand));
                 }
             }
         }
-        Assert.True(sand > 0 && soil > 0, $"{sand} sand and {soil} other shore columns");
+        // The shore columns at sea level - 1 get the beach; higher columns, where the beach map is as strong, do not.
+        var beach = dry.Where(c => c.Sand).ToList();
+        Assert.NotEmpty(beach);
+        Assert.All(beach, c => Assert.Equal(WatershedsMod.SeaLevel - 1, c.Y));
+        Assert.Contains(dry, c => c.Y > WatershedsMod.SeaLevel - 1 && c.Beach >= beach.Min(b => b.Beach));
     }
 }

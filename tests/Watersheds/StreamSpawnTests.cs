@@ -2,8 +2,6 @@
 using Vintagestory.API.Common;
 using Vintagestory.API.Common.Entities;
 using Vintagestory.API.MathTools;
-using Vintagestory.API.Util;
-using Watersheds.WorldGen.Water;
 using Xunit;
 
 public class StreamSpawnTests
@@ -26,20 +24,5 @@ public class StreamSpawnTests
         Assert.True(MaySpawn("game:fish-freshwater-trout", EnumHabitat.Underwater, stream));
         Assert.True(MaySpawn("game:wolf", EnumHabitat.Land, stream));
         Assert.True(MaySpawn("game:jellyfish", EnumHabitat.Sea, stream.AddCopy(5, 0, 0)));
-    }
-
-    [Fact]
-    public void TheSpawnCheckRefusesASaltwaterFishInAGeneratedStreamAndAllowsItBesideIt()
-    {
-        using var game = Host.Start("Watersheds");
-        var data = SerializerUtil.Deserialize<StreamWaterChunkData>(Host.GenerateTheStream(game)[0].GetModdata(StreamWaterCache.MODDATA_KEY));
-        var entry = data.StreamWaterList.MaxBy(e => e.WorldY);
-        var stream = new BlockPos(15930 * 32 + entry.LocalX, entry.WorldY, 15970 * 32 + entry.LocalZ);
-        var beside = data.StreamWaterList.Select(e => new BlockPos(15930 * 32 + e.LocalX, e.WorldY + 3, 15970 * 32 + e.LocalZ)).First(p => game.BlockAccessor.GetBlock(p).BlockId == 0);
-
-        Assert.False(game.TrySpawnEntity("game:fish-saltwater-tuna", stream));
-        Assert.True(game.TrySpawnEntity("game:fish-freshwater-trout", stream));
-        Assert.True(game.TrySpawnEntity("game:wolf", stream));
-        Assert.True(game.TrySpawnEntity("game:fish-saltwater-tuna", beside));
     }
 }

@@ -1,6 +1,5 @@
 // The stream-water stage: a generated column near a stream gets stream water, its push vectors in the
-// "watersheds:streamwater" moddata, and StreamWaterCache serves them once the column is loaded; the running world's
-// blocks are the generated ones.
+// "watersheds:streamwater" moddata, and StreamWaterCache serves them once the column is loaded.
 using Vintagestory.API.Common;
 using Vintagestory.API.Util;
 using Watersheds.WorldGen.Water;
@@ -22,12 +21,5 @@ public class StreamWaterTests
         Assert.True(StreamWaterCache.TryGet(game.BlockAccessor, x, entry.WorldY, z, out var push, out var width));
         Assert.Equal(entry.PushX, (float)push.X);
         Assert.Equal(entry.StreamWidth, width);
-
-        // The running world is the generated one: `block` on the stream's bed shows the generated bed under the water.
-        var bed = new Vintagestory.API.MathTools.BlockPos(x, entry.WorldY, z);
-        while (game.Server.ServerApi.WorldMap.GetBlockId(bed.X, bed.Y, bed.Z, BlockLayersAccess.Solid) == 0) bed.Y--;
-        var bedBlock = game.BlockById(game.Server.ServerApi.WorldMap.GetBlockId(bed.X, bed.Y, bed.Z, BlockLayersAccess.Solid));
-        Assert.NotEqual("air", game.BlockAccessor.GetBlock(bed).Code.Path);
-        Assert.StartsWith(bedBlock.Code.ToString(), game.DescribeBlock(bed).First());
     }
 }

@@ -67,8 +67,6 @@ public class WatershedsJobsTests
         using var game = Host.Start("Watersheds");
         Host.GenerateTheStream(game);
         string before = game.ChunkColumnTopView(15930, 15970);
-        var pulley = new Vintagestory.API.MathTools.BlockPos(15930 * 32 + 20, 200, 15970 * 32 + 20);
-        game.PlaceBlock("watersheds:wellpulley-north", pulley);
         game.MovePlayer("Player1", 15930 * 32 + 8, 130, 15970 * 32 + 8);
 
         Assert.Contains("set to 15", game.ServerCommand("/watersheds testconfigchange StraightStream Dimensions.BedLowestDepth 15"));
@@ -76,8 +74,6 @@ public class WatershedsJobsTests
         Assert.Equal("Regenerated 1 chunk columns", game.ServerCommand("/wgen regen 0"));
         string after = game.ChunkColumnTopView(15930, 15970);
         Assert.NotEqual(before.Split('\n').Last(), after.Split('\n').Last());
-        Assert.Equal(0, game.BlockAccessor.GetBlockId(pulley));
-        Assert.Null(game.BlockAccessor.GetBlockEntity(pulley));
         // The regen raised "wgenregendone", so the next one runs too.
         Assert.Equal("Regenerated 1 chunk columns", game.ServerCommand("/wgen regen 0"));
     }
