@@ -2,7 +2,7 @@
 // a surface has a size and a context keeps its colour and path, so the GUI's compose steps run.
 namespace Cairo
 {
-    public enum Format { Argb32, Rgb24, A8, A1 }
+    public enum Format { Argb32 }
 
     public enum FontWeight { Normal, Bold }
 

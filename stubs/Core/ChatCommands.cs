@@ -10,8 +10,8 @@ public static partial class Privilege
     public static readonly string[] AllCodes = { root, chat, build, useblock };
 }
 
-public enum EnumChatType { CommandSuccess, CommandError, OwnMessage, OthersMessage, Notification, AllGroups, JoinLeave, GroupInvite }
-public enum EnumCommandStatus { NoSuchCommand, Success, Error, UnknownReason, Deferred }
+public enum EnumChatType { CommandSuccess, Notification }
+public enum EnumCommandStatus { NoSuchCommand, Success, Error, Deferred }
 public enum EnumCallerType { Console, Player, Block, Entity }
 
 public partial class TextCommandResult

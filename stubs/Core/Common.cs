@@ -45,7 +45,7 @@ public partial class Mod
     internal List<System.Reflection.Assembly> assemblies = new();
 }
 
-public enum EnumLogType { Chat, Event, StoryEvent, Build, VerboseDebug, Debug, Notification, Warning, Error, Fatal, Audit, Worldgen }
+public enum EnumLogType { Chat, Event, Build, VerboseDebug, Debug, Notification, Warning, Error, Fatal }
 
 public delegate void LogEntryDelegate(EnumLogType logType, string message, params object[] args);
 

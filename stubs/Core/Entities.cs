@@ -23,7 +23,6 @@ namespace Vintagestory.API.Common.Entities
         public IWorldAccessor World;
         public ICoreAPI Api;
         public EntityPos Pos = new();
-        public EntityPos ServerPos = new();
         public bool Alive = true;
         public AssetLocation Code;
         public Vec3d LocalEyePos = new(0, 1.6, 0);

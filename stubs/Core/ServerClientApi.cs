@@ -5,7 +5,7 @@ namespace Vintagestory.API.Server
 {
     public delegate void PlayerDelegate(IServerPlayer byPlayer);
     public delegate void NetworkClientMessageHandler<T>(IServerPlayer fromPlayer, T packet);
-    public enum EnumServerRunPhase { Start, Initialization, Configuration, LoadGamePre, GameReady, WorldReady, RunGame, Shutdown, Exit }
+    public enum EnumServerRunPhase { Start, Configuration, LoadGamePre, GameReady, WorldReady, RunGame, Shutdown, Exit }
 
     public partial interface IServerPlayer : IPlayer
     {
@@ -80,7 +80,7 @@ namespace Vintagestory.API.Client
         IClientPlayer Player { get; }
     }
 
-    public enum HotkeyType { GUIOrOtherControls, MovementControls, CharacterControls, HelpAndOverlays, CreativeOrSpectatorTool, CreativeTool, DevTool, MouseModifiers, MouseControls, Inventory }
+    public enum HotkeyType { CharacterControls, Inventory }
 
     /// <summary>Keyboard keys, numbered in the order the game lists them.</summary>
     public enum GlKeys

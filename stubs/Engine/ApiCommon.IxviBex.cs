@@ -17,14 +17,12 @@ namespace Vintagestory.API.Config
         public static OS OS = OS.Linux;
     }
 
-    public enum OS { Windows, Mac, Linux }
+    public enum OS { Windows, Linux }
 
     public static partial class GlobalConstants
     {
         public const int ChunkSizeBits = 5;
-        public const int ChunkSizeMask = 31;
         public const int MaxAnimatedElements = 230;
-        public const int DimensionSizeInChunks = 1024;
         public const string DefaultDomain = "game";
     }
 
@@ -128,11 +126,6 @@ namespace Vintagestory.API.MathTools
         public Sphere(float x, float y, float z, float dx, float dy, float dz) { this.x = x; this.y = y; this.z = z; radius = dx; radiusY = dy; radiusZ = dz; }
     }
 
-    public static partial class GameMath
-    {
-        public const double DEG2RAD_DOUBLE = Math.PI / 180;
-    }
-
     public static partial class ColorUtil
     {
         /// <summary>Hue, saturation, value (0..255 each) to a packed colour, red in the low byte, alpha 255.</summary>
@@ -157,12 +150,11 @@ namespace Vintagestory.API.MathTools
     public static partial class MapUtil
     {
         public static long Index2dL(int x, int z, int sizeX) => (long)z * sizeX + x;
-        public static int Index3d(int x, int y, int z, int sizeX, int sizeZ) => (y * sizeZ + z) * sizeX + x;
     }
 
     public partial class Vec3iAndFacingFlags
     {
-        public int X, Y, Z, FacingFlags, OppositeFlags, OppositeFlagsHidden, extIndexOffset;
+        public int X, Y, Z, extIndexOffset;
     }
 
     /// <summary>
@@ -222,9 +214,9 @@ namespace Vintagestory.API.MathTools
 
 namespace Vintagestory.API.Common
 {
-    public enum EnumChunkDirtyReason { NewlyCreated, NewlyLoaded, MarkedDirty, BlockChanged }
-    public enum EnumCameraMode { FirstPerson, Overhead, ThirdPerson, Other }
-    public enum EnumItemRenderTarget { HandTp, HandTpOff, Gui, Ground, HandFp }
+    public enum EnumChunkDirtyReason { NewlyLoaded, MarkedDirty, BlockChanged }
+    public enum EnumCameraMode { FirstPerson, Overhead, Other }
+    public enum EnumItemRenderTarget { Gui, Ground }
 
     public partial class Block
     {
@@ -238,7 +230,6 @@ namespace Vintagestory.API.Common
         public new RelaxedReadOnlyDictionary<string, string> Variant { get => new(base.Variant); set => base.Variant = value == null ? new() : new(value.Inner); }
 
         public virtual Cuboidf[] GetCollisionBoxes(IBlockAccessor blockAccessor, BlockPos pos) => CollisionBoxes;
-        public virtual Cuboidf[] GetSelectionBoxes(IBlockAccessor blockAccessor, BlockPos pos) => SelectionBoxes;
         public T GetBehavior<T>() where T : BlockBehavior => BlockBehaviors.OfType<T>().FirstOrDefault();
         public string FirstCodePart(int posFromLeft = 0) { var parts = Code?.Path.Split('-'); return parts == null || posFromLeft >= parts.Length ? null : parts[posFromLeft]; }
         public string LastCodePart(int posFromRight = 0) { var parts = Code?.Path.Split('-'); return parts == null || posFromRight >= parts.Length ? null : parts[parts.Length - 1 - posFromRight]; }
@@ -257,12 +248,6 @@ namespace Vintagestory.API.Common
     public partial interface IBlockAccessor
     {
         int RegionSize => 512;
-        int GetLightRGBsAsInt(int posX, int posY, int posZ)
-        {
-            var pos = new BlockPos(posX, posY, posZ);
-            int level = Math.Clamp(GetLightLevel(pos, EnumLightLevelType.MaxLight), 0, 31) * 255 / 31;
-            return level | level << 8 | level << 16 | level << 24;
-        }
         Vec4f GetLightRGBs(BlockPos pos)
         {
             float block = GetLightLevel(pos, EnumLightLevelType.OnlyBlockLight) / 31f, sun = GetLightLevel(pos, EnumLightLevelType.OnlySunLight) / 31f;
@@ -298,11 +283,6 @@ namespace Vintagestory.API.Common
     }
 
 
-
-    public partial class ClimateCondition
-    {
-        public float RainCloudOverlay;
-    }
 
     public partial interface IGameCalendar
     {
@@ -385,7 +365,6 @@ namespace Vintagestory.API.Common.Entities
         public Cuboidf SelectionBox = new(-0.3f, 0, -0.3f, 0.3f, 1.8f, 0.3f);
         public Cuboidf OriginSelectionBox = new(-0.3f, 0, -0.3f, 0.3f, 1.8f, 0.3f);
         public bool FeetInLiquid, InLava, IsRendered = true;
-        public List<EntityBehavior> SidedBehaviors = new();
         public IAnimationManager AnimManager = new AnimationManagerStandIn();
     }
 

@@ -13,11 +13,10 @@ namespace Vintagestory.API.Client
 {
     public enum EnumShaderProgram
     {
-        Standard, Instanced, Chunkopaque, Chunktopsoil, Chunkliquid, Chunktransparent, Entityanimated,
-        Final, Clouds, Liquid, Transparent, SimpleRaymarching, SunlightSetup
+        Standard, Instanced, Chunkopaque, Chunktopsoil, Chunkliquid, Entityanimated, Final, Clouds, Liquid, Transparent, SimpleRaymarching, SunlightSetup
     }
 
-    public enum EnumFrameBuffer { Primary = 0, Transparent = 1, GodRays = 7, ShadowmapFar = 11, ShadowmapNear = 12, SSAO = 13, SSAOBlurVertical = 14, SSAOBlurHorizontal = 15 }
+    public enum EnumFrameBuffer { Primary = 0, Transparent = 1, GodRays = 7, ShadowmapFar = 11, ShadowmapNear = 12, SSAO = 13 }
 
     public enum EnumChunkRenderPass { Opaque, OpaqueNoCull, BlendNoCull, Transparent, Liquid, TopSoil, Meta }
 
@@ -43,7 +42,6 @@ namespace Vintagestory.API.Client
     public partial class MultiTextureMeshRef
     {
         public MeshRef[] meshrefs = Array.Empty<MeshRef>();
-        public int[] textureids = Array.Empty<int>();
         public bool Disposed;
     }
 
@@ -263,16 +261,6 @@ namespace Vintagestory.Client.NoObf
         }
         public void GlDisableCullFace() => GL.Disable(EnableCap.CullFace);
         public void GlEnableCullFace() => GL.Enable(EnableCap.CullFace);
-    }
-
-    public partial class TextureAtlasStandIn
-    {
-        public TextureAtlasPosition[] Positions { get; set; } = Array.Empty<TextureAtlasPosition>();
-        public List<LoadedTexture> AtlasTextures { get; } = new();
-        public Size2i Size => AtlasSize;
-        public float SubPixelPaddingX => 0;
-        public float SubPixelPaddingY => 0;
-        public TextureAtlasPosition this[AssetLocation textureLocation] => null;
     }
 
     /// <summary>The client's settings of one type by name: a key that names a ClientSettings field of that

@@ -339,7 +339,6 @@ namespace Vintagestory.Client.NoObf
         public void GlDisableCullFace() => GL.Disable(EnableCap.CullFace);
         public void GlEnableCullFace() => GL.Enable(EnableCap.CullFace);
         public void GlEnableDepthTest() => GL.Enable(EnableCap.DepthTest);
-        public void GlDisableDepthTest() => GL.Disable(EnableCap.DepthTest);
         public void GlDepthMask(bool flag) => GL.DepthMask(flag);
         public FrameBufferRef LoadFrameBuffer(FramebufferAttrs attrs)
         {
@@ -643,13 +642,12 @@ namespace Vintagestory.API.Client
     /// <summary>A mesh pool: models added to it get a location of index ranges.</summary>
     public partial class ModelDataPoolLocation
     {
-        public int IndicesStart, IndicesEnd, VerticesStart, VerticesEnd, PoolId;
+        public int IndicesStart, IndicesEnd;
         public bool[] CullVisible = { true, true };
         public Sphere FrustumCullSphere = new();
         public bool Hide;
         public int LodLevel;
         public static int VisibleBufIndex;
-        public int TransitionCounter;
     }
 
     public partial class MeshDataPool
@@ -658,7 +656,7 @@ namespace Vintagestory.API.Client
         MeshRef modelRef = new();
         Vec3i poolOrigin = new();
         int dimensionId;
-        public int indicesPosition, verticesPosition;
+        public int indicesPosition;
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         public ModelDataPoolLocation TryAdd(IShaderProgram program, MeshData modeldata, Vec3i modelOrigin, int dimension, Sphere frustumCullSphere)
@@ -686,7 +684,7 @@ namespace Vintagestory.API.Client
         }
     }
 
-    public enum EnumFrustumCullMode { NoCull, CullNormal, CullInstant, CullInstantShadowPassNear, CullInstantShadowPassFar }
+    public enum EnumFrustumCullMode { CullNormal }
 
     public partial class UBORef : IDisposable
     {
@@ -707,7 +705,6 @@ namespace Vintagestory.API.Client
         public ICoreClientAPI capi;
         protected EntityRenderer(Entity entity, ICoreClientAPI api) { this.entity = entity; capi = api; }
         public virtual void BeforeRender(float dt) { }
-        public virtual void DoRender3DOpaque(float dt, bool isShadowPass) { }
         public virtual void Dispose() { }
     }
 }

@@ -70,7 +70,6 @@ namespace Vintagestory.GameContent
     public partial class BEBehaviorTrapDoor : BlockEntityBehavior
     {
         public bool Opened;
-        public float RotRad;
         public BEBehaviorTrapDoor(BlockEntity blockentity) : base(blockentity) { }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
@@ -166,7 +165,6 @@ namespace Vintagestory.GameContent.Mechanics
     /// <summary>Draws the instances of one kind of mechanical block (its code) with the program in use, one mesh each.</summary>
     public partial class MechBlockRenderer
     {
-        public int Frames;
         public readonly AssetLocation BlockCode;
         public readonly List<BlockEntityBehavior> Instances = new();
         readonly ICoreClientAPI capi;
@@ -179,7 +177,6 @@ namespace Vintagestory.GameContent.Mechanics
         }
         public virtual void OnRenderFrame(float deltaTime, IShaderProgram prog)
         {
-            Frames++;
             foreach (var _ in Instances) capi.Render.RenderMesh(mesh);
         }
     }

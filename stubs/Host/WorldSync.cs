@@ -1,9 +1,9 @@
 // The game's stand-in (not the game): the server sends its world to the clients, as the game does. A client gets a
 // chunk column (one the server holds, or generates on request) read through the server's block accessor, then each
 // block change in the columns it holds, with the light around it. The client stores them in its own chunks, raises
-// its chunk and block events, relights, and re-meshes each dirty chunk through the tesselator. The held stack goes
-// to the clients with each change, and each frame the client draws its entities and makes the light-giving ones near
-// the player its point lights.
+// its chunk and block events, relights, and re-meshes each dirty chunk through the tesselator. Each frame the client
+// draws its entities and makes the light-giving ones near the player its point lights (a player is one by the stack
+// they hold, which StandInGame.SetHeld, in stubs/World/WorldMap.cs, hands to the clients).
 using Vintagestory.API.Client;
 using Vintagestory.API.Common;
 using Vintagestory.API.Common.Entities;

@@ -7,9 +7,9 @@
 namespace OpenTK.Graphics.OpenGL
 {
     // EnableCap, BlendingFactor and GetPName: see GLEnums.IxviBex.cs (one list of each).
-    public enum FramebufferTarget { ReadFramebuffer = 36008, DrawFramebuffer = 36009, Framebuffer = 36160 }
+    public enum FramebufferTarget { Framebuffer = 36160 }
     [System.Flags]
-    public enum ClearBufferMask { DepthBufferBit = 256, StencilBufferBit = 1024, ColorBufferBit = 16384 }
+    public enum ClearBufferMask { DepthBufferBit = 256, ColorBufferBit = 16384 }
 
     public static partial class GL
     {

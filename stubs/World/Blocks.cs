@@ -7,7 +7,7 @@ using Vintagestory.ServerMods;
 
 namespace Vintagestory.API.Common
 {
-    public enum EnumBlockMaterial { Air, Soil, Gravel, Sand, Wood, Leaves, Stone, Ore, Liquid, Snow, Ice, Metal, Mantle, Plant, Glass, Ceramic, Cloth, Lava, Brick, Fire, Meta, Other }
+    public enum EnumBlockMaterial { Air, Soil, Gravel, Sand, Wood, Leaves, Stone, Liquid, Ice, Mantle, Plant, Glass, Cloth, Lava, Fire, Meta, Other }
 
     public enum EnumItemClass { Block, Item }
 
@@ -83,7 +83,6 @@ namespace Vintagestory.API.Common
     {
         public BlockPos Position;
         public BlockFacing Face;
-        public Vec3d HitPosition;
     }
 
     public partial class ItemStack
@@ -132,7 +131,6 @@ namespace Vintagestory.API.Common
         public abstract ItemSlot this[int slotId] { get; set; }
         public int GetSlotId(ItemSlot slot) { for (int i = 0; i < Count; i++) if (this[i] == slot) return i; return -1; }
         public virtual void DidModifyItemSlot(ItemSlot slot) => SlotModified?.Invoke(GetSlotId(slot));
-        public virtual void LateInitialize(string inventoryId, ICoreAPI api) { InventoryID = inventoryId; Api = api; }
     }
 
     /// <summary>A fixed number of plain slots; stored in the tree as "slots" → index → code and size.</summary>

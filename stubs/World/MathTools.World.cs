@@ -20,11 +20,9 @@ namespace Vintagestory.API.MathTools
         public Vec3i Normali { get; }
         public Vec3f Normalf { get; }
         BlockFacing(int index, string code, int x, int y, int z) { Index = index; Code = code; Normali = new Vec3i(x, y, z); Normalf = new Vec3f(x, y, z); }
-        public bool IsHorizontal => Index < 4;
         public BlockFacing Opposite => Index < 4 ? HORIZONTALS[(Index + 2) % 4] : Index == 4 ? DOWN : UP;
         /// <summary>The next horizontal facing clockwise seen from above (north, east, south, west).</summary>
         public BlockFacing GetCW() => Index < 4 ? HORIZONTALS[(Index + 1) % 4] : this;
-        public BlockFacing GetCCW() => Index < 4 ? HORIZONTALS[(Index + 3) % 4] : this;
         public static BlockFacing FromCode(string code) => ALLFACES.FirstOrDefault(f => f.Code == code?.ToLowerInvariant());
         public override string ToString() => Code;
     }
@@ -118,7 +116,7 @@ namespace Vintagestory.API.MathTools
         public double NextDouble() => (Next31() & 0x7FFFFFFF) / (double)0x80000000L;
     }
 
-    public enum EnumDistribution { UNIFORM, TRIANGLE, GAUSSIAN, NARROWGAUSSIAN, INVERSEGAUSSIAN, NARROWINVERSEGAUSSIAN, INVEXP, STRONGINVEXP, STRONGERINVEXP, VERYNARROWGAUSSIAN }
+    public enum EnumDistribution { UNIFORM }
 
     /// <summary>A number drawn around avg, at most var away.</summary>
     public partial class NatFloat
@@ -127,10 +125,9 @@ namespace Vintagestory.API.MathTools
         public EnumDistribution dist;
         public NatFloat(float averagevalue, float variance, EnumDistribution distribution) { avg = averagevalue; var = variance; dist = distribution; }
         public static NatFloat createUniform(float averagevalue, float variance) => new(averagevalue, variance, EnumDistribution.UNIFORM);
-        public float nextFloat(float multiplier = 1, Random rand = null) => (avg + var * (2 * (float)(rand ?? Random.Shared).NextDouble() - 1)) * multiplier;
     }
 
-    public enum EnumTransformFunction { IDENTICAL, LINEAR, LINEARNULLIFY, LINEARREDUCE, LINEARINCREASE, QUADRATIC, INVERSELINEAR, ROOT, SINUS, CLAMPEDPOSITIVESINUS, COSINUS, SMOOTHSTEP }
+    public enum EnumTransformFunction { LINEAR, ROOT }
 
     /// <summary>A value that changes over a particle's life by a transform function scaled by factor.</summary>
     public partial class EvolvingNatFloat
@@ -366,9 +363,6 @@ namespace Vintagestory.API.Datastructures
         public bool Exists => token != null && token.Type != Newtonsoft.Json.Linq.JTokenType.Null;
         public JsonObject this[string key] => new((token as Newtonsoft.Json.Linq.JObject)?[key]);
         public float AsFloat(float defaultValue = 0) => Exists ? token.ToObject<float>() : defaultValue;
-        public bool AsBool(bool defaultValue = false) => Exists ? token.ToObject<bool>() : defaultValue;
-        public string AsString(string defaultValue = null) => Exists ? token.ToObject<string>() : defaultValue;
-        public T AsObject<T>(T defaultValue = default) => Exists ? token.ToObject<T>() : defaultValue;
     }
 }
 
@@ -395,7 +389,5 @@ namespace Vintagestory.ServerMods
             int Cell(int cx, int cz) => GetUnpaddedInt(Math.Min(cx, InnerSize - 1 + BottomRightPadding), Math.Min(cz, InnerSize - 1 + BottomRightPadding));
             return Vintagestory.API.MathTools.GameMath.BiLerpRgbColor(fx, fz, Cell(ix, iz), Cell(ix + 1, iz), Cell(ix, iz + 1), Cell(ix + 1, iz + 1));
         }
-
-        public static IntDataMap2D CreateEmpty() => new();
     }
 }

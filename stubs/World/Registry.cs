@@ -35,7 +35,7 @@ namespace Vintagestory.API.Common
 
     public partial class EntityControls
     {
-        public bool CtrlKey, ShiftKey, Sneak, Sprint;
+        public bool CtrlKey;
     }
 
     public partial class EntityPlayer
@@ -123,7 +123,7 @@ namespace Vintagestory.Client.NoObf
         public IPlayerInventoryManager InventoryManager { get; } = new PlayerInventoryManagerStandIn();
     }
 
-    public partial class TextureAtlasStandIn : ITextureAtlasAPI
+    public partial class TextureAtlasStandIn : ITexPositionSource
     {
         public TextureAtlasPosition this[string textureCode] => new() { x2 = 1, y2 = 1 };
         public Size2i AtlasSize { get; } = new(1, 1);

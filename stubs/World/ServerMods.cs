@@ -10,7 +10,7 @@ using Vintagestory.ServerMods.NoObf;
 
 namespace Vintagestory.ServerMods
 {
-    public enum DebugDrawMode { RGB, FirstByteGrayscale, LandformRGB, ProvinceRGB }
+    public enum DebugDrawMode { RGB, FirstByteGrayscale }
 
     public abstract partial class NoiseBase
     {
@@ -517,8 +517,7 @@ namespace Vintagestory.ServerMods
 
     public partial class TreeGenParams
     {
-        public float size = 1, vinesGrowthChance, mossGrowthChance;
-        public bool skipForestFloor;
+        public float size = 1;
     }
 
     public partial class BlockPatchAttributes

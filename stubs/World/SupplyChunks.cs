@@ -10,10 +10,8 @@ namespace Vintagestory.Server
     {
         readonly ServerMain server;
         public ServerSystemSupplyChunks(ServerMain server) { this.server = server; }
-        public bool WorldgenPaused { get; private set; }
-
-        public void PauseAllWorldgenThreads() => WorldgenPaused = true;
-        public void ResumeAllWorldgenThreads() => WorldgenPaused = false;
+        public void PauseAllWorldgenThreads() { }
+        public void ResumeAllWorldgenThreads() { }
 
         /// <summary>Runs the chunk-column passes of the world type over the requested column.</summary>
         internal void runGenerators(IChunkColumnGenerateRequest request, string worldType)
@@ -24,7 +22,6 @@ namespace Vintagestory.Server
     {
         ServerSystemSupplyChunks supplyChunks;
         public ServerSystemSupplyChunks SupplyChunks => supplyChunks ??= new ServerSystemSupplyChunks(this);
-        public bool Suspended { get; private set; }
 
         /// <summary>
         /// Suspends (true) or resumes (false) the server. Suspending pauses world generation and waits until every
@@ -42,9 +39,8 @@ namespace Vintagestory.Server
                     if (waited.ElapsedMilliseconds >= maxWaitMilliseconds) return Suspend(false) && false;
                     Thread.Sleep(10);
                 }
-                return Suspended = true;
+                return true;
             }
-            Suspended = false;
             SupplyChunks.ResumeAllWorldgenThreads();
             eventManager.TriggerServerResume();
             return true;

@@ -15,8 +15,6 @@ namespace Vintagestory.API.Common
         public const int Default = 0;
         public const int Solid = 1;
         public const int Fluid = 2;
-        public const int SolidBlocks = 3;
-        public const int MostSolid = 4;
     }
 
     public partial interface IChunkBlocks
@@ -115,7 +113,7 @@ namespace Vintagestory.API.Common
 
     public partial interface IParticlePropertiesProvider { }
 
-    public enum EnumGetClimateMode { WorldGenValues, NowValues, ForSuppliedDateValues, ForSuppliedDate_TemperatureRainfallOnly, ForSuppliedDate_TemperatureOnly }
+    public enum EnumGetClimateMode { NowValues, ForSuppliedDate_TemperatureRainfallOnly }
 
     public partial class ClimateCondition
     {
@@ -126,7 +124,6 @@ namespace Vintagestory.API.Common
         public float Fertility;
         public float ForestDensity;
         public float ShrubDensity;
-        public float GeologicActivity;
     }
 
     public enum EnumHabitat { Land, Sea, Underwater, Air }

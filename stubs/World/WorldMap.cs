@@ -49,8 +49,7 @@ namespace Vintagestory.Server
         public ServerChunkStandIn(IMapChunk mapChunk) { MapChunk = mapChunk; }
         public IMapChunk MapChunk { get; internal set; }
         public IChunkBlocks Data { get; } = new ChunkDataStandIn();
-        public int ModifiedCount { get; private set; }
-        public void MarkModified() => ModifiedCount++;
+        public void MarkModified() { }
     }
 
     public partial class MapChunkStandIn : ModdataHolder, IServerMapChunk
@@ -257,11 +256,10 @@ namespace Vintagestory.Server
         public bool HostedMode { get; set; }
     }
 
-    /// <summary>The server program's own controls: config, run phase, shutdown, pausing named threads.</summary>
+    /// <summary>The server program's own controls: config, run phase, shutdown, pausing named threads (no thread of its own to pause).</summary>
     public partial class ServerAPI : IServerAPI
     {
         readonly ServerMain server;
-        readonly HashSet<string> pausedThreads = new();
         public ServerAPI(ServerMain server) { this.server = server; }
         public IServerConfig Config { get; } = new ServerConfigStandIn();
         public bool ReducedServerThreads { get; set; }
@@ -273,9 +271,8 @@ namespace Vintagestory.Server
             CurrentRunPhase = EnumServerRunPhase.Shutdown;
             server.Logger.Notification("Server shutting down");
         }
-        public bool PauseThread(string threadname, int waitTimeoutMs = 5000) { lock (pausedThreads) return pausedThreads.Add(threadname) || true; }
-        public void ResumeThread(string threadname) { lock (pausedThreads) pausedThreads.Remove(threadname); }
-        public bool IsThreadPaused(string threadname) { lock (pausedThreads) return pausedThreads.Contains(threadname); }
+        public bool PauseThread(string threadname, int waitTimeoutMs = 5000) => true;
+        public void ResumeThread(string threadname) { }
     }
 
     public partial class ServerCoreAPI
@@ -302,9 +299,7 @@ namespace Vintagestory.Server
         {
             var entity = new EntityItem { Itemstack = itemstack, Code = new AssetLocation("game:item") };
             entity.Pos.SetPos(position.X, position.Y, position.Z);
-            entity.ServerPos.SetPos(position.X, position.Y, position.Z);
             entity.Initialize(ServerApi);
-            Game.SpawnedEntities.Add(entity);
             return entity;
         }
         public void SpawnParticles(IParticlePropertiesProvider particlePropertiesProvider, IPlayer dualCallByPlayer = null) { }
@@ -343,7 +338,6 @@ namespace Vintagestory.Common
     public partial class StandInGame
     {
         public List<Item> Items { get; } = new();
-        public List<API.Common.Entities.Entity> SpawnedEntities { get; } = new();
 
         /// <summary>Registers a block under its code (the next free id) and returns it.</summary>
         public Block RegisterBlock(Block block)
@@ -450,7 +444,6 @@ namespace Vintagestory.Common
         {
             var player = Server.players.First(p => p.PlayerName == playerName);
             player.Entity.Pos.SetPos(x, y, z);
-            player.Entity.ServerPos.SetPos(x, y, z);
             foreach (var client in Clients) client.players.FirstOrDefault(p => p.PlayerUID == player.PlayerUID)?.Entity?.Pos.SetPos(x, y, z);
             Block fluid = BlockAccessor.GetBlock(new BlockPos((int)Math.Floor(x), (int)Math.Floor(y), (int)Math.Floor(z)), BlockLayersAccess.Fluid);
             WriteLine($"[Host] {playerName} at {x} {y} {z}, at the feet: {(fluid?.BlockId > 0 ? fluid.Code.ToString() : "no fluid")}");

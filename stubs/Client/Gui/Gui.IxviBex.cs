@@ -19,14 +19,13 @@ namespace Cairo
         public void Clip() { }
         public void FillPreserve() { }
         public void Stroke() => Path.Clear();
-        public void ClosePath() { }
         public void Arc(double xc, double yc, double radius, double angle1, double angle2) => Path.Add([xc - radius, yc - radius, 2 * radius, 2 * radius]);
     }
 }
 
 namespace Vintagestory.API.Client
 {
-    public enum EnumButtonStyle { None, MainMenu, Normal, Small }
+    public enum EnumButtonStyle { None, Normal, Small }
     public delegate void SelectionChangedDelegate(string code, bool selected);
     public delegate bool ActionConsumable<T>(T t1);
 
@@ -43,7 +42,6 @@ namespace Vintagestory.API.Client
     {
         public static double DetailFontSize = 14;
         public static double SmallFontSize = 16;
-        public static double NormalFontSize = 20;
         public static double[] DialogDefaultTextColor = { 0.91, 0.87, 0.81, 1 };
         public static double[] ActiveButtonTextColor = { 0.77, 0.61, 0.43, 1 };
     }
@@ -62,7 +60,6 @@ namespace Vintagestory.API.Client
 
         public CairoFont WithFontSize(float size) { UnscaledFontsize = size; return this; }
         public CairoFont WithStroke(double[] color, double width) { StrokeColor = color; StrokeWidth = width; return this; }
-        public CairoFont WithOrientation(EnumTextOrientation orientation) { Orientation = orientation; return this; }
 
         public TextExtents GetTextExtents(string text)
             => new TextExtents { Width = (text ?? "").Length * GuiElement.scaled(UnscaledFontsize) * 0.5, Height = GuiElement.scaled(UnscaledFontsize) };
@@ -406,7 +403,6 @@ namespace Vintagestory.API.Client
     public abstract partial class GuiDialog
     {
         public virtual bool DisableMouseGrab => false;
-        public virtual void OnRenderGUI(float deltaTime) { foreach (var c in Composers.Values) c.Render(deltaTime); }
         public virtual void OnMouseUp(MouseEvent args) { foreach (var c in Composers.Values.ToList()) c.OnMouseUp(args); }
         public virtual void OnMouseWheel(MouseWheelEventArgs args)
         {

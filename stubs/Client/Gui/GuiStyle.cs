@@ -33,7 +33,7 @@ namespace Vintagestory.API.Client
         }
     }
 
-    public enum EnumTextOrientation { Left, Right, Center, Justify }
+    public enum EnumTextOrientation { Left, Right, Center }
 
     /// <summary>A texture the GUI uploaded: its id and size. The stand-in hands out ids and draws nothing.</summary>
     public partial class LoadedTexture : IDisposable

@@ -94,7 +94,6 @@ namespace Vintagestory.Client.NoObf
         bool shadersLoaded;
         public ClientRenderAPI RenderApi => renderApi ??= new ClientRenderAPI(this);
         public ClientShaderAPI ShaderApi => shaderApi ??= new ClientShaderAPI(this);
-        public long FramesRendered { get; private set; }
 
         /// <summary>
         /// The game's passes drawn in each stage, before that stage's renderers. Which framebuffer
@@ -159,7 +158,6 @@ namespace Vintagestory.Client.NoObf
                     }
                     if (ran.Count > 0) report.Add($"{stage}: {string.Join(", ", ran)}");
                 }
-                FramesRendered++;
             }
             // Then each program the last frame used, with the uniforms and samplers set on it (a number's value after '=').
             lock (ShaderProgramBase.UsedThisFrame)
