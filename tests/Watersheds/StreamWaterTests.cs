@@ -1,6 +1,6 @@
 // The stream-water stage: a generated column near a stream gets stream water, its push vectors in the
 // "watersheds:streamwater" moddata, and StreamWaterCache serves them once the column is loaded; the running world's
-// blocks are the generated ones.
+// blocks are the generated ones; the same columns come out the same in every start.
 using Vintagestory.API.Common;
 using Vintagestory.API.Util;
 using Watersheds.WorldGen.Water;
@@ -29,5 +29,27 @@ public class StreamWaterTests
         var bedBlock = game.BlockById(game.Server.ServerApi.WorldMap.GetBlockId(bed.X, bed.Y, bed.Z, BlockLayersAccess.Solid));
         Assert.NotEqual("air", game.BlockAccessor.GetBlock(bed).Code.Path);
         Assert.StartsWith(bedBlock.Code.ToString(), game.DescribeBlock(bed).First());
+    }
+
+    [Fact]
+    public void TheSameColumnsComeOutTheSameInEveryStart()
+    {
+        // Which streams form does not hang on the worker threads' timing, and the bank blocks' sand or gravel is drawn
+        // from their position, not from the order the parallel terrain pass queued them in: the top views and every
+        // block of the columns match.
+        static string Generated()
+        {
+            using var game = Host.Start("Watersheds");
+            var map = game.Server.ServerApi.WorldMap;
+            return string.Concat(new[] { (15926, 15961), (15929, 15965) }.Select(column =>
+            {
+                var (chunkX, chunkZ) = column;
+                game.GenerateChunkColumn(chunkX, chunkZ);
+                var blocks = from x in Enumerable.Range(chunkX * 32, 32) from z in Enumerable.Range(chunkZ * 32, 32)
+                             from y in Enumerable.Range(0, map.MapSizeY) select map.GetBlockId(x, y, z, BlockLayersAccess.Solid);
+                return game.ChunkColumnTopView(chunkX, chunkZ) + string.Join(",", blocks);
+            }));
+        }
+        Assert.Equal(Generated(), Generated());
     }
 }

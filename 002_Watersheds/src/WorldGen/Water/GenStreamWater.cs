@@ -51,11 +51,7 @@ public class GenStreamWater : ModStdWorldGen
         var work = handoff.Peek(chunkX, chunkZ);
         try
         {
-            if (work != null)
-            {
-                rand.InitPositionSeed(chunkX, chunkZ);
-                PlaceBankBlocks(request.Chunks, work.BankBlocks);
-            }
+            if (work != null) PlaceBankBlocks(request.Chunks, work.BankBlocks);
 
             // Water that neighbouring chunks spilled towards this one waits until it exists.
             generation.CrossChunkWaterSpreading?.ProcessPendingSpreads(chunkX, chunkZ, blockAccessor);
@@ -84,7 +80,8 @@ public class GenStreamWater : ModStdWorldGen
 
     /// <summary>
     /// Turns each queued bank block that is solid ground into gravel of its rock, or into sand
-    /// towards a stream mouth, with the mouth fade as the chance of sand.
+    /// towards a stream mouth, with the mouth fade as the chance of sand, drawn from the block's
+    /// position (the queue is filled in parallel, so its order differs from run to run).
     /// </summary>
     private void PlaceBankBlocks(IServerChunk[] chunks, StreamBankBlockTracker bankBlocks)
     {
@@ -102,6 +99,7 @@ public class GenStreamWater : ModStdWorldGen
             string rock = existing.BlockMaterial == EnumBlockMaterial.Stone
                 ? existing.LastCodePart()
                 : api.World.Blocks[gcfg.defaultRockId].LastCodePart();
+            rand.InitPositionSeed(info.WorldCoordinate.X, y, info.WorldCoordinate.Z);
             string material = rand.NextFloat() < info.StreamMouthFade ? "sand" : "gravel";
             Block bank = api.World.GetBlock(new AssetLocation($"{material}-{rock}"));
             if (bank != null) chunkBlocks[index] = bank.BlockId;
