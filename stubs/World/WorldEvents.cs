@@ -180,16 +180,11 @@ namespace Vintagestory.Common
         public int MapSizeX => Map.MapSizeX;
         public int MapSizeY => Map.MapSizeY;
         public int MapSizeZ => Map.MapSizeZ;
-        public Block GetBlock(BlockPos pos) => server.Game.BlockById(Map.GetBlockId(pos.X, pos.Y, pos.Z, BlockLayersAccess.Solid));
-        public Block GetBlock(int x, int y, int z) => server.Game.BlockById(Map.GetBlockId(x, y, z, BlockLayersAccess.Solid));
+        /// <summary>The default layer: the solid block, or the fluid where the solid layer is empty.</summary>
+        public Block GetBlock(BlockPos pos) => GetBlock(pos, BlockLayersAccess.Default);
+        public Block GetBlock(int x, int y, int z) => GetBlock(new BlockPos(x, y, z));
         public int GetBlockId(BlockPos pos) => Map.GetBlockId(pos.X, pos.Y, pos.Z, BlockLayersAccess.Solid);
-        public Block GetBlock(BlockPos pos, int layer)
-        {
-            if (layer == BlockLayersAccess.Fluid) return server.Game.BlockById(Map.GetBlockId(pos.X, pos.Y, pos.Z, BlockLayersAccess.Fluid));
-            var solid = GetBlock(pos);
-            if (layer == BlockLayersAccess.Default && solid.BlockId == 0) return GetBlock(pos, BlockLayersAccess.Fluid);
-            return solid;
-        }
+        public Block GetBlock(BlockPos pos, int layer) => server.Game.BlockAccessor.GetBlock(pos, layer);
         public void SetBlock(int blockId, BlockPos pos) => Map.SetBlockId(pos.X, pos.Y, pos.Z, blockId, BlockLayersAccess.Solid);
         public void SetBlock(int blockId, BlockPos pos, int layer) => Map.SetBlockId(pos.X, pos.Y, pos.Z, blockId, layer == BlockLayersAccess.Fluid ? layer : BlockLayersAccess.Solid);
         public IWorldChunk GetChunk(int chunkX, int chunkY, int chunkZ) => Map.GetChunk(chunkX, chunkY, chunkZ);

@@ -1,9 +1,11 @@
 // Watersheds' Harmony patches: every target is found in the game, and the suspend hook clears its pause once a
 // suspend that Watersheds' generation keeps waiting on gives up; the vegetation prefixes keep trees and patches out
-// of stream beds while the bank and bed decoration places plants and stones.
+// of stream beds while the bank and bed decoration places plants (bank plants no deeper in water than their config
+// allows, aquatic plants in the bed) and stones.
 using HarmonyLib;
 using Vintagestory.API.Common;
 using Vintagestory.Common;
+using Watersheds.Config;
 using Watersheds.Patches;
 using Xunit;
 
@@ -35,7 +37,12 @@ public class PatchesTests
         var map = game.Server.ServerApi.WorldMap;
         var inBed = typeof(Watersheds.WatershedsMod).Assembly.GetType("Watersheds.Patches.StreamInfluenceSampling").GetMethod("IsInsideAnyStreamBed");
         var vegetation = new[] { "log-oak", "leaves-oak", "tallgrass", "seaweed", "bamboo", "ferntree" };
-        int bankPlants = 0, grown = 0;
+        var maxDepth = new Dictionary<string, int>
+        {
+            ["coopersreed"] = WatershedsConfigAccess.STREAMBANK_CATTAILS_MAX_UNDERWATER_DEPTH, ["papyrus"] = WatershedsConfigAccess.STREAMBANK_PAPYRUS_MAX_UNDERWATER_DEPTH,
+            ["tule"] = WatershedsConfigAccess.STREAMBANK_TULE_MAX_UNDERWATER_DEPTH, ["brownsedge"] = WatershedsConfigAccess.STREAMBANK_BROWNSEDGE_MAX_UNDERWATER_DEPTH,
+        };
+        int bankPlants = 0, aquaticPlants = 0, grown = 0;
         for (int x = 15930 * 32; x < 15931 * 32; x++)
             for (int z = 15970 * 32; z < 15971 * 32; z++)
             {
@@ -43,13 +50,21 @@ public class PatchesTests
                 for (int y = map.MapSizeY - 1; y > 0; y--)
                 {
                     string code = game.BlockById(map.GetBlockId(x, y, z, BlockLayersAccess.Solid)).Code.Path;
-                    if (code.StartsWith("tallplant-")) bankPlants++;
+                    if (code.StartsWith("aquatic")) aquaticPlants++;
+                    if (code.StartsWith("tallplant-"))
+                    {
+                        bankPlants++;
+                        int depth = 0;
+                        while (map.GetBlockId(x, y + depth, z, BlockLayersAccess.Fluid) != 0) depth++;
+                        Assert.True(depth <= maxDepth[code.Split('-')[1]], $"{code} stands in {depth} water at {x} {y} {z}");
+                    }
                     if (!vegetation.Contains(code)) continue;
                     grown++;
                     Assert.False(streamBed, $"{code} stands in the stream bed at {x} {y} {z}");
                 }
             }
         Assert.True(bankPlants > 0);
+        Assert.True(aquaticPlants > 0);
         Assert.True(grown > 0);
     }
 }
