@@ -3,8 +3,8 @@
  * normal rope handling. Holding Ctrl turns a press into a bucket operation on the
  * BlockEntityWellPulley at that position, and the step and stop handlers continue or end it on the
  * server, which owns the bucket's state. Without Ctrl, bucket attachment is tried first and the
- * base block handles the rest. Afterwards the visuals are refreshed, or a delayed check waits for a
- * rope to attach.
+ * base block handles the rest.
+ * Afterwards the visuals are refreshed, or a delayed check waits for a rope to attach.
  */
 using Vintagestory.API.Common;
 using Vintagestory.API.Common.Entities;
