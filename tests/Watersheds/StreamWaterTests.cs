@@ -1,5 +1,6 @@
 // The stream-water stage: a generated column near a stream gets stream water, its push vectors in the
-// "watersheds:streamwater" moddata, and StreamWaterCache serves them once the column is loaded.
+// "watersheds:streamwater" moddata, and StreamWaterCache serves them once the column is loaded; the same columns come
+// out the same in every start.
 using Vintagestory.API.Common;
 using Vintagestory.API.Util;
 using Watersheds.WorldGen.Water;
@@ -11,15 +12,36 @@ public class StreamWaterTests
     public void AColumnOnAStreamGetsStreamWaterThatTheCacheServes()
     {
         using var game = Host.Start("Watersheds");
-        var column = game.GenerateChunkColumn(15926, 15964);
+        var column = Host.GenerateTheStream(game);
 
         var data = SerializerUtil.Deserialize<StreamWaterChunkData>(column[0].GetModdata(StreamWaterCache.MODDATA_KEY));
         Assert.NotEmpty(data.StreamWaterList);
         var entry = data.StreamWaterList[0];
-        int x = 15926 * 32 + entry.LocalX, z = 15964 * 32 + entry.LocalZ;
+        int x = 15930 * 32 + entry.LocalX, z = 15970 * 32 + entry.LocalZ;
         Assert.True(game.BlockById(game.Server.ServerApi.WorldMap.GetBlockId(x, entry.WorldY, z, BlockLayersAccess.Fluid)).IsLiquid());
         Assert.True(StreamWaterCache.TryGet(game.BlockAccessor, x, entry.WorldY, z, out var push, out var width));
         Assert.Equal(entry.PushX, (float)push.X);
         Assert.Equal(entry.StreamWidth, width);
+    }
+
+    [Fact]
+    public void TheSameColumnsComeOutTheSameInEveryStart()
+    {
+        // The bank blocks' sand or gravel is drawn from their position, not from the order the parallel terrain pass
+        // queued them in: the top views and every block of the lake shore and the stream match.
+        static string Generated()
+        {
+            using var game = Host.Start("Watersheds");
+            var map = game.Server.ServerApi.WorldMap;
+            Host.GenerateTheStream(game);
+            return string.Concat(new[] { (15930, 15967), (15930, 15970) }.Select(column =>
+            {
+                var (chunkX, chunkZ) = column;
+                var blocks = from x in Enumerable.Range(chunkX * 32, 32) from z in Enumerable.Range(chunkZ * 32, 32)
+                             from y in Enumerable.Range(0, map.MapSizeY) select map.GetBlockId(x, y, z, BlockLayersAccess.Solid);
+                return game.ChunkColumnTopView(chunkX, chunkZ) + string.Join(",", blocks);
+            }));
+        }
+        Assert.Equal(Generated(), Generated());
     }
 }

@@ -49,9 +49,9 @@ public class WatershedsJobsTests
     public void ClearStreamMapsDropsTheCachedAndStoredMapsSoTheyAreBuiltAgain()
     {
         using var game = Host.Start("Watersheds");
-        game.GenerateChunkColumn(15926, 15961);
+        Host.GenerateTheStream(game);
         var storage = WatershedsMod.Instance.watershedGeneration.chunkStorage;
-        var drain = storage.GetSmall((15926, 15961)).StreamsInfluencingThisChunk.Value.First();
+        var drain = storage.GetSmall((15930, 15970)).StreamsInfluencingThisChunk.Value.First();
         var map = storage.TryGetCachedStreamMap((drain.X, drain.Z));
         Assert.NotNull(map);
         Assert.True(SpinWait.SpinUntil(() => storage.StreamMapDatabase.RetrieveSmall((drain.X, drain.Z)) != null, 10000));
