@@ -221,7 +221,7 @@ namespace Vintagestory.API.Client
         }
         /// <summary>The selected row; while the list is open, each row with the point a click selects it at.</summary>
         public override string ToString() => "dropdown " + (SelectedIndex >= 0 && SelectedIndex < names.Length ? names[SelectedIndex] : "-")
-            + (listMenu.IsOpened ? " [" + string.Join(" | ", names.Select((n, i) => n + " at " + RowCentre(i).X + "," + RowCentre(i).Y)) + "]" : "");
+            + (listMenu.IsOpened ? " [" + string.Join(" | ", names.Select((n, i) => (Name: n, At: RowCentre(i))).Select(row => $"{row.Name} at {row.At.X},{row.At.Y}")) + "]" : "");
     }
 
     public partial class GuiElementTextButton : GuiElement
