@@ -425,7 +425,7 @@ internal sealed class TerrainSpatialIndex
                 for (int p = 0; p < pools.Count; p++)
                 {
                     MeshDataPool pool = pools[p];
-                    h = unchecked((h ^ (EngineAccess.Locations(pool)!.Count)) * 1099511628211L);
+                    h = unchecked((h ^ (EngineAccess.Locations(pool)?.Count ?? 0)) * 1099511628211L);
                     h = unchecked((h ^ pool.indicesPosition) * 1099511628211L);
                 }
             }
