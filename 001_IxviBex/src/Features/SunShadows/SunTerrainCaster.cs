@@ -27,7 +27,7 @@ internal sealed class SunTerrainCaster
 
     private static readonly int[] SolidPasses = { (int)EnumChunkRenderPass.Opaque, (int)EnumChunkRenderPass.Liquid };
     // Passes drawn with the atlas bound for the alpha test.
-    private static readonly int[] CutoutPasses = { (int)EnumChunkRenderPass.BlendNoCull, (int)EnumChunkRenderPass.TopSoil };
+    private static readonly int[] CutoutPasses = { (int)EnumChunkRenderPass.OpaqueNoCull, (int)EnumChunkRenderPass.BlendNoCull, (int)EnumChunkRenderPass.TopSoil };
 
     // Descending key: nearest the light first.
     private static readonly IComparer<Part> NearestToLightFirst = Comparer<Part>.Create((a, b) => b.Key.CompareTo(a.Key));
