@@ -77,7 +77,8 @@ internal sealed class RoomMaskBaker : IDisposable
 
     /// <summary>
     /// Requests carry the generation they were made under; Drain drops any whose generation differs
-    /// from the current world's.
+    /// from the current world's, except those of a newer published world, which it keeps for that
+    /// world's pass.
     /// </summary>
     private readonly ConcurrentQueue<(long Key, int Generation)> _requests = new ConcurrentQueue<(long, int)>();
     private readonly ConcurrentQueue<Change> _changes = new ConcurrentQueue<Change>();
@@ -104,6 +105,10 @@ internal sealed class RoomMaskBaker : IDisposable
     /// </summary>
     private readonly Dictionary<long, (int Count, long Last)> _pairs = new Dictionary<long, (int, long)>();
     private readonly List<long> _scratchKeys = new List<long>();
+    /// <summary>
+    /// Requests for a newer published world, put back on the queue at the end of Drain.
+    /// </summary>
+    private readonly List<(long Key, int Generation)> _deferred = new List<(long, int)>();
     /// <summary>
     /// Block id → class bits (Solid, Roof), rebuilt by EnsureClasses.
     /// </summary>
@@ -141,7 +146,8 @@ internal sealed class RoomMaskBaker : IDisposable
     private int _drains;
 
     // Published from main: world first, window second. A job stamped for a
-    // generation other than the one being read is discarded.
+    // generation other than the one being read is discarded, unless it is the
+    // newly published one's.
     private volatile World? _world;
     private volatile Window? _window;
 
@@ -501,13 +507,21 @@ internal sealed class RoomMaskBaker : IDisposable
     {
         while (_requests.TryDequeue(out var request))
         {
-            // A request from another generation is dropped without a result.
-            if (request.Generation != world.Generation) continue;
+            // A request from another generation is dropped without a result, unless it belongs to
+            // a newer published world, in which case it waits for that world's pass.
+            if (request.Generation != world.Generation)
+            {
+                if (_world?.Generation == request.Generation) _deferred.Add(request);
+                continue;
+            }
 
             // A cached null is a real entry, so a known miss is answered at once without rebaking.
             if (_cache.TryGetValue(request.Key, out Mask? mask)) Emit(world, request.Key, mask);
             else _dirty.Add(request.Key);
         }
+
+        foreach (var deferred in _deferred) _requests.Enqueue(deferred);
+        _deferred.Clear();
 
         Window? window = _window;
 
