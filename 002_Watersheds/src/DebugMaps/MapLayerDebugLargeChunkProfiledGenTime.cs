@@ -81,13 +81,13 @@ namespace Watersheds.DebugMaps
                         //base the color as a percentage of the maximum time in the pipeline for a single chunk and a selected max millis
                         var profiling = chunk.Profile;
                         var totalTime = profiling.GetTotalTime();
-                        // Total time is capped at 2000 ms before it is turned into a hue.
-                        var effectiveMillis = Math.Min(totalTime, 2000.0);
+                        // Total time is capped at 100 ms before it is turned into a hue.
+                        var effectiveMillis = Math.Min(totalTime, 100.0);
                         var excessUpperHueRange = 90;
 
                         // With valueMin 0 and valueMax 100 the hue is 0.9 per millisecond: 0 ms
                         // gives hue 0, 50 ms gives 45 and 100 ms gives 90. Longer times
-                        // extrapolate past 90 up to the cap.
+                        // share the hue 90 of the cap.
                         var fraction = Normalize(effectiveMillis, excessUpperHueRange, 0, 0, 100);
 
                         int color;
