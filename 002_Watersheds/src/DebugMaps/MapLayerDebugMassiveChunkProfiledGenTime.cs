@@ -97,8 +97,8 @@ public class MapLayerDebugMassiveChunkProfiledGenTime : MapLayerBase
 
                 double totalChunkTime = chunk.Profile.GetTotalTime();
 
-                // Totals above 2000 are capped, so all very slow chunks share one colour.
-                double maxTime = Math.Min(totalChunkTime, 2000);
+                // Totals above 100 are capped, so all very slow chunks share one colour.
+                double maxTime = Math.Min(totalChunkTime, 100);
 
                 // Uses this class's Normalize argument order (valueMin before valueMax): a total
                 // of 0 gives hue 0 and each unit adds 0.9, so a total of 50 gives hue 45.
