@@ -258,13 +258,13 @@ namespace Watersheds.GUI
             if (cellSize <= 0) return;
 
             // Calculate visible region
-            int viewX = -_viewportOffset.X / cellSize;
-            int viewY = -_viewportOffset.Y / cellSize;
-            // The remainder keeps the sign of the offset. Example: X offset -130, 60 px cells:
+            int viewX = (int)Math.Floor(-_viewportOffset.X / (double)cellSize);
+            int viewY = (int)Math.Floor(-_viewportOffset.Y / (double)cellSize);
+            // The first cell starts at or left of the edge. Example: X offset -130, 60 px cells:
             // viewX 2 and offsetX -10, so chunk 2 is drawn at x = -10, partly off the left edge;
-            // an offset of +130 gives viewX -2 and offsetX 10, so chunk -2 starts at x = 10.
-            int offsetX = _viewportOffset.X % cellSize;
-            int offsetY = _viewportOffset.Y % cellSize;
+            // an offset of +130 gives viewX -3 and offsetX -50, so chunk -3 starts at x = -50.
+            int offsetX = _viewportOffset.X + viewX * cellSize;
+            int offsetY = _viewportOffset.Y + viewY * cellSize;
 
             int visibleCells = _gridPanel.Width / cellSize + 2;
             int visibleCellsY = _gridPanel.Height / cellSize + 2;

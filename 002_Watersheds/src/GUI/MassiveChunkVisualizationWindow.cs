@@ -234,12 +234,12 @@ public class MassiveChunkVisualizationWindow : IDisposable
 		var effectiveCellSize = EffectiveCellSize;
 		if (effectiveCellSize <= 0) return;
 
-		int worldStartChunkX = -_viewportOffset.X / effectiveCellSize;
-		int worldStartChunkZ = -_viewportOffset.Y / effectiveCellSize;
-		// The remainder places the first cell: with offset -130 and 60 px cells, region 2 starts
-		// at x = -10, partly off-screen.
-		int viewX = _viewportOffset.X % effectiveCellSize;
-		int viewY = _viewportOffset.Y % effectiveCellSize;
+		int worldStartChunkX = (int)Math.Floor(-_viewportOffset.X / (double)effectiveCellSize);
+		int worldStartChunkZ = (int)Math.Floor(-_viewportOffset.Y / (double)effectiveCellSize);
+		// The first cell starts at or left of the edge: with offset -130 and 60 px cells, region 2
+		// starts at x = -10, partly off-screen; with offset +130, region -3 starts at x = -50.
+		int viewX = _viewportOffset.X + worldStartChunkX * effectiveCellSize;
+		int viewY = _viewportOffset.Y + worldStartChunkZ * effectiveCellSize;
 
 		int gridCellsWide = _gridPanel.Width / effectiveCellSize + 2;
 		int gridCellsHigh = _gridPanel.Height / effectiveCellSize + 2;

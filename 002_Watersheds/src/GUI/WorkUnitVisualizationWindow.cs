@@ -233,7 +233,8 @@ namespace Watersheds.GUI
             // Get viewport bounds in chunk coordinates
             int viewportStartX = -_viewportOffset.X / cellSize;
             // Division truncates toward zero: an offset of -90 at 60 px gives a first chunk of 1
-            // on that axis, the same first column OnPaint computes.
+            // on that axis, as in OnPaint; for a positive offset OnPaint may start one chunk further
+            // left, which the -2 margin below covers.
             int viewportStartZ = -_viewportOffset.Y / cellSize;
 
             // Add safety margin to ensure we get chunks around the entire viewport
@@ -323,12 +324,12 @@ namespace Watersheds.GUI
             if (cellSize <= 0) return; // Safeguard against division by zero
 
             // Calculate visible chunk range based on viewport offset
-            int viewportStartX = -_viewportOffset.X / cellSize;
-            int viewportStartZ = -_viewportOffset.Y / cellSize;
-            // The remainder shifts the first column partly off the panel: an offset of -90 at 60
-            // px gives -30, so chunk 1 is drawn starting at x = -30.
-            int offsetX = _viewportOffset.X % cellSize;
-            int offsetZ = _viewportOffset.Y % cellSize;
+            int viewportStartX = (int)Math.Floor(-_viewportOffset.X / (double)cellSize);
+            int viewportStartZ = (int)Math.Floor(-_viewportOffset.Y / (double)cellSize);
+            // The first column starts at or left of the panel's edge: an offset of -90 at 60 px
+            // gives -30, so chunk 1 is drawn starting at x = -30; +90 draws chunk -2 at x = -30.
+            int offsetX = _viewportOffset.X + viewportStartX * cellSize;
+            int offsetZ = _viewportOffset.Y + viewportStartZ * cellSize;
 
             // Draw enough cells to fill the panel with some overdraw
             int chunksToRenderX = (_gridPanel.Width / cellSize) + 2;
