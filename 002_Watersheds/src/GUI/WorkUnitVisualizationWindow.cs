@@ -261,10 +261,10 @@ namespace Watersheds.GUI
                     }
 
                     // Get corresponding large chunk
-                    int largeX = smallX / 2;
+                    int largeX = smallX >> 1;
                     // Two small chunks per large chunk along each axis, e.g. small (5, 7) maps to
                     // large (2, 3).
-                    int largeZ = smallZ / 2;
+                    int largeZ = smallZ >> 1;
                     // Up to four small cells share one large chunk; checking the snapshot first
                     // means each large chunk is fetched from storage once per refresh.
                     if (!data.HasLargeChunk(largeX, largeZ))
@@ -368,8 +368,8 @@ namespace Watersheds.GUI
             if (workUnit >= WorkUnitDefinitions.LARGE_SLOPE_SAMPLE &&
                 workUnit <= WorkUnitDefinitions.LARGE_FINAL_PREPARATION)
             {
-                int largeX = smallX / 2;
-                int largeZ = smallZ / 2;
+                int largeX = smallX >> 1;
+                int largeZ = smallZ >> 1;
                 return data.GetLargeChunkWorkUnit(largeX, largeZ);
             }
 
