@@ -1,7 +1,8 @@
 // Watersheds' Harmony patches: every target is found in the game, and the suspend hook clears its pause once a
 // suspend that Watersheds' generation keeps waiting on gives up; the vegetation prefixes keep trees and patches out
 // of stream beds while the bank and bed decoration places plants (bank plants no deeper in water than their config
-// allows, aquatic plants in the bed) and stones.
+// allows, aquatic plants in the bed) and stones, and the forest map that the stream bank raises is raised no further
+// by a regen.
 using HarmonyLib;
 using Vintagestory.API.Common;
 using Vintagestory.Common;
@@ -23,6 +24,20 @@ public class PatchesTests
 
         Assert.False(game.Server.Suspend(true, 50));
         Assert.False(WorldgenPauseCoordination.PauseRequested);
+    }
+
+    [Fact]
+    public void ARegenOfTheStreamLeavesTheForestMapAsItsFirstGenerationRaisedIt()
+    {
+        using var game = Host.Start("Watersheds");
+        Host.GenerateTheStream(game);
+        var map = game.Server.ServerApi.WorldMap;
+        int[] forest = map.GetMapRegion(15930 * 32 / map.RegionSize, 15970 * 32 / map.RegionSize).ForestMap.Data;
+        int[] before = forest.ToArray();
+
+        game.MovePlayer("Player1", 15930 * 32 + 8, 130, 15970 * 32 + 8);
+        Assert.Equal("Regenerated 1 chunk columns", game.ServerCommand("/wgen regen 0"));
+        Assert.Equal(before, forest);
     }
 
     [Fact]

@@ -1,6 +1,6 @@
 /*
- * Before the vanilla vegetation pass runs for a chunk, this adds stream-bank strength to the
- * region's forest map at the chunk's four corner pixels, so later forest sampling sees denser
+ * Before the vanilla vegetation pass runs for a chunk, this raises the region's forest map to at
+ * least the stream-bank strength at the chunk's four corner pixels, so later forest sampling sees denser
  * forest near banks. Bank strength is sampled at the chunk corners and scaled by the configured
  * multiplier, and nothing is written if every corner is zero or less. The prefix always returns
  * true, so vanilla generation still runs.
@@ -87,13 +87,13 @@ public class GenVegetationAndPatchesOnChunkColumnGenPatch
 
     /// <summary>
     /// Changes the region's map data in place. Neighbouring chunks share edge pixels, so each of
-    /// them can add to the same pixel.
+    /// them can write the same pixel; the result does not depend on order or repeats.
     /// </summary>
     private static void AddForestMapBoost(IntDataMap2D forestMap, int pixelX, int pixelZ, float boost)
     {
         int pixelIndex = pixelZ * forestMap.Size + pixelX;
         // The boost is scaled to the map's 0..255 range and clamped. For example, an alpha of 0.2
-        // adds 51.
-        forestMap.Data[pixelIndex] = (int)Math.Clamp(forestMap.Data[pixelIndex] + boost * 255f, 0f, 255f);
+        // raises the pixel to at least 51.
+        forestMap.Data[pixelIndex] = Math.Max(forestMap.Data[pixelIndex], (int)Math.Clamp(boost * 255f, 0f, 255f));
     }
 }
