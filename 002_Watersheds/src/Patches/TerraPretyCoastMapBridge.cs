@@ -221,7 +221,11 @@ namespace Watersheds.Patches
             // The default value has Available false, which tells callers there is no coast data.
             if (!Available || mapRegion == null) return default;
 
-            if (!mapRegion.ModMaps.TryGetValue(CoastMapModMapKey, out var coast) || coast?.Data == null)
+            IntDataMap2D coast;
+            bool found;
+            lock (_coastLock)
+                found = mapRegion.ModMaps.TryGetValue(CoastMapModMapKey, out coast);
+            if (!found || coast?.Data == null)
             {
                 // The region is found by division, the same way as for the chunk's offset below.
                 coast = TryBuildLazily(mapRegion, chunkX / regionChunkSize, chunkZ / regionChunkSize);
