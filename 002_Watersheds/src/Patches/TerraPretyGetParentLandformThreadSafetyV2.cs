@@ -131,7 +131,7 @@ namespace Watersheds.Patches
                 unscaledZpos);
             int upliftBlocks = 0;
 
-            if (_weightedHeightFunc != null)
+            if (_weightedHeightFunc != null || _weightedCoastLoweredHeightFunc != null)
             {
                 // Only the opacity the sample does not already carry is applied. For opacity 0.9
                 // and effect 0.2, upliftAmount is 0.7, which CalcUpliftBlocks turns into -25.
