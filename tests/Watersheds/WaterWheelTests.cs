@@ -26,4 +26,21 @@ public class WaterWheelTests
         Assert.True(wheel.FlowRate > 0);
         Assert.NotNull(wheel.PropagationDirection);
     }
+
+    [Fact]
+    public void StreamWaterUnderAnEastFacingWheelTurnsIt()
+    {
+        using var game = Host.Start("Watersheds");
+        var wheelPos = new BlockPos(400, 110, 400);
+        game.PlaceBlock("game:waterwheel-east", wheelPos);
+        var wheel = game.BlockAccessor.GetBlockEntity(wheelPos).GetBehavior<BEBehaviorMPWaterWheel>();
+
+        // One block of stream water under the hub, flowing south along the rim.
+        var pos = wheelPos.DownCopy();
+        game.BlockAccessor.SpawnBlockEntity("StreamWater", pos);
+        ((BlockEntityStreamWater)game.BlockAccessor.GetBlockEntity(pos)).PushVector = new Vec3d(0, 0, 0.05);
+
+        game.Tick(1100);
+        Assert.True(wheel.FlowRate > 0);
+    }
 }

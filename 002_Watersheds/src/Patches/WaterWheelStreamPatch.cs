@@ -104,7 +104,7 @@ public static class WaterWheelStreamPatch {
             int dx = (int)(GameMath.Sin((float)Math.PI * 2f * i / steps) * (radius + 0.5f));
             int dy = (int)(GameMath.Cos((float)Math.PI * 2f * i / steps) * (radius + 0.5f));
 
-            int dz = dy * normalCwZ;
+            int dz = dx * normalCwZ;
             dx *= normalCwX;
 
             if (!StreamWaterCache.TryGet(
