@@ -405,17 +405,26 @@ namespace Watersheds.WorldGen.Storage
             if (streamMap == null)
                 return;
 
-            var pin = pinnedMaps.GetOrAdd(chunkCoordinate, _ => new PinnedMap());
-            lock (pin)
+            while (true)
             {
-                // Only the first pass's map is kept, so a later pass pinning a different instance
-                // adds to the count, but the first map is the one reinstated.
-                if (pin.Map == null)
+                var pin = pinnedMaps.GetOrAdd(chunkCoordinate, _ => new PinnedMap());
+                lock (pin)
                 {
-                    pin.Map = streamMap;
-                }
+                    // A last Unpin may have removed this entry before the lock was taken; start
+                    // over with the entry the dictionary holds now.
+                    if (!pinnedMaps.TryGetValue(chunkCoordinate, out var current) || !ReferenceEquals(current, pin))
+                        continue;
 
-                pin.Count++;
+                    // Only the first pass's map is kept, so a later pass pinning a different instance
+                    // adds to the count, but the first map is the one reinstated.
+                    if (pin.Map == null)
+                    {
+                        pin.Map = streamMap;
+                    }
+
+                    pin.Count++;
+                    return;
+                }
             }
         }
 
