@@ -259,7 +259,8 @@ public class WatershedChunkDatabase : IDisposable
         this.ExecuteWithRetry(connection =>
         {
             using SqliteCommand cmd = new SqliteCommand(@"DELETE FROM ChunkData
-              WHERE X = @X AND Z = @Z", connection);
+              WHERE ChunkScale = @ChunkScale AND X = @X AND Z = @Z", connection);
+            cmd.Parameters.AddWithValue("@ChunkScale", ChunkScale.Small.DbName());
             cmd.Parameters.AddWithValue("@X", chunkCoordinate.x);
             cmd.Parameters.AddWithValue("@Z", chunkCoordinate.z);
             cmd.ExecuteNonQuery();
