@@ -167,7 +167,7 @@ namespace Watersheds.WorldGen.Storage
             int budget = MaxChunksRetiredPerPass;
             foreach (IRetirableChunkCache cache in chunkCaches)
             {
-                if (stopped || budget <= 0) return;
+                if (stopped || budget <= 0) break;
                 ChunkScale scale = cache.Scale;
                 // RetireWhere returns how many entries it retired, and the remaining budget
                 // carries over to the next cache; if this cache retires 8000, the following one
@@ -215,7 +215,7 @@ namespace Watersheds.WorldGen.Storage
             int chunkBudget = MaxChunksRetiredPerPass;
             foreach (IRetirableChunkCache cache in chunkCaches)
             {
-                if (stopped || chunkBudget <= 0) return;
+                if (stopped || chunkBudget <= 0) break;
                 // The budget is spent across caches in array order, so the last caches may only be
                 // flushed on later passes.
                 chunkBudget -= cache.RetireWhere(null, chunkBudget, ChunkDropReason.Idle);
