@@ -183,7 +183,7 @@ public static class MeanderingMath {
         float distAccumulator = 0f;
 
         for (int i = 1; i < pointsLength; i++) {
-            Vector2 currentPos = outputBuffer[outCount - 1];
+            Vector2 currentPos = points[i - 1];
             Vector2 targetPos = points[i];
             float segmentDist = Vector2.Distance(currentPos, targetPos);
 
