@@ -99,7 +99,7 @@ public static class StreamLayerCalc
                 // Example: base 0.5, shape 0.5 and opacity 0.4 give 0.7*65535 = 45874.5, truncated
                 // to 45874, which is above BAND2_THRESHOLD.
                 for (int i = 0; i < brushPixelCount; i++)
-                    scaledKey[i] = (ushort)((tier.KeyBase01[i] + opacity * tier.KeyShape01[i]) * 65535f);
+                    scaledKey[i] = (ushort)(Math.Clamp(tier.KeyBase01[i] + opacity * tier.KeyShape01[i], 0f, 1f) * 65535f);
 
                 float spacing = tier.Spacing;
                 int endIdx = pointsStart + pointsLength;
@@ -117,7 +117,7 @@ public static class StreamLayerCalc
                     // The leftover carries into the next segment, keeping spacing even across
                     // joints. Example: spacing 2 and two segments of length 3 put stamps at 0 and
                     // 2, then at 1 and 3 on the second segment.
-                    while (remainingDist <= segLen)
+                    while (spacing > 0 && remainingDist <= segLen)
                     {
                         // A zero-length segment stamps its start point only while remainingDist is
                         // 0.
