@@ -47,13 +47,15 @@ namespace Watersheds.WorldGen.StreamSystems.StreamMapping
                     var progress = progressU16 / (float)ushort.MaxValue;
                     var sectionWidths = map.ComputeSectionWidths(progress);
                     var isLenientFinal = sectionIndex == numberOfWidthChangeSections - 1;
-                    // Brushes are keyed by the quantized progress alone, so sections on the same
-                    // step reuse one brush. The cache outlives this call and belongs to the
+                    // Brushes are keyed by the quantized progress alone, so non-final sections on
+                    // the same step reuse one brush; the lenient final section's brush is built
+                    // each time and not cached. The cache outlives this call and belongs to the
                     // caller.
-                    if (!brushCache.TryGetValue(progressU16, out var brush))
+                    if (isLenientFinal || !brushCache.TryGetValue(progressU16, out var brush))
                     {
                         brush = StreamMapBase<TCoordinate>.BuildConsolidatedBrush(sectionWidths, isLenientFinal);
-                        brushCache[progressU16] = brush;
+                        if (!isLenientFinal)
+                            brushCache[progressU16] = brush;
                     }
                     StreamLayerCalc.StampConsolidatedSection(points, section.StartIndex, section.Length, window, brush, progressU16, startDistance, pathIndex, winnerKeyPixels, proximityPixels, positionRatioPixels, pathIndexPixels);
                 }
