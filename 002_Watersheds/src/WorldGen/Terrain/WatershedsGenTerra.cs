@@ -783,12 +783,8 @@ public class WatershedsGenTerra : ModStdWorldGen
             blockColumnHeightCache,
             singleStreamBankHeightCache);
 
-        if (watershedChunk?.StreamsInfluencingThisChunk.Value == null)
-        {
-            return;
-        }
-
-        foreach (var streamDrainCoordinate in watershedChunk.StreamsInfluencingThisChunk.Value)
+        // With no small stream list the loop is skipped and the large streams below still run.
+        foreach (var streamDrainCoordinate in watershedChunk?.StreamsInfluencingThisChunk.Value ?? Enumerable.Empty<SmallChunkMapCoordinate>())
         {
             var streamSystem = WatershedGeneration.chunkStorage
                 .GetDrainChunksStream((streamDrainCoordinate.X, streamDrainCoordinate.Z));
