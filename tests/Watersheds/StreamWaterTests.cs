@@ -1,7 +1,8 @@
 // The stream-water stage: a generated column near a stream gets stream water, its push vectors in the
 // "watersheds:streamwater" moddata, and StreamWaterCache serves them once the column is loaded; the same columns come
-// out the same in every start.
+// out the same in every start; the stream's surface water spreads sideways one level lower per block.
 using Vintagestory.API.Common;
+using Vintagestory.API.MathTools;
 using Vintagestory.API.Util;
 using Watersheds.WorldGen.Water;
 using Xunit;
@@ -43,5 +44,26 @@ public class StreamWaterTests
             }));
         }
         Assert.Equal(Generated(), Generated());
+    }
+
+    [Fact]
+    public void SurfaceWaterSpreadsOneLevelLowerPerBlockFromTheStream()
+    {
+        // A full pool one block deep in chunk (100, 100), with the stream's level 7 surface water on it at its centre.
+        using var game = Host.Start("Watersheds");
+        var world = game.Server.ServerApi.World.BlockAccessor;
+        int y = Watersheds.WatershedsMod.SeaLevel, centre = 100 * 32 + 16;
+        int water = game.BlockByCode(new AssetLocation("game", "water-still-7")).BlockId;
+        for (int x = centre - 7; x <= centre + 7; x++)
+            for (int z = centre - 7; z <= centre + 7; z++)
+                world.SetBlock(water, new BlockPos(x, y - 1, z), BlockLayersAccess.Fluid);
+        world.SetBlock(water, new BlockPos(centre, y, centre), BlockLayersAccess.Fluid);
+
+        var accessor = new Vintagestory.Common.WorldGenBlockAccessorStandIn(game.Server);
+        new CrossChunkWaterSpreadingSystem(game.Server.ServerApi).SpreadSurfaceWaterInChunk(100, 100, [new BlockPos(centre, y, centre)], accessor);
+
+        for (int dx = -6; dx <= 6; dx++)
+            for (int dz = Math.Abs(dx) - 6; dz <= 6 - Math.Abs(dx); dz++)
+                Assert.Equal(7 - Math.Abs(dx) - Math.Abs(dz), accessor.GetBlock(new BlockPos(centre + dx, y, centre + dz), BlockLayersAccess.Fluid).LiquidLevel);
     }
 }

@@ -165,8 +165,13 @@ namespace Watersheds.WorldGen.Water
             {
                 var neighbor = neighbors[i];
 
-                // Skip already processed positions
-                if (processedPositions.Contains(neighbor))
+                // Skip already processed positions, unless this step would raise water held there
+                Block processedFluid = processedPositions.Contains(neighbor)
+                    ? blockAccessor.GetBlock(neighbor, BlockLayersAccess.Fluid)
+                    : null;
+                if (processedPositions.Contains(neighbor)
+                    && !(processedFluid != null && processedFluid.IsLiquid()
+                         && processedFluid.LiquidLevel < spreadLevel))
                     continue;
 
                 string flowDirection = flowDirections[i];
@@ -195,7 +200,7 @@ namespace Watersheds.WorldGen.Water
                 // Process same-chunk neighbor
                 processedPositions.Add(neighbor.Copy());
                 // The neighbor is marked processed before the placement attempt, so if placement
-                // fails, no other direction retries it in this pass.
+                // fails, it is retried in this pass only by a step carrying a higher level.
                 bool neighborPlaced = TryPlaceWaterAt(neighbor, spreadLevel, flowDirection,
                                                       source.IsRapids, blockAccessor);
 
@@ -218,7 +223,7 @@ namespace Watersheds.WorldGen.Water
             IWorldGenBlockAccessor blockAccessor)
         {
             // Only air in the solid layer can take water; a null block counts as blocked.
-            Block targetBlock = blockAccessor.GetBlock(targetPos);
+            Block targetBlock = blockAccessor.GetBlock(targetPos, BlockLayersAccess.Solid);
             if (targetBlock == null || targetBlock.BlockMaterial != EnumBlockMaterial.Air)
                 return false;
 
@@ -313,7 +318,7 @@ namespace Watersheds.WorldGen.Water
             while (spreadStack.Count > 0)
             {
                 // The stack pops last-in first-out, so spreading runs depth-first; positions one
-                // seed's spread has marked are skipped by later seeds.
+                // seed's spread has marked are skipped by later seeds unless they bring a higher level.
                 var current = spreadStack.Pop();
                 TrySpreadToNeighbors(current, spreadStack, processedPositions, blockAccessor,
                                     chunkX, chunkZ);
