@@ -89,7 +89,7 @@ public class LargeWatershedChunk : WatershedChunk
             // The array keeps the order returned by Coordinate.GetContainedSmallChunks. Each chunk
             // is brought to at least SmallSlopeSample before it is stored.
             var smallChunkCoords = Coordinate.GetContainedSmallChunks();
-            _containedSmallChunks = new SmallWatershedChunk[4];
+            var containedSmallChunks = new SmallWatershedChunk[4];
             for (int i = 0; i < 4; i++)
             {
                 var smallCoord = smallChunkCoords[i];
@@ -105,8 +105,9 @@ public class LargeWatershedChunk : WatershedChunk
                     throw new Exception($"Failed to load small chunk {smallCoord} for large chunk {Coordinate}. Chunk is null (out of bounds).");
                 }
 
-                _containedSmallChunks[i] = containedSmall;
+                containedSmallChunks[i] = containedSmall;
             }
+            _containedSmallChunks = containedSmallChunks;
         }
 
         return _containedSmallChunks;
