@@ -1,10 +1,11 @@
-// Watersheds' Harmony patches: every target is found in the game, and the suspend hook clears its pause once a
-// suspend that Watersheds' generation keeps waiting on gives up; the vegetation prefixes keep trees and patches out
-// of stream beds while the bank and bed decoration places plants (bank plants no deeper in water than their config
-// allows, aquatic plants in the bed) and stones, and the forest map that the stream bank raises is raised no further
-// by a regen.
+// Watersheds' Harmony patches: every target is found in the game, Watersheds' generation is ready for a suspend (its
+// pause holds until the resume), and the suspend hook clears its pause once a suspend that another system keeps
+// waiting on gives up; the vegetation prefixes keep trees and patches out of stream beds while the bank and bed
+// decoration places plants (bank plants no deeper in water than their config allows, aquatic plants in the bed) and
+// stones, and the forest map that the stream bank raises is raised no further by a regen.
 using HarmonyLib;
 using Vintagestory.API.Common;
+using Vintagestory.API.Server;
 using Vintagestory.Common;
 using Watersheds.Config;
 using Watersheds.Patches;
@@ -22,6 +23,12 @@ public class PatchesTests
         Assert.Contains("ServerSystemSupplyChunks.runGenerators", patched);
         Assert.Contains("ServerMain.Suspend", patched);
 
+        Assert.True(game.Server.Suspend(true, 50));
+        Assert.True(WorldgenPauseCoordination.PauseRequested);
+        Assert.True(game.Server.Suspend(false));
+        Assert.False(WorldgenPauseCoordination.PauseRequested);
+
+        game.Server.eventManager.ServerSuspend += () => EnumSuspendState.Wait;
         Assert.False(game.Server.Suspend(true, 50));
         Assert.False(WorldgenPauseCoordination.PauseRequested);
     }

@@ -406,7 +406,7 @@ public class WatershedGeneration : IDisposable
   /// </summary>
   private EnumSuspendState OnServerSuspend()
   {
-    return EnumSuspendState.Wait;
+    return EnumSuspendState.Ready;
   }
 
   /// <summary>
