@@ -4,6 +4,7 @@ using Watersheds;
 using Watersheds.Config;
 using Watersheds.WorldGen;
 using Watersheds.WorldGen.Coordinates;
+using Watersheds.WorldGen.StreamSystems;
 using Watersheds.WorldGen.WatershedChunks;
 using Watersheds.WorldGen.WatershedGenerationPipeline;
 using Watersheds.WorldGen.WatershedGenerationPipeline.PathingStages.Small;
@@ -104,6 +105,9 @@ public class WaterFlowTests
     {
         public bool Feeds(SmallWatershedChunk adjacent, SmallWatershedChunk current, int angleTowardsCurrent)
             => IsValidFlow(adjacent, current, angleTowardsCurrent, out _);
+
+        public double Score(SmallChunkMapCoordinate current, SmallChunkMapCoordinate candidate, SmallChunkMapCoordinate drain, int depth)
+            => EvaluatePathWithLookahead(current, candidate, drain, new StreamSystem<SmallChunkMapCoordinate>(new StreamChunkSection<SmallChunkMapCoordinate>(drain, 0, 0)), 1, depth, []);
     }
 
     [Fact]
@@ -133,5 +137,23 @@ public class WaterFlowTests
         Assert.False(pathing.Feeds(lakeWest, drain, 180));
         // A neighbour heading away feeds nothing.
         Assert.False(pathing.Feeds(drain, drainEast, 180));
+    }
+
+    [Fact]
+    public void ALookaheadScoreFollowsTheDrainOfTheStreamThatAsks()
+    {
+        using var game = Host.Start("Watersheds");
+        var gen = WatershedsMod.Instance.watershedGeneration;
+        var candidate = Chunk(gen, 19, 5, 0, 3);
+        new ExecutorFactory(game.Server.ServerApi, 512, null).GetExecutor(WorkUnitDefinitions.SMALL_DRAIN_PRESSURE).Execute(candidate, WorkUnitDefinitions.SMALL_DRAIN_PRESSURE, new Context(gen));
+        double flow = candidate.WaterFlowData!.CurrentLastFlowStage!.Magnitude;
+        Assert.True(flow > 0);
+
+        // The same candidate, depth and iteration for two streams topped at (20, 5): the step west leads away
+        // from a drain in the east and toward a drain in the west.
+        var pathing = new Pathing { watershedGeneration = gen };
+        int lastDepth = WatershedsConfigAccess.PATHING_LOOKAHEAD_DEPTH - 1;
+        Assert.Equal(flow * WatershedsConfigAccess.PATHING_AWAY_FROM_DRAIN_SCALAR, pathing.Score(new(20, 5), new(19, 5), new(30, 5), lastDepth), 4);
+        Assert.Equal(flow, pathing.Score(new(20, 5), new(19, 5), new(10, 5), lastDepth), 4);
     }
 }

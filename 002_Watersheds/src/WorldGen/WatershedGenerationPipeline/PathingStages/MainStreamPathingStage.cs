@@ -77,8 +77,8 @@ public abstract class MainStreamPathingStage<TCoordinate, TChunk, TPathingData, 
     protected abstract string GetStreamPathingDataInitKeyPrefix();
     protected abstract void SetIsDrainAreaLargeEnough(TPathingData data, bool value);
 
-    /// <summary>Caches path scores (candidateCoordinate, depth, streamIterationIndex) for one pathing run, keyed by how many steps ahead we look</summary>
-    protected readonly ConcurrentDictionary<(TCoordinate Coordinate, int Depth, int StreamIterationIndex), double> pathScoreCache = new();
+    /// <summary>Caches path scores (candidateCoordinate, the chunk it is entered from, the stream's drain and top, depth, streamIterationIndex) for one pathing run, keyed by how many steps ahead we look; the chunk it is entered from and the drain set its direction scalar, and the stream its fold checks</summary>
+    protected readonly ConcurrentDictionary<(TCoordinate Coordinate, TCoordinate Source, TCoordinate Drain, TCoordinate Top, int Depth, int StreamIterationIndex), double> pathScoreCache = new();
 
     // Per-run cache of parent stream path cells per coarser connection target, keyed by the stable scale enum value
     private readonly ConcurrentDictionary<(int StableId, int X, int Z), HashSet<(int CellX, int CellZ)>> parentPathCellCache = new();
@@ -601,7 +601,7 @@ public abstract class MainStreamPathingStage<TCoordinate, TChunk, TPathingData, 
     protected virtual double EvaluatePathWithLookahead(TCoordinate currentCoordinate, TCoordinate candidateCoordinate, TCoordinate drainCoordinate, TStreamSystem streamSystem, int streamIterationIndex, int currentDepth, HashSet<TCoordinate> visitedInPath)
     {
         // depth and iteration are part of the key even though the path is built outward from the top, because the eligibility rules and therefore the children's score differ at each iteration
-        var cacheKey = (candidateCoordinate, currentDepth, streamIterationIndex);
+        var cacheKey = (candidateCoordinate, currentCoordinate, drainCoordinate, GetTopOfMainStream(streamSystem), currentDepth, streamIterationIndex);
         // Cached entries are reused without regard to which visited set produced them.
         if (pathScoreCache.TryGetValue(cacheKey, out var cachedScore))
             return cachedScore;
