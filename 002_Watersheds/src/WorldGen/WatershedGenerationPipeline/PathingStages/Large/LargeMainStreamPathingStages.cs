@@ -1,6 +1,7 @@
 /*
  * Wraps LargeMainStreamPathingGeneration as a pipeline stage for large chunks. It loads the chunk,
- * reports out-of-bounds coordinates and runs a single pathing iteration on it.
+ * reports out-of-bounds coordinates and runs one pathing iteration on it, or, as a whole stage, each
+ * iteration in order.
  */
 using System;
 using Watersheds.Config;
@@ -16,10 +17,15 @@ public class LargeMainStreamPathingStages : WatershedGenStage<LargeChunkMapCoord
     public override TryCompleteStageResult TryCompleteStage(LargeChunkMapCoordinate chunkCoordinate,
         WatershedGeneration watershedGeneration)
     {
-        // Running the stage as a whole runs only the last iteration index. A distance of 8 runs
-        // iteration 7.
-        int iterationIndex = WatershedsConfigAccess.MAIN_STREAM_PATH_ITERATION_DISTANCE - 1;
-        return TryCompleteIteration(chunkCoordinate, watershedGeneration, iterationIndex);
+        // Running the stage as a whole runs every iteration index in order. A distance of 8 runs
+        // iterations 0 to 7.
+        for (int iterationIndex = 0; iterationIndex < WatershedsConfigAccess.MAIN_STREAM_PATH_ITERATION_DISTANCE; iterationIndex++)
+        {
+            TryCompleteStageResult result = TryCompleteIteration(chunkCoordinate, watershedGeneration, iterationIndex);
+            if (result != TryCompleteStageResult.Completed)
+                return result;
+        }
+        return TryCompleteStageResult.Completed;
     }
 
     public TryCompleteStageResult TryCompleteIteration(LargeChunkMapCoordinate chunkCoordinate,

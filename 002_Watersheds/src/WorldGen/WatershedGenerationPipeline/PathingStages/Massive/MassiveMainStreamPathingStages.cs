@@ -1,7 +1,7 @@
 /*
  * Massive-scale counterpart of the small pathing stage: it loads a massive chunk and runs one
  * pathing iteration through a single reused MassiveMainStreamPathingGeneration. TryCompleteStage
- * jumps straight to the last iteration index, while TryCompleteIteration serves the executor's
+ * runs every iteration index in order, while TryCompleteIteration serves the executor's
  * per-work-unit calls.
  */
 using System;
@@ -18,9 +18,16 @@ namespace Watersheds.WorldGen.WatershedGenerationPipeline.PathingStages.Massive
 
         public override TryCompleteStageResult TryCompleteStage(MassiveChunkMapCoordinate chunkCoordinate, WatershedGeneration watershedGeneration)
         {
-            // With MAIN_STREAM_PATH_ITERATION_DISTANCE of 8, the single call targets iteration 7.
-            var target = WatershedsConfigAccess.MAIN_STREAM_PATH_ITERATION_DISTANCE - 1;
-            return TryCompleteIteration(chunkCoordinate, watershedGeneration, target);
+            // Every iteration from 0 to MAIN_STREAM_PATH_ITERATION_DISTANCE - 1 is run in order.
+            for (var target = 0; target < WatershedsConfigAccess.MAIN_STREAM_PATH_ITERATION_DISTANCE; target++)
+            {
+                var iterationResult = TryCompleteIteration(chunkCoordinate, watershedGeneration, target);
+                if (iterationResult != TryCompleteStageResult.Completed)
+                {
+                    return iterationResult;
+                }
+            }
+            return TryCompleteStageResult.Completed;
         }
 
         public TryCompleteStageResult TryCompleteIteration(

@@ -24,10 +24,16 @@ namespace Watersheds.WorldGen.WatershedGenerationPipeline.PathingStages.Small
 
         public override TryCompleteStageResult TryCompleteStage(SmallChunkMapCoordinate chunkCoordinate, WatershedGeneration watershedGeneration)
         {
-            // Targets the last iteration index directly; with MAIN_STREAM_PATH_ITERATION_DISTANCE
-            // of 8 this is index 7.
-            var target = WatershedsConfigAccess.MAIN_STREAM_PATH_ITERATION_DISTANCE - 1;
-            return TryCompleteIteration(chunkCoordinate, watershedGeneration, target);
+            // Every iteration from 0 to MAIN_STREAM_PATH_ITERATION_DISTANCE - 1 is run in order.
+            for (var target = 0; target < WatershedsConfigAccess.MAIN_STREAM_PATH_ITERATION_DISTANCE; target++)
+            {
+                var iterationResult = TryCompleteIteration(chunkCoordinate, watershedGeneration, target);
+                if (iterationResult != TryCompleteStageResult.Completed)
+                {
+                    return iterationResult;
+                }
+            }
+            return TryCompleteStageResult.Completed;
         }
 
         public TryCompleteStageResult TryCompleteIteration(
