@@ -1402,12 +1402,13 @@ public class WorkCoordinator : IWorkCoordinatorContext, IDisposable, IWavefrontB
                 }
             }
 
-            // Same scale as the item.
+            // Same scale as the item, or its child scale across that edge.
             {
                 // A neighbour that storage does not return is waited on at the full required unit.
-                var neighbor = GetChunk(baseChunkX, baseChunkZ, itemScale);
+                var (neighborX, neighborZ) = NeighbourCoordinateAtScale(item, dx, dz, requiredScale);
+                var neighbor = GetChunk(neighborX, neighborZ, requiredScale);
                 if (neighbor is null || neighbor.CompletedWorkUnit < requiredNeighborUnit)
-                    yield return new WorkItem(baseChunkX, baseChunkZ, requiredNeighborUnit);
+                    yield return new WorkItem(neighborX, neighborZ, requiredNeighborUnit);
             }
         }
     }
