@@ -703,8 +703,9 @@ namespace Watersheds.WorldGen.WatershedGenerationPipeline.WorkQueue.WorkRegions
 
         /// <summary>
         /// Atomically lowers the cached earliest work unit to <paramref name="workUnit"/> when that
-        /// value is smaller than the current cache. Thread-safe: only the lower candidate wins, so
-        /// the cache can never end up higher than the lowest id of a non-empty region.
+        /// value is smaller than the current cache, if that is known. Thread-safe: only the lower
+        /// candidate wins, so the cache can never end up higher than the lowest id of a non-empty
+        /// region.
         /// </summary>
         private void LowerEarliestWorkUnitTo(int workUnit)
         {
@@ -712,8 +713,8 @@ namespace Watersheds.WorldGen.WatershedGenerationPipeline.WorkQueue.WorkRegions
             int observed = Volatile.Read(ref _earliestWorkUnit);
             // Only a smaller candidate replaces the cache. With the cache at 5, a push at level 2
             // sets it to 2, and a racing push at level 3 then rereads 2 and stops. An unknown
-            // cache (int.MaxValue) is lowered by any level.
-            while (workUnit < observed)
+            // cache (int.MaxValue) is left unknown, so the next lookup scans all levels.
+            while (workUnit < observed && observed != EARLIEST_UNKNOWN)
             {
                 int prior = Interlocked.CompareExchange(ref _earliestWorkUnit, workUnit, observed);
                 if (prior == observed)
