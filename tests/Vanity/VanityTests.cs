@@ -146,6 +146,19 @@ public class VanityTests
     }
 
     [Fact]
+    public void ConfigFilesLackingAGearTypeStillWork()
+    {
+        // Both files were written before Waist existed; Player1's file names two types only.
+        var mask = Enum.GetValues<EnumGearType>().Where(t => t != EnumGearType.Waist).ToDictionary(t => t.ToString(), t => true);
+        string dataPath = Host.DataFolder(("Vanity-Server.json", JsonConvert.SerializeObject(mask)), ("Vanity.json", "{ \"ArmorBody\": false, \"Waist\": false }"));
+        using var game = StandInGame.Start(Host.Mods("Vanity"), dataPath: dataPath);
+        var bob = game.JoinPlayer("Bob");
+        Assert.DoesNotContain("BodyArmor", ShapeOf(bob, "Player1"));
+        Assert.Contains("Backpack", ShapeOf(bob, "Player1"));
+        Assert.All(OpenOptions(game.Client), s => Assert.True(s.Enabled));
+    }
+
+    [Fact]
     public void WithoutTheModOnTheServerEverythingMayBeHidden()
     {
         var mask = Enum.GetValues<EnumGearType>().ToDictionary(t => t.ToString(), t => false);

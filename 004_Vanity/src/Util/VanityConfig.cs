@@ -44,8 +44,8 @@ namespace Vanity.Util
         }
 
         /// <summary>
-        /// Uses the dictionary indexer, so a loaded file that lacks a gear type throws
-        /// KeyNotFoundException for that type.
+        /// Uses the dictionary indexer. FromFile fills in any gear type that the loaded file lacks,
+        /// using the default of visible.
         /// </summary>
         public bool IsGearVisible(EnumGearType type) => visible[type];
 
@@ -105,6 +105,9 @@ namespace Vanity.Util
                 defaultConfig.Store();
 				return defaultConfig;
             }
+
+            foreach (EnumGearType type in Enum.GetValues<EnumGearType>())
+                visible.TryAdd(type, true);
 
             return new(api, fileName, visible);
         }
