@@ -27,11 +27,11 @@ namespace DarkVision
             config.LightSourceAdaptationCap = Math.Clamp(config.LightSourceAdaptationCap, 0f, 1f);
             config.MinHeldLightLevel = Math.Clamp(config.MinHeldLightLevel, 0f, 32f);
 
-            // MinUnadaptationBrightnessLevel is kept at least 0.1 above MinBrightnessLevel. With
+            // MinUnadaptationBrightnessLevel is kept at least 0.1 above MinBrightnessLevel, within the cap of 32. With
             // MinBrightnessLevel 5 and a file value of 4, Max(5.1, 4) gives 5.1, which the clamp
             // then keeps.
             float minUnadaptation = Math.Max(config.MinBrightnessLevel + 0.1f, config.MinUnadaptationBrightnessLevel);
-            config.MinUnadaptationBrightnessLevel = Math.Clamp(minUnadaptation, config.MinBrightnessLevel + 0.1f, 32f);
+            config.MinUnadaptationBrightnessLevel = Math.Clamp(minUnadaptation, Math.Min(config.MinBrightnessLevel + 0.1f, 32f), 32f);
 
             // MaxUnadaptationLightLevel is kept at or above the value corrected just above, so the
             // three levels stay in order. Continuing the example, a file value of 3 becomes 5.1.

@@ -77,6 +77,15 @@ public class DarkVisionTests
     }
 
     [Fact]
+    public void MinBrightnessAtItsCapOf32IsValidated()
+    {
+        using var game = Start(dir => File.WriteAllText(Path.Combine(dir, "darkvision.yaml"), Yaml("min-brightness-level: 40")));
+        string dump = Dump(game);
+        Assert.Contains("= 32 ", DumpLine(dump, "min-brightness-level"));
+        Assert.Contains("= 32 ", DumpLine(dump, "min-unadaptation-brightness-level"));
+    }
+
+    [Fact]
     public void ServerSendsItsGameplaySettingsAndTheClientFollowsThemOnlyWhileEnforced()
     {
         using var game = Start();
