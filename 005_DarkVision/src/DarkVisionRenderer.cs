@@ -242,9 +242,9 @@ namespace DarkVision
 
             // -------- Compute streaks addon (ping-pong spatial blur pipeline) --------
             var glowTexId = DarkVisionMod.CapturedGlowTexId;
-            // Streaks run only when the blur shader and all streak buffers exist and DarkVisionMod
+            // Streaks run only when both streak shaders and all streak buffers exist and DarkVisionMod
             // has captured a glow texture ID above zero. Otherwise only the grading is drawn.
-            if (streaksBlurShader != null && streaksFbos[0] != null && streaksCompositeFbo != null && streaksSeedFbo != null && glowTexId > 0)
+            if (streaksBlurShader != null && streaksShader != null && streaksFbos[0] != null && streaksCompositeFbo != null && streaksSeedFbo != null && glowTexId > 0)
             {
                 // Remembered so that the final composite returns to whatever framebuffer was bound
                 // when streak work began.
