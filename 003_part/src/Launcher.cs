@@ -18,7 +18,7 @@ internal class Launcher {
     /// Must stay uppercase with no separators, because the computed hash is formatted that way and
     /// compared case-sensitively.
     /// </summary>
-    const string ExpectedSha256 = "0D6F382BA56C749F9C7D4CD0B6E2A84B212E6E118EC8DC57B37A9FD5C0D4CE38";
+    const string ExpectedSha256 = "B9FE71B5B817C003331A50C74CF556599CAFD5651445092BA51C834A074F9200";
 
     static int Main(string[] args) {
         // Only one exact argument turns on verify mode; any other arguments lead to a full
