@@ -166,13 +166,12 @@ namespace Watersheds.WorldGen.Water
                 var neighbor = neighbors[i];
 
                 // Skip already processed positions, unless this step would raise water held there
-                Block processedFluid = processedPositions.Contains(neighbor)
-                    ? blockAccessor.GetBlock(neighbor, BlockLayersAccess.Fluid)
-                    : null;
-                if (processedPositions.Contains(neighbor)
-                    && !(processedFluid != null && processedFluid.IsLiquid()
-                         && processedFluid.LiquidLevel < spreadLevel))
-                    continue;
+                if (processedPositions.Contains(neighbor))
+                {
+                    Block processedFluid = blockAccessor.GetBlock(neighbor, BlockLayersAccess.Fluid);
+                    if (processedFluid == null || !processedFluid.IsLiquid() || processedFluid.LiquidLevel >= spreadLevel)
+                        continue;
+                }
 
                 string flowDirection = flowDirections[i];
 
