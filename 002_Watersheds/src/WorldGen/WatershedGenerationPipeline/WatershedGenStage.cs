@@ -23,6 +23,24 @@ public abstract class WatershedGenStage<TCoordinate, TChunk>
     );
 
     /// <summary>
+    /// Runs iterations 0 to iterationCount - 1 in order and stops at the first that does not
+    /// complete, returning its result; a stage whose work is iterated completes as a whole this way.
+    /// </summary>
+    protected static TryCompleteStageResult CompleteIterationsInOrder(
+        int iterationCount,
+        Func<int, TryCompleteStageResult> tryCompleteIteration
+    )
+    {
+        for (int iterationIndex = 0; iterationIndex < iterationCount; iterationIndex++)
+        {
+            TryCompleteStageResult result = tryCompleteIteration(iterationIndex);
+            if (result != TryCompleteStageResult.Completed)
+                return result;
+        }
+        return TryCompleteStageResult.Completed;
+    }
+
+    /// <summary>
     /// Picks the storage getter that matches the coordinate's scale; the out chunk is always
     /// assigned, and it is null exactly when the result is OutOfBounds.
     /// </summary>

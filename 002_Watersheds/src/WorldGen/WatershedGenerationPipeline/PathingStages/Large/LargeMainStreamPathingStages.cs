@@ -19,13 +19,8 @@ public class LargeMainStreamPathingStages : WatershedGenStage<LargeChunkMapCoord
     {
         // Running the stage as a whole runs every iteration index in order. A distance of 8 runs
         // iterations 0 to 7.
-        for (int iterationIndex = 0; iterationIndex < WatershedsConfigAccess.MAIN_STREAM_PATH_ITERATION_DISTANCE; iterationIndex++)
-        {
-            TryCompleteStageResult result = TryCompleteIteration(chunkCoordinate, watershedGeneration, iterationIndex);
-            if (result != TryCompleteStageResult.Completed)
-                return result;
-        }
-        return TryCompleteStageResult.Completed;
+        return CompleteIterationsInOrder(WatershedsConfigAccess.MAIN_STREAM_PATH_ITERATION_DISTANCE,
+            iterationIndex => TryCompleteIteration(chunkCoordinate, watershedGeneration, iterationIndex));
     }
 
     public TryCompleteStageResult TryCompleteIteration(LargeChunkMapCoordinate chunkCoordinate,

@@ -25,15 +25,8 @@ namespace Watersheds.WorldGen.WatershedGenerationPipeline.PathingStages.Small
         public override TryCompleteStageResult TryCompleteStage(SmallChunkMapCoordinate chunkCoordinate, WatershedGeneration watershedGeneration)
         {
             // Every iteration from 0 to MAIN_STREAM_PATH_ITERATION_DISTANCE - 1 is run in order.
-            for (var target = 0; target < WatershedsConfigAccess.MAIN_STREAM_PATH_ITERATION_DISTANCE; target++)
-            {
-                var iterationResult = TryCompleteIteration(chunkCoordinate, watershedGeneration, target);
-                if (iterationResult != TryCompleteStageResult.Completed)
-                {
-                    return iterationResult;
-                }
-            }
-            return TryCompleteStageResult.Completed;
+            return CompleteIterationsInOrder(WatershedsConfigAccess.MAIN_STREAM_PATH_ITERATION_DISTANCE,
+                target => TryCompleteIteration(chunkCoordinate, watershedGeneration, target));
         }
 
         public TryCompleteStageResult TryCompleteIteration(
