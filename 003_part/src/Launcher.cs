@@ -18,7 +18,7 @@ internal class Launcher {
     /// Must stay uppercase with no separators, because the computed hash is formatted that way and
     /// compared case-sensitively.
     /// </summary>
-    const string ExpectedSha256 = "B9FE71B5B817C003331A50C74CF556599CAFD5651445092BA51C834A074F9200";
+    const string ExpectedSha256 = "926653BF728CAEB2E240E99DCE177FD360136B9740FA8027A6587312AF374CFF";
 
     static int Main(string[] args) {
         // Only one exact argument turns on verify mode; any other arguments lead to a full
