@@ -213,6 +213,10 @@ public abstract class MainStreamConflictResolver<TCoordinate, TStreamSystem, TSt
         double originalTotalFlow = GetTotalFlow(weakerStreamToRecalculate);
         var originalSource = GetTopOfMainStreamCoordinate(weakerStreamToRecalculate);
 
+        // Remove this stream from chunk influences since it will get re-validated. This is done
+        // before the cut, so the chunks around the cut-off tail lose its influence too.
+        RemoveStreamFromChunks(weakerStreamToRecalculate);
+
         // The section at truncateAtIndex is read right afterwards, and the new length is counted
         // as truncateAtIndex + 1, so the cut must keep that index.
         TruncateContainerAt(container, truncateAtIndex);
@@ -236,9 +240,6 @@ public abstract class MainStreamConflictResolver<TCoordinate, TStreamSystem, TSt
             originalLength, newLength);
         AddReceivedTruncation(weakerStreamToRecalculate, truncationEvent);
         AddCausedTruncation(causingStream, truncationEvent);
-
-        // Remove this stream from chunk influences since it will get re-validated
-        RemoveStreamFromChunks(weakerStreamToRecalculate);
     }
 
     private double SumSectionFlows(TMainStreamContainer container, int lastIndex)

@@ -314,6 +314,8 @@ public class LargeMainStreamConflictResolver(WatershedGeneration watershedGenera
         }
 
         MainStreamChunkCoordinatesContainer<LargeChunkMapCoordinate> container = largeStream.MainStreamChunkCoordinatesContainer;
+        // Influence is removed along the whole path before the cut, tail included.
+        RemoveStreamFromChunks(largeStream);
         // The reads below assume that index targetConflictIndex still exists after TruncateAt,
         // because it becomes the new top of the main stream.
         container.TruncateAt(targetConflictIndex);
@@ -329,7 +331,6 @@ public class LargeMainStreamConflictResolver(WatershedGeneration watershedGenera
         // Clears the conflict map, because it was built against the longer path that no longer
         // exists.
         largeStream.ConflictingStreams = null;
-        RemoveStreamFromChunks(largeStream);
         return true;
     }
 

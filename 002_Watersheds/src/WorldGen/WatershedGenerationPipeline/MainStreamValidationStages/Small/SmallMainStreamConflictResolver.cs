@@ -325,6 +325,8 @@ public class SmallMainStreamConflictResolver : MainStreamConflictResolver<
             return false;
 
         var container = smallStream.MainStreamChunkCoordinatesContainer;
+        // Influence is removed along the whole path before the cut, tail included.
+        RemoveStreamFromChunks(smallStream);
         // Index truncationIndex is read right after the cut, so the container keeps sections 0
         // through truncationIndex.
         container.TruncateAt(truncationIndex);
@@ -343,7 +345,6 @@ public class SmallMainStreamConflictResolver : MainStreamConflictResolver<
         smallStream.ConflictingStreams = null;
         // Completion is not set here. The stream stays unvalidated, and the caller returns
         // NeedsRestart so it is checked again in its shorter form.
-        RemoveStreamFromChunks(smallStream);
         return true;
     }
 
