@@ -26,12 +26,12 @@ public static class Host
         return data;
     }
 
-    /// <summary>The land stream the tests use: the lake shore it drains into (15930 15967) first, so that the stream is
-    /// pathed, then the column on the stream (15930 15970), which is returned.</summary>
+    /// <summary>The land stream the tests use: a shore of the lake it drains into (15930 15967) first, so that the stream
+    /// is pathed, then the column on the stream (15932 15970), which is returned.</summary>
     public static Vintagestory.API.Server.IServerChunk[] GenerateTheStream(StandInGame game)
     {
         game.GenerateChunkColumn(15930, 15967);
-        return game.GenerateChunkColumn(15930, 15970);
+        return game.GenerateChunkColumn(15932, 15970);
     }
 
     /// <summary>A new content mod folder: its modinfo.json and the given assets (path under assets/, text).</summary>

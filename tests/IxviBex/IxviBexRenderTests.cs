@@ -290,11 +290,11 @@ public class IxviBexRenderTests
         Assert.True(near.ContainsKey("deferredlightshadow"));
         Assert.True(near.ContainsKey("mechshadowmap"));
         Host.GenerateTheStream(game);
-        game.MovePlayer(client.Player.PlayerName, 509771.5, 121, 511056.5);
+        game.MovePlayer(client.Player.PlayerName, 509850.5, 137, 511044.5);
         game.RenderFrames(10);
-        game.MovePlayer(client.Player.PlayerName, 509771.5, 119, 511056.5);
+        game.MovePlayer(client.Player.PlayerName, 509850.5, 135, 511044.5);
         game.RenderFrames(10);
-        game.MovePlayer(client.Player.PlayerName, 509771.5, 119, 511057.5);
+        game.MovePlayer(client.Player.PlayerName, 509850.5, 135, 511045.5);
         var used = ProgramsUsed(game.RenderFrames(10));
         Assert.DoesNotContain(game.Lines, l => l.Contains("[IxviBex]") && (l.Contains("failed") || l.Contains("[Error]") || l.Contains("no ") && l.Contains("composite")));
 

@@ -39,10 +39,10 @@ public class PatchesTests
         using var game = Host.Start("Watersheds");
         Host.GenerateTheStream(game);
         var map = game.Server.ServerApi.WorldMap;
-        int[] forest = map.GetMapRegion(15930 * 32 / map.RegionSize, 15970 * 32 / map.RegionSize).ForestMap.Data;
+        int[] forest = map.GetMapRegion(15932 * 32 / map.RegionSize, 15970 * 32 / map.RegionSize).ForestMap.Data;
         int[] before = forest.ToArray();
 
-        game.MovePlayer("Player1", 15930 * 32 + 8, 130, 15970 * 32 + 8);
+        game.MovePlayer("Player1", 15932 * 32 + 8, 130, 15970 * 32 + 8);
         Assert.Equal("Regenerated 1 chunk columns", game.ServerCommand("/wgen regen 0"));
         Assert.Equal(before, forest);
     }
@@ -52,7 +52,7 @@ public class PatchesTests
     {
         using var game = Host.Start("Watersheds");
         Host.GenerateTheStream(game);
-        string view = game.ChunkColumnTopView(15930, 15970);
+        string view = game.ChunkColumnTopView(15932, 15970);
         Assert.Contains("\"", view);
         Assert.Matches(@"under the water: .*\d+ stone", view);
 
@@ -65,7 +65,7 @@ public class PatchesTests
             ["tule"] = WatershedsConfigAccess.STREAMBANK_TULE_MAX_UNDERWATER_DEPTH, ["brownsedge"] = WatershedsConfigAccess.STREAMBANK_BROWNSEDGE_MAX_UNDERWATER_DEPTH,
         };
         int bankPlants = 0, aquaticPlants = 0, grown = 0;
-        for (int x = 15930 * 32; x < 15931 * 32; x++)
+        for (int x = 15932 * 32; x < 15933 * 32; x++)
             for (int z = 15970 * 32; z < 15971 * 32; z++)
             {
                 bool streamBed = (bool)inBed.Invoke(null, new object[] { x, z });

@@ -18,7 +18,7 @@ public class StreamWaterTests
         var data = SerializerUtil.Deserialize<StreamWaterChunkData>(column[0].GetModdata(StreamWaterCache.MODDATA_KEY));
         Assert.NotEmpty(data.StreamWaterList);
         var entry = data.StreamWaterList[0];
-        int x = 15930 * 32 + entry.LocalX, z = 15970 * 32 + entry.LocalZ;
+        int x = 15932 * 32 + entry.LocalX, z = 15970 * 32 + entry.LocalZ;
         Assert.True(game.BlockById(game.Server.ServerApi.WorldMap.GetBlockId(x, entry.WorldY, z, BlockLayersAccess.Fluid)).IsLiquid());
         Assert.True(StreamWaterCache.TryGet(game.BlockAccessor, x, entry.WorldY, z, out var push, out var width));
         Assert.Equal(entry.PushX, (float)push.X);
@@ -35,7 +35,7 @@ public class StreamWaterTests
             using var game = Host.Start("Watersheds");
             var map = game.Server.ServerApi.WorldMap;
             Host.GenerateTheStream(game);
-            return string.Concat(new[] { (15930, 15967), (15930, 15970) }.Select(column =>
+            return string.Concat(new[] { (15930, 15967), (15932, 15970) }.Select(column =>
             {
                 var (chunkX, chunkZ) = column;
                 var blocks = from x in Enumerable.Range(chunkX * 32, 32) from z in Enumerable.Range(chunkZ * 32, 32)

@@ -13,7 +13,7 @@ public class WellPulleyTests
         using var game = Host.Start("Watersheds");
         Host.GenerateTheStream(game);
         var map = game.Server.ServerApi.WorldMap;
-        var pulleyPos = (from x in Enumerable.Range(15930 * 32, 32) from z in Enumerable.Range(15970 * 32, 32)
+        var pulleyPos = (from x in Enumerable.Range(15932 * 32, 32) from z in Enumerable.Range(15970 * 32, 32)
                          let top = Enumerable.Range(0, map.MapSizeY).Last(y => map.GetBlockId(x, y, z, 1) != 0 || map.GetBlockId(x, y, z, 2) != 0)
                          where map.GetBlockId(x, top, z, 2) != 0 && map.GetBlockId(x, top, z, 1) == 0 && game.BlockById(map.GetBlockId(x, top, z, 2)).Code.Path.StartsWith("water-")
                          select new BlockPos(x, top + 3, z)).First();

@@ -147,10 +147,10 @@ namespace Watersheds.WorldGen.WatershedGenerationPipeline.PathingStages.Small
                 // StreamSystem built, so the stream is never replaced on a repeat call.
                 if (smallWatershedChunk.MainStreamPathingData.CurrentPathingIterationIndex == -1)
                 {
-                    // Flow stays 0 unless the effective type is LAND, in which case the magnitude
-                    // of the last water-flow stage is used.
+                    // Flow stays 0 for a stream drain; any other drain uses the magnitude of its
+                    // last water-flow stage.
                     double flow = 0;
-                    if (effectiveType == ChunkType.LAND)
+                    if (!isStreamDrainFromOverride)
                     {
                         var largerFlow = smallWatershedChunk.WaterFlowData.CurrentLastFlowStage;
                         flow = largerFlow.Magnitude;
