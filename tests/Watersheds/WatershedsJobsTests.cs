@@ -86,6 +86,9 @@ public class WatershedsJobsTests
     [Fact]
     public void ARegenAfterAConfigChangeRegeneratesTheColumnsAroundThePlayerWithTheNewValue()
     {
+        // A regen in an earlier world of this process leaves this world's regens free.
+        using (var earlier = Host.Start("Watersheds"))
+            Assert.Equal("Regenerated 1 chunk columns", earlier.ServerCommand("/wgen regen 0"));
         using var game = Host.Start("Watersheds");
         Host.GenerateTheStream(game);
         string before = game.ChunkColumnTopView(15932, 15970);

@@ -35,20 +35,24 @@ public class WgenCommandsPatches {
         /// Interlocked.
         /// </summary>
         private static int _running;
-        private static bool _eventRegistered;
+        /// <summary>
+        /// The server whose event bus holds the listener. Each world has its own bus, so a later
+        /// world in the same process registers the listener again.
+        /// </summary>
+        private static ICoreServerAPI _eventRegisteredOn;
 
         public static bool Prefix(WgenCommands __instance, ref TextCommandResult __result, Caller caller, List<Vec2i> coords, HashSet<Vec2i> regCoords, string landform = null, bool aroundPlayer = false, bool deleteRegion = false) {
             var sapi = WatershedsMod.Instance?.serverAPI;
             if (sapi == null) return true;
 
-            if (!_eventRegistered)
+            if (_eventRegisteredOn != sapi)
             {
                 // The listener resets _running when a regen reports it is done; the failure paths
                 // below reset it themselves.
                 sapi.Event.RegisterEventBusListener(
                     (string _, ref EnumHandling _, IAttribute _) => Interlocked.Exchange(ref _running, 0),
                     0.5, "wgenregendone");
-                _eventRegistered = true;
+                _eventRegisteredOn = sapi;
             }
 
             // This atomically sets the flag from 0 to 1; any other caller sees 1 and gets a
