@@ -18,7 +18,7 @@ internal class Launcher {
     /// Must stay uppercase with no separators, because the computed hash is formatted that way and
     /// compared case-sensitively.
     /// </summary>
-    const string ExpectedSha256 = "926653BF728CAEB2E240E99DCE177FD360136B9740FA8027A6587312AF374CFF";
+    const string ExpectedSha256 = "1BCCD29F0502AEE3FFF16D7923FC9B14499E8C9858EA136D0B56611A5BC55A2B";
 
     static int Main(string[] args) {
         // Only one exact argument turns on verify mode; any other arguments lead to a full
