@@ -31,26 +31,26 @@ namespace Vanity.Patch.VintageStory
             int slotIndex = generator.DeclareLocal(typeof(int)).LocalIndex;
             Label failCondition = generator.DefineLabel();
 
-            // A counter rises only when its opcode matches, because && stops early. count1++ == 2
-            // is true on the third ldloc.0, and count3++ == 0 on the first ldloc.3.
-            int count1 = 0;
-            int count2 = 0;
-            int count3 = 0;
+            // A counter rises only when its opcode matches, because && stops early. ldloc0Count++ == 2
+            // is true on the third ldloc.0, and ldloc3Count++ == 0 on the first ldloc.3.
+            int ldloc0Count = 0;
+            int ldloc2Count = 0;
+            int ldloc3Count = 0;
 
             foreach (CodeInstruction instruction in instructions)
             {
                 // Load slotIndex right before loop
-                if (instruction.opcode == OpCodes.Ldloc_0 && count1++ == 2)
+                if (instruction.opcode == OpCodes.Ldloc_0 && ldloc0Count++ == 2)
                 {
                     list.AddRange(VanityPatch.InitializeLocalInt(slotIndex));
                 }
                 // Check ShouldRenderGear at start of loop & increment slot index
-                else if (instruction.opcode == OpCodes.Ldloc_3 && count3++ == 0)
+                else if (instruction.opcode == OpCodes.Ldloc_3 && ldloc3Count++ == 0)
                 {
                     list.AddRange(VanityPatch.ShouldRenderGear_IncrementSlotIndex(slotIndex, failCondition));
                 }
                 // Jump past loop if fail condition is met
-                else if (instruction.opcode == OpCodes.Ldloc_2 && count2++ == 1)
+                else if (instruction.opcode == OpCodes.Ldloc_2 && ldloc2Count++ == 1)
                 {
                     instruction.labels.Add(failCondition);
                 }

@@ -26,26 +26,26 @@ namespace Vanity.Patch.VintageStory
             int slotIndex = generator.DeclareLocal(typeof(int)).LocalIndex;
             Label failCondition = generator.DefineLabel();
 
-            int count1 = 0;
-            int count2 = 0;
-            int count3 = 0;
+            int ldloc2Count = 0;
+            int ldlocS10Count = 0;
+            int ldlocS11Count = 0;
 
             foreach (CodeInstruction instruction in instructions)
 			{
 				// Load slotIndex right before loop
-				if (instruction.opcode == OpCodes.Ldloc_2 && count1++ == 1)
+				if (instruction.opcode == OpCodes.Ldloc_2 && ldloc2Count++ == 1)
 				{
 					list.AddRange(VanityPatch.InitializeLocalInt(slotIndex));
 				}
 				// Check ShouldRenderGear at start of loop
-				else if (VanityPatch.IsLdloc_S(instruction, 11) && count3++ == 0)
+				else if (VanityPatch.IsLdloc_S(instruction, 11) && ldlocS11Count++ == 0)
 				{
 					// The counter is read and advanced in one step, so each pass of the loop
 					// checks the next slot.
 					list.AddRange(VanityPatch.ShouldRenderGear_IncrementSlotIndex(slotIndex, failCondition));
 				}
 				// Jump past loop if fail condition is met
-				else if (VanityPatch.IsLdloc_S(instruction, 10) && count2++ == 1)
+				else if (VanityPatch.IsLdloc_S(instruction, 10) && ldlocS10Count++ == 1)
 				{
 					// The label must sit on an existing instruction, so a failed check branches
 					// straight to it.

@@ -27,15 +27,15 @@ namespace Vanity.Patch.VintageStory
             // Need to inject early since shape gets replaced
             list.AddRange(VanityPatch.ShouldRenderBackpack(failCondition));
 
-            int count1 = 0;
+            int ldarg0Count = 0;
 
             foreach (CodeInstruction instruction in instructions)
             {
                 // Jump past backpack rendering if fail condition is met
                 // New label method doesn't work across instructions, have to attach to existing instruction
-                if (instruction.opcode == OpCodes.Ldarg_0 && count1++ == 2)
+                if (instruction.opcode == OpCodes.Ldarg_0 && ldarg0Count++ == 2)
 				{
-					// count1++ == 2 selects the third ldarg.0. When the backpack is hidden, every
+					// ldarg0Count++ == 2 selects the third ldarg.0. When the backpack is hidden, every
 					// original instruction before it is skipped.
 					instruction.labels.Add(failCondition);
 				}

@@ -28,13 +28,13 @@ namespace Vanity.Patch.VintageStory
             // no new local is declared.
             const int slotIndex = 5;
 
-            int count1 = 0;
-            int count2 = 0;
+            int ldarg0Count = 0;
+            int ldlocS4Count = 0;
 
             foreach (CodeInstruction instruction in instructions)
             {
                 // After null check, check ShouldRenderGear
-                if (instruction.opcode == OpCodes.Ldarg_0 && count1++ == 25)
+                if (instruction.opcode == OpCodes.Ldarg_0 && ldarg0Count++ == 25)
                 {
                     // No increment is emitted, so the local's value is used as the method itself
                     // holds it.
@@ -42,9 +42,9 @@ namespace Vanity.Patch.VintageStory
                 }
                 // Jump past clothing rendering if fail condition is met
                 // New label method doesn't work across instructions, have to attach to existing instruction
-                else if (VanityPatch.IsLdloc_S(instruction, 4) && count2++ == 1)
+                else if (VanityPatch.IsLdloc_S(instruction, 4) && ldlocS4Count++ == 1)
 				{
-					// count2++ == 1 selects the second ldloc.s of local 4 as the place a failed
+					// ldlocS4Count++ == 1 selects the second ldloc.s of local 4 as the place a failed
 					// check resumes.
 					instruction.labels.Add(failCondition);
 				}
