@@ -70,8 +70,8 @@ namespace Vanity.Util
         /// </summary>
         public void ApplyMask(VanityConfig mask)
         {
-			foreach (KeyValuePair<EnumGearType, bool> x in visible)
-				visible[x.Key] = x.Value || !mask.visible[x.Key];
+			foreach (KeyValuePair<EnumGearType, bool> entry in visible)
+				visible[entry.Key] = entry.Value || !mask.visible[entry.Key];
 		}
 
         public void Store() => api.StoreModConfig(visible, fileName);
