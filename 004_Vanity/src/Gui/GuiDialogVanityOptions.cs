@@ -220,8 +220,8 @@ public class GuiElementDisableableSwitch : GuiElementSwitch
         // The overlay is a square of the scaled size cut to whole pixels; for example, size 30 at
         // scale 1.5 gives 45.
         double diameter = GuiElement.scaled(unscaledSize);
-        ImageSurface surface2 = new ImageSurface(Format.Argb32, (int)diameter, (int)diameter);
-        Context ctx = genContext(surface2);
+        ImageSurface overlaySurface = new ImageSurface(Format.Argb32, (int)diameter, (int)diameter);
+        Context ctx = genContext(overlaySurface);
 
         // Half-transparent grey, so the switch beneath stays faintly visible.
         ctx.SetSourceRGBA(0.5, 0.5, 0.5, 0.5);
@@ -229,9 +229,9 @@ public class GuiElementDisableableSwitch : GuiElementSwitch
         ctx.Fill();
         // generateTexture uploads the surface into disabledTexture. The context and the surface
         // are freed afterwards.
-        generateTexture(surface2, ref disabledTexture);
+        generateTexture(overlaySurface, ref disabledTexture);
         ctx.Dispose();
-        surface2.Dispose();
+        overlaySurface.Dispose();
     }
 
     public override void RenderInteractiveElements(float deltaTime)
