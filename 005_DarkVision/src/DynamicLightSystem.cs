@@ -477,16 +477,16 @@ namespace DarkVision
                 if (currentRadius == 0)
                 {
                     // Center block at light source (ring 0)
-                    Vec3d centerPlayerPos = lightPos.Clone();
+                    Vec3d centerPos = lightPos.Clone();
                     // Align blockPos as per standard logic
-                    BlockPos blockPos = new BlockPos((int)Math.Floor(centerPlayerPos.X), (int)Math.Floor(centerPlayerPos.Y), (int)Math.Floor(centerPlayerPos.Z));
+                    BlockPos blockPos = new BlockPos((int)Math.Floor(centerPos.X), (int)Math.Floor(centerPos.Y), (int)Math.Floor(centerPos.Z));
                     // Ring 0 is the center of the light's own block and earns the full intensity.
-                    Vec3d centerPlayerPosBlock = new Vec3d(blockPos.X + 0.5, blockPos.Y + 0.5, blockPos.Z + 0.5);
+                    Vec3d centerPosBlock = new Vec3d(blockPos.X + 0.5, blockPos.Y + 0.5, blockPos.Z + 0.5);
                     
                     ringsChecked++;
 
                     // Check LOS for center block
-                    bool hasLOS = HasLineOfSight(centerPlayerPosBlock, playerEye);
+                    bool hasLOS = HasLineOfSight(centerPosBlock, playerEye);
                     
                     if (hasLOS)
                     {
@@ -502,7 +502,7 @@ namespace DarkVision
                         // Spawn particle at this ring position (for real-time visualization only)
                         if (EnableDynamicLightParticles)
                         {
-                            VisualizeRingPoint(centerPlayerPosBlock, currentRadius);
+                            VisualizeRingPoint(centerPosBlock, currentRadius);
                         }
 
                         // Early exit: if we found a contributing ring, return it
@@ -523,7 +523,7 @@ namespace DarkVision
                     foreach ((int dx, int dy) in ringPattern)
                     {
                         // Calculate final position by adding pre-calculated offsets
-                        Vec3d playerPos = lightPos
+                        Vec3d samplePos = lightPos
                             .AddCopy(right * dx)
                             .Add(up * dy);
 
@@ -533,7 +533,7 @@ namespace DarkVision
                             // On the horizontal plane each sample is moved to a standing spot (a
                             // non-solid block above a solid one) near the light's height, so
                             // samples follow the floor instead of hanging at the light's height.
-                            Vec3d terrainPos = FindTerrainPosition(playerPos, lightPos.Y, playerYOffset);
+                            Vec3d terrainPos = FindTerrainPosition(samplePos, lightPos.Y, playerYOffset);
                             
                             // Use ring radius and actual height difference
                             float actualHeightDiff = Math.Abs((float)(terrainPos.Y - lightPos.Y));
@@ -548,19 +548,19 @@ namespace DarkVision
                             // Only samples within the ring cap by slant distance get here: radius
                             // 3 with a 4-block height difference gives √(9 + 16) = 5, which is
                             // skipped when maxRingsForPlane is 4.
-                            playerPos = terrainPos;
+                            samplePos = terrainPos;
                         }
                         
-                        // Align final playerPos with block for Ray Marching stability
-                        BlockPos blockPos = new BlockPos((int)Math.Floor(playerPos.X), (int)Math.Floor(playerPos.Y), (int)Math.Floor(playerPos.Z));
+                        // Align final samplePos with block for Ray Marching stability
+                        BlockPos blockPos = new BlockPos((int)Math.Floor(samplePos.X), (int)Math.Floor(samplePos.Y), (int)Math.Floor(samplePos.Z));
                         // Target center of the block in Ray Marching for increased stability
-                        Vec3d playerPosBlock = new Vec3d(blockPos.X + 0.5, blockPos.Y + 0.5, blockPos.Z + 0.5);
+                        Vec3d samplePosBlock = new Vec3d(blockPos.X + 0.5, blockPos.Y + 0.5, blockPos.Z + 0.5);
 
                         // Collect ring performance data
                         ringsChecked++;
 
                         // Check LOS for every block (not sampling - deterministic)
-                        bool hasLOS = HasLineOfSight(playerPosBlock, playerEye);
+                        bool hasLOS = HasLineOfSight(samplePosBlock, playerEye);
                         if (hasLOS)
                         {
                             // The value falls linearly with radius: intensity 10 over 10 rings
@@ -580,7 +580,7 @@ namespace DarkVision
                             // Spawn particle at this ring position (for real-time visualization only)
                             if (EnableDynamicLightParticles)
                             {
-                                VisualizeRingPoint(playerPosBlock, currentRadius);
+                                VisualizeRingPoint(samplePosBlock, currentRadius);
                             }
 
                             // Early exit: if we found a contributing ring, return it
