@@ -47,7 +47,7 @@ namespace DarkVision
         /// </summary>
         private readonly Dictionary<int, bool> transparentBlockCache = new();
 
-        private List<(double dx, double dy, double dz, double forwardby)>? cachedRayPattern;
+        private List<(double offsetRight, double offsetUp, double tiltRight, double tiltUp)>? cachedRayPattern;
         /// <summary>
         /// Patterns are lowercased once here so that matching against lowercased block codes
         /// ignores case.
@@ -135,9 +135,9 @@ namespace DarkVision
 
             // Samples the block at the entity position itself, not at the eye offset that the ray
             // code adds.
-            var eyePos = player.Pos.AsBlockPos;
-            cachedRawBlockLight = capi.World.BlockAccessor.GetLightLevel(eyePos, EnumLightLevelType.OnlyBlockLight);
-            cachedRawSunLight = capi.World.BlockAccessor.GetLightLevel(eyePos, EnumLightLevelType.OnlySunLight);
+            var playerPos = player.Pos.AsBlockPos;
+            cachedRawBlockLight = capi.World.BlockAccessor.GetLightLevel(playerPos, EnumLightLevelType.OnlyBlockLight);
+            cachedRawSunLight = capi.World.BlockAccessor.GetLightLevel(playerPos, EnumLightLevelType.OnlySunLight);
         }
 
         public float GetPlayerLightLevel(EntityPlayer player)
@@ -421,7 +421,7 @@ namespace DarkVision
         /// and 7 by 5 for "high", repeated once per layer with that layer's scales. The default
         /// gives 2 × 15 = 30 rays and "high" gives 3 × 35 = 105.
         /// </summary>
-        private List<(double dx, double dy, double dz, double forwardby)> GenerateRayPattern(string preset)
+        private List<(double offsetRight, double offsetUp, double tiltRight, double tiltUp)> GenerateRayPattern(string preset)
         {
             int columns;
             int rows;
@@ -465,7 +465,7 @@ namespace DarkVision
                 return distA.CompareTo(distB);
             });
 
-            var pattern = new List<(double dx, double dy, double dz, double forwardby)>();
+            var pattern = new List<(double offsetRight, double offsetUp, double tiltRight, double tiltUp)>();
             foreach (var (offsetScale, directionScale) in layers)
             {
                 foreach (var (x, y) in grid)
@@ -499,16 +499,16 @@ namespace DarkVision
 
             foreach (var pattern in cachedRayPattern)
             {
-                double dx = pattern.dx;
-                double dy = pattern.dy;
-                double dz = pattern.dz;
-                double forwardby = pattern.forwardby;
+                double offsetRight = pattern.offsetRight;
+                double offsetUp = pattern.offsetUp;
+                double tiltRight = pattern.tiltRight;
+                double tiltUp = pattern.tiltUp;
 
                 // Start points are shifted within the camera plane and directions are tilted by
                 // the pattern. Normalising keeps the ray parameter in blocks for DdaScanMaxLight.
-                var offset = right.Clone().Mul(dx).Add(up.Clone().Mul(dy));
+                var offset = right.Clone().Mul(offsetRight).Add(up.Clone().Mul(offsetUp));
                 var rayStart = eye.AddCopy(offset);
-                var rayDir = forward.AddCopy(right.Clone().Mul(dz)).Add(up.Clone().Mul(forwardby)).Normalize();
+                var rayDir = forward.AddCopy(right.Clone().Mul(tiltRight)).Add(up.Clone().Mul(tiltUp)).Normalize();
 
                 // The rays are yielded lazily, so any ray after an early break in
                 // GetLookTargetLight is never built.
