@@ -224,10 +224,10 @@ namespace DarkVision
             int transparentTexId = glowFbo.ColorTextureIds[1];
 
             // ---- Deactivate the currently active shader during our rendering ----
-            var vsShader = capi.Render.CurrentActiveShader;
+            var previousShader = capi.Render.CurrentActiveShader;
             // The shader that was active on entry is stopped so these programs can be bound. It is
             // used again at the end of the method.
-            vsShader?.Stop();
+            previousShader?.Stop();
 
             // -------- Render grading --------
             RunFullscreenPass(shader, () =>
@@ -356,7 +356,7 @@ namespace DarkVision
             }
 
             // ---- Re-activate the previously active shader ----
-            vsShader?.Use();
+            previousShader?.Use();
         }
 
         /// <summary>
