@@ -207,7 +207,7 @@ namespace DarkVision
             var baseBright = System.Math.Clamp(maxBright / System.Math.Max(config.MaxExposureAtAdaptation, 0.0001f), 0.0f, 1.0f);
             // Sunlight 0 gives daylight 1. Sunlight 4 halves the streaks. Sunlight of 8 or more
             // gives 0, so the streaks fade out entirely.
-            var daylight = 1.0f - System.Math.Clamp((float)DarkVisionMod.SmoothedSunLight / 8.0f, 0.0f, 1.0f);
+            var daylight = 1.0f - System.Math.Clamp(DarkVisionMod.SmoothedSunLight / 8.0f, 0.0f, 1.0f);
             var streaksAdapted = System.Math.Clamp(STREAKS_ADAPT_FLOOR + (1.0f - STREAKS_ADAPT_FLOOR) * baseBright, 0.0f, 1.0f);
             var streaksState = streaksAdapted * daylight;
             // A 1.5 s time constant: at 60 fps, 1 - exp(-0.0111) is about 0.011, so roughly 1.1%

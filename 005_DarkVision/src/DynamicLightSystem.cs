@@ -941,7 +941,7 @@ namespace DarkVision
 
             // Two colour components shift with the ring: ring 0 gives 255 and 0, ring 5 gives 155
             // and 100, and from ring 13 they clamp to 0 and 255.
-            int G = (int)(255 - (ring * 20));
+            int G = 255 - (ring * 20);
             int B = 255;
             int R = ring * 20;
 
