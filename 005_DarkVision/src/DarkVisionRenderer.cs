@@ -71,8 +71,7 @@ namespace DarkVision
         {
             this.capi = capi;
             this.config = config;
-            var triangleMesh = CreateFullscreenTriangle();
-            meshRef = capi.Render.UploadMesh(triangleMesh);
+            meshRef = capi.Render.UploadMesh(CreateFullscreenTriangle());
         }
 
         public void UpdateConfig(DarkVisionConfig Config)

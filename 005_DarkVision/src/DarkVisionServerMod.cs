@@ -153,8 +153,7 @@ namespace DarkVision
             {
                 try
                 {
-                    var yamlContent = File.ReadAllText(configPath);
-                    var config = ConfigYaml.Parse(yamlContent);
+                    var config = ConfigYaml.Parse(File.ReadAllText(configPath));
                     ConfigValidator.Validate(config);
                     enforceServerConfig = config.EnforceServerConfig;
                     this.lastConfigWriteTime = File.GetLastWriteTime(configPath);

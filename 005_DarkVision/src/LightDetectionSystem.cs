@@ -664,11 +664,10 @@ namespace DarkVision
                         skyDz = skyDz / len;
 
                         var result = DdaScanMaxLight(eyePos, skyDx, skyDy, skyDz, config.SkyCheckMaxDistance);
-                        int maxSunLight = result.MaxSunLightRaw;
 
                         // One ray above SkyCheckMinSunlight is enough, and the remaining offsets
                         // are skipped.
-                        if (maxSunLight > config.SkyCheckMinSunlight)
+                        if (result.MaxSunLightRaw > config.SkyCheckMinSunlight)
                         {
                             hasSkyRay = true;
                             break;
