@@ -385,12 +385,12 @@ public sealed class VolumetricFogRenderer : IModFeature, IDisposable, IUniformSo
         }
         else
         {   // follow the camera's motion since last frame, minus the drift
-            double cs = secs - _noisePrevSecs;
+            double elapsed = secs - _noisePrevSecs;
             // Drift is subtracted from the camera's motion, so a still camera still moves the
             // origin by the negative drift every second.
-            double dx = _camAbsX - _noisePrevX - NoiseDriftX * cs;
-            double dy = _camAbsY - _noisePrevY - NoiseDriftY * cs;
-            double dz = _camAbsZ - _noisePrevZ - NoiseDriftZ * cs;
+            double dx = _camAbsX - _noisePrevX - NoiseDriftX * elapsed;
+            double dy = _camAbsY - _noisePrevY - NoiseDriftY * elapsed;
+            double dz = _camAbsZ - _noisePrevZ - NoiseDriftZ * elapsed;
             // With a stretch of 2, k is -0.5: moving 4 blocks straight along the sun shifts the
             // origin by 2 blocks, while motion across the sun passes unchanged.
             double d = k * (dx * sun.X + dy * sun.Y + dz * sun.Z);  // sun-stretch correction
@@ -448,19 +448,19 @@ public sealed class VolumetricFogRenderer : IModFeature, IDisposable, IUniformSo
 
         // Peak sun height over the surrounding day, and whether the sun is currently rising.
         _sunProbePos.Set(pos.X, pos.Y, pos.Z);
-        double es = cal.TotalDays;
-        float ph = -1f;
+        double totalDays = cal.TotalDays;
+        float peakSinY = -1f;
         for (int i = 0; i <= SunArcSamples; i++)
         {
             // Sample times run from half a day before now to half a day after.
-            float sy = cal.GetSunPosition(_sunProbePos, es - 0.5 + i / (double)SunArcSamples).Y;
-            if (sy > ph) ph = sy;
+            float sy = cal.GetSunPosition(_sunProbePos, totalDays - 0.5 + i / (double)SunArcSamples).Y;
+            if (sy > peakSinY) peakSinY = sy;
         }
-        _sunPeakSinY = ph;
+        _sunPeakSinY = peakSinY;
         // A quarter hour in days; with 24 hours per day that is about 0.0104. Comparing sun height
         // a quarter hour ahead and behind gives the direction, with a tie counting as rising.
         double dH = 0.25 / Math.Max(1f, cal.HoursPerDay);
-        _sunRising = cal.GetSunPosition(_sunProbePos, es + dH).Y >= cal.GetSunPosition(_sunProbePos, es - dH).Y;
+        _sunRising = cal.GetSunPosition(_sunProbePos, totalDays + dH).Y >= cal.GetSunPosition(_sunProbePos, totalDays - dH).Y;
     }
 
     /// <summary>
@@ -1186,9 +1186,9 @@ public sealed class VolumetricFogRenderer : IModFeature, IDisposable, IUniformSo
         // Light scale follows the square of sun strength, reaching 1.2 at full strength.
         float nightAmp = Math.Min(sunStrength * sunStrength, 1f) * 1.2f;
         Vec3f sunColor = _capi.World?.Calendar?.SunColor;
-        float cw = (sunColor?.X ?? 1f) * nightAmp;
-        float cy = (sunColor?.Y ?? 1f) * nightAmp;
-        float cg = (sunColor?.Z ?? 1f) * nightAmp;
+        float sunR = (sunColor?.X ?? 1f) * nightAmp;
+        float sunG = (sunColor?.Y ?? 1f) * nightAmp;
+        float sunB = (sunColor?.Z ?? 1f) * nightAmp;
 
         // Sky colour runs from (0.75, 0.075, 0.225) at low daylight to (0.4, 0.6, 1) in full
         // daylight, scaled by the strength factor.
@@ -1203,7 +1203,7 @@ public sealed class VolumetricFogRenderer : IModFeature, IDisposable, IUniformSo
         // fade 0.5, halfway between.
         if (sunStrength > 0.15f)
         {
-            _sunColor.Set(cw, cy, cg);
+            _sunColor.Set(sunR, sunG, sunB);
             _skyColor.Set(dayFogLevel, dayFogLevelG, dayFogLevelB);
         }
         else
@@ -1214,7 +1214,7 @@ public sealed class VolumetricFogRenderer : IModFeature, IDisposable, IUniformSo
             if (sunStrength > 0.05f)
             {
                 float fade = (sunStrength - 0.05f) / 0.1f;
-                _sunColor.Set(Lerp(nightFogLevel, cw, fade), Lerp(nightFogLevelG, cy, fade), Lerp(nightFogLevelB, cg, fade));
+                _sunColor.Set(Lerp(nightFogLevel, sunR, fade), Lerp(nightFogLevelG, sunG, fade), Lerp(nightFogLevelB, sunB, fade));
                 _skyColor.Set(Lerp(nightFogLevel, dayFogLevel, fade), Lerp(nightFogLevelG, dayFogLevelG, fade), Lerp(nightFogLevelB, dayFogLevelB, fade));
             }
             else

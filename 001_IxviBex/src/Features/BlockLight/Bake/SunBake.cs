@@ -238,12 +238,12 @@ internal static class SunBake
                 {
                     IWorldChunk chunk = ChunkCursor.Get(in ctx, wx / ChunkSize, cy, wz / ChunkSize);
                     if (chunk == null) continue;
-                    int xzu = wz % ChunkSize * ChunkSize + wx % ChunkSize;
+                    int xzIndex = wz % ChunkSize * ChunkSize + wx % ChunkSize;
                     int bottom = cy * ChunkSize;
                     for (int y = Math.Min(top, bottom + ChunkSize - 1); y >= bottom; y--)
                     {
                         // Vanilla index is y within the chunk, then z, then x.
-                        int sun = chunk.Lighting.GetSunlight(y % ChunkSize * ChunkSize * ChunkSize + xzu);
+                        int sun = chunk.Lighting.GetSunlight(y % ChunkSize * ChunkSize * ChunkSize + xzIndex);
                         // Cells vanilla leaves dark stay dark.
                         if (sun == 0) continue;
                         // At or above skipBelow the cell counts as fully sunlit without a ray.
@@ -328,14 +328,14 @@ internal static class SunBake
                 if ((uint)wx >= ctx.MapSizeX || (uint)wz >= ctx.MapSizeZ) continue;
                 IWorldChunk neighbour = ChunkCursor.Get(in ctx, wx / ChunkSize, ny / ChunkSize, wz / ChunkSize);
                 if (neighbour == null) continue;
-                int xzu = ny % ChunkSize * ChunkSize * ChunkSize + (wz % ChunkSize * ChunkSize + wx % ChunkSize);
+                int localIndex = ny % ChunkSize * ChunkSize * ChunkSize + (wz % ChunkSize * ChunkSize + wx % ChunkSize);
                 // Cells to which vanilla gives no sunlight never receive spill.
-                if (neighbour.Lighting.GetSunlight(xzu) == 0) continue;
+                if (neighbour.Lighting.GetSunlight(localIndex) == 0) continue;
 
                 // Example with sunLevel 24, ceiling 3 and zero absorption: 24 arrives as 23, is
                 // capped to 3, then becomes 2, then 1; a 1 is stored but not queued, so spill
                 // reaches ceiling blocks.
-                int arriving = current - 1 - neighbour.GetLightAbsorptionAt(xzu, cpos.Set(wx, ny, wz), ctx.BlockTypes);
+                int arriving = current - 1 - neighbour.GetLightAbsorptionAt(localIndex, cpos.Set(wx, ny, wz), ctx.BlockTypes);
                 arriving = Math.Min(arriving, ceiling);
                 // Only raises a cell, so values never decrease and the flood ends.
                 if (arriving <= values[neighbourIndex]) continue;

@@ -313,11 +313,11 @@ internal sealed class TerrainSpatialIndex
             if (!lod.Draws(loc.LodLevel, s))
                 continue;
             float radius = Math.Max(s.radius, Math.Max(s.radiusY, s.radiusZ));
-            double dx = s.x - lx, dyy = s.y - ly, dz = s.z - lz;
+            double dx = s.x - lx, dy = s.y - ly, dz = s.z - lz;
             double reach = range + radius;
             // Tests sphere overlap with squared distances: range 10 and radius 5 give reach 15, so
             // a centre 14 blocks away is staged and one 16 blocks away is not.
-            if (dx * dx + dyy * dyy + dz * dz > reach * reach)
+            if (dx * dx + dy * dy + dz * dz > reach * reach)
                 continue;
             PoolEntry pool = item.Pool;
             // On a pool's first hit in this query, its count is reset and the pool is appended

@@ -256,7 +256,7 @@ internal sealed class GeometryChangeTracker
         }
         // Without pool edit support no mesh arrival is seen, so changes are
         // marked right away instead of waiting for their geometry.
-        var plan = EngineCompat.IsAvailable(ModFeature.ShadowPoolEdits);
+        var poolEdits = EngineCompat.IsAvailable(ModFeature.ShadowPoolEdits);
         // Resolved before any ApplyIndexEdit below, which runs against the terrain index.
         terrain.ResolveManagers(chunks);
 
@@ -268,7 +268,7 @@ internal sealed class GeometryChangeTracker
             ClearPending();
             terrain.InvalidateIndex();
             var marked = slots.MarkGeometryChanged(ChangeBox.Everything,
-                plan ? ShadowSlots.SlotPlan.Cleared : ShadowSlots.SlotPlan.Draw);
+                poolEdits ? ShadowSlots.SlotPlan.Cleared : ShadowSlots.SlotPlan.Draw);
             StatMarked += marked;
             Tally(in Overflow, marked, false, false);
             return;
@@ -281,7 +281,7 @@ internal sealed class GeometryChangeTracker
             {
                 if (q.Precise) StatBlockChanges++; else StatChunkChanges++;
                 var src = new Source(q.Precise, q.X, q.Y, q.Z);
-                if (!plan)
+                if (!poolEdits)
                 {
                     var early = slots.MarkGeometryChanged(q.Box, ShadowSlots.SlotPlan.Draw);
                     StatMarked += early;

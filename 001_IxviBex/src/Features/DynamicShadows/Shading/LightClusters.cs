@@ -162,24 +162,24 @@ internal sealed class LightClusters(
         double snapX = Snap(playerX - nearHalf, nearSnap);
         double snapY = Snap(playerY - nearHalf, nearSnap);
         double snapZ = Snap(playerZ - nearHalf, nearSnap);
-        double fssX = 0d, fssY = 0d, fssZ = 0d;
+        double farSnapX = 0d, farSnapY = 0d, farSnapZ = 0d;
         if (wantsFar)
         {
-            fssX = Snap(playerX - farHalf, farSnap);
-            fssY = Snap(playerY - farHalf, farSnap);
-            fssZ = Snap(playerZ - farHalf, farSnap);
+            farSnapX = Snap(playerX - farHalf, farSnap);
+            farSnapY = Snap(playerY - farHalf, farSnap);
+            farSnapZ = Snap(playerZ - farHalf, farSnap);
         }
 
         // Subtracting the camera before narrowing to float keeps the sent values small.
         double nX = snapX - camPos.X, nY = snapY - camPos.Y, nZ = snapZ - camPos.Z;
-        double fX = fssX - camPos.X, fY = fssY - camPos.Y, fZ = fssZ - camPos.Z;
+        double fX = farSnapX - camPos.X, fY = farSnapY - camPos.Y, fZ = farSnapZ - camPos.Z;
         _origin.Set((float)nX, (float)nY, (float)nZ);
         _invCellSize = (float)(1d / nearSnap);
         _farOrigin.Set((float)fX, (float)fY, (float)fZ);
         _farInvCellSize = (float)(1d / farSnap);
         // Origins and inverse cell sizes were already refreshed above, because the camera can move
         // while the lights and snapped grids stay put.
-        if (_cellTex != 0 && Unchanged(table, count, camPos, nearHalf, farHalf, snapX, snapY, snapZ, fssX, fssY, fssZ))
+        if (_cellTex != 0 && Unchanged(table, count, camPos, nearHalf, farHalf, snapX, snapY, snapZ, farSnapX, farSnapY, farSnapZ))
         {
             _dim = Dim;
             _farDim = wantsFar ? Dim : 0;
@@ -242,7 +242,7 @@ internal sealed class LightClusters(
         Upload(nearCells, farCells);
         _dim = Dim;
         _farDim = wantsFar ? Dim : 0;
-        Remember(table, count, camPos, nearHalf, farHalf, snapX, snapY, snapZ, fssX, fssY, fssZ);
+        Remember(table, count, camPos, nearHalf, farHalf, snapX, snapY, snapZ, farSnapX, farSnapY, farSnapZ);
     }
 
     /// <summary>
@@ -347,13 +347,13 @@ internal sealed class LightClusters(
             // Squared distance from the light to the nearest point of the cell box, built per
             // axis; the clamp finds the nearest coordinate, so the term is zero when the light is
             // inside that slab.
-            float lozz = cz * cellSize, hizz = lozz + cellSize;
-            float dzb = z - Math.Clamp(z, lozz, hizz);
+            float loZ = cz * cellSize, hiZ = loZ + cellSize;
+            float dzb = z - Math.Clamp(z, loZ, hiZ);
             float baseZ = dzb * dzb;
             for (int cy = y0; cy <= y1; cy++)
             {
-                float loyy = cy * cellSize, hiyy = loyy + cellSize;
-                float dyb = y - Math.Clamp(y, loyy, hiyy);
+                float loY = cy * cellSize, hiY = loY + cellSize;
+                float dyb = y - Math.Clamp(y, loY, hiY);
                 float baseZy = baseZ + (dyb * dyb);
                 // Skips the whole x row once z and y alone exceed the squared reach, since x can
                 // only add to it.
@@ -363,8 +363,8 @@ internal sealed class LightClusters(
                 int rowBase = cellBase + (((cz * Dim) + cy) * Dim);
                 for (int cx = x0; cx <= x1; cx++)
                 {
-                    float losx = cx * cellSize, hisx = losx + cellSize;
-                    float dxb = x - Math.Clamp(x, losx, hisx);
+                    float loX = cx * cellSize, hiX = loX + cellSize;
+                    float dxb = x - Math.Clamp(x, loX, hiX);
                     float d2 = baseZy + (dxb * dxb);
                     if (d2 > r2) continue;
                     int c = rowBase + cx;
