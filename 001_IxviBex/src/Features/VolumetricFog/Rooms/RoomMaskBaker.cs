@@ -1051,7 +1051,7 @@ internal sealed class RoomMaskBaker : IDisposable
                 // Region index of the row's x = 0 cell.
                 int row = RegionXZ * (y + RegionY * z);
                 // Mask texel for region x is at + x, that is (x - 12) + 32·y + 1024·(z - 12).
-                int at = 32 * (y + 32 * (z - EnclosureReach)) - EnclosureReach;
+                int at = ChunkSize * (y + ChunkSize * (z - EnclosureReach)) - EnclosureReach;
 
                 for (int x = _minX; x <= _maxX; x++)
                 {
