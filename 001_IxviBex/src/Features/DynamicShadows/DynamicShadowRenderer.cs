@@ -86,7 +86,7 @@ public sealed class DynamicShadowRenderer : IModFeature, IDisposable, IRenderPas
     /// the collect count; only the first count entries returned by the collector are meaningful in
     /// a frame.
     /// </summary>
-    private readonly ShadowLight[] _lights = new ShadowLight[384];
+    private readonly ShadowLight[] _lights = new ShadowLight[DynamicShadowsConfig.MaxLightsCeiling];
 
     private readonly CubeTextures _targets;
     private readonly TerrainCaster _terrain;
@@ -321,7 +321,7 @@ public sealed class DynamicShadowRenderer : IModFeature, IDisposable, IRenderPas
 
         // Fills _lights from index 0 and returns how many it wrote; the sideways hand offset is
         // held to 0..0.2, the same as MaxHandSideOffset.
-        int count = _collector.Collect(_capi, game, _mvAtLightFill, cfg.HeightOffset, Math.Clamp(cfg.HandSideOffset, 0f, 0.2f), maxPlaced, maxHandheld, cfg.RadiusBlocks, _lights);
+        int count = _collector.Collect(_capi, game, _mvAtLightFill, cfg.HeightOffset, Math.Clamp(cfg.HandSideOffset, 0f, DynamicShadowsConfig.MaxHandSideOffset), maxPlaced, maxHandheld, cfg.RadiusBlocks, _lights);
 
         _prof.Mark(ShadowProfile.Phase.Collect);
         // No lights means no tier, slot or draw work this frame; the table stays empty from the

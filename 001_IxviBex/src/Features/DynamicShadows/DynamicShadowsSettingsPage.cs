@@ -82,7 +82,7 @@ public class DynamicShadowsSettingsPage : GuiInterface
         y = Toggle(c, y, "Handheld light shadows", v.HandheldLightShadows,
             on => { _cfg.DynamicShadows.HandheldLightShadows = on; _onChanged(_cfg); });
         y = Row(c, y, "Dynamic shadow lights", v.HandheldLightCount,
-            1, 32, step: 1, scale: 1, "F0",
+            1, DynamicShadowsConfig.MaxHandheldLights, step: 1, scale: 1, "F0",
             x => { _cfg.DynamicShadows.HandheldLightCount = x; _onChanged(_cfg); return true; },
             def.HandheldLightCount, null);
         y = Toggle(c, y, "Placed light shadows", v.PlacedLightShadows,
@@ -114,8 +114,8 @@ public class DynamicShadowsSettingsPage : GuiInterface
     {
         // Only the displayed value is clamped to 32..384, so an out-of-range stored radius shows
         // at the nearest end and changes only when the slider moves.
-        y = Row(c, y, "Cull radius (blocks)", Math.Clamp(v.RadiusBlocks, 32, 384),
-            32, 384, step: 2, scale: 1, "F0",
+        y = Row(c, y, "Cull radius (blocks)", Math.Clamp(v.RadiusBlocks, DynamicShadowsConfig.MinRadiusBlocks, DynamicShadowsConfig.MaxRadiusBlocks),
+            DynamicShadowsConfig.MinRadiusBlocks, DynamicShadowsConfig.MaxRadiusBlocks, step: 2, scale: 1, "F0",
             x => { _cfg.DynamicShadows.RadiusBlocks = x; _onChanged(_cfg); return true; },
             def.RadiusBlocks, null);
 
@@ -132,12 +132,12 @@ public class DynamicShadowsSettingsPage : GuiInterface
             IndexOfResolution(def.Resolution),
             x => Resolutions[Math.Clamp(x, 0, Resolutions.Length - 1)].ToString());
 
-        y = Row(c, y, "Max placed lights", Math.Clamp(v.MaxPlacedLights, 1, 384),
-            1, 384, step: 1, scale: 1, "F0",
+        y = Row(c, y, "Max placed lights", Math.Clamp(v.MaxPlacedLights, 1, DynamicShadowsConfig.MaxLightsCeiling),
+            1, DynamicShadowsConfig.MaxLightsCeiling, step: 1, scale: 1, "F0",
             x => { _cfg.DynamicShadows.MaxPlacedLights = x; _onChanged(_cfg); return true; },
             def.MaxPlacedLights, null);
-        y = Row(c, y, "Entity shadow count", Math.Clamp(v.EntityShadowCount, 1, 32),
-            1, 32, step: 1, scale: 1, "F0",
+        y = Row(c, y, "Entity shadow count", Math.Clamp(v.EntityShadowCount, 1, DynamicShadowsConfig.MaxEntityShadowCount),
+            1, DynamicShadowsConfig.MaxEntityShadowCount, step: 1, scale: 1, "F0",
             x => { _cfg.DynamicShadows.EntityShadowCount = x; _onChanged(_cfg); return true; },
             def.EntityShadowCount, null);
 

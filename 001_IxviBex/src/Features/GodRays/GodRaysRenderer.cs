@@ -309,8 +309,8 @@ namespace IxviBex.Features.GodRays
             // Perspective divide, then NDC to UV. Example: a sun straight ahead (0,0,-1) gives
             // invz 1 and UV (0.5,0.5); sx 0.5, sz -0.5 and _p00 1.5 give 1.5 in NDC and U 1.25.
             // The ±10 clamp bounds UV to -4.5..5.5.
-            _sunUV.X = GameMath.Clamp(sx * _p00 / invz, -10f, 10f) * 0.5f + 0.5f;
-            _sunUV.Y = GameMath.Clamp(sy * _p11 / invz, -10f, 10f) * 0.5f + 0.5f;
+            _sunUV.X = GameMath.Clamp(sx * _p00 / invz, -VanillaSunClampNdc, VanillaSunClampNdc) * 0.5f + 0.5f;
+            _sunUV.Y = GameMath.Clamp(sy * _p11 / invz, -VanillaSunClampNdc, VanillaSunClampNdc) * 0.5f + 0.5f;
             _invProj.X = 1f / _p00;
             _invProj.Y = 1f / _p11;
 
@@ -322,7 +322,7 @@ namespace IxviBex.Features.GodRays
             // Full strength on screen, fading to zero 0.1 UV past the edge, so a distance of 0.05
             // gives 0.5. A sun behind the camera always gets 0, because its projected UV is
             // mirrored there.
-            float offscreenFade = cosFacing > 0f ? 1f - SmoothStep(0f, 0.1f, offscreenDist) : 0f;
+            float offscreenFade = cosFacing > 0f ? 1f - SmoothStep(0f, OffscreenFadeUV, offscreenDist) : 0f;
             // Ray strength follows the square of facing, fades in as sun height rises from -0.02
             // to 0.08, and scales with sun visibility and the envelope; a light size of 0 turns
             // the rays off.
@@ -339,13 +339,13 @@ namespace IxviBex.Features.GodRays
             // Path 0.8 gives (int)(180·0.96) = 172. The shader takes only `samples` steps, so
             // sampleRatio is how many of these each real step stands for: 172 with 16 samples
             // gives 10.75.
-            int atmoSamples = (int)(180f * Math.Min(1f, path * 1.2f));
+            int atmoSamples = (int)(VanillaMaxSamples * Math.Min(1f, path * 1.2f));
             float sampleRatio = (float)atmoSamples / samples;
             float hazeScale = atmoSamples   > 0
-                ? (path / 34.5f) * sampleRatio
+                ? (path / VanillaWeightDiv) * sampleRatio
                   * Math.Max(0f, gr.BlueTint) * _envelope
                 : 0f;
-            _hazeStep.Set(path / 200f, path / 64f, atmoSamples > 0 ? 0.5f / atmoSamples : 0f);
+            _hazeStep.Set(path / VanillaShortStepDiv, path / VanillaLongStepDiv, atmoSamples > 0 ? 0.5f / atmoSamples : 0f);
 
             // Light size 1 gives π/2 and a gr_cosMax of 0; the 0.0001 floor keeps gr_invAngle
             // finite at size 0.
@@ -365,7 +365,7 @@ namespace IxviBex.Features.GodRays
             prog.Uniform("gr_skyGlow", Math.Max(0f, gr.SkyGlow) * _envelope);
             prog.Uniform("gr_hazeScale",  hazeScale);
             // Equals sampleRatio steps of 0.9985 applied in a row: 0.9985^10.75 ≈ 0.984.
-            prog.Uniform("gr_hazeDecay",  MathF.Pow(0.9985f, sampleRatio));
+            prog.Uniform("gr_hazeDecay",  MathF.Pow(VanillaDecay, sampleRatio));
             prog.Uniform("gr_hazeKStep",  sampleRatio);
             prog.Uniform("gr_hazeStep",   _hazeStep);
             // +1 when the sun is in front of the camera, -1 when it is behind.

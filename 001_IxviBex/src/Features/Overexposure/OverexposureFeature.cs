@@ -75,7 +75,7 @@ namespace IxviBex.Features.Overexposure
             // the page slider already stops at 1.00.
             float warmth = GameMath.Clamp(cfg.Warmth, 0, 1);
             // One warmth scalar; each channel blends between neutral (1) and its warm endpoint (1.00, 0.75, 0.40) by it.
-            prog.Uniform("ox_SunBias", Bias(1f, warmth), Bias(0.75f, warmth), Bias(0.4f, warmth));
+            prog.Uniform("ox_SunBias", Bias(WarmR, warmth), Bias(WarmG, warmth), Bias(WarmB, warmth));
             // A negative Glare value is uploaded as 0.
             prog.Uniform("ox_BloomFeed", Math.Max(0f, cfg.Glare));
         }
@@ -93,7 +93,7 @@ namespace IxviBex.Features.Overexposure
             if (frame.CameraInWater) return 0f;
             // The sun reaches full weight once its elevation sine is 0.4. A sine of 0.2 gives 0.5,
             // and a sine at or below 0 ends the method with 0.
-            float sunout = GameMath.Clamp(frame.SunElevationSin / 0.4f, 0f, 1f);
+            float sunout = GameMath.Clamp(frame.SunElevationSin / FullSunHeight, 0f, 1f);
             if (sunout <= 0f) return 0f;
             // Fog from the larger of the regular and the flat fog density.
             IAmbientManager amb = _capi.Ambient;

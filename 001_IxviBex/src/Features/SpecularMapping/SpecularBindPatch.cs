@@ -29,7 +29,7 @@ internal static class SpecularBindPatch
     // uniform, so the bind and the sampler always agree.
     internal const int SpecularTextureUnit = 7;
 
-    // Slot numbers for Track, in the same order as the Programs array and the literal slots the
+    // Slot numbers for Track, in the same order as the Programs array and the slots the
     // feature passes.
     internal const int Chunkopaque = 0;
     internal const int Chunktopsoil = 1;

@@ -202,12 +202,12 @@ public sealed class SpecularFeature : IModFeature, IUniformSource
     {
         // Slot order matches the SpecularBindPatch constants; the first-person shaders come out
         // null when the hands mod system or its shaders are missing, which clears those slots.
-        SpecularBindPatch.Track(0, Engine(EnumShaderProgram.Chunkopaque));
-        SpecularBindPatch.Track(1, Engine(EnumShaderProgram.Chunktopsoil));
-        SpecularBindPatch.Track(2, Engine(EnumShaderProgram.Entityanimated));
-        SpecularBindPatch.Track(3, Engine(EnumShaderProgram.Standard));
-        SpecularBindPatch.Track(4, _fpHands?.fpModeHandShader as ShaderProgramBase);
-        SpecularBindPatch.Track(5, _fpHands?.fpModeItemShader as ShaderProgramBase);
+        SpecularBindPatch.Track(SpecularBindPatch.Chunkopaque, Engine(EnumShaderProgram.Chunkopaque));
+        SpecularBindPatch.Track(SpecularBindPatch.Chunktopsoil, Engine(EnumShaderProgram.Chunktopsoil));
+        SpecularBindPatch.Track(SpecularBindPatch.Entityanimated, Engine(EnumShaderProgram.Entityanimated));
+        SpecularBindPatch.Track(SpecularBindPatch.Standard, Engine(EnumShaderProgram.Standard));
+        SpecularBindPatch.Track(SpecularBindPatch.FpHands, _fpHands?.fpModeHandShader as ShaderProgramBase);
+        SpecularBindPatch.Track(SpecularBindPatch.FpItems, _fpHands?.fpModeItemShader as ShaderProgramBase);
     }
 
     private ShaderProgramBase? Engine(EnumShaderProgram which)

@@ -375,7 +375,7 @@ public sealed class SunShadowRenderer : IModFeature, IDisposable, IRenderPass {
 		// With no near level, the tiny near range marks the near map as empty for receivers, and
 		// no near matrices are built.
 		if (!far && !_nearActive) {
-			_capi.Render.ShaderUniforms.ShadowRangeNear = 0.001f;
+			_capi.Render.ShaderUniforms.ShadowRangeNear = NoNearRange;
 			return;
 		}
 		if (_capi.World is not ClientMain g) {
@@ -459,7 +459,7 @@ public sealed class SunShadowRenderer : IModFeature, IDisposable, IRenderPass {
 			return;
 		}
 		// Widen the field of view by a fixed margin.
-		double margin = 10 * (Math.PI / 180);
+		double margin = ViewMarginDegrees * (Math.PI / 180);
 		double tx = Math.Atan(1.0 / proj[0]) + margin;
 		double ty = Math.Atan(1.0 / proj[5]) + margin;
 		// The hull's +1.5 * HalfSize reach assumes the frustum is not wider
@@ -470,7 +470,7 @@ public sealed class SunShadowRenderer : IModFeature, IDisposable, IRenderPass {
 		if (Mat4d.Invert(_invView, view) == null) {
 			return;
 		}
-		level.SetViewHull(_invView, Math.Tan(tx), Math.Tan(ty), 1.5 * level.HalfSize);
+		level.SetViewHull(_invView, Math.Tan(tx), Math.Tan(ty), ViewReachRadii * level.HalfSize);
 	}
 
 	private void DrawTerrain(bool far) {
@@ -550,7 +550,7 @@ public sealed class SunShadowRenderer : IModFeature, IDisposable, IRenderPass {
 	internal bool FactorActive => _active
 		&& _capi.Render.ShaderUniforms.ToShadowMapSpaceMatrixFar != null
 		&& (ShaderProgramBase.shadowmapQuality < 2 || _capi.Render.ShaderUniforms.ToShadowMapSpaceMatrixNear != null);
-	internal bool BeyondActive => _active && _heightfieldActive && _heightfield.Ready && _capi.Render.ShaderUniforms.DropShadowIntensity > 0.01f;
+	internal bool BeyondActive => _active && _heightfieldActive && _heightfield.Ready && _capi.Render.ShaderUniforms.DropShadowIntensity > MinShadowIntensity;
 
 	// Shadow information beyond the rendered terrain, for the distant
 	// receivers' sun occlusion. ss_hfCam carries the camera position
@@ -602,7 +602,7 @@ public sealed class SunShadowRenderer : IModFeature, IDisposable, IRenderPass {
 		bool nearAvailable = nearMatrix != null
 			&& (ShaderProgramBase.shadowmapQuality > 1 || _nearActive);
 		s.UniformMatrix("ss_toShadowNear", nearAvailable ? nearMatrix : ss.ToShadowMapSpaceMatrixFar);
-		float nearRange = nearAvailable ? ss.ShadowRangeNear : 0.001f;
+		float nearRange = nearAvailable ? ss.ShadowRangeNear : NoNearRange;
 		s.Uniform("ss_rangeNear", nearRange);
 		float texelNear = 1f / Math.Max(1, _nearTarget.Size);
 		_texelNear.X = texelNear;

@@ -129,7 +129,7 @@ internal sealed class LightCollector
         placedCap = Math.Clamp(placedCap, 0, _placed.Length);
         handheldCap = Math.Clamp(handheldCap, 0, _handheld.Length);
         // Only the Offer test uses the clamped radius: 16 becomes 32, and 500 becomes 384.
-        double radius = Math.Clamp(searchRadius, 32, 384);
+        double radius = Math.Clamp(searchRadius, DynamicShadowsConfig.MinRadiusBlocks, DynamicShadowsConfig.MaxRadiusBlocks);
         _radiusSq = radius * radius;
         EntityPos pos = game.EntityPlayer?.Pos;
 

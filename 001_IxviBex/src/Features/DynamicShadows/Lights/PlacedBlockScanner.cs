@@ -220,7 +220,7 @@ internal sealed class PlacedBlockScanner
     {
         _logger = capi.Logger;
         // Radius is held to 32..384 blocks whatever the caller passes.
-        int radius = Math.Clamp(radiusBlocks, 32, 384);
+        int radius = Math.Clamp(radiusBlocks, DynamicShadowsConfig.MinRadiusBlocks, DynamicShadowsConfig.MaxRadiusBlocks);
 
         ClientWorldMap worldMap = (ClientWorldMap)game.WorldMap;
         // Without the accessor or the map's hue, saturation and light-level tables, Describe
