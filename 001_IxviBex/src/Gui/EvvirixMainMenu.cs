@@ -120,7 +120,7 @@ public class EvvirixMainMenu : GuiDialog
                 Name = _sorted[i].EffectName,
                 DataInt = i + FirstEffectTab,
                 // The first panel tab sits a little apart from Dashboard and Status.
-                PaddingTop = i == 0 ? GuiElement.scaled(10) : 0,
+                PaddingTop = i == 0 ? GuiElement.scaled(DashboardGap) : 0,
             };
 
         // Widest tab label, measured in screen pixels and brought back to

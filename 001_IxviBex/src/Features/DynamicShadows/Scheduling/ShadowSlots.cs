@@ -584,7 +584,7 @@ internal sealed class ShadowSlots
 
     /// <summary>
     /// Range must agree within 0.1% of b's range, and at least 0.001. The points must lie within
-    /// 0.001 of each other, whose square is the 1e-6 below.
+    /// 0.001 of each other, whose square is SamePointSq.
     /// </summary>
     private static bool SameOrigin(in Slot a, in Slot b)
     {
@@ -592,7 +592,7 @@ internal sealed class ShadowSlots
         // migrates between tiers as the light moves.
         if (a.Placed != b.Placed || Math.Abs(a.Range - b.Range) > 0.001f * Math.Max(1, b.Range)) return false;
         double dx = a.X - b.X, dy = a.Y - b.Y, dz = a.Z - b.Z;
-        return dx * dx + dy * dy + dz * dz < 1e-6;
+        return dx * dx + dy * dy + dz * dz < SamePointSq;
     }
 
     /// <summary>
@@ -1076,7 +1076,7 @@ internal sealed class ShadowSlots
     /// True only for a finished, clean cube whose origin is within 0.001 of the light.
     /// </summary>
     internal bool GeometryUnchanged(int s, in ShadowLight light)
-        => _slots[s].Ready && _slots[s].DirtyFrames <= 0 && _slots[s].DriftSq(in light) < 1e-6;
+        => _slots[s].Ready && _slots[s].DirtyFrames <= 0 && _slots[s].DriftSq(in light) < SamePointSq;
 
     /// <summary>
     /// The faces a solid pass should draw this frame: the faces dirtied by a change when
@@ -1087,7 +1087,7 @@ internal sealed class ShadowSlots
         // An unfinished or moved cube must redraw all faces, since nothing it stores is valid for
         // the new point.
         ref Slot t = ref _slots[s];
-        if (!t.Ready || t.DriftSq(in light) >= 1e-6) return CubeGeometry.AllFaces;
+        if (!t.Ready || t.DriftSq(in light) >= SamePointSq) return CubeGeometry.AllFaces;
         // A clean cube asked to redraw also gets every face.
         return t.DirtyFrames > 0 && t.DirtyFaces != 0 ? t.DirtyFaces : CubeGeometry.AllFaces;
     }
@@ -1101,7 +1101,7 @@ internal sealed class ShadowSlots
         // EndDraw.
         ref Slot t = ref _slots[s];
         // An unfinished slot, or one drawn from another point, drops its fade source.
-        if (!t.Ready || t.DriftSq(in light) >= 1e-6) t.FadeSource = 0;
+        if (!t.Ready || t.DriftSq(in light) >= SamePointSq) t.FadeSource = 0;
         // A full draw resolves any owed redraws, so the dirty state and its window start over.
         if (!t.Ready)
         {
