@@ -174,7 +174,7 @@ internal sealed class CubeTextures : IDisposable
     internal void AttachAndClearFoliage(int tier, int localLayer, int face)
     {
         if (!HasFoliageLayers(tier)) throw new InvalidOperationException($"Dynamic shadow tier {tier} has no foliage store.");
-        AttachAndClear(_tex[tier], FirstLayer(tier, localLayer) + 6 + face);
+        AttachAndClear(_tex[tier], FirstLayer(tier, localLayer) + SolidLayers + face);
     }
 
     /// <summary>Attach and clear a face's entity store (layers 12-17 of the slot); throws when the
