@@ -487,10 +487,9 @@ public sealed class VolumetricFogRenderer : IModFeature, IDisposable, IUniformSo
         DisposeScatterFramebuffer();
         FrameBufferRef fb = new() { FboId = GL.GenFramebuffer(), Width = w, Height = h };
         fb.ColorTextureIds = new[] { GL.GenTexture(), GL.GenTexture() };
-        FrameBufferRef fb2 = fb;
-        GL.BindFramebuffer(FramebufferTarget.Framebuffer, fb2.FboId);
-        AttachMipmappedTarget(fb2.ColorTextureIds[0], 0, w, h, PixelInternalFormat.Rgba16f, PixelFormat.Rgba);
-        AttachMipmappedTarget(fb2.ColorTextureIds[1], 1, w, h, PixelInternalFormat.R32f, PixelFormat.Red);
+        GL.BindFramebuffer(FramebufferTarget.Framebuffer, fb.FboId);
+        AttachMipmappedTarget(fb.ColorTextureIds[0], 0, w, h, PixelInternalFormat.Rgba16f, PixelFormat.Rgba);
+        AttachMipmappedTarget(fb.ColorTextureIds[1], 1, w, h, PixelInternalFormat.R32f, PixelFormat.Red);
         GL.DrawBuffers(2, ScatterDrawBuffers);
         FramebufferErrorCode status = GL.CheckFramebufferStatus(FramebufferTarget.Framebuffer);
         // On failure the new target is disposed and _scatterFb stays null, so the next frame tries
@@ -498,16 +497,16 @@ public sealed class VolumetricFogRenderer : IModFeature, IDisposable, IUniformSo
         if (status != FramebufferErrorCode.FramebufferComplete)
         {
             _capi.Logger.Error($"[IxviBex] VolumetricFog scatter FBO incomplete: {status}");
-            try { _platform.DisposeFrameBuffer(fb2, true); } catch { }
+            try { _platform.DisposeFrameBuffer(fb, true); } catch { }
             // Leaves the primary framebuffer bound and no 2D texture bound, the same state as the
             // success path.
             _platform.LoadFrameBuffer(EnumFrameBuffer.Primary);
             GL.BindTexture(TextureTarget.Texture2D, 0);
             return;
         }
-        _scatterFb = fb2;
-        _scatterTexId = fb2.ColorTextureIds[0];
-        _scatterDepthTexId = fb2.ColorTextureIds[1];
+        _scatterFb = fb;
+        _scatterTexId = fb.ColorTextureIds[0];
+        _scatterDepthTexId = fb.ColorTextureIds[1];
         _scatterWidth = w;
         _scatterHeight = h;
         // Restore the engine's primary target.
