@@ -174,28 +174,28 @@ public sealed class WorldFogFeature : IModFeature, IUniformSource
             // With the fallback fog colour 0.55, 0.62, 0.72 the luma is about 0.612. Red becomes
             // about 0.506 and blue about 0.795, because each channel moves 1.7 times its offset
             // away from grey.
-            float beR = lumaFog + (vfR - lumaFog) * 1.7f;
-            float beG = lumaFog + (vfG - lumaFog) * 1.7f;
-            float beB = lumaFog + (vfB - lumaFog) * 1.7f;
+            float boostR = lumaFog + (vfR - lumaFog) * 1.7f;
+            float boostG = lumaFog + (vfG - lumaFog) * 1.7f;
+            float boostB = lumaFog + (vfB - lumaFog) * 1.7f;
 
             // Sun-facing: lean toward the sun color, warmer toward sunset.
             float dayFadeSun = dayGate * (1f + 0.25f * warm);
             // The sun side blends 55% toward the sun colour. Warmth then raises red by up to 35%
             // and lowers blue by up to 25%. dayGate runs from 0.2 with no daylight to 1.0 in full
             // daylight, and each channel is clamped to 0..1.
-            _colSun.X = GameMath.Clamp((beR + (scR - beR) * 0.55f) * (1f + 0.35f * warm) * dayFadeSun, 0f, 1f);
-            _colSun.Y = GameMath.Clamp((beG + (scG - beG) * 0.55f) * (1f + 0.05f * warm) * dayFadeSun, 0f, 1f);
-            _colSun.Z = GameMath.Clamp((beB + (scB - beB) * 0.55f) * (1f - 0.25f * warm) * dayFadeSun, 0f, 1f);
+            _colSun.X = GameMath.Clamp((boostR + (scR - boostR) * 0.55f) * (1f + 0.35f * warm) * dayFadeSun, 0f, 1f);
+            _colSun.Y = GameMath.Clamp((boostG + (scG - boostG) * 0.55f) * (1f + 0.05f * warm) * dayFadeSun, 0f, 1f);
+            _colSun.Z = GameMath.Clamp((boostB + (scB - boostB) * 0.55f) * (1f - 0.25f * warm) * dayFadeSun, 0f, 1f);
 
             // Opposite (unlit / shadow) fog: cool and slightly more saturated than the boosted colour.
-            float cdR = beR * 0.7f, cdG = beG * 0.82f, cdB = beB * 1.2f;
+            float coolR = boostR * 0.7f, coolG = boostG * 0.82f, coolB = boostB * 1.2f;
             // Luma is taken again from the cooled colour, so the 1.25 boost spreads around its own
             // grey level. Warmth dims this side by up to 35% while it brightens the sun side.
-            float lumaOpp = Luma(cdR, cdG, cdB);
+            float lumaOpp = Luma(coolR, coolG, coolB);
             float dayFadeOpp = dayGate * (1f - 0.35f * warm);
-            _colOpp.X = GameMath.Clamp((lumaOpp + (cdR - lumaOpp) * 1.25f) * dayFadeOpp, 0f, 1f);
-            _colOpp.Y = GameMath.Clamp((lumaOpp + (cdG - lumaOpp) * 1.25f) * dayFadeOpp, 0f, 1f);
-            _colOpp.Z = GameMath.Clamp((lumaOpp + (cdB - lumaOpp) * 1.25f) * dayFadeOpp, 0f, 1f);
+            _colOpp.X = GameMath.Clamp((lumaOpp + (coolR - lumaOpp) * 1.25f) * dayFadeOpp, 0f, 1f);
+            _colOpp.Y = GameMath.Clamp((lumaOpp + (coolG - lumaOpp) * 1.25f) * dayFadeOpp, 0f, 1f);
+            _colOpp.Z = GameMath.Clamp((lumaOpp + (coolB - lumaOpp) * 1.25f) * dayFadeOpp, 0f, 1f);
 
             // Horizontal sun direction; kept unchanged while the sun is almost straight up or down.
             if (sunPos != null)
