@@ -35,14 +35,14 @@ internal sealed class StatusPage
     private const double ButtonW = 170;
     private const double ButtonH = 28;
 
-    private ICoreClientAPI ct;
+    private ICoreClientAPI _capi;
     private string _copyResult;
 
-    public StatusPage(ICoreClientAPI capi) { ct = capi; }
+    public StatusPage(ICoreClientAPI capi) { _capi = capi; }
 
     public void BuildPage(GuiElementContainer c, System.Action refresh)
     {
-        PageLayout page = new(ct, c);
+        PageLayout page = new(_capi, c);
         List<StatusEntry> conflicts = ConflictReport.ConflictEntries();
         List<StatusEntry> warnings = ConflictReport.WarningEntries();
         // Running vertical offset; each PageLayout call takes the current y and returns the offset
@@ -132,10 +132,10 @@ internal sealed class StatusPage
                 double textTop = top + ItemPadY;
                 if (titled)
                 {
-                    page.Container.Add(new GuiElementStaticText(ct, entry.Title, EnumTextOrientation.Left,
+                    page.Container.Add(new GuiElementStaticText(_capi, entry.Title, EnumTextOrientation.Left,
                         ElementBounds.Fixed(rows.X, textTop, rows.Width, titleH), GuiTheme.LabelStrong));
                 }
-                page.Container.Add(new GuiElementStaticText(ct, entry.Detail, EnumTextOrientation.Left,
+                page.Container.Add(new GuiElementStaticText(_capi, entry.Detail, EnumTextOrientation.Left,
                     ElementBounds.Fixed(rows.X, textTop + textOffset, rows.Width, textH), GuiTheme.Body));
             }, ItemGap);
         }
@@ -152,7 +152,7 @@ internal sealed class StatusPage
         string label = _copyResult ?? CopyLabel;
         _copyResult = null;
         return page.Place(y, ButtonH, top =>
-            page.Container.Add(ScrollListElements.SmallButton(ct, label,
+            page.Container.Add(ScrollListElements.SmallButton(_capi, label,
                 new ActionConsumable(() =>
                 {
                     // The outcome is stored before refresh so the rebuild that refresh triggers
@@ -173,7 +173,7 @@ internal sealed class StatusPage
     {
         try
         {
-            ct.Input.ClipboardText = ConflictReport.LogText();
+            _capi.Input.ClipboardText = ConflictReport.LogText();
             return true;
         }
         catch
