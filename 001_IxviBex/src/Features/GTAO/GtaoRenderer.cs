@@ -236,8 +236,8 @@ namespace IxviBex.Features.GTAO
             var dst = fbs[SsaoBlurVIndex];
             if (src?.ColorTextureIds == null || src.ColorTextureIds.Length < 4 || dst == null) return false;
             int gNormal = src.ColorTextureIds[2];
-            int waterCentreDepth = src.ColorTextureIds[3];
-            if (gNormal <= 0 || waterCentreDepth <= 0) return false;
+            int gPosition = src.ColorTextureIds[3];
+            if (gNormal <= 0 || gPosition <= 0) return false;
             // Revealage texture of fbs[1], if present.
             int revealageTex = 1 < fbs.Count && fbs[1]?.ColorTextureIds is { Length: > 1 } ? fbs[1].ColorTextureIds[1] : 0;
 
@@ -266,7 +266,7 @@ namespace IxviBex.Features.GTAO
                 depthShader.Use();
                 try
                 {
-                    depthShader.BindTexture2D("gPosition", waterCentreDepth, 0);
+                    depthShader.BindTexture2D("gPosition", gPosition, 0);
                     depthShader.BindTexture2D("gNormal", gNormal, 1);
                     _platform.RenderFullscreenTriangle(_screenQuad);
                 }
