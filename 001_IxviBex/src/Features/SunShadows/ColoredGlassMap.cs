@@ -434,10 +434,10 @@ internal sealed class ColoredGlassMap : IDisposable
                         prog.Uniform("ss_glassRectCount", rectCount);
                         boundAtlas = info.Atlas;
                     }
-                    Vec3i oo = TerrainPoolAccess.PoolOrigin(info.Pool);
+                    Vec3i poolOrigin = TerrainPoolAccess.PoolOrigin(info.Pool);
                     // Pool origin relative to the camera, with each dimension step adding 32768
                     // blocks in y.
-                    GL.Uniform3(originLoc, (float)(oo.X - cam.X), (float)(oo.Y + info.Dimension * 32768 - cam.Y), (float)(oo.Z - cam.Z));
+                    GL.Uniform3(originLoc, (float)(poolOrigin.X - cam.X), (float)(poolOrigin.Y + info.Dimension * 32768 - cam.Y), (float)(poolOrigin.Z - cam.Z));
                     // One multi-draw per touched pool, with starts as byte offsets and sizes as
                     // index counts.
                     _capi.Render.RenderMesh(TerrainPoolAccess.ModelRef(info.Pool), stage.Starts, stage.Sizes, stage.Count);

@@ -555,19 +555,19 @@ internal sealed class ShadowSlots
         }
 
         if (t.FadeSource == 0) return;
-        int s2 = t.FadeSource - 1;
-        ref Slot old2 = ref _slots[s2];
+        int fadeFrom = t.FadeSource - 1;
+        ref Slot fadeSlot = ref _slots[fadeFrom];
         // Owners are reset each frame and this light owns only s so far, so an owned source
         // belongs to another light and the fade ends. A source that is unfinished or from another
         // point also ends it.
-        if (s2 == s || old2.Owner >= 0 || !old2.Ready || !SameOrigin(in old2, in t)) { t.FadeSource = 0; return; }
+        if (fadeFrom == s || fadeSlot.Owner >= 0 || !fadeSlot.Ready || !SameOrigin(in fadeSlot, in t)) { t.FadeSource = 0; return; }
 
         // Completes after 1 / fadeStep frames. With a step of 0.25 the value runs 0.25, 0.5, 0.75,
         // then reaches 1 and the source is released.
         t.FadeIn += fadeStep;
         if (t.FadeIn >= 1) { t.FadeSource = 0; return; }
         // The source slot stays claimed by this light until the fade completes.
-        old2.Owner = light;
+        fadeSlot.Owner = light;
     }
 
     /// <summary>
