@@ -83,11 +83,11 @@ internal sealed class CubeTextures : IDisposable
         for (int t = 0; t < TierCount && needed; t++)
         {
             int want = WantLayers(t, entityLayers);
-            int want2 = TierSlots(t, slots[t], want);
+            int wantSlots = TierSlots(t, slots[t], want);
             // A tier that wants no slots is matched on slot count alone; its size and layout are
             // not compared.
-            if (_slots[t] != want2) needed = false;
-            else if (want2 > 0 && (_size[t] != NormaliseSize(sizes[t]) || _layersPerSlot[t] != want)) needed = false;
+            if (_slots[t] != wantSlots) needed = false;
+            else if (wantSlots > 0 && (_size[t] != NormaliseSize(sizes[t]) || _layersPerSlot[t] != want)) needed = false;
         }
         if (needed) return true;
 
