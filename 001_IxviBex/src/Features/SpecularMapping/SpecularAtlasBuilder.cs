@@ -638,10 +638,10 @@ public class SpecularAtlasBuilder
         /// instead of to whatever the previous draw call left in the unit.</summary>
         public void AddFallbacks()
         {
-            foreach (var fp in Atlas.AtlasTextures)
+            foreach (var atlasTexture in Atlas.AtlasTextures)
             {
                 // TryAdd never overwrites a real page mapping, so it must run after CreatePages.
-                SpecularBindPatch.SpecularByAtlasTexId.TryAdd(fp.TextureId, SpecularBindPatch.FallbackBlackTexId);
+                SpecularBindPatch.SpecularByAtlasTexId.TryAdd(atlasTexture.TextureId, SpecularBindPatch.FallbackBlackTexId);
             }
         }
     }
