@@ -23,11 +23,11 @@ namespace Watersheds.Commands
         /// Mod instance whose watershedGeneration.chunkStorage is read by every lookup and by the
         /// report helpers.
         /// </summary>
-        private WatershedsMod wm;
+        private WatershedsMod watershedsMod;
 
         public DrainPressureStageCommands(WatershedsMod watershedsMod)
         {
-            wm = watershedsMod;
+            this.watershedsMod = watershedsMod;
         }
 
         public TextCommandResult CmdChunkDisplayDrainInfoSmall(TextCommandCallingArgs args)
@@ -40,7 +40,7 @@ namespace Watersheds.Commands
             SmallChunkMapCoordinate chunk = Mapping.WorldToMapChunkCoordinate(worldX, worldZ);
             // A chunk that is not in memory comes back as null. Then stored?.Type is also null,
             // and BuildDrainReport prints the not-in-memory line.
-            SmallWatershedChunk? stored = wm.watershedGeneration.chunkStorage.GetSmall((chunk.X, chunk.Z));
+            SmallWatershedChunk? stored = watershedsMod.watershedGeneration.chunkStorage.GetSmall((chunk.X, chunk.Z));
 
             return TextCommandResult.Success(BuildDrainReport(ChunkScale.Small, chunk.X, chunk.Z,
                 chunk.GetCenterWorldCoordinate(), stored?.Type, stored));
@@ -54,7 +54,7 @@ namespace Watersheds.Commands
             // The large coordinate is derived from the small one, so it follows the same
             // conversion chain as the small command.
             LargeChunkMapCoordinate chunk = Mapping.WorldToMapChunkCoordinate(worldX, worldZ).ToLargeChunkCoordinate();
-            LargeWatershedChunk? stored = wm.watershedGeneration.chunkStorage.GetLarge((chunk.X, chunk.Z));
+            LargeWatershedChunk? stored = watershedsMod.watershedGeneration.chunkStorage.GetLarge((chunk.X, chunk.Z));
 
             return TextCommandResult.Success(BuildDrainReport(ChunkScale.Large, chunk.X, chunk.Z,
                 chunk.GetCenterWorldCoordinate(), stored?.Type, stored));
@@ -69,7 +69,7 @@ namespace Watersheds.Commands
             // on which chunk contains the player.
             MassiveChunkMapCoordinate chunk = Mapping.WorldToMapChunkCoordinate(worldX, worldZ)
                 .ToLargeChunkCoordinate().ToMassiveChunkCoordinate();
-            MassiveWatershedChunk? stored = wm.watershedGeneration.chunkStorage.GetMassive((chunk.X, chunk.Z));
+            MassiveWatershedChunk? stored = watershedsMod.watershedGeneration.chunkStorage.GetMassive((chunk.X, chunk.Z));
 
             return TextCommandResult.Success(BuildDrainReport(ChunkScale.Massive, chunk.X, chunk.Z,
                 chunk.GetCenterWorldCoordinate(), stored?.Type, stored));
@@ -112,7 +112,7 @@ namespace Watersheds.Commands
             if (chunk is MassiveWatershedChunk massive)
                 report.AppendLine($"  Ocean drain flag: {massive.IsOceanDrain}");
 
-            WatershedChunkStorage storage = wm.watershedGeneration.chunkStorage;
+            WatershedChunkStorage storage = watershedsMod.watershedGeneration.chunkStorage;
             // The effective type can differ from the persisted one because GetEffectiveType also
             // consults other scales in storage, not just this chunk.
             ChunkType effective = CrossScaleStreamDrains.GetEffectiveType(rawType.Value, chunkX, chunkZ, scale, storage);
@@ -142,7 +142,7 @@ namespace Watersheds.Commands
         private static void AppendOceanMapDiagnostic(System.Text.StringBuilder report,
             ChunkScale scale, int chunkX, int chunkZ)
         {
-            // Read through the static WatershedsMod.Instance rather than wm; a null instance or
+            // Read through the static WatershedsMod.Instance rather than watershedsMod; a null instance or
             // generator prints the unavailable line and skips the section.
             Vintagestory.ServerMods.MapLayerBase? oceanGen = WatershedsMod.Instance?.OceanDepthGenerator;
             if (oceanGen is null)

@@ -36,10 +36,10 @@ public class MainStreamPathingStageCommands
     /// Set once in the constructor; every command reaches the chunk storage, world seed and server
     /// API through it.
     /// </summary>
-    WatershedsMod ne;
+    WatershedsMod watershedsMod;
     public MainStreamPathingStageCommands(WatershedsMod watershedsMod)
     {
-        ne = watershedsMod;
+        this.watershedsMod = watershedsMod;
     }
 
     public TextCommandResult CmdChunkDisplayStreamPaths(TextCommandCallingArgs args)
@@ -63,7 +63,7 @@ public class MainStreamPathingStageCommands
 
         // Storage is keyed by an (X, Z) tuple; a null return means no chunk is held at this
         // coordinate, and the command stops with a message.
-        var smallChonk = ne.watershedGeneration.chunkStorage.GetSmall((chunkCoord.X, chunkCoord.Z));
+        var smallChonk = watershedsMod.watershedGeneration.chunkStorage.GetSmall((chunkCoord.X, chunkCoord.Z));
         if (smallChonk == null)
         {
             return TextCommandResult.Success($"No chunk found at X:{chunkCoord.X},Z:{chunkCoord.Z}.");
@@ -82,7 +82,7 @@ public class MainStreamPathingStageCommands
         // drain coordinate.
         foreach (var streamDrain in smallChonk.StreamsInfluencingThisChunk.Value)
         {
-            var newStream = ne.watershedGeneration.chunkStorage.GetDrainChunksStream(streamDrain);
+            var newStream = watershedsMod.watershedGeneration.chunkStorage.GetDrainChunksStream(streamDrain);
 
             var theDrain = newStream.DrainCoordinate;
             var theSource = newStream.TopOfMainStreamCoordinate;
@@ -132,8 +132,8 @@ public class MainStreamPathingStageCommands
         {
             // Passes iteration 0 and true, where the per-iteration command passes each index with
             // false; the output is named FinalStreamPathsMap.
-            var debug = new MapLayerDebugSmallChunkStreamPathingIteration(ne.api.World.Seed,
-                ne.serverAPI, ne.watershedGeneration, 0, true);
+            var debug = new MapLayerDebugSmallChunkStreamPathingIteration(watershedsMod.api.World.Seed,
+                watershedsMod.serverAPI, watershedsMod.watershedGeneration, 0, true);
 
             // Set before drawing and never reset in this class, so the static flag stays on for
             // anything that reads it afterwards.
@@ -187,8 +187,8 @@ public class MainStreamPathingStageCommands
             {
                 // A fresh layer is built for each iteration, with that index and false as the last
                 // argument.
-                var debug = new MapLayerDebugSmallChunkStreamPathingIteration(ne.api.World.Seed,
-                    ne.serverAPI, ne.watershedGeneration, iteration, false);
+                var debug = new MapLayerDebugSmallChunkStreamPathingIteration(watershedsMod.api.World.Seed,
+                    watershedsMod.serverAPI, watershedsMod.watershedGeneration, iteration, false);
 
                 NoiseBase.Debug = true;
                 debug.DebugDrawBitmap(DebugDrawMode.FirstByteGrayscale, x, z,
@@ -230,7 +230,7 @@ public class MainStreamPathingStageCommands
         // the same place.
         var largeChunkCoord = smallChunkCoord.ToLargeChunkCoordinate();
 
-        var storage = ne.watershedGeneration.chunkStorage;
+        var storage = watershedsMod.watershedGeneration.chunkStorage;
 
         var smallChonk = storage.GetSmall((smallChunkCoord.X, smallChunkCoord.Z));
         // Null-conditional access carries a missing chunk or missing pathing data through as null
@@ -749,7 +749,7 @@ public class MainStreamPathingStageCommands
     /// </summary>
     private string DescribeCoarseOverrider(ChunkScale overriderScale, int coarseDrainX, int coarseDrainZ)
     {
-        var storage = ne.watershedGeneration.chunkStorage;
+        var storage = watershedsMod.watershedGeneration.chunkStorage;
 
         // Massive and large overriders are looked up by the projected drain; a missing stream is
         // named with a not-in-memory note instead of its flow, length and status.

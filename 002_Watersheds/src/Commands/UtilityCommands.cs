@@ -31,7 +31,7 @@ using Watersheds.WorldGen.WatershedChunks;
 namespace Watersheds.Commands
 {
     /// <summary>
-    /// Holds no state besides nf, so handlers keep nothing between calls and each result depends
+    /// Holds no state besides watershedsMod, so handlers keep nothing between calls and each result depends
     /// only on the player's position and the shared generation state at call time.
     /// </summary>
     public class UtilityCommands
@@ -41,11 +41,11 @@ namespace Watersheds.Commands
         /// chunk storage, server API, region generators and world seed; it is set once in the
         /// constructor and never reassigned here.
         /// </summary>
-        private WatershedsMod nf;
+        private WatershedsMod watershedsMod;
 
         public UtilityCommands(WatershedsMod watershedsMod)
         {
-            nf = watershedsMod;
+            this.watershedsMod = watershedsMod;
         }
 
         /// <summary>
@@ -71,7 +71,7 @@ namespace Watersheds.Commands
 
             var mapCoordinate = Mapping.WorldToMapChunkCoordinate(playerX, playerZ);
 
-            TryFindChunkResult result = nf.watershedGeneration.TryFindChunkWithCoordinates(mapCoordinate, out SmallWatershedChunk chunk);
+            TryFindChunkResult result = watershedsMod.watershedGeneration.TryFindChunkWithCoordinates(mapCoordinate, out SmallWatershedChunk chunk);
             if (result != TryFindChunkResult.Found)
             {
                 return TextCommandResult.Error($"No small chunk found at X:{mapCoordinate.X}, Z:{mapCoordinate.Z}", "");
@@ -103,7 +103,7 @@ namespace Watersheds.Commands
             
             // GetLarge takes a plain (X, Z) tuple rather than the coordinate type, so the
             // converted coordinate is unpacked here.
-            LargeWatershedChunk largeChunk = nf.watershedGeneration.chunkStorage.GetLarge((largeCoordinate.X, largeCoordinate.Z));
+            LargeWatershedChunk largeChunk = watershedsMod.watershedGeneration.chunkStorage.GetLarge((largeCoordinate.X, largeCoordinate.Z));
             if (largeChunk == null)
             {
                 return TextCommandResult.Error($"No large chunk found at X:{largeCoordinate.X}, Z:{largeCoordinate.Z}", "");
@@ -134,7 +134,7 @@ namespace Watersheds.Commands
             // always runs small, then large, then massive.
             var massiveCoordinate = smallCoordinate.ToLargeChunkCoordinate().ToMassiveChunkCoordinate();
             
-            MassiveWatershedChunk massiveChunk = nf.watershedGeneration.chunkStorage.GetMassive((massiveCoordinate.X, massiveCoordinate.Z));
+            MassiveWatershedChunk massiveChunk = watershedsMod.watershedGeneration.chunkStorage.GetMassive((massiveCoordinate.X, massiveCoordinate.Z));
             if (massiveChunk == null)
             {
                 return TextCommandResult.Error($"No massive chunk found at X:{massiveCoordinate.X}, Z:{massiveCoordinate.Z}", "");
@@ -164,7 +164,7 @@ namespace Watersheds.Commands
                 // The map layer is built fresh on every call from the world seed, the server API
                 // and the shared watershed generation, so it reflects whatever chunks exist at
                 // that moment.
-                MapLayerDebugSmallChunkProfiledGenTime depth = new MapLayerDebugSmallChunkProfiledGenTime(nf.api.World.Seed, nf.serverAPI, nf.watershedGeneration);
+                MapLayerDebugSmallChunkProfiledGenTime depth = new MapLayerDebugSmallChunkProfiledGenTime(watershedsMod.api.World.Seed, watershedsMod.serverAPI, watershedsMod.watershedGeneration);
                 // The debug drawing is gated on this static flag, so it is switched on before the
                 // draw; nothing here switches it back off.
                 NoiseBase.Debug = true;
@@ -199,7 +199,7 @@ namespace Watersheds.Commands
             
             try
             {
-                MapLayerDebugLargeChunkProfiledGenTime depth = new MapLayerDebugLargeChunkProfiledGenTime(nf.api.World.Seed, nf.serverAPI, nf.watershedGeneration);
+                MapLayerDebugLargeChunkProfiledGenTime depth = new MapLayerDebugLargeChunkProfiledGenTime(watershedsMod.api.World.Seed, watershedsMod.serverAPI, watershedsMod.watershedGeneration);
                 NoiseBase.Debug = true;
                 depth.DebugDrawBitmap(DebugDrawMode.RGB, playerX, playerZ, WatershedsConfigAccess.DEBUG_MAP_RESOLUTION_IN_PIXELS, "LargeChunkGenerationPerformanceMap");
             }
@@ -228,7 +228,7 @@ namespace Watersheds.Commands
 
             try
             {
-                MapLayerDebugMassiveChunkProfiledGenTime depth = new MapLayerDebugMassiveChunkProfiledGenTime(nf.api.World.Seed, nf.serverAPI, nf.watershedGeneration);
+                MapLayerDebugMassiveChunkProfiledGenTime depth = new MapLayerDebugMassiveChunkProfiledGenTime(watershedsMod.api.World.Seed, watershedsMod.serverAPI, watershedsMod.watershedGeneration);
                 NoiseBase.Debug = true;
                 depth.DebugDrawBitmap(DebugDrawMode.RGB, playerX, playerZ, WatershedsConfigAccess.DEBUG_MAP_RESOLUTION_IN_PIXELS, "MassiveChunkGenerationPerformanceMap");
             }
@@ -256,7 +256,7 @@ namespace Watersheds.Commands
             int playerX = (int)playerPos.X;
             int playerZ = (int)playerPos.Z; // NOTE: Vintage Story uses Z as south/north
             
-            MapLayerDebugSmallChunkIterationNumbers depth = new MapLayerDebugSmallChunkIterationNumbers(nf.api.World.Seed, nf.serverAPI, nf.watershedGeneration);
+            MapLayerDebugSmallChunkIterationNumbers depth = new MapLayerDebugSmallChunkIterationNumbers(watershedsMod.api.World.Seed, watershedsMod.serverAPI, watershedsMod.watershedGeneration);
             NoiseBase.Debug = true;
             depth.DebugDrawBitmap(DebugDrawMode.RGB, playerX, playerZ, WatershedsConfigAccess.DEBUG_MAP_RESOLUTION_IN_PIXELS * 5, "iteration_number_map");
             
@@ -339,7 +339,7 @@ namespace Watersheds.Commands
             string storedInfo = "";
             // Reads the server chunk at vertical index 0 of this column, where the groundwater
             // moddata is looked up.
-            var serverChunk = nf.serverAPI.WorldManager.GetChunk(chunkCoord.X, 0, chunkCoord.Z);
+            var serverChunk = watershedsMod.serverAPI.WorldManager.GetChunk(chunkCoord.X, 0, chunkCoord.Z);
             if (serverChunk != null)
             {
                 // The pattern match skips the stored section quietly when the key is absent or
@@ -420,7 +420,7 @@ namespace Watersheds.Commands
             var coord = new SmallChunkMapCoordinate(chunkX, chunkZ);
             // A missing chunk counts as zero flow, so corners outside the generated area pull the
             // interpolation down instead of failing the command.
-            TryFindChunkResult result = nf.watershedGeneration.TryFindChunkWithCoordinates(coord, out SmallWatershedChunk chunk);
+            TryFindChunkResult result = watershedsMod.watershedGeneration.TryFindChunkWithCoordinates(coord, out SmallWatershedChunk chunk);
             
             if (result != TryFindChunkResult.Found || chunk == null)
             {
@@ -474,7 +474,7 @@ namespace Watersheds.Commands
             {
                 // Any exception from clearing is reported back with its message instead of leaving
                 // the handler.
-                nf.watershedGeneration.chunkStorage.ClearStreamMapCache();
+                watershedsMod.watershedGeneration.chunkStorage.ClearStreamMapCache();
                 return TextCommandResult.Success("Stream map caches and streammap db cleared successfully.\nStream maps will regenerate from existing watershed data on next access.",null);
             }
             catch (Exception e)
@@ -488,7 +488,7 @@ namespace Watersheds.Commands
         public static TextCommandResult CmdGlobalProfile(TextCommandCallingArgs args)
         {
             // Static handler, so it reaches the generation through WatershedsMod.Instance rather
-            // than nf.
+            // than watershedsMod.
             bool isAdmin = args.Caller.Player.HasPrivilege("admin") || args.Caller.Player.HasPrivilege("root");
             if (!isAdmin)
             {
@@ -618,7 +618,7 @@ namespace Watersheds.Commands
             );
 
             // Get ocean map with blur
-            int regionSize = nf.serverAPI.WorldManager.RegionSize;
+            int regionSize = watershedsMod.serverAPI.WorldManager.RegionSize;
             // Fetches the ocean map for the region through the shared cache with a fixed blur of 5
             // and the ocean map scale; "ocean" names the cached map.
             IntDataMap2D oceanMap = ThreadSafeRegionCache.GetRegionMap(
@@ -626,7 +626,7 @@ namespace Watersheds.Commands
                 regionSize, 
                 5,
                 TerraGenConfig.oceanMapScale, 
-                nf.OceanDepthGenerator, 
+                watershedsMod.OceanDepthGenerator, 
                 "ocean"
             );
 
@@ -699,7 +699,7 @@ namespace Watersheds.Commands
 
             try
             {
-                string queuestatusreport = nf.watershedGeneration.WorkCoordinator.GetQueueStatusSummary();
+                string queuestatusreport = watershedsMod.watershedGeneration.WorkCoordinator.GetQueueStatusSummary();
                 return TextCommandResult.Success(queuestatusreport);
             }
             catch (Exception e)
@@ -754,7 +754,7 @@ namespace Watersheds.Commands
 
             // Get coastal erosion map with configured blur
             int blurRadius = WatershedsConfigAccess.COASTAL_EROSION_SLOPE_BLUR_RADIUS;
-            int regionSize = nf.serverAPI.WorldManager.RegionSize;
+            int regionSize = watershedsMod.serverAPI.WorldManager.RegionSize;
             // Uses the configured coastal blur instead of a fixed one, with the same map scale as
             // the ocean map; "coastal" names the cached map.
             IntDataMap2D coastalMap = ThreadSafeRegionCache.GetRegionMap(
@@ -762,7 +762,7 @@ namespace Watersheds.Commands
                 regionSize, 
                 blurRadius, 
                 TerraGenConfig.oceanMapScale, 
-                nf.CoastalGenerator, 
+                watershedsMod.CoastalGenerator, 
                 "coastal"
             );
 
@@ -859,7 +859,7 @@ namespace Watersheds.Commands
         {
             // When the terrain generator is not set, no fade is applied and the raw distortion is
             // returned with a note.
-            var gen = nf.watershedsGenTerra;
+            var gen = watershedsMod.watershedsGenTerra;
             if (gen == null)
             {
                 return (0f, rawDistortion, " (terrain generator not ready)");
@@ -914,13 +914,13 @@ namespace Watersheds.Commands
 
             // Null when the maps mod object or its climate generator is not set yet; the command
             // stops before touching any region.
-            var climateGen = nf.watershedsGenMaps?.climateGen;
+            var climateGen = watershedsMod.watershedsGenMaps?.climateGen;
             if (climateGen == null)
             {
                 return TextCommandResult.Error("Climate generator not initialized. WatershedsGenMaps may not have run InitWorldGen yet.");
             }
 
-            int regionSize = nf.serverAPI.WorldManager.RegionSize;
+            int regionSize = watershedsMod.serverAPI.WorldManager.RegionSize;
             // Padding added on every side of each region's climate map.
             int blur = 2;
             // Climate cells per region side: a region size of 512 with a scale of 32 gives 16, so
@@ -928,7 +928,7 @@ namespace Watersheds.Commands
             int climateMapSize = regionSize / TerraGenConfig.climateMapScale;
 
             // Get loaded map regions from world manager
-            var loadedRegions = nf.serverAPI.WorldManager.AllLoadedMapRegions;
+            var loadedRegions = watershedsMod.serverAPI.WorldManager.AllLoadedMapRegions;
             // Only regions loaded at this moment are updated; unloaded regions keep their stored
             // climate.
             if (loadedRegions == null || loadedRegions.Count == 0)
@@ -954,7 +954,7 @@ namespace Watersheds.Commands
 
                 // Converts the dictionary key to region X and Z, which place the region's block of
                 // cells in the climate layer.
-                Vec3i regionPos = nf.serverAPI.WorldManager.MapRegionPosFromIndex2D(regionIndex);
+                Vec3i regionPos = watershedsMod.serverAPI.WorldManager.MapRegionPosFromIndex2D(regionIndex);
                 int rx = regionPos.X;
                 int rz = regionPos.Z;
 
@@ -990,7 +990,7 @@ namespace Watersheds.Commands
                 {
                     // The failure is logged per region and counted; the loop goes on to the next
                     // region.
-                    nf.serverAPI.Logger.Warning($"Failed to regenerate climate for region ({rx}, {rz}): {ex.Message}");
+                    watershedsMod.serverAPI.Logger.Warning($"Failed to regenerate climate for region ({rx}, {rz}): {ex.Message}");
                     failed++;
                 }
             }
@@ -1073,7 +1073,7 @@ namespace Watersheds.Commands
             }
             // The pattern match gives a server API for the world, block accessor and map height
             // reads below.
-            if (nf.api is not ICoreServerAPI sapi)
+            if (watershedsMod.api is not ICoreServerAPI sapi)
             {
                 return TextCommandResult.Error("Server API not available.");
             }

@@ -27,10 +27,10 @@ public class WaterflowStageCommands
     /// Mod instance that supplies the world seed, the server API and the watershed generation state
     /// used by every handler; it is set once in the constructor.
     /// </summary>
-    WatershedsMod ng;
+    WatershedsMod watershedsMod;
     public WaterflowStageCommands(WatershedsMod watershedsMod)
     {
-        ng = watershedsMod;
+        this.watershedsMod = watershedsMod;
     }
 
 
@@ -62,7 +62,7 @@ public class WaterflowStageCommands
             {
                 // A fresh map layer is built for each iteration index, and each bitmap is named
                 // FlowMapOnIteration followed by that index, so every iteration gets its own name.
-                var map = new MapLayerDebugSmallChunkFlowIteration(ng.api.World.Seed, ng.serverAPI, ng.watershedGeneration, i);
+                var map = new MapLayerDebugSmallChunkFlowIteration(watershedsMod.api.World.Seed, watershedsMod.serverAPI, watershedsMod.watershedGeneration, i);
                 // The engine's global noise debug flag is switched on before each draw, and it is
                 // never reset here.
                 Vintagestory.ServerMods.NoiseBase.Debug = true;
@@ -102,7 +102,7 @@ public class WaterflowStageCommands
         // Converts the world position to the map chunk grid; the chunk storage is keyed by that
         // coordinate's X and Z as a tuple.
         SmallChunkMapCoordinate smallChunkPosWithPlayer = Mapping.WorldToMapChunkCoordinate(worldX, worldZ);
-        SmallWatershedChunk? chunk = ng.watershedGeneration.chunkStorage.GetSmall((smallChunkPosWithPlayer.X, smallChunkPosWithPlayer.Z));
+        SmallWatershedChunk? chunk = watershedsMod.watershedGeneration.chunkStorage.GetSmall((smallChunkPosWithPlayer.X, smallChunkPosWithPlayer.Z));
 
         // A missing chunk is reported as a Success message, not as an error.
         if (chunk == null)
@@ -128,7 +128,7 @@ public class WaterflowStageCommands
         int worldX = (int)pos.X;
         int worldZ = (int)pos.Z;
         SmallChunkMapCoordinate smallChunkPosWithPlayer = Mapping.WorldToMapChunkCoordinate(worldX, worldZ);
-        SmallWatershedChunk? chunk = ng.watershedGeneration.chunkStorage.GetSmall((smallChunkPosWithPlayer.X, smallChunkPosWithPlayer.Z));
+        SmallWatershedChunk? chunk = watershedsMod.watershedGeneration.chunkStorage.GetSmall((smallChunkPosWithPlayer.X, smallChunkPosWithPlayer.Z));
 
         if (chunk == null)
         {
