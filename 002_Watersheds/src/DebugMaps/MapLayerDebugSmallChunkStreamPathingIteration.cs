@@ -382,15 +382,15 @@ namespace Watersheds.DebugMaps
                 return reusableVectorBuffer;
             }
 
-            SmallChunkMapCoordinate call0 = new SmallChunkMapCoordinate(xCoord, zCoord);
+            SmallChunkMapCoordinate layerOrigin = new SmallChunkMapCoordinate(xCoord, zCoord);
             // Converts the layer's origin into a small chunk coordinate through Mapping before the
             // grid is positioned around it.
-            SmallChunkMapCoordinate call1 = Mapping.WorldToMapChunkCoordinate(call0.X, call0.Z);
+            SmallChunkMapCoordinate currentChunk = Mapping.WorldToMapChunkCoordinate(layerOrigin.X, layerOrigin.Z);
             // Shifts back by round(gridSize / 2) in both axes so the origin chunk lies mid-grid.
             // gridSize 31 gives 15.5, which Math.Round's default to-even rule turns into 16.
-            SmallChunkMapCoordinate call2 = new SmallChunkMapCoordinate(-(int)Math.Round(gridSize / 2.0), -(int)Math.Round(gridSize / 2.0));
-            SmallChunkMapCoordinate call3 = call2 + call1;
-            int[]streamPathingIterationVectorMap = GenerateStreamPathingIterationVectorMap(mapSizeX, mapSizeZ, worldMapSizeX, worldMapSizeZ, pixelPadding, displayStep, call3);
+            SmallChunkMapCoordinate upLeftBorder = new SmallChunkMapCoordinate(-(int)Math.Round(gridSize / 2.0), -(int)Math.Round(gridSize / 2.0));
+            SmallChunkMapCoordinate initialChunkCoordinate = upLeftBorder + currentChunk;
+            int[]streamPathingIterationVectorMap = GenerateStreamPathingIterationVectorMap(mapSizeX, mapSizeZ, worldMapSizeX, worldMapSizeZ, pixelPadding, displayStep, initialChunkCoordinate);
 
             return streamPathingIterationVectorMap;
         }

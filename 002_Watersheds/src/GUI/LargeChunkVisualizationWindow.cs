@@ -322,7 +322,7 @@ namespace Watersheds.GUI
             {
                 string chunkXStr = $"{chunkX}x";
                 string chunkZStr = $"{chunkZ}z";
-                string suStr = workUnit >= 0 ? $"W{workUnit}" : "--";
+                string workUnitText = workUnit >= 0 ? $"W{workUnit}" : "--";
                 string stageName = GetStageAbbreviation(workUnit);
 
                 var sf = new StringFormat
@@ -338,7 +338,7 @@ namespace Watersheds.GUI
 
                 g.DrawString(chunkXStr, font, textBrush, x + cellSize / 2, y + yPadding, sf);
                 g.DrawString(chunkZStr, font, textBrush, x + cellSize / 2, y + yPadding + lineHeight, sf);
-                g.DrawString(suStr, font, textBrush, x + cellSize / 2, y + yPadding + lineHeight * 2, sf);
+                g.DrawString(workUnitText, font, textBrush, x + cellSize / 2, y + yPadding + lineHeight * 2, sf);
                 g.DrawString(stageName, font, textBrush, x + cellSize / 2, y + yPadding + lineHeight * 3, sf);
             }
         }

@@ -71,10 +71,10 @@ namespace Watersheds.WorldGen.Storage
         {
             get
             {
-                GenerationPressureLevel gp = Level;
+                GenerationPressureLevel pressureLevel = Level;
                 // Prewarming stops at any level above Comfortable, while LimitWorkersTakingNewWork
                 // waits for Critical. Reading Level first also runs any refresh that is due.
-                return BackpressureOn && (workingSetDoesNotFit || gp != GenerationPressureLevel.Comfortable);
+                return BackpressureOn && (workingSetDoesNotFit || pressureLevel != GenerationPressureLevel.Comfortable);
             }
         }
 
@@ -82,8 +82,8 @@ namespace Watersheds.WorldGen.Storage
         {
             get
             {
-                GenerationPressureLevel gp2 = Level;
-                return BackpressureOn && (workingSetDoesNotFit || gp2 == GenerationPressureLevel.Critical);
+                GenerationPressureLevel pressureLevel = Level;
+                return BackpressureOn && (workingSetDoesNotFit || pressureLevel == GenerationPressureLevel.Critical);
             }
         }
 
