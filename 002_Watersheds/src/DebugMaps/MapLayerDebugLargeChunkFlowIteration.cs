@@ -71,8 +71,7 @@ namespace Watersheds.DebugMaps
             // initialChunkCoord. Math.Round rounds halves to even by default, so gridCount 13
             // gives -6 and 15 gives -8.
             var mapCoord = middleOffset + initialChunkCoord;
-            var map = GenerateFlowIterationVectorMap(mapSizeX, mapSizeZ, massiveChunkBorderX, massiveChunkBorderZ, pixelPerGrid, displayStep, mapCoord);
-            return map;
+            return GenerateFlowIterationVectorMap(mapSizeX, mapSizeZ, massiveChunkBorderX, massiveChunkBorderZ, pixelPerGrid, displayStep, mapCoord);
         }
 
         /// <summary>
@@ -243,8 +242,7 @@ namespace Watersheds.DebugMaps
             // extrapolated, not clamped.
             var valueRange = valueMax - valueMin;
             var scaleRange = scaleMax - scaleMin;
-            var normalized = (scaleRange * (value - valueMin) / valueRange) + scaleMin;
-            return normalized;
+            return (scaleRange * (value - valueMin) / valueRange) + scaleMin;
         }
 
         /// <summary>

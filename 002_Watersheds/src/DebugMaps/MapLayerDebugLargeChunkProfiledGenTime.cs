@@ -52,8 +52,7 @@ namespace Watersheds.DebugMaps
             // requested position sits in the middle cell.
             var chunkCoord = new LargeChunkMapCoordinate(middleOffset.X + initialChunkCoord.X, middleOffset.Z + initialChunkCoord.Z);
 
-            var map = GenerateLargeChunkPerformanceMap(mapSizeX, mapSizeZ, massiveChunkBorderX, massiveChunkBorderZ, pixelPerGrid, displayStep, chunkCoord);
-            return map;
+            return GenerateLargeChunkPerformanceMap(mapSizeX, mapSizeZ, massiveChunkBorderX, massiveChunkBorderZ, pixelPerGrid, displayStep, chunkCoord);
         }
 
         /// <summary>
@@ -117,8 +116,7 @@ namespace Watersheds.DebugMaps
             // valueMax to scaleMax, with no clamping.
             var valueRange = valueMax - valueMin;
             var scaleRange = scaleMax - scaleMin;
-            var normalized = (scaleRange * (value - valueMin) / valueRange) + scaleMin;
-            return normalized;
+            return (scaleRange * (value - valueMin) / valueRange) + scaleMin;
         }
 
         /// <summary>

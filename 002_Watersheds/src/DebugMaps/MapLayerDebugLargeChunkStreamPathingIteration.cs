@@ -76,8 +76,7 @@ namespace Watersheds.DebugMaps
             // round(gridCount/2) in both axes, e.g. 8 for gridCount 16.
             var chunkCoord = new LargeChunkMapCoordinate(middleOffset.X + initialChunkCoord.X, middleOffset.Z + initialChunkCoord.Z);
 
-            var map = GenerateStreamPathingIterationVectorMap(mapSizeX, mapSizeZ, massiveChunkBorderX, massiveChunkBorderZ, pixelPerGrid, displayStep, chunkCoord);
-            return map;
+            return GenerateStreamPathingIterationVectorMap(mapSizeX, mapSizeZ, massiveChunkBorderX, massiveChunkBorderZ, pixelPerGrid, displayStep, chunkCoord);
         }
 
         /// <summary>
@@ -364,8 +363,7 @@ namespace Watersheds.DebugMaps
             // the value range are extrapolated, not clamped.
             var valueRange = valueMax - valueMin;
             var scaleRange = scaleMax - scaleMin;
-            var normalized = (scaleRange * (value - valueMin) / valueRange) + scaleMin;
-            return normalized;
+            return (scaleRange * (value - valueMin) / valueRange) + scaleMin;
         }
 
         /// <summary>

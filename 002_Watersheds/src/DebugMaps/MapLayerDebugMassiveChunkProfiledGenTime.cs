@@ -53,9 +53,7 @@ public class MapLayerDebugMassiveChunkProfiledGenTime : MapLayerBase
         WorldGen.Coordinates.MassiveChunkMapCoordinate upLeftBorder = new(-(int)Math.Round((double)sampleGridSize / 2), -(int)Math.Round((double)sampleGridSize / 2));
         WorldGen.Coordinates.MassiveChunkMapCoordinate initialChunkCoordinate = new(upLeftBorder.X + currentChunk.X, upLeftBorder.Z + currentChunk.Z);
 
-        int[] img = GenerateMassiveChunkPerformanceMap(mapSizeX, mapSizeZ, borderX, borderZ, pixelPadding, displayStep, initialChunkCoordinate);
-
-        return img;
+        return GenerateMassiveChunkPerformanceMap(mapSizeX, mapSizeZ, borderX, borderZ, pixelPadding, displayStep, initialChunkCoordinate);
     }
 
     /// <summary>
@@ -125,9 +123,7 @@ public class MapLayerDebugMassiveChunkProfiledGenTime : MapLayerBase
     {
         double valueRange = (valueMax - valueMin);
         double scaleRange = (scaleMax - scaleMin);
-        double output = (scaleRange * (value - valueMin) / valueRange) + scaleMin;
-
-        return output;
+        return (scaleRange * (value - valueMin) / valueRange) + scaleMin;
     }
 
     /// <summary>

@@ -57,9 +57,7 @@ public class MapLayerDebugSmallChunkFlowIteration : MapLayerBase
         SmallChunkMapCoordinate upLeftBorder = new(-(int)Math.Round((double)sampleGridSize / 2), -(int)Math.Round((double)sampleGridSize / 2));
         SmallChunkMapCoordinate initialChunkCoordinate = upLeftBorder + currentChunk;
 
-        int[] img = GenerateFlowIterationVectorMap(mapSizeX, mapSizeZ, borderX, borderZ, pixelPadding, displayStep, initialChunkCoordinate);
-
-        return img;
+        return GenerateFlowIterationVectorMap(mapSizeX, mapSizeZ, borderX, borderZ, pixelPadding, displayStep, initialChunkCoordinate);
     }
 
     /// <summary>
@@ -227,9 +225,7 @@ public class MapLayerDebugSmallChunkFlowIteration : MapLayerBase
     {
         double dampeningPower = 0.4;//0-1
 
-        double output = Math.Pow(flowToDampen, dampeningPower) / Math.Pow(1000, dampeningPower) * 1000;
-
-        return output;
+        return Math.Pow(flowToDampen, dampeningPower) / Math.Pow(1000, dampeningPower) * 1000;
     }
 
     /// <summary>
@@ -240,9 +236,7 @@ public class MapLayerDebugSmallChunkFlowIteration : MapLayerBase
     {
         double valueRange = (valueMax - valueMin);
         double scaleRange = (scaleMax - scaleMin);
-        double output = (scaleRange * (value - valueMin) / valueRange) + scaleMin;
-
-        return output;
+        return (scaleRange * (value - valueMin) / valueRange) + scaleMin;
     }
 
     /// <summary>

@@ -390,9 +390,7 @@ namespace Watersheds.DebugMaps
             // gridSize 31 gives 15.5, which Math.Round's default to-even rule turns into 16.
             SmallChunkMapCoordinate upLeftBorder = new SmallChunkMapCoordinate(-(int)Math.Round(gridSize / 2.0), -(int)Math.Round(gridSize / 2.0));
             SmallChunkMapCoordinate initialChunkCoordinate = upLeftBorder + currentChunk;
-            int[]streamPathingIterationVectorMap = GenerateStreamPathingIterationVectorMap(mapSizeX, mapSizeZ, worldMapSizeX, worldMapSizeZ, pixelPadding, displayStep, initialChunkCoordinate);
-
-            return streamPathingIterationVectorMap;
+            return GenerateStreamPathingIterationVectorMap(mapSizeX, mapSizeZ, worldMapSizeX, worldMapSizeZ, pixelPadding, displayStep, initialChunkCoordinate);
         }
 
         /// <summary>
@@ -409,9 +407,7 @@ namespace Watersheds.DebugMaps
 
             double numerator = Math.Pow(flowToDampen, powerBasis);
             double denominator = Math.Pow(dampBasisValue, powerBasis);
-            double dampegedMagnitudeVis = numerator / denominator * dampBasisOutput;
-
-            return dampegedMagnitudeVis;
+            return numerator / denominator * dampBasisOutput;
         }
 
         //i forgot what expanding/compressing values is called in math
@@ -426,9 +422,7 @@ namespace Watersheds.DebugMaps
 
             double ratio = ((scaleDistance) * (value - valueMin)) / valueDistance;
 
-            double output = ratio + scaleMin;
-
-            return output;
+            return ratio + scaleMin;
         }
 
         /// <summary>

@@ -239,8 +239,7 @@ public class StreamSystem<TCoordinate> : LockAble<StreamSystem<TCoordinate>> whe
     {
         var dx = Math.Abs(a.X - b.X);
         var dz = Math.Abs(a.Z - b.Z);
-        var orthoAdjacent = (dx == 1 && dz == 0) || (dx == 0 && dz == 1);
-        return orthoAdjacent;
+        return (dx == 1 && dz == 0) || (dx == 0 && dz == 1);
     }
 
     /// <summary>

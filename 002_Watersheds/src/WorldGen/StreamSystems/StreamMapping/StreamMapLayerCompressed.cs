@@ -375,8 +375,7 @@ namespace Watersheds.WorldGen.StreamSystems.StreamMapping
             // 0 and 0, fx 0.25 and fy 0.5, a is 0.25, b is 0 and the result is 0.125.
             float a = p00 * (1 - fx) + p10 * fx;
             float b = p01 * (1 - fx) + p11 * fx;
-            float result = a * (1 - fy) + b * fy;
-            return result;
+            return a * (1 - fy) + b * fy;
         }
     }
 }

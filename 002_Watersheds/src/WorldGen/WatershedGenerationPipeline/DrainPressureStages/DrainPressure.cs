@@ -312,8 +312,7 @@ public static class DrainPressure
 
         // Only the angle changes; the terrain slope's magnitude and height are kept.
         Slope newSlope = new(terrainSlope.Magnitude, adjustedAngle, terrainSlope.Height);
-        FlowStage newFlowStage = new(newSlope, 1, currentFlowStage.Magnitude);
-        return newFlowStage;
+        return new(newSlope, 1, currentFlowStage.Magnitude);
     }
 
     /// <summary>

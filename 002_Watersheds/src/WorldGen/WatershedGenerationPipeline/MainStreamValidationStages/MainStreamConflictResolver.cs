@@ -119,9 +119,7 @@ public abstract class MainStreamConflictResolver<TCoordinate, TStreamSystem, TSt
             return true;
 
         // True when the stream being validated now beats the conflicting one by flow or tiebreak.
-        bool conflictingStreamStillValid = AnalyzerIsStreamStrongerThanConflict(streamToValidate, conflictingStream);
-
-        return conflictingStreamStillValid;
+        return AnalyzerIsStreamStrongerThanConflict(streamToValidate, conflictingStream);
     }
 
     /// <summary>

@@ -25,7 +25,6 @@ public class LargeDrainPressureStage : WatershedGenStage<LargeChunkMapCoordinate
         }
 
         // The null stopwatch is only forwarded through the search, never read, in the shown code.
-        TryCompleteStageResult toReturn = DrainPressure.Execute(watershedChunk!, chunkCoordinate, watershedGeneration, null);
-        return toReturn;
+        return DrainPressure.Execute(watershedChunk!, chunkCoordinate, watershedGeneration, null);
     }
 }

@@ -432,7 +432,6 @@ public class SmallSlopeSampleStage : WatershedGenStage<SmallChunkMapCoordinate, 
             resultantVector.Y += deltaH * Math.Sin(angle);
         }
 
-        Vec2d averageVector = resultantVector / sampledHeights.Count;
-        return averageVector;
+        return resultantVector / sampledHeights.Count;
     }
 }

@@ -3220,8 +3220,7 @@ public class WorkCoordinator : IWorkCoordinatorContext, IDisposable, IWavefrontB
 
     private WorkRegion? FindRegionWithWorkOutsideOverheadTiming()
     {
-        var region = FindRegionWithWork();
-        return region;
+        return FindRegionWithWork();
     }
 
     private WorkRegion? FindRegionWithWork()
