@@ -714,7 +714,7 @@ public class MainStreamPathingStageCommands
         // Dividing the two block sizes as ints gives how many child chunks span one overrider
         // chunk. For example, an overrider block size eight times the child's gives 8, and drain X
         // 37 then projects to 37 / 8 = 4.
-        var scaleRatio = (int)overriderScale.Value.BlockSize() / (int)childScale.BlockSize();
+        var scaleRatio = overriderScale.Value.BlockSize() / childScale.BlockSize();
         // Integer division yields 0 when the overrider's block size is smaller than the child's.
         if (scaleRatio <= 0)
         {
