@@ -120,7 +120,7 @@ namespace Watersheds.WorldGen.WatershedChunks
 
 
         // ---------------------------------------------------------------
-        // Wave-front scheduling primitives (Phase 2 prep)
+        // Wave-front scheduling primitives
         //
         // Fine-grained work unit tracking — each chunk records the integer
         // work unit that produced its most recent output. See
