@@ -42,7 +42,7 @@ public class MassiveMainStreamValidationExecutor : ScaleStageExecutorBase
         bool isBaseWorkUnit = workUnit == WorkUnitDefinitions.MASSIVE_MAIN_STREAM_VALIDATION_BASE;
         // Compares the enum's numeric value, so this check depends on the order of the stage-group
         // values.
-        bool baseResumedAtOrPastApron = (int)massiveChunk.LastCompletedStageGroup >= 17;
+        bool baseResumedAtOrPastApron = massiveChunk.LastCompletedStageGroup >= GenerationStage.MassiveMainStreamValidation;
         if (!isBaseWorkUnit && baseResumedAtOrPastApron)
         {
             SkipRemainingValidationUnits(chunk, workUnit, watershedGeneration);

@@ -30,9 +30,9 @@ public class SmallMainStreamValidationExecutor : ScaleStageExecutorBase
         var coordinate = chunkTyped.Coordinate;
         var watershedGeneration = coordinator.GetWatershedGeneration();
         bool isEntry = workUnit == WorkUnitDefinitions.SMALL_MAIN_STREAM_VALIDATION_BASE;
-        // This compares the stage group's integer value with 12. The entry unit ignores it and
+        // This compares the stage group with SmallMainStreamValidation. The entry unit ignores it and
         // always attempts the stage.
-        bool chunkAlreadyCompleted = (int)chunkTyped.LastCompletedStageGroup >= 12;
+        bool chunkAlreadyCompleted = chunkTyped.LastCompletedStageGroup >= GenerationStage.SmallMainStreamValidation;
         if (!isEntry && chunkAlreadyCompleted)
         {
             SkipRemainingValidationUnits(chunk, workUnit, watershedGeneration);

@@ -2251,7 +2251,7 @@ public class WorkCoordinator : IWorkCoordinatorContext, IDisposable, IWavefrontB
         int distanceInSmallChunks = distanceInScaleChunks * scale.SmallChunksPerAxis();
         // Ceiling division. Example: 14 chunks two small cells wide give 28 small chunks, which is
         // 7 massive cells; 29 small chunks would give 8.
-        return (distanceInSmallChunks + 4 - 1) / 4; // 4 small chunks per massive chunk
+        return (distanceInSmallChunks + SmallChunksPerMassiveAxis - 1) / SmallChunksPerMassiveAxis;
     }
 
     /// <summary>
@@ -2367,7 +2367,7 @@ public class WorkCoordinator : IWorkCoordinatorContext, IDisposable, IWavefrontB
         int coneDistanceInSmallChunks = passBandChunks + dependencyRadius;
         // Example: a small pass band of 8 plus a largest radius of 3 gives 11 small chunks, which
         // rounds up to 3 massive cells.
-        return (coneDistanceInSmallChunks + 4 - 1) / 4; // 4 small chunks per massive chunk
+        return (coneDistanceInSmallChunks + SmallChunksPerMassiveAxis - 1) / SmallChunksPerMassiveAxis;
     }
 
     // ---- Anchors: evidence that something has requested chunk data recently ----
@@ -2692,8 +2692,8 @@ public class WorkCoordinator : IWorkCoordinatorContext, IDisposable, IWavefrontB
         => scale switch
         {
             ChunkScale.Massive => (chunkX, chunkZ),
-            ChunkScale.Large => (chunkX / 2, chunkZ / 2),
-            ChunkScale.Small => (chunkX / 4, chunkZ / 4),
+            ChunkScale.Large => (chunkX / LargeChunksPerMassiveAxis, chunkZ / LargeChunksPerMassiveAxis),
+            ChunkScale.Small => (chunkX / SmallChunksPerMassiveAxis, chunkZ / SmallChunksPerMassiveAxis),
             _ => (chunkX, chunkZ)
         };
 
@@ -2770,8 +2770,8 @@ public class WorkCoordinator : IWorkCoordinatorContext, IDisposable, IWavefrontB
 
         // Then the 2x2 large children and the 4x4 small children, so a cell holds at most 1 + 4 +
         // 16 = 21 targets.
-        if (!TryEnqueueChildScaleTargets(cellX, cellZ, ChunkScale.Large, 2, budget, ref enqueued, ref wholeCellCreated)) return enqueued;
-        if (!TryEnqueueChildScaleTargets(cellX, cellZ, ChunkScale.Small, 4, budget, ref enqueued, ref wholeCellCreated)) return enqueued;
+        if (!TryEnqueueChildScaleTargets(cellX, cellZ, ChunkScale.Large, LargeChunksPerMassiveAxis, budget, ref enqueued, ref wholeCellCreated)) return enqueued;
+        if (!TryEnqueueChildScaleTargets(cellX, cellZ, ChunkScale.Small, SmallChunksPerMassiveAxis, budget, ref enqueued, ref wholeCellCreated)) return enqueued;
 
         // fullyCreated stays false whenever the budget ran out, because the children that were
         // never reached were never checked.
