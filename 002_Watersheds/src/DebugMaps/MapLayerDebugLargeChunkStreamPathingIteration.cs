@@ -110,7 +110,7 @@ namespace Watersheds.DebugMaps
             var defaultDriftColor = ColorUtil.ColorFromRgba(121, 0, 2, 255); //infant (val 0) stream color
             var mainRiverDrainColor = ColorUtil.ColorFromRgba(200, 100, 50, 255); // orange
 
-            var normalSteamColor = ColorUtil.ColorFromRgba(255, 180, 0, 255); //yellow
+            var normalStreamColor = ColorUtil.ColorFromRgba(255, 180, 0, 255); //yellow
             var selectedStreamColor = ColorUtil.ColorFromRgba(180, 0, 100, 255); // red
             var massiveSelectedStreamColor = ColorUtil.ColorFromRgba(235, 206, 160, 255); // string
             // Filled during the grid pass and replayed in queue order after it.
@@ -198,7 +198,7 @@ namespace Watersheds.DebugMaps
                                     if (this.drawFinalStreamPathInstead && chunk.LargeStreamsInfluencingThisChunk.Value != null && doesOverlap)
                                     {
                                         //draw selected stream and then a dot in the center for the drain point
-                                        var color = normalSteamColor;
+                                        var color = normalStreamColor;
                                         // Queued instead of drawn now, so that blocks and arrows
                                         // from later cells, which are drawn with overwrite, cannot
                                         // cover it.
