@@ -239,8 +239,8 @@ public class SmallMainStreamValidationStage : WatershedGenStage<SmallChunkMapCoo
                     {
                         foreach (var potentialParentStreamCoord in potentialParentStream.MainStreamChunkCoordinatesContainer.GetOrderedCoordinates())
                         {
-                            var x = System.Math.Abs(potentialParentStreamCoord.X - parentLarge.X) + System.Math.Abs(potentialParentStreamCoord.Z - parentLarge.Z);
-                            if (x <= bufferSize)
+                            var distance = System.Math.Abs(potentialParentStreamCoord.X - parentLarge.X) + System.Math.Abs(potentialParentStreamCoord.Z - parentLarge.Z);
+                            if (distance <= bufferSize)
                             {
                                 return drain;
                             }

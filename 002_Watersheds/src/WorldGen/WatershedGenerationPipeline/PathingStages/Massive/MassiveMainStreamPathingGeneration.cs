@@ -148,12 +148,12 @@ public class MassiveMainStreamPathingGeneration : MainStreamPathingStage<Massive
             for (int dz = -dzRange; dz <= dzRange; dz++)
             {
                 int wz = centerZ + dz;
-                var t = storage.GetCachedChunkType((wx, wz), ChunkScale.Massive, gen);
+                var chunkType = storage.GetCachedChunkType((wx, wz), ChunkScale.Massive, gen);
                 // The cached type is checked first, so a massive chunk is fetched only for
                 // drain-type cells.
-                if (!t.IsDrainType()) continue;
-                var m = storage.GetMassive((wx, wz));
-                if (m?.IsOceanDrain != true) continue;
+                if (!chunkType.IsDrainType()) continue;
+                var massiveChunk = storage.GetMassive((wx, wz));
+                if (massiveChunk?.IsOceanDrain != true) continue;
                 count++;
                 // Stops as soon as the threshold is reached, so the count is capped at the
                 // threshold. It is only good for comparison against it.
