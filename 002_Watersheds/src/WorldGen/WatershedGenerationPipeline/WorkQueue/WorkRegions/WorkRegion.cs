@@ -414,11 +414,11 @@ namespace Watersheds.WorldGen.WatershedGenerationPipeline.WorkQueue.WorkRegions
                         // pushes it.
                         int remaining = Interlocked.Decrement(ref waitingInfo.RemainingDependencies);
                         // True exactly when this decrement reached zero.
-                        bool dependenciesLeft = (remaining == 0);
+                        bool allDependenciesMet = (remaining == 0);
 
 
                         // Move waiter to the queue once all dependencies are met.
-                        if (dependenciesLeft && waiterRegion._waitingItems.TryRemove(waiterKey, out _))
+                        if (allDependenciesMet && waiterRegion._waitingItems.TryRemove(waiterKey, out _))
                         {
                             // TryRemove lets only one thread push the item, even if
                             // TryDecrementWaitingItem reaches zero at the same moment; pushAction
@@ -472,10 +472,10 @@ namespace Watersheds.WorldGen.WatershedGenerationPipeline.WorkQueue.WorkRegions
             // Counts down without going through a dependency registration. It returns true
             // whenever the item was found, whether or not the count reached zero.
             int remaining = Interlocked.Decrement(ref waitingInfo.RemainingDependencies);
-            bool dependenciesLeft = (remaining == 0);// Move waiter to the queue once all dependencies are met.
+            bool allDependenciesMet = (remaining == 0);// Move waiter to the queue once all dependencies are met.
 
             // The same single-push guard as in NotifyDependencyComplete.
-            if (dependenciesLeft && _waitingItems.TryRemove(waiterKey, out _))
+            if (allDependenciesMet && _waitingItems.TryRemove(waiterKey, out _))
             {
                 pushAction(waitingInfo.Item);
             }
