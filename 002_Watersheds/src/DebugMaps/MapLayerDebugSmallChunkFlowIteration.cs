@@ -49,9 +49,9 @@ public class MapLayerDebugSmallChunkFlowIteration : MapLayerBase
         int pixelPadding = mapSizeX / sampleGridSize / 2;
         int displayStep = (mapSizeX - pixelPadding * 2) / sampleGridSize;
 
-        SmallChunkMapCoordinate largeChunkCenter = new SmallChunkMapCoordinate(xCoord, zCoord);
+        SmallChunkMapCoordinate layerOrigin = new SmallChunkMapCoordinate(xCoord, zCoord);
 
-        SmallChunkMapCoordinate currentChunk = WorldGen.Mapping.WorldToMapChunkCoordinate(largeChunkCenter.X, largeChunkCenter.Z);
+        SmallChunkMapCoordinate currentChunk = WorldGen.Mapping.WorldToMapChunkCoordinate(layerOrigin.X, layerOrigin.Z);
         // The grid starts at the current small chunk minus round(sampleGridSize / 2) on each axis,
         // placing that chunk near the centre.
         SmallChunkMapCoordinate upLeftBorder = new(-(int)Math.Round((double)sampleGridSize / 2), -(int)Math.Round((double)sampleGridSize / 2));
