@@ -18,7 +18,7 @@ internal class Launcher {
     /// Must stay uppercase with no separators, because the computed hash is formatted that way and
     /// compared case-sensitively.
     /// </summary>
-    const string ExpectedSha256 = "1BCCD29F0502AEE3FFF16D7923FC9B14499E8C9858EA136D0B56611A5BC55A2B";
+    const string ExpectedSha256 = "AB74788E3BC7F6C7D3A0B6A5A7B804741B577F8DEB80D8D617D355F0D79949C6";
 
     static int Main(string[] args) {
         // Only one exact argument turns on verify mode; any other arguments lead to a full
